@@ -1,0 +1,39 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Mon_Gestionnaire_Pro.Utils;
+using Mon_Gestionnaire_Pro.ViewModels;
+using Mon_Gestionnaire_Pro.Views;
+using Mon_Gestionnaire_Pro.Services;
+
+namespace Mon_Gestionnaire_Pro
+{
+    public partial class App : Application
+    {
+        public override void Initialize()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        public override void OnFrameworkInitializationCompleted()
+        {
+            // Crash logging starts before any window is created, so failures while building the
+            // login screen can be recorded.
+            CrashLogger.Initialize();
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                // SÉCURITÉ : Forcer une session propre dès qu'on ouvre le fichier
+                AppSession.CurrentUser = null;
+
+                var loginView = new LoginView();
+                var loginViewModel = new LoginViewModel();
+
+                loginView.DataContext = loginViewModel;
+                desktop.MainWindow = loginView;
+            }
+            // The base call comes after MainWindow is assigned, so the login view is the first
+            // window shown.
+            base.OnFrameworkInitializationCompleted();
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Mon_Gestionnaire_Pro.Services.Localization;
+using System.Linq;
+
+namespace Mon_Gestionnaire_Pro.Common;
+
+/// <summary>
+/// Affiche les composants vides d'un DatePicker dans la langue active. On conserve le
+/// contrôle standard et on remplace seulement ses trois blocs quand aucune date n'est
+/// choisie.
+/// </summary>
+public sealed class FrenchDatePicker
+{
+    public static readonly AttachedProperty<bool> EnabledProperty =
+        AvaloniaProperty.RegisterAttached<FrenchDatePicker, DatePicker, bool>("Enabled");
+
+    /// <summary>
+    /// The attached property is declared as generic, so it is cast to its styled form to read and
+    /// write it.
+    /// </summary>
+    public static bool GetEnabled(DatePicker picker) =>
+        picker.GetValue((StyledProperty<bool>)EnabledProperty);
+
+    public static void SetEnabled(DatePicker picker, bool value) =>
+        picker.SetValue((StyledProperty<bool>)EnabledProperty, value);
+
+    static FrenchDatePicker()
+    {
+        EnabledProperty.Changed.AddClassHandler<DatePicker>((picker, eventArgs) =>
+        {
+            // Handlers are only added when the flag turns true; setting it back to false does not
+            // remove them.
+            if (eventArgs.NewValue is not true) return;
+
+            // A new template rebuilds the three text blocks, so the labels are written again once
+            // layout has run.
+            picker.TemplateApplied += (_, _) =>
+                Dispatcher.UIThread.Post(() => Apply(picker), DispatcherPriority.Loaded);
+            picker.PropertyChanged += (_, change) =>
+            {
+                if (change.Property == DatePicker.SelectedDateProperty)
+                    Dispatcher.UIThread.Post(() => Apply(picker), DispatcherPriority.Loaded);
+            };
+            // This handler is static and holds the picker, so the picker stays referenced for as
+            // long as the service lives.
+            LocalizationService.Instance.LanguageChanged += () =>
+                Dispatcher.UIThread.Post(() => Apply(picker), DispatcherPriority.Loaded);
+            Apply(picker);
+        });
+    }
+
+    public static void Apply(DatePicker picker)
+    {
+        // A chosen date keeps the text the control formats itself; only the empty blocks are
+        // replaced.
+        if (picker.SelectedDate.HasValue) return;
+
+        var english = LocalizationService.Instance.IsEnglish;
+        var pseudo = LocalizationService.Instance.IsPseudo;
+        var day = pseudo ? LocalizationService.ToPseudo("jour") : english ? "day" : "jour";
+        var month = pseudo ? LocalizationService.ToPseudo("mois") : english ? "month" : "mois";
+        var year = pseudo ? LocalizationService.ToPseudo("année") : english ? "year" : "année";
+
+        foreach (var segment in picker.GetVisualDescendants().OfType<TextBlock>())
+        {
+            // Only the three template parts named here change; every other text block keeps its
+            // text.
+            segment.Text = segment.Name switch
+            {
+                "PART_DayTextBlock" => day,
+                "PART_MonthTextBlock" => month,
+                "PART_YearTextBlock" => year,
+                _ => segment.Text
+            };
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Mon_Gestionnaire_Pro.Services;
+
+public static partial class AccountingService
+{
+}

@@ -1,0 +1,6 @@
+namespace Mon_Gestionnaire_Pro.ViewModels
+{
+    public partial class DashboardViewModel : ViewModelBase
+    {
+    }
+}

@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+
+namespace Mon_Gestionnaire_Pro.Views;
+
+public partial class AccountingView : UserControl { }

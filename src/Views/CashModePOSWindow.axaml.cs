@@ -1,0 +1,733 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Mon_Gestionnaire_Pro.Services.Pos;
+using Mon_Gestionnaire_Pro.ViewModels;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.VisualTree;
+using Avalonia.Threading;
+using Avalonia;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Text;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Microsoft.EntityFrameworkCore;
+using Mon_Gestionnaire_Pro.Functions;
+using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Catalog;
+using Mon_Gestionnaire_Pro.Services.Receipt;
+using Mon_Gestionnaire_Pro.Services.Sales.Payments;
+using Mon_Gestionnaire_Pro.Services.Stock;
+using Mon_Gestionnaire_Pro.Models;
+
+namespace Mon_Gestionnaire_Pro.Views;
+
+public partial class CashModePOSWindow : Window
+{
+    private bool _forceClose;
+    private CustomerDisplayWindow? _customerDisplayWindow;
+    private CashModePOSViewModel? _attachedVm;
+
+    private void ScrollCategories(int direction)
+    {
+        // One step is 70% of the visible width, at least 160 px: a 400 px viewport moves 280 px, a
+        // 200 px viewport moves 160 px.
+        var desiredStep = PosCategoriesScroll.Viewport.Width * 0.7;
+        SetCategoryOffset(PosCategoriesScroll.Offset.X + direction * Math.Max(160, desiredStep));
+    }
+
+    private void SetCategoryOffset(double x)
+    {
+        // The offset is clamped to 0..(extent − viewport), and to 0 when the content is narrower
+        // than the viewport.
+        var maxOffset = Math.Max(0, PosCategoriesScroll.Extent.Width - PosCategoriesScroll.Viewport.Width);
+        PosCategoriesScroll.Offset = new Vector(Math.Clamp(x, 0, maxOffset), 0);
+    }
+
+    private void UpdateCategoryArrows()
+    {
+        var maxOffset = PosCategoriesScroll.Extent.Width - PosCategoriesScroll.Viewport.Width;
+        // A 1 px tolerance absorbs fractional layout sizes, so the arrows do not flicker when the
+        // content only just fits.
+        var scrollable = maxOffset > 1;
+        BtnCategoriesLeft.IsVisible = scrollable;
+        BtnCategoriesRight.IsVisible = scrollable;
+        BtnCategoriesLeft.IsEnabled = scrollable && PosCategoriesScroll.Offset.X > 1;
+        BtnCategoriesRight.IsEnabled = scrollable && PosCategoriesScroll.Offset.X < maxOffset - 1;
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CashModePOSViewModel.Categories))
+        {
+            // Posted at Loaded priority so the new category buttons are measured before the extent
+            // is read.
+            Dispatcher.UIThread.Post(UpdateCategoryArrows, DispatcherPriority.Loaded);
+        }
+        else if (e.PropertyName == nameof(CashModePOSViewModel.SelectedCategory)
+                 && sender is CashModePOSViewModel vm)
+        {
+            Dispatcher.UIThread.Post(
+                () => ScrollSelectedCategoryIntoView(vm.SelectedCategory),
+                DispatcherPriority.Loaded);
+        }
+    }
+
+    private void ScrollSelectedCategoryIntoView(string categoryName)
+    {
+        if (string.IsNullOrEmpty(categoryName))
+            return;
+
+        // Finds the button whose CommandParameter matches the category name exactly, using an
+        // ordinal comparison.
+        var selectedButton = PosCategoriesScroll
+            .GetVisualDescendants()
+            .OfType<Button>()
+            .FirstOrDefault(b =>
+                string.Equals(b.CommandParameter as string, categoryName, StringComparison.Ordinal));
+
+        selectedButton?.BringIntoView();
+        // Refreshed here because BringIntoView may have moved the offset.
+        UpdateCategoryArrows();
+    }
+
+    public CashModePOSWindow(CashModePOSViewModel vm) : this()
+    {
+        DataContext = vm;
+        AttachViewModel(vm);
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is CashModePOSViewModel vm)
+        {
+            AttachViewModel(vm);
+        }
+    }
+
+    private void AttachViewModel(CashModePOSViewModel vm)
+    {
+        // Subscribes only once per view model, because both the constructor and
+        // OnDataContextChanged call this method; the dialog delegates are reassigned every time,
+        // which is harmless.
+        if (!ReferenceEquals(_attachedVm, vm))
+        {
+            if (_attachedVm != null)
+                _attachedVm.PropertyChanged -= OnViewModelPropertyChanged;
+            _attachedVm = vm;
+            _attachedVm.PropertyChanged += OnViewModelPropertyChanged;
+        }
+
+        vm.ShowSelectSerialNumbersDialogAsync = async (product, reserveQty) =>
+        {
+            // MainViewModel is found through the DataContext of a Border in this window's visual
+            // tree; if none is found, the French fallback text is used and no overlay is shown.
+            var mainVm = this.GetVisualDescendants()
+                .OfType<Border>()
+                .Select(b => b.DataContext)
+                .OfType<MainViewModel>()
+                .FirstOrDefault();
+
+            string prompt = mainVm != null
+                ? LocalizationHelper.GetString(mainVm, "CashMode_SelectEnough", reserveQty, product?.Name ?? string.Empty)
+                : $"Veuillez selectionner au moins {reserveQty} numero(s) de serie pour {product?.Name ?? string.Empty}.";
+
+            if (mainVm != null)
+            {
+                mainVm.IsGlobalOverlayVisible = true;
+            }
+
+            try
+            {
+                // Without a reserve quantity, one serial number is asked for.
+                var dlg = new SelectSerialNumberWindow(product!.Id, reserveQty ?? 1, prompt)
+                {
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner
+                };
+                await dlg.ShowDialog(this);
+                // Closing without a selection returns an empty list, never null.
+                return dlg.SelectedSerialNumbers ?? new List<SerialNumber>();
+            }
+            finally
+            {
+                // The global overlay is cleared in finally so that a dialog failure does not leave
+                // the main window blocked.
+                if (mainVm != null)
+                {
+                    mainVm.IsGlobalOverlayVisible = false;
+                }
+            }
+        };
+
+        vm.ShowVariantPickerAsync = async product =>
+        {
+            var dlg = new ProductOptionPickerWindow(product!.Id) { WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            // IsAddingToCart stays true only while the picker is open; it is not reset if
+            // ShowDialog throws.
+            vm.IsAddingToCart = true;
+            await dlg.ShowDialog(this);
+            vm.IsAddingToCart = false;
+            return dlg.SelectedVariant;
+        };
+
+        vm.ShowOptionsPickerAsync = async (product, preselectedVariant, chosenValueIds) =>
+        {
+            var dlg = new ProductOptionPickerWindow(product!.Id)
+            {
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                PreselectedVariant = preselectedVariant,
+                PreselectedValueIds = chosenValueIds ?? System.Linq.Enumerable.Empty<int>()
+            };
+            vm.IsAddingToCart = true;
+            await dlg.ShowDialog(this);
+            vm.IsAddingToCart = false;
+            return dlg.SelectedInputs;
+        };
+
+        vm.PromptReasonAsync = async (prompt) =>
+        {
+            var dlg = new ReasonInputWindow(prompt);
+            return await dlg.ShowDialog<string?>(this);
+        };
+        vm.PromptDrawerReasonAsync = async (prompt) =>
+        {
+            var dlg = new CashDrawerReasonWindow(prompt);
+            return await dlg.ShowDialog<string?>(this);
+        };
+        vm.PromptWeightAsync = async (prompt) =>
+        {
+            var dlg = new WeightInputWindow(prompt);
+            return await dlg.ShowDialog<string?>(this);
+        };
+        vm.ToggleCustomerDisplayAction = () => ToggleCustomerDisplay(vm);
+
+        // Popups demandées depuis le POS modal
+        vm.ShowQuickCustomerPickerDialogAsync = async () =>
+        {
+            var dlg = new QuickCustomerPickerWindow(customerPick: true);
+            await dlg.ShowDialog(this);
+            return dlg.SelectedCustomer;
+        };
+
+        vm.ShowAdminAuthorizationDialogAsync = async (denialMessage) =>
+        {
+            var dlg = new AdminAuthorizationWindow(denialMessage);
+            await dlg.ShowDialog(this);
+            return dlg.AuthorizedUser;
+        };
+
+        vm.ShowPosLockSwitchDialogAsync = async (quickSelection) =>
+        {
+            var dlg = new PosLockSwitchWindow(quickSelection);
+            var mainVm = this.GetVisualDescendants()
+                .OfType<Border>()
+                .Select(b => b.DataContext)
+                .OfType<MainViewModel>()
+                .FirstOrDefault();
+            if (mainVm != null)
+                mainVm.IsGlobalOverlayVisible = true;
+            try
+            {
+                await dlg.ShowDialog(this);
+                return (dlg.SelectedUser, dlg.EnteredPin);
+            }
+            finally
+            {
+                if (mainVm != null)
+                    mainVm.IsGlobalOverlayVisible = false;
+            }
+        };
+
+        vm.ShowCloseSessionDialogAsync = async (session) =>
+        {
+            var dlg = new CloseSessionDialogWindow(session);
+            await dlg.ShowDialog(this);
+            return dlg.ClosedSession;
+        };
+
+        vm.ShowCashDropDialogAsync = async (session) =>
+        {
+            var dlg = new CashDropDialogWindow(session);
+            await dlg.ShowDialog(this);
+            return dlg.CreatedMovement;
+        };
+
+        vm.ShowPriceCheckDialogAsync = async () =>
+        {
+            var mainVm = this.GetVisualDescendants()
+                .OfType<Border>()
+                .Select(b => b.DataContext)
+                .OfType<MainViewModel>()
+                .FirstOrDefault();
+            await ShowPriceCheckDialog(mainVm);
+        };
+
+        vm.ShowVoucherPickerDialogAsync = async (selectedSupplierId) =>
+        {
+            var dlg = new VoucherPickerWindow(selectedSupplierId);
+            await dlg.ShowDialog(this);
+            return dlg.SelectedVoucher;
+        };
+
+        vm.ShowQuickExchangeDialogAsync = async () =>
+        {
+            var dlg = new QuickExchangeWindow();
+            await dlg.ShowDialog(this);
+            // Both values come back null unless the exchange was confirmed.
+            return dlg.IsConfirmed ? (dlg.SelectedReturn, dlg.SelectedCustomer) : (null, null);
+        };
+
+        vm.ShowPricingPromotionsDialogAsync = async () =>
+        {
+            var dlg = new PricingPromotionsWindow(vm.IsAdmin.HasValue && vm.IsAdmin.Value);
+            await dlg.ShowDialog(this);
+            return dlg.IsConfirmed;
+        };
+
+        vm.ShowPackagingDepositDialogAsync = async (session, customer) =>
+        {
+            var ctx = Functions.App.Context;
+            if (ctx == null) return (PosConsignmentSelection.None, false);
+            // A short-lived context built from the app context's database and options, disposed
+            // once the picker has been handled.
+            using (var dbCtx = new ApplicationDbContext(ctx.Database, ctx.Options))
+            {
+                var cfg = await dbCtx.ConsignmentSettings.FirstOrDefaultAsync();
+                // With no settings row or deposits turned off, the picker is never shown.
+                if (cfg == null || !cfg.Enabled) return (PosConsignmentSelection.None, false);
+                var allEmballages = await dbCtx.Products.Where(p => p.Type == ProductType.Emballage && p.IsActive).ToListAsync();
+                var dialog = new PosConsignmentPickerDialog(new PosConsignmentCopy(), new ReturnableConsignmentService(), true, true, cfg.RestockOnReturn, cfg);
+                dialog.LoadAvailable(allEmballages);
+                // Loyal means a saved customer (Id above zero) whose session has reached
+                // ConsignmentAfterNSales sales; a null customer or session gives false here.
+                var isLoyalCustomer = customer?.Id > 0 && session?.SaleCount >= cfg.ConsignmentAfterNSales;
+                var isRegistered = session?.Type == CashSessionType.Registered;
+                // The deposit picker is skipped only when the session is not Registered, the
+                // customer is not loyal and the settings require deposits for registered sessions
+                // only; in every other case it is shown.
+                var mustAskDeposit = isRegistered || isLoyalCustomer ||
+                    (!isRegistered && !isLoyalCustomer && !cfg.RequireEmballageOnlyRegistered);
+                // A closed picker that returns null or false counts as declining, and the result
+                // is None with false.
+                var wantEmballage = !mustAskDeposit ? false : await dialog.ShowDialog<bool?>(this);
+                if (wantEmballage == true)
+                    return (dialog.GetSelectedBorrows(), false);
+                if (!mustAskDeposit && wantEmballage != true)
+                    System.Diagnostics.Debug.WriteLine($"[POS][EMBALLAGE] {(isLoyalCustomer ? "Automatic consignment" : "Spontaneous decline")} for {customer?.Name} — demand remains possible.");
+                return (PosConsignmentSelection.None, false);
+            }
+        };
+
+        // Multi-devises pour le règlement espèces.
+        vm.ShowMultiCurrencyDialogAsync = async (totalDueEur) =>
+        {
+            var dlg = new PosMultiCurrencyWindow(totalDueEur);
+            await dlg.ShowDialog(this);
+            return dlg.Result;
+        };
+
+        // Reçu WhatsApp : ouvre la popup de choix du numéro à la validation d'une vente.
+        vm.ShowWhatsAppReceiptDialogAsync = async (sale, customerPhone, transactionAmount, amountReceived) =>
+        {
+            var mainVm = this.GetVisualDescendants()
+                .OfType<Border>()
+                .Select(b => b.DataContext)
+                .OfType<MainViewModel>()
+                .FirstOrDefault();
+            // CurrentCulture is tried first, then Culture, then the invariant culture when no
+            // MainViewModel is found.
+            var culture = mainVm?.CurrentCulture ?? mainVm?.Culture ?? System.Globalization.CultureInfo.InvariantCulture;
+
+            var cleanPhone = PosWhatsAppHelper.NormalizeTextMeBePhone(customerPhone);
+            var dlg = new WhatsAppReceiptWindow(
+                cleanPhone,
+                mainVm != null
+                    ? LocalizationHelper.GetString(mainVm, "CashMode_WhatsAppReceiptMessage",
+                        sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString(), (sale.AmountPaid - (sale.ChangeGiven ?? 0m)).ToString("0.##"))
+                    : $"Reçu {sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString()} — {(sale.AmountPaid - (sale.ChangeGiven ?? 0m)).ToString("0.##")} €",
+                transactionAmount ?? vm.MobileMoneyTransactionAmount ?? 0m,
+                amountReceived ?? sale.AmountPaid,
+                culture);
+            await dlg.ShowDialog(this);
+
+            if (!dlg.SendRequested)
+            {
+                return;
+            }
+
+            var receiptPdf = PosReceiptPdfService.Generate(sale, culture, DialogHelper.ShowMessage, DialogHelper.LocaliseLabel);
+            // A null PDF means generation failed, and nothing is sent.
+            if (receiptPdf == null)
+            {
+                return;
+            }
+
+            try
+            {
+                if (dlg.SendViaSms)
+                {
+                    await PosWhatsAppHelper.SendTextMeBePdfMessageAsync(
+                        cleanPhone,
+                        LocalizationHelper.GetString(mainVm, "CashMode_WhatsAppConfirmation"),
+                        sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString(),
+                        receiptPdf.FullName);
+                }
+                else
+                {
+                    await PosWhatsAppHelper.SendPdfMessageAsync(cleanPhone, receiptPdf);
+                }
+            }
+            finally
+            {
+                // The PDF's whole folder is deleted after sending, even when sending throws; a
+                // failed delete is ignored so the sale flow goes on.
+                try { receiptPdf.Directory?.Delete(true); } catch { }
+            }
+        };
+
+        vm.PromptLoyaltyPhoneAsync = async (prompt) =>
+        {
+            var dlg = new InputStringWindow(prompt);
+            await dlg.ShowDialog(this);
+            return dlg.Validated ? dlg.Value?.Trim() : null;
+        };
+
+        vm.ShowPendingDraftsDialogAsync = async () =>
+        {
+            var dlg = new PendingDraftsWindow();
+            await dlg.ShowDialog(this);
+            return dlg.SelectedDraft;
+        };
+
+        // P1.17 : Choix en fermeture avec panier plein
+        vm.ShowQuitChoicesDialogAsync = async ()
+            => await new QuitChoicesDialog().ShowDialog<string?>(this) ?? "cancel";
+
+        // Utilitaires dialogs localisés
+        vm.ConfirmAsync = async (message) =>
+            await new PosConfirmDialog(message) { }.ShowDialog<bool>(this);
+        vm.ShowMessageAsync = async (message) =>
+            await new PosConfirmDialog(message, PosConfirmDialog.ConfirmDialogMode.MessageOnly) { }
+                .ShowDialog<bool>(this);
+        vm.RequestFocusSearchAction = () =>
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (IsVisible && PosSearchBox != null)
+                    PosSearchBox.Focus();
+            }, DispatcherPriority.Background);
+
+        vm.RequestFocusReceivedCashAction = () =>
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (IsVisible && TxtMontantRecu != null)
+                    TxtMontantRecu.Focus();
+            }, DispatcherPriority.Background);
+
+        vm.ShowReturnCreditNoteDialogAsync = async () =>
+        {
+            var mainVm = this.GetVisualDescendants()
+                .OfType<Mon_Gestionnaire_Pro.Views.MainWindow>()
+                .FirstOrDefault()?.DataContext as MainViewModel;
+
+            (int Id, string Ref, decimal Amount, System.DateTime Date, DateTime? ExpirationDate, string CustomerName, string SupplierName)? inputResult = null;
+            if (mainVm != null)
+            {
+                var inputVm = new CreditNoteInputViewModel(mainVm);
+                var inputWindow = new CreditNoteInputWindow();
+                inputWindow.DataContext = inputVm;
+                inputWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                inputResult = await inputWindow.ShowDialog<(int, string, decimal, DateTime, DateTime?, string, string)?>(this);
+            }
+            else
+            {
+                var isc = new InputStringWindow(LocalizationHelper.GetString(null, "CashMode_ReturnNumberPrompt"));
+                await isc.ShowDialog(this);
+                if (isc.Validated && !string.IsNullOrWhiteSpace(isc.Value))
+                    inputResult = (0, isc.Value.Trim(), 0m, System.DateTime.Now, (System.DateTime?)null, (string?)null, (string?)null);
+                else
+                    inputResult = null;
+            }
+
+            return inputResult != null
+                ? new Mon_Gestionnaire_Pro.Models.CreditNote
+                    {
+                        Id = inputResult.Value.Id,
+                        ReferenceNumber = inputResult.Value.Ref,
+                        OriginalAmount = inputResult.Value.Amount,
+                        Date = inputResult.Value.Date,
+                        ExpirationDate = inputResult.Value.ExpirationDate,
+                        CustomerName = inputResult.Value.CustomerName,
+                        SupplierName = inputResult.Value.SupplierName
+                    }
+                : null;
+        };
+
+        // P1.26 : Fermeture fenêtre
+        vm.RequestCloseAction = () =>
+        {
+            // Flags the next close as deliberate so OnWindowClosing does not ask about the cart;
+            // Close is posted so it runs after the current view model call has returned.
+            _forceClose = true;
+            Dispatcher.UIThread.Post(Close);
+        };
+
+        // P1.21 : Auto-focus sur l'affichage de la fenêtre
+        void OnOpened(object? s, EventArgs e)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (PosSearchBox != null) PosSearchBox.Focus();
+            }, DispatcherPriority.Background);
+            // Unsubscribes after the first Opened so the focus request runs only once per window.
+            Opened -= OnOpened;
+        }
+        Opened += OnOpened;
+    }
+
+    private void OnWindowKeyDown(object? sender, KeyEventArgs e)
+    {
+        var vm = DataContext as CashModePOSViewModel;
+        if (vm == null) return;
+        // Any key press counts as activity, including keys that are not shortcuts.
+        vm.RegisterUserActivity();
+
+        // Ctrl+L locks the POS before the function-key switch is checked.
+        if (e.Key == Key.L && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            e.Handled = true;
+            vm.LockPosCommand.Execute(null);
+            return;
+        }
+
+        switch (e.Key)
+        {
+            case Key.F1:
+                e.Handled = true;
+                vm.RequestFocusSearchAction?.Invoke();
+                break;
+            case Key.F2:
+                e.Handled = true;
+                vm.OpenCustomerPickerCommand.Execute(null);
+                break;
+            case Key.F3:
+                e.Handled = true;
+                vm.IncrementSelectedLineCommand.Execute(null);
+                break;
+            case Key.F4:
+                e.Handled = true;
+                vm.DeleteSelectedLineCommand.Execute(null);
+                break;
+            case Key.F5:
+                e.Handled = true;
+                TxtGlobalDiscount.Focus();
+                break;
+            case Key.F6:
+                e.Handled = true;
+                TxtMontantRecu.Focus();
+                break;
+            case Key.F7:
+                e.Handled = true;
+                vm.HoldCartCommand.Execute(null);
+                break;
+            case Key.F8:
+                e.Handled = true;
+                vm.ViewPendingDraftsCommand.Execute(null);
+                break;
+            case Key.F9:
+                e.Handled = true;
+                vm.OpenReturnCreditNoteCommand.Execute(null);
+                break;
+            case Key.F10:
+                e.Handled = true;
+                // F10 is swallowed even when the sale cannot yet be validated.
+                if (vm.CanValidateSale)
+                {
+                    vm.ValidateSaleCommand.Execute(null);
+                }
+                break;
+            case Key.F11:
+                e.Handled = true;
+                WindowState = WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen;
+                break;
+            case Key.F12:
+                e.Handled = true;
+                vm.OpenPriceCheckCommand.Execute(null);
+                break;
+            // Enter is consumed only on the success screen; otherwise it reaches the focused
+            // control.
+            case Key.Enter when vm.IsSaleSuccessVisible:
+                e.Handled = true;
+                vm.NewSaleCommand.Execute(null);
+                break;
+            case Key.Escape:
+                e.Handled = true;
+                if (vm.IsSaleSuccessVisible)
+                    vm.NewSaleCommand.Execute(null);
+                else
+                    vm.QuitCashModeCommand.Execute(null);
+                break;
+        }
+            }
+
+
+        private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
+        {
+            // Set before Close() whenever the view model or this handler has already resolved the
+            // cart; without it OnWindowClosing would cancel the close again and reopen the
+            // hold/discard dialog.
+            if (_forceClose) return; // lock écran déclenché programmatiquement
+
+            var vm = DataContext as CashModePOSViewModel;
+            if (vm != null && vm.CartLines.Count > 0)
+            {
+                // The close is cancelled synchronously before the first await, because Avalonia
+                // reads e.Cancel when the handler returns; the window is then closed again
+                // explicitly once the cashier has chosen.
+                e.Cancel = true;
+                // A missing dialog delegate, a null result or any answer other than "hold" or
+                // "discard" leaves the window open with the cart intact.
+                var choice = await (vm.ShowQuitChoicesDialogAsync?.Invoke() ?? Task.FromResult("cancel"));
+                if (choice == "hold")
+                {
+                    // The cart is held before the forced close so the window does not close while
+                    // the hold is still running.
+                    await vm.HoldCartAsync();
+                    _forceClose = true;
+                    Close();
+                }
+                else if (choice == "discard")
+                {
+                    // Discarding also clears the recovery snapshot, so the dropped cart is not
+                    // offered back when the POS is reopened.
+                    vm.CartLines.Clear();
+                    PosCartRecoveryService.ClearSnapshot();
+                    _forceClose = true;
+                    Close();
+                }
+            }
+        }
+
+    private void ToggleCustomerDisplay(CashModePOSViewModel vm)
+    {
+        if (_customerDisplayWindow != null)
+        {
+            // A second toggle closes the display window.
+            CloseCustomerDisplay();
+            vm.IsCustomerDisplayOpen = false;
+            return;
+        }
+
+        _customerDisplayWindow = new CustomerDisplayWindow(vm);
+        // Also handles the customer closing the display window themselves, so the reference and
+        // the flag stay in step.
+        _customerDisplayWindow.Closed += (_, _) =>
+        {
+            _customerDisplayWindow = null;
+            vm.IsCustomerDisplayOpen = false;
+        };
+        _customerDisplayWindow.Show();
+        vm.IsCustomerDisplayOpen = true;
+    }
+
+    private void CloseCustomerDisplay()
+    {
+        if (_customerDisplayWindow == null) return;
+        try
+        {
+            var displayWindow = _customerDisplayWindow;
+            // The field is cleared before Close so the Closed handler and a re-entrant call cannot
+            // act on the same window twice.
+            _customerDisplayWindow = null;
+            displayWindow.Close();
+        }
+        catch
+        {
+            // La fenêtre peut déjà être fermée par l'utilisateur.
+        }
+    }
+
+    private void OnWindowClosed(object? sender, EventArgs e)
+    {
+        if (_attachedVm != null)
+        {
+            // Unsubscribes so the view model does not keep this closed window alive.
+            _attachedVm.PropertyChanged -= OnViewModelPropertyChanged;
+            _attachedVm = null;
+        }
+        CloseCustomerDisplay();
+        (DataContext as CashModePOSViewModel)?.StopSessionTracking();
+    }
+
+    private void OnWindowOpened(object? sender, EventArgs e)
+    {
+        Dispatcher.UIThread.Post(UpdateCategoryArrows, DispatcherPriority.Loaded);
+    }
+
+    private void OnCategoriesLeftClick(object? sender, RoutedEventArgs e)
+    {
+        ScrollCategories(-1);
+    }
+
+    private void OnCategoriesRightClick(object? sender, RoutedEventArgs e)
+    {
+        ScrollCategories(1);
+    }
+
+    private void OnCategoriesScrollChanged(object? sender, ScrollChangedEventArgs e)
+    {
+        UpdateCategoryArrows();
+    }
+
+    private void OnCategoriesSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        UpdateCategoryArrows();
+    }
+
+    private void OnCategoriesPointerWheelChanged(object? sender, PointerWheelEventArgs e)
+    {
+        // The larger wheel axis is used, so vertical and horizontal wheels both scroll; one notch
+        // of 1 moves 80 px, and scrolling down moves to the right.
+        var delta = Math.Abs(e.Delta.Y) >= Math.Abs(e.Delta.X) ? e.Delta.Y : e.Delta.X;
+        if (delta == 0)
+        {
+            return;
+        }
+
+        SetCategoryOffset(PosCategoriesScroll.Offset.X - delta * 80);
+        e.Handled = true;
+    }
+
+    private void OnWindowSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        // Size events can fire before the named controls are loaded.
+        if (PosMainGrid == null || PosSearchBorder == null || PosClockPanel == null)
+        {
+            return;
+        }
+
+        // Under 1380 px wide, the search box moves to its own row across all four columns and the
+        // clock is hidden.
+        var stackedLayout = e.NewSize.Width < 1380;
+        PosClockPanel.IsVisible = !stackedLayout;
+
+        Grid.SetRow(PosSearchBorder, stackedLayout ? 1 : 0);
+        Grid.SetColumn(PosSearchBorder, stackedLayout ? 0 : 1);
+        Grid.SetColumnSpan(PosSearchBorder, stackedLayout ? 4 : 1);
+        PosSearchBorder.Margin = stackedLayout ? new Thickness(0, 8, 0, 0) : new Thickness(12, 0);
+        PosSearchBorder.MaxWidth = stackedLayout ? double.PositiveInfinity : 560;
+        PosSearchBorder.HorizontalAlignment = HorizontalAlignment.Stretch;
+
+        // Sur écran limité (hauteur < 860), on dégrade en scroll interne.
+        var verticalRoom = e.NewSize.Height >= 860;
+        PosCartScroll.VerticalScrollBarVisibility = verticalRoom
+            ? ScrollBarVisibility.Disabled
+            : ScrollBarVisibility.Auto;
+        PosCartLinesScroll.MaxHeight = verticalRoom ? double.PositiveInfinity : 220;
+    }
+}

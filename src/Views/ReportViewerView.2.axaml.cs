@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Mon_Gestionnaire_Pro.Views;
+
+public partial class ReportViewerView : UserControl
+{
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+using Mon_Gestionnaire_Pro.Data;
+using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.ViewModels;
+
+namespace Mon_Gestionnaire_Pro.Views
+{
+    public partial class SupplierCreditNoteWindow : Window
+    {
+    }
+}

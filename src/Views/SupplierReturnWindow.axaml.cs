@@ -1,0 +1,516 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Microsoft.EntityFrameworkCore;
+using Mon_Gestionnaire_Pro.Common;
+using Mon_Gestionnaire_Pro.Data;
+using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Catalog;
+using Mon_Gestionnaire_Pro.ViewModels;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Mon_Gestionnaire_Pro.Views;
+
+/// <summary>
+/// Fenêtre de sortie d'un article vers un fournisseur. Mono-produit, optionnellement
+/// multi-lignes : plusieurs articles peuvent partir dans un même bon, chacun avec sa
+/// propre quantité, sa source et ses numéros de série.
+/// </summary>
+public partial class SupplierReturnWindow : Window
+{
+    private readonly int? _initialProductId;
+    private readonly string? _initialSource;
+    private readonly IReadOnlyCollection<int> _initialSerialIds;
+
+    private List<Product> _products = new();
+    private readonly List<ReturnLineRow> _lines = new();
+
+    private Product? _selectedProduct;
+    private List<ProductVariant> _variants = new();
+    private List<ProductLot> _lots = new();
+    private bool _isSaving;
+
+    /// <summary>Mode générique : l'utilisateur choisit l'article.</summary>
+    public SupplierReturnWindow() : this(null, null, null) { }
+
+    /// <summary>
+    /// Mode contextuel : l'article, la source et les numéros de série sont pré-renseignés
+    /// (bouton « Retour fournisseur » de la fiche article ou de l'alerte).
+    /// </summary>
+    public SupplierReturnWindow(int? productId, string? source, IReadOnlyCollection<int>? serialIds)
+    {
+        InitializeComponent();
+
+        _initialProductId = productId;
+        _initialSource = source;
+        _initialSerialIds = serialIds ?? Array.Empty<int>();
+
+        // Motifs métier
+        CmbMotif.ItemsSource = SupplierReturnMotif.All;
+        CmbMotif.SelectedIndex = 0;
+        // The free-text comment only appears for the "other" reason, matching the check in
+        // ValidateAsync.
+        CmbMotif.SelectionChanged += (_, _) => PnlCommentaire.IsVisible = (CmbMotif.SelectedItem as string) == SupplierReturnMotif.Autre;
+
+        // Fournisseur : change l'historique et le coût estimé
+        CmbSupplier.SelectionChanged += async (_, _) => await OnSupplierChangedAsync();
+
+        // Nature et variante : changent la quantité max, le budget et les numéros de série
+        CmbSource.SelectionChanged += async (_, _) => await OnSourceChangedAsync();
+        CmbVariant.SelectionChanged += async (_, _) => await OnSourceChangedAsync();
+
+        // Recherche produit
+        TxtSearch.TextChanged += (_, _) => FilterProducts();
+        LstProducts.SelectionChanged += async (_, _) =>
+        {
+            if (LstProducts.SelectedItem is Product p) await SelectProductAsync(p, null);
+        };
+
+        Loaded += async (_, _) => await InitializeAsync();
+    }
+
+    private int? SelectedSupplierId => (CmbSupplier.SelectedItem as FilterOption)?.Id;
+
+    /// <summary>
+    /// Any index outside the variant list gives null. The code uses this on purpose: setting
+    /// SelectedIndex to _variants.Count means "no variant chosen".
+    /// </summary>
+    private ProductVariant? SelectedVariant =>
+        CmbVariant.SelectedIndex >= 0 && CmbVariant.SelectedIndex < _variants.Count
+            ? _variants[CmbVariant.SelectedIndex] : null;
+
+    /// <summary>
+    /// Index 0 of CmbLot is the FEFO entry, so lot N in the list sits at combo index N + 1. Any
+    /// index of 0 or below gives null, which leaves the choice of lot to the first-to-expire rule.
+    /// </summary>
+    private ProductLot? SelectedLot =>
+        CmbLot.SelectedIndex > 0 && CmbLot.SelectedIndex - 1 < _lots.Count
+            ? _lots[CmbLot.SelectedIndex - 1] : null;
+
+    /// <summary>Charge les lots sortables pour le produit / la variante / la source courants.</summary>
+    private async Task LoadLotsAsync(AppDbContext db, Product p, string source)
+    {
+        _lots = new List<ProductLot>();
+        PnlLot.IsVisible = false;
+
+        // Les lots ne concernent que les articles stock périssables, et seules des unités saines.
+        if (!p.TracksLots || source != SupplierReturnSource.EnStock || p.TracksSerialNumbers)
+            return;
+        // A product with variants needs its variant chosen first, because the available lots are
+        // read per variant.
+        if (p.HasVariants && SelectedVariant == null) return;
+
+        // With no variants, the product's single variant is resolved so that the lots can still be
+        // looked up by variant id.
+        var v = SelectedVariant ?? await VariantService.ResolveAsync(db, p);
+        _lots = await LotService.AvailableLotsAsync(db, v.Id);
+
+        CmbLot.ItemsSource = new[] { "Le premier lot à expirer (FEFO)" }
+            .Concat(_lots.Select(l => $"Lot {l.Numero} — {l.ExpirationDisplay} — {Common.Qty.Format(l.Quantity)} en stock"))
+            .ToList();
+        CmbLot.SelectedIndex = 0;
+        // The panel stays hidden when no lot has stock, even though the combo was filled.
+        PnlLot.IsVisible = _lots.Count > 0;
+    }
+
+    private string SelectedSource =>
+        (CmbSource.SelectedItem as FilterOption)?.Id == 1 ? SupplierReturnSource.Defectueux : SupplierReturnSource.EnStock;
+
+    private async Task InitializeAsync()
+    {
+        try
+        {
+            await using var db = new AppDbContext();
+
+            var suppliers = await db.Suppliers.AsNoTracking()
+                .Where(s => !s.IsArchived)
+                .OrderBy(s => s.Name)
+                .Select(s => new FilterOption { Id = s.Id, Label = s.Name })
+                .ToListAsync();
+            CmbSupplier.ItemsSource = suppliers;
+
+            // Only active stocked items can be returned, so the search never offers service or
+            // archived items.
+            var products = await db.Products.AsNoTracking()
+                .Where(p => !p.IsArchived && p.ItemType == ItemType.Stocke)
+                .OrderBy(p => p.Name)
+                .ToListAsync();
+            _products = products;
+
+            if (_initialProductId.HasValue)
+            {
+                var product = _products.FirstOrDefault(p => p.Id == _initialProductId.Value);
+                if (product != null)
+                {
+                    // The supplier is preset to the product's usual supplier. If that supplier is
+                    // archived it is not in the list, and nothing is selected.
+                    CmbSupplier.SelectedItem = suppliers.FirstOrDefault(s => s.Id == product.SupplierId);
+                    await SelectProductAsync(product, _initialSource);
+                }
+            }
+
+            RefreshLines();
+        }
+        catch (Exception ex)
+        {
+            LoggerService.LogException(ex, "SupplierReturnWindow.InitializeAsync");
+            ShowError("Chargement impossible : " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Le fournisseur change : si c'est le fournisseur habituel de l'article, on récupère
+    /// le coût réellement payé dans ses anciennes réceptions (estimation approximative,
+    /// marquée « estimé » jusqu'à validation du fournisseur).
+    /// </summary>
+    private async Task OnSupplierChangedAsync()
+    {
+        if (_selectedProduct == null) return;
+        await using var db = new AppDbContext();
+        await OnSourceChangedAsync();
+    }
+
+    private void FilterProducts()
+    {
+        var q = (TxtSearch.Text ?? string.Empty).Trim();
+        // Searching starts at two characters and shows at most 8 matches, which keeps the list
+        // short.
+        if (q.Length < 2) { LstProducts.IsVisible = false; return; }
+
+        var matches = _products
+            .Where(p => p.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+                     || p.Reference.Contains(q, StringComparison.OrdinalIgnoreCase)
+                     || (p.CodeBarre != null && p.CodeBarre.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            .Take(8).ToList();
+
+        LstProducts.ItemsSource = matches;
+        LstProducts.IsVisible = matches.Count > 0;
+    }
+
+    private async Task SelectProductAsync(Product product, string? preferredSource)
+    {
+        _selectedProduct = product;
+        LstProducts.IsVisible = false;
+        TxtSearch.Text = string.Empty;
+
+        await using var db = new AppDbContext();
+
+        // Nature et variante : variante par défaut laissée vide, le magasin sain préféré.
+        var fresh = SupplierReturnSource.Resolve(
+            stockSain: product.Quantity,
+            stockDefectueux: product.StockDefectueux,
+            variantStockSain: null,
+            variantStockDefectueux: null,
+            preferred: preferredSource);
+
+        CmbSource.SelectedItem = fresh == SupplierReturnSource.EnStock ? SupplierReturnNature.EnStock : SupplierReturnNature.Defectueux;
+
+        // Variantes : toujours remises à null pour éviter l'incohérence quantité/source lors du renflouage d'une autre variante.
+        _variants = product.HasVariants ? await VariantService.ListAsync(db, product.Id) : new();
+        CmbVariant.ItemsSource = _variants.Select(VariantService.ComboLabel).ToList();
+        // This index is one past the last variant, so SelectedVariant reads null. The user must
+        // then pick a variant before OnAddLineClick accepts the line.
+        CmbVariant.SelectedIndex = _variants.Count; // aucune variante sélectionnée par défaut
+        PnlVariant.IsVisible = product.HasVariants;
+
+        // Numéros de série (article sérialisé)
+        PnlSerials.IsVisible = product.TracksSerialNumbers;
+        TxtSerialsLabel.IsVisible = product.TracksSerialNumbers;
+        LstSerials.IsVisible = product.TracksSerialNumbers;
+        if (product.TracksSerialNumbers)
+            await LoadSerialsAsync(db, product, preferredSource == null
+                ? _initialSerialIds
+                : Array.Empty<int>());
+            
+        
+        // Lots
+        await LoadLotsAsync(db, product, SelectedSource);
+
+        if (product.HasVariants)
+        {
+            CmbVariant.ItemsSource = _variants.Select(VariantService.ComboLabel).ToList();
+            CmbVariant.SelectedIndex = _variants.Count;
+            PnlVariant.IsVisible = true;
+        }
+        else
+            PnlVariant.IsVisible = false;
+
+        if (product.TracksSerialNumbers)
+        {
+            // Serialised units are always returned from stock, one unit per serial. The quantity
+            // is set by the number of picked serials, so the spinner is locked.
+            CmbSource.SelectedItem = SupplierReturnNature.EnStock;
+            NumQuantite.Value = 1;
+            NumQuantite.IsEnabled = false;
+            await LoadSerialsAsync(db, product, Array.Empty<int>());
+        }
+        else
+        {
+            // Same floor of 1 as in OnSourceChangedAsync: with 0 units the spinner allows 1, and
+            // adding the line then fails the stock check.
+            int max = (int)Math.Max(1, fresh == SupplierReturnSource.EnStock ? product.Quantity : product.StockDefectueux);
+            NumQuantite.IsEnabled = true;
+            NumQuantite.Minimum = 1;
+            NumQuantite.Maximum = max;
+            NumQuantite.Value = max;
+            PnlSerials.IsVisible = false;
+        }
+
+        TxtSelectedProduct.Text = product.Name;
+        BrdSelection.IsVisible = true;
+
+        await OnSourceChangedAsync();
+    }
+
+    /// <summary>
+    /// La nature ou la variante change : met à jour le libellé du produit, le prix estimé via l'historique 
+    /// et la quantité maximale disponible.
+    /// </summary>
+    private async Task OnSourceChangedAsync()
+    {
+        if (_selectedProduct == null) return;
+        await using var db = new AppDbContext();
+
+        var p = _selectedProduct;
+        var source = SelectedSource;
+        var variant = SelectedVariant;
+
+        // Base de référence des quantités : la variante ou l'article.
+        decimal max = variant != null
+            ? (source == SupplierReturnSource.EnStock ? variant.Quantity : variant.StockDefectueux)
+            : (source == SupplierReturnSource.EnStock ? p.Quantity : p.StockDefectueux);
+
+        decimal estCost = variant?.PrixAchat ?? p.PrixAchat;
+        try
+        {
+            // The supplier history only runs at product level. A chosen variant keeps its own
+            // purchase price.
+            if (variant == null && SelectedSupplierId is { } sId)
+            {
+                estCost = await SupplierReturnService.GetEstimatedUnitCostAsync(db, p, sId);
+            }
+        }
+        catch (Exception ex) { LoggerService.LogException(ex, "OnSourceChangedAsync"); }
+
+        // The cost counts as estimated when a variant is chosen, or when the supplier history gave
+        // back the catalog purchase price unchanged.
+        bool isEstimated = variant != null || estCost == p.PrixAchat;
+
+        if (p.TracksLots && source == SupplierReturnSource.EnStock && !p.TracksSerialNumbers)
+            await LoadLotsAsync(db, p, source);
+        
+        // The source list is rebuilt on each change, and the source is selected again right after
+        // so the user's choice is kept.
+        CmbSource.ItemsSource = new[] { SupplierReturnNature.EnStock, SupplierReturnNature.Defectueux };
+        CmbSource.SelectedItem = source == SupplierReturnSource.EnStock ? SupplierReturnNature.EnStock : SupplierReturnNature.Defectueux;
+
+        if (p.TracksSerialNumbers)
+        {
+            await LoadSerialsAsync(db, p, Array.Empty<int>());
+            NumQuantite.Value = 1;
+            NumQuantite.IsEnabled = false;
+        }
+        else
+        {
+            // The floor of 1 keeps Minimum <= Maximum on the control even when the stock is 0. A
+            // line still cannot exceed real stock, because OnAddLineClick rejects any quantity
+            // above max.
+            int maxInt = (int)Math.Max(1, max);
+            NumQuantite.IsEnabled = true;
+            NumQuantite.Minimum = 1;
+            NumQuantite.Maximum = maxInt;
+            // Keeps the quantity the user already typed, clamped to [1, maxInt]. For example, a
+            // value of 7 with a new stock of 3 becomes 3, and an empty value becomes 1.
+            NumQuantite.Value = Math.Min(Math.Max(NumQuantite.Minimum, NumQuantite.Value ?? 1), maxInt);
+            PnlSerials.IsVisible = false;
+        }
+
+        // Affichage
+        var varTag = variant != null ? $" ({variant.Label})" : "";
+        var sourceTag = source == SupplierReturnSource.Defectueux ? " • défectueux" : "";
+        var marginTag = p.Marque != ResourceNames.SansMarque ? $" [{p.Marque}]" : "";
+        
+        string costLabel = isEstimated 
+            ? "💰 " + AppConfig.page_repairs_cost + " estimé" 
+            : "💰 " + AppConfig.page_repairs_cost;
+        TxtSelectedProduct.Text = $"{p.Name}{varTag}{marginTag} — {Qty.Format(max)} dispo.{sourceTag}\n" +
+                                  $"{costLabel} : {AppConfig.FormatAmount(estCost)}";
+    }
+
+    private async void OnAddLineClick(object? sender, RoutedEventArgs e)
+    {
+        HideError();
+        var p = _selectedProduct;
+        if (p == null) return;
+        var source = SelectedSource;
+
+        ReturnLineRow row;
+        if (p.TracksSerialNumbers)
+        {
+            var picked = (LstSerials.SelectedItems as System.Collections.IList)?.OfType<ReturnSerialOption>().ToList()
+                         ?? new List<ReturnSerialOption>();
+            // For serialised products the selected serials are the quantity, so a line with none
+            // is refused.
+            if (picked.Count == 0) { ShowError("Sélectionnez au moins un numéro de série à retourner."); return; }
+
+            row = new ReturnLineRow
+            {
+                Product = p, Source = source,
+                Quantite = picked.Count,
+                Serials = picked,
+            };
+        }
+        else
+        {
+            var variant = SelectedVariant;
+
+            if (p.HasVariants == true && variant == null)
+            {
+                ShowError("Choisissez la variante à retourner.");
+                return;
+            }
+
+            decimal max = variant != null
+                ? (source == SupplierReturnSource.EnStock ? variant.Quantity : variant.StockDefectueux)
+                : (source == SupplierReturnSource.EnStock ? p.Quantity : p.StockDefectueux);
+
+            // The typed value is rounded to the product's quantity rule before it is checked
+            // against stock, so the check and the saved line use the same number.
+            decimal quantity = p.RoundQuantity(NumQuantite.Value ?? 0);
+            if (quantity <= 0 || quantity > max)
+            {
+                ShowError($"Quantité invalide : {Qty.Format(max)} unité(s) disponible(s) pour la source " +
+                          $"« {SupplierReturnSource.Display(source)} ».");
+                return;
+            }
+
+            decimal cost = variant?.PrixAchat ?? p.PrixAchat;
+            try
+            {
+                if (variant == null && SelectedSupplierId is { } sId)
+                {
+                    await using var db = new AppDbContext();
+                    cost = await SupplierReturnService.GetEstimatedUnitCostAsync(db, p, sId);
+                }
+            }
+            catch (Exception ex)
+            {
+                LoggerService.LogException(ex, "SupplierReturnWindow.OnAddLineClick");
+            }
+
+            // Lots only apply to units taken from sound stock. A defective source never carries a
+            // lot.
+            var selLot = source == SupplierReturnSource.EnStock ? SelectedLot : null;
+            // A chosen lot limits the quantity further than the overall stock does. The FEFO entry
+            // gives no lot and skips this check.
+            if (selLot != null && quantity > selLot.Quantity)
+            {
+                ShowError($"Le lot {selLot.Numero} ne contient que {Common.Qty.Format(selLot.Quantity)} unité(s).");
+                return;
+            }
+
+            row = new ReturnLineRow
+            {
+                Product = p,
+                Variant = variant,
+                LotId = selLot?.Id,
+                LotLabel = selLot?.Numero,
+                Source = source,
+                Quantite = quantity,
+                UnitCost = cost,
+                IsEstimated = variant != null || cost == p.PrixAchat
+            };
+        }
+
+        // Même article + même variante + même source → une seule ligne, la nouvelle remplace l'ancienne.
+        _lines.RemoveAll(l => l.Product.Id == p.Id && l.Variant?.Id == row.Variant?.Id
+                            && l.Source == source && l.HasSerials == row.HasSerials);
+        _lines.Add(row);
+        RefreshLines();
+
+        // The product is cleared once its line is added, so the next line starts from a fresh
+        // search.
+        BrdSelection.IsVisible = false;
+        _selectedProduct = null;
+    }
+
+    private void OnRemoveLineClick(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Button)?.Tag is ReturnLineRow row) { _lines.Remove(row); RefreshLines(); }
+    }
+
+    private void RefreshLines()
+    {
+        // A new list is assigned each time so the items control sees a new source and redraws the
+        // lines.
+        IcLines.ItemsSource = _lines.ToList();
+        BrdNoLines.IsVisible = _lines.Count == 0;
+        TxtTotal.Text = AppConfig.FormatAmount(_lines.Sum(l => l.Total));
+    }
+
+    private async void OnValidateClick(object? sender, RoutedEventArgs e) => await ValidateAsync();
+
+    protected override async void OnKeyDown(KeyEventArgs e)
+    {
+        // F4 is marked handled before base runs, so the key does not also reach the focused
+        // control.
+        if (e.Key == Key.F4) { e.Handled = true; await ValidateAsync(); return; }
+        base.OnKeyDown(e);
+        // Escape is checked after base.OnKeyDown, so a control that opens a popup sees the key
+        // first.
+        if (e.Key == Key.Escape) Close(false);
+    }
+
+    private async Task ValidateAsync()
+    {
+        HideError();
+        // Blocks a second save while the first is still running. Both the button and F4 lead here.
+        if (_isSaving) return;
+
+        if (_lines.Count == 0) { ShowError("Ajoutez au moins un article au bon."); return; }
+        var supplierId = SelectedSupplierId;
+        if (supplierId == null) { ShowError("Sélectionnez le fournisseur."); return; }
+        var motif = CmbMotif.SelectedItem as string ?? SupplierReturnMotif.Defaut;
+
+        // The comment is read only for the "other" reason. For any other reason, text left in the
+        // hidden field is dropped.
+        var commentaire = motif == SupplierReturnMotif.Autre ? TxtCommentaire.Text?.Trim() : null;
+        if (motif == SupplierReturnMotif.Autre && string.IsNullOrWhiteSpace(commentaire))
+        {
+            ShowError("Précisez le motif dans le champ prévu à cet effet.");
+            return;
+        }
+
+        var lines = _lines.Select(l => new SupplierReturnLineRequest(
+            l.Product.Id, l.Variant?.Id, l.LotId, l.Source, l.Quantite, l.UnitCost,
+            l.HasSerials ? l.Serials.Select(s => s.Id).ToList() : null)).ToList();
+
+        try
+        {
+            _isSaving = true;
+            await using var db = new AppDbContext();
+            await SupplierReturnService.CreateAsync(db, supplierId.Value, motif, commentaire,
+                string.IsNullOrWhiteSpace(TxtNotes.Text) ? null : TxtNotes.Text.Trim(), lines);
+
+            LoggerService.LogAction("SupplierReturnWindow.Validate",
+                $"{lines.Count} ligne(s) pour le fournisseur #{supplierId.Value}");
+            Close(true);
+        }
+        catch (Exception ex)
+        {
+            LoggerService.LogException(ex, "SupplierReturnWindow.ValidateAsync");
+            ShowError(DbExceptionHelper.UserMessage(ex, "la création du bon de retour"));
+        }
+        finally { _isSaving = false; }
+    }
+
+    private void OnCancelClick(object? sender, RoutedEventArgs e) => Close(false);
+
+    private void ShowError(string message) { TxtError.Text = message; TxtError.IsVisible = true; }
+    private void HideError() => TxtError.IsVisible = false;
+}
