@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
-using Mon_Gestionnaire_Pro.Data.CloudSync;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using QuestPDF.Fluent;

@@ -16,7 +16,7 @@ namespace Mon_Gestionnaire_Pro.Services
         /// classes 6 to 8, with a prior-period comparison when entries exist there. Returns a
         /// result in every path shown; the nullable return type is never used for null here.
         /// </summary>
-        public static async Task<IncomeStatementResult?> CalculateIncomeStatementAsync(DateTime startDate, DateTime endDate,
+        public static async Task<IncomeStatementResult?> GetIncomeStatementAsync(DateTime startDate, DateTime endDate,
                                                                                        bool includeStockEstimation,
                                                                                        AppDbContext? existingDb = null)
         {
@@ -136,21 +136,24 @@ namespace Mon_Gestionnaire_Pro.Services
                 // Charge lines carry negative amounts for display, while subtotal lines carry
                 // their signed value. The Code strings are matched again for the comparison, so
                 // they must stay in step with the switch below.
+                // Part du chiffre d'affaires (ventes nettes) en %, sans objet sans ventes.
+                decimal? Opg(decimal montant) => ventesNettes != 0 ? montant / ventesNettes * 100m : null;
+
                 var items = new List<IncomeStatementItem>
                 {
-                    new() { Code = "701", Libelle = "Ventes de marchandises", Comptes = "701, 7011", Montant = ventesNettes, PartCA = 100, DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("70")).ToList(), true) },
-                    new() { Code = "601", Libelle = "Achats de marchandises", Comptes = "601, 6011", Montant = -mpAchats, PartCA = Opg(mpAchats), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("601")).ToList(), false) },
+                    new() { Code = "701", Libelle = "Ventes de marchandises", Comptes = "701, 7011", Montant = ventesNettes, PartCA = 100, DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("70")).ToList(), true) },
+                    new() { Code = "601", Libelle = "Achats de marchandises", Comptes = "601, 6011", Montant = -mpAchats, PartCA = Opg(mpAchats), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("601")).ToList(), false) },
                     new() { Code = "6031", Libelle = "Variation des stocks de marchandises", Comptes = "6031", Montant = -variationStocks, PartCA = Opg(variationStocks), IsEstimatedStock = isStockEstimated },
                     new() { Code = "SIG-1", Libelle = "MARGE COMMERCIALE", Comptes = "701 − (601 ± 6031)", Montant = margeCommerciale, PartCA = Opg(margeCommerciale), IsSubtotal = true, BadgeBg = "#EFF6FF", BadgeFg = "#1D4ED8" },
-                    new() { Code = "75", Libelle = "Autres produits", Comptes = "75", Montant = autresProduits, PartCA = Opg(autresProduits), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("75")).ToList(), true) },
-                    new() { Code = "605", Libelle = "Autres achats (fournitures, fluides)", Comptes = "604, 605", Montant = -autresAchats, PartCA = Opg(autresAchats), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("605") || l.Account.Numero.StartsWith("604")).ToList(), false) },
-                    new() { Code = "61", Libelle = "Transports", Comptes = "61", Montant = -transports, PartCA = Opg(transports), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("61")).ToList(), false) },
-                    new() { Code = "62_63", Libelle = "Services extérieurs (loyers, télécoms)", Comptes = "62, 63", Montant = -servicesExt, PartCA = Opg(servicesExt), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("62") || l.Account.Numero.StartsWith("63")).ToList(), false) },
+                    new() { Code = "75", Libelle = "Autres produits", Comptes = "75", Montant = autresProduits, PartCA = Opg(autresProduits), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("75")).ToList(), true) },
+                    new() { Code = "605", Libelle = "Autres achats (fournitures, fluides)", Comptes = "604, 605", Montant = -autresAchats, PartCA = Opg(autresAchats), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("605") || l.Account.Numero.StartsWith("604")).ToList(), false) },
+                    new() { Code = "61", Libelle = "Transports", Comptes = "61", Montant = -transports, PartCA = Opg(transports), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("61")).ToList(), false) },
+                    new() { Code = "62_63", Libelle = "Services extérieurs (loyers, télécoms)", Comptes = "62, 63", Montant = -servicesExt, PartCA = Opg(servicesExt), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("62") || l.Account.Numero.StartsWith("63")).ToList(), false) },
                     new() { Code = "SIG-2", Libelle = "VALEUR AJOUTÉE (VA)", Comptes = "Marge commerciale − Services extérieurs et autres achats", Montant = vaNette, PartCA = Opg(vaNette), IsSubtotal = true, BadgeBg = "#F0FDF4", BadgeFg = "#16A34A" },
-                    new() { Code = "66", Libelle = "Charges de personnel", Comptes = "66", Montant = -chargesPersonnel, PartCA = Opg(chargesPersonnel), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("66")).ToList(), false) },
+                    new() { Code = "66", Libelle = "Charges de personnel", Comptes = "66", Montant = -chargesPersonnel, PartCA = Opg(chargesPersonnel), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("66")).ToList(), false) },
                     new() { Code = "SIG-3", Libelle = "EXCÉDENT BRUT D'EXPLOITATION (EBE)", Comptes = "Valeur ajoutée − Charges de personnel", Montant = ebe, PartCA = Opg(ebe), IsSubtotal = true, BadgeBg = "#FEF3C7", BadgeFg = "#D97706" },
-                    new() { Code = "64", Libelle = "Impôts et taxes", Comptes = "64", Montant = -impots, PartCA = Opg(impots), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("64")).ToList(), false) },
-                    new() { Code = "65", Libelle = "Autres charges", Comptes = "65", Montant = -autresCharges, PartCA = Opg(autresCharges), DetailComptes = ToDetailJson(lines.Where(l => l.Account!.Numero.StartsWith("65")).ToList(), false) },
+                    new() { Code = "64", Libelle = "Impôts et taxes", Comptes = "64", Montant = -impots, PartCA = Opg(impots), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("64")).ToList(), false) },
+                    new() { Code = "65", Libelle = "Autres charges", Comptes = "65", Montant = -autresCharges, PartCA = Opg(autresCharges), DetailComptes = ConvertToDetailList(lines.Where(l => l.Account!.Numero.StartsWith("65")).ToList(), false) },
                     new() { Code = "SIG-NET", Libelle = resultatNet >= 0 ? "RÉSULTAT NET : BÉNÉFICE DE L'EXERCICE" : "RÉSULTAT NET : PERTE DE L'EXERCICE", Comptes = "Total produits (7) − Total charges (6)", Montant = resultatNet, PartCA = Opg(resultatNet), IsMainResult = true, BadgeBg = resultatNet >= 0 ? "#DCFCE7" : "#FEE2E2", BadgeFg = resultatNet >= 0 ? "#15803D" : "#DC2626" }
                 };
 

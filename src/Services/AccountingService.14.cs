@@ -12,7 +12,7 @@ namespace Mon_Gestionnaire_Pro.Services
     /// Builds the income statement and the KPI set. Each method may share the caller's database
     /// context or open its own.
     /// </summary>
-    public static class AccountingService
+    public static partial class AccountingService
     {
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2007:Do not directly await a Task", Justification = "<En attente>")]
         public static async Task<IncomeStatementResult> GetIncomeStatementAsync(AppDbContext existingDb, DateTime startDate, DateTime endDate)

@@ -4,7 +4,7 @@ using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Services;
 
-public static class AccountingService
+public static partial class AccountingService
 {
     /// <summary>
     /// Compte les pieces comptables non encore postees dans le journal depuis une date donnee.

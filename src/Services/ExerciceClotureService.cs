@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Data.Entities;
 
 namespace Mon_Gestionnaire_Pro.Services;
 

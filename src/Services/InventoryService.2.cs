@@ -1020,7 +1020,7 @@ public static class InventoryService
     }
 }
 
-public sealed class InventorySummary
+public sealed partial class InventorySummary
 {
     public int ProduitsTotal { get; set; }
     public int ProduitsComptes { get; set; }
@@ -1030,7 +1030,7 @@ public sealed class InventorySummary
     public decimal EcartsNegatifs { get; set; }
 }
 
-public sealed class LastInventoryInfo
+public sealed partial class LastInventoryInfo
 {
     public InventoryCount? Count { get; set; }
     public decimal ValeurEcarts { get; set; }
@@ -1041,7 +1041,7 @@ public sealed class LastInventoryInfo
 }
 
 /// <summary>Filtres de l'affichage des lignes d'un inventaire.</summary>
-public sealed class InventoryLineFilter
+public sealed partial class InventoryLineFilter
 {
     public string? Search { get; set; }
     /// <summary>« Tous », « Compté », « À compter » ou « À recompter ».</summary>
@@ -1053,7 +1053,7 @@ public sealed class InventoryLineFilter
 }
 
 /// <summary>Une ligne d'inventaire, prête pour l'affichage et la feuille imprimable.</summary>
-public sealed class InventoryLineRow
+public sealed partial class InventoryLineRow
 {
     public int ProductId { get; set; }
     public int? VariantId { get; set; }
@@ -1067,7 +1067,6 @@ public sealed class InventoryLineRow
     public bool TracksSerialNumbers { get; set; }
     /// <summary>Produit suivi par lots : comptage ventilé par lot (numéro + péremption).</summary>
     public bool TracksLots { get; set; }
-    public decimal? StockTheorique { get; set; }
     public decimal? QuantiteComptee { get; set; }
     public decimal Ecart { get; set; }
     public decimal CoutUnitaire { get; set; }

@@ -25,14 +25,8 @@ public class InventoryScanResult
     public decimal? QuantiteComptee { get; set; }
 }
 
-public class InventorySummary
+public partial class InventorySummary
 {
-    public int ProduitsTotal { get; set; }
-    public int ProduitsComptes { get; set; }
-    public int ProduitsARecompter { get; set; }
-    public int ProduitsAvecEcart { get; set; }
-    public decimal EcartsPositifs { get; set; }
-    public decimal EcartsNegatifs { get; set; }
 
     /// <summary>
     /// Negative gaps are expected to be stored as negative values, so this adds them. Example: +12
@@ -47,23 +41,9 @@ public class InventorySummary
     public double Progression => ProduitsTotal == 0 ? 0 : (double)ProduitsComptes / ProduitsTotal * 100;
 }
 
-public class InventoryLineRow
+public partial class InventoryLineRow
 {
-    public int ProductId { get; set; }
-    public int? VariantId { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string Reference { get; set; } = string.Empty;
-    public string? CodeBarre { get; set; }
-    public string Categorie { get; set; } = string.Empty;
-    public string? Emplacement { get; set; }
-    public bool TracksSerialNumbers { get; set; }
-    public bool TracksLots { get; set; }
     public decimal StockTheorique { get; set; }
-    public decimal? QuantiteComptee { get; set; }
-    public decimal Ecart { get; set; }
-    public decimal CoutUnitaire { get; set; }
-    public string? Commentaire { get; set; }
-    public bool ARecompter { get; set; }
 
     public bool EstCompte => QuantiteComptee.HasValue;
     /// <summary>
@@ -79,17 +59,12 @@ public class InventoryLineRow
     public string EmplacementDisplay => string.IsNullOrWhiteSpace(Emplacement) ? "—" : Emplacement!;
 }
 
-public class InventoryLineFilter
+public partial class InventoryLineFilter
 {
-    public string? Search { get; set; }
-    public string? Statut { get; set; }
-    public bool EcartsSeulement { get; set; }
-    public bool AuDessusDuSeuil { get; set; }
 }
 
-public class LastInventoryInfo
+public partial class LastInventoryInfo
 {
-    public InventoryCount? Count { get; set; }
     public bool Exists => Count != null;
     public DateTime? Date => Count?.DateValidation;
     /// <summary>
@@ -97,7 +72,4 @@ public class LastInventoryInfo
     /// count also gives 0, so check Exists to tell the two apart.
     /// </summary>
     public int DaysAgo => Date == null ? 0 : Math.Max(0, (DateTime.Today - Date.Value.Date).Days);
-    public decimal ValeurEcarts { get; set; }
-    public int MouvementsDepuis { get; set; }
-    public decimal QuantiteNetteDepuis { get; set; }
 }

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Purchases;
 using Mon_Gestionnaire_Pro.Services.Stock;
 
 namespace Mon_Gestionnaire_Pro.Services;
@@ -335,8 +334,8 @@ public static class PurchaseReceptionService
                 // order's supplier is not paid for them. They are still posted, which is why the
                 // accounting step also runs when the total is zero.
                 var fraisSansFournisseur = fees.Where(f => f.SupplierId is null).ToList();
-                reception.TotalHT = receptionTotaux.TotalHT + fraisSansFournisseur.Sum(f => f.MontantHT);
-                reception.TotalTVA = receptionTotaux.TotalTVA + fraisSansFournisseur.Sum(f => f.MontantTVA);
+                reception.TotalHT = receptionTotaux.Ht + fraisSansFournisseur.Sum(f => f.MontantHT);
+                reception.TotalTVA = receptionTotaux.Tva + fraisSansFournisseur.Sum(f => f.MontantTVA);
                 reception.TotalTTC = reception.TotalHT + reception.TotalTVA;
 
                 // 7. Avancement de la commande : « Reçue » dès que toutes les lignes sont

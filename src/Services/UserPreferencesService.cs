@@ -63,9 +63,9 @@ public static class UserPreferencesService
         // place.
         try
         {
-            // Only a logged-in user's theme is flagged as a personal preference; with no user the
-            // company theme is applied.
-            AppConfig.ApplyThemeVariant(Theme(user), fromUserPreference: user != null);
+            // With no user the company theme is applied; the workstation theme file is not
+            // rewritten.
+            AppConfig.ApplyThemeVariant(Theme(user));
             LocalizationService.Instance.ApplySavedLanguageFor(user);
         }
         catch (Exception ex) { LoggerService.LogException(ex, nameof(UserPreferencesService) + ".ApplyFor"); }

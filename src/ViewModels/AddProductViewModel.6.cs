@@ -231,9 +231,6 @@ public partial class AddProductViewModel : ViewModelBase
         MarkDirty();
         NotifyLots();
     }
-
-    /// <summary>Produit décliné en variantes : le stock initial se compte alors par variante.</summary>
-    [ObservableProperty] private bool _hasVariants;
     partial void OnHasVariantsChanged(bool value)
     {
         MarkDirty();
@@ -244,16 +241,4 @@ public partial class AddProductViewModel : ViewModelBase
         }
         NotifyVariants();
     }
-
-    /// <summary>Prix saisi une fois pour les variantes.</summary>
-    [ObservableProperty] private decimal _bulkPrice;
-
-    /// <summary>Prix d'achat saisi une fois pour les variantes.</summary>
-    [ObservableProperty] private decimal _bulkCost;
-
-    /// <summary>Message d'état de la section Options du formulaire.</summary>
-    [ObservableProperty] private string _optionsMessage = string.Empty;
-
-    /// <summary>Message en haut du tableau des variantes.</summary>
-    [ObservableProperty] private string _variantsMessage = string.Empty;
 }

@@ -16,8 +16,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class CashModePOSViewModel : ViewModelBase
     {
-        [RelayCommand]
-        public async Task ValidateSaleAsync()
+        private async Task ValidateSaleCoreAsync()
         {
             RegisterUserActivity();
             if (CartLines.Count == 0)

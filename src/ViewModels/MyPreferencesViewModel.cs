@@ -46,7 +46,7 @@ public partial class MyPreferencesViewModel : ViewModelBase
     // Aperçu INSTANTANÉ à chaque changement de sélection. Le persistant par
     // utilisateur, lui, ne se fait qu'au "Enregistrer".
     partial void OnSelectedThemeChanged(string value)
-        => AppConfig.ApplyThemeVariant(value, persist: false);
+        => AppConfig.ApplyThemeVariant(value, persistWorkstation: false);
 
     /// <summary>
     /// Font size has no change handler, so a new size is not previewed and only takes effect once

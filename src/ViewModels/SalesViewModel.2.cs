@@ -14,8 +14,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
     {
         [ObservableProperty] private string _quoteKpiText = string.Empty;
 
-        // Onglet 0
-        [ObservableProperty] private ObservableCollection<SalesUnifiedItem> _unifiedDocuments = new();
         [ObservableProperty] private string _searchAllText = string.Empty;
         [ObservableProperty] private string _selectedAllPeriod = "Toutes";
         [ObservableProperty] private string _selectedAllStatus = "Tous";
@@ -42,9 +40,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [NotifyPropertyChangedFor(nameof(AllPaginationDisplay))]
         private int _currentAllPage = 1;
 
-        // Onglets 1, 2 et 4
-        [ObservableProperty]
-        private ObservableCollection<SalesDocument> _commercialDocuments = new();
 
         [ObservableProperty]
         private string _searchCommercialText = string.Empty;

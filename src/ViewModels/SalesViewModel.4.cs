@@ -197,17 +197,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             catch (Exception ex) { LoggerService.LogException(ex, "SalesViewModel.LoadCreditNotes"); }
         }
 
-        // ── PAGINATION : Commandes ──
-        [RelayCommand] public void PreviousAllPage() { if (CanGoPreviousAll) { CurrentAllPage--; LoadUnifiedDocuments(); } }
-        [RelayCommand] public void NextAllPage() { if (CanGoNextAll) { CurrentAllPage++; LoadUnifiedDocuments(); } }
+
         
         [RelayCommand] public void PreviousCommercialPage() { if (CanGoPreviousCommercial) { CurrentCommercialPage--; LoadCommercialDocuments(); } }
         [RelayCommand] public void NextCommercialPage() { if (CanGoNextCommercial) { CurrentCommercialPage++; LoadCommercialDocuments(); } }
 
         [RelayCommand] public void PreviousPage() { if (CanGoPrevious) { CurrentPage--; LoadSalesCore(); } }
         [RelayCommand] public void NextPage() { if (CanGoNext) { CurrentPage++; LoadSalesCore(); } }
-        [RelayCommand] public void PreviousCreditNotePage() { if (CanGoPreviousCreditNote) { CurrentCreditNotePage--; LoadCreditNotes(); } }
-        [RelayCommand] public void NextCreditNotePage() { if (CanGoNextCreditNote) { CurrentCreditNotePage++; LoadCreditNotes(); } }
+
+
 
         [RelayCommand]
         public async Task CreateSalesDocumentAsync(string? docType = null)
@@ -259,18 +257,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             if (result) { RefreshAll(); SaleCompleted?.Invoke(); }
         }
 
-        /// <summary>Implémentation commune de la conversion d'un document commercial.</summary>
-        public async Task<bool> ConvertDocumentCoreAsync(SalesDocument? doc, string targetType)
-        {
-            // With no explicit document, the current selection is used; a null result or a missing
-            // dialog returns false without refreshing.
-            doc ??= SelectedCommercialDocument;
-            bool result = doc != null && ShowConvertDocumentDialogAsync != null
-                && await ShowConvertDocumentDialogAsync(doc.Id, targetType);
-
-            if (result) { RefreshAll(); SaleCompleted?.Invoke(); }
-            return result;
-        }
 
         [RelayCommand]
         private Task ConvertToInvoiceAsync(SalesDocument? doc)
@@ -296,16 +282,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         private Task ConvertUnifiedToDeliveryNoteAsync(SalesUnifiedItem? item)
             => ConvertDocumentCoreAsync(item?.CommercialDocument, "Bon de livraison");
 
-        /// <summary>Implémentation commune de la validation d'un brouillon commercial.</summary>
-        public async Task<bool> ValidateDraftCoreAsync(SalesDocument? doc)
-        {
-            doc ??= SelectedCommercialDocument;
-            bool validated = doc != null && ShowDraftValidationDialogAsync != null
-                && await ShowDraftValidationDialogAsync(doc.Id);
-
-            if (validated) { RefreshAll(); SaleCompleted?.Invoke(); }
-            return validated;
-        }
 
         [RelayCommand]
         private Task ValidateDraftAsync(SalesDocument? doc)

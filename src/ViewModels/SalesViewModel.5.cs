@@ -317,36 +317,21 @@ public partial class SalesViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(ShowCommercialKpis))]
     [NotifyPropertyChangedFor(nameof(ShowAvoirsKpis))]
     private int _selectedTabIndex;
-    [ObservableProperty] private int _totalAllBadgeCount;
-    [ObservableProperty] private int _totalDevisCount;
-    /// <summary>
-    /// Shown until quote figures are computed.
-    /// </summary>
-    [ObservableProperty] private string _quoteKpiText = "Aucun";
-    [ObservableProperty] private int _totalProformasCount;
-    [ObservableProperty] private int _totalFacturesBadgeCount;
-    [ObservableProperty] private int _totalBonsLivraisonCount;
+
+
+
+
+
+
 
     #region Unified All Documents
 
     [ObservableProperty] private ObservableCollection<SalesUnifiedItem> _unifiedDocuments = new();
-    [ObservableProperty] private SalesUnifiedItem? _selectedUnifiedDocument;
-    [ObservableProperty] private string _searchAllText = "";
-    /// <summary>
-    /// "Tout" and "Tous" are the no-filter defaults, so the combined list first shows every period
-    /// and status.
-    /// </summary>
-    [ObservableProperty] private string _selectedAllPeriod = "Tout";
-    [ObservableProperty] private string _selectedAllStatus = "Tous";
 
-    /// <summary>
-    /// Pages count from 1; changing the page refreshes the navigation flags and the page label.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGoPreviousAll))]
-    [NotifyPropertyChangedFor(nameof(CanGoNextAll))]
-    [NotifyPropertyChangedFor(nameof(AllPaginationDisplay))]
-    private int _currentAllPage = 1;
+
+
+
+
 
     /// <summary>
     /// The total page count depends on the filtered count, so it is notified along with the
@@ -359,9 +344,6 @@ public partial class SalesViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(AllPaginationDisplay))]
     private int _filteredAllCount;
 
-    #endregion
-
-    [ObservableProperty] private ObservableCollection<SalesDocument> _commercialDocuments = new();
 
     #endregion
 }

@@ -10,35 +10,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
 
 public partial class SalesViewModel : ViewModelBase
 {
-    /// <summary>
-    /// Bound to the commercial-document list: quotes, orders and draft invoices share this
-    /// selection, separate from SelectedSale and SelectedCreditNote.
-    /// </summary>
-    [ObservableProperty]
-    private SalesDocument? _selectedCommercialDocument;
 
-    [ObservableProperty]
-    private string _searchCommercialText = "";
 
-    /// <summary>
-    /// Filter defaults are display strings compared literally; each must match an option offered by
-    /// the view exactly.
-    /// </summary>
-    [ObservableProperty]
-    private string _selectedCommercialPeriod = "Toutes les périodes";
 
-    [ObservableProperty]
-    private string _selectedCommercialStatus = "Tous";
 
-    /// <summary>
-    /// One-based page index; changing it re-raises the previous/next availability and the
-    /// pagination label, which all derive from it.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGoPreviousCommercial))]
-    [NotifyPropertyChangedFor(nameof(CanGoNextCommercial))]
-    [NotifyPropertyChangedFor(nameof(CommercialPaginationDisplay))]
-    private int _currentCommercialPage = 1;
+
 
     /// <summary>
     /// Count after search, period and status filters, not the unfiltered total;
@@ -64,34 +40,12 @@ public partial class SalesViewModel : ViewModelBase
     [ObservableProperty]
     private int _commercialConvertedCount = 0;
 
-    [ObservableProperty]
-    private ObservableCollection<Sale> _sales = new();
 
-    /// <summary>
-    /// Replacing the whole collection raises HasDraftInvoices, but adding or removing items in
-    /// place does not.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasDraftInvoices))]
-    private ObservableCollection<SalesDocument> _draftInvoices = new();
 
-    [ObservableProperty]
-    private Sale? _selectedSale;
 
-    [ObservableProperty]
-    private string _searchText = "";
 
-    [ObservableProperty]
-    private string _selectedStatus = "Tous les statuts";
 
-    [ObservableProperty]
-    private string _selectedPeriod = "Toutes les périodes";
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGoPrevious))]
-    [NotifyPropertyChangedFor(nameof(CanGoNext))]
-    [NotifyPropertyChangedFor(nameof(PaginationDisplay))]
-    private int _currentPage = 1;
 
     /// <summary>
     /// Drives TotalPages and the sale navigation flags, so it must hold the filtered sale count.
@@ -115,18 +69,7 @@ public partial class SalesViewModel : ViewModelBase
     [ObservableProperty]
     private int _totalPayeeCount = 0;
 
-    [ObservableProperty]
-    private ObservableCollection<CreditNote> _creditNotes = new();
 
-    [ObservableProperty]
-    private CreditNote? _selectedCreditNote;
 
-    [ObservableProperty]
-    private string _searchCreditNoteText = "";
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGoPreviousCreditNote))]
-    [NotifyPropertyChangedFor(nameof(CanGoNextCreditNote))]
-    [NotifyPropertyChangedFor(nameof(CreditNotePaginationDisplay))]
-    private int _currentCreditNotePage = 1;
 }

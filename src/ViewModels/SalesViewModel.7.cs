@@ -14,15 +14,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class SalesViewModel : ViewModelBase
     {
-        // ================================================
-        // ⏪️⏱️ ONGLET 0 : TOUTES LES OPÉRATIONS (DERNIERS DOCUMENTS DU SYSTÈME)
-        // ================================================
 
-        [ObservableProperty] private string _searchAllText = "";
-        [ObservableProperty] private string _selectedAllStatus = "Tous";
-        [ObservableProperty] private string _selectedAllPeriod = "Tout";
-        [ObservableProperty] private int _currentAllPage = 1;
-        [ObservableProperty] private int _totalAllPages = 1;
+
+
+
+
         [ObservableProperty] private int _totalAllCount = 0;
 
         [ObservableProperty] private decimal _totalAllHT = 0;
@@ -41,7 +37,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             await win.ShowDialog(SalesView.GetVisibleMainWindow());
         }
 
-        public ObservableCollection<SalesUnifiedItem> UnifiedDocuments { get; } = new();
 
         [ObservableProperty] private bool _showAllPaginationUp = false;
 
@@ -64,8 +59,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             ? $"Page {CurrentAllPage} sur {TotalAllPages} (Fin)"
             : $"Page {CurrentAllPage} sur {TotalAllPages}";
 
-        public bool CanGoPreviousAll => CurrentAllPage > 1;
-        public bool CanGoNextAll => CurrentAllPage < TotalAllPages;
+
 
         [RelayCommand]
         private void PreviousAllPage()
@@ -116,11 +110,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         // ================================================
 
         public ObservableCollection<SalesDocument> CommercialDocuments { get; } = new ObservableCollection<SalesDocument>();
-        [ObservableProperty] private string _searchCommercialText = "";
-        [ObservableProperty] private string _selectedCommercialStatus = "Tous";
-        [ObservableProperty] private string _selectedCommercialPeriod = "Tout";
-        [ObservableProperty] private int _currentCommercialPage = 1;
-        [ObservableProperty] private int _totalCommercialPages = 1;
+
+
+
+
+
         [ObservableProperty] private int _totalCommercialCount = 0;
 
         // Méthode appelée automatiquement par Avalonia/CommunityToolkit quand CurrentCommercialPage change
@@ -137,8 +131,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty] private int _quoteKpiPending = 0;
         [ObservableProperty] private int _quoteKpiSent = 0;
         [ObservableProperty] private int _quoteKpiCritical = 0;
-        [ObservableProperty] private string _quoteKpiText = "";
-        [ObservableProperty] private bool _hasQuoteKpi = false;
+
+
 
         /// <summary>
         /// HasQuoteKpi is raised again each time the KPI text changes so the binding rereads it.
@@ -177,12 +171,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty] private decimal _totalSalesTTC = 0;
         [ObservableProperty] private int _totalCommercialCountTab = 0;
 
-        [ObservableProperty] private string _searchText = "";
-        [ObservableProperty] private string _selectedStatus = "Tous";
-        [ObservableProperty] private string _selectedPeriod = "Tout";
-        [ObservableProperty] private int _currentPage = 1;
-        [ObservableProperty] private int _totalPages = 1;
-        [ObservableProperty] private int _totalSalesCount = 0;
+
+
+
+
+
 
         partial void OnSearchTextChanged(string value)
         {
@@ -214,13 +207,12 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [NotifyPropertyChangedFor(nameof(CanGoNextCreditNote))]
         [NotifyPropertyChangedFor(nameof(CreditNotePaginationDisplay))]
         private int _totalCreditNotesCount;
-        [ObservableProperty] private decimal _totalAvoirsTTC;
-        [ObservableProperty] private decimal _totalRemboursementsTTC;
-        [ObservableProperty] private int _totalAvoirsCount;
 
-        [ObservableProperty] private string _searchCreditNoteText = "";
-        [ObservableProperty] private int _currentCreditNotePage = 1;
-        [ObservableProperty] private int _totalCreditNotePages = 1;
+
+
+
+
+
 
         // Méthode appelée automatiquement par Avalonia/CommunityToolkit quand CurrentCreditNotePage change
         // Met à jour les indicateurs visuels de pagination des avoirs pour refléter la page active
@@ -238,8 +230,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 ? $"Page {CurrentCreditNotePage} sur {TotalCreditNotePages} (Fin)"
                 : $"Page {CurrentCreditNotePage} sur {TotalCreditNotePages}";
 
-        public bool CanGoPreviousCreditNote => CurrentCreditNotePage > 1;
-        public bool CanGoNextCreditNote => CurrentCreditNotePage < TotalCreditNotePages;
+
 
         [RelayCommand]
         private void PreviousCreditNotePage()
@@ -297,15 +288,5 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
         }
 
-        [RelayCommand]
-        private void SetTab(string? tabIndexStr)
-        {
-            // A tab argument that is not an integer leaves the current tab unchanged; a parsed
-            // value with no case in the switch changes the index but reloads nothing.
-            if (int.TryParse(tabIndexStr, out int index))
-            {
-                SelectedTabIndex = index;
-            }
-        }
     }
 }

@@ -15,7 +15,7 @@ public partial class SalesViewModel : ViewModelBase
     /// Converts a sales document into targetType after user confirmation; returns true only when
     /// the conversion succeeded, false on refusal, missing session or error.
     /// </summary>
-    private async Task<bool> ConvertDocumentCoreAsync(SalesDocument? doc, string targetType)
+    public async Task<bool> ConvertDocumentCoreAsync(SalesDocument? doc, string targetType)
     {
         if (doc == null || !CanCreateSales) return false;
 
@@ -85,7 +85,7 @@ public partial class SalesViewModel : ViewModelBase
         }
     }
 
-    private async Task<bool> ValidateDraftCoreAsync(SalesDocument? doc)
+    public async Task<bool> ValidateDraftCoreAsync(SalesDocument? doc)
     {
         // Only drafts can be validated; a missing user fails silently here, unlike conversion,
         // which shows a message.

@@ -20,18 +20,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         // Onglets du document commercial
         public const int TabAll = 0, TabDevis = 1, TabProformas = 2, TabFactures = 3, TabBonsLivraison = 4, TabAvoirs = 5;
 
-        /// <summary>
-        /// Every property derived from the tab index must be listed here, otherwise the view keeps
-        /// showing the previous tab's flags and KPI blocks.
-        /// </summary>
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAllTab)), NotifyPropertyChangedFor(nameof(IsDevisTab)),
-         NotifyPropertyChangedFor(nameof(IsProformasTab)), NotifyPropertyChangedFor(nameof(IsFacturesTab)),
-         NotifyPropertyChangedFor(nameof(IsBonsLivraisonTab)), NotifyPropertyChangedFor(nameof(IsAvoirsTab)),
-         NotifyPropertyChangedFor(nameof(IsCommercialDocTab)),
-         NotifyPropertyChangedFor(nameof(ShowSalesKpis)),
-         NotifyPropertyChangedFor(nameof(ShowCommercialKpis)),
-         NotifyPropertyChangedFor(nameof(ShowAvoirsKpis))]
-        private int _selectedTabIndex;
 
         [ObservableProperty]
         private int _totalAllBadgeCount;
@@ -51,32 +39,18 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty]
         private SalesUnifiedItem? _selectedUnifiedDocument;
 
-        /// <summary>
-        /// Changing the filtered count must refresh the page total, the navigation flags and the
-        /// label, because they are computed and not stored.
-        /// </summary>
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalAllPages)), NotifyPropertyChangedFor(nameof(CanGoPreviousAll)),
-         NotifyPropertyChangedFor(nameof(CanGoNextAll)), NotifyPropertyChangedFor(nameof(AllPaginationDisplay))]
-        private int _filteredAllCount;
 
         [ObservableProperty]
         private SalesDocument? _selectedCommercialDocument;
 
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalCommercialPages)), NotifyPropertyChangedFor(nameof(CanGoPreviousCommercial)),
-         NotifyPropertyChangedFor(nameof(CanGoNextCommercial)), NotifyPropertyChangedFor(nameof(CommercialPaginationDisplay))]
-        private int _filteredCommercialCount;
 
-        [ObservableProperty] private int _commercialTotalCount;
-        [ObservableProperty] private decimal _commercialTotalTtc;
-        [ObservableProperty] private int _commercialPendingCount;
-        [ObservableProperty] private int _commercialConvertedCount;
+
+
+
 
         [ObservableProperty]
         private Sale? _selectedSale;
 
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalPages)), NotifyPropertyChangedFor(nameof(CanGoPrevious)),
-         NotifyPropertyChangedFor(nameof(CanGoNext)), NotifyPropertyChangedFor(nameof(PaginationDisplay))]
-        private int _totalSalesCount;
 
         /// <summary>
         /// The currency label is read on every access, but nothing here raises a change notice when
@@ -93,11 +67,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public int TotalAllPages => Math.Max(1, (int)Math.Ceiling((double)FilteredAllCount / PageSize));
         public bool CanGoPreviousAll => CurrentAllPage > 1;
         public bool CanGoNextAll => CurrentAllPage < TotalAllPages;
-        /// <summary>
-        /// The count drives a simple French plural: 0 or 1 gives "document" and 2 or more gives
-        /// "documents".
-        /// </summary>
-        public string AllPaginationDisplay => $"Page {CurrentAllPage} sur {TotalAllPages} ({FilteredAllCount} document{(FilteredAllCount > 1 ? "s" : "")})";
+
 
         public int TotalCommercialPages => Math.Max(1, (int)Math.Ceiling((double)FilteredCommercialCount / PageSize));
         public bool CanGoPreviousCommercial => CurrentCommercialPage > 1;
@@ -141,15 +111,12 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public bool ShowSalesKpis => SelectedTabIndex is 0 or 3;
         public bool ShowCommercialKpis => IsCommercialDocTab;
         public bool ShowAvoirsKpis => IsAvoirsTab;
-        [ObservableProperty] private decimal _totalChiffreAffairesTTC;
-        [ObservableProperty] private decimal _totalMontantPaye;
-        [ObservableProperty] private decimal _totalResteAPayer;
-        [ObservableProperty] private int _totalPayeeCount;
+
+
+
+
         [ObservableProperty] private CreditNote? _selectedCreditNote;
 
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalCreditNotePages)), NotifyPropertyChangedFor(nameof(CanGoPreviousCreditNote)),
-         NotifyPropertyChangedFor(nameof(CanGoNextCreditNote)), NotifyPropertyChangedFor(nameof(CreditNotePaginationDisplay))]
-        private int _totalCreditNotesCount;
 
         // Onglet Avoirs
         [ObservableProperty]
@@ -168,7 +135,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public int TotalCreditNotePages => Math.Max(1, (int)Math.Ceiling((double)TotalCreditNotesCount / PageSize));
         public bool CanGoPreviousCreditNote => CurrentCreditNotePage > 1;
         public bool CanGoNextCreditNote => CurrentCreditNotePage < TotalCreditNotePages;
-        public string CreditNotePaginationDisplay => $"Page {CurrentCreditNotePage} sur {TotalCreditNotePages} ({TotalCreditNotesCount} avoir{(TotalCreditNotesCount > 1 ? "s" : "")})";
+
         /// <summary>
         /// A null CurrentUser grants this and every other Can* permission below; only a signed-in
         /// user's own flags can deny it.
@@ -197,13 +164,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public Func<string, Task<bool>>? ConfirmAsync { get; set; }
         public Func<Task>? OpenSellerPerformanceAsync { get; set; }
 
-        [RelayCommand]
-        private async Task OpenSellerPerformance()
-        {
-            // Does nothing when the view has not supplied the callback.
-            if (OpenSellerPerformanceAsync != null)
-                await OpenSellerPerformanceAsync();
-        }
 
         public Func<string, Task>? ShowMessageAsync { get; set; }
         /// <summary>

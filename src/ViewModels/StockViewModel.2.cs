@@ -20,48 +20,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class StockViewModel : ViewModelBase
     {
-        [ObservableProperty] private decimal _totalProductsInStock;
-        [ObservableProperty] private string  _formattedStockValue = "0";
-        [ObservableProperty] private int     _alertProductsCount;
-        [ObservableProperty] private int     _expiringLotsCount;
-        [ObservableProperty] private int     _activeCategoriesCount;
-
-        [ObservableProperty] private string _searchQuery = string.Empty;
-        [ObservableProperty] private ObservableCollection<string> _categories = new();
-        [ObservableProperty] private string _selectedCategory = "Toutes les catégories";
-
-        [ObservableProperty] private ObservableCollection<string> _suppliers = new();
-        [ObservableProperty] private string _selectedSupplier = "Tous les fournisseurs";
-
-        [ObservableProperty] private bool _isAdvancedFiltersVisible;
-        [ObservableProperty] private ObservableCollection<string> _statusOptions =
-            new() { "Toutes", "En stock", "Rupture", "Sous seuil critique" };
-        /// <summary>
-        /// Changing the tab index also raises change notifications for the four tab flags that
-        /// depend on it.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsProductsTab))]
-        [NotifyPropertyChangedFor(nameof(IsMovementsTab))]
-        [NotifyPropertyChangedFor(nameof(IsInventoriesTab))]
-        [NotifyPropertyChangedFor(nameof(IsExpiriesTab))]
-        private int    _selectedTabIndex;
-        [ObservableProperty] private string _filterStatut   = "Toutes";
-        [ObservableProperty] private int?   _filterMinStock;
-        [ObservableProperty] private int?   _filterMaxStock;
-        [ObservableProperty] private decimal? _filterMinPrice;
-        [ObservableProperty] private decimal? _filterMaxPrice;
-
-        [ObservableProperty] private string _sortColumn    = "Name";
-        [ObservableProperty] private bool   _sortDescending;
-
-        /// <summary>
-        /// Pages are numbered from 1.
-        /// </summary>
-        [ObservableProperty] private int _currentPage = 1;
-        [ObservableProperty] private int _pageSize    = 50;
-        [ObservableProperty] private int _totalFilteredCount;
-        [ObservableProperty] private int _totalPages = 1;
 
         [RelayCommand]
         private async Task EditProduct(ProductStockItemViewModel item)
@@ -101,12 +59,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 RequestReloadAction?.Invoke();
             }
         }
-        [ObservableProperty] private string _displayRangeText = string.Empty;
-        [ObservableProperty] private ObservableCollection<PageNumberItem> _pageItems = new();
-        [ObservableProperty] private bool _canGoPrevious;
-        [ObservableProperty] private bool _canGoNext;
-        [ObservableProperty] private bool _isLoading;
-        [ObservableProperty] private bool _isEmptyCatalog;
         [RelayCommand]
         private async Task DeleteProduct(ProductStockItemViewModel item)
         {

@@ -18,7 +18,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class StockViewModel : ViewModelBase
     {
-        private async Task LoadProductsAsync()
+        public async Task LoadPagedDataAsync()
         {
             // Re-entrant calls return at once rather than queue, so a filter change made during a
             // load is not applied until the next call.

@@ -11,8 +11,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 /// </summary>
 public partial class ConsultationWindow : Window
 {
-    public ConsultationWindow() { InitializeComponent(); }
-
     /// <summary>Lie un rapport déjà construit à la fenêtre.</summary>
     public void SetReport(ConsultationReport report)
     {

@@ -33,11 +33,6 @@ namespace Mon_Gestionnaire_Pro.Views
         private static readonly IDataTemplate StatusCellTemplate =
             new FuncDataTemplate<object>((_, _) => BuildStatusCell());
 
-        public CustomersView()
-        {
-            InitializeComponent();
-        }
-
         // Avatar with initials, followed by the customer's name and a secondary line.
         private static Control BuildCustomerCell()
         {

@@ -85,23 +85,6 @@ public partial class ExpenseWindow : Window
     private async void OnValidateClick(object? sender, RoutedEventArgs e)
         => await ValidateAsync();
 
-    /// <summary>
-    /// Only Ctrl alone with Enter validates; Ctrl+Shift+Enter or plain Enter falls through to the
-    /// base handler.
-    /// </summary>
-    protected override async void OnKeyDown(Avalonia.Input.KeyEventArgs e)
-    {
-        if (e.Key == Avalonia.Input.Key.Enter && e.KeyModifiers == Avalonia.Input.KeyModifiers.Control)
-        {
-            // Marked handled before awaiting, so the key press is not routed on to other handlers
-            // while validation runs.
-            e.Handled = true;
-            await ValidateAsync();
-            return;
-        }
-        base.OnKeyDown(e);
-    }
-
     private void OnCancelClick(object? sender, RoutedEventArgs e) => Close(false);
 
     private void ShowError(string message)

@@ -17,11 +17,6 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class PurchasesView : UserControl
     {
-        public PurchasesView()
-        {
-            InitializeComponent();
-        }
-
         // Bouton "•••" d'actions affiché sur chaque ligne de commande
         private static Button BuildOrderActionsButton()
         {

@@ -41,7 +41,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 return;
 
             var en = LanguageComboBox.SelectedIndex == 1;
-            LocalizationService.Instance.SetLanguage(en ? "English" : "Français", save: true);
+            LocalizationService.Instance.SetLanguage(en ? "English" : "Français", persist: true);
         }
 
         private void OnOpenTerms(object? sender, RoutedEventArgs e) => new TermsWindow(false).Show(this);

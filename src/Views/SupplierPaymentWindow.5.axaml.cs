@@ -9,11 +9,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class SupplierPaymentWindow : Window
 {
-    public SupplierPaymentWindow()
-    {
-        InitializeComponent();
-    }
-
     private static Grid BuildPurchaseRow()
     {
         // Amount columns are fixed at 110 so totals line up across rows; the two text columns

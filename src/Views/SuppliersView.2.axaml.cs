@@ -11,11 +11,6 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class SuppliersView : UserControl
     {
-        public SuppliersView()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Each call returns a new control, so cells never share a control.
         /// </summary>

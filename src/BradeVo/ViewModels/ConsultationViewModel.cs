@@ -7,13 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BradeVo.Common;
-using BradeVo.Data;
-using BradeVo.Services.Cloud;
-using BradeVo.Services.Consultation;
-using BradeVo.Services.Reports;
+using Mon_Gestionnaire_Pro.Common;
+using Mon_Gestionnaire_Pro.Data;
+using Mon_Gestionnaire_Pro.Services.Cloud;
+using Mon_Gestionnaire_Pro.Services.Consultation;
+using Mon_Gestionnaire_Pro.Services.Reports;
 
-namespace BradeVo.ViewModels;
+namespace Mon_Gestionnaire_Pro.ViewModels;
 
 /// <summary>Really small screen (request 18): email, password, code, account, then up to 200 rows.</summary>
 public partial class ConsultationViewModel : ViewModelBase, IDisposable
@@ -39,7 +39,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         }
         Pages.Add(new ConsultationNavEntry("compte", AccountPageTitle));
 
-        BradeVo.Services.Localization.LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
+        Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
 
         // A saved session reopens locked and asks for the password again, without the e-mailed
         // code.
@@ -51,7 +51,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         }
         if (service.OfflineExpired)
         {
-            Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Trente_jours_hors_ligne"));
+            Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Trente_jours_hors_ligne"));
         }
     }
 
@@ -253,8 +253,8 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         }
         catch (Exception ex)
         {
-            BradeVo.Services.LoggerService.LogException(ex, "Consultation");
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Erreur_inattendue"));
+            Mon_Gestionnaire_Pro.Services.LoggerService.LogException(ex, "Consultation");
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Erreur_inattendue"));
         }
         finally
         {
@@ -286,7 +286,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(ServerUrl))
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Saisissez_https"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Saisissez_https"));
             return;
         }
 
@@ -295,22 +295,22 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         var normalized = CloudApiClient.ValidateBaseUrl(ServerUrl).ToString().TrimEnd('/');
         if (SameUrl(normalized, _service.ServerUrl))
         {
-            Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Deja_utilisee"));
+            Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Deja_utilisee"));
             return;
         }
 
-        var question = BradeVo.Services.Localization.LocalizationService.Instance.Format("ServerAddress.Confirmer_changement_0", normalized);
+        var question = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("ServerAddress.Confirmer_changement_0", normalized);
         if (ConfirmAsync != null && !await ConfirmAsync(question))
         {
             // This resets the edited text box to the address really in use.
             ServerChanged(); // Put back whatever is really in use.
-            Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Inchangee"));
+            Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Inchangee"));
             return;
         }
 
         _service.SetServerUrl(normalized);
         ServerChanged();
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Format("ServerAddress.Enregistree_0", normalized));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("ServerAddress.Enregistree_0", normalized));
     });
 
     /// <summary>Puts the official address back in use.</summary>
@@ -321,13 +321,13 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         // and message are always refreshed.
         if (!IsOfficialServer) _service.SetServerUrl("https://cloud.consultation.example");
         ServerChanged();
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Officielle_retablie"));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("ServerAddress.Officielle_retablie"));
     }
 
     private void ChangeRequired()
     {
         NewPassword = ConfirmPassword = string.Empty;
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Bienvenue_choisir_mot_de_passe"));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Bienvenue_choisir_mot_de_passe"));
         Mode = "change";
     }
 
@@ -336,7 +336,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(Email) || string.IsNullOrEmpty(Password))
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Saisissez_email_mot_de_passe"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Saisissez_email_mot_de_passe"));
             return;
         }
 
@@ -349,7 +349,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         Code = string.Empty;
         // The expiry is shown in whole minutes with a floor of one. For example, 600 s shows 10
         // and 45 s shows 1 rather than 0.
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Code_envoye_0_1", challenge.MaskedEmail, Math.Max(1, challenge.ExpiresInSeconds / 60)));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Code_envoye_0_1", challenge.MaskedEmail, Math.Max(1, challenge.ExpiresInSeconds / 60)));
         Mode = "code";
     });
 
@@ -376,7 +376,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     {
         if (NewPassword != ConfirmPassword)
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Mots_de_passe_differents"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Mots_de_passe_differents"));
             return;
         }
         await _service.ChangePasswordAsync(null, NewPassword);
@@ -422,17 +422,17 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private void OpenForgot()
     {
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Mot_de_passe_oublie"));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Mot_de_passe_oublie"));
         Mode = "forgot";
     }
 
     [RelayCommand]
     private Task SendResetCode() => RunAsync(async () =>
     {
-        if (string.IsNullOrWhiteSpace(Email)) { Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Saisissez_email")); return; }
+        if (string.IsNullOrWhiteSpace(Email)) { Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Saisissez_email")); return; }
         await _service.ForgotPasswordAsync(Email);
         Code = NewPassword = ConfirmPassword = string.Empty;
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Code_envoye_si_compte"));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Code_envoye_si_compte"));
         Mode = "reset";
     });
 
@@ -441,12 +441,12 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     {
         if (NewPassword != ConfirmPassword)
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Mots_de_passe_differents"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Mots_de_passe_differents"));
             return;
         }
         await _service.ResetPasswordAsync(Email, Code, NewPassword);
         Code = ConfirmPassword = NewPassword = string.Empty;
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Mot_de_passe_enregistre"));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Mot_de_passe_enregistre"));
         Mode = "login";
     });
 
@@ -462,7 +462,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         {
             _service.Lock();
             UnlockPassword = string.Empty;
-            Info(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Verrouillee"));
+            Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Verrouillee"));
             Mode = "locked";
             return;
         }
@@ -503,10 +503,10 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         // cleared and login is shown.
         if (!_service.IsSignedIn)
         {
-            SignedOut(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Trop_d_essais"));
+            SignedOut(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Trop_d_essais"));
             return;
         }
-        Error(BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Mot_de_passe_incorrect_0", _service.UnlockAttemptsLeft));
+        Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Mot_de_passe_incorrect_0", _service.UnlockAttemptsLeft));
     });
 
     /// <summary>Manual refresh.</summary>
@@ -553,16 +553,16 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         ShopName = tenant?.Name ?? "Aucune boutique";
         var updated = _service.DataAsOfUtc;
         UpdatedText = updated.HasValue
-            ? BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Donnees_mises_a_jour_0", ConsultationPages.Local(updated.Value))
-            : BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Donnees_pas_disponibles");
+            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Donnees_mises_a_jour_0", ConsultationPages.Local(updated.Value))
+            : Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Donnees_pas_disponibles");
         IsOffline = _service.Connection == ConsultationConnection.Offline;
-        ConnectionText = BradeVo.Services.Localization.LocalizationService.Instance.Get(IsOffline ? "SignIn.Hors_connexion" : "SignIn.Connecte");
+        ConnectionText = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get(IsOffline ? "SignIn.Hors_connexion" : "SignIn.Connecte");
         var freshness = Freshness.Of(updated, DateTime.UtcNow);
         FreshnessMessage = freshness.Message;
         IsStale = freshness.Level == FreshnessLevel.Stale;
         IsOld = freshness.Level == FreshnessLevel.Old;
         TenantMessage = tenant == null && _service.Profile != null
-            ? BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Aucune_boutique_plateforme")
+            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Aucune_boutique_plateforme")
             : tenant?.Message;
         TrialBalanceMonths.Clear();
         foreach (var month in ConsultationPages.TrialBalanceMonths(_service.Snapshots)) TrialBalanceMonths.Add(month);
@@ -676,12 +676,12 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
                     ConsultationFormat.Cell(i < r.Length ? r[i] : null, c.Kind, _page.Currency)).ToArray()).ToList(),
                 // A search that matches nothing says so instead of the table's own empty text.
                 EmptyText = filteredRows.Count == 0 && table.Rows.Count > 0
-                    ? BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Aucun_resultat")
+                    ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Aucun_resultat")
                     : table.EmptyText
             };
             // For example, 350 matches show 200 rows with a note giving both 200 and 350.
             var note = filteredRows.Count > MaxDisplayedRows
-                ? BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Premieres_lignes_0_1", MaxDisplayedRows, filteredRows.Count)
+                ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Premieres_lignes_0_1", MaxDisplayedRows, filteredRows.Count)
                 : null;
             Tables.Add(new ConsultationTableView(table.Title, table.Note, note, block));
         }
@@ -729,7 +729,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
             if (extension == ".pdf") ConsultationExport.WritePdf(page, shop, path);
             else ConsultationExport.WriteExcel(page, shop, path);
         });
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Export_enregistre_0", Path.GetFileName(path)));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Export_enregistre_0", Path.GetFileName(path)));
         OpenFile?.Invoke(path);
     });
 
@@ -748,38 +748,38 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         // other devices.
         if (session.Current)
         {
-            SignedOut(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Session_appareil_fermee"));
+            SignedOut(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Session_appareil_fermee"));
             return;
         }
         await LoadSessionsAsync();
-        Info(BradeVo.Services.Localization.LocalizationService.Instance.Format("SignIn.Session_fermee_0", session.DeviceName));
+        Info(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Session_fermee_0", session.DeviceName));
     });
 
     [RelayCommand]
     private Task RevokeAllSessions() => RunAsync(async () =>
     {
-        if (ConfirmAsync != null && !await ConfirmAsync(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Confirmer_fermer_toutes"))) return;
+        if (ConfirmAsync != null && !await ConfirmAsync(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Confirmer_fermer_toutes"))) return;
         await _service.RevokeAllSessionsAsync();
         // The server call closes the sessions, and the local logout then drops this device's state
         // without erasing the cache.
         await _service.LogoutAsync(false);
-        SignedOut(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Toutes_fermees"));
+        SignedOut(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Toutes_fermees"));
     });
 
     [RelayCommand]
     private Task Logout() => RunAsync(async () =>
     {
         await _service.LogoutAsync(false);
-        SignedOut(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Deconnecte"));
+        SignedOut(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Deconnecte"));
     });
 
     /// <summary>Request 23: the only way to remove session data off a public computer.</summary>
     [RelayCommand]
     private Task LogoutAndErase() => RunAsync(async () =>
     {
-        if (ConfirmAsync != null && !await ConfirmAsync(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Confirmer_effacer"))) return;
+        if (ConfirmAsync != null && !await ConfirmAsync(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Confirmer_effacer"))) return;
         await _service.LogoutAsync(true);
-        SignedOut(BradeVo.Services.Localization.LocalizationService.Instance.Get("SignIn.Deconnecte_efface"));
+        SignedOut(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Deconnecte_efface"));
     });
 
     private void SignedOut(string message)
@@ -795,7 +795,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     public static readonly int[] LockChoices = { 5, 15, 30, 60 };
     public static readonly int[] SalesDayChoices = { 7, 30, 90 };
 
-    private static string AccountPageTitle => BradeVo.Services.Localization.LocalizationService.Instance.Get("Consultation.Code_Mes_sessions_et_reglages");
+    private static string AccountPageTitle => Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Consultation.Code_Mes_sessions_et_reglages");
 
     partial void OnLockMinutesChanged(int value)
     {
@@ -844,7 +844,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     {
         // The singleton's event is unsubscribed here. Without it, the language service would keep
         // this view model alive.
-        BradeVo.Services.Localization.LocalizationService.Instance.LanguageChanged -= OnLanguageChanged;
+        Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.LanguageChanged -= OnLanguageChanged;
         _service.Dispose();
     }
 
@@ -878,21 +878,21 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         // stops here.
         if (_service.Profile == null)
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Internet_necessaire"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Internet_necessaire"));
             return;
         }
         if (tenant == null)
         {
-            Error(BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Aucune_boutique"));
+            Error(Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Aucune_boutique"));
             return;
         }
 
-        ConfigurationText = BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Recuperation_configuration");
+        ConfigurationText = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Recuperation_configuration");
         var received = await _service.ConfigurationAsync(tenant.TenantId);
         string? refusal = null;
         if (received == null)
         {
-            ConfigurationText = BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Aucune_configuration_0", tenant.Name);
+            ConfigurationText = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Aucune_configuration_0", tenant.Name);
         }
         else
         {
@@ -900,7 +900,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
             {
                 _configuration = CloudConfigurationService.Parse(received);
                 var company = string.IsNullOrWhiteSpace(_configuration.CompanyName) ? tenant.Name : _configuration.CompanyName;
-                ConfigurationText = BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Configuration_recuperee_0_1_2",
+                ConfigurationText = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Configuration_recuperee_0_1_2",
                     company, _configuration.Version, ConsultationPages.Local(_configuration.GeneratedAt));
             }
             catch (CloudApiException ex)
@@ -914,14 +914,14 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
 
         var principal = tenant.Principal;
         PrincipalText = principal is { IsActive: true }
-            ? BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Principal_actif_0_1", tenant.Name,
+            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Principal_actif_0_1", tenant.Name,
                 principal.LastSyncAt.HasValue
-                    ? BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Date_heure_0", ConsultationPages.Local(principal.LastSyncAt.Value))
-                    : BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Activite_inconnue"))
+                    ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Date_heure_0", ConsultationPages.Local(principal.LastSyncAt.Value))
+                    : Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Activite_inconnue"))
             : null;
         TakeOverHint = ConsultationTakeover.Refusal(tenant);
         RecoveryText = ConsultationTakeover.RequiresEmptyConfirmation(tenant)
-            ? BradeVo.Services.Localization.LocalizationService.Instance.Get("FileRestore.RecuperationSansSauvegarde")
+            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("FileRestore.RecuperationSansSauvegarde")
             : null;
         _configurationRefusee = refusal;
         OnPropertyChanged(nameof(CanTakeOver));
@@ -969,17 +969,17 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         // This checks again in case the confirmation was unticked after the dialog opened.
         if (ConsultationTakeover.RequiresEmptyConfirmation(_service.Tenant) && !ConfirmerEntrepriseVide)
         {
-            TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("FileRestore.NouvelleBaseRefusee");
+            TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("FileRestore.NouvelleBaseRefusee");
             return;
         }
-        if (!TakeoverAcceptTerms) { TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Cochez_conditions"); return; }
+        if (!TakeoverAcceptTerms) { TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Cochez_conditions"); return; }
 
         var displayName = _service.Profile?.DisplayName;
         // The administrator name falls back to the account e-mail, then to the typed e-mail, when
         // the profile has no display name.
         var name = string.IsNullOrEmpty(displayName) ? _service.Email ?? Email : displayName;
         var email = _service.Email ?? Email;
-        var invalid = BradeVo.Services.Distribution.FirstRunService.ValidateAdministrator(name, email, LocalPassword, LocalPasswordConfirm);
+        var invalid = Mon_Gestionnaire_Pro.Services.Distribution.FirstRunService.ValidateAdministrator(name, email, LocalPassword, LocalPasswordConfirm);
         if (invalid != null) { TakeoverMessage = invalid; return; }
 
         var tenant = _service.Tenant!;
@@ -988,14 +988,14 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
             // A retry does not claim the main role a second time.
             if (!_pairedHere)
             {
-                TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Connexion_poste_principal");
+                TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Connexion_poste_principal");
                 // The flag passed with ConfirmerEntrepriseVide asks for a new base. The plain
                 // PairAsync call in ConfirmTakeover omits it.
                 await ConsultationTakeover.PairAsync(_service, tenant.TenantId, Environment.MachineName, default, true, ConfirmerEntrepriseVide);
                 _pairedHere = true;
             }
 
-            TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Creation_base");
+            TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Creation_base");
             // The fields are copied before Task.Run so the background work reads fixed values and
             // not bound properties.
             var password = LocalPassword;
@@ -1007,7 +1007,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
             // filled for a retry.
             LocalPassword = LocalPasswordConfirm = string.Empty;
             TakeoverMessage = null;
-            TakeoverSummary = BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Poste_principal_pret_0_1", tenant.Name, email);
+            TakeoverSummary = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Poste_principal_pret_0_1", tenant.Name, email);
 
             LoadPrinters();
             IsPrinterStep = true;
@@ -1033,7 +1033,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     /// <summary>Shows the help about invitations.</summary>
     [RelayCommand]
     private void OpenInvitationHelp() => Info(
-        BradeVo.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Aide_invitation"));
+        Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("CompanySetup.Aide_invitation"));
 
     [RelayCommand]
     private Task BackToChoice() => RunAsync(async () =>
@@ -1050,8 +1050,8 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     public bool CanTakeOver => ConsultationTakeover.IsAllowed(_service.Tenant);
 
     /// <summary>The warning a sage is shown before discarding a computer (request 20).</summary>
-    public string TakeoverWarning => BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Avertissement")
-        + (File.Exists(AppDbContext.DatabasePath) ? "\n\n" + BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Base_existante_sauvegardee") : string.Empty);
+    public string TakeoverWarning => Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Avertissement")
+        + (File.Exists(AppDbContext.DatabasePath) ? "\n\n" + Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Base_existante_sauvegardee") : string.Empty);
 
     /// <summary>The version and date shown to the sage in the same checkbox (request 20, point 5).</summary>
     public string TermsLabel
@@ -1059,7 +1059,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         get
         {
             var legal = CloudLegal.Load();
-            return BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.J_accepte_0_1", legal.TermsVersion, legal.PrivacyVersion);
+            return Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.J_accepte_0_1", legal.TermsVersion, legal.PrivacyVersion);
         }
     }
 
@@ -1092,17 +1092,17 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     private Task ConfirmTakeover() => RunAsync(async () =>
     {
         // The sage accepts the cloud's conditions (request 20, rule 5): declined, nothing changes.
-        if (!TakeoverAcceptTerms) { TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Cochez_conditions"); return; }
+        if (!TakeoverAcceptTerms) { TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Cochez_conditions"); return; }
         if (string.IsNullOrWhiteSpace(TakeoverSecret))
         {
-            TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get(TakeoverUseRecoveryKey ? "Takeover.Saisissez_cle" : "Takeover.Saisissez_phrase");
+            TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get(TakeoverUseRecoveryKey ? "Takeover.Saisissez_cle" : "Takeover.Saisissez_phrase");
             return;
         }
         // The word is compared after trimming and without regard to case, so " remplacer " is
         // accepted as well as "REMPLACER".
         if (!string.Equals(TakeoverConfirm.Trim(), ConfirmWord, StringComparison.OrdinalIgnoreCase))
         {
-            TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.Tapez_mot_0", ConfirmWord);
+            TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.Tapez_mot_0", ConfirmWord);
             return;
         }
 
@@ -1112,7 +1112,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
             // A retry does not claim the main role a second time.
             if (!_pairedHere)
             {
-                TakeoverMessage = BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Remplacement_en_cours");
+                TakeoverMessage = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Remplacement_en_cours");
                 await ConsultationTakeover.PairAsync(_service, tenant.TenantId, Environment.MachineName);
                 _pairedHere = true;
             }
@@ -1126,10 +1126,10 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
 
             TakeoverSecret = string.Empty;
             TakeoverMessage = null;
-            var restoredAt = BradeVo.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Date_heure_0", outcome.Backup.CreatedAt.ToLocalTime());
+            var restoredAt = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("CompanySetup.Date_heure_0", outcome.Backup.CreatedAt.ToLocalTime());
             if (outcome.NewerEvents.Count == 0)
             {
-                TakeoverSummary = BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.Reprise_sans_operation_0", restoredAt);
+                TakeoverSummary = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.Reprise_sans_operation_0", restoredAt);
             }
             else
             {
@@ -1138,7 +1138,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
                 // The UTF-8 encoding writes a byte order mark, which lets spreadsheet programs
                 // read accented text correctly.
                 await File.WriteAllTextAsync(csv, CloudBackupService.ToCsv(outcome), new System.Text.UTF8Encoding(true));
-                TakeoverSummary = BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.Reprise_avec_operations_0_1_2", restoredAt, outcome.NewerEvents.Count, csv);
+                TakeoverSummary = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.Reprise_avec_operations_0_1_2", restoredAt, outcome.NewerEvents.Count, csv);
             }
 
             LoadPrinters();
@@ -1157,13 +1157,13 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     private void LoadPrinters()
     {
         Printers.Clear();
-        foreach (var printer in BradeVo.Services.Documents.PrintService.GetInstalledPrinters()) Printers.Add(printer);
-        var config = BradeVo.Services.Documents.PrinterConfigManager.Current;
-        var windows = BradeVo.Services.Documents.PrintService.GetDefaultPrinterName();
+        foreach (var printer in Mon_Gestionnaire_Pro.Services.Documents.PrintService.GetInstalledPrinters()) Printers.Add(printer);
+        var config = Mon_Gestionnaire_Pro.Services.Documents.PrinterConfigManager.Current;
+        var windows = Mon_Gestionnaire_Pro.Services.Documents.PrintService.GetDefaultPrinterName();
         // A saved printer that is no longer installed is replaced by the Windows default printer.
         TicketPrinter = Printers.Contains(config.DefaultTicketPrinter) ? config.DefaultTicketPrinter : windows;
         InvoicePrinter = Printers.Contains(config.DefaultA4Printer) ? config.DefaultA4Printer : windows;
-        PrinterMessage = Printers.Count == 0 ? BradeVo.Services.Localization.LocalizationService.Instance.Get("Takeover.Aucune_imprimante") : null;
+        PrinterMessage = Printers.Count == 0 ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("Takeover.Aucune_imprimante") : null;
     }
 
     [RelayCommand] private Task TestTicketPrinter() => TestPrinterAsync(TicketPrinter, ticket: true);
@@ -1172,19 +1172,19 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
     private async Task TestPrinterAsync(string? printer, bool ticket)
     {
         if (string.IsNullOrEmpty(printer)) return;
-        var result = await BradeVo.Services.Documents.PrintService.PrintTestPageAsync(printer, ticket);
-        PrinterMessage = result.Success ? BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.Page_test_0", printer)
-            : BradeVo.Services.Localization.LocalizationService.Instance.Format("Takeover.Impression_impossible_0_1", printer, result.ErrorMessage);
+        var result = await Mon_Gestionnaire_Pro.Services.Documents.PrintService.PrintTestPageAsync(printer, ticket);
+        PrinterMessage = result.Success ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.Page_test_0", printer)
+            : Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("Takeover.Impression_impossible_0_1", printer, result.ErrorMessage);
     }
 
     [RelayCommand]
     private void FinishTakeover()
     {
-        var config = BradeVo.Services.Documents.PrinterConfigManager.Current;
+        var config = Mon_Gestionnaire_Pro.Services.Documents.PrinterConfigManager.Current;
         // An empty choice keeps the printer already saved instead of clearing it.
         if (!string.IsNullOrEmpty(TicketPrinter)) config.DefaultTicketPrinter = TicketPrinter;
         if (!string.IsNullOrEmpty(InvoicePrinter)) config.DefaultA4Printer = InvoicePrinter;
-        BradeVo.Services.Documents.PrinterConfigManager.Save(config);
+        Mon_Gestionnaire_Pro.Services.Documents.PrinterConfigManager.Save(config);
 
         ApplyLocalSteps();
         // Le poste est désormais dans le rôle principal.
@@ -1199,15 +1199,15 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         {
             using var context = new AppDbContext();
             AppConfig.LoadFromDatabase(context);
-            BradeVo.Services.Distribution.FirstRunService.ApplyBackupSettings(BackupFolder, AppConfig.AutoBackupFrequency, context);
+            Mon_Gestionnaire_Pro.Services.Distribution.FirstRunService.ApplyBackupSettings(BackupFolder, AppConfig.AutoBackupFrequency, context);
         }
         try
         {
-            BradeVo.Services.Distribution.FirstRunService.SetLaunchWithWindows(LaunchWithWindows);
+            Mon_Gestionnaire_Pro.Services.Distribution.FirstRunService.SetLaunchWithWindows(LaunchWithWindows);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
         {
-            BradeVo.Services.LoggerService.LogWarning("SETUP", "Lancement avec Windows non réglé : " + ex.Message);
+            Mon_Gestionnaire_Pro.Services.LoggerService.LogWarning("SETUP", "Lancement avec Windows non réglé : " + ex.Message);
         }
     }
 }

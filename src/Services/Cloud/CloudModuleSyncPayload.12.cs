@@ -37,26 +37,6 @@ internal static partial class CloudModuleSyncPayload
         "PosSettingsLastModifiedUtc",
     ];
 
-    private sealed partial record FiscalYearPayload
-    {
-        public FiscalYearPayload(
-            string Libelle, DateTime DateDebutUtc, DateTime DateFinUtc, string Statut,
-            DateTime? DateClotureUtc, decimal? StockFinalCloture, decimal? ResultatCloture,
-            string? MotifAjustementStock)
-        {
-            this.Libelle = Libelle;
-            this.DateDebutUtc = DateDebutUtc;
-            this.DateFinUtc = DateFinUtc;
-            this.Statut = Statut;
-            this.DateClotureUtc = DateClotureUtc;
-            this.StockFinalCloture = StockFinalCloture;
-            this.ResultatCloture = ResultatCloture;
-            this.MotifAjustementStock = MotifAjustementStock;
-        }
-
-        public string Libelle { get; init; }
-    }
-
     private sealed record AccountPayload(
         string Numero, string Libelle, int Classe, string SensNormal, string Type,
         string? NumeroCompteExterne, bool Actif, bool EstSysteme);

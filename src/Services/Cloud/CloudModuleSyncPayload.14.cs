@@ -1,35 +1,10 @@
 using System.Text.Json;
-using Mon_Gestionnaire_Pro.Database;
 using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    /// <summary>
-    /// Snapshot of one cash-register session as sent to the cloud. Ecart is stored rather than
-    /// recomputed here, so the receiver gets the value the session held.
-    /// </summary>
-    private sealed record CashSessionPayload(
-        string Numero,
-        string RegisterCode,
-        string RegisterName,
-        string OuverteParName,
-        string OuverteParEmail,
-        DateTime DateOuvertureUtc,
-        decimal FondCaisse,
-        string Statut,
-        DateTime? DateClotureUtc,
-        string ClotureParName,
-        string ClotureParEmail,
-        decimal EspecesAttendues,
-        decimal EspecesComptees,
-        decimal Ecart,
-        string DetailComptage,
-        string Notes,
-        List<CashMovementPayload> Movements,
-        string DetailRapprochementNonEspeces);
-
     /// <summary>
     /// QuantiteRecue is kept beside QuantiteCommandee so a partial delivery still shows what was
     /// ordered; FacteurConversion ties UniteAchat to the product's stock unit.
@@ -65,21 +40,4 @@ internal static partial class CloudModuleSyncPayload
         decimal MontantTTC,
         DateTime? DateEcheanceUtc);
 
-    /// <summary>
-    /// MontantTTCManuel is nullable so an absent manual total stays distinct from a manual total of
-    /// zero.
-    /// </summary>
-    private sealed record PurchaseReceptionPayload(
-        string Reference,
-        DateTime DateReceptionUtc,
-        string SupplierName,
-        string SupplierReference,
-        string Statut,
-        DateTime CreatedAtUtc,
-        decimal MontantFraisApprocheHT,
-        decimal MontantFraisApprocheTVA,
-        decimal MontantFraisApprocheTTC,
-        List<PurchaseReceptionLinePayload> Lignes,
-        List<PurchaseReceptionFeePayload> Frais,
-        decimal? MontantTTCManuel);
 }

@@ -48,31 +48,4 @@ internal static partial class CloudModuleSyncPayload
         List<PurchaseLinePayload> Lines,
         List<PurchaseReceptionPayload> Receptions);
 
-    /// <summary>
-    /// An expense entry; category, treasury account and cash session are referenced by name or
-    /// number rather than key.
-    /// </summary>
-    private sealed record ExpensePayload(
-        string Numero,
-        DateTime DateUtc,
-        string CategoryName,
-        string? CategoryAccountNumero,
-        string Libelle,
-        string? SupplierName,
-        string? NomBeneficiaire,
-        string? NumeroPiece,
-        decimal MontantHT,
-        decimal TauxTVA,
-        decimal MontantTVA,
-        decimal MontantTTC,
-        string ModeReglement,
-        string? Operateur,
-        string? TreasuryAccountNumero,
-        string? Reference,
-        DateTime? DateEcheanceUtc,
-        string? Statut,
-        string? CashSessionNumero,
-        string UserName,
-        string Notes);
-
 }

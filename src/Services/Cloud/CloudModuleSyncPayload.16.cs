@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mon_Gestionnaire_Pro.Database;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud;
 

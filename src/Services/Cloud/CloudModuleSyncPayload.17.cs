@@ -40,7 +40,7 @@ internal static partial class CloudModuleSyncPayload
     /// MontantUtilise is the last parameter and defaults to 0m, so callers that omit it create a
     /// note with nothing used.
     /// </summary>
-    private sealed record CreditNotePayload(
+    private sealed partial record CreditNotePayload(
         string CreditNoteUid,
         string Numero,
         string? OriginDeviceCode,

@@ -62,29 +62,4 @@ internal static partial class CloudModuleSyncPayload
         string TiersNom,
         int Ordre);
 
-    /// <summary>
-    /// Record for one journal entry as sent to the cloud, with its lines nested; reversal links are
-    /// carried by entry number.
-    /// </summary>
-    private sealed record JournalEntryPayload(
-        string Numero,
-        DateTime DateUtc,
-        string JournalCode,
-        string Piece,
-        string Libelle,
-        string FiscalYearKey,
-        string Source,
-        string SourceType,
-        string ContrePasseDeNumero,
-        bool EstContrePassee,
-        string ContrePasseeParNumero,
-        bool AReclasser,
-        string CreeParName,
-        string OriginDeviceCode,
-        string OriginDeviceName,
-        string CreatedByUserName,
-        DateTime CreatedAtUtc,
-        DateTime DateCreationUtc,
-        List<JournalLinePayload> Lines,
-        string SourceKey);
 }

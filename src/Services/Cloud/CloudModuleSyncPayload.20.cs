@@ -1,35 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using Mon_Gestionnaire_Pro.Models.MiscOperations;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    #region 3. OPÉRATIONS DIVERSES
-    /// <summary>
-    /// Wire shape of one miscellaneous operation for cloud sync. Related records are referenced by
-    /// their Numero or by a user name rather than by local ids. Nullable dates stay null until
-    /// cancellation, modification, validation or a due date exists.
-    /// </summary>
-    private sealed record MiscOperationPayload(
-        string Numero, string Type, string Statut, DateTime DateUtc,
-        string? Libelle, string? Description, string? ReferencePiece,
-        string? NatureKind, string? NatureLibelle, string? AccountNumero,
-        decimal MontantTTC, decimal TauxTVA, bool Exonere, bool TvaApplicable,
-        decimal MontantHT, decimal MontantTVA, string? ModePaiement,
-        string? TreasuryAccountNumero, string? DestinationAccountNumero,
-        string? ReferencePaiement, string? TiersType, string? TiersNom,
-        string? JournalEntryNumero, string? SecondJournalEntryNumero,
-        string? ReversalEntryNumero, string? SecondReversalEntryNumero,
-        string? MotifAnnulation, DateTime? DateAnnulationUtc, string? AnnuleParName,
-        string? CashSessionNumero, bool GenereeParRecurrence,
-        string? CreeParName, DateTime DateCreationUtc, DateTime? DateModificationUtc,
-        string? ValideParName, DateTime? DateValidationUtc,
-        List<MiscOperationLinePayload> Lines, DateTime? DateEcheanceUtc);
-    #endregion
-
     #region 7. EXTENSIONS TITRES DE VENTE
     /// <summary>
     /// Charges are tied to their sale by SaleNumero, so the sale must already be known on the

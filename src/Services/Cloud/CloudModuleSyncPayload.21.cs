@@ -8,15 +8,6 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    private sealed partial record SupplierReturnLinePayload(
-        string ProductReference,
-        string ProductBarcode,
-        string ProductName,
-        decimal Quantite,
-        string Source,
-        decimal CoutUnitaireHTEstime,
-        decimal TauxTVA);
-
     /// <summary>
     /// Snapshot of a supplier return for cloud sync. Rows are keyed by text (Numero, SupplierName,
     /// ReceptionKey) rather than database ids, so the receiving side can match records by these

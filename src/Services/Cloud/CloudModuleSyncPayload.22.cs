@@ -6,27 +6,6 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 internal static partial class CloudModuleSyncPayload
 {
     /// <summary>
-    /// Carries supplier references by number and name rather than by local id, so the server copy
-    /// can be matched without sharing database keys. MontantImpute and CreditNonImpute split
-    /// TotalTTC between what is already allocated and what remains.
-    /// </summary>
-    private sealed record SupplierCreditNotePayload(
-        string Numero,
-        string NumeroFournisseur,
-        string SupplierName,
-        string ReturnNumero,
-        DateTime DateUtc,
-        decimal TotalHT,
-        decimal TotalTVA,
-        decimal TotalTTC,
-        decimal MontantImpute,
-        decimal CreditNonImpute,
-        string UserName,
-        string Notes,
-        List<SupplierCreditNoteLinePayload> Lines,
-        List<SupplierCreditAllocationPayload> Allocations);
-
-    /// <summary>
     /// Refers to its credit note and treasury account by number, so those records must already
     /// exist under the same numbers wherever this is read back.
     /// </summary>

@@ -1,14 +1,7 @@
 using System;
 using Microsoft.EntityFrameworkCore;
-using Mon_Gestionnaire_Pro.Commercial.Stock;
-using Mon_Gestionnaire_Pro.Compta;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Hr;
-using Mon_Gestionnaire_Pro.Supply;
-using Mon_Gestionnaire_Pro.Treasury.Data;
-using CompanyAccessModel = Mon_Gestionnaire_Pro.Business.Models.CompanyAccess;
 using AppUserModel = Mon_Gestionnaire_Pro.Models.User;
-using ProductModel = Mon_Gestionnaire_Pro.Commercial.Stock.Product;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud;
 

@@ -165,10 +165,4 @@ internal static partial class CloudModuleSyncPayload
         int Rang,
         DateTime DateUtc,
         decimal Montant);
-
-    internal sealed partial record SaleInstallmentPlanPayload(
-        string SaleUid,
-        DateTime DebutUtc,
-        string Echeancier,
-        List<InstallmentItemPayload> Items);
 }

@@ -9,7 +9,7 @@ using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud
 {
-    internal static class CloudModuleSyncPayload
+    internal static partial class CloudModuleSyncPayload
     {
         public static async Task<int> ApplyAsync(AppDbContext db, List<CloudPulledModuleRecordDto> records, CancellationToken ct)
         {

@@ -6,34 +6,6 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    private sealed record SupplierCreditNotePayload(
-        string Numero,
-        string ReturnNumero,
-        string NumeroFournisseur,
-        string SupplierName,
-        string? Notes,
-        string? UserName,
-        DateTime DateUtc,
-        decimal TotalHT,
-        decimal TotalTVA,
-        decimal TotalTTC,
-        decimal MontantImpute,
-        decimal CreditNonImpute,
-        List<SupplierCreditNoteLinePayload> Lines,
-        List<SupplierCreditAllocationPayload> Allocations);
-
-    private sealed record SupplierCreditNoteLinePayload(
-        string? ProductReference,
-        string ProductName,
-        decimal MontantHT,
-        decimal MontantTVA,
-        decimal MontantTTC);
-
-    private sealed record SupplierCreditAllocationPayload(
-        string SourceType,
-        string SourceKey,
-        decimal Montant);
-
     /// <summary>
     /// Returns the number of notes added; all of them are committed in one SaveChangesAsync at the
     /// end, so a cancellation before that point stores none.

@@ -12,15 +12,6 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    private static readonly string[] PosSettingKeys =
-    [
-        UserSecondaryQuickLogin.SettingKey,
-        UserSecondaryQuickLogin.RandomShuffleKey,
-        PosAlertSettingsService.EnableQuickActionsKey,
-        PosAlertSettingsService.SoundEnabledKey,
-        PosAlertSettingsService.SoundFileKey
-    ];
-
     /// <summary>
     /// Appends one push record per POS item. Each key is built from content, such as email,
     /// reference, name and phone, or a timestamp, so records keep the same key across tills whose

@@ -20,7 +20,7 @@ public static partial class DocumentPdfGenerator
     public static void BuildBandeauNoirDocument(DocumentModel model, string filePath)
     {
         // Forcer la langue de l'application pour cette génération
-        Mon_Gestionnaire_Pro.Services.LocalizationService.Instance.SetLanguage(model.Settings.Language, saveToDb: false, notifyChanged: false);
+        Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.SetLanguage(model.Settings.Language, persist: false, notifyChanged: false);
 
         // Format is compared as exact strings ("58 mm", "80 mm", "A5", "A6"); any other value,
         // including null, falls through to the A4 size below.

@@ -32,7 +32,7 @@ public sealed class FiscalCertificationException : Exception
 {
     public bool Retryable { get; }
 
-    public FiscalCertificationException(string message, bool retryable, Exception? inner = null)
+    public FiscalCertificationException(string message, bool retryable = false, Exception? inner = null)
         : base(message, inner) => Retryable = retryable;
 }
 

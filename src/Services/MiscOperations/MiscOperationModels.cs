@@ -222,7 +222,7 @@ public sealed class MiscOperationDetail
     /// </summary>
     public MiscOperationRow Row { get; init; } = null!;
     public List<MiscDetailField> Fields { get; } = new();
-    public string? Description { get; init; }
+    public string? Description { get; set; }
     public List<MiscDetailAttachment> Attachments { get; } = new();
     public string? ReversalText { get; set; }
     public string? CancellationText { get; set; }

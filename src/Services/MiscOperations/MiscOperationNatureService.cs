@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Cloud;
-using Mon_Gestionnaire_Pro.Services.Commercial;
 
 namespace Mon_Gestionnaire_Pro.Services.MiscOperations;
 

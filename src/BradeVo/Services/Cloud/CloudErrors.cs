@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using BradeVo.Services.Localization;
+using Mon_Gestionnaire_Pro.Services.Localization;
 
-namespace BradeVo.Services.Cloud
+namespace Mon_Gestionnaire_Pro.Services.Cloud
 {
     /// <summary>
     /// Traduction des réponses d'erreur de l'API cloud.

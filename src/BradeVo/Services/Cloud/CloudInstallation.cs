@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using BradeVo.Common;
-using BradeVo.Services.Localization;
+using Mon_Gestionnaire_Pro.Common;
+using Mon_Gestionnaire_Pro.Services.Localization;
 
-namespace BradeVo.Services.Cloud
+namespace Mon_Gestionnaire_Pro.Services.Cloud
 {
     /// <summary>Envoi de sauvegarde en attente.</summary>
     public sealed class PendingCloudUpload

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace BradeVo.Services.Cloud;
+namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 /// <summary>
 /// Charges utiles de synchronisation des modules métier :
@@ -41,16 +41,4 @@ internal static partial class CloudModuleSyncPayload
         decimal CoutUnitaire,
         string? Commentaire,
         bool ARecompter);
-
-    private sealed partial record RecurringOperationPayload
-    {
-        /// <summary>
-        /// Null when the operation has no generation date.
-        /// </summary>
-        public DateTime? DerniereGenerationUtc { get; init; }
-
-        public string? CreeParName { get; init; }
-
-        public DateTime DateCreationUtc { get; init; }
-    }
 }

@@ -1,8 +1,8 @@
-using BradeVo.Services.Cloud;
+using Mon_Gestionnaire_Pro.Services.Cloud;
 using System;
 using System.Globalization;
 
-namespace BradeVo.Services.Documents;
+namespace Mon_Gestionnaire_Pro.Services.Documents;
 
 /// <summary>
 /// Construit la valeur encodée dans le QR de contrôle des factures.

@@ -1,6 +1,6 @@
-using BradeVo.Common;
+using Mon_Gestionnaire_Pro.Common;
 
-namespace BradeVo.Services.Documents;
+namespace Mon_Gestionnaire_Pro.Services.Documents;
 
 /// <summary>
 /// Fabrique des documents fictifs réalistes pour tests visuels et vérification PDF.

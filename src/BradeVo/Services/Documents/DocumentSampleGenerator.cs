@@ -1,4 +1,4 @@
-namespace BradeVo.Services.Documents;
+namespace Mon_Gestionnaire_Pro.Services.Documents;
 
 /// <summary>
 /// Zone de test visuelle : fabrique le grand lot de documents d'exemple pour vérification PDF à la demande.

@@ -1,8 +1,8 @@
-using BradeVo.Common;
+using Mon_Gestionnaire_Pro.Common;
 using System;
 using System.IO;
 
-namespace BradeVo.Services.Documents;
+namespace Mon_Gestionnaire_Pro.Services.Documents;
 
 /// <summary>
 /// Centre de réglages par catégorie d'impression et par format de papier.

@@ -1,0 +1,17 @@
+using System;
+using System.Globalization;
+using Avalonia.Data.Converters;
+
+namespace Mon_Gestionnaire_Pro.Common;
+
+/// <summary>Vrai quand le nombre lié vaut zéro (ou est absent) : message « aucun élément ».</summary>
+public class IntEqualsZeroConverter : IValueConverter
+{
+    public static readonly IntEqualsZeroConverter Instance = new();
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value == null || System.Convert.ToDecimal(value, CultureInfo.InvariantCulture) == 0;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
