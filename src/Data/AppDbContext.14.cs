@@ -10,6 +10,10 @@ namespace Mon_Gestionnaire_Pro.Data
         /// Each sales line points at a variant; Restrict blocks deleting a variant that lines still
         /// reference, and the index backs lookups by VariantId.
         /// </summary>
+        private static void ConfigureVariantLine<T>(ModelBuilder modelBuilder)
+            where T : class, Mon_Gestionnaire_Pro.Models.IVariantLine
+            => modelBuilder.Entity<T>(ConfigureVariantLine);
+
         private static void ConfigureVariantLine<T>(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<T> e)
             where T : class, Mon_Gestionnaire_Pro.Models.IVariantLine
         {

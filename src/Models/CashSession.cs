@@ -152,39 +152,6 @@ namespace Mon_Gestionnaire_Pro.Models
         public static readonly string[] All = { Ouverte, Cloturee };
     }
 
-    /// <summary>
-    /// One cash drawer session, open until closed; the closing count and variance are stored next
-    /// to the opening float.
-    /// </summary>
-    public class CashSession
-    {
-        public int Id { get; set; }
-        public int UserId { get; set; }
-        public User? User { get; set; }
-
-        public decimal FondInitial { get; set; } = 0m; // Fond de roulement
-        public decimal MontantReel { get; set; } = 0m; // Comptage physique au moment de la clôture
-        /// <summary>
-        /// Stored, not computed from the other amounts; whatever closes the session must set it.
-        /// </summary>
-        public decimal EcartCloture { get; set; } = 0m;
-        public string Justification { get; set; } = string.Empty;
-
-        public DateTime DateOuverture { get; set; } = DateTime.Now;
-        public DateTime? DateCloture { get; set; }
-
-        public string Statut { get; set; } = CashSessionStatus.Ouverte;
-
-        [NotMapped]
-        public string FormattedFondInitial => AppConfig.FormatAmount(FondInitial);
-
-        [NotMapped]
-        public string FormattedMontantReel => AppConfig.FormatAmount(MontantReel);
-
-        // Mouvements associés
-        public System.Collections.Generic.List<CashMovement>? MouvementsCaisse { get; set; }
-    }
-
     public class CashMovement
     {
         public int Id { get; set; }

@@ -37,6 +37,17 @@ public class AccountingKpiResult
     public decimal? VariationProduits => VariationProduitsPercent;
     public decimal? VariationCharges => VariationChargesPercent;
     public decimal? VariationResultat => VariationResultatPercent;
+
+    // Indicateurs de gestion (AccountingService.GetAccountingKpiAsync)
+    public IncomeStatementResult? IncomeStatement { get; set; }
+    public decimal CashInflow { get; set; }
+    public decimal ClientPaymentReceipts { get; set; }
+    public decimal CashOutflow { get; set; }
+    public decimal NetCashFlow { get; set; }
+    public decimal NetAssetValue { get; set; }
+    public decimal VariationOfNav { get; set; }
+    public decimal TotalDepreciation { get; set; }
+    public Dictionary<string, (decimal Value, string Status, string Interpretation)> Kpis { get; set; } = new();
 }
 
 public class ManualJournalLineInput
@@ -355,6 +366,16 @@ public class IncomeStatementResult
     public decimal StockEstimeValeur { get; set; } = 0;
 
     public List<IncomeStatementItem> Items { get; set; } = new();
+
+    // Compte de résultat simplifié de gestion (AccountingService.GetIncomeStatementAsync(db, début, fin))
+    public decimal Sales { get; set; }
+    public decimal CostOfGoodsSold { get; set; }
+    public decimal GrossProfit { get; set; }
+    public Dictionary<string, decimal> ExpensesByCategory { get; set; } = new();
+    public decimal TotalExpenses { get; set; }
+    public decimal Depreciation { get; set; }
+    public decimal OperatingResult { get; set; }
+    public decimal NetResult { get; set; }
 }
 
 public class BalanceSheetLine

@@ -77,7 +77,7 @@ namespace Mon_Gestionnaire_Pro.Services
                     // extourne mélangerait les ventes post-clôture à un inventaire figé au
                     // 31/12 — les figés antérieurs seraient ignorés au profit d'un chiffre
                     // fabriqué. On le signale.
-                    int nbPost = movementsAfter.Count(m => m.Motif != MovementReason.Inventaire);
+                    int nbPost = movementsAfter.Count(m => m.MotifCode != StockMovementMotif.Ajustement);
                     if (nbPost > 0)
                         result.Warnings.Add($"date de clôture {asOf:dd/MM/yyyy} antérieure : {nbPost} mouvement(s) "
                             + $"postérieur(s) annulé(s) pour reconstituer le stock à cette date, et inventaires figés antérieurs ignorés.");

@@ -14,6 +14,10 @@ namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class AccountingService
 {
+    /// <summary>Solde des avances du client (nom utilisé par les ventes et la caisse).</summary>
+    public static Task<decimal> GetCustomerAdvanceBalanceAsync(AppDbContext db, int customerId)
+        => GetClientCreditBalanceAsync(db, customerId);
+
     /// <summary>
     /// Solde du token de crédit d'un client, en lisant le compte d'avances configuré
     /// (par défaut "4191" pour PCE Congo — le solde est CRÉDITEUR d'où le signe "Crédit - Débit").
@@ -50,6 +54,9 @@ public static partial class AccountingService
 
     // ──── R. Tableau de répartition par grande catégorie OHADA (classe 6) ────
     // Classifie chaque compte de classe 6 dans un des 6 groupes OHADA principaux.
+    public static Task<List<ExpenseGroupDistribution>> GetExpensesDistributionAsync(DateTime startDate, DateTime endDate, AppDbContext? existingDb = null)
+        => GetExpenseGroupDistributionAsync(startDate, endDate, existingDb);
+
     public static async Task<List<ExpenseGroupDistribution>> GetExpenseGroupDistributionAsync(
         DateTime startDate, DateTime endDate, AppDbContext? existingDb = null)
     {

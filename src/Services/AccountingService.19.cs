@@ -6,6 +6,10 @@ namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class AccountingService
 {
+    /// <summary>Écriture d'écart de caisse à la clôture (nom utilisé par CashRegisterService).</summary>
+    public static Task<JournalEntry?> PostCashCloseDifferenceEntryAsync(CashSession session, AppDbContext db, int? userId = null)
+        => TryGenerateCashClosureEcartJournalAsync(session, db, userId);
+
     /// <summary>
     /// Journal d'un écart de caisse détecté à la clôture. Ecart &lt; 0 (manquant) →
     /// débit 658 (Charges sur opérations exceptionnelles). Ecart &gt; 0 (excédent) → crédit 758 (Produits

@@ -81,7 +81,7 @@ namespace Mon_Gestionnaire_Pro.Services
             var fy = await EnsureOpenFiscalYearAsync(payment.Date, db);
             var settings = await GetSettingsAsync(db);
 
-            var (treasuryAcc, journalCode, targetAccountNumero) = await ResolveTreasuryAccountAsync(db, settings, payment.Mode, payment.TreasuryAccountId);
+            var (treasuryAcc, journalCode, targetAccountNumero) = await ResolveTreasuryAsync(db, payment.Mode, settings, payment.TreasuryAccountId);
             var acc411 = await db.Accounts.FirstOrDefaultAsync(a => a.Numero == settings.CompteClient);
             
             if (treasuryAcc == null || acc411 == null)

@@ -9,6 +9,10 @@ namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class AccountingService
 {
+    /// <summary>Écriture d'avoir (nom utilisé par CreditNoteService).</summary>
+    public static Task<JournalEntry?> PostCreditNoteEntriesAsync(CreditNote creditNote, Sale sale, Customer? customer, AppDbContext db, int? userId, string source = "CreditNote")
+        => CreateCreditNoteEntryAsync(db, creditNote, sale, customer, userId, source);
+
     /// <summary>
     /// Ecriture d'avoir comptabilisee au moment de la création du document.
     /// Miroir inverse de l'écriture de vente :

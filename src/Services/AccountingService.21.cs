@@ -7,6 +7,11 @@ namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class AccountingService
 {
+    /// <summary>Écriture de réception fournisseur (nom utilisé par PurchaseReceptionService) ; la TVA se déduit du HT et du TTC.</summary>
+    public static Task<JournalEntry?> PostPurchaseReceptionEntryAsync(PurchaseReception reception, PurchaseOrder order,
+        decimal htRecu, decimal tvaRecu, decimal ttcRecu, AppDbContext db, int? userId = null, string? source = null)
+        => CreateJournalEntryForPurchaseReceptionAsync(reception, order, htRecu, ttcRecu, db, userId, source);
+
     /// <summary>
     /// Books one supplier receipt as a single "AC" journal entry; returns null when there is
     /// nothing to book or the receipt already has an entry, and the entry is added to the context

@@ -6,6 +6,10 @@ namespace Mon_Gestionnaire_Pro.Services
 {
     public static partial class AccountingService
     {
+        /// <summary>Écriture de vente (nom utilisé par SaleService).</summary>
+        public static Task<JournalEntry?> PostSaleEntryAsync(Sale sale, AppDbContext db, int? userId = null, string source = "Auto")
+            => CreateEntryForSaleAsync(db, sale, userId, source);
+
         public static async Task<JournalEntry?> CreateEntryForSaleAsync(AppDbContext db, Sale sale, int? userId = null, string source = "Auto")
         {
             AssertDateNotLocked(sale.DateVente, db);

@@ -64,7 +64,7 @@ namespace Mon_Gestionnaire_Pro.Services
 
                 var entry = new JournalEntry
                 {
-                    Numero = db.GetNextJournalEntryNumber(fiscalYear.Id, date.Year),
+                    Numero = AppDbContext.GetNextJournalEntryNumber(db, fiscalYear.Id, date.Year),
                     Date = date,
                     JournalCode = journalCode,
                     Piece = pieceRef,

@@ -88,6 +88,15 @@ public static partial class AccountingService
         }
     }
 
+    /// <summary>Compte de produits (ou de charges) d'après son numéro ; à défaut, le compte marchandises.</summary>
+    private static async Task<Account> ResolveSaleAccountAsync(AppDbContext db, string? numero, Account fallback)
+        => (string.IsNullOrWhiteSpace(numero) ? null : await db.Accounts.FirstOrDefaultAsync(a => a.Numero == numero.Trim())) ?? fallback;
+
+    /// <summary>Ventile <paramref name="total"/> par nature d'article (Stocke / Service / NonStocke).</summary>
+    private static Task<List<(Account account, decimal montant)>> SplitByItemTypeAsync(AppDbContext db, decimal total,
+        IReadOnlyCollection<(int PrId, decimal LineTotal)> lines, Account goodsAccount, string servicesNumero, string nonStockNumero)
+        => ResolveSaleLineAccountsAsync(db, goodsAccount, servicesNumero, nonStockNumero, lines, total);
+
     /// <summary>
     /// Resout les comptes de partie double pour les lignes d'une vente, en
     /// fonction du type d'element vendu (Stocke / Service / NonStocke).

@@ -12,6 +12,10 @@ namespace Mon_Gestionnaire_Pro.Services
 {
     public static partial class AccountingService
     {
+        /// <summary>Solde total de trésorerie (somme des comptes de trésorerie) à la date.</summary>
+        public static async Task<decimal> GetTreasuryBalanceAsync(DateTime upToDate, AppDbContext? existingDb = null)
+            => (await GetTreasuryAccountsBalancesAsync(upToDate, existingDb)).Sum(a => a.Solde);
+
         public static async Task<List<TreasuryAccountItem>> GetTreasuryAccountsBalancesAsync(DateTime upToDate, AppDbContext? existingDb = null)
         {
             // A context is created only when the caller supplies none, and only that owned context

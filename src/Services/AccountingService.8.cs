@@ -275,7 +275,7 @@ namespace Mon_Gestionnaire_Pro.Services
                     .ToListAsync())
                     .GroupBy(m => m.ProductId)
                     .Sum(g => Math.Round(g.Sum(m => m.Variation * m.PrixAchatUnitaire)));
-                result.Items.Add(CreateOpeningCheckItem(
+                result.Items.Add(CreateConsistencyItem(
                     "Stock d'ouverture (311) = valeur du stock initial",
                     "Le débit du compte 311 dans l'écriture d'ouverture doit égaler la valeur au coût des mouvements « Stock initial ».",
                     debitStockEcriture, valeurStockInitialMvts, "Mouvements « Stock initial »"));
@@ -283,7 +283,7 @@ namespace Mon_Gestionnaire_Pro.Services
                 // Client and supplier lines are matched on the configured account numbers, so
                 // those settings must match the accounts the opening entry used.
                 var debitClientsEcriture = openingLines.Where(l => clientAccount == l.Account.Numero).Sum(l => l.Debit - l.Credit);
-                result.Items.Add(CreateOpeningCheckItem(
+                result.Items.Add(CreateConsistencyItem(
                     "Total des créances d'ouverture = montant au débit de 411",
                     "La somme des créances clients d'ouverture doit égaler le débit du compte 411 dans l'écriture d'ouverture.",
                     debitClientsEcriture, await OpeningBalanceService.TotalOpeningReceivablesAsync(db),
@@ -291,7 +291,7 @@ namespace Mon_Gestionnaire_Pro.Services
 
                 var fournisseurAccount = string.IsNullOrWhiteSpace(settingsOuverture.CompteFournisseur) ? "401" : settingsOuverture.CompteFournisseur.Trim();
                 var creditFournisseursEcriture = openingLines.Where(l => fournisseurAccount == l.Account.Numero).Sum(l => l.Credit - l.Debit);
-                result.Items.Add(CreateOpeningCheckItem(
+                result.Items.Add(CreateConsistencyItem(
                     "Total des dettes d'ouverture = montant au crédit de 401",
                     "La somme des dettes fournisseurs d'ouverture doit égaler le crédit du compte 401 dans l'écriture d'ouverture.",
                     creditFournisseursEcriture, await OpeningBalanceService.TotalOpeningPayablesAsync(db),

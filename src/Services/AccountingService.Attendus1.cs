@@ -22,7 +22,7 @@ public static partial class AccountingService
         if (await HasEntryForSourceAsync("Refund", refund.Id, db)) return null;
         var fy = await EnsureOpenFiscalYearAsync(refund.Date, db);
         var settings = await GetSettingsAsync(db);
-        var (treasuryAcc, journalCode, targetAccountNumero) = await ResolveTreasuryAccountAsync(db, settings, refund.Mode, refund.TreasuryAccountId);
+        var (treasuryAcc, journalCode, targetAccountNumero) = await ResolveTreasuryAsync(db, refund.Mode, settings, refund.TreasuryAccountId);
         var acc411 = await db.Accounts.FirstOrDefaultAsync(a => a.Numero == settings.CompteClient);
         if (treasuryAcc == null || acc411 == null) throw new InvalidOperationException($"Compte de trésorerie ({targetAccountNumero}) ou compte client introuvable.");
         // The amount is rounded to a whole unit before it is used on both lines, so debit and

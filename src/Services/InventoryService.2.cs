@@ -497,7 +497,7 @@ public static class InventoryService
         }
 
         // Code-barres de variante d'abord, code-barres ou référence produit ensuite.
-        var match = await VariantService.FindByCodeAsync(db, value, hideArchived: true);
+        var match = await VariantService.FindByCodeAsync(db, value, includeArchived: false);
         var scanned = match != null
             ? await db.Products.FirstOrDefaultAsync(p => p.Id == match.Product.Id)
             : await db.Products.FirstOrDefaultAsync(p => (p.CodeBarre != null && p.CodeBarre.ToLower() == lowered)
@@ -928,7 +928,7 @@ public static class InventoryService
                 db, product, adjustment.QuantiteDelta, "Ajustement", note,
                 "InventoryCount", count.Id, count.Numero,
                 currentUser.Id, adjustment.CoutUnitaire, now, variant,
-                lotPicks: picks.TryGetValue(adjustment, out var ps) ? ps : null);
+                lots: picks.TryGetValue(adjustment, out var ps) ? ps : null);
         }
         count.Statut = "Valide";
         count.DateValidation = now;

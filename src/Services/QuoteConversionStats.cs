@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Data.Entities;
 
 namespace Mon_Gestionnaire_Pro.Services;
 

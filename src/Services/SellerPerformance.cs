@@ -11,7 +11,7 @@ namespace Mon_Gestionnaire_Pro.Services;
 /// est effectivement encaissé, le reste à faire pour atteindre l'objectif
 /// et son rang dans l'équipe commerciale.
 /// </summary>
-public sealed class SellerPerformance
+public sealed partial class SellerPerformance
 {
     /// <summary>Clé d'identification du vendeur.</summary>
     public string SellerKey { get; init; } = string.Empty;

@@ -6,37 +6,8 @@ using Mon_Gestionnaire_Pro.Services.Cloud;
 namespace Mon_Gestionnaire_Pro.Services;
 
 /// <summary>Ligne du classement d'un commercial pour une période et ses conditions.</summary>
-public class SellerPerformance
+public partial class SellerPerformance
 {
-    /// <summary>
-    /// Null-capable, but GetMonthAsync always fills it; the "Vendeur" filter matches on it.
-    /// </summary>
-    public int? UserId { get; set; }
-
-    /// <summary>Clé métier persistante (e-mail, repli sur le nom) : celle des objectifs.</summary>
-    public string SellerKey { get; set; } = string.Empty;
-    public string Vendeur { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Counts only sales dated in the month with a status other than "Annulée" or "Brouillon".
-    /// </summary>
-    public int NbVentes { get; set; }
-
-    /// <summary>CA HT des ventes du mois, crédits du mois imputés.</summary>
-    public decimal CaHtNet { get; set; }
-
-    public decimal EncaisseHtNet { get; set; }
-    /// <summary>
-    /// Zero when no objective applies; Atteinte then returns 0.
-    /// </summary>
-    public decimal Objectif { get; set; }
-
-    /// <summary>
-    /// Percentage from 0 to 100, as SetObjectiveAsync enforces; CommissionAcquise divides it by
-    /// 100.
-    /// </summary>
-    public decimal TauxCommission { get; set; }
-
     /// <summary>Attainment de l'objectif (0-1+) ; 0 sans objectif.</summary>
     public decimal Atteinte => Objectif <= 0 ? 0m : CaHtNet / Objectif;
 
@@ -46,17 +17,6 @@ public class SellerPerformance
 
     /// <summary>Commission du COMMERCIAL (naît à l'encaissement).</summary>
     public decimal CommissionAcquise => Math.Round(EncaisseHtNet * TauxCommission / 100m, 2);
-
-    /// <summary>
-    /// Objectif du mois reconduit d'un mois antérieur quand aucun n'est fixé
-    /// pour la période.
-    /// </summary>
-    public bool ObjectifReconduit { get; set; }
-
-    /// <summary>Rang dans le classement (1 = premier).</summary>
-    public int Rang { get; set; }
-
-    public int NbCommerciaux { get; set; }
 }
 
 /// <summary>

@@ -116,36 +116,5 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
         }
 
-        [ObservableProperty] private string _selectedPeriodOption = "Année En Cours";
-        [ObservableProperty] private DateTimeOffset _startDate;
-        [ObservableProperty] private DateTimeOffset _endDate;
-        [ObservableProperty] private bool _isCustomPeriod;
-        [ObservableProperty] private decimal _totalProduitsHT;
-        [ObservableProperty] private decimal _totalChargesHT;
-        [ObservableProperty] private decimal _resultatPeriode;
-        [ObservableProperty] private decimal _soldeTresorerie;
-        [ObservableProperty] private string _variationProduitsText;
-        [ObservableProperty] private bool _hasVariationProduits;
-        [ObservableProperty] private string _variationChargesText;
-        [ObservableProperty] private bool _hasVariationCharges;
-        [ObservableProperty] private string _variationResultatText;
-        [ObservableProperty] private bool _hasVariationResultat;
-        [ObservableProperty] private ObservableCollection<MonthlyAccountingPoint> _monthlyChartData;
-        [ObservableProperty] private bool _hasMonthlyData;
-        [ObservableProperty] private ObservableCollection<ExpenseGroupDistribution> _expenseDistribution;
-        [ObservableProperty] private bool _hasExpenseData;
-        [ObservableProperty] private decimal _totalExpenseDonut;
-        [ObservableProperty] private ObservableCollection<TreasuryAccountItem> _treasuryAccounts;
-        [ObservableProperty] private ObservableCollection<JournalEntry> _recentEntries;
-
-        /// <summary>
-        /// Tab indices 0 to 5 map to the export cases above; any other value exports nothing but is
-        /// still logged and opened.
-        /// </summary>
-        [ObservableProperty] private int _selectedBottomTabIndex = 0;
-        [ObservableProperty] private string _searchFilter;
-
-        [ObservableProperty] private ObservableCollection<string> _accountFilterList;
-        [ObservableProperty] private string _selectedAccountFilter;
     }
 }

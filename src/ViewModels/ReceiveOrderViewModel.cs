@@ -234,7 +234,8 @@ public partial class ReceiveOrderViewModel : ViewModelBase
         {
             var numeroFacture = string.IsNullOrWhiteSpace(NumeroFactureFournisseur) ? null : NumeroFactureFournisseur.Trim();
             using var db = new AppDbContext();
-            var operateurId = SessionService.CurrentUser?.Id;
+            var operateur = CurrentSession.CurrentUser
+                ?? throw new InvalidOperationException("Aucun utilisateur connecté.");
             // Fee rows with both amounts at zero are skipped; a missing nature is sent as "Autre".
             var feeInputs = Fees
                 .Where(f => f.MontantHT != 0m || f.MontantTVA != 0m)
@@ -247,17 +248,21 @@ public partial class ReceiveOrderViewModel : ViewModelBase
                     MontantTVA = f.MontantTVA
                 })
                 .ToList();
-            var reception = await PurchaseReceptionService.ReceiveAsync(
-                db, _orderId, inputs, operateurId,
-                WarehouseId: SelectedWarehouse?.Id,
-                Fees: feeInputs,
-                NumeroFactureFournisseur: numeroFacture,
-                MontantFactureFournisseur: MontantFactureFournisseur,
-                DateEcheanceOverride: DateEcheance?.Date);
+            var reception = await PurchaseReceptionService.ReceiveAsync(new ReceptionRequest
+            {
+                PurchaseOrderId = _orderId,
+                Warehouse = SelectedWarehouse,
+                Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim(),
+                Lines = inputs,
+                Fees = feeInputs,
+                NumeroFactureFournisseur = numeroFacture,
+                MontantFactureFournisseur = MontantFactureFournisseur,
+                DateEcheance = DateEcheance?.Date
+            }, operateur, db);
 
-            var k = AppConfig.DefaultDevise;
+            var k = AppConfig.Currency;
 
-            ScanMessage = $"Réception enregistrée ! Un bon de réception ({reception.Numero}) et une dette fournisseur de {reception.TotalTTC.ToString(AppConfig.AmountFormatString)} {k} ont été créés.";
+            ScanMessage = $"Réception enregistrée ! Un bon de réception ({reception.Numero}) et une dette fournisseur de {AppConfig.FormatNumber(reception.TotalTTC)} {k} ont été créés.";
             // Short pause so the success message is seen before the window closes.
             await Task.Delay(500);
             RequestClose?.Invoke(true);
@@ -406,7 +411,7 @@ public partial class ReceiveOrderViewModel : ViewModelBase
                 }
                 else
                 {
-                    item.Lots.Add(new LotPick(Id: null, Numero: lot, Expiry: exp, Quantity: qty));
+                    item.Lots.Add(new LotPick(LotId: null, Numero: lot, DateExpiration: exp, Quantity: qty));
                 }
                 // Raised after both the merge and the add branches so the line's lot display
                 // refreshes in either case.

@@ -12,7 +12,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
 /// Read-only display row for one document line; amounts are stored ready-computed and only
 /// formatted here.
 /// </summary>
-public sealed class SalesDocumentDetailLine
+public sealed partial class SalesDocumentDetailLine
 {
     public decimal Quantite { get; init; }
     public decimal PrixUnitaireHt { get; init; }

@@ -294,18 +294,8 @@ public partial class SalesDocumentDetailViewModel : ViewModelBase
     }
 }
 
-public sealed class SalesDocumentDetailLine
+public sealed partial class SalesDocumentDetailLine
 {
-    public string Description { get; set; } = string.Empty;
-    public string Reference { get; set; } = string.Empty;
-    public decimal Quantite { get; set; }
-    public decimal PrixUnitaireHt { get; set; }
-    // Montant de la remise : calculé depuis le pourcentage s'il est renseigné, sinon montant forfaitaire.
-    public decimal RemiseDisplayValue { get; set; }
-    public decimal TauxTva { get; set; }
-    public decimal TotalLigneHt { get; set; }
-    public decimal TotalLigneTtc { get; set; }
-
     /// <summary>
     /// Quantity and VAT rate show up to three decimals, with trailing zeros dropped. Example: 2.500
     /// is shown as 2.5.
@@ -314,7 +304,4 @@ public sealed class SalesDocumentDetailLine
     public string FormattedPrixUnitaire => AppConfig.FormatAmount(PrixUnitaireHt);
     public bool HasRemise => RemiseDisplayValue > 0;
     public string RemiseLabel => AppConfig.FormatAmount(RemiseDisplayValue);
-    public string FormattedTva => TauxTva.ToString("0.###") + " %";
-    public string FormattedTotalHt => AppConfig.FormatAmount(TotalLigneHt);
-    public string FormattedTotalTtc => AppConfig.FormatAmount(TotalLigneTtc);
 }

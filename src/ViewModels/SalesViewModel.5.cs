@@ -346,4 +346,6 @@ public partial class SalesViewModel : ViewModelBase
 
 
     #endregion
+
+    #endregion
 }

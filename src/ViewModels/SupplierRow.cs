@@ -59,10 +59,10 @@ public partial class SupplierRow : ObservableObject
     /// </summary>
     public string SoldeDuDisplay => !ShowBalance
         ? "—"
-        : (SoldeNet > 0 ? SoldeNet.FormatAmount()
-           : SoldeNet < 0 ? ("Crédit fournisseur : " + (-SoldeNet).FormatAmount())
+        : (SoldeNet > 0 ? AppConfig.FormatAmount(SoldeNet)
+           : SoldeNet < 0 ? ("Crédit fournisseur : " + AppConfig.FormatAmount(-SoldeNet))
            : "0 FCFA");
-    public string ProchaineEcheanceDisplay => HasSoldeDu && ProchaineEcheance.HasValue ? ProchaineEcheance.Value.FormatDate() : "—";
+    public string ProchaineEcheanceDisplay => HasSoldeDu && ProchaineEcheance.HasValue ? AppConfig.FormatDate(ProchaineEcheance.Value) : "—";
     /// <summary>
     /// Red means money owed, green means supplier credit, and grey means hidden or settled.
     /// </summary>

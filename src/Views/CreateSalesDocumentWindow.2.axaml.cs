@@ -18,11 +18,6 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class CreateSalesDocumentWindow : Window
     {
-        public CreateSalesDocumentWindow()
-        {
-            InitializeComponent();
-        }
-
         private static ITemplate<Panel?> CreateDocumentTypePanelTemplate()
         {
             // One row makes every document type share the width equally, so adding a type narrows

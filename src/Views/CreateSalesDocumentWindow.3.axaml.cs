@@ -6,11 +6,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class CreateSalesDocumentWindow : Window
 {
-    public CreateSalesDocumentWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Only this constructor wires the shortcuts and the initial focus; the parameterless one does
     /// neither.

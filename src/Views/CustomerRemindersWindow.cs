@@ -7,6 +7,8 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class CustomerRemindersWindow : Window
 {
+    public CustomerRemindersWindow() => InitializeComponent();
+
     public CustomerRemindersWindow(ViewModels.CustomerRemindersViewModel vm) : this()
     {
         DataContext = vm;

@@ -156,7 +156,7 @@ public partial class MiscOperationsView : UserControl
 
         Add("Voir le détail", () => _vm.ViewCommand.Execute(row), true);
         if (row.CanEdit)
-            Add("Modifier", () => _vm.ModifyCommand.Execute(row), true);
+            Add("Modifier", () => _vm.EditCommand.Execute(row), true);
         if (row.CanDuplicate)
             Add("Dupliquer", () => _vm.DuplicateCommand.Execute(row), true);
         if (row.CanPrintVoucher)
@@ -164,7 +164,7 @@ public partial class MiscOperationsView : UserControl
                 : "Imprimer le bon de décaissement",
                 () => _vm.PrintVoucherCommand.Execute(row), true);
         if (row.CanCancel)
-            Add("Annuler l'opération…", () => _vm.CancelCommand.Execute(row), true);
+            Add("Annuler l'opération…", () => _vm.CancelOperationCommand.Execute(row), true);
         // Deleting a draft shares the edit condition, so it appears exactly when "Modifier" does.
         if (row.CanEdit)
             Add("Supprimer le brouillon", () => _vm.DeleteDraftCommand.Execute(row), true);

@@ -14,11 +14,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 /// </summary>
 public partial class ReceiveOrderWindow : Window
 {
-    public ReceiveOrderWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Carte d'une ligne de la commande : en-tête chiffré, saisie des
     /// numéros de série et saisie des lots.
@@ -71,12 +66,12 @@ public partial class ReceiveOrderWindow : Window
         serialRequired.FontWeight = FontWeight.SemiBold;
         // The "serial required" tag follows RequiresSerial, which is a separate property from the
         // one that shows the entry panel.
-        serialRequired.Bind(Visual.IsVisibleProperty, new Binding("RequiresSerial"));
+        serialRequired.Bind(Visual.IsVisibleProperty, new Binding("TracksSerialNumbers"));
         referenceRow.Children.Add(serialRequired);
 
-        AddFigure(header, 1, "ReceiveOrder.Text_Commande", "OrderedQuantity", FontWeight.SemiBold, "TextSecondary");
-        AddFigure(header, 2, "ReceiveOrder.Text_Deja_recu", "AlreadyReceived", FontWeight.SemiBold, "SuccessFg");
-        AddFigure(header, 3, "ReceiveOrder.Text_Reste", "RemainingQuantity", FontWeight.Bold, "AccentText");
+        AddFigure(header, 1, "ReceiveOrder.Text_Commande", "QuantiteCommandee", FontWeight.SemiBold, "TextSecondary");
+        AddFigure(header, 2, "ReceiveOrder.Text_Deja_recu", "QuantiteDejaRecue", FontWeight.SemiBold, "SuccessFg");
+        AddFigure(header, 3, "ReceiveOrder.Text_Reste", "ResteARecevoir", FontWeight.Bold, "AccentText");
 
         var receivedNow = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
         Grid.SetColumn(receivedNow, 4);
@@ -92,11 +87,11 @@ public partial class ReceiveOrderWindow : Window
         var quantity = new NumericUpDown();
         // Two-way so that the typed quantity flows back to the line; the serial count label below
         // reads the same property and updates with it.
-        quantity.Bind(NumericUpDown.ValueProperty, new Binding("QuantityReceivedNow") { Mode = BindingMode.TwoWay });
+        quantity.Bind(NumericUpDown.ValueProperty, new Binding("QuantiteRecueMaintenant") { Mode = BindingMode.TwoWay });
         quantity.Minimum = 0;
         // The upper bound follows the remaining quantity, so the entry can never exceed what is
         // still missing; when nothing remains, minimum and maximum both become zero.
-        quantity.Bind(NumericUpDown.MaximumProperty, new Binding("RemainingQuantity"));
+        quantity.Bind(NumericUpDown.MaximumProperty, new Binding("ResteARecevoir"));
         // The format comes from the line, which lets each article choose how its quantity is
         // displayed.
         quantity.Bind(NumericUpDown.FormatStringProperty, new Binding("QuantityFormat"));
@@ -116,7 +111,7 @@ public partial class ReceiveOrderWindow : Window
         Res(serialPanel, Border.BorderBrushProperty, "AccentPurpleBorder");
         // Visible only when the line asks for serial entry; the panel stays in the tree either
         // way, so its bindings remain live.
-        serialPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowSerialEntry"));
+        serialPanel.Bind(Visual.IsVisibleProperty, new Binding("NeedsSerialNumbers"));
         body.Children.Add(serialPanel);
 
         var serialBody = new StackPanel { Spacing = 6 };
@@ -137,14 +132,14 @@ public partial class ReceiveOrderWindow : Window
         Grid.SetColumn(serialCount, 1);
         // Shows how many serial numbers are expected, taken from the quantity received now:
         // entering 3 displays "3 numéro(s) attendu(s)".
-        serialCount.Bind(TextBlock.TextProperty, new Binding("QuantityReceivedNow") { StringFormat = "{0} numéro(s) attendu(s)" });
+        serialCount.Bind(TextBlock.TextProperty, new Binding("QuantiteRecueMaintenant") { StringFormat = "{0} numéro(s) attendu(s)" });
         serialCount.FontSize = 11;
         Res(serialCount, TextBlock.ForegroundProperty, "AccentPurpleFg");
         serialCount.FontWeight = FontWeight.SemiBold;
         serialHeader.Children.Add(serialCount);
 
         var serialInput = new TextBox();
-        serialInput.Bind(TextBox.TextProperty, new Binding("SerialNumbersText") { Mode = BindingMode.TwoWay });
+        serialInput.Bind(TextBox.TextProperty, new Binding("SerialNumbersInput") { Mode = BindingMode.TwoWay });
         serialInput.Height = 70;
         // Accepts line breaks so that several serial numbers can be typed, one per line, in the
         // same box.
@@ -172,7 +167,7 @@ public partial class ReceiveOrderWindow : Window
         Res(lotPanel, Border.BorderBrushProperty, "WarningBorder");
         // Same rule for the lot panel, driven by its own flag, so a line can show serials, lots,
         // both or neither.
-        lotPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowLotEntry"));
+        lotPanel.Bind(Visual.IsVisibleProperty, new Binding("NeedsLots"));
         body.Children.Add(lotPanel);
 
         var lotGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -252,10 +247,4 @@ public partial class ReceiveOrderWindow : Window
     private static void Res(Control control, AvaloniaProperty property, string key)
         => control.Bind(property, control.GetResourceObservable(key));
 
-    /// <summary>
-    /// Builds a translation binding in code; the extension is called with a null service provider,
-    /// so it must not rely on one.
-    /// </summary>
-    private static IBinding Tr(string key)
-        => new TrExtension(key).ProvideValue(null!);
 }

@@ -9,10 +9,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class ReceiveOrderWindow : Window
 {
-    public ReceiveOrderWindow()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Tr returns a binding so tooltips and placeholders follow a change of language; no service
@@ -33,16 +29,16 @@ public partial class ReceiveOrderWindow : Window
 
         var natureBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(natureBox, 0);
-        natureBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("NatureOptions"));
+        natureBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Natures"));
         // Two-way bindings write the user's choice back to the fee line.
-        natureBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedNature") { Mode = BindingMode.TwoWay });
+        natureBox.Bind(ComboBox.SelectedItemProperty, new Binding("Nature") { Mode = BindingMode.TwoWay });
         natureBox.Bind(ToolTip.TipProperty, Tr("ReceiveOrder.Tip_Nature_du_frais"));
         grid.Children.Add(natureBox);
 
         var payeeBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(payeeBox, 2);
-        payeeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("PayeeOptions"));
-        payeeBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedPayee") { Mode = BindingMode.TwoWay });
+        payeeBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Payees"));
+        payeeBox.Bind(ComboBox.SelectedItemProperty, new Binding("Payee") { Mode = BindingMode.TwoWay });
         payeeBox.Bind(ToolTip.TipProperty, Tr("ReceiveOrder.Tip_Tiers_a_payer"));
         grid.Children.Add(payeeBox);
 
@@ -56,7 +52,7 @@ public partial class ReceiveOrderWindow : Window
             ShowButtonSpinner = false
         };
         Grid.SetColumn(amountBox, 4);
-        amountBox.Bind(NumericUpDown.ValueProperty, new Binding("AmountExclTax") { Mode = BindingMode.TwoWay });
+        amountBox.Bind(NumericUpDown.ValueProperty, new Binding("MontantHT") { Mode = BindingMode.TwoWay });
         amountBox.Bind(ToolTip.TipProperty, Tr("ReceiveOrder.Tip_Montant_HT"));
         grid.Children.Add(amountBox);
 
@@ -68,13 +64,13 @@ public partial class ReceiveOrderWindow : Window
             ShowButtonSpinner = false
         };
         Grid.SetColumn(vatBox, 6);
-        vatBox.Bind(NumericUpDown.ValueProperty, new Binding("RecoverableVat") { Mode = BindingMode.TwoWay });
+        vatBox.Bind(NumericUpDown.ValueProperty, new Binding("MontantTVA") { Mode = BindingMode.TwoWay });
         vatBox.Bind(ToolTip.TipProperty, Tr("ReceiveOrder.Tip_TVA_recuperable"));
         grid.Children.Add(vatBox);
 
         var documentBox = new TextBox();
         Grid.SetColumn(documentBox, 8);
-        documentBox.Bind(TextBox.TextProperty, new Binding("DocumentNumber") { Mode = BindingMode.TwoWay });
+        documentBox.Bind(TextBox.TextProperty, new Binding("NumeroPiece") { Mode = BindingMode.TwoWay });
         documentBox.Bind(TextBox.PlaceholderTextProperty, Tr("ReceiveOrder.PlaceholderText_N_de_piece"));
         grid.Children.Add(documentBox);
 

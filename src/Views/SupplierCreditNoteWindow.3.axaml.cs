@@ -133,7 +133,7 @@ public partial class SupplierCreditNoteWindow : Window
                 $"Avoir {note.Numero} de {note.FormattedTotalTTC} enregistré.\n\n" +
                 $"Imputé sur les dettes : {note.FormattedMontantImpute}\n" +
                 $"Crédit fournisseur non imputé : {note.FormattedCreditNonImpute}",
-                confirmOnly: true);
+                true);
             await confirm.ShowDialog<bool>(this);
 
             Close(true);

@@ -137,7 +137,7 @@ public partial class SupplierReturnWindow : Window
             var created = await SupplierReturnService.CreateReturnAsync(request, user, null);
             await new ConfirmDialog(
                 $"Retour {created.Numero} enregistré : {created.NombreArticles} article(s) sorti(s). " +
-                "Pensez à imprimer le bon de retour.", isSuccess: true).ShowDialog<bool>(this);
+                "Pensez à imprimer le bon de retour.", true).ShowDialog<bool>(this);
             Close(true);
         }
         catch (InvalidOperationException ex) { ShowError(ex.Message); }

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Sales;
 using Mon_Gestionnaire_Pro.Services.Stock;
 
 namespace Mon_Gestionnaire_Pro.Services.Catalog;

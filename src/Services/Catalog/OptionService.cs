@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Models.OptionSuggestions;
+using static Mon_Gestionnaire_Pro.Models.OptionSuggestions;
 
 namespace Mon_Gestionnaire_Pro.Services.Catalog;
 

@@ -63,7 +63,7 @@ public static partial class ProductService
         return Math.Max(sequence?.LastNumber ?? 0, fromProducts);
     }
 
-    private static async Task<bool> ReferenceExistsAsync(AppDbContext db, string reference, int? exceptId) =>
+    private static async Task<bool> ReferenceExistsAsync(AppDbContext db, string reference, int? exceptId = null) =>
         await ReferenceOwnerAsync(db, reference, exceptId) is not null;
 
     private static string ResolveScopedPrefix(string prefix)

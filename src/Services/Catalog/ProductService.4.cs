@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Accounting;
 using Mon_Gestionnaire_Pro.Services.Stock;
 using Microsoft.EntityFrameworkCore;
 
@@ -20,7 +19,7 @@ public static partial class ProductService
     /// sinon null. <paramref name="exceptProductId"/> permet d'ignorer le produit en cours
     /// d'édition.
     /// </summary>
-    public static async Task<string?> FindBarcodeConflictAsync(
+    public static async Task<string?> BarcodeOwnerNameAsync(
         AppDbContext db, string? code, int? exceptProductId = null)
     {
         // The stored code is matched exactly after trimming, so " 123 " and "123" collide; a null,

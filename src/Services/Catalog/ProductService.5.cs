@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Accounting;
 using Mon_Gestionnaire_Pro.Services.Cloud;
 using Mon_Gestionnaire_Pro.Services.Commissioning;
 using Mon_Gestionnaire_Pro.Services.Stock;
@@ -26,7 +25,7 @@ public static partial class ProductService
         // Validation and reference allocation run inside the transaction, so a reference taken
         // here is released if anything later fails.
         await using var transaction = await db.Database.BeginNestableTransactionAsync();
-        var problems = await ValidateAsync(db, input);
+        var problems = await ValidateAsync(db, input, null);
         if (problems.Count > 0) throw new ProductValidationException(problems);
         var category = await LoadCategoryAsync(db, input.CategoryId);
         var supplier = input.SupplierId is { } sid ? await db.Suppliers.FirstOrDefaultAsync(s => s.Id == sid) : null;

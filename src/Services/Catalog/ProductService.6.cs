@@ -10,7 +10,7 @@ public static partial class ProductService
     /// Suggère un prochain code produit dans un espace nommé, sans sauvegarder.
     /// Le suffixe suit le dernier numéro de cet espace et saute les codes déjà pris.
     /// </summary>
-    public static async Task<string> SuggestNextReferenceAsync(AppDbContext db, string? prefix)
+    public static async Task<string> PeekNextReferenceAsync(AppDbContext db, string? prefix)
     {
         string scope = ResolveScopedPrefix(prefix);
         int last = await LastNumberAsync(db, scope);
@@ -27,7 +27,7 @@ public static partial class ProductService
     /// Nom du produit ou de la variante qui porte déjà cette référence, hors le
     /// produit indiqué ; null quand la référence est libre.
     /// </summary>
-    private static async Task<string?> FindReferenceOwnerAsync(
+    private static async Task<string?> ReferenceOwnerAsync(
         AppDbContext db, string reference, int? exceptProductId = null)
     {
         // Matching is case-insensitive and ignores surrounding spaces, since both sides are
@@ -51,7 +51,7 @@ public static partial class ProductService
     }
 
     /// <summary>Verrous qui empêchent la suppression d'un produit.</summary>
-    public static async Task<ProductLocks> ComputeLocksAsync(AppDbContext db, int productId)
+    public static async Task<ProductLocks> GetLocksAsync(AppDbContext db, int productId)
     {
         bool hasMovements = await db.StockMovements.AnyAsync(m => m.ProductId == productId)
                             || await db.SaleLines.AnyAsync(l => l.ProductId == productId)

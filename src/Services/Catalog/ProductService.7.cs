@@ -19,8 +19,8 @@ namespace Mon_Gestionnaire_Pro.Services.Catalog
         /// (identified by Id) and deletes the variants missing from the snapshot, then records
         /// the initial stock of the newly created ones.
         /// </summary>
-        public static async Task SetVariantsAsync(AppDbContext db, Product product, VariantsInput input,
-            DateTime moment, User? user, LocksSnapshot? locks = null)
+        public static async Task SaveVariantsAsync(AppDbContext db, User? user, Product product, ProductInput input,
+            ProductLocks? locks, DateTime moment)
         {
             bool wasPlain = !product.HasVariants;
             product.HasVariants = true; // a product with a snapshot is a variant model by definition
@@ -82,7 +82,7 @@ namespace Mon_Gestionnaire_Pro.Services.Catalog
                 // made unique within this product. Value ids with no loaded value are skipped.
                 reference ??= await UniqueVariantReferenceAsync(db,
                     VariantService.ProposeReference(product.Reference,
-                        row.ValueIds.Where(values.ContainsKey).Select(id => values[id].Value)),
+                        row.ValueIds.Where(values.ContainsKey).Select(id => values[id].Name)),
                     product.Id);
                 // Prices live in whole currency units (not divisible) : rounded like product
                 // prices, a cost included
@@ -186,10 +186,10 @@ namespace Mon_Gestionnaire_Pro.Services.Catalog
                 VariantService.AddQuantity(product, row, initialStock);
                 StockMovementService.Record(db, product, initialStock, "StockInitial",
                     "Stock initial à la création",
-                    originSource: stockValidated ? "ProductInitialStock" : null,
-                    originId: stockValidated ? row.Id : null,
-                    originRef: stockValidated ? row.Reference : null,
-                    byUserId: user.Id, unitCost: row.PrixAchat, at: moment, variant: row,
+                    sourceType: stockValidated ? "ProductInitialStock" : null,
+                    sourceId: stockValidated ? row.Id : null,
+                    sourceNumero: stockValidated ? row.Reference : null,
+                    userId: user.Id, unitCost: row.PrixAchat, date: moment, variant: row,
                     lots: product.TracksLots && input.InitialLot != null
                         ? new[] { input.InitialLot with { LotId = null, Quantity = initialStock } }
                         : null);

@@ -300,7 +300,7 @@ namespace Mon_Gestionnaire_Pro.Services.Catalog
             }
 
             // ---- Variants ----
-            foreach (var (field, message) in await ValidateVariantsAsync(db, input, existing, locks))
+            foreach (var (field, message) in await ValidateAsync(input, existing, locks, db))
                 Add(field, message);
 
             // Build in a fixed display order, not in check order.

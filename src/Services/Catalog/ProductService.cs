@@ -2,8 +2,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Inventory;
-using Mon_Gestionnaire_Pro.Services.Lots;
 
 namespace Mon_Gestionnaire_Pro.Services.Catalog;
 

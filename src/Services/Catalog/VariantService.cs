@@ -180,7 +180,7 @@ public static class VariantService
     /// <summary>
     /// La variante qui porte le stock d'un produit, la ligne par défaut s'il n'en a pas.
     /// </summary>
-    public static async Task<ProductVariant> ResolveAsync(AppDbContext db, Product product, int? variantId)
+    public static async Task<ProductVariant> ResolveAsync(AppDbContext db, Product product, int? variantId = null)
     {
         // An explicit id always wins. It must still exist and belong to this product.
         if (variantId is { } id)
@@ -199,7 +199,7 @@ public static class VariantService
     }
 
     /// <summary>La même opération que <see cref="ResolveAsync"/>, en synchrone.</summary>
-    public static ProductVariant Resolve(AppDbContext db, Product product, int? variantId)
+    public static ProductVariant Resolve(AppDbContext db, Product product, int? variantId = null)
     {
         // Same steps as ResolveAsync. Keep the two in step when either one changes.
         if (variantId is { } id)

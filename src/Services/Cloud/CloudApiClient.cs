@@ -281,7 +281,7 @@ public sealed class CloudApiClient : IDisposable
 
                 var user = new CloudUserDto(
                     Email:              Text(userEl, "email") ?? email,
-                    DisplayName:        Text(userEl, "nom")   ?? email,
+                    Nom:                Text(userEl, "nom")   ?? email,
                     Role:               Text(userEl, "role")  ?? "Administrateur",
                     MustChangePassword: userEl.TryGetProperty("mustChangePassword", out var mcp) && mcp.GetBoolean());
 
@@ -308,11 +308,11 @@ public sealed class CloudApiClient : IDisposable
         }
         catch (HttpRequestException)
         {
-            return new CloudLoginResponse(false, null, null, null, "Serveur Cloud injoignable.", "NETWORK_ERROR", IsTransient: true);
+            return new CloudLoginResponse(false, null, null, null, "Serveur Cloud injoignable.", "NETWORK_ERROR", IsNetworkError: true);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new CloudLoginResponse(false, null, null, null, "Serveur Cloud injoignable.", "NETWORK_ERROR", IsTransient: true);
+            return new CloudLoginResponse(false, null, null, null, "Serveur Cloud injoignable.", "NETWORK_ERROR", IsNetworkError: true);
         }
         catch (Exception ex)
         {
@@ -791,11 +791,11 @@ public sealed class CloudApiClient : IDisposable
             ServerTimeUtc: serverTimeUtc,
             ServerTimestampUtc: serverTimestampUtc,
             Commissioning: commissioning,
-            UpdatedMembers: updatedMembers,
+            Members: updatedMembers,
             UpdatedProducts: updatedProducts,
             UpdatedCustomers: updatedCustomers,
             UpdatedSuppliers: updatedSuppliers,
-            UpdatedCompany: updatedCompany,
+            Company: updatedCompany,
             UpdatedSales: updatedSales,
             UpdatedSalesDocuments: updatedSalesDocuments,
             UpdatedModuleRecords: updatedModuleRecords,
@@ -821,6 +821,55 @@ public sealed class CloudApiClient : IDisposable
             Int(r, "salesDocumentsUpserted", 0),
             Int(r, "moduleRecordsUpserted", 0));
     }
+
+    /// <summary>Client construit sur une adresse validée.</summary>
+    public bool IsConfigured => BaseUri is not null;
+
+    /// <summary>Identité de poste connue : les appels authentifiés peuvent obtenir un jeton.</summary>
+    public bool IsAuthenticated => !string.IsNullOrWhiteSpace(_deviceId) && !string.IsNullOrWhiteSpace(_deviceSecret);
+
+    // Tirages ciblés du catalogue : même point d'entrée que le pull complémentaire, borné par date.
+    public async Task<List<CloudPulledProductDto>> PullProductsAsync(DateTime sinceUtc, int limit, CancellationToken ct = default)
+        => (await PullSyncAsync(SinceTimestamp(sinceUtc), limit, 0, ct)).UpdatedProducts;
+
+    public async Task<List<CloudPulledCustomerDto>> PullCustomersAsync(DateTime sinceUtc, int limit, CancellationToken ct = default)
+        => (await PullSyncAsync(SinceTimestamp(sinceUtc), limit, 0, ct)).UpdatedCustomers;
+
+    public async Task<List<CloudPulledSupplierDto>> PullSuppliersAsync(DateTime sinceUtc, int limit, CancellationToken ct = default)
+        => (await PullSyncAsync(SinceTimestamp(sinceUtc), limit, 0, ct)).UpdatedSuppliers;
+
+    // Index complet des produits du cloud, page par page (au plus maxPages). Un échec en cours de
+    // lecture rend un index partiel marqué CacheFailed.
+    public async Task<CloudRemoteProductIndex> PullAllProductsIndexedByPageAsync(int pageSize, int maxPages, CancellationToken ct = default)
+    {
+        var pages = new List<List<CloudPulledProductDto>>();
+        var index = new Dictionary<string, CloudPulledProductDto>(StringComparer.OrdinalIgnoreCase);
+        var offset = 0;
+        try
+        {
+            while (pages.Count < maxPages)
+            {
+                var page = await PullSyncAsync(null, pageSize, offset, ct);
+                pages.Add(page.UpdatedProducts);
+                foreach (var p in page.UpdatedProducts)
+                    index[string.IsNullOrWhiteSpace(p.Id) ? p.Name : p.Id] = p;
+                if (!page.HasMore || page.NextOffset <= offset) break;
+                offset = page.NextOffset;
+            }
+        }
+        catch (CloudApiException)
+        {
+            return new CloudRemoteProductIndex(index, pages, index.Count, true);
+        }
+        return new CloudRemoteProductIndex(index, pages, index.Count, false);
+    }
+
+    private static long? SinceTimestamp(DateTime sinceUtc)
+        => sinceUtc <= DateTime.UnixEpoch ? null : new DateTimeOffset(DateTime.SpecifyKind(sinceUtc, DateTimeKind.Utc)).ToUnixTimeSeconds();
+
+    // Attente entre deux reprises d'un transfert : 2, 4, 8… secondes, plafonnée à 30 s.
+    private static TimeSpan TransferBackoff(int attempt)
+        => TimeSpan.FromSeconds(Math.Min(30, Math.Pow(2, Math.Clamp(attempt, 1, 10))));
 
     /// <summary>
     /// Only string values that parse as dates are accepted. Numbers, nulls and bad formats give
@@ -1332,8 +1381,8 @@ public sealed class CloudApiClient : IDisposable
         bool tls = ex.InnerException is System.Security.Authentication.AuthenticationException ||
             (ex is HttpRequestException req && req.HttpRequestError == HttpRequestError.SecureConnectionError);
         return tls
-            ? new CloudApiException(CloudErrors.Text("CloudError.TLS_REFUSE"), 0, "TLS_REFUSE", IsTransient: true)
-            : new CloudApiException(CloudErrors.Text("CloudError.Reseau"), 0, null, IsTransient: true);
+            ? new CloudApiException(CloudErrors.Text("CloudError.TLS_REFUSE"), 0, "TLS_REFUSE", isNetwork: true)
+            : new CloudApiException(CloudErrors.Text("CloudError.Reseau"), 0, null, isNetwork: true);
     }
 
     // Statut HTTP + Retry-After → CloudApiException (code stable du corps d'erreur uniforme).

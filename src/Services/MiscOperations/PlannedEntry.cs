@@ -20,5 +20,5 @@ internal sealed class PlannedEntry
     /// A null account marks a line whose account could not be resolved; tiers fields are null when
     /// the line has no third party.
     /// </summary>
-    public List<(Account? Account, string Libelle, decimal Debit, decimal Credit, string? TiersType, int? TiersId, string? TiersNom)> Lines { get; } = new();
+    public List<(Account? account, string libelle, decimal debit, decimal credit, string? tiersType, int? tiersId, string? tiersNom)> Lines { get; } = new();
 }

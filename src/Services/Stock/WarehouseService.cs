@@ -493,13 +493,13 @@ public static class WarehouseService
             // Outgoing and incoming movements use the same lot picks, so per-lot totals move
             // between depots and the global sum stays unchanged.
             StockMovementService.Record(db, product, -qty, "Transfert", tag,
-                sourceKind: "Transfert", sourceId: transfer.Id, sourceNumber: transfer.Numero,
-                userId: user.Id, variant: variant, lotPicks: picks,
-                warehouseId: WarehouseIdOrNull(from), transfer: true);
+                sourceType: "Transfert", sourceId: transfer.Id, sourceNumero: transfer.Numero,
+                userId: user.Id, variant: variant, lots: picks,
+                warehouseId: WarehouseIdOrNull(from), explicitWarehouse: true);
             StockMovementService.Record(db, product, qty, "Transfert", tag,
-                sourceKind: "Transfert", sourceId: transfer.Id, sourceNumber: transfer.Numero,
-                userId: user.Id, variant: variant, lotPicks: picks,
-                warehouseId: WarehouseIdOrNull(to), transfer: true);
+                sourceType: "Transfert", sourceId: transfer.Id, sourceNumero: transfer.Numero,
+                userId: user.Id, variant: variant, lots: picks,
+                warehouseId: WarehouseIdOrNull(to), explicitWarehouse: true);
 
             // Les sérialisés suivent : WarehouseId mis à jour, le "En stock" reste.
             if (serials != null)

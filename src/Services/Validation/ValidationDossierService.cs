@@ -128,7 +128,7 @@ public static class ValidationDossierService
         MethodNoticeData data = await BuildMethodNoticeAsync(db);
         string path = Target(folder, $"Notice de méthode comptable - {Stamp}.pdf");
         PdfExportService.GenerateMethodNoticePdf(data, path);
-        AuditService.Log("Comptabilite", "VALIDATION_NOTICE", "Génération de la notice de méthode comptable", user: user, db: db);
+        AuditService.Log("Comptabilite", "VALIDATION_NOTICE", "Génération de la notice de méthode comptable", user: user, context: db);
         return path;
     }
 
@@ -366,7 +366,7 @@ public static class ValidationDossierService
 
         AuditService.Log("Comptabilite", "ACCOUNTANT_EXPORT",
             $"Export pour l'expert-comptable de l'exercice {year.Libelle} ({lines.Count} ligne(s) d'écriture)",
-            entityType: nameof(FiscalYear), entityId: year.Id.ToString(Invariant), newValues: new { lignes = lines.Count }, user: user, db: db);
+            entityType: nameof(FiscalYear), entityId: year.Id.ToString(Invariant), details: new { lignes = lines.Count }, user: user, context: db);
         LoggerService.Log("COMPTABILITE", $"Export pour l'expert-comptable de l'exercice #{year.Id} par l'utilisateur #{user.Id}.");
 
         return new AccountantExportResult
@@ -788,7 +788,7 @@ public static class ValidationDossierService
         WriteScenarioExcel(dossier);
 
         AuditService.Log("Comptabilite", "VALIDATION_SCENARIO",
-            $"Scénario de démonstration comptable généré ({dossier.Operations.Count} opérations)", user: user, db: db);
+            $"Scénario de démonstration comptable généré ({dossier.Operations.Count} opérations)", user: user, context: db);
         LoggerService.Log("FORMATION", $"Scénario de démonstration comptable généré par l'utilisateur #{user.Id}.");
         return dossier;
     }
