@@ -10,6 +10,13 @@ namespace Mon_Gestionnaire_Pro
 {
     public partial class App : Application
     {
+        /// <summary>
+        /// Mis à vrai par <see cref="Services.Distribution.UpdateService"/> pendant l'installation
+        /// d'une mise à jour : la sauvegarde de fermeture est alors sautée (une sauvegarde vient
+        /// d'être faite avant l'installation).
+        /// </summary>
+        public static bool SkipExitBackupForUpdate { get; set; }
+
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);
@@ -34,6 +41,19 @@ namespace Mon_Gestionnaire_Pro
             // The base call comes after MainWindow is assigned, so the login view is the first
             // window shown.
             base.OnFrameworkInitializationCompleted();
+        }
+
+        /// <summary>
+        /// Ouvre une nouvelle fenêtre de connexion et en fait la fenêtre principale ; à la
+        /// déconnexion, la session est d'abord fermée.
+        /// </summary>
+        public static void OpenLogin(IClassicDesktopStyleApplicationLifetime desktop, bool fromLogout)
+        {
+            if (fromLogout)
+                AppSession.CurrentUser = null;
+            var loginView = new LoginView { DataContext = new LoginViewModel() };
+            desktop.MainWindow = loginView;
+            loginView.Show();
         }
     }
 }

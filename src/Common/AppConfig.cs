@@ -228,6 +228,8 @@ namespace Mon_Gestionnaire_Pro.Common
 
         // Préférences régionales
         public static string Currency { get; set; } = "FCFA";
+        /// <summary>Taux de TVA par défaut (%), celui des lignes sans taux propre.</summary>
+        public static decimal TvaRateDefault { get; set; } = 18m;
         public static string DateFormat { get; set; } = "DD/MM/YYYY";
 
         /// <summary>Libellé court de la devise configurée (FCFA, €, $).</summary>

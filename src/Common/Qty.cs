@@ -10,6 +10,9 @@ public static class Qty
 {
     public const int MaxDecimals = 3;
 
+    /// <summary>Number format of HT/TTC amounts in invoice tables (two decimals).</summary>
+    public const string HtTtc = "N2";
+
     /// <summary>
     /// Dividing by 1 with 28 decimal places removes trailing zeros from the scale: 2.500m becomes
     /// 2.5m.

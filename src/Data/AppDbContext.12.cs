@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Data

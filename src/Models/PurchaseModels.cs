@@ -525,6 +525,10 @@ namespace Mon_Gestionnaire_Pro.Models
 
         public DateTime? DateEcheance { get; set; }
 
+        /// <summary>Frais portant une TVA récupérable (montant de TVA non nul).</summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public bool IsTvaDeductible => MontantTVA > 0;
+
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public string NatureLabel => ReceptionFeeNature.Label(Nature);
 

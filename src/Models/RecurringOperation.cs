@@ -42,4 +42,7 @@ public class RecurringOperation
 
     public int? CreeParUserId { get; set; }
     public DateTime DateCreation { get; set; } = DateTime.Now;
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string DateFinDisplay => DateFin.HasValue ? Common.AppConfig.FormatDate(DateFin.Value) : "sans fin";
 }

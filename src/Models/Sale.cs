@@ -76,6 +76,9 @@ public class Sale
 
     public string? DocumentSnapshotJson { get; set; }
 
+    /// <summary>État des avoirs de la vente : null (aucun), "Partiel" ou "Total".</summary>
+    public string? EtatAvoir { get; set; }
+
     // Certification fiscale
     public string? FiscalStatut { get; set; }
     public string? FiscalSysteme { get; set; }

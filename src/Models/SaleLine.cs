@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.DataAnnotations.Schema;
 using Mon_Gestionnaire_Pro.Common;
 
@@ -47,6 +48,14 @@ public class SaleLine : IVariantLine
     public List<SaleLineOption> Options { get; set; } = new();
 
     // ---------- Affichage (non mappé) ----------
+
+    [NotMapped]
+    public bool HasOptions => Options != null && Options.Count > 0;
+
+    /// <summary>Options retenues, ex. « Saignant, Frites (+500 FCFA) ».</summary>
+    [NotMapped]
+    public string OptionsDisplay => !HasOptions ? string.Empty : string.Join(", ", Options.OrderBy(o => o.SortOrder)
+        .Select(o => o.Supplement != 0 ? $"{o.ChoiceName} (+{AppConfig.FormatAmount(o.Supplement)})" : o.ChoiceName));
 
     [NotMapped]
     public string EffectiveProductName => !string.IsNullOrWhiteSpace(ProductName) ? ProductName! : (Product?.Name ?? "Article");

@@ -311,6 +311,7 @@ namespace Mon_Gestionnaire_Pro.Models
         /// <summary>Voir PAHT/PUHT/marge/valorisation sur écran Achats et Accueil. Comptable et Admin uniquement.</summary>
         public bool CanViewPurchasesCost => Role is "Administrateur" or "Comptable";
         public bool CanAccessSettings => Role is "Administrateur";
+        public bool CanManageUsers => Role is "Administrateur";
         public bool CanAccessCustomers => Role is "Administrateur" or "Comptable" or "Vendeur";
         public bool CanCreateCustomers => Role is "Administrateur" or "Vendeur";
         public bool CanEditCustomers => Role is "Administrateur" or "Vendeur";

@@ -94,7 +94,7 @@ namespace Mon_Gestionnaire_Pro.Services
                     if (product.HasVariants)
                     {
                         units = product.Variants.OrderBy(v => v.SortOrder)
-                            .Select(v => (Variant: (ProductVariant?)v, v.StockActuel, v.PrixAchatActuel, product.IsArchived))
+                            .Select(v => (Variant: (ProductVariant?)v, v.Quantity, v.PrixAchat, product.IsArchived))
                             .ToList();
                     }
                     else

@@ -106,10 +106,10 @@ public static partial class AccountingService
     /// • WithMovementsOnly exclut les comptes avec TotalDebit = 0 AND TotalCredit = 0.
     /// </summary>
     public static async Task<TrialBalanceResult> GetTrialBalanceAsync(
-        int? classeFilter,
         int fiscalYearId,
         DateTime startDate,
         DateTime endDate,
+        int? classeFilter = null,
         bool withMovementsOnly = true,
         AppDbContext? existingDb = null)
     {

@@ -446,7 +446,7 @@ namespace Mon_Gestionnaire_Pro.Services
         }
 
         /// <summary>Récupère la liste des logs d'audit paginés avec filtres de dates, catégorie, utilisateur et recherche textuelle.</summary>
-        public static async Task<(List<AuditLog> data, int total)> GetPagedLogsAsync(
+        public static async Task<(List<AuditLog> Items, int TotalCount)> GetPagedLogsAsync(
             DateTime? from = null,
             DateTime? to = null,
             string? category = null,

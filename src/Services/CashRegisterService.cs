@@ -474,7 +474,7 @@ namespace Mon_Gestionnaire_Pro.Services
         public static List<CashSessionVatRow> ComputeSessionVatBreakdown(IEnumerable<Sale> validSales)
         {
             return validSales
-                .SelectMany(s => s.Lines ?? Array.Empty<SaleLine>())
+                .SelectMany(s => (IEnumerable<SaleLine>?)s.Lines ?? Array.Empty<SaleLine>())
                 .GroupBy(l => l.TauxTva)
                 .OrderBy(g => g.Key)
                 .Select(g => new CashSessionVatRow
@@ -790,8 +790,8 @@ namespace Mon_Gestionnaire_Pro.Services
                         await using var backupDb = new AppDbContext(options);
                         await BackupService.CreateBackupAsync(
                             type: "AvantOperation",
-                            notes: $"Clôture session caisse {session.Numero}",
-                            db: backupDb);
+                            operation: $"Clôture session caisse {session.Numero}",
+                            sourceDb: backupDb);
                     }
                     catch (Exception ex)
                     {

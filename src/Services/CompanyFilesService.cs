@@ -173,7 +173,7 @@ public static class CompanyFilesService
                     // settings are saved through their own path.
                     db.SaveChanges();
                     document.SignatureImagePath = restored;
-                    DocumentSettingsManager.Save(document, db, recordHistory: false);
+                    DocumentSettingsManager.Save(document, db, notifySettingsChanged: false);
                 }
             }
 

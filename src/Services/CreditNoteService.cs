@@ -460,7 +460,7 @@ public static class CreditNoteService
                             StockMovementService.Record(db, product, quantiteRetournee, "RetourClient",
                                 $"Retour client (Avoir {creditNote.Numero} — Vente {sale.NumeroDisplay})", "CreditNote", creditNote.Id, creditNote.Numero,
                                 currentUser.Id, coutNet, variant: variant, saleLine: saleLine,
-                                lotPicks: product.TracksLots
+                                lots: product.TracksLots
                                     ? await LotService.ReturnPicksAsync(db, saleLine.Id, variant.Id, quantiteRetournee)
                                       ?? LotService.RegularizationPick(quantiteRetournee, creditNote.Date)
                                     : null);

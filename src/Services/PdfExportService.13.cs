@@ -5,7 +5,7 @@ using QuestPDF.Helpers;
 
 namespace Mon_Gestionnaire_Pro.Services;
 
-public static class PdfExportService
+public static partial class PdfExportService
 {
     private static int _watermarkedPages;
 

@@ -106,7 +106,7 @@ public static partial class PdfExportService
         }).GeneratePdf(filePath);
     }
 
-    public static void ComposeDocumentHeader(IContainer container, string title, string subtitle)
+    public static void ComposeDocumentHeader(this IContainer container, string title, string subtitle)
     {
         container.Column(col =>
         {

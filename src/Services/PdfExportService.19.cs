@@ -3,7 +3,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.Services.Analytics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Services.Exports;
 using Mon_Gestionnaire_Pro.ViewModels;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

@@ -1,7 +1,5 @@
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Services.Formations;
 using Mon_Gestionnaire_Pro.Services.Reports;
-using Mon_Gestionnaire_Pro.Services.Shell;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

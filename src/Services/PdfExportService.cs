@@ -11,8 +11,6 @@ namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class PdfExportService
 {
-    private static int _watermarkedPages;
-    private const string ValidationMention = "Document à valider par un expert-comptable.";
     /// <summary>
     /// Runs once before first use. These QuestPDF settings are process-wide and also affect other
     /// PDF generators.

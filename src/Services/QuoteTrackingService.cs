@@ -101,7 +101,8 @@ public static class QuoteTrackingService
             "Entree", amount,
             "Acompte client",
             $"Acompte sur {doc.TypeDocument.ToLowerInvariant()} {doc.Numero}",
-            context: db,
+            null,
+            existingContext: db,
             customerId: doc.CustomerId);
 
         doc.AcompteVerse = Math.Min(doc.TotalTtc, doc.AcompteVerse + amount);

@@ -493,7 +493,7 @@ public static class SaleService
         var snapshot = DocumentSnapshot.CaptureCurrent("Facture", customer);
         snapshot.ConditionsPaiement = conditionsPaiement;
         // The due date treats the sale as cashed immediately unless it is partially paid.
-        var echeance = CustomerDueDateService.ComputeDueDate(saleDate, dateEcheance, customer, encaissementImmediat: !statut.Equals("Partiellement payée", StringComparison.OrdinalIgnoreCase));
+        var echeance = CustomerDueDateService.ComputeDueDate(saleDate, dateEcheance, customer, paidInFull: !statut.Equals("Partiellement payée", StringComparison.OrdinalIgnoreCase));
         snapshot.DateEcheance = echeance;
 
         if (extras != null)
@@ -712,7 +712,7 @@ public static class SaleService
                     // movement is tied to the sale line only when there is exactly one.
                     VariantService.AddQuantity(product, variant, -l.Quantite);
                     // Mouvement de stock enregistré via StockMovementService.
-                    StockMovementService.Record(actualDb, product, -l.Quantite, "Vente", $"Vente facture {sale.Numero} ({sale.ClientAffiche})", "Sale", sale.Id, sale.Numero, cashierId: sellerUserId, date: sale.DateVente, coutUnitaire: null, variant: variant,
+                    StockMovementService.Record(actualDb, product, -l.Quantite, "Vente", $"Vente facture {sale.Numero} ({sale.ClientAffiche})", "Sale", sale.Id, sale.Numero, userId: sellerUserId, date: sale.DateVente, unitCost: null, variant: variant,
                         saleLine: saleLines.Count == 1 ? saleLines[0] : null);
                 }
             }
@@ -761,7 +761,7 @@ public static class SaleService
                 resolvedCreditNoteId = creditNote.Id;
                 referenceImmatriculation = creditNote.NumeroDisplay;
 
-                AuditService.Log("Ventes", "CREDIT_NOTE_REDEEMED", $"Avoir {creditNote.NumeroDisplay} imputé à hauteur de {AppConfig.FormatAmount(payment.Montant)} sur la facture {sale.Numero}", "CreditNote", creditNote.Id.ToString(), db: actualDb);
+                AuditService.Log("Ventes", "CREDIT_NOTE_REDEEMED", $"Avoir {creditNote.NumeroDisplay} imputé à hauteur de {AppConfig.FormatAmount(payment.Montant)} sur la facture {sale.Numero}", "CreditNote", creditNote.Id.ToString(), context: actualDb);
             }
 
             var paymentRecord = new Payment
@@ -1039,7 +1039,7 @@ public static class SaleService
 
             await db.SaveChangesAsync();
             await CloudOutbox.RecordAsync(db, "customer_payment.received",
-                () => CloudPayloads.CustomerPaymentAsync(db, payment.Id),
+                () => CloudPayloads.CustomerPaymentAsync(db, [payment.Id]),
                 date);
             await tx.CommitAsync();
 

@@ -28,6 +28,7 @@ namespace Mon_Gestionnaire_Pro.Services
         public bool TracksSerialNumbers { get; set; }
         public int? VariantId { get; set; }
         public List<SerialNumber> SerialNumbers { get; set; } = new();
+        public List<int> SerialIds { get; set; } = new();
         public List<Mon_Gestionnaire_Pro.Services.Catalog.SaleOptionInput> Options { get; set; } = new();
 
         /// <summary>

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.Services.Cloud;
 
 namespace Mon_Gestionnaire_Pro.Services;
 

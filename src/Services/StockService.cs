@@ -207,8 +207,8 @@ public static class StockService
 
             var movement = StockMovementService.Record(
                 context, product, quantiteEntree, "Autre", label,
-                performedBy: user.Id,
-                unitPrice: prixAchatUnitaire, movementDate: now,
+                userId: user.Id,
+                unitCost: prixAchatUnitaire, date: now,
                 variant: variant,
                 lots: lots);
 

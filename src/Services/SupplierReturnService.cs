@@ -26,7 +26,7 @@ public static class SupplierReturnService
                          && rl.Reception != null && rl.Reception.PurchaseOrder != null
                          && rl.Reception.PurchaseOrder.SupplierId == supplierId)
             .OrderByDescending(rl => rl.Reception.DateReception)
-            .Select(rl => rl.PurchaseLine.CoutUnitaireHT)
+            .Select(rl => (decimal?)rl.PurchaseLine.CoutUnitaireHT)
             .FirstOrDefaultAsync();
 
         // Falls back to PrixAchat when no reception exists or when the last cost is null.
@@ -229,7 +229,7 @@ public static class SupplierReturnService
                 // the first save.
                 stockMovements.Add(StockMovementService.Record(db, product, signed, "RetourFournisseur", label, "SupplierReturn", null, supplierReturn.Numero,
                     currentUser.Id, null, now, variant: variant,
-                    lotPicks: product.TracksLots && lotChoices.TryGetValue(variant, out int altId)
+                    lots: product.TracksLots && lotChoices.TryGetValue(variant, out int altId)
                         ? new[] { LotPick.Existing(altId, qty) } : null));
             }
         }
@@ -251,7 +251,7 @@ public static class SupplierReturnService
                     () => Task.FromResult<object>(CloudPayloads.StockMovementAdjusted(
                         supplierReturn.Numero, now, prod, variant, m.Variation,
                         "Retour fournisseur", supplier.Name + " — " + supplierReturn.Motif, m.PrixAchatUnitaire,
-                        currentUser.Id, currentUser.Nom)), retryAt: now);
+                        currentUser.Id, currentUser.Nom)), aggregateDate: now);
         }
         // The outbox rows are written inside the transaction, so they commit or roll back together
         // with the stock changes.
@@ -341,12 +341,12 @@ public static class SupplierReturnService
                     db, product, backToStock, "RetourFournisseur", label,
                     "SupplierReturn", supplierReturn.Id, supplierReturn.Numero,
                     currentUser.Id, null, now, variant: variant,
-                    lotPicks: lotPicks);
+                    lots: lotPicks);
                 await CloudOutbox.RecordAsync(db, "stock.adjusted",
                     () => Task.FromResult<object>(CloudPayloads.StockMovementAdjusted(
                         supplierReturn.Numero, now, product, variant, backToStock,
                         "Annulation retour fournisseur", label, product.HasVariants ? variant.PrixAchat : product.PrixAchat,
-                        currentUser.Id, currentUser.Nom)), retryAt: now);
+                        currentUser.Id, currentUser.Nom)), aggregateDate: now);
             }
         }
 
@@ -629,7 +629,7 @@ public static class SupplierReturnService
                 () => Task.FromResult<object>(CloudPayloads.StockMovementAdjusted(
                     $"REB-{records[0].Id}", now, product, null, -scrappedQty,
                     "Mise au rebut", request.Motif, product.PrixAchat, currentUser.Id, currentUser.Nom)),
-                retryAt: now);
+                aggregateDate: now);
         await tx.CommitAsync();
         CloudSync.RequestSnapshotRefresh(new[] { "dashboard", "stock" }, null);
         LoggerService.Log("STOCK_DEFECTUEUX", $"Mise au rebut de {Qty.Format(scrappedQty)} unité(s) de « {product.Name} » (motif : {request.Motif}) par {currentUser.Nom} (#{currentUser.Id}).");

@@ -41,7 +41,7 @@ public static class SystemHealthService
         };
         // The second argument is a 50 MB threshold (50 × 1024 × 1024 = 52 428 800 bytes); only the
         // formatted free space is kept for the report.
-        report.FreeDiskSpaceFormatted = BackupService.CheckDiskSpace(dbPath, 50L * 1024 * 1024).FreeSpace;
+        report.FreeDiskSpaceFormatted = BackupService.CheckDiskSpace(dbPath, 50L * 1024 * 1024).FreeStr;
 
         // 1. Intégrité physique SQLite (en parallèle)
         progress?.Report("Intégrité du fichier de la base (en parallèle)…");

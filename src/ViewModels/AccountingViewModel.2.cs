@@ -300,108 +300,14 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
             IsLoading = true;
             try
             {
-                DateTime start = StartDate.DateTime;
-                DateTime end = EndDate.DateTime;
-
-                await using var db = new AppDbContext();
-                // Charger les écritures avec leurs lignes pour filtrer par compte, journal, montant et tiers
-                var query = db.JournalEntries
-                    .Include(e => e.Lines)
-                    .ThenInclude(l => l.Account)
-                    .Where(e => e.Date >= start && e.Date <= end)
-                    .AsQueryable();
-
-                // Filtres
-                if (!string.IsNullOrWhiteSpace(SearchFilter))
-                {
-                    // Fields are lower-cased on both sides so the text search ignores case.
-                    string f = SearchFilter.ToLower();
-                    query = query.Where(e => e.Numero!.ToLower().Contains(f) ||
-                                             e.JournalCode!.ToLower().Contains(f) ||
-                                             e.Libelle!.ToLower().Contains(f) ||
-                                             (e.DocumentRef != null && e.DocumentRef.ToLower().Contains(f)));
-                }
-
-                if (SelectedAccountFilter != "Tous les comptes" && !string.IsNullOrEmpty(SelectedAccountFilter))
-                {
-                    // Filter options are built as "Numero - Libelle", so the first space-delimited
-                    // token is the account number. This relies on the account number containing no
-                    // space.
-                    string accNum = SelectedAccountFilter.Split(' ')[0].Trim();
-                    query = query.Where(e => e.Lines.Any(l => l.AccountNumero == accNum));
-                }
-
-                if (SelectedJournalFilter != "Tous les journaux" && !string.IsNullOrEmpty(SelectedJournalFilter))
-                {
-                    // Journal options follow the "Code - Libelle" pattern, so the first token is
-                    // the journal code.
-                    string jCode = SelectedJournalFilter.Split(' ')[0].Trim();
-                    query = query.Where(e => e.JournalCode == jCode);
-                }
-
-                // Filtre par source
-                if (SelectedSourceFilter != "Toutes les sources")
-                {
-                    string src = SelectedSourceFilter;
-                    query = query.Where(e => e.Source == src);
-                }
-
-                // Filtre par montant total de l'écriture (écriture équilibrée : débit = crédit).
-                if (MontantMinFilter.HasValue)
-                {
-                    decimal min = MontantMinFilter.Value;
-                    // Only debits are summed: a balanced entry has total debit equal to total
-                    // credit, so this sum is the entry's total amount.
-                    query = query.Where(e => e.Lines.Sum(l => l.Debit) >= min);
-                }
-                if (MontantMaxFilter.HasValue)
-                {
-                    decimal max = MontantMaxFilter.Value;
-                    query = query.Where(e => e.Lines.Sum(l => l.Debit) <= max);
-                }
-
-                // Filtre par tiers
-                if (!string.IsNullOrWhiteSpace(TiersFilter))
-                {
-                    string tf = TiersFilter.Trim();
-                    // Unlike the search filter, this match does not lower-case either side.
-                    query = query.Where(e => e.Lines.Any(l => l.TiersNom != null && l.TiersNom.Contains(tf)));
-                }
-
-                // Every matching entry is loaded into memory. The total count and page count come
-                // from this full list, and paging happens afterwards in memory.
-                var allFilteredEntries = await query.OrderBy(e => e.Date).ThenBy(e => e.Id).ToListAsync();
-
-                TotalFilteredCount = allFilteredEntries.Count;
-                // Integer division would truncate, so the count is divided as a double before
-                // rounding up. Example: 41 entries with PageSize 20 gives 2.05, rounded up to 3
-                // pages. An empty result still yields one page, so "page 1 of 1" shows instead of
-                // zero.
-                TotalPages = Math.Max(1, (int)Math.Ceiling(TotalFilteredCount / (double)PageSize));
-                // Clamp the current page after the count changes: narrowing a filter can leave
-                // CurrentPage past the last page, and Skip would then return an empty list.
-                if (CurrentPage > TotalPages) CurrentPage = TotalPages;
-                if (CurrentPage < 1) CurrentPage = 1;
-
-                // Pagination
-                var paged = allFilteredEntries
-                    .OrderByDescending(e => e.Date)
-                    .ThenByDescending(e => e.Id)
-                    .Skip((CurrentPage - 1) * PageSize)
-                    .Take(PageSize)
-                    .ToList();
-
-                JournalEntries = new ObservableCollection<JournalEntry>(paged);
-
-                OnPropertyChanged(nameof(PageStatusText));
+                // Filtres, comptage et page courante : ExecuteSearchAndPaginationAsync.
+                await ExecuteSearchAndPaginationAsync();
                 PrevPageCommand.NotifyCanExecuteChanged();
                 NextPageCommand.NotifyCanExecuteChanged();
             }
             catch (Exception ex)
             {
                 LoggerService.LogException(ex, "AccountingViewModel.LoadPagedEntriesAsync");
-                StatusMessage = "Erreur lors du chargement des écritures filtrées.";
-                IsStatusError = true;
             }
             finally
             {
@@ -519,8 +425,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
             {
                 // Récapitulatif TVA de la période, calculé par le service.
                 var summary = await AccountingService.GetVatSummaryAsync(
-                    StartDate.DateTime, EndDate.DateTime, journalCode: null,
-                    applyTransferFilter: true);
+                    StartDate.DateTime, EndDate.DateTime);
 
                 VatSummary = summary;
                 VatRates = new ObservableCollection<VatRateSummaryRow>(summary.RatesSummary);

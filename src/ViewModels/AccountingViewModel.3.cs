@@ -215,7 +215,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 IncomeStatementResult = isResult;
                 IncomeStatementItems = new ObservableCollection<IncomeStatementItem>(isResult.Items);
 
-                var bsResult = await AccountingService.GetBalanceSheetAsync(end, startDate: start, includeStockEstimation: IncludeStockEstimation, db: db);
+                var bsResult = await AccountingService.GetBalanceSheetAsync(end, start, IncludeStockEstimation, db);
                 BalanceSheetResult = bsResult;
                 ActifLines = new ObservableCollection<BalanceSheetLine>(bsResult.ActifLines);
                 PassifLines = new ObservableCollection<BalanceSheetLine>(bsResult.PassifLines);

@@ -225,7 +225,7 @@ public partial class AccountingViewModel : ViewModelBase
     /// Holds a report request until it can be applied; null means nothing is pending. Storing it
     /// instead of loading at once lets a caller hand over a request before this view is ready.
     /// </summary>
-    private (int Tab, DateTime Start, DateTime End, bool BalanceSheet)? _pendingReport;
+    private (int tabIndex, DateTime start, DateTime end, bool fsFinAnnuel)? _pendingReport;
 
     public AccountingViewModel()
     {

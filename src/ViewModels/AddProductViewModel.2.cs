@@ -301,7 +301,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// Le TTC et le HT alimentés ensemble, sans déclencher la boucle de recalcul :
         /// <paramref name="ht"/> null = le HT se déduit du TTC au taux courant.
         /// </summary>
-        private void SetPrices(decimal ttc, decimal? ht)
+        private void SetPrices(decimal ttc, decimal? ht = null)
         {
             // _syncingPrices stays set while both prices are assigned so their change handlers do
             // not recompute each other; the finally block clears it even if a setter throws.

@@ -75,7 +75,7 @@ public partial class AddProductViewModel : ViewModelBase
             OnPropertyChanged(p);
     }
 
-    private async Task LoadOptionsAsync(AppDbContext db, Product? product)
+    private async Task LoadOptionsAsync(AppDbContext db, Product? product = null)
     {
         // Archived groups are loaded so links to them still show; only active ones are offered for
         // adding.

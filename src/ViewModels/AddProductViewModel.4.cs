@@ -16,7 +16,7 @@ public partial class AddProductViewModel : ViewModelBase
     /// product gives empty links, variants and used ids, so nothing is selected and no rows are
     /// listed.
     /// </summary>
-    private async Task LoadVariantsAsync(AppDbContext db, Product? product)
+    private async Task LoadVariantsAsync(AppDbContext db, Product? product = null)
     {
         var attributes = await AttributeService.GetAttributesAsync(db, true);
         var links = product == null
@@ -163,27 +163,6 @@ public partial class AddProductViewModel : ViewModelBase
             item.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ValueChoice.IsChecked)) MarkDirty(); };
             choice.Values.Add(item);
             VariantsMessage = $"Valeur « {value.Name} » ajoutée à « {choice.Name} ».";
-        }
-        catch (Exception ex) when (ex is CatalogException or UnauthorizedAccessException)
-        {
-            VariantsMessage = ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private async Task GenerateVariantsAsync()
-    {
-        try
-        {
-            await using var db = _newContext();
-            var attributes = await AttributeService.GetAttributesAsync(db, archived: true);
-            // The preview works from the current on-screen rows and selection, then the lists are
-            // reloaded from the database, so unsaved row edits are replaced by stored data.
-            var lines = VariantService.Preview(_selectedOrder, VariantRows, attributes,
-                _usedVariantIds, _defaultVariantId, DefaultCode);
-            var result = await VariantService.ApplyGenerationAsync(db, CurrentUser, lines);
-            await LoadVariantsAsync(db, await db.Products.AsNoTracking().FirstOrDefaultAsync(p => p.Id == Id));
-            VariantsMessage = $"{result.Generated} variante(s) générée(s), {result.Reactivated} réactivée(s), {result.Archived} archivée(s).";
         }
         catch (Exception ex) when (ex is CatalogException or UnauthorizedAccessException)
         {

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Helpers;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 
@@ -17,7 +16,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// Returns false when the opening-lot split is abandoned or no prompt is wired, which
         /// blocks the submit; true otherwise, including when no split is needed.
         /// </summary>
-        private async Task<bool> ResolveInitialLotsAsync(AppDbContext db)
+        private async Task<bool> PrepareOpeningLotsAsync(AppDbContext db)
         {
             // Cleared first so lots from an earlier, abandoned attempt never reach this save.
             _openingLots = null;

@@ -14,7 +14,6 @@ using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using Mon_Gestionnaire_Pro.Services.Documents;
 using Mon_Gestionnaire_Pro.Services.Pos;
-using Mon_Gestionnaire_Pro.Services.Platform;
 
 namespace Mon_Gestionnaire_Pro.ViewModels
 {

@@ -9,11 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Views;
-using Mon_Gestionnaire_Pro.Resources.Strings;
 using Mon_Gestionnaire_Pro.Services.Catalog;
-using Mon_Gestionnaire_Pro.Services.Payment;
 using Mon_Gestionnaire_Pro.Services.Pos;
-using Mon_Gestionnaire_Pro.Services.Printing;
 using Mon_Gestionnaire_Pro.Services.Security;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;

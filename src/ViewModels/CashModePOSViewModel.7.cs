@@ -5,7 +5,6 @@ using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using Mon_Gestionnaire_Pro.Views;
-using PosProduct = Mon_Gestionnaire_Pro.Services.PosProduct;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
 

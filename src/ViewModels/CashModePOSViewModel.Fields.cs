@@ -7,11 +7,9 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Models;
-using Mon_Gestionnaire_Pro.CashIntegration;
 using Mon_Gestionnaire_Pro.Views;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml.Styling;
-using Mon_Gestionnaire_Pro.Helpers;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
 

@@ -10,10 +10,7 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Services.Accounting;
 using Mon_Gestionnaire_Pro.Services.Pos;
-using Mon_Gestionnaire_Pro.Services.Inventory;
-using Mon_Gestionnaire_Pro.Services.Sales;
 using Mon_Gestionnaire_Pro.Views;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;

@@ -38,8 +38,8 @@ public partial class CommissioningViewModel : ViewModelBase
         // only by the try/catch inside LoadAsync.
         if (currentUser is null)
         {
-            CurrentSession.UserChanged += _ => _ = LoadAsync();
-            CurrentSession.UserUpdated += _ => _ = LoadAsync();
+            CurrentSession.UserChanged += user => _ = LoadAsync();
+            CurrentSession.UserUpdated += user => _ = LoadAsync();
         }
     }
 

@@ -10,6 +10,7 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Cloud;
 using Mon_Gestionnaire_Pro.Services.Localization;
 using Mon_Gestionnaire_Pro.Services.Scanning;
 
@@ -921,8 +922,8 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
                     newDoc,
                     newLines,
                     _currentUser,
-                    validateAfterSave: !isDraft && EditingWasDraft,
-                    globalDiscountBase: RemiseGlobale,
+                    validateNow: !isDraft && EditingWasDraft,
+                    remiseGlobale: RemiseGlobale,
                     paymentReceived: PaymentReceived);
             }
             else
@@ -933,7 +934,7 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
                     newLines,
                     _currentUser,
                     isDraft,
-                    globalDiscountBase: RemiseGlobale,
+                    remiseGlobale: RemiseGlobale,
                     paymentReceived: PaymentReceived);
             }
 

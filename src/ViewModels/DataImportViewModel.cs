@@ -294,7 +294,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 var result = await Task.Run(async () =>
                 {
                     await using var db = _contextFactory();
-                    return await ImportService.CancelAsync(db, user!, batch.Id);
+                    return await ImportService.CancelAsync(db, batch.Id, user!);
                 });
 
                 // The list is reloaded before the result message, so the cancelled state is

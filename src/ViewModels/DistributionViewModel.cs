@@ -138,7 +138,7 @@ public partial class DistributionViewModel : ViewModelBase
         // Only the default provider follows the session; with an injected provider there is no
         // session event to reload on.
         if (userProvider is null)
-            CurrentSession.UserChanged += _ => _ = LoadAsync();
+            CurrentSession.UserChanged += user => _ = LoadAsync();
     }
 
     /// <summary>

@@ -629,19 +629,19 @@ public partial class DocumentSettingsViewModel : ViewModelBase
                 {
                     var cn = db.CreditNotes.OrderByDescending(c => c.Id).FirstOrDefault();
                     if (cn != null)
-                        return DocumentModel.FromCreditNote(cn, isTicket: false, language: PreviewLanguage);
+                        return DocumentModel.FromCreditNote(cn, language: PreviewLanguage);
                 }
                 else if (SelectedDocType == "Bon de commande fournisseur")
                 {
                     var po = db.PurchaseOrders.OrderByDescending(p => p.Id).FirstOrDefault();
                     if (po != null)
-                        return DocumentModel.FromPurchaseOrder(po, isTicket: false, language: PreviewLanguage);
+                        return DocumentModel.FromPurchaseOrder(po, language: PreviewLanguage);
                 }
                 else
                 {
                     var sale = db.Sales.OrderByDescending(s => s.Id).FirstOrDefault();
                     if (sale != null)
-                        return DocumentModel.FromSale(sale, SelectedDocType, isTicket: false, language: PreviewLanguage);
+                        return DocumentModel.FromSale(sale, SelectedDocType, language: PreviewLanguage);
                 }
             }
             catch { /* Fallback sur échantillons par défaut en cas d'erreur */ }
@@ -1278,7 +1278,7 @@ public partial class DocumentSettingsViewModel : ViewModelBase
         // each change already saved them.
         SavePrinterConfig();
 
-        return DocumentSettingsManager.Save(_settings, showSuccessMessage: true);
+        return DocumentSettingsManager.Save(_settings);
     }
 
     /// <summary>Recharge les paramètres depuis le fichier de la base active (après changement/restauration de base).</summary>

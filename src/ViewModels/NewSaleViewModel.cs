@@ -475,7 +475,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             // 1) Lecture d'un code-barres de VARIANTE → ajout direct.
             using (var variantDb = new AppDbContext())
             {
-                var match = await VariantService.FindByCodeAsync(variantDb, query, includeParent: false);
+                var match = await VariantService.FindByCodeAsync(variantDb, query, includeArchived: false);
                 // A variant code is only used if the parent product is in the sellable catalog
                 // loaded here and actually has variants. Otherwise the search goes on to product
                 // codes.

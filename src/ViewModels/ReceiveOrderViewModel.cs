@@ -262,7 +262,7 @@ public partial class ReceiveOrderViewModel : ViewModelBase
 
             var k = AppConfig.Currency;
 
-            ScanMessage = $"Réception enregistrée ! Un bon de réception ({reception.Numero}) et une dette fournisseur de {AppConfig.FormatNumber(reception.TotalTTC)} {k} ont été créés.";
+            ScanMessage = $"Réception enregistrée ! Un bon de réception ({OrderNumber}) et une dette fournisseur de {AppConfig.FormatNumber(reception.TotalTTC)} {k} ont été créés.";
             // Short pause so the success message is seen before the window closes.
             await Task.Delay(500);
             RequestClose?.Invoke(true);

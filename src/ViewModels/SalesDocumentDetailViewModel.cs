@@ -175,7 +175,7 @@ public partial class SalesDocumentDetailViewModel : ViewModelBase
     {
         // The purchase price is never included in printed or shared documents built from this
         // screen.
-        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, showPurchasePrice: false, DocumentLanguage);
+        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, language: DocumentLanguage);
         await Services.Documents.PrintService.PrintAsync(doc, null, null, true);
     }
 
@@ -190,7 +190,7 @@ public partial class SalesDocumentDetailViewModel : ViewModelBase
             return;
         }
 
-        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, showPurchasePrice: false, DocumentLanguage);
+        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, language: DocumentLanguage);
         Services.Documents.PrintService.ShareWhatsApp(doc, DocumentEntity.Customer?.Telephone);
     }
 
@@ -203,7 +203,7 @@ public partial class SalesDocumentDetailViewModel : ViewModelBase
             return;
         }
 
-        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, showPurchasePrice: false, DocumentLanguage);
+        var doc = Services.Documents.DocumentModel.FromSalesDocument(DocumentEntity, language: DocumentLanguage);
         Services.Documents.PrintService.PrepareEmail(doc, DocumentEntity.Customer?.Email);
     }
 

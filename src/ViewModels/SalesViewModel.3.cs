@@ -220,7 +220,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 // Id breaks ties between documents with the same emission date so pages do not
                 // overlap or skip rows.
                 var page = filteredQuery.OrderByDescending(d => d.DateEmission).ThenByDescending(d => d.Id).Skip((CurrentCommercialPage - 1) * PageSize).Take(PageSize).ToList();
-                CommercialDocuments = new ObservableCollection<SalesDocument>(page);
+                CommercialDocuments.Clear();
+                foreach (var d in page) CommercialDocuments.Add(d);
                 OnPropertyChanged(nameof(CanGoPreviousCommercial));
                 OnPropertyChanged(nameof(CanGoNextCommercial));
                 OnPropertyChanged(nameof(TotalCommercialPages));

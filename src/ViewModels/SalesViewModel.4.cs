@@ -23,10 +23,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
                 // Calculer les totaux des ventes validées
                 var summary = Task.Run(() => BusinessMetricsService.GetValidatedSalesTotalsAsync(db)).GetAwaiter().GetResult();
-                TotalChiffreAffairesTTC = summary.TotalAmount;
-                TotalMontantPaye = summary.TotalPaid;
+                TotalChiffreAffairesTTC = summary.Ttc;
+                TotalMontantPaye = summary.Paye;
                 TotalResteAPayer = Task.Run(() => BusinessMetricsService.GetSalesOutstandingAsync(db)).GetAwaiter().GetResult();
-                TotalPayeeCount = summary.Count;
+                TotalPayeeCount = summary.Nombre;
 
                 var query = db.Sales
                     .Include(s => s.Customer)

@@ -33,7 +33,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         {
             // The dialog is modal over the visible main window, so this command awaits until it is
             // closed.
-            var win = new SellerPerformanceWindow();
+            var win = new SellerPerformanceWindow(new SellerPerformanceViewModel());
             await win.ShowDialog(SalesView.GetVisibleMainWindow());
         }
 

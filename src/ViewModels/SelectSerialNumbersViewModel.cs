@@ -87,7 +87,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             var serials = ctx.SerialNumbers
                 .Where(s => s.ProductId == _product.Id
                          && (_variantId == null || s.VariantId == _variantId)
-                         && (s.Statut == SerialStatut.EnStock || selectedSet.Contains(s.Id)))
+                         && (s.Statut == SerialStatus.InStock || selectedSet.Contains(s.Id)))
                 .OrderBy(s => s.Numero)
                 .ToList();
 

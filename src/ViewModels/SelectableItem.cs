@@ -24,11 +24,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// <summary>Coché/décoché — le ViewModel hôte y recalcule le résumé.</summary>
         public event Action? Changed;
 
-        public SelectableItem(string key, string label, string? detail = null, bool isChecked = false)
+        public SelectableItem(string key, string label, string? description = null, bool isChecked = false)
         {
             Key = key;
             Label = label;
-            Detail = detail ?? string.Empty;
+            Detail = description ?? string.Empty;
             // The backing field is set directly, so the starting state does not raise Changed.
             _isChecked = isChecked;
         }

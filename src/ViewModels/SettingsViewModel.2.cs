@@ -276,7 +276,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public void SetTheme(string theme)
         {
             SelectedTheme = theme;
-            MarkDirty(Onglet.Affichage);
+            MarkDirty(TabGeneral);
         }
 
         #region Gestion des utilisateurs

@@ -287,7 +287,7 @@ public partial class SettingsViewModel : ViewModelBase
             var record = await BackupService.CreateBackupAsync(
                 "Manuelle",
                 "Sauvegarde manuelle depuis les Paramètres",
-                encryptionPassword: password,
+                password: password,
                 progress: progress);
 
             await LoadBackupsAsync();

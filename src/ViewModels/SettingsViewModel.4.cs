@@ -88,7 +88,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// The selected font size must be one of these entries for the picker to show it.
         /// </summary>
         [ObservableProperty] private ObservableCollection<string> _fontSizes = ["Petit", "Normal", "Grand", "Très grand"];
-        [ObservableProperty] private string _selectedFontSize = "Normal";
 
         // Devise
         [ObservableProperty] private ObservableCollection<string> _currencies = new();

@@ -13,7 +13,6 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty] private bool _blockCreditWhenOverdue;
     [ObservableProperty] private decimal _overdueToleranceDays;
-    [ObservableProperty] private string _reminderPaymentInfo = "";
     [ObservableProperty] private bool _allowSellersToCollectPayments;
     [ObservableProperty] private bool _requireOpenSessionToSell;
     [ObservableProperty] private decimal _defaultCashFloat;
@@ -23,8 +22,6 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private int _returnDeadlineDays;
     [ObservableProperty] private decimal _maxRefundWithoutAuth;
     [ObservableProperty] private decimal _cashDrawerLimitThreshold;
-    [ObservableProperty] private string _selectedSafeAccountOption = "";
-    [ObservableProperty] private string _selectedCashRoundingOption = "";
     [ObservableProperty] private bool _posTouchModeEnabled;
     [ObservableProperty] private bool _loyaltyEnabled;
     [ObservableProperty] private decimal _loyaltyAmountPerPoint;
@@ -32,7 +29,6 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private decimal _maxAdjustmentWithoutAuth;
     [ObservableProperty] private decimal _inventoryGapToJustify;
     [ObservableProperty] private decimal _maxEntryPriceGapPercent;
-    [ObservableProperty] private string _reportsDirectory = "";
     [ObservableProperty] private int _reportsRetentionDays;
     /// <summary>
     /// Replacing the whole collection notifies bindings through the generated property; adding or

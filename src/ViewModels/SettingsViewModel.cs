@@ -17,64 +17,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class SettingsViewModel : ViewModelBase
     {
-        /// <summary>
-        /// Every IsXxxTab flag plus HasPendingChanges and ShowSaveBar is computed from this index,
-        /// so each must be listed here to refresh in the view when the tab changes; a new tab flag
-        /// that is not added here will go stale.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsGeneralTab), nameof(IsEntrepriseTab), nameof(IsUtilisateursTab),
-            nameof(IsModulesTab), nameof(IsDocumentsTab), nameof(IsSecuriteTab), nameof(IsSauvegardeTab),
-            nameof(IsDonneesTab), nameof(IsJournalTab), nameof(IsCloudTab), nameof(IsFiscalTab),
-            nameof(HasPendingChanges), nameof(ShowSaveBar))]
-        private int _selectedTabIndex;
-
-        [ObservableProperty]
-        private string? _companyName;
-
-        [ObservableProperty]
-        private string? _formeJuridique;
-
-        [ObservableProperty]
-        private string? _secteurActivite;
-
-        [ObservableProperty]
-        private string? _adresse;
-
-        [ObservableProperty]
-        private string? _telephone;
-
-        [ObservableProperty]
-        private string? _email;
-
-        [ObservableProperty]
-        private string? _rccm;
-
-        [ObservableProperty]
-        private string? _ncc;
-
-        [ObservableProperty]
-        private string? _siteWeb;
-
-        [ObservableProperty]
-        private string? _capitalSocial;
-
-        [ObservableProperty]
-        private string? _regimeImposition;
-
-        [ObservableProperty]
-        private string? _centreImpots;
-
-        [ObservableProperty]
-        private string? _logoPath;
-        [ObservableProperty]
-        private bool _hasLogo;
-        [ObservableProperty]
-        private string _companyLogoInitial = "🏢";
-        [ObservableProperty]
-        private string? _companySuccessMessage;
-        [ObservableProperty]
-        private string? _companyErrorMessage;
 
         public Func<Task<bool>>? ShowPricingPromotionsDialogAsync { get; set; }
 
@@ -89,69 +31,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
         }
 
-        // ===== Apparence (le thème reste global, la langue) =====
-        [ObservableProperty]
-        private string? _selectedTheme;
-        [ObservableProperty]
-        private string? _selectedLanguage;
-        [ObservableProperty]
-        private ObservableCollection<string> _fontSizes;
         /// <summary>
         /// Assigned in the constructor; null! only suppresses the nullable warning, so reading it
         /// before construction ends yields null.
         /// </summary>
         [ObservableProperty]
         private string _selectedFontSize = null!;
-        [ObservableProperty]
-        private ObservableCollection<string> _currencies;
-        [ObservableProperty]
-        private string? _selectedCurrencyDisplay;
-
-        [ObservableProperty]
-        private ObservableCollection<string> _dateFormats;
-        [ObservableProperty]
-        private string? _selectedDateFormat;
-
-        // ===== Caisse & Vente (Paramètres Comptoir) =====
-        [ObservableProperty]
-        private decimal _maxSellerDiscountPercentage;
-
-        [ObservableProperty]
-        private decimal _defaultCustomerPaymentDays;
-
-        [ObservableProperty]
-        private bool _blockCreditWhenOverdue;
-
-        [ObservableProperty]
-        private decimal _overdueToleranceDays;
 
         [ObservableProperty]
         private string _reminderPaymentInfo = null!;
-
-        [ObservableProperty]
-        private bool _allowSellersToCollectPayments;
-
-        [ObservableProperty]
-        private bool _requireOpenSessionToSell;
-
-        [ObservableProperty]
-        private decimal _defaultCashFloat;
-
-        [ObservableProperty]
-        private bool _autoPrintReceipt;
-        [ObservableProperty]
-        private bool _cashModeFullScreen;
-        [ObservableProperty]
-        private bool _printPreparationTicket;
-
-        [ObservableProperty]
-        private int _returnDeadlineDays;
-
-        [ObservableProperty]
-        private decimal _maxRefundWithoutAuth;
-
-        [ObservableProperty]
-        private decimal _cashDrawerLimitThreshold;
 
         [ObservableProperty]
         private string _selectedSafeAccountOption = null!;
@@ -159,113 +47,12 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty]
         private string _selectedCashRoundingOption = null!;
 
-        [ObservableProperty]
-        private bool _posTouchModeEnabled;
-
-        [ObservableProperty]
-        private bool _loyaltyEnabled;
-
-        [ObservableProperty]
-        private decimal _loyaltyAmountPerPoint;
-
-        [ObservableProperty]
-        private decimal _loyaltyPointValueFcfa;
-
-        // ===== Rapports & Contrôles de stock =====
-        [ObservableProperty]
-        private decimal _maxAdjustmentWithoutAuth;
-
-        [ObservableProperty]
-        private decimal _inventoryGapToJustify;
-
-        [ObservableProperty]
-        private decimal _maxEntryPriceGapPercent;
-
         /// <summary>
         /// Starts as null! and may be reset to AppConfig.DefaultReportsDirectory by the reset
         /// command.
         /// </summary>
         [ObservableProperty]
         private string _reportsDirectory = null!;
-
-        [ObservableProperty]
-        private int _reportsRetentionDays;
-
-        // ===== Utilisateurs & Rôles =====
-        [ObservableProperty]
-        private ObservableCollection<User> _users;
-
-        [ObservableProperty]
-        private bool _notifyNouvellesVentes;
-
-        [ObservableProperty]
-        private bool _notifyNouveauxAchats;
-
-        [ObservableProperty]
-        private bool _notifyStockFaible;
-
-        [ObservableProperty]
-        private bool _notifyRappelsEcheances;
-
-        // ===== Sécurité =====
-        [ObservableProperty]
-        private ObservableCollection<string> _autoLogoutOptions;
-
-        [ObservableProperty]
-        private string? _selectedAutoLogout;
-
-        // ===== Sauvegarde & Synchro =====
-        [ObservableProperty]
-        private string? _lastBackupDate;
-
-        [ObservableProperty]
-        private string? _lastBackupStatus;
-
-        [ObservableProperty]
-        private string? _autoBackupFrequency;
-        
-        [ObservableProperty]
-        private ObservableCollection<BackupRecord> _backups;
-
-        [ObservableProperty]
-        private BackupRecord? _selectedBackup;
-
-        [ObservableProperty]
-        private int _backupKeepDaily;
-
-        [ObservableProperty]
-        private int _backupKeepWeekly;
-
-        [ObservableProperty]
-        private int _backupKeepMonthly;
-
-        [ObservableProperty]
-        private int _backupKeepBeforeOp;
-
-        [ObservableProperty]
-        private string? _backupExternalDirectory;
-
-        [ObservableProperty]
-        private bool _backupRequireExternal;
-
-        [ObservableProperty]
-        private bool _backupOnExit;
-
-        [ObservableProperty]
-        private bool _backupOnCashClose;
-
-        [ObservableProperty]
-        private bool _backupEncrypt;
-
-        [ObservableProperty]
-        private int _restoreTestReminderDays;
-
-        [ObservableProperty]
-        private string? _usedBackupSpace;
-        [ObservableProperty]
-        private string? _backupEncryptionPassword;
-        [ObservableProperty]
-        private bool _isLoadingBackups;
 
         public Func<string, Task<string?>>? PickFolderCallback { get; set; }
 
@@ -310,28 +97,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
         }
 
-        // ===== Sécurité & Mots de passe =====
-        [ObservableProperty]
-        private int _passwordExpirationDays;
-
-        [ObservableProperty]
-        private string? _adminRecoveryKeyCurrentPassword;
-
-        [ObservableProperty]
-        private string? _generatedAdminRecoveryKey;
-
-        [ObservableProperty]
-        private bool _hasAdminRecoveryKeyBeenGenerated;
-
-        [ObservableProperty]
-        private bool _hasAcknowledgedRecoveryKey;
-
-        [ObservableProperty]
-        private string? _adminRecoveryKeyErrorMessage;
-
-        [ObservableProperty]
-        private string? _adminRecoveryKeySuccessMessage;
-
         /// <summary>
         /// Static text only. The password rule itself is enforced elsewhere, so this text must be
         /// kept in sync with it by hand.
@@ -361,11 +126,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public Func<Task<string?>>? PickExternalFolderCallback { get; set; }
         public Func<Task<string?>>? PickExternalBackupFileCallback { get; set; }
 
-        [ObservableProperty]
-        private bool _isBackupRunning;
-        [ObservableProperty]
-        private string? _backupProgressText;
-
         /// <summary>
         /// These values must match the tab order in the view, since SelectedTabIndex is compared
         /// against them.
@@ -392,38 +152,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// </summary>
         private int _loadDepth;
 
-        [ObservableProperty]
-        private string? _saveStatusMessage;
-
-        [ObservableProperty]
-        private bool _saveStatusIsError;
-
-        [ObservableProperty]
-        private bool _autoWeeklyHealthCheck;
-
-        [ObservableProperty]
-        private bool _notifySauvegardeAncienne;
-
-        [ObservableProperty]
-        private bool _notifyMiseAJour;
-
-        [ObservableProperty]
-        private bool _notifyPeremption;
-
-        [ObservableProperty]
-        private bool _isCurrencyLocked;
-
         /// <summary>
         /// Ensures company details are pulled from the cloud at most once per instance, even if the
         /// tab is opened again.
         /// </summary>
         private bool _companyCloudHydrationAttempted;
-
-        [ObservableProperty]
-        private string? _settingsSearchText;
-
-        [ObservableProperty]
-        private ObservableCollection<SettingsSearchEntry> _searchResults = new();
 
         [ObservableProperty]
         private bool _hasSearchResults;

@@ -8,13 +8,10 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Enums;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using CommunityToolkit.Mvvm.Messaging;
-using Mon_Gestionnaire_Pro_Avalonia.Messages;
-using Mon_Gestionnaire_Pro.Common.Exceptions;
 
 namespace Mon_Gestionnaire_Pro.ViewModels
 {

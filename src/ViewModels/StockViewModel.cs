@@ -7,8 +7,6 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Services.Print;
-using Mon_Gestionnaire_Pro.Services.Print.Models;
 using ClosedXML.Excel;
 using System;
 using System.Collections.Generic;

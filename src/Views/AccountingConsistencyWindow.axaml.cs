@@ -127,7 +127,7 @@ namespace Mon_Gestionnaire_Pro.Views
             try
             {
                 // Déclenche le rattrapage de la période courante
-                int count = await AccountingService.ExecuteCatchupAsync(_startDate, CurrentSession.CurrentUser?.Id ?? 1);
+                int count = await AccountingService.BackfillFromDateAsync(_startDate, CurrentSession.CurrentUser?.Id ?? 1);
 
                 // Rafraîchit l'audit immédiatement
                 await RunAuditAsync();

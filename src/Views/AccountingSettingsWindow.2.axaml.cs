@@ -293,7 +293,7 @@ public partial class AccountingSettingsWindow : Window
         {
             // With no logged-in user, the action is recorded under user id 1.
             var userId = CurrentSession.CurrentUser?.Id ?? 1;
-            var closure = await AccountingService.ClosePeriodAsync(targetDate, userId, TxtClosePeriodMotif.Text);
+            var closure = await AccountingService.CloturerPeriodeDefinitivementAsync(userId, targetDate, TxtClosePeriodMotif.Text);
             TxtClosePeriodMotif.Text = string.Empty;
             await LoadPeriodLockAsync();
             // Only the first 12 characters of the integrity hash are shown; this assumes the

@@ -36,14 +36,6 @@ public partial class AccountingWizardWindow : Window
     private Button BtnFinish = null!;
 
     /// <summary>
-    /// All controls, and the fields that point to them, exist only after this call.
-    /// </summary>
-    public AccountingWizardWindow()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// The layout is built in code rather than from XAML. Every named control is registered in one
     /// NameScope. The scope is attached to the window and completed only after all parts are added,
     /// so name lookups see the whole tree.

@@ -74,7 +74,7 @@ public partial class AccountingWizardWindow : Window
                 // With no logged-in user, entries are posted under user id 1.
                 int uId = CurrentSession.CurrentUser?.Id ?? 1;
 
-                await AccountingService.ExecuteCatchupAsync(startDateLedger, uId, null);
+                await AccountingService.BackfillFromDateAsync(startDateLedger, uId, null);
             }
 
             // A true dialog result tells the caller the wizard succeeded.

@@ -117,8 +117,8 @@ public partial class AccountingWizardWindow : Window
             try
             {
                 progressWindow.UpdateProgress("Initialisation de l'exercice comptable...", 0.1);
-                // The database file is looked up in the application's base directory.
-                string dbPath = Path.Combine(AppContext.BaseDirectory, "MonGestionnairePro.db");
+                // The active database of the data folder.
+                string dbPath = AppDbContext.DatabasePath;
                 using var dataService = new DataService(dbPath);
                 // The fiscal year is created before the transfer, and the transfer is keyed on the
                 // same start date.

@@ -192,17 +192,17 @@ public partial class CashModePOSWindow : Window
 
         vm.PromptReasonAsync = async (prompt) =>
         {
-            var dlg = new ReasonInputWindow(prompt);
+            var dlg = new TextPromptWindow("Vente d'un lot périmé", prompt, "Motif de la dérogation");
             return await dlg.ShowDialog<string?>(this);
         };
         vm.PromptDrawerReasonAsync = async (prompt) =>
         {
-            var dlg = new CashDrawerReasonWindow(prompt);
+            var dlg = new TextPromptWindow("Ouverture tiroir-caisse", prompt, "Motif (ex. rendu monnaie, contrôle fond)");
             return await dlg.ShowDialog<string?>(this);
         };
         vm.PromptWeightAsync = async (prompt) =>
         {
-            var dlg = new WeightInputWindow(prompt);
+            var dlg = new TextPromptWindow("Pesée balance", prompt, "Ex. 1.250 ou 750g");
             return await dlg.ShowDialog<string?>(this);
         };
         vm.ToggleCustomerDisplayAction = () => ToggleCustomerDisplay(vm);
@@ -224,7 +224,7 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowPosLockSwitchDialogAsync = async (quickSelection) =>
         {
-            var dlg = new PosLockSwitchWindow(quickSelection);
+            var dlg = new PosLockSwitchWindow(false, null, quickSelection);
             var mainVm = this.GetVisualDescendants()
                 .OfType<Border>()
                 .Select(b => b.DataContext)
@@ -235,7 +235,7 @@ public partial class CashModePOSWindow : Window
             try
             {
                 await dlg.ShowDialog(this);
-                return (dlg.SelectedUser, dlg.EnteredPin);
+                return (dlg.AuthenticatedUser, dlg.UsedMethodLabel);
             }
             finally
             {
@@ -246,14 +246,14 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowCloseSessionDialogAsync = async (session) =>
         {
-            var dlg = new CloseSessionDialogWindow(session);
+            var dlg = new CloseCashSessionWindow(session);
             await dlg.ShowDialog(this);
             return dlg.ClosedSession;
         };
 
         vm.ShowCashDropDialogAsync = async (session) =>
         {
-            var dlg = new CashDropDialogWindow(session);
+            var dlg = new CashDropWindow(session);
             await dlg.ShowDialog(this);
             return dlg.CreatedMovement;
         };
@@ -270,58 +270,30 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowVoucherPickerDialogAsync = async (selectedSupplierId) =>
         {
-            var dlg = new VoucherPickerWindow(selectedSupplierId);
+            var dlg = new PosVoucherPickerWindow(selectedSupplierId);
             await dlg.ShowDialog(this);
             return dlg.SelectedVoucher;
         };
 
         vm.ShowQuickExchangeDialogAsync = async () =>
         {
-            var dlg = new QuickExchangeWindow();
+            var dlg = new PosQuickExchangeWindow();
             await dlg.ShowDialog(this);
             // Both values come back null unless the exchange was confirmed.
-            return dlg.IsConfirmed ? (dlg.SelectedReturn, dlg.SelectedCustomer) : (null, null);
+            return dlg.CreatedExchangeVoucher != null ? (dlg.CreatedExchangeVoucher, dlg.OriginCustomer) : (null, null);
         };
 
         vm.ShowPricingPromotionsDialogAsync = async () =>
         {
-            var dlg = new PricingPromotionsWindow(vm.IsAdmin.HasValue && vm.IsAdmin.Value);
-            await dlg.ShowDialog(this);
-            return dlg.IsConfirmed;
+            var dlg = new PosPricingPromotionsWindow();
+            return await dlg.ShowDialog<bool>(this);
         };
 
         vm.ShowPackagingDepositDialogAsync = async (session, customer) =>
         {
-            var ctx = Functions.App.Context;
-            if (ctx == null) return (PosConsignmentSelection.None, false);
-            // A short-lived context built from the app context's database and options, disposed
-            // once the picker has been handled.
-            using (var dbCtx = new ApplicationDbContext(ctx.Database, ctx.Options))
-            {
-                var cfg = await dbCtx.ConsignmentSettings.FirstOrDefaultAsync();
-                // With no settings row or deposits turned off, the picker is never shown.
-                if (cfg == null || !cfg.Enabled) return (PosConsignmentSelection.None, false);
-                var allEmballages = await dbCtx.Products.Where(p => p.Type == ProductType.Emballage && p.IsActive).ToListAsync();
-                var dialog = new PosConsignmentPickerDialog(new PosConsignmentCopy(), new ReturnableConsignmentService(), true, true, cfg.RestockOnReturn, cfg);
-                dialog.LoadAvailable(allEmballages);
-                // Loyal means a saved customer (Id above zero) whose session has reached
-                // ConsignmentAfterNSales sales; a null customer or session gives false here.
-                var isLoyalCustomer = customer?.Id > 0 && session?.SaleCount >= cfg.ConsignmentAfterNSales;
-                var isRegistered = session?.Type == CashSessionType.Registered;
-                // The deposit picker is skipped only when the session is not Registered, the
-                // customer is not loyal and the settings require deposits for registered sessions
-                // only; in every other case it is shown.
-                var mustAskDeposit = isRegistered || isLoyalCustomer ||
-                    (!isRegistered && !isLoyalCustomer && !cfg.RequireEmballageOnlyRegistered);
-                // A closed picker that returns null or false counts as declining, and the result
-                // is None with false.
-                var wantEmballage = !mustAskDeposit ? false : await dialog.ShowDialog<bool?>(this);
-                if (wantEmballage == true)
-                    return (dialog.GetSelectedBorrows(), false);
-                if (!mustAskDeposit && wantEmballage != true)
-                    System.Diagnostics.Debug.WriteLine($"[POS][EMBALLAGE] {(isLoyalCustomer ? "Automatic consignment" : "Spontaneous decline")} for {customer?.Name} — demand remains possible.");
-                return (PosConsignmentSelection.None, false);
-            }
+            var dlg = new PosPackagingDepositWindow(session, customer);
+            await dlg.ShowDialog(this);
+            return (dlg.SelectedConsignment, dlg.RefundRecorded);
         };
 
         // Multi-devises pour le règlement espèces.
@@ -333,62 +305,10 @@ public partial class CashModePOSWindow : Window
         };
 
         // Reçu WhatsApp : ouvre la popup de choix du numéro à la validation d'une vente.
-        vm.ShowWhatsAppReceiptDialogAsync = async (sale, customerPhone, transactionAmount, amountReceived) =>
+        vm.ShowWhatsAppReceiptDialogAsync = async (sale, customerPhone, pointsEarned, pointsBalance) =>
         {
-            var mainVm = this.GetVisualDescendants()
-                .OfType<Border>()
-                .Select(b => b.DataContext)
-                .OfType<MainViewModel>()
-                .FirstOrDefault();
-            // CurrentCulture is tried first, then Culture, then the invariant culture when no
-            // MainViewModel is found.
-            var culture = mainVm?.CurrentCulture ?? mainVm?.Culture ?? System.Globalization.CultureInfo.InvariantCulture;
-
-            var cleanPhone = PosWhatsAppHelper.NormalizeTextMeBePhone(customerPhone);
-            var dlg = new WhatsAppReceiptWindow(
-                cleanPhone,
-                mainVm != null
-                    ? LocalizationHelper.GetString(mainVm, "CashMode_WhatsAppReceiptMessage",
-                        sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString(), (sale.AmountPaid - (sale.ChangeGiven ?? 0m)).ToString("0.##"))
-                    : $"Reçu {sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString()} — {(sale.AmountPaid - (sale.ChangeGiven ?? 0m)).ToString("0.##")} €",
-                transactionAmount ?? vm.MobileMoneyTransactionAmount ?? 0m,
-                amountReceived ?? sale.AmountPaid,
-                culture);
-            await dlg.ShowDialog(this);
-
-            if (!dlg.SendRequested)
-            {
-                return;
-            }
-
-            var receiptPdf = PosReceiptPdfService.Generate(sale, culture, DialogHelper.ShowMessage, DialogHelper.LocaliseLabel);
-            // A null PDF means generation failed, and nothing is sent.
-            if (receiptPdf == null)
-            {
-                return;
-            }
-
-            try
-            {
-                if (dlg.SendViaSms)
-                {
-                    await PosWhatsAppHelper.SendTextMeBePdfMessageAsync(
-                        cleanPhone,
-                        LocalizationHelper.GetString(mainVm, "CashMode_WhatsAppConfirmation"),
-                        sale.MainReceiptNumber ?? sale.ReceiptNumber ?? sale.Id.ToString(),
-                        receiptPdf.FullName);
-                }
-                else
-                {
-                    await PosWhatsAppHelper.SendPdfMessageAsync(cleanPhone, receiptPdf);
-                }
-            }
-            finally
-            {
-                // The PDF's whole folder is deleted after sending, even when sending throws; a
-                // failed delete is ignored so the sale flow goes on.
-                try { receiptPdf.Directory?.Delete(true); } catch { }
-            }
+            var dlg = new PosWhatsAppReceiptWindow(sale, customerPhone, pointsEarned, pointsBalance);
+            await dlg.ShowDialog<bool>(this);
         };
 
         vm.PromptLoyaltyPhoneAsync = async (prompt) =>
@@ -400,21 +320,19 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowPendingDraftsDialogAsync = async () =>
         {
-            var dlg = new PendingDraftsWindow();
-            await dlg.ShowDialog(this);
-            return dlg.SelectedDraft;
+            var dlg = new PendingSalesWindow(new PendingSalesViewModel());
+            return await dlg.ShowDialog<Sale?>(this);
         };
 
         // P1.17 : Choix en fermeture avec panier plein
         vm.ShowQuitChoicesDialogAsync = async ()
-            => await new QuitChoicesDialog().ShowDialog<string?>(this) ?? "cancel";
+            => await new QuitCashModeDialog().ShowDialog<string?>(this) ?? "cancel";
 
         // Utilitaires dialogs localisés
         vm.ConfirmAsync = async (message) =>
-            await new PosConfirmDialog(message) { }.ShowDialog<bool>(this);
+            await new ConfirmDialog(message).ShowDialog<bool>(this);
         vm.ShowMessageAsync = async (message) =>
-            await new PosConfirmDialog(message, PosConfirmDialog.ConfirmDialogMode.MessageOnly) { }
-                .ShowDialog<bool>(this);
+            await new ConfirmDialog(message, infoOnly: true).ShowDialog<bool>(this);
         vm.RequestFocusSearchAction = () =>
             Dispatcher.UIThread.Post(() =>
             {

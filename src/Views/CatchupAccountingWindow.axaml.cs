@@ -8,7 +8,7 @@ namespace Mon_Gestionnaire_Pro.Views;
 public partial class CatchupAccountingWindow : Window
 {
     /// <summary>
-    /// Set only after ExecuteCatchupAsync returns, so a caller reading it after the dialog closes
+    /// Set only after BackfillFromDateAsync returns, so a caller reading it after the dialog closes
     /// knows entries were posted even if it ignores the Close result.
     /// </summary>
     public bool CatchupCompleted { get; private set; }
@@ -91,7 +91,7 @@ public partial class CatchupAccountingWindow : Window
         {
             // With no logged-in user the entries are attributed to user id 1.
             int userId = Common.CurrentSession.CurrentUser?.Id ?? 1;
-            int inserted = await Services.AccountingService.ExecuteCatchupAsync(startD, userId);
+            int inserted = await Services.AccountingService.BackfillFromDateAsync(startD, userId);
 
             CatchupCompleted = true;
             TxtStatusMessage.Text = $"Succès : {inserted} écriture(s) comptable(s) générée(s) sans doublon.";

@@ -545,8 +545,8 @@ public partial class CloseCashSessionWindow : Window
                 totalEspeces,
                 denominationsJson,
                 notes,
-                nonCashReconciliationJson: nonCashJson,
-                totalNonCashEcart: totalNonCashEcart);
+                detailRapprochementNonEspecesJson: nonCashJson,
+                ecartNonEspeces: totalNonCashEcart);
 
             // ClosedSession is set only after the close succeeds. Cancel always resets it to null.
             ClosedSession = closed;
@@ -564,8 +564,8 @@ public partial class CloseCashSessionWindow : Window
 
                 // Both PDFs are always generated. The checkboxes only decide which ones are opened
                 // afterwards.
-                PdfExportService.GenerateZReportA4Pdf(ClosedSession, a4OutPath, includeExpected: _canViewExpected);
-                PdfExportService.GenerateZReportTicket80mmPdf(ClosedSession, thermalOutPath, includeExpected: _canViewExpected);
+                PdfExportService.GenerateZReportA4Pdf(ClosedSession, a4OutPath, canViewExpectedAndDiscrepancy: _canViewExpected);
+                PdfExportService.GenerateZReportTicket80mmPdf(ClosedSession, thermalOutPath, canViewExpectedAndDiscrepancy: _canViewExpected);
 
                 if (ChkOpenZReport.IsChecked == true) FileService.OpenFile(a4OutPath);
                 if (ChkOpenThermalZReport.IsChecked == true) FileService.OpenFile(thermalOutPath);

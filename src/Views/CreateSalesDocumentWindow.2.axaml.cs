@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.ViewModels;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Helpers;
 
 namespace Mon_Gestionnaire_Pro.Views
 {
@@ -46,7 +45,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 // The card's DataContext is the item, so the command is reached through the
                 // window's DataContext; this relies on an ancestor Window whose DataContext
                 // exposes SelectDocumentTypeCommand.
-                button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(CreateSalesDocumentViewModel.SelectDocumentTypeCommand))
+                button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(CreateSalesDocumentViewModel.SelectTypeCommand))
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
                 });

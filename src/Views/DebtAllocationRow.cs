@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.Services;
 
 namespace Mon_Gestionnaire_Pro.Views;
 

@@ -13,6 +13,11 @@ namespace Mon_Gestionnaire_Pro.Views;
 /// </summary>
 public partial class DocumentShareWindow : Window
 {
+    public DocumentShareWindow()
+    {
+        InitializeComponent();
+    }
+
     public DocumentShareWindow(DocumentShareViewModel vm) : this()
     {
         DataContext = vm;

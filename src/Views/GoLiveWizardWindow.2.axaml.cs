@@ -9,11 +9,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class GoLiveWizardWindow : Window
 {
-    public GoLiveWizardWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Async void: an escaping exception would reach no caller, so failures are logged here
     /// instead.

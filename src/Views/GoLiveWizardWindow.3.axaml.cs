@@ -3,9 +3,11 @@ using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Converters;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -22,14 +24,6 @@ namespace Mon_Gestionnaire_Pro.Views
     /// </summary>
     public partial class GoLiveWizardWindow : Window
     {
-        public GoLiveWizardWindow()
-        {
-            InitializeComponent();
-            // Called after InitializeComponent so the XAML-built tree already exists when the
-            // window is passed in.
-            SpecificUI(this);
-        }
-
         /// <summary>Modèles d'affichage des lignes de l'assistant.</summary>
         internal static class ItemTemplates
         {

@@ -54,7 +54,7 @@ public partial class GoLiveWizardWindow : Window
         {
             _viewModel.ShowMessageAsync = async message =>
             {
-                var messageDialog = new ConfirmDialog(message, isInfoOnly: true);
+                var messageDialog = new ConfirmDialog(message, infoOnly: true);
                 await messageDialog.ShowDialog<bool>(this);
             };
         }
@@ -73,18 +73,6 @@ public partial class GoLiveWizardWindow : Window
         if (_viewModel.CloseAction is null)
         {
             _viewModel.CloseAction = Close;
-        }
-    }
-
-    protected override async void OnOpened(System.EventArgs e)
-    {
-        base.OnOpened(e);
-        
-        // The constructor sets DataContext before the window opens, so the view model is already
-        // attached here.
-        if (_viewModel != null)
-        {
-            await _viewModel.InitializeAsync();
         }
     }
 }

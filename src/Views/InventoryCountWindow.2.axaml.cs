@@ -25,11 +25,6 @@ public partial class InventoryCountWindow : Window
     /// </summary>
     private TextBox TxtScan = null!;
 
-    public InventoryCountWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole window in code. The name scope is attached and completed only after every
     /// child is created, so names registered while building, such as TxtScan, are all in it before
@@ -280,7 +275,7 @@ public partial class InventoryCountWindow : Window
         // The third argument makes TxtScan the binding anchor. A KeyBinding is not a control in
         // the visual tree, so without an anchor it would have no DataContext and the command path
         // would not resolve.
-        enterBinding.Bind(KeyBinding.CommandProperty, Bound("ProcessScanCommand"), TxtScan);
+        enterBinding.Bind(KeyBinding.CommandProperty, Bound("ProcessScanCommand"));
         TxtScan.KeyBindings.Add(enterBinding);
         scanRow.Children.Add(TxtScan);
 
@@ -445,7 +440,7 @@ public partial class InventoryCountWindow : Window
 
         var lines = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<InventoryLineItemViewModel>((_, _) => CreateLineItemView()),
+            ItemTemplate = new FuncDataTemplate<InventoryLineItemViewModel>((_, _) => BuildCountLineRow()),
         };
         lines.Bind(ItemsControl.ItemsSourceProperty, Bound("Lines"));
 

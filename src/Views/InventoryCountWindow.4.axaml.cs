@@ -113,15 +113,15 @@ public partial class InventoryCountWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center,
             PlaceholderText = Loc.T("CashModePOS.Text_Qte")
         };
-        qty.Bind(TextBox.TextProperty, new Binding("CountInput", BindingMode.TwoWay));
+        qty.Bind(TextBox.TextProperty, new Binding("CountInput") { Mode = BindingMode.TwoWay });
         var enter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
         // KeyBindings on the text box are not part of the visual tree, so the command binding is
         // anchored to qty explicitly; without that anchor the relative-source lookup for the
         // Window would have nothing to start from.
-        enter.Bind(KeyBinding.CommandProperty, FromWindow("SubmitOneCommand"), qty);
+        enter.Bind(KeyBinding.CommandProperty, FromWindow("SubmitOneCommand"));
         // An empty binding passes the row's own data context, the count line, as the parameter, so
         // the window command knows which line to submit.
-        enter.Bind(KeyBinding.CommandParameterProperty, new Binding(), qty);
+        enter.Bind(KeyBinding.CommandParameterProperty, new Binding());
         qty.KeyBindings.Add(enter);
         entry.Children.Add(qty);
         entry.Children.Add(RowButton("Common.Content_OK",
@@ -192,7 +192,7 @@ public partial class InventoryCountWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(comment, 0);
-        comment.Bind(TextBox.TextProperty, new Binding("Comment", BindingMode.TwoWay));
+        comment.Bind(TextBox.TextProperty, new Binding("Comment") { Mode = BindingMode.TwoWay });
         comment.Bind(TextBox.PlaceholderTextProperty, new Binding("CommentPlaceholder"));
         commentEditor.Children.Add(comment);
         var note = RowButton("InventoryCount.Content_Noter",

@@ -30,7 +30,7 @@ public partial class InventoryCountWindow : Window
         // Each dialog is modal and owned by this window, so the count cannot continue until it is
         // answered.
         viewModel.ConfirmAsync = async message => await new ConfirmDialog(message).ShowDialog<bool>(this);
-        viewModel.ShowMessageAsync = async message => { await new ConfirmDialog(message, showOnlyOk: true).ShowDialog<bool>(this); };
+        viewModel.ShowMessageAsync = async message => { await new ConfirmDialog(message, infoOnly: true).ShowDialog<bool>(this); };
         viewModel.AskLotCountsAsync = async (title, rows, showTheoreticalQuantities) =>
             await new LotCountWindow(new LotCountViewModel(title, rows, showTheoreticalQuantities)).ShowDialog<List<InventoryService.LotCountInput>?>(this);
 

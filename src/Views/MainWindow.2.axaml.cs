@@ -145,7 +145,7 @@ namespace Mon_Gestionnaire_Pro.Views
                     ShowStockCardAsync = ShowStockCardDialogAsync,
                     Movements =
                     {
-                        ShowSourceAsync = ShowStockMovementSourceAsync,
+                        ShowSourceAsync = OpenStockMovementSourceAsync,
                         ShowStockCardAsync = ShowStockCardDialogAsync,
                         ShowStockControlAsync = ShowStockControlDialogAsync,
                         ShowMessageAsync = ShowMessageAsync

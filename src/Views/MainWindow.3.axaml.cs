@@ -255,7 +255,7 @@ public partial class MainWindow
     /// Retour fournisseur : un produit, ses articles à numéro de série cochés et la
     /// source de sa sortie en stock. Retourne true si un retour a été enregistré.
     /// </summary>
-    private async Task<bool> ShowSupplierReturnDialogAsync(int? productId, string source, IReadOnlyCollection<int> serialIds)
+    private async Task<bool> ShowSupplierReturnDialogAsync(int? productId = null, string source = null, IReadOnlyCollection<int> serialIds = null)
     {
         var dialog = new SupplierReturnWindow(productId, source, serialIds);
         var saved = await dialog.ShowDialog<bool>(this);
@@ -309,7 +309,7 @@ public partial class MainWindow
     /// Rebut sur un produit ou quelques articles à numéro de série cochés.
     /// Retourne true si une sortie a été enregistrée.
     /// </summary>
-    private async Task<bool> ShowScrapDialogAsync(int productId, IReadOnlyCollection<int> serialIds)
+    private async Task<bool> ShowScrapDialogAsync(int productId, IReadOnlyCollection<int> serialIds = null)
     {
         var dialog = new ScrapWindow(productId, serialIds);
         var saved = await dialog.ShowDialog<bool>(this);

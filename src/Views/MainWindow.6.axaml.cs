@@ -10,8 +10,6 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Services.Purchases;
-using Mon_Gestionnaire_Pro.Services.Settings;
 using Mon_Gestionnaire_Pro.ViewModels;
 
 namespace Mon_Gestionnaire_Pro.Views;

@@ -86,7 +86,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         }
     }
 
-    private async Task OpenSaleDetailAsync(int saleId)
+    private async Task ShowSaleDetailDialogAsync(int saleId)
     {
         try
         {
@@ -160,7 +160,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         }
         catch (Exception ex)
         {
-            LoggerService.LogException(ex, $"OpenSaleDetailAsync saleId={saleId}");
+            LoggerService.LogException(ex, $"ShowSaleDetailDialogAsync saleId={saleId}");
             await ShowMessageAsync($"Impossible d'ouvrir le détail de la vente.\n\nDétail : {ex.Message}");
         }
     }

@@ -56,6 +56,7 @@ public partial class MainWindow : Window
             {
                 // Switches the main view to the navigation entry "12" before asking its view model
                 // to open the operation; the operation is shown inside that view, not as a dialog.
+                var viewModel = (MainViewModel)DataContext!;
                 await viewModel.SelectNavCommand.ExecuteAsync("12");
                 await viewModel.MiscOperations.OpenOperationByIdAsync(row.SourceId.Value);
                 return;
@@ -132,6 +133,7 @@ public partial class MainWindow : Window
 
             if (entry.SourceType == "MiscOperation" && entry.SourceId.HasValue)
             {
+                var viewModel = (MainViewModel)DataContext!;
                 await viewModel.SelectNavCommand.ExecuteAsync("12");
                 await viewModel.MiscOperations.OpenOperationByIdAsync(entry.SourceId.Value);
                 return;

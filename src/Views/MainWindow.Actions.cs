@@ -11,7 +11,6 @@ using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Common.Constants;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using Avalonia.Interactivity;
 using Avalonia.Input;
@@ -269,6 +268,14 @@ namespace Mon_Gestionnaire_Pro.Views
             };
             await dialog.ShowDialog(this);
         }
+
+        /// <summary>Retour fournisseur d'un seul article à numéro de série.</summary>
+        private Task<bool> ReturnSingleSerialToSupplierAsync(SerialNumber serial)
+            => ShowSupplierReturnDialogAsync(serial.ProductId, null, new[] { serial.Id });
+
+        /// <summary>Mise au rebut d'un seul article à numéro de série.</summary>
+        private Task<bool> ScrapSingleSerialAsync(SerialNumber serial)
+            => ShowScrapDialogAsync(serial.ProductId, new[] { serial.Id });
 
         private async Task<bool> ShowStockEntryDialogAsync(Product product)
         {

@@ -15,6 +15,11 @@ namespace Mon_Gestionnaire_Pro.Views
     {
         private bool _forceClose;
         private bool _isClosingPromptActive;
+        public NewSaleWindow()
+        {
+            InitializeComponent();
+        }
+
         public NewSaleWindow(NewSaleViewModel vm) : this()
         {
             DataContext = vm;

@@ -32,7 +32,7 @@ public partial class ParallelCheckWindow : Window
         // ??= keeps any callbacks already supplied by the caller; the window only fills in a
         // dialog and Close when none were set.
         _viewModel.ShowMessageAsync ??= async message =>
-            await new ConfirmDialog(message, showCancel: true).ShowDialog<bool>(this);
+            await new ConfirmDialog(message, infoOnly: true).ShowDialog<bool>(this);
         _viewModel.CloseAction ??= Close;
     }
 

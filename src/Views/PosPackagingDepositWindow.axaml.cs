@@ -171,7 +171,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 decimal total = Math.Round(qty * unit);
                 var adminLockWin = new PosLockSwitchWindow(true,
                     $"Autorisation administrateur pour rembourser {AppConfig.FormatAmount(total)} de déconsignation ({qty} × {label}).",
-                    blockWhenInactive: true);
+                    allowCancel: true);
                 authorizingUser = await adminLockWin.ShowDialog<User?>(this);
                 if (authorizingUser == null) return;
             }

@@ -272,7 +272,7 @@ public partial class PosQuickExchangeWindow : Window
             string? adminName = null;
             if (preview.RequiresAdminAuth)
             {
-                var switchWin = new PosLockSwitchWindow(isCrossMode: true, reason: preview.AdminAuthReason ?? "Autorisation administrateur requise pour cet échange.", isAdminOnly: true);
+                var switchWin = new PosLockSwitchWindow(requireAdmin: true, promptMessage: preview.AdminAuthReason ?? "Autorisation administrateur requise pour cet échange.", allowCancel: true);
                 var authed = await switchWin.ShowDialog<Models.User?>(this);
                 // If the approval dialog is dismissed, the credit note is never created and the
                 // button is re-enabled.

@@ -19,6 +19,17 @@ public partial class PosVoucherPickerWindow : Window
     /// </summary>
     public PosVoucherPickerWindow() : this(null) { }
 
+    public PosVoucherPickerWindow(int? preferredCustomerId)
+    {
+        InitializeComponent();
+        _preferredCustomerId = preferredCustomerId;
+
+        TxtSearch.TextChanged += OnSearchTextChanged;
+        TxtSearch.KeyDown += OnSearchKeyDown;
+        KeyDown += OnWindowKeyDown;
+        Opened += OnWindowOpened;
+    }
+
     /// <summary>
     /// Reruns on every search keystroke and on open; a failure is only logged, so the grid keeps
     /// its previous list and Apply keeps its previous enabled state.

@@ -103,12 +103,12 @@ namespace Mon_Gestionnaire_Pro.Views
             BtnSubmit.IsEnabled = false;
             try
             {
-                await AccountingService.ReclassifyLineAsync(
+                await AccountingService.ReclassifyLineAccountAsync(
                     _line.EntryId,
                     _line.Id,
                     account.Id,
-                    date,
                     motif,
+                    date,
                     userId,
                     null);
 

@@ -36,7 +36,7 @@ public partial class ReturnCreditNoteWindow : Window
 
         vm.ShowMessageAsync = async (msg) =>
         {
-            var msgBox = new ConfirmDialog(msg, isAlert: true);
+            var msgBox = new ConfirmDialog(msg, infoOnly: true);
             await msgBox.ShowDialog<bool>(this);
         };
 

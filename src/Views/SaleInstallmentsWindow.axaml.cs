@@ -7,6 +7,11 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class SaleInstallmentsWindow : Window
 {
+    public SaleInstallmentsWindow()
+    {
+        InitializeComponent();
+    }
+
     public SaleInstallmentsWindow(SaleInstallmentsViewModel vm) : this()
     {
         DataContext = vm;

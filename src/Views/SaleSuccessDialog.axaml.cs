@@ -23,6 +23,29 @@ namespace Mon_Gestionnaire_Pro.Views
             _sale = new Sale();
         }
 
+        public SaleSuccessDialog(Sale sale, Action<Sale>? onPrintReceipt, Action<Sale>? onPrintInvoice) : this()
+        {
+            _sale = sale;
+            _onPrintReceipt = onPrintReceipt;
+            _onPrintInvoice = onPrintInvoice;
+
+            DialogTitleText.Text = $"Vente enregistrée — {sale.NumeroDisplay}";
+            ClientText.Text = sale.ClientAffiche;
+            PaymentModeText.Text = string.IsNullOrWhiteSpace(sale.ModePaiement) ? "—" : sale.ModePaiement;
+            TotalText.Text = Common.AppConfig.FormatAmount(sale.Total);
+            // Une vente soldée montre la monnaie rendue ; une vente à crédit montre le reste à payer.
+            if (sale.ResteAPayer > 0)
+            {
+                ExtraLabelText.Text = "Reste à payer";
+                ExtraValueText.Text = Common.AppConfig.FormatAmount(sale.ResteAPayer);
+            }
+            else
+            {
+                ExtraLabelText.Text = "Monnaie rendue";
+                ExtraValueText.Text = Common.AppConfig.FormatAmount(sale.MonnaieRendue);
+            }
+        }
+
         private void OnDialogKeyDown(object? s, KeyEventArgs e)
         {
             // Entrée ferme le dialogue (comportement "nouvelle vente" par défaut).

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 
-namespace Mon_Gestionnaire_Pro.Views;
+namespace Mon_Gestionnaire_Pro.ViewModels;
 
 /// <summary>
 /// Une ligne sélectionnable de la liste des N° de série : un numéro

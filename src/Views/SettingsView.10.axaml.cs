@@ -11,6 +11,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Mon_Gestionnaire_Pro.Views
 {
@@ -127,7 +128,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 // The row's DataContext is the device, not the list's view model. The binding
                 // therefore climbs to the enclosing ItemsControl and takes RemoveCommand from its
                 // DataContext. Without an ItemsControl ancestor the button gets no command.
-                removeButton[!Button.CommandProperty] = new Binding($"DataContext.{nameof(CloudSettingsViewModel.RemoveCommand)}")
+                removeButton[!Button.CommandProperty] = new Binding($"DataContext.{nameof(CloudSettingsViewModel.RevokeComputerCommand)}")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.ViewModels;
-using static Mon_Gestionnaire_Pro.Language.T;
 
 namespace Mon_Gestionnaire_Pro.Views;
 

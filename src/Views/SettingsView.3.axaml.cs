@@ -13,8 +13,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView() => InitializeComponent();
-
     public static readonly FuncDataTemplate<object> ItemButtonTemplate = new((_, _) =>
     {
         var button = new Button

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Mon_Gestionnaire_Pro.Assets;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Services;

@@ -29,11 +29,6 @@ public partial class SettingsView : UserControl
     private static readonly FuncDataTemplate<object> NeutralBadgeTemplate =
         new((_, _) => BuildNeutralBadge());
 
-    public SettingsView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildJournalRow()
     {
         // Fixed widths of 140 and 80 keep time and category aligned across rows; the message gets

@@ -11,11 +11,6 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class SettingsView : UserControl
     {
-        public SettingsView()
-        {
-            InitializeComponent();
-        }
-
         private static Control BuildFiscalRetryRow(IServiceProvider serviceProvider)
         {
             // The fixed 140 label column keeps labels aligned across rows.

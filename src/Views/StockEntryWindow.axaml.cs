@@ -37,7 +37,7 @@ public partial class StockEntryWindow : Window
                         product, product.HasVariants ? v : null),
                     "Numéro de lot et date de péremption obligatoires. "
                     + "Une entrée peut être répartie sur plusieurs lots.",
-                    quantity, decimalQuantity: product.QuantityDecimals,
+                    quantity, allowUnknownDate: false, quantityDecimals: product.QuantityDecimals,
                     existingLots: existing);
             };
         }

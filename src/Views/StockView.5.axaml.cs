@@ -27,11 +27,6 @@ public partial class StockView : UserControl
 {
     private static readonly IBrush AccentBrush = new ImmutableSolidColorBrush(0xFF10B981);
 
-    public StockView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Ligne d'article : vignette (ou texte de repli), libellé, ligne mise en
     /// avant, détail atténué et chevron.

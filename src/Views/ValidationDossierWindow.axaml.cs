@@ -21,11 +21,11 @@ public partial class ValidationDossierWindow : Window
 
         // ??= keeps any delegate already assigned, so a caller's own handler survives a
         // DataContext change; only unset ones are bound to this window's dialogs.
-        _viewModel.ShowMessageAsync ??= async message =>
+        _viewModel.ShowMessageAsync ??= async (string message) =>
         {
             await new ConfirmDialog(message, isInfo: true).ShowDialog<bool>(this);
         };
-        _viewModel.ConfirmAsync ??= async message =>
+        _viewModel.ConfirmAsync ??= async (string message) =>
             await new ConfirmDialog(message).ShowDialog<bool>(this);
         _viewModel.OpenFileAsync ??= path =>
         {

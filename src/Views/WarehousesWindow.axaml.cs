@@ -53,7 +53,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 // Each item's DataContext is the entry itself, so the command is taken from the
                 // enclosing window's DataContext. If this binding is used outside a
                 // WarehousesWindow, the command stays unset.
-                button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(WarehousesViewModel.ApplySuggestionCommand))
+                button.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(WarehousesViewModel.PickSuggestionCommand))
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {

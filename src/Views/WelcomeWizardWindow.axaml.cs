@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -13,6 +14,17 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class WelcomeWizardWindow : Window
 {
+    public WelcomeWizardWindow()
+    {
+        InitializeComponent();
+        // Les pastilles d'étape, les formats de date et les conseils prennent les gabarits ci-dessous.
+        StepsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildStepsPanel());
+        StepsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildStepItem());
+        DateFormatComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildDateFormatItem());
+        AdvisedActionsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildNoteItem());
+        FinalActionsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => ItemTemplates.BuildNoteItem());
+    }
+
     /// <summary>
     /// Each call builds a fresh control tree, so no control is shared between items.
     /// </summary>
@@ -45,7 +57,7 @@ public partial class WelcomeWizardWindow : Window
                 Height = 24d,
                 CornerRadius = new CornerRadius(12d, 12d, 12d, 12d)
             };
-            badge.Bind(Border.BackgroundProperty, new Binding("IsComplete"));
+            badge.Bind(Border.BackgroundProperty, new Binding("Background"));
 
             var number = new TextBlock
             {
@@ -54,8 +66,8 @@ public partial class WelcomeWizardWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            number.Bind(TextBlock.TextProperty, new Binding("StepNumber"));
-            number.Bind(TextBlock.ForegroundProperty, new Binding("IsCurrent"));
+            number.Bind(TextBlock.TextProperty, new Binding("Number"));
+            number.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
             badge.Child = number;
             root.Children.Add(badge);
 
@@ -66,7 +78,7 @@ public partial class WelcomeWizardWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             title.Bind(TextBlock.TextProperty, new Binding("Title"));
-            title.Bind(TextBlock.ForegroundProperty, new Binding("IsCurrent"));
+            title.Bind(TextBlock.ForegroundProperty, new Binding("TitleColor"));
             root.Children.Add(title);
 
             return root;

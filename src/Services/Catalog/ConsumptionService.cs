@@ -135,7 +135,7 @@ public static class ConsumptionService
                 VariantService.AddQuantity(product, v, -units);
                 StockMovementService.Record(db, product, -units, "Consommation", $"Consommation — vente n°{sale.Numero} ({line.ProductName}, {need.Label})",
                     "Sale", sale.Id, sale.Numero, userId,
-                    cost: unitCost, date: sale.DateVente, variant: v, line: line);
+                    unitCost: unitCost, date: sale.DateVente, variant: v, saleLine: line);
             }
 
             // Recorded even when no units move, because RestoreAsync works from QuantityExact and
@@ -199,8 +199,8 @@ public static class ConsumptionService
                     VariantService.AddQuantity(product, v, units);
                     StockMovementService.Record(db, product, units, "Consommation", $"Consommation rétablie — avoir {creditNote.Numero} ({line.ProductName}, {consumption.Label})",
                         "CreditNote", creditNote.Id, creditNote.Numero, userId,
-                        cost: consumption.UnitCost, date: creditNote.Date, variant: v, line: line,
-                        lotPicks: product.TracksLots ? await LotService.ReturnPicksAsync(db, line.Id, v.Id, units) ?? LotService.RegularizationPick(units, creditNote.Date) : null);
+                        unitCost: consumption.UnitCost, date: creditNote.Date, variant: v, saleLine: line,
+                        lots: product.TracksLots ? await LotService.ReturnPicksAsync(db, line.Id, v.Id, units) ?? LotService.RegularizationPick(units, creditNote.Date) : null);
                 }
             }
         }

@@ -44,7 +44,7 @@ public static partial class ProductService
             DateModification = timestamp,
             HasVariants = input.HasVariants,
         };
-        Apply(product, input, category, supplier, createImage: true, unit, purchaseUnit);
+        Apply(product, input, category, supplier, allowCostChange: true, unit, purchaseUnit);
         // Serial-tracked articles are counted one by one, so their quantity decimals are forced to
         // 0 whatever the unit allows.
         product.DecimalesQuantite = product.TracksSerialNumbers ? 0 : await CatalogService.UnitDecimalsAsync(db, product.UniteMesure);

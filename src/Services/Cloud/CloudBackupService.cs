@@ -2,8 +2,6 @@ using Microsoft.Data.Sqlite;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Import;
-using Mon_Gestionnaire_Pro.Views.Common;
-using Mon_Gestionnaire_Pro.Services.Status;
 using System.Security.Cryptography;
 using System.Text.Json;
 

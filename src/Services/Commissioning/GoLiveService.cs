@@ -1029,11 +1029,3 @@ public static class GoLiveService
     }
 }
 
-public sealed class GoLiveValidationResult
-{
-    public GoLive GoLive { get; init; } = null!;
-    public JournalEntry? Entry { get; init; }
-    public OpeningSummary Summary { get; init; } = null!;
-    public string BackupPath { get; init; } = string.Empty;
-    public string ReportPath { get; init; } = string.Empty;
-}

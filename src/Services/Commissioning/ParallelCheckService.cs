@@ -111,7 +111,7 @@ public static class ParallelCheckService
         list.Add(new ParallelIndicator
         {
             Indicateur = "Valeur du stock",
-            ValeurLogiciel = Math.Round(stock.Value),
+            ValeurLogiciel = Math.Round(stock.Cout),
             Aide = day >= DateTime.Today ? "Stock actuel au coût (PUMP)" : "Stock ACTUEL au coût : le logiciel ne recalcule pas la valeur du stock à une date passée"
         });
 
@@ -119,7 +119,7 @@ public static class ParallelCheckService
         list.Add(new ParallelIndicator
         {
             Indicateur = "Total des créances clients",
-            ValeurLogiciel = Math.Round(receivables.Total),
+            ValeurLogiciel = Math.Round(receivables.Encours),
             Aide = "Restes à encaisser, créances d'ouverture comprises"
         });
 

@@ -7,4 +7,6 @@ public sealed class UpdateCheckResult
     public string? Code { get; init; }
     public string Message { get; init; } = string.Empty;
     public UpdateManifest? Manifest { get; init; }
+    /// <summary>Une version plus récente, au manifeste accepté, est disponible.</summary>
+    public bool IsAvailable => Status == UpdateStatus.Disponible;
 }

@@ -79,7 +79,7 @@ public static class UpdateService
             enabled
                 ? "Vérification automatique des mises à jour activée"
                 : "Vérification automatique des mises à jour désactivée",
-            user: user, db: db);
+            user: user, context: db);
     }
 
     /// <summary>Installation automatique au prochain démarrage — activée par défaut.</summary>
@@ -110,7 +110,7 @@ public static class UpdateService
             enabled
                 ? "Installation automatique des mises à jour au prochain démarrage activée"
                 : "Installation automatique des mises à jour au prochain démarrage désactivée",
-            user: user, db: db);
+            user: user, context: db);
     }
 
     public static bool ShouldAutoCheck(AppDbContext? db = null, DateTime? now = null)
@@ -971,7 +971,7 @@ public static class UpdateService
         // Sauvegarde BDD + sauvegarde cloud avant l'installation
         var backup = await BackupService.CreateBackupAsync(
                 "AvantOperation", $"Sauvegarde avant mise à jour vers la version {manifest.Version}",
-                db: existingDb);
+                sourceDb: existingDb);
         // Cloud backup, CloudSync stop and restart, and pool clearing happen only when the method
         // owns its database access. A caller that passes a context keeps control of those.
         if (existingDb is null) await Cloud.CloudSync.BackupBeforeUpdateAsync();

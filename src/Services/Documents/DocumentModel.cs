@@ -8,7 +8,7 @@ using Mon_Gestionnaire_Pro.Services.Localization;
 
 namespace Mon_Gestionnaire_Pro.Services.Documents;
 
-public class DocumentModel
+public partial class DocumentModel
 {
     // Entreprise
     public string CompanyName { get; set; } = AppConfig.CompanyName;

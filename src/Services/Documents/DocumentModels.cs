@@ -2,7 +2,7 @@ using System;
 
 namespace Mon_Gestionnaire_Pro.Services.Documents;
 
-public class DocumentLineItem
+public partial class DocumentLineItem
 {
     public string Reference { get; set; } = string.Empty;
     public string Designation { get; set; } = string.Empty;

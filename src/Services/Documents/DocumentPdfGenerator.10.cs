@@ -212,14 +212,14 @@ public static partial class DocumentPdfGenerator
                         // A fixed 24pt gap. The remaining width is split 3:2 between the
                         // conditions and the totals.
                         row.ConstantItem(24);
-                        row.RelativeItem(2).AlignRight().Column(c => ComposeTotals(c, model));
+                        row.RelativeItem(2).AlignRight().Column(c => ComposeTotalsSummary(c, model, 9f));
                     });
 
                     // Separates the body from the footer. It sits at the end of the content flow,
                     // so it follows the last totals rather than being pinned to the page bottom.
                     content.Item().PaddingTop(18).LineHorizontal(1.5f).LineColor(Colors.Black);
 
-                    content.Item().PaddingTop(10).Row(row => ComposeFooter(row, model));
+                    content.Item().PaddingTop(10).Row(row => renderFooter(row, model));
                 });
             });
         }).GeneratePdf();

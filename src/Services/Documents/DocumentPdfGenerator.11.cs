@@ -1,12 +1,5 @@
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Models.DTO;
-using Mon_Gestionnaire_Pro.Models.Entities;
-using Mon_Gestionnaire_Pro.Services.CatalogImport;
-using Mon_Gestionnaire_Pro.Services.Configuration;
-using Mon_Gestionnaire_Pro.Services.Exports;
-using Mon_Gestionnaire_Pro.Services.MasterData;
-using Mon_Gestionnaire_Pro.Services.Payments;
 using Mon_Gestionnaire_Pro.Services;
 using System;
 using System.IO;

@@ -15,7 +15,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
     /// inline in BuildDocument, or the coloured side-band layout built by
     /// BuildBandeauLateralDocument. All sizes are in PDF points.
     /// </summary>
-    public static class DocumentPdfGenerator
+    public static partial class DocumentPdfGenerator
     {
         public static void BuildDocument(IDocumentContainer container, DocumentModel model)
         {
@@ -143,7 +143,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             return isLandscape ? pageSize.Landscape() : pageSize;
         }
 
-        private static void BuildHeader(IContainer container, DocumentModel model, AppSettings settings)
+        private static void BuildHeader(IContainer container, DocumentModel model, DocumentSettings settings)
         {
             container.PaddingBottom(12f).Row(row =>
             {
@@ -202,7 +202,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             container.LineHorizontal(1f).LineColor(settings.EconomicPrinting ? Colors.Grey.Darken1 : Color.FromHex(settings.AccentColor));
         }
 
-        private static void BuildPartiesSection(IContainer container, DocumentModel model, AppSettings settings)
+        private static void BuildPartiesSection(IContainer container, DocumentModel model, DocumentSettings settings)
         {
             // Utilisation d'une table à 2 colonnes pour aligner le client à droite
             container.Table(table =>
@@ -238,7 +238,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             });
         }
 
-        private static void BuildItemsTable(IContainer container, DocumentModel model, AppSettings settings)
+        private static void BuildItemsTable(IContainer container, DocumentModel model, DocumentSettings settings)
         {
             container.Table(table =>
             {
@@ -311,7 +311,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             });
         }
 
-        private static void BuildTotalsAndText(IContainer container, DocumentModel model, AppSettings settings)
+        private static void BuildTotalsAndText(IContainer container, DocumentModel model, DocumentSettings settings)
         {
             // The notes column is filled only if there are notes, a payment mode or legal text.
             // When all three are blank, the amount-in-words sentence is omitted as well.
@@ -369,35 +369,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             });
         }
 
-        private static void ApplyWatermarks(PageDescriptor page, DocumentModel model)
-        {
-            page.Foreground().Layers(layers =>
-            {
-                // An original document adds the primary layer with no content. The cancelled and
-                // watermark layers below are drawn either way.
-                if (model.IsOriginal)
-                {
-                    layers.PrimaryLayer();
-                }
-
-                // Both watermark texts use WatermarkFontSize. When a document is both cancelled
-                // and watermarked, the two texts overlap at the centre of the page.
-                if (model.IsCancelled)
-                {
-                    layers.Layer().AlignCenter().AlignMiddle().RotateLeft().Text(model.T("ANNULEE"))
-                          .FontSize(model.WatermarkFontSize)
-                          .FontColor(Colors.Red.Lighten1);
-                }
-
-                if (model.HasWatermark)
-                {
-                    layers.Layer().AlignCenter().AlignMiddle().RotateLeft().Text(model.WatermarkText)
-                          .FontSize(model.WatermarkFontSize)
-                          .FontColor(Colors.Grey.Lighten2);
-                }
-            });
-        }
-
         private static void AddParagraph(TextDescriptor text, string paragraph)
         {
             // Blank paragraphs are dropped, so they do not leave empty lines.
@@ -411,7 +382,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             text.Line(paragraph);
         }
 
-        private static void DualSignatureBox(IContainer container, string leftLabel, string rightLabel, AppSettings settings, float baseFontSize)
+        private static void DualSignatureBox(IContainer container, string leftLabel, string rightLabel, DocumentSettings settings, float baseFontSize)
         {
             container.Row(signatureRow =>
             {
@@ -433,7 +404,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             });
         }
 
-        private static void SignatureBox(IContainer container, string title, AppSettings settings, float baseFontSize)
+        private static void SignatureBox(IContainer container, string title, DocumentSettings settings, float baseFontSize)
         {
             container.Border(0.5f).BorderColor(Colors.Grey.Lighten2).Padding(10f).Column(col =>
             {

@@ -14,13 +14,13 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         /// Maquette SYSCOHADA : en-tête entreprise, bloc document, tableau des taxes,
         /// totaux et pied de page.
         /// </summary>
-        private static void BuildSyscohadaDocument(DocumentContainer container, DocumentModel model)
+        private static void BuildSyscohadaDocument(IDocumentContainer container, DocumentModel model)
         {
             var pageSize = ResolvePageSize(model);
             // The A5 check compares against the exact size returned by ResolvePageSize, so any
             // other size, including a rotated A5, takes the larger A4-style sizing.
             bool isA5 = pageSize == PageSizes.A5;
-            float margin = 1.15f * Unit.Centimetre;
+            float margin = 1.15f * 72f / 2.54f; // 1.15 cm in points
             float baseFontSize = isA5 ? 8.8f : 9.2f;
             // The accent colour falls back to a dark grey when the configured hex is not used; the
             // fallback differs between A5 and other sizes.
@@ -300,5 +300,16 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             });
         }
         #endregion
+    
+        /// <summary>The page size of the document's format (A5 or A4), as the PageSizes instance.</summary>
+        private static PageSize ResolvePageSize(DocumentModel model)
+            => model.Settings.GetFormatForType(model.DocumentType) == "A5" ? PageSizes.A5 : PageSizes.A4;
+
+        /// <summary>The colour of a hex string, or the fallback when it is blank or not a colour.</summary>
+        private static Color Hex(string? hex, string fallback)
+        {
+            try { return string.IsNullOrWhiteSpace(hex) ? Color.FromHex(fallback) : Color.FromHex(hex); }
+            catch (ArgumentException) { return Color.FromHex(fallback); }
+        }
     }
 }

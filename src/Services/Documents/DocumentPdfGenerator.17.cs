@@ -292,15 +292,40 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         /// This method adds one label-value line to the device sheet. Text is slightly smaller on
         /// A5.
         /// </summary>
-        private static void AddInfoItem(ColumnDescriptor col, string label, string value, bool isA5)
+        private static void AddInfoItem(IContainer item, string label, string value, bool isA5)
         {
-            col.Item().PaddingVertical(1).Row(r =>
+            item.PaddingVertical(1).Row(r =>
             {
                 r.RelativeItem().Text(label + " :").FontSize(isA5 ? 7.5f : 8).FontColor(Colors.Grey.Darken2).Bold();
                 r.RelativeItem().Text(value).FontSize(isA5 ? 7.5f : 8).FontColor(Colors.Black);
             });
         }
 
+
+        /// <summary>
+        /// Page footer of the device sheet: a rule in the accent colour, the shop's contact line
+        /// and the page number.
+        /// </summary>
+        private static void BuildFooter(IContainer f, DocumentModel model, Color accent)
+        {
+            var c = model.Settings;
+            f.Column(col =>
+            {
+                col.Item().LineHorizontal(0.8f).LineColor(accent);
+                col.Item().PaddingTop(3).Row(r =>
+                {
+                    r.RelativeItem().Text($"{c.ShopName} — {c.Phone} — {c.Email}").FontSize(6.8f).FontColor(Colors.Grey.Darken2);
+                    r.AutoItem().Text(text =>
+                    {
+                        text.DefaultTextStyle(x => x.FontSize(6.8f).FontColor(Colors.Grey.Darken2));
+                        text.Span(model.T("Page "));
+                        text.CurrentPageNumber();
+                        text.Span(" / ");
+                        text.TotalPages();
+                    });
+                });
+            });
+        }
 
         /// <summary>
         /// This method builds the page header with the shop identity, legal identifiers and
@@ -391,7 +416,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                             }
                             
                             info.Item().PaddingTop(2).Text(model.T("Date d'émission : ")).FontSize(8).Bold().FontColor(Colors.Grey.Darken2);
-                            info.Item().PaddingRight(2).Text(model.Date).FontSize(9.2f).SemiBold().FontColor(Colors.Black);
+                            info.Item().PaddingRight(2).Text(model.Date.ToString("dd/MM/yyyy")).FontSize(9.2f).SemiBold().FontColor(Colors.Black);
                             info.Item().Text(model.T("Validité : ")).FontSize(8).Bold().FontColor(Colors.Grey.Darken2);
                             info.Item().PaddingRight(2).Text(model.Validity).FontSize(8.8f).SemiBold().FontColor(Colors.Black);
                             if (!string.IsNullOrWhiteSpace(model.DueDate))

@@ -4,6 +4,15 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
     {
         private sealed partial class clr
         {
+            // Captured state of the invoice layout these row and cell builders belong to.
+            internal DocumentModel model;
+            internal float baseFontSize;
+            internal QuestPDF.Infrastructure.Color headerBg;
+            internal QuestPDF.Infrastructure.Color accent;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjr;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjs;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjt;
+
             /// <summary>
             /// Writes the three header cells of the VAT breakdown table; cells are filled in call
             /// order, so this order must match the column definitions of the table it is used in.

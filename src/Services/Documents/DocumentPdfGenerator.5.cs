@@ -561,6 +561,13 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         /// Three-column header: logo and taxpayer number, company details with the certification
         /// banner, and invoice, issuer and client details.
         /// </summary>
+        /// <summary>
+        /// The closing notices (payment details, legal mentions) under the totals of the
+        /// full-page layouts, drawn in the content column.
+        /// </summary>
+        private static void RenderDocumentFooter(ColumnDescriptor col, DocumentModel model)
+            => RenderFooterNotices(col.Item().PaddingTop(12), model, model.Settings.GetTemplateForType(model.DocumentType));
+
         private static void RenderFactureFneHeader(IContainer container, DocumentModel model, float baseFontSize, bool isA5)
         {
             // Resoudre le chemin du logo (priorite a model.LogoPath, sinon fallback AppConfig.LogoPath)

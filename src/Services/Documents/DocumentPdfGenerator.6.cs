@@ -509,4 +509,24 @@ private static void RenderFactureFneFooter(IContainer container, DocumentModel m
                 .FontSize(fontSize - (float)1.0);
         }
     }
+
+    // Cells of the FNE lines table: header cells on a grey band, value cells over a thin rule.
+    private static IContainer AlignCell(IContainer c, TextAlignment alignment) => alignment switch
+    {
+        TextAlignment.Center => c.AlignCenter(),
+        TextAlignment.Right => c.AlignRight(),
+        _ => c.AlignLeft()
+    };
+
+    private static void RenderHeaderCell(this IContainer cell, string text, TextAlignment alignment, float fontSize)
+        => AlignCell(cell.Background(Colors.Grey.Lighten3).BorderBottom(0.8f).BorderColor(Colors.Grey.Darken1).PaddingVertical(4).PaddingHorizontal(3), alignment)
+            .Text(text).FontSize(fontSize - 0.5f).Bold();
+
+    private static void RenderValueProductCell(this IContainer cell, string? text, TextAlignment alignment, float fontSize)
+        => AlignCell(cell.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).PaddingVertical(3).PaddingHorizontal(3), alignment)
+            .Text(text ?? string.Empty).FontSize(fontSize - 0.5f);
+
+    private static void RenderDesignationProductCell(this IContainer cell, string? text, TextAlignment alignment, float fontSize)
+        => AlignCell(cell.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2).PaddingVertical(3).PaddingHorizontal(3), alignment)
+            .Text(text ?? string.Empty).FontSize(fontSize - 0.5f).SemiBold();
 }

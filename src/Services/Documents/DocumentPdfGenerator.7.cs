@@ -7,7 +7,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
-using Mon_Gestionnaire_Pro.Data.Entities;
 using PdfColors = QuestPDF.Helpers.Colors;
 
 namespace Mon_Gestionnaire_Pro.Services.Documents;
@@ -82,6 +81,8 @@ public static partial class DocumentPdfGenerator
         // Any format other than exactly "A5" gives A4. The comparison is case-sensitive.
         var pageSize = format == "A5" ? PageSizes.A5 : PageSizes.A4;
         bool isA5 = format == "A5";
+        // Labels are translated into the document's language.
+        string T(string french) => model.T(french);
         // An unrecognised or null option falls back to the medium size, 8.5 pt.
         float baseFontSize = model.Settings.FontSizeOption switch
         {
@@ -880,4 +881,16 @@ public static partial class DocumentPdfGenerator
 
     private static IContainer BoxedHeaderCell(IContainer c, Color hBg)
         => c.Background(hBg).Border(0.5f).BorderColor(Colors.Grey.Darken1).Padding(4);
+
+    private static IContainer CellPaddingDef(IContainer c)
+        => c.PaddingVertical(5).PaddingHorizontal(5);
+
+    private static IContainer HCellHeader(IContainer c)
+        => c.Background(Colors.Grey.Lighten3).BorderBottom(0.5f).BorderColor(Colors.Grey.Darken1).PaddingVertical(6).PaddingHorizontal(5);
+
+    /// <summary>A body cell on the row's background, boxed when the table draws borders.</summary>
+    private static IContainer CellBodyDef(IContainer c, ref Color rowBg, bool hasBorder)
+        => hasBorder
+            ? c.Background(rowBg).Border(0.5f).BorderColor(Colors.Grey.Lighten2)
+            : c.Background(rowBg).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2);
 }

@@ -5,7 +5,6 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Data.Entities;
 
 namespace Mon_Gestionnaire_Pro.Services.Documents;
 

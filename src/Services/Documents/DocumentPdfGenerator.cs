@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Database;
-using Mon_Gestionnaire_Pro.Messaging;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -34,12 +32,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         {
             var document = BuildDocument(model);
             document.GeneratePdf(filePath);
-        }
-
-        public static byte[] GeneratePdfBytes(DocumentModel model)
-        {
-            var document = BuildDocument(model);
-            return document.GeneratePdf();
         }
 
         /// <summary>Rend chaque page du PDF en image raster PNG (via QuestPDF).</summary>

@@ -287,7 +287,7 @@ public static class HelpService
                 {
                     MarkdownBlockKind.Paragraph or MarkdownBlockKind.Image or MarkdownBlockKind.Callout => new[] { b.Text },
                     MarkdownBlockKind.Table => b.Rows.Skip(1).Select(r => string.Join(" — ", r)).ToArray(),
-                    _ => b.Items.Select(i => i.text).ToArray(),
+                    _ => b.Items.Select(i => i.Text).ToArray(),
                 };
                 foreach (var unit in units)
                 {

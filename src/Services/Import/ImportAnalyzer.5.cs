@@ -13,7 +13,7 @@ public static partial class ImportAnalyzer
     /// (doublons, référentiels, suivi, stock), puis construction du plan et de l'aperçu.
     /// Aucune écriture.
     /// </summary>
-    private static async Task AnalyzeProductsAsync(AnalysisResult result, AppDbContext db, ImportSourceRow row, CancellationToken ct)
+    private static async Task AnalyzeProductsAsync(ImportAnalysis result, AppDbContext db, ImportRowReader row, CancellationToken ct)
     {
         result.PreviewHeaders = ImportApply.ProductPreviewHeaders;
         var table = result.Table;
@@ -67,7 +67,7 @@ public static partial class ImportAnalyzer
         var categories = await CategoryCatalog.LoadAsync(db, products, DefaultCategories, ct);
 
         var units = await LoadUnitsAsync(db, products, ct);
-        var decimalsByCategory = await LoadUnitDecimalsAsync(db, ct);
+        var decimalsByCategory = await LoadExistingUnitsAsync(db, ct);
         var marques = Known(products.Select(p => p.Marque));
         var emplacements = Known(products.Select(p => p.Emplacement));
 

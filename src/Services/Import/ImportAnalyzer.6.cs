@@ -13,7 +13,7 @@ namespace Mon_Gestionnaire_Pro.Services.Import;
 /// </summary>
 public static partial class ImportAnalyzer
 {
-    public static async Task Analyze(
+    private static async Task Analyze(
         ImportAnalysis a, AppDbContext db, ImportRowReader r, CancellationToken ct)
     {
         a.PreviewHeaders = ImportApply.SerialPreviewHeaders;
@@ -93,7 +93,7 @@ public static partial class ImportAnalyzer
                 };
                 // A cost equal to the stored one, or no cost at all, leaves the row Unchanged;
                 // only a different cost makes it an Update.
-                row.Action = existing == null ? ImportRowAction.Insert
+                row.Action = existing == null ? ImportRowAction.Create
                     : cout != null && cout != existing.Cout ? ImportRowAction.Update
                     : ImportRowAction.Unchanged;
                 // Display order is file cost, then stored serial cost, then the product's purchase
@@ -135,8 +135,8 @@ public static partial class ImportAnalyzer
         var map = new Dictionary<string, SerialInfo>(StringComparer.OrdinalIgnoreCase);
         // Numéro de série unique dans toute la base : la collision est détectée produit ou non.
         foreach (var s in await db.SerialNumbers.AsNoTracking()
-                     .Select(s => new { s.Id, s.ProductId, s.Numero, s.Statut, s.Cout }).ToListAsync(ct))
-            map[s.Numero.Trim()] = new SerialInfo(s.Id, s.ProductId, s.Numero, s.Statut, s.Cout);
+                     .Select(s => new { s.Id, s.ProductId, s.Numero, s.Statut, s.CoutUnitaireHT }).ToListAsync(ct))
+            map[s.Numero.Trim()] = new SerialInfo(s.Id, s.ProductId, s.Statut, s.CoutUnitaireHT);
         return map;
     }
 }

@@ -7,7 +7,7 @@ namespace Mon_Gestionnaire_Pro.Services.Import;
 public static partial class ImportAnalyzer
 {
     /// <summary>Numéros de série en base, indexés par le numéro exact — projection légère en lecture seule.</summary>
-    public static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, SerialInfo>>
+    private static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, SerialInfo>>
         LoadExistingSerialsAsync(AppDbContext db, System.Threading.CancellationToken ct)
     {
         // Lookups ignore case, so an imported serial matches regardless of letter case.

@@ -40,10 +40,10 @@ public static partial class ImportAnalyzer
         switch (type)
         {
             case "Produits":
-                await AnalyzeProductsAsync(db, analysis, rows, cancellationToken);
+                await AnalyzeProductsAsync(analysis, db, rows, cancellationToken);
                 break;
             case "NumerosSerie":
-                await AnalyzeSerialsAsync(db, analysis, rows, cancellationToken);
+                await Analyze(analysis, db, rows, cancellationToken);
                 break;
             case "GarantiesHistorique":
                 await AnalyzeWarrantiesAsync(db, analysis, rows, cancellationToken);

@@ -22,6 +22,7 @@ public sealed class ImportRow
         ImportRowAction.Create => "Création",
         ImportRowAction.Update => "Mise à jour",
         ImportRowAction.Ignore => "Ignorée",
+        ImportRowAction.Unchanged => "Inchangée",
         _ => "Erreur"
     };
 }
@@ -63,5 +64,6 @@ public enum ImportRowAction
     Create,
     Update,
     Ignore,
-    Error
+    Error,
+    Unchanged
 }

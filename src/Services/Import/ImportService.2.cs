@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Catalog;
-using Mon_Gestionnaire_Pro.Services.DataIO;
 
 namespace Mon_Gestionnaire_Pro.Services.Import;
 
@@ -124,8 +123,7 @@ public static partial class ImportService
         {
             var created = newCustomers.Select(c => new Customer
             {
-                Nom = c.Nom, Prenom = c.Prenom, Visibilite = c.Visibilite, Telephone = c.Telephone,
-                Email = c.Email, Adresse = c.Adresse, Ville = c.Ville, CodePostal = c.CodePostal, Notes = c.Notes,
+                Nom = c.Name, Telephone = c.Telephone,
             }).ToList();
             db.Customers.AddRange(created);
             await w.SaveAsync();
@@ -280,5 +278,23 @@ public static partial class ImportService
             }
             await w.FlushAsync(chunk.Length);
         }
+    }
+
+    /// <summary>
+    /// Explique pourquoi un numéro de série absent des ventes n'est pas retournable : il vient d'une
+    /// vente historique importée (garanties historiques). Null si le numéro n'y figure pas.
+    /// </summary>
+    public static async Task<string?> DescribeHistoricalSerialAsync(global::Mon_Gestionnaire_Pro.Data.AppDbContext db, string numero)
+    {
+        var q = numero?.Trim();
+        if (string.IsNullOrEmpty(q)) return null;
+        var history = await db.SerialSaleHistories.AsNoTracking()
+            .Include(h => h.SerialNumber)
+            .Where(h => h.SerialNumber != null && h.SerialNumber.Numero == q)
+            .OrderByDescending(h => h.DateVente)
+            .FirstOrDefaultAsync();
+        if (history == null) return null;
+        return $"Le numéro de série « {q} » provient d'une vente historique importée (facture {history.FactureOrigine}, " +
+               $"du {(global::Mon_Gestionnaire_Pro.Common.AppConfig.FormatDate(history.DateVente))}) : il n'est pas retournable en caisse.";
     }
 }

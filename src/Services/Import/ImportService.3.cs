@@ -240,6 +240,66 @@ public static partial class ImportService
             $"DELETE FROM \"{table}\" WHERE Id IN ({"SELECT EntityId FROM ImportBatchRecords WHERE BatchId = {0} AND EntityType = {1} AND Action = 'Create'"})", [batchId, entityType], ct);
     }
 
+    /// <summary>Libellé, au pluriel, des tables qui peuvent utiliser un enregistrement importé.</summary>
+    private static readonly Dictionary<string, string> TableLabels = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["SaleLines"] = "ligne(s) de vente",
+        ["Sales"] = "vente(s)",
+        ["SalesDocumentLines"] = "ligne(s) de document de vente",
+        ["SalesDocuments"] = "document(s) de vente",
+        ["StockMovements"] = "mouvement(s) de stock",
+        ["PurchaseLines"] = "ligne(s) de commande fournisseur",
+        ["PurchaseOrders"] = "commande(s) fournisseur",
+        ["PurchaseReceptions"] = "réception(s)",
+        ["SerialNumbers"] = "numéro(s) de série",
+        ["SerialSaleHistories"] = "vente(s) historique(s)",
+        ["InventoryCountLines"] = "ligne(s) d'inventaire",
+        ["StockAdjustments"] = "ajustement(s) de stock",
+        ["CreditNotes"] = "avoir(s)",
+        ["CreditNoteLines"] = "ligne(s) d'avoir",
+        ["Payments"] = "paiement(s)",
+        ["SupplierDebts"] = "dette(s) fournisseur",
+        ["SupplierPayments"] = "paiement(s) fournisseur",
+        ["SupplierReturns"] = "retour(s) fournisseur",
+        ["Expenses"] = "dépense(s)",
+        ["Products"] = "produit(s)",
+        ["ProductCategories"] = "catégorie(s)",
+        ["OpeningBalanceItems"] = "solde(s) d'ouverture",
+        ["JournalLines"] = "ligne(s) d'écriture",
+        ["ProductLots"] = "lot(s)",
+    };
+
+    /// <summary>Le libellé lisible de chaque enregistrement demandé, quand il existe encore.</summary>
+    private static async Task<List<(int, string)>> LabelsAsync(AppDbContext db, string entityType, List<int> ids)
+    {
+        return entityType switch
+        {
+            ImportEntityType.Product => (await db.Products.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Reference, x.Name }).ToListAsync()).Select(x => (x.Id, $"{x.Reference} — {x.Name}")).ToList(),
+            ImportEntityType.SerialNumber => (await db.SerialNumbers.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Numero }).ToListAsync()).Select(x => (x.Id, x.Numero)).ToList(),
+            ImportEntityType.Supplier => (await db.Suppliers.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Name }).ToListAsync()).Select(x => (x.Id, x.Name)).ToList(),
+            ImportEntityType.SupplierContact => (await db.SupplierContacts.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Nom }).ToListAsync()).Select(x => (x.Id, x.Nom)).ToList(),
+            ImportEntityType.Customer => (await db.Customers.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Nom }).ToListAsync()).Select(x => (x.Id, x.Nom)).ToList(),
+            ImportEntityType.SerialSaleHistory => (await db.SerialSaleHistories.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.SerialNumber.Numero }).ToListAsync()).Select(x => (x.Id, x.Numero)).ToList(),
+            ImportEntityType.OpeningBalanceItem => (await db.OpeningBalanceItems.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Reference }).ToListAsync()).Select(x => (x.Id, x.Reference)).ToList(),
+            ImportEntityType.Category => (await db.ProductCategories.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Name }).ToListAsync()).Select(x => (x.Id, x.Name)).ToList(),
+            ImportEntityType.Unit => (await db.ProductUnits.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Name }).ToListAsync()).Select(x => (x.Id, x.Name)).ToList(),
+            ImportEntityType.Attribute => (await db.ProductAttributes.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Name }).ToListAsync()).Select(x => (x.Id, x.Name)).ToList(),
+            ImportEntityType.AttributeValue => (await db.ProductAttributeValues.AsNoTracking().Where(x => ids.Contains(x.Id))
+                .Select(x => new { x.Id, x.Name }).ToListAsync()).Select(x => (x.Id, x.Name)).ToList(),
+            _ => new List<(int, string)>()
+        };
+    }
+
     private static string[] OwnedTables(string table) => string.Equals(table, "Products", StringComparison.OrdinalIgnoreCase) ? ["ProductVariants", "ProductAttributeLinks"] : Array.Empty<string>();
 
     /// <summary>Écrit une valeur texte en désactivant son interprétation comme formule Excel.</summary>

@@ -262,7 +262,7 @@ public static partial class ImportService
             await w.FlushAsync();
             AuditService.Log("Stock", "ATTRIBUTE_IMPORTED",
                 $"Import {w.Batch.Numero} : {createdAttributes.Count} attribut(s) et {createdValues.Count} valeur(s) créé(s) après confirmation à l'écran de contrôle : {string.Join(", ", createdAttributes.Concat(createdValues).Take(20))}",
-                nameof(ImportBatch), w.Batch.Id.ToString(), user: w.User, db: db);
+                nameof(ImportBatch), w.Batch.Id.ToString(), user: w.User, context: db);
         }
         return result;
     }

@@ -14,7 +14,7 @@ public static partial class ImportService
 {
     // --- Exécution ------------------------------------------------------------------------
 
-    public static async Task ExecuteAsync(AppSessionViewModel w, List<ImportRow> allRows)
+    private static async Task ApplyProductsAsync(BatchWriter w, List<ImportRow> allRows)
     {
         var db = w.Db;
         var creates = allRows.Where(r => r.Plan != null).ToList();
@@ -28,7 +28,7 @@ public static partial class ImportService
             suppliers.TryAdd(SupplierNameNormalization.Normalize(c.Name), (c.Id, c.Name));
         // Names are trimmed and grouped by normalized key so two spellings of one supplier create
         // a single record, keeping the first spelling.
-        var pending = creates.Select(r => r.Plan!.SupplierName).Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n!.Trim())
+        var pending = creates.Select(r => ((ProductPlan)r.Plan!).Supplier).Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n!.Trim())
             .GroupBy(SupplierNameNormalization.Normalize).Where(g => !suppliers.ContainsKey(g.Key)).Select(g => g.First()).ToList();
         if (pending.Count > 0)
         {
@@ -42,8 +42,15 @@ public static partial class ImportService
             await w.FlushAsync(0);
         }
 
-        var categoryIds = await EnsureCategoriesAsync(w, creates.Select(r => r.Plan!.CategoryPath));
-        await EnsureUnitsAsync(w, creates.Select(r => r.Plan!.Unit));
+        var categoryIds = await EnsureCategoriesAsync(w, creates.Select(r => ((ProductPlan)r.Plan!).Categorie!));
+        await EnsureUnitsAsync(w, creates.Select(r => ((ProductPlan)r.Plan!).Unite!));
+        // Catégorie du produit : l'identifiant du chemin retrouvé ou créé ci-dessus ; un produit
+        // sans catégorie reste dans « Général ».
+        void AddCategories(BatchWriter writer, Product product, ProductPlan plan)
+        {
+            if (categoryIds.TryGetValue(ProductCategory.Normalize(product.Categorie), out var categoryId))
+                product.CategoryId = categoryId;
+        }
         var attrPairs = await EnsureAttributesAsync(w, creates.Select(r => (ProductPlan)r.Plan!).Where(p => p.HasVariants).ToList());
 
         // A stock date of today keeps the current time so the opening entry sorts with today's
@@ -52,7 +59,7 @@ public static partial class ImportService
 
         // New products are saved per chunk so their generated ids exist before stock entries and
         // audit lines reference them.
-        foreach (var chunk in creates.Where(r => r.Plan!.ExistingId == null).Chunk(ChunkSize))
+        foreach (var chunk in creates.Where(r => ((ProductPlan)r.Plan!).ExistingId == null).Chunk(ChunkSize))
         {
             var products = new List<Product>(chunk.Length);
             var variants = new Dictionary<Product, ProductPlan>();
@@ -62,7 +69,7 @@ public static partial class ImportService
                 var plan = (ProductPlan)row.Plan!;
                 var product = new Product { Reference = plan.Reference, DateCreation = w.Now, DateModification = w.Now };
                 // A blank or unknown supplier name yields no id and an empty name.
-                var supplier = plan.SupplierName is { } supplierName && suppliers.TryGetValue(SupplierNameNormalization.Normalize(supplierName), out var known)
+                var supplier = plan.Supplier is { } supplierName && suppliers.TryGetValue(SupplierNameNormalization.Normalize(supplierName), out var known)
                     ? (known.Id, known.Name) : ((int?)null, "");
                 ImportApply.Product(plan, product, supplier.Item1, supplier.Item2);
                 // Un produit sans stock ou suivi par numéro de série ne suit pas de lot.
@@ -99,16 +106,16 @@ public static partial class ImportService
                 // Only the first 20 variants are listed to keep the audit text bounded; the count
                 // still reports them all.
                 AuditService.Log("Stock", "VARIANT_CREATED", $"Import {w.Batch.Numero} : article « {product.Name} » ({product.Reference}) créé avec {made.Count} variante(s) : "
-                    + string.Join(", ", made.Take(20).Select(t => $"{t.Variant.Reference}={t.Variant.Name}={t.Qty}")),
+                    + string.Join(", ", made.Take(20).Select(t => $"{t.Variant.Reference}={t.Variant.Libelle}={t.Qty}")),
                     "Product", product.Id.ToString(), null, w.User, db);
             }
             await w.FlushAsync(chunk.Length);
         }
 
         // --- Mise à jour ------------------------------------------------------------------
-        foreach (var chunk in creates.Where(r => r.Plan!.ExistingId != null).Chunk(ChunkSize))
+        foreach (var chunk in creates.Where(r => ((ProductPlan)r.Plan!).ExistingId != null).Chunk(ChunkSize))
         {
-            var productIds = chunk.Select(r => r.Plan!.ExistingId!.Value).ToList();
+            var productIds = chunk.Select(r => ((ProductPlan)r.Plan!).ExistingId!.Value).ToList();
             var products = await db.Products.Where(p => productIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, w.Token);
             var stockIds = chunk.Select(r => (ProductPlan)r.Plan!).Where(p => p.StockQuantity.HasValue).Select(p => p.ExistingId!.Value).ToList();
             // Movements are loaded only for products whose plan carries a quantity, one query per
@@ -125,7 +132,7 @@ public static partial class ImportService
                 // Quantity and price are captured before applying the plan so the change test
                 // below compares against the stored values.
                 decimal beforeQty = product.Quantity, beforePa = product.PrixAchat;
-                var supplier = plan.SupplierName is { } supplierName && suppliers.TryGetValue(SupplierNameNormalization.Normalize(supplierName), out var known)
+                var supplier = plan.Supplier is { } supplierName && suppliers.TryGetValue(SupplierNameNormalization.Normalize(supplierName), out var known)
                     ? (known.Id, known.Name) : ((int?)null, "");
                 ImportApply.Product(plan, product, supplier.Item1, supplier.Item2);
                 AddCategories(w, product, plan);
@@ -144,7 +151,7 @@ public static partial class ImportService
                     // A sale or purchase in the ledger means the stock moved after the check, so
                     // the whole import stops rather than erase real history with the old
                     // movements.
-                    if (moves.Any(m => m.MovementType == "Vente" || m.MovementType == "Achat"))
+                    if (moves.Any(m => m.MotifCode == StockMovementMotif.Vente || m.MotifCode == StockMovementMotif.Reception))
                         throw new ImportException($"Le produit « {plan.Reference} » a reçu un mouvement de stock pendant l'import. Relancez le contrôle.");
                     // The removed movements are recorded by signature before deletion so the
                     // update can be undone to the exact same rows.
@@ -160,4 +167,15 @@ public static partial class ImportService
             await w.FlushAsync(chunk.Length);
         }
     }
+
+    /// <summary>
+    /// Les valeurs enregistrées d'un mouvement (ses propriétés simples, clé comprise), pour le
+    /// recréer à l'identique à l'annulation de la mise à jour.
+    /// </summary>
+    private static Dictionary<string, object?> MovementSignature(StockMovement movement) =>
+        typeof(StockMovement).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+            .Where(p => p.CanRead && p.CanWrite
+                        && (p.PropertyType.IsValueType || p.PropertyType == typeof(string))
+                        && !Attribute.IsDefined(p, typeof(System.ComponentModel.DataAnnotations.Schema.NotMappedAttribute)))
+            .ToDictionary(p => p.Name, p => p.GetValue(movement));
 }

@@ -44,7 +44,7 @@ namespace Mon_Gestionnaire_Pro.Services.Import
                     .Where(h => db.ImportBatchRecords.Any(r => r.BatchId == batchId && r.EntityType == "SerialSaleHistory" && r.Action == "Create" && r.EntityId == h.Id))
                     .ExecuteDeleteAsync(cancellationToken);
                 await db.StockMovements.Where(m => m.SourceType == "Import" && m.SourceId == batchId).ExecuteDeleteAsync(cancellationToken);
-                await RestoreUpdatesAsync(db, batchId, cancellationToken);
+                await ApplyInverseAsync(db, batchId, cancellationToken);
                 // Order runs from dependants to what they depend on: serial numbers before
                 // products, products before categories and units, contacts before suppliers.
                 await DeleteCreatedAsync(db, batchId, "SerialNumber", "SerialNumbers", "SerialNumberId", blockers, cancellationToken);
@@ -83,6 +83,52 @@ namespace Mon_Gestionnaire_Pro.Services.Import
                 db.ChangeTracker.Clear();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Ce qui empêche d'annuler un import : un article importé ou mis à jour dont le stock a
+        /// bougé depuis, un numéro de série importé qui n'est plus en stock, un solde d'ouverture
+        /// importé déjà validé.
+        /// </summary>
+        private static async Task<List<string>> FindBlockersAsync(AppDbContext db, ImportBatch batch, CancellationToken ct)
+        {
+            var blockers = new List<string>();
+            var records = db.ImportBatchRecords.AsNoTracking().Where(r => r.BatchId == batch.Id);
+
+            // Articles touchés par l'import : créés, mis à jour, ou qui ont reçu des numéros de série.
+            var productIds = await records.Where(r => r.EntityType == ImportEntityType.Product).Select(r => r.EntityId).ToListAsync(ct);
+            var serialIds = await records.Where(r => r.EntityType == ImportEntityType.SerialNumber && r.Action == "Create").Select(r => r.EntityId).ToListAsync(ct);
+            productIds.AddRange(await db.SerialNumbers.AsNoTracking().Where(s => serialIds.Contains(s.Id)).Select(s => s.ProductId).ToListAsync(ct));
+            productIds = productIds.Distinct().ToList();
+
+            // Movements written after the import by anything other than the import itself.
+            var moved = await db.StockMovements.AsNoTracking()
+                .Where(m => m.Id > batch.DernierMouvementId && productIds.Contains(m.ProductId)
+                            && !(m.SourceType == "Import" && m.SourceId == batch.Id))
+                .Select(m => m.ProductId).Distinct().ToListAsync(ct);
+            if (moved.Count > 0)
+            {
+                var names = await LabelsAsync(db, ImportEntityType.Product, moved.Take(20).ToList());
+                AddBlockers(blockers, names.Select(n => $"Produit « {n.Item2} » : son stock a bougé depuis l'import."));
+            }
+
+            // A serial sold or removed since a serial-number import can no longer be taken back;
+            // the historical-warranty import creates its serials already sold.
+            if (batch.Type == "NumerosSerie")
+            {
+                var used = await db.SerialNumbers.AsNoTracking()
+                    .Where(s => serialIds.Contains(s.Id) && s.Statut != "En stock")
+                    .Select(s => new { s.Numero, s.Statut }).ToListAsync(ct);
+                AddBlockers(blockers, used.Select(s => $"Numéro de série « {s.Numero} » : statut « {s.Statut} »."));
+            }
+
+            var balanceIds = await records.Where(r => r.EntityType == ImportEntityType.OpeningBalanceItem).Select(r => r.EntityId).ToListAsync(ct);
+            var validated = await db.OpeningBalanceItems.AsNoTracking()
+                .Where(i => balanceIds.Contains(i.Id) && i.Statut != "Brouillon")
+                .Select(i => i.Reference).ToListAsync(ct);
+            AddBlockers(blockers, validated.Select(reference => $"Solde d'ouverture « {reference} » : déjà validé."));
+
+            return blockers;
         }
     }
 }

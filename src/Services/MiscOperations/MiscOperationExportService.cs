@@ -117,12 +117,12 @@ public static class MiscOperationExportService
         {
             container.Page(page =>
             {
-                page.ApplyFormationWatermark();
+                PdfExportService.ApplyFormationWatermark(page);
                 page.Size(PageSizes.A4.Landscape());
                 page.Margin(1.2f, Unit.Centimetre);
                 page.DefaultTextStyle(x => x.FontSize(8.5f));
 
-                page.Header().Element(c => c.ComposeDocumentHeader("Opérations diverses", $"{periodTitle} — {rows.Count} opération(s)"));
+                page.Header().Element(c => PdfExportService.ComposeDocumentHeader(c, "Opérations diverses", $"{periodTitle} — {rows.Count} opération(s)"));
                 page.Footer().Element(PdfExportService.ComposeDocumentFooter);
 
                 page.Content().PaddingVertical(10).Column(col =>
@@ -209,7 +209,7 @@ public static class MiscOperationExportService
         {
             container.Page(page =>
             {
-                page.ApplyFormationWatermark();
+                PdfExportService.ApplyFormationWatermark(page);
                 page.Size(PageSizes.A5.Landscape());
                 page.Margin(margin);
                 page.DefaultTextStyle(x => x.FontSize(9.5f).FontFamily(settings.FontFamilyName, "Lato"));

@@ -138,8 +138,8 @@ public static class DatabaseMaintenanceService
         long before = FileSize(path);
 
         // Sauvegarde de secours AVANT toute modif système : en cas d'échec, rien n'est modifié.
-        BackupRecord backup = await BackupService.CreateBackupAsync(backupType: "AvantOperation",
-            motif: "Sauvegarde avant optimisation de la base", existingDb: db);
+        BackupRecord backup = await BackupService.CreateBackupAsync(type: "AvantOperation",
+            operation: "Sauvegarde avant optimisation de la base", sourceDb: db);
 
         // Vide le suivi des entités, puis reporte le WAL dans la base.
         db.ChangeTracker.Clear();
@@ -166,14 +166,14 @@ public static class DatabaseMaintenanceService
 
         AuditService.Log("Donnees", "DATABASE_OPTIMIZE", "Optimisation de la base (VACUUM et ANALYZE) : " + result.Summary,
             null,
-            newValues: new
+            details: new
             {
                 result.SizeBefore,
                 result.SizeAfter,
                 DurationMs = (long)result.Duration.TotalMilliseconds,
             },
             user: user,
-            existingDb: db);
+            context: db);
         LoggerService.Log("MAINTENANCE", $"Optimisation de la base par {user.Nom} (#{user.Id}). {result.Summary}");
         return result;
     }

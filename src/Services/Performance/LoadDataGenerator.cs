@@ -363,7 +363,7 @@ public static class LoadDataGenerator
                     new() { Mode = i % 4 == 0 ? "Orange Money" : "Espèces", Montant = paid }
                 };
                 var sale = await SaleService.ExecuteSaleTransactionAsync(lines, payments, client, date, totals.TotalTTC, totals.SousTotalHT, totals.TotalTVA,
-                    totals.TotalRemise, paid, paid, 0, user.Id, journalise: true, ctx: db);
+                    totals.TotalRemise, paid, paid, 0, user.Id, cashSessionId: null, existingDb: db);
                 // Only as many credit sales as plan.CustomerPayments are kept for settlement.
                 // Later ones stay open.
                 if (credit && creditSales.Count < plan.CustomerPayments)
@@ -450,7 +450,7 @@ public static class LoadDataGenerator
             LoggerService.Log("FORMATION", $"Jeu de données « {plan.Name} » : {result.Summary}");
             // The audit entry is written for both complete and cancelled runs, with the counts
             // actually reached.
-            AuditService.Log("Donnees", "LOAD_DATA_GENERATE", $"Jeu de données de charge « {plan.Name} » dans la base de formation. {result.Summary}", user: user, ctx: db);
+            AuditService.Log("Donnees", "LOAD_DATA_GENERATE", $"Jeu de données de charge « {plan.Name} » dans la base de formation. {result.Summary}", user: user, context: db);
             return result;
         }
     }

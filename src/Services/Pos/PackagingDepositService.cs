@@ -15,7 +15,7 @@ namespace Mon_Gestionnaire_Pro.Services.Pos;
 public static class PackagingDepositService
 {
     /// <summary>Consignation prédéfinie courante.</summary>
-    public static readonly (string Label, decimal Unit)[] CommonPresets =
+    public static readonly (string Label, decimal UnitRefund)[] CommonPresets =
     {
         ("Casier 24 bouteilles", 3000m),
         ("Casier 12 bouteilles", 2000m),

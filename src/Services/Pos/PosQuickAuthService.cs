@@ -436,6 +436,35 @@ public static class PosQuickAuthService
     }
 
     /// <summary>
+    /// Identifies the cashier by e-mail and password, with the same role rules as the quick methods.
+    /// </summary>
+    public static async Task<PosQuickAuthResult> AuthenticateByPasswordAsync(
+        string email, string password, bool requireAdmin = false, AppDbContext existingDb = null)
+    {
+        var mail = email?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(mail) || string.IsNullOrWhiteSpace(password))
+            return new PosQuickAuthResult(false, null, "Renseignez l'adresse e-mail et le mot de passe.", "Mot de passe");
+
+        await using var ownedDb = existingDb == null ? new AppDbContext() : null;
+        var db = existingDb ?? ownedDb!;
+        // E-mail matching ignores case; only active accounts can match.
+        var user = await db.Users.AsNoTracking()
+            .FirstOrDefaultAsync(u => u.Email.ToLower() == mail.ToLower() && u.Actif);
+
+        // An unknown e-mail and a wrong password give the same message.
+        if (user == null || !PasswordHelper.VerifyPassword(password, user.MotDePasseHash))
+            return new PosQuickAuthResult(false, null, "Identifiants incorrects.", "Mot de passe");
+        if (user.IsLocked)
+            return new PosQuickAuthResult(false, null, $"Le compte de {user.DisplayName} est temporairement bloqué.", "Mot de passe");
+        if (requireAdmin && !user.IsAdmin)
+            return new PosQuickAuthResult(false, null, $"{user.DisplayName} n'a pas les droits Administrateur requis.", "Mot de passe");
+        if (!requireAdmin && !user.IsAdmin && user.Role != "Vendeur")
+            return new PosQuickAuthResult(false, null, $"Le rôle « {user.Role} » n'est pas autorisé en Mode Caisse.", "Mot de passe");
+
+        return new PosQuickAuthResult(true, user, null, "Mot de passe");
+    }
+
+    /// <summary>
     /// Identifies the active cashier by its private gesture pattern. The nodes are compared in memory only.
     /// </summary>
     public static async Task<PosQuickAuthResult> AuthenticateByPatternAsync(

@@ -504,7 +504,7 @@ namespace Mon_Gestionnaire_Pro.Services.ProjectSupport
         {
             try
             {
-                AuditService.Log("Securite", action, summary, null, null, db: db);
+                AuditService.Log("Securite", action, summary, null, null, context: db);
             }
             catch (Exception ex)
             {
@@ -622,7 +622,7 @@ namespace Mon_Gestionnaire_Pro.Services.ProjectSupport
             AuditService.Log("Parametres", AuditInvitations,
                 value ? "Invitations à soutenir le projet : affichage activé"
                      : "Invitations à soutenir le projet : affichage désactivé",
-                user: user, db: db);
+                user: user, context: db);
         }
 
         /// <summary>
@@ -919,7 +919,7 @@ namespace Mon_Gestionnaire_Pro.Services.ProjectSupport
             SettingsStore.Set(ProjectSupportService.KeyInvitationsHidden, "True", db);
             AuditService.Log("Parametres", ProjectSupportService.AuditInvitationsHidden,
                 "Invitations à soutenir le projet : masquées définitivement (« Ne plus afficher »)",
-                user: user, db: db);
+                user: user, context: db);
         }
     }
 

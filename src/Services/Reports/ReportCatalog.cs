@@ -1,5 +1,4 @@
 using Mon_Gestionnaire_Pro.Common;
-using Mon_Gestionnaire_Pro.Enums;
 using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Services.Reports;

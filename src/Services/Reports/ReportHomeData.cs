@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Mon_Gestionnaire_Pro.BI;
 using Mon_Gestionnaire_Pro.Common;
 
 namespace Mon_Gestionnaire_Pro.Services.Reports

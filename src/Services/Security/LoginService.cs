@@ -81,7 +81,7 @@ public static class LoginService
     /// <summary>Trace d'audit locale.</summary>
     private static void Log(AppDbContext db, string category, string action, string summary,
         User? user = null, string? entityId = null)
-        => AuditService.Log(category, action, summary, entityId == null ? null : "User", entityId, db: db, userOverride: user);
+        => AuditService.Log(category, action, summary, entityId == null ? null : "User", entityId, user: user, context: db);
 
     /// <summary>
     /// Fin du verrou en cours (le plus tardif entre le verrou du compte et le verrou d'email
@@ -147,7 +147,7 @@ public static class LoginService
             Log(db, "Connexion", AuditBlockedAttempt,
                 $"Tentative de connexion refusée : connexion bloquée jusqu'à {until.ToLocalTime():HH:mm} pour {maskedEmail}",
                 user);
-            return new LoginResult(LoginStatus.Locked, lockedUntilUtc: until);
+            return new LoginResult(LoginStatus.Locked, LockedUntilUtc: until);
         }
 
         // Vérification toujours effectuée, même pour un compte inconnu ou désactivé,
@@ -187,7 +187,7 @@ public static class LoginService
             Log(db, "Connexion", AuditLocked,
                 $"Connexion bloquée {LockDuration.TotalMinutes:0} minutes après {MaxFailures} échecs consécutifs : {maskedEmail}",
                 user, user?.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            return new LoginResult(LoginStatus.Locked, lockedUntilUtc: lockout.LockedUntilUtc);
+            return new LoginResult(LoginStatus.Locked, LockedUntilUtc: lockout.LockedUntilUtc);
         }
 
         // At this point passwordOk is true, which needs user != null and Actif. The lock row is
@@ -201,7 +201,7 @@ public static class LoginService
         Log(db, "Connexion", AuditSuccess,
             $"Connexion réussie : {user.Email} (rôle : {user.Role})", user);
 
-        return new LoginResult(LoginStatus.Success, user: user);
+        return new LoginResult(LoginStatus.Success, User: user);
     }
 
     /// <summary>
@@ -468,9 +468,9 @@ public static class LoginService
             if (!string.IsNullOrWhiteSpace(cloudCompany.RccmNumber)) { AppConfig.Rccm = cloudCompany.RccmNumber.Trim(); toSave.Add(("Rccm", AppConfig.Rccm)); }
             if (!string.IsNullOrWhiteSpace(cloudCompany.TenantId)) { AppConfig.CloudTenantId = cloudCompany.TenantId.Trim(); toSave.Add(("CloudTenantId", AppConfig.CloudTenantId)); }
             if (!string.IsNullOrWhiteSpace(cloudCompany.TaxIdNumber)) { AppConfig.Ncc = cloudCompany.TaxIdNumber.Trim(); toSave.Add(("Ncc", AppConfig.Ncc)); }
-            // skipInMemory is used because the AppConfig properties were already assigned just
-            // above.
-            if (toSave.Count > 0) AppConfig.SaveKeys(db, skipInMemory: true, toSave.ToArray());
+            // SaveKeys writes the database only; the AppConfig properties were already assigned
+            // just above.
+            if (toSave.Count > 0) AppConfig.SaveKeys(db, toSave.ToArray());
         }
 
         // The account and lock changes are saved before the installation step, so an error there

@@ -79,6 +79,11 @@ public static class StyledBoxExtensions
         box.CornerRadius = value.ToPoints(unit);
         return box;
     }
+
+    public static IContainer CornerRadiusTopLeft(this IContainer element, float value, Unit unit = Unit.Point) { var box = Box(element); box.RadiusTopLeft = value.ToPoints(unit); return box; }
+    public static IContainer CornerRadiusTopRight(this IContainer element, float value, Unit unit = Unit.Point) { var box = Box(element); box.RadiusTopRight = value.ToPoints(unit); return box; }
+    public static IContainer CornerRadiusBottomRight(this IContainer element, float value, Unit unit = Unit.Point) { var box = Box(element); box.RadiusBottomRight = value.ToPoints(unit); return box; }
+    public static IContainer CornerRadiusBottomLeft(this IContainer element, float value, Unit unit = Unit.Point) { var box = Box(element); box.RadiusBottomLeft = value.ToPoints(unit); return box; }
 }
 
 public static class AlignmentExtensions

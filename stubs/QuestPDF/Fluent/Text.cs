@@ -58,6 +58,14 @@ public sealed class TextDescriptor
 
     public TextSpanDescriptor EmptyLine() => Span("\n");
 
+    /// <summary>An element placed inline in the text, sized by its content.</summary>
+    public IContainer Element()
+    {
+        var slot = new Container();
+        Block.Runs.Add(new TextRun { Inline = slot, Descriptor = new TextSpanDescriptor() });
+        return slot;
+    }
+
     private TextPageNumberDescriptor Dynamic(Func<RenderContext, int?> value)
     {
         var d = new TextPageNumberDescriptor();

@@ -20,10 +20,10 @@ public class PageSize
 
 public static class PageSizes
 {
-    public static PageSize A3 => new(297, 420, Unit.Millimetre);
-    public static PageSize A4 => new(210, 297, Unit.Millimetre);
-    public static PageSize A5 => new(148, 210, Unit.Millimetre);
-    public static PageSize A6 => new(105, 148, Unit.Millimetre);
+    public static readonly PageSize A3 = new(297, 420, Unit.Millimetre);
+    public static readonly PageSize A4 = new(210, 297, Unit.Millimetre);
+    public static readonly PageSize A5 = new(148, 210, Unit.Millimetre);
+    public static readonly PageSize A6 = new(105, 148, Unit.Millimetre);
 }
 
 public static class Fonts

@@ -29,7 +29,31 @@ internal sealed class StyledBox : Container
     public Color? Background;
     public float BorderLeft, BorderTop, BorderRight, BorderBottom;
     public Color BorderColor = Color.FromHex("#000000");
-    public float CornerRadius;
+    public float RadiusTopLeft, RadiusTopRight, RadiusBottomRight, RadiusBottomLeft;
+
+    public float CornerRadius
+    {
+        set => RadiusTopLeft = RadiusTopRight = RadiusBottomRight = RadiusBottomLeft = value;
+    }
+
+    private bool Rounded => RadiusTopLeft > 0 || RadiusTopRight > 0 || RadiusBottomRight > 0 || RadiusBottomLeft > 0;
+
+    private XGraphicsPath Outline(float x, float y, float w, float h)
+    {
+        float Clamp(float r) => Math.Min(r, Math.Min(w, h) / 2);
+        float tl = Clamp(RadiusTopLeft), tr = Clamp(RadiusTopRight), br = Clamp(RadiusBottomRight), bl = Clamp(RadiusBottomLeft);
+        var path = new XGraphicsPath();
+        if (tl > 0) path.AddArc(x, y, tl * 2, tl * 2, 180, 90);
+        path.AddLine(x + tl, y, x + w - tr, y);
+        if (tr > 0) path.AddArc(x + w - tr * 2, y, tr * 2, tr * 2, 270, 90);
+        path.AddLine(x + w, y + tr, x + w, y + h - br);
+        if (br > 0) path.AddArc(x + w - br * 2, y + h - br * 2, br * 2, br * 2, 0, 90);
+        path.AddLine(x + w - br, y + h, x + bl, y + h);
+        if (bl > 0) path.AddArc(x, y + h - bl * 2, bl * 2, bl * 2, 90, 90);
+        path.AddLine(x, y + h - bl, x, y + tl);
+        path.CloseFigure();
+        return path;
+    }
 
     public override void Draw(RenderContext ctx, float x, float y, float width, float height)
     {
@@ -37,7 +61,7 @@ internal sealed class StyledBox : Container
         if (g != null && Background is { } bg && bg.Alpha > 0)
         {
             var brush = new XSolidBrush(RenderContext.ToX(bg));
-            if (CornerRadius > 0) g.DrawRoundedRectangle(brush, x, y, width, height, CornerRadius * 2, CornerRadius * 2);
+            if (Rounded) g.DrawPath(brush, Outline(x, y, width, height));
             else g.DrawRectangle(brush, x, y, width, height);
         }
         Child?.Draw(ctx, x, y, width, height);
@@ -46,7 +70,7 @@ internal sealed class StyledBox : Container
         if (uniform)
         {
             var pen = new XPen(RenderContext.ToX(BorderColor), BorderLeft);
-            if (CornerRadius > 0) g.DrawRoundedRectangle(pen, x, y, width, height, CornerRadius * 2, CornerRadius * 2);
+            if (Rounded) g.DrawPath(pen, Outline(x, y, width, height));
             else g.DrawRectangle(pen, x, y, width, height);
             return;
         }

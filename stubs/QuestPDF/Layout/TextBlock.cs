@@ -11,6 +11,8 @@ internal sealed class TextRun
 {
     public string? Text;
     public Func<RenderContext, string>? Dynamic;
+    /// <summary>An element placed inline, like a word.</summary>
+    public Container? Inline;
     public required TextSpanDescriptor Descriptor;
 }
 
@@ -28,6 +30,8 @@ internal sealed partial class TextBlockElement : Element
         public required XFont Font;
         public required TextStyle Style;
         public float Width;
+        public Container? Inline;
+        public float InlineHeight;
     }
 
     private sealed class Line
@@ -67,6 +71,7 @@ internal sealed partial class TextBlockElement : Element
         while (line.Pieces.Count > 0)
         {
             var last = line.Pieces[^1];
+            if (last.Inline != null) break;
             var trimmed = last.Text.TrimEnd(' ', '\t');
             if (trimmed.Length == last.Text.Length) break;
             if (trimmed.Length == 0) { line.Width -= last.Width; line.Pieces.RemoveAt(line.Pieces.Count - 1); continue; }
@@ -85,6 +90,8 @@ internal sealed partial class TextBlockElement : Element
             line.Descent = Math.Max(line.Descent, desc);
             line.Height = Math.Max(line.Height, (float)font.GetHeight() * (style.LineHeight ?? 1));
         }
+        foreach (var p in line.Pieces)
+            if (p.Inline != null) line.Ascent = Math.Max(line.Ascent, p.InlineHeight);
         line.Height = Math.Max(line.Height, line.Ascent + line.Descent);
         lines.Add(line);
     }
@@ -114,7 +121,7 @@ internal sealed partial class TextBlockElement : Element
 
         void Append(Piece p)
         {
-            if (line.Pieces.Count > 0 && ReferenceEquals(line.Pieces[^1].Style, p.Style))
+            if (p.Inline == null && line.Pieces.Count > 0 && line.Pieces[^1].Inline == null && ReferenceEquals(line.Pieces[^1].Style, p.Style))
             {
                 line.Pieces[^1].Text += p.Text;
                 line.Pieces[^1].Width += p.Width;
@@ -128,6 +135,19 @@ internal sealed partial class TextBlockElement : Element
             var style = run.Descriptor.Style.Over(blockStyle);
             var font = FontSystem.GetFont(style);
             lastFont = font; lastStyle = style;
+            if (run.Inline != null)
+            {
+                var plan = run.Inline.Measure(ctx, width, 10000);
+                float iw = plan.Kind == SpaceKind.Wrap ? 0 : plan.Width, ih = plan.Kind == SpaceKind.Wrap ? 0 : plan.Height;
+                if (line.Width + iw > width + RenderContext.Epsilon && line.Pieces.Count > 0)
+                {
+                    Finish(line, lines, font, style);
+                    line = new Line();
+                    wrapped = true;
+                }
+                Append(new Piece { Text = "", Font = font, Style = style, Width = iw, Inline = run.Inline, InlineHeight = ih });
+                continue;
+            }
             var text = run.Dynamic != null ? run.Dynamic(ctx) : run.Text ?? "";
             foreach (Match m in TokenRegex().Matches(text))
             {
@@ -147,7 +167,7 @@ internal sealed partial class TextBlockElement : Element
                     continue;
                 }
                 float w = Measure(ctx, font, style, token);
-                if (line.Width + w > width + RenderContext.Epsilon && line.Pieces.Any(p => p.Text.Trim().Length > 0))
+                if (line.Width + w > width + RenderContext.Epsilon && line.Pieces.Any(p => p.Inline != null || p.Text.Trim().Length > 0))
                 {
                     Finish(line, lines, font, style);
                     line = new Line();
@@ -223,6 +243,12 @@ internal sealed partial class TextBlockElement : Element
                 _ => 0
             };
             float baseline = cy + (line.Height - (line.Ascent + line.Descent)) / 2 + line.Ascent;
+            foreach (var piece in line.Pieces.Where(p => p.Inline != null))
+            {
+                float px = cx + line.Pieces.TakeWhile(p => p != piece).Sum(p => p.Width);
+                piece.Inline!.Draw(ctx, px, baseline - piece.InlineHeight, piece.Width, piece.InlineHeight);
+                piece.Inline.Reset();
+            }
             if (g != null)
             {
                 foreach (var piece in line.Pieces)

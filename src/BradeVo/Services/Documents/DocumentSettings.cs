@@ -7,7 +7,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents;
 /// <summary>
 /// Centre de réglages par catégorie d'impression et par format de papier.
 /// </summary>
-public class DocumentSettings
+public partial class DocumentSettings
 {
     public bool EconomicPrinting { get; set; }
     public bool FollowLogoColors { get; set; }

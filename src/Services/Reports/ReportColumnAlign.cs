@@ -1,0 +1,9 @@
+namespace Mon_Gestionnaire_Pro.Services.Reports;
+
+/// <summary>Horizontal alignment of a report column.</summary>
+public enum ReportColumnAlign
+{
+    Left,
+    Center,
+    Right
+}
