@@ -84,6 +84,18 @@ namespace Mon_Gestionnaire_Pro.Services
         #region 9. Clôture annuelle - pré-contrôles (Étape 5.2)
 
         /// <summary>
+        /// Liquide la TVA des mois de l'exercice signalés sans liquidation par les contrôles de
+        /// clôture (<see cref="GetClosingPreChecksAsync"/>).
+        /// </summary>
+        public static async Task CatchupMissingVatLiquidationsAsync(int fiscalYearId)
+        {
+            var preCheck = await GetClosingPreChecksAsync(fiscalYearId);
+            int userId = CurrentSession.CurrentUser?.Id ?? 1;
+            foreach (var (year, month) in preCheck.MissingVatMonths)
+                await LiquidateVatAsync(year, month, userId);
+        }
+
+        /// <summary>
         /// Contrôles bloquants effectués avant d'autoriser la clôture d'un exercice :
         /// cohérence comptable, écritures en attente, ventes en brouillon et
         /// absence de liquidation de TVA sur une période mensuelle.

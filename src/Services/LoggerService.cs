@@ -119,6 +119,9 @@ namespace Mon_Gestionnaire_Pro.Services
         /// </summary>
         public static void LogWarning(string category, string message) => Log(category, "[AVERTISSEMENT] " + message);
 
+        /// <summary>Avertissement sans catégorie particulière.</summary>
+        public static void LogWarning(string message) => LogWarning("WARNING", message);
+
         /// <summary>
         /// Journalise une erreur, avec le message d'exception quand il est disponible.
         /// </summary>

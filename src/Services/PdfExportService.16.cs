@@ -7,105 +7,11 @@ using Mon_Gestionnaire_Pro.Services.Reports;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using static Mon_Gestionnaire_Pro.Localization.Tr;
 
 namespace Mon_Gestionnaire_Pro.Services;
 
 public static partial class PdfExportService
 {
-    public static void GenerateReportPdf(ReportDocument document, string filePath, int maxRows)
-    {
-        var columns = document.Columns;
-        // More than six columns switches to landscape. For example, 7 columns are landscape and 6
-        // stay portrait.
-        var landscape = columns.Count > 6;
-        // The font shrinks in steps as columns grow: up to 8 columns use 8.5 pt, 9 to 11 use 7.5
-        // pt, and 12 or more use 6.5 pt.
-        var fontSize = columns.Count > 11 ? 6.5f : (columns.Count > 8 ? 7.5f : 8.5f);
-        Document.Create(doc =>
-        {
-            doc.Page(page =>
-            {
-                ApplyFormationWatermark(page);
-                page.Size(landscape ? PageSizes.A4.Landscape() : PageSizes.A4);
-                // Margins are given in millimetres here, while the inventory report uses points.
-                page.Margin(TableReportLayout.MarginTop, QuestPDF.Infrastructure.Unit.Millimetre);
-                page.DefaultTextStyle(t => t.FontSize(fontSize));
-
-                page.Header().Element(c => ComposeDocumentHeader(c, document.Title, document.Subtitle));
-
-                page.Content().PaddingVertical(12, QuestPDF.Infrastructure.Unit.Millimetre).Column(col =>
-                {
-                    col.Spacing(8);
-
-                    // The notice is added above the table, which is still drawn with its header
-                    // alone.
-                    if (document.Rows.Count == 0)
-                        col.Item().PaddingTop(18, QuestPDF.Infrastructure.Unit.Millimetre).AlignCenter()
-                            .Text("Aucune donnée pour ces critères").FontSize(12).FontColor(Colors.Grey.Darken1);
-
-                    col.Item().Table(table =>
-                    {
-                        table.ColumnsDefinition(define =>
-                        {
-                            foreach (var column in columns)
-                                define.RelativeColumn(column.Width);
-                        });
-
-                        table.Header(h =>
-                        {
-                            foreach (var column in columns)
-                            {
-                                var border = h.Cell().Element(HeaderCell);
-                                if (column.Align == ReportColumnAlign.Right) border = border.AlignRight();
-                                else if (column.Align == ReportColumnAlign.Center) border = border.AlignCenter();
-                                border.Text(column.Header).Bold();
-                            }
-                        });
-
-                        // Only the first maxRows rows are rendered. A negative maxRows makes Take
-                        // yield nothing, while the remainder message below would still show the
-                        // full count plus that number.
-                        foreach (var row in document.Rows.Take(maxRows))
-                        {
-                            // Each row is cut or padded to exactly the column count, because a
-                            // table cell missing from a row would shift every following cell into
-                            // the wrong column.
-                            var cells = row.Take(columns.Count).ToList();
-                            while (cells.Count < columns.Count) cells.Add(string.Empty);
-
-                            for (var i = 0; i < columns.Count; i++)
-                            {
-                                var align = columns[i].Align;
-                                // Une ligne "total" est mise en avant (gras + fond gris).
-                                var border = table.Cell().ElementWhen(row.IsTotal, HeaderCell).Element(BodyCell);
-                                if (align == ReportColumnAlign.Right) border = border.AlignRight();
-                                else if (align == ReportColumnAlign.Center) border = border.AlignCenter();
-                                // A null cell is printed as empty text, so the row keeps its
-                                // width.
-                                var text = border.Text(cells[i] ?? string.Empty);
-                                if (row.IsTotal) text.Bold();
-                            }
-                        }
-                    });
-
-                    // When rows are capped, the count of left-out rows is stated, e.g. 1250 rows
-                    // with maxRows 1000 prints "… et 250".
-                    if (document.Rows.Count > maxRows)
-                        col.Item().PaddingTop(8, QuestPDF.Infrastructure.Unit.Millimetre)
-                            .Text($"… et {document.Rows.Count - maxRows} ligne(s) supplémentaire(s). Exportez en Excel pour l'intégralité.")
-                            .FontSize(8.5f).FontColor(Colors.Grey.Darken1);
-
-                    if (!string.IsNullOrWhiteSpace(document.Summary))
-                        col.Item().AlignRight().PaddingTop(8, QuestPDF.Infrastructure.Unit.Millimetre)
-                            .Text(document.Summary).FontSize(9.5f).Bold();
-                });
-
-                page.Footer().Element(ComposeDocumentFooter);
-            });
-        }).GeneratePdf(filePath);
-    }
-
     public static void ComposeDocumentHeader(this IContainer container, string title, string subtitle)
     {
         container.Column(col =>

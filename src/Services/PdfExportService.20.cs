@@ -109,7 +109,7 @@ namespace Mon_Gestionnaire_Pro.Services
                                     }
 
                                     // Ligne de Total
-                                    table.Cell().Background(Colors.Grey.Lighten3).Padding(6).ColumnSpan(5).AlignRight().Text("TOTAUX GÉNÉRAUX :").Bold();
+                                    table.Cell().ColumnSpan(5).Background(Colors.Grey.Lighten3).Padding(6).AlignRight().Text("TOTAUX GÉNÉRAUX :").Bold();
                                     // The label above spans five columns (Nom to Plafond), so this
                                     // amount lands under Total Achats and the next one under
                                     // Solde. That gives 5 + 1 + 1 + 1 = 8 cells.

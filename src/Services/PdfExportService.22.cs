@@ -14,6 +14,34 @@ namespace Mon_Gestionnaire_Pro.Services
     {
         #region Rapports de stock
 
+        // Format de page du rapport de stock : A4 paysage, en centimètres.
+        private const float INV_PAGE_WIDTH_CM = 29.7f;
+        private const float INV_PAGE_HEIGHT_CM = 21.0f;
+        private const float INV_PAGE_MARGIN_CM = 1.0f;
+        private const float CM_IN_PT = 72f / 2.54f;
+
+        /// <summary>
+        /// Fiche de stock (export « Stock » de la fenêtre principale) : les totaux portent sur tous
+        /// les produits passés, au prix de vente et au coût d'achat bruts.
+        /// </summary>
+        public static void GenerateStockPdf(IReadOnlyList<Product> products, string filePath, IReadOnlyDictionary<int, List<ProductVariant>>? variantsByProduct = null)
+        {
+            var totalStockVente = products.Sum(p => p.Quantity * p.Price);
+            var totalStockAchat = products.Sum(p => p.PrixAchat * p.Quantity);
+            var totalItems = products.Sum(p => p.Quantity);
+            var alertCount = products.Count(p => p.IsStockBas || p.IsRupture);
+            GenerateInventoryReport(products, alertCount, totalItems, totalStockAchat, totalStockVente,
+                totalStockVente - totalStockAchat, filePath, variantsByProduct).GetAwaiter().GetResult();
+        }
+
+        /// <summary>Compose le document et l'écrit dans <paramref name="filePath"/>.</summary>
+        private static Task<bool> GeneratePdf(Action<IDocumentContainer> compose, string filePath) =>
+            Task.Run(() =>
+            {
+                QuestPDF.Fluent.Document.Create(compose).GeneratePdf(filePath);
+                return true;
+            });
+
         /// <summary>
         /// Exporte le rapport d'inventaire au format PDF.
         /// </summary>
@@ -47,8 +75,9 @@ namespace Mon_Gestionnaire_Pro.Services
                             row.RelativeItem()
                                .Text("RAPPORT DE STOCK")
                                .FontSize(16).Bold().FontColor(Colors.Black);
-                            row.ConstantItem(64)
-                               .Image("logo.png");
+                            if (AppConfig.HasLogo && System.IO.File.Exists(AppConfig.LogoPath))
+                                row.ConstantItem(64)
+                                   .Image(AppConfig.LogoPath);
                         });
                         column.Item().Element(table => table.Table(table =>
                         {

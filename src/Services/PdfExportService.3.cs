@@ -230,6 +230,8 @@ namespace Mon_Gestionnaire_Pro.Services
                             {
                                 col.Item().PaddingTop(3).LineHorizontal(0.5f).LineColor(Colors.Black);
                                 col.Item().Text("VIGILANCE CAISSE").Bold().FontSize(8.5f);
+                                void sig(string label, int count) =>
+                                    col.Item().Row(r => { r.RelativeItem().Text(label); r.RelativeItem().AlignRight().Text(count.ToString()).Bold(); });
                                 sig("Lignes retirées :", riskSummary80.LineRemovedCount);
                                 sig("Paniers vidés :", riskSummary80.CartClearedCount);
                                 sig("Qtés diminuées :", riskSummary80.QtyDecreasedCount);

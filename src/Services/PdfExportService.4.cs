@@ -116,6 +116,15 @@ public static partial class PdfExportService
         }).GeneratePdf(filePath);
     }
 
+    /// <summary>Ligne « libellé : valeur » du justificatif de dégagement.</summary>
+    private static void SummaryRow(ColumnDescriptor col, string label, string value, bool bold = false) =>
+        col.Item().Row(r =>
+        {
+            r.RelativeItem().Text(label);
+            var text = r.RelativeItem().AlignRight().Text(value);
+            if (bold) text.Bold();
+        });
+
     /// <summary>
     /// Génère un ticket cadeau (sans prix) au format 80 mm thermique.
     /// </summary>
@@ -278,7 +287,7 @@ public static partial class PdfExportService
                         row.RelativeItem().Text(txt =>
                         {
                             txt.Span("Produit : ").SemiBold();
-                            txt.Span(product.Nom);
+                            txt.Span(product.Name);
                         });
                     });
                     col.Item().Row(row =>
@@ -286,7 +295,7 @@ public static partial class PdfExportService
                         row.RelativeItem().Text(txt =>
                         {
                             txt.Span("Référence : ").SemiBold();
-                            txt.Span(string.IsNullOrWhiteSpace(product.Sku) ? "—" : product.Sku);
+                            txt.Span(string.IsNullOrWhiteSpace(product.Reference) ? "—" : product.Reference);
                         });
                     });
                     col.Item().PaddingTop(2).Row(row =>
@@ -361,7 +370,7 @@ public static partial class PdfExportService
 
                             table.Cell().Background(bgColor)
                                 .Border(0.5f).BorderColor(QuestPDF.Helpers.Colors.Grey.Lighten3)
-                                .Padding(4).Text(string.IsNullOrWhiteSpace(s.VarianteCategorie) ? "—" : s.VarianteCategorie)
+                                .Padding(4).Text(string.IsNullOrWhiteSpace(s.VariantLabel) ? "—" : s.VariantLabel)
                                 .FontSize(8);
 
                             // Statuses outside Vendu, SAV and Retourné, including "En stock", fall
@@ -378,7 +387,7 @@ public static partial class PdfExportService
 
                             table.Cell().Background(bgColor)
                                 .Border(0.5f).BorderColor(QuestPDF.Helpers.Colors.Grey.Lighten3)
-                                .Padding(4).Text(s.DateEntree.ToString("dd/MM/yyyy")).FontSize(8);
+                                .Padding(4).Text(s.DateAjout.ToString("dd/MM/yyyy")).FontSize(8);
 
                             rowIndex++;
                         }
@@ -387,7 +396,7 @@ public static partial class PdfExportService
 
                 page.Footer().Column(col =>
                 {
-                    if (AppConfig.IsFormationMode)
+                    if (Common.AppEnvironment.IsFormation)
                     {
                         col.Item().AlignCenter().Text($"— FORMATION EN COURS — Données d'entraînement —   |   {AppConfig.AppName} v{AppConfig.AppVersion}")
                             .FontSize(7.5f)
@@ -395,7 +404,7 @@ public static partial class PdfExportService
                     }
                     else
                     {
-                        col.Item().Text($"{AppConfig.AppName} v{AppConfig.AppVersion} — (c) {DateTime.Now.Year} — Créé par {AppConfig.AppCreator} — Document généré le {DateTime.Now:dd/MM/yyyy HH:mm}")
+                        col.Item().Text($"{AppConfig.AppName} v{AppConfig.AppVersion} — (c) {DateTime.Now.Year} — Créé par {Common.AppInfo.Publisher} — Document généré le {DateTime.Now:dd/MM/yyyy HH:mm}")
                             .FontSize(7)
                             .FontColor(QuestPDF.Helpers.Colors.Grey.Medium);
                     }

@@ -44,7 +44,7 @@ public static partial class PdfExportService
         }
 
         // Payments are left out of quotes and other sales documents.
-        DocumentPdfGenerator.GeneratePdf(DocumentModel.FromSalesDocument(target, withPayments: false, language: language), filePath);
+        DocumentPdfGenerator.GeneratePdf(DocumentModel.FromSalesDocument(target, language: language), filePath);
     }
 
     // =========================================================================
@@ -97,6 +97,39 @@ public static partial class PdfExportService
         });
 
         document.GeneratePdf(filePath);
+    }
+
+    private static void ComposeA4Header(IContainer container, Sale sale) =>
+        ComposeDocumentHeader(container, Doc("FACTURE"), $"{sale.NumeroDisplay} — {sale.DateVente:dd/MM/yyyy}");
+
+    private static void ComposeA4Content(IContainer container, Sale sale)
+    {
+        container.PaddingVertical(10).Column(col =>
+        {
+            col.Spacing(6);
+            col.Item().Text(Doc("Client : ") + sale.ClientAffiche).SemiBold();
+            col.Item().Table(table =>
+            {
+                table.ColumnsDefinition(c => { c.RelativeColumn(4); c.RelativeColumn(1); c.RelativeColumn(1.5f); c.RelativeColumn(1.5f); });
+                table.Header(h =>
+                {
+                    h.Cell().Element(HeaderCell).Text(Doc("Désignation")).Bold();
+                    h.Cell().Element(HeaderCell).AlignRight().Text(Doc("Qté")).Bold();
+                    h.Cell().Element(HeaderCell).AlignRight().Text(Doc("P.U.")).Bold();
+                    h.Cell().Element(HeaderCell).AlignRight().Text(Doc("Total TTC")).Bold();
+                });
+                foreach (var line in sale.Lines)
+                {
+                    table.Cell().Element(BodyCell).Text(line.ProductName ?? line.Product?.Name ?? "—");
+                    table.Cell().Element(BodyCell).AlignRight().Text(Qty.Format(line.Quantite));
+                    table.Cell().Element(BodyCell).AlignRight().Text(AppConfig.FormatAmount(line.PrixUnitaire));
+                    table.Cell().Element(BodyCell).AlignRight().Text(AppConfig.FormatAmount(line.TotalTTC));
+                }
+            });
+            col.Item().AlignRight().Text(Doc("Total HT : ") + AppConfig.FormatAmount(sale.TotalHT));
+            col.Item().AlignRight().Text(Doc("TVA : ") + AppConfig.FormatAmount(sale.TotalTVA));
+            col.Item().AlignRight().Text(Doc("Total TTC : ") + AppConfig.FormatAmount(sale.Total)).Bold();
+        });
     }
 
     // =========================================================================

@@ -94,14 +94,14 @@ public static partial class PdfExportService
                         // those get a white background and the others light grey.
                         var odd = index++ % 2 == 0;
 
-                        table.Cell().Element(e => Td(e, odd)).Text(order.ReferenceAffichage).FontSize(9);
-                        table.Cell().Element(e => Td(e, odd)).Text(order.Titre).FontSize(9).Bold();
-                        table.Cell().Element(e => Td(e, odd)).Text(order.FournisseurNom).FontSize(9);
+                        table.Cell().Element(e => Td(e, odd)).Text(order.NumeroCommande).FontSize(9);
+                        table.Cell().Element(e => Td(e, odd)).Text(order.Notes ?? "—").FontSize(9).Bold();
+                        table.Cell().Element(e => Td(e, odd)).Text(order.EffectiveSupplierName).FontSize(9);
                         table.Cell().Element(e => Td(e, odd)).Text(order.Statut).FontSize(9);
                         table.Cell().Element(e => Td(e, odd)).Text(order.NombreArticles.ToString()).FontSize(9).AlignRight();
                         // F2 formats with the current culture, so the decimal separator follows
                         // the machine's regional settings.
-                        table.Cell().Element(e => Td(e, odd)).Text($"{order.MontantHT:F2}").FontSize(9).AlignRight();
+                        table.Cell().Element(e => Td(e, odd)).Text($"{order.TotalHT:F2}").FontSize(9).AlignRight();
                         table.Cell().Element(e => Td(e, odd)).Text($"{order.MontantTTC:F2}").FontSize(9).AlignRight();
                     }
 

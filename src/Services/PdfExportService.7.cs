@@ -88,7 +88,7 @@ public static partial class PdfExportService
                         c.Item().Text(Doc("DÉTAILS DU CLIENT")).FontSize(11).ExtraBold().FontColor(Colors.Blue.Lighten1);
                         c.Item().Text(customer.Nom).FontSize(13).ExtraBold().FontColor(Colors.Black);
                         if (!string.IsNullOrWhiteSpace(customer.Telephone)) c.Item().Text((Doc("Téléphone: ") + customer.Telephone)).FontSize(10);
-                        if (!string.IsNullOrWhiteSpace(customer.Zone)) c.Item().Text((Doc("Zone: ") + customer.Zone)).FontSize(10);
+                        if (!string.IsNullOrWhiteSpace(customer.Adresse)) c.Item().Text((Doc("Zone: ") + customer.Adresse)).FontSize(10);
                         c.Item().Text(periodStr).FontSize(9).Italic().FontColor(Colors.Grey.Darken2);
                     });
 
@@ -164,12 +164,10 @@ public static partial class PdfExportService
                             var rowBgColor = alternate ? Colors.Grey.Lighten5 : Colors.White;
                             alternate = !alternate;
 
-                            // The date is converted to local time before formatting. Near
-                            // midnight, the printed day can therefore differ from the stored UTC
-                            // day.
-                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Date.LocalDateTime.ToString("dd/MM/yyyy"));
-                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Ref);
-                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Details).FontSize(8.5f);
+                            // The stored date is printed as is.
+                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Date.ToString("dd/MM/yyyy"));
+                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Piece);
+                            table.Cell().Background(rowBgColor).Padding(4).Text(mv.Libelle).FontSize(8.5f);
                             // Zero amounts are shown as a dash so that each row visibly carries
                             // only its debit or its credit side.
                             table.Cell().Background(rowBgColor).Padding(4).AlignRight().Text(mv.Debit > decimal.Zero ? (AppConfig.FormatAmount(mv.Debit)) : "-");
@@ -321,16 +319,16 @@ public static partial class PdfExportService
                         // Null phone, zone or type values fall back to placeholder text so that no
                         // cell is left empty. Type defaults to the individual-customer label.
                         table.Cell().Background(bg).Padding(5).Text(c.Telephone ?? Doc("-"));
-                        table.Cell().Background(bg).Padding(5).Text(c.Zone ?? Doc("-"));
+                        table.Cell().Background(bg).Padding(5).Text(c.Adresse ?? Doc("-"));
                         table.Cell().Background(bg).Padding(5).AlignCenter().Text(c.Type ?? Doc("Physique"));
-                        table.Cell().Background(bg).Padding(5).AlignRight().Text(AppConfig.FormatAmount(c.LimiteCreditFcfa));
+                        table.Cell().Background(bg).Padding(5).AlignRight().Text(AppConfig.FormatAmount(c.PlafondCredit ?? 0m));
                         table.Cell().Background(bg).Padding(5).AlignRight().Text(AppConfig.FormatAmount(c.TotalAchats));
                         // The balance colour uses the same rule as the summary count: only a value
                         // above zero is shown in red.
                         table.Cell().Background(bg).Padding(5).AlignRight().Text(AppConfig.FormatAmount(c.SoldeDu)).FontColor(c.SoldeDu > 0 ? Colors.Red.Darken1 : Colors.Green.Darken2).Bold();
-                        // The status is derived from EstActif alone, with green for active and red
+                        // The status is derived from Actif alone, with green for active and red
                         // for inactive.
-                        table.Cell().Background(bg).Padding(5).AlignCenter().Text(c.EstActif ? Doc("Actif") : Doc("Inactif")).FontSize(8).FontColor(c.EstActif ? Colors.Green.Darken2 : Colors.Red.Darken1);
+                        table.Cell().Background(bg).Padding(5).AlignCenter().Text(c.Actif ? Doc("Actif") : Doc("Inactif")).FontSize(8).FontColor(c.Actif ? Colors.Green.Darken2 : Colors.Red.Darken1);
                     }
                 });
             });

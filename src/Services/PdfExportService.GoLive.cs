@@ -131,6 +131,9 @@ public static partial class PdfExportService
         // The gap count is computed once and used three times: the header badge, its colour and
         // the declaration box. An empty check list gives 0 and shows "DOSSIER DE PREUVE".
         int gaps = checks.Count(c => !c.IsConforme);
+        string exercice;
+        using (var fyDb = new Mon_Gestionnaire_Pro.Data.AppDbContext())
+            exercice = AccountingService.GetActiveFiscalYearForDate(DateTime.Today, fyDb)?.Libelle ?? DateTime.Today.Year.ToString();
         Document.Create(container =>
         {
             container.Page(page =>
@@ -147,14 +150,14 @@ public static partial class PdfExportService
                             col.Item().PaddingBottom(8).Text("FICHE DE CONTRÔLES PARALLÈLES — BASCULE EN PRODUCTION").FontSize(14).Bold().FontColor(Colors.Blue.Darken2);
                             // When no company name is set, the generic label "Société" is printed
                             // instead.
-                            col.Item().Text(SosSosSecureDataService.CompanyName ?? "Société").FontSize(11).Bold();
+                            col.Item().Text(string.IsNullOrWhiteSpace(AppConfig.CompanyName) ? "Société" : AppConfig.CompanyName).FontSize(11).Bold();
                             // The user name suffix is omitted when the name is blank or only
                             // whitespace, so no trailing dash appears.
                             col.Item().Text($"Éditée le {DateTime.Now:dd/MM/yyyy}" + (string.IsNullOrWhiteSpace(userName) ? "" : $" — {userName}"));
                         });
                         row.RelativeItem().AlignRight().Column(col =>
                         {
-                            col.Item().Text($"Exercice {AppConfig.ActiveFiscalYear}");
+                            col.Item().Text($"Exercice {exercice}");
                             // The badge shows only when there are no gaps. For example, 2 failing
                             // checks out of 10 prints "2 écart(s)" in red.
                             col.Item().Text(gaps == 0 ? "DOSSIER DE PREUVE" : $"{gaps} écart(s)").Bold()
@@ -198,10 +201,10 @@ public static partial class PdfExportService
                                 });
                                 foreach (ParallelCheck c in checks)
                                 {
-                                    table.Cell().Element(BodyCell).Text(c.CompteNumero);
-                                    table.Cell().Element(BodyCell).Text(c.Libelle);
-                                    table.Cell().Element(BodyCell).AlignRight().Text(Money(c.SystemAmount));
-                                    table.Cell().Element(BodyCell).AlignRight().Text(Money(c.ReferenceAmount));
+                                    table.Cell().Element(BodyCell).Text(c.Indicateur);
+                                    table.Cell().Element(BodyCell).Text(c.Commentaire ?? "");
+                                    table.Cell().Element(BodyCell).AlignRight().Text(Money(c.ValeurLogiciel));
+                                    table.Cell().Element(BodyCell).AlignRight().Text(Money(c.ValeurExterne));
                                     table.Cell().Element(BodyCell).AlignRight().Text(Money(c.Ecart));
                                     table.Cell().Element(BodyCell).Text(c.IsConforme ? "OK" : "KO").Bold()
                                         .FontColor(c.IsConforme ? Colors.Green.Darken3 : Colors.Red.Darken3);
@@ -227,10 +230,10 @@ public static partial class PdfExportService
                             foreach (GoLiveChecklistItem it in checklist)
                             {
                                 table.Cell().Element(BodyCell).Text(it.Libelle);
-                                table.Cell().Element(BodyCell).Text(StatutLabel(it.Statut));
-                                // A missing comment prints as an empty cell so the row keeps its
+                                table.Cell().Element(BodyCell).Text(it.Fait ? "Fait" : "À faire");
+                                // The follow-up text (who ticked it and when) fills the third cell so the row keeps its
                                 // three cells aligned.
-                                table.Cell().Element(BodyCell).Text(it.Commentaire ?? "");
+                                table.Cell().Element(BodyCell).Text(it.Suivi);
                             }
                         });
                     });
@@ -244,9 +247,9 @@ public static partial class PdfExportService
                             box.Spacing(6);
                             box.Item().Text($"Nombre de contrôles saisis : {checks.Count}");
                             box.Item().Text($"Écarts constatés : {gaps}");
-                            // Only items with status Valide count as done. For example, 7
+                            // Only items marked done count. For example, 7
                             // validated out of 12 items prints "7/12 contrôles validés".
-                            box.Item().Text($"Avancement CheckList : {checklist.Count(c => c.Statut == GoLiveStatut.Valide)}/{checklist.Count} contrôles validés");
+                            box.Item().Text($"Avancement CheckList : {checklist.Count(c => c.Fait)}/{checklist.Count} contrôles validés");
                             box.Item().Text("Je déclare avoir réalisé les contrôles parallèles ci-dessus de façon raisonnée et les avoir traités conformément aux procédures habituelles.");
                             box.Item().PaddingTop(6).Row(r =>
                             {

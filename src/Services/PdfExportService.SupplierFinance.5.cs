@@ -21,9 +21,9 @@ public static partial class PdfExportService
     /// Libellé du filtre actif affiché en sous-titre (ex. « Période : du… au… »).
     /// </param>
     public static void GenerateExpensesListPdf(
-        string outputPath,
         IReadOnlyList<Expense> expenses,
-        string? filterName = null)
+        string? filterName,
+        string outputPath)
     {
         // Totaux sur les dépenses NON annulées uniquement.
         var counted = expenses.Where(x => !x.IsAnnulee).ToList();

@@ -83,7 +83,7 @@ public static partial class PdfExportService
                             // with equal debit and credit reads as a zero debit balance.
                             r.RelativeItem().AlignRight().Text($"Solde {AppConfig.FormatAmount(Math.Abs(debit - credit))} {(debit >= credit ? "débiteur" : "créditeur")}").SemiBold();
                         });
-                        block.Item().Element(c => EntryTable(c, group, withDate: true));
+                        block.Item().Element(c => EntryTable(c, group.ToList(), withDate: true));
                     });
                 }
 

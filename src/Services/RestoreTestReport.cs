@@ -5,27 +5,27 @@ namespace Mon_Gestionnaire_Pro.Services
 {
     /// <summary>
     /// Result of a trial restore. IsSuccess is stored separately from the individual checks, so
-    /// nothing here forces it to match IntegrityCheckOk or the coherence flags.
+    /// nothing here forces it to match SqliteIntegrityOk or the coherence flags.
     /// </summary>
     public record RestoreTestReport(
         bool IsSuccess,
         DateTime Date,
-        string BackupFileName,
+        string BackupName,
         string Sha256,
-        bool IntegrityCheckOk,
+        bool SqliteIntegrityOk,
         int SchemaVersion,
         int UsersCount,
         int ProductsCount,
         int SalesCount,
         int CustomersCount,
         int JournalEntriesCount,
-        int StockMovementsCount,
+        int MovementsCount,
         bool AccountingBalanced,
         decimal TotalDebit,
         decimal TotalCredit,
-        bool StockCoherent,
-        bool SerialsCoherent,
-        List<string> CoherenceNotes,
-        string SummaryMessage
+        bool RelationsValid,
+        bool SeriesConsistent,
+        List<string> Errors,
+        string Message
     );
 }

@@ -9,6 +9,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
 
 public partial class AddProductViewModel : ViewModelBase
 {
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     private async Task GenerateVariants()
     {
         VariantsMessage = string.Empty;

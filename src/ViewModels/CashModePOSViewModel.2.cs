@@ -13,6 +13,7 @@ using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using Mon_Gestionnaire_Pro.Services.Documents;
 using Mon_Gestionnaire_Pro.Services.Pos;
+using Mon_Gestionnaire_Pro.Services.Cloud;
 using Mon_Gestionnaire_Pro.Services.Scanning;
 using Mon_Gestionnaire_Pro.Common;
 using Microsoft.EntityFrameworkCore;
@@ -384,7 +385,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 {
                     // Example: a price label reading 3.60 on a product at 12.00 per unit gives
                     // 0.30 before the product's own rounding.
-                    decimal qty = parsed.Kind == ScaleBarcodeKind.Weight
+                    decimal qty = parsed.Kind == ScaleBarcodeKind.WeightKg
                         ? product.RoundQuantity(parsed.Value)
                         : product.RoundQuantity(parsed.Value / product.Price);
                     if (qty <= 0)
@@ -399,8 +400,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         // added.
                         return true; // reconnu mais rejete
                     }
-                    var weighed = SaleCartLineItem.Create(product, quantity: qty);
-                    if (parsed.Kind != ScaleBarcodeKind.Weight)
+                    var weighed = SaleCartLineItem.Create(product, null, false, quantity: qty);
+                    if (parsed.Kind != ScaleBarcodeKind.WeightKg)
                         weighed.PrixUnitaire = parsed.Value / qty; // etiquette PRIX : montant lu / qte
                     AttachCartLineHandlers(weighed);
                     CartLines.Add(weighed);
@@ -411,7 +412,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
                 // Products without decimal quantities become a single line of quantity 1 whose
                 // unit price is the whole label amount.
-                var lineAmount = parsed.Kind == ScaleBarcodeKind.Weight
+                var lineAmount = parsed.Kind == ScaleBarcodeKind.WeightKg
                     ? Services.Pos.ScaleBarcodeParser.ComputeWeightLinePrice(product.Price, parsed.Value, AppConfig.Currency)
                     : parsed.Value;
                 if (lineAmount <= 0)
@@ -419,14 +420,14 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
                 // The weight is shown with up to three decimals in French format, e.g. 0.25
                 // becomes "0,25 kg".
-                var unitLabel = parsed.Kind == ScaleBarcodeKind.Weight
+                var unitLabel = parsed.Kind == ScaleBarcodeKind.WeightKg
                     ? parsed.Value.ToString("0.###", System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) + " kg"
                     : "Balance";
-                var line = SaleCartLineItem.Create(product, quantity: 1m);
+                var line = SaleCartLineItem.Create(product, null, false, quantity: 1m);
                 line.ProductName = $"{product.Name} ({unitLabel})";
                 line.PrixUnitaire = lineAmount;
                 // Cout d'achat proportionnel au poids (meme methode que le montant).
-                if (parsed.Kind == ScaleBarcodeKind.Weight && product.PrixAchat > 0)
+                if (parsed.Kind == ScaleBarcodeKind.WeightKg && product.PrixAchat > 0)
                     line.CoutAchatUnitaire = Mon_Gestionnaire_Pro.Services.Pos.ScaleBarcodeParser
                         .ComputeWeightLinePrice(product.PrixAchat, parsed.Value, AppConfig.Currency);
                 AttachCartLineHandlers(line);

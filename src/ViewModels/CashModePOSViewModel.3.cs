@@ -84,7 +84,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 {
                     CartLines[i].LineIndex = i + 1;
                     CartLines[i].PartRemiseGlobale = lines[i].PartRemiseGlobale;
-                    CartLines[i].NotifyCalculations(notifySums: false);
+                    CartLines[i].NotifyCalculations(notifyParent: false);
                 }
 
                 // The pending consignment amount is added to HT and TTC but not to TVA.

@@ -208,7 +208,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     // The resumed draft is excluded, so its own stored references do not count as
                     // duplicates.
                     var dup = await CashRegisterService.FindDuplicatePaymentReferenceAsync(p.Mode, p.Reference,
-                        excludeDraftSaleId: _resumedDraftSaleId);
+                        excludeSaleId: _resumedDraftSaleId);
                     if (dup == null) continue;
                     string dupMsg = $"Référence « {p.Reference} » ({p.Mode}) déjà utilisée le {dup.SaleDate:dd/MM/yyyy à HH:mm} sur la vente {dup.SaleNumero} ({AppConfig.FormatAmount(dup.Amount)}).";
                     // Every database duplicate is recorded as a risk event and audit entry before
@@ -288,9 +288,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                             rawMonnaieRendue,
                             currentUser?.Id,
                             ActiveSession?.Id,
-                            forceCreditWarning: forceCreditLimit,
-                            invoiceExtras: invoiceExtras,
-                            unauthorizedDiscount: authorizedByAdmin);
+                            allowCreditLimitOverride: forceCreditLimit,
+                            extras: invoiceExtras,
+                            discountAuthorizedByAdmin: authorizedByAdmin);
                         }
                         break;
                     }

@@ -11,6 +11,7 @@ using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Pos;
+using Mon_Gestionnaire_Pro.Services.Cloud;
 using Mon_Gestionnaire_Pro.Views;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;

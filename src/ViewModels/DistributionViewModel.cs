@@ -7,6 +7,7 @@ using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Commissioning;
 using Mon_Gestionnaire_Pro.Services.Distribution;
 using Mon_Gestionnaire_Pro.Services.Performance;
 using Mon_Gestionnaire_Pro.Services.ProjectSupport;
@@ -671,6 +672,72 @@ public partial class DistributionViewModel : ViewModelBase
             IsBusy = false;
             _downloadCts?.Dispose();
             _downloadCts = null;
+        }
+    }
+
+    [RelayCommand]
+    private async Task OptimizeDatabase()
+    {
+        if (IsBusy)
+            return;
+        IsBusy = true;
+        try
+        {
+            var user = User;
+            var result = await Task.Run(() => RunAsync(db => DatabaseMaintenanceService.OptimizeAsync(db, user!)));
+            await LoadAsync();
+            await NotifyAsync("Optimisation de la base terminée. " + result.Summary);
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or InvalidOperationException)
+        {
+            // Refus (droits, session de caisse ouverte) : le message du service est montré tel quel.
+            await NotifyAsync(UserError.WithCode(ex.Message, null));
+        }
+        catch (Exception ex)
+        {
+            LoggerService.LogException(ex, "DistributionViewModel.OptimizeDatabase");
+            await NotifyAsync(UserError.From(ex, "L'optimisation de la base n'a pas pu se faire", null));
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    [RelayCommand]
+    private async Task GenerateLoadData()
+    {
+        if (IsGenerating)
+            return;
+        var user = User;
+        IsGenerating = true;
+        GenerationProgress = 0;
+        GenerationStatus = "Génération en cours…";
+        _generation = new CancellationTokenSource();
+        var token = _generation.Token;
+        var size = ParseSize(SelectedSize);
+        // Progress<T> renvoie chaque étape sur le fil de l'interface.
+        var progress = new Progress<LoadDataProgress>(OnGenerationProgress);
+        try
+        {
+            var result = await Task.Run(() => RunAsync(db => LoadDataGenerator.GenerateAsync(db, user!, size, progress, token)));
+            GenerationStatus = result.Summary;
+            DataChanged?.Invoke();
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or GoLiveException)
+        {
+            GenerationStatus = ex.Message;
+        }
+        catch (Exception ex)
+        {
+            LoggerService.LogException(ex, "DistributionViewModel.GenerateLoadData");
+            GenerationStatus = UserError.From(ex, "Le jeu de données n'a pas pu être généré", null);
+        }
+        finally
+        {
+            IsGenerating = false;
+            _generation.Dispose();
+            _generation = null;
         }
     }
 

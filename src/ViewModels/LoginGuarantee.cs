@@ -27,8 +27,9 @@ public sealed record LoginGuarantee(
     {
       // Looked up on every read with a null theme variant; returns not found when no Application
       // is running, such as in the designer or tests.
+      object? item = null;
       bool found = Application.Current?.Resources.TryGetResource(IconKey,
-        null, out object? item) ?? false;
+        null, out item) ?? false;
       // Yields null both when the key is missing and when the resource exists but is not a
       // Geometry, so the view must tolerate a missing icon.
       return found ? item as Geometry : null;

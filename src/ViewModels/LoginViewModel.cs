@@ -316,7 +316,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             try
             {
                 var lowDisk = lowDiskCheck is null
-                    ? await Task.Run(() => BackupService.CheckDiskSpace(Path.GetDirectoryName(AppDbContext.DatabasePath)!, 50L * 1024 * 1024).LowSpace)
+                    ? await Task.Run(() => !BackupService.CheckDiskSpace(Path.GetDirectoryName(AppDbContext.DatabasePath)!, 50L * 1024 * 1024).IsSufficient)
                     : lowDiskCheck();
                 if (lowDisk)
                     SystemWarning = SystemWarning.Length > 0
@@ -1231,7 +1231,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 return;
             try
             {
-                Commissioning.TrainingModeService.Leave();
+                Commissioning.TrainingModeService.Leave(CurrentSession.CurrentUser);
                 // The restart is requested only after Leave succeeded. If Leave throws, the
                 // message below is shown instead.
                 RestartApplication?.Invoke();

@@ -339,6 +339,9 @@ public partial class MainViewModel : ViewModelBase
 
     public static bool OpenSignupAfterLogin { get; set; }
 
+    /// <summary>Ouvre la page Support (posée par la fenêtre principale).</summary>
+    public Action? OpenSupportRequested { get; set; }
+
     /// <summary>
     /// Signup SaaS (Bloc 3A — CPA §§4.4-4.5) : l'enregistrement d'entreprise n'est
     /// possible, sur ce poste, que pour le compte admin d'origine (CurrentSession.IsAdmin
@@ -476,6 +479,8 @@ public partial class MainViewModel : ViewModelBase
         !string.Equals(CurrentUserName, CurrentUserRole, StringComparison.OrdinalIgnoreCase);
     public string CurrentUserAvatarInitial => CurrentSession.CurrentUser?.AvatarInitial ?? "LB";
     public string CurrentUserAvatarBg => CurrentSession.CurrentUser?.AvatarBg ?? "#0A1224";
+    /// <summary>Voile posé sur l'application pendant un dialogue modal du mode caisse.</summary>
+    [ObservableProperty] private bool _isGlobalOverlayVisible;
     public bool IsAdmin => CurrentSession.CurrentUser?.IsAdmin ?? true;
     public bool CanAccessSales => CurrentSession.CurrentUser?.CanAccessSales ?? true;
     public bool CanAccessStock => CurrentSession.CurrentUser?.CanAccessStock ?? true;

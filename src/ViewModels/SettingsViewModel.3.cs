@@ -81,7 +81,7 @@ public partial class SettingsViewModel : ViewModelBase
             await SystemHealth.RefreshIndicatorsAsync();
             string msg = rep.IsSuccess 
                 ? $"✓ Test de restauration réussi sur une base temporaire !\nToutes les vérifications sont conformes (intégrité SQLite, SHA-256, schéma v{rep.SchemaVersion}, tables principales, cohérence complète)."
-                : $"✗ Échec du test de restauration : {rep.SummaryMessage}\n{string.Join("\n• ", rep.CoherenceNotes)}";
+                : $"✗ Échec du test de restauration : {rep.Message}\n{string.Join("\n• ", rep.Errors)}";
             
             if (ShowMessageAsync != null) await ShowMessageAsync(msg);
         }

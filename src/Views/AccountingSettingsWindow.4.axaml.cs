@@ -12,7 +12,7 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class AccountingSettingsWindow : Window
 {
-    private async Task LoadFiscalDataAsync()
+    private async Task LoadExpenseCategoriesAsync()
     {
         // With no signed-in user, canManage is false, so the add-category controls stay disabled
         // rather than failing on a null session.
@@ -36,5 +36,25 @@ public partial class AccountingSettingsWindow : Window
             .OrderBy(a => a.Numero)
             .ToListAsync();
         CmbNewCategoryAccount.DisplayMemberBinding = new Avalonia.Data.Binding("DisplayCodeAndName");
+    }
+
+    private async void OnToggleExpenseCategoryClick(object? sender, RoutedEventArgs e)
+    {
+        var cu = CurrentSession.CurrentUser;
+        if (cu == null) return;
+        if (sender is not Button btn || btn.Tag is not ExpenseCategory c) return;
+        try
+        {
+            // The new state is the inverse of the row's Actif value as it was loaded. The reload
+            // afterwards refreshes the rows so the next toggle reads the current state.
+            await Services.ExpenseService.SetCategoryActiveAsync(c.Id, !c.Actif, cu);
+            await LoadExpenseCategoriesAsync();
+        }
+        catch (Exception ex)
+        {
+            if (ex is not InvalidOperationException && ex is not UnauthorizedAccessException)
+                Services.LoggerService.LogException(ex, "AccountingSettingsWindow.OnToggleExpenseCategoryClick");
+            await new ConfirmDialog(ex.Message, true).ShowDialog<bool>(this);
+        }
     }
 }

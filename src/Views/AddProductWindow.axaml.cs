@@ -127,8 +127,7 @@ public partial class AddProductWindow : Window
 
             vm.PromptValueAsync = async title =>
             {
-                var dialog = new SoDialog("info", title, null, string.Empty, "Saisir",
-                    textLabel: "Valeur", text: "");
+                var dialog = new TextPromptWindow(title, string.Empty, "Valeur");
                 // A cancelled prompt comes back as an empty string, never null.
                 return (await dialog.ShowDialog<string?>(this)) ?? "";
             };
@@ -139,32 +138,28 @@ public partial class AddProductWindow : Window
             };
             vm.AskOpeningLotsAsync = async (title, qtyMax) =>
             {
-                var picker = new LotPickerDialog(title, qtyMax, null, allowOpening: true);
-                var r = await picker.ShowDialog<System.Collections.Generic.List<Mon_Gestionnaire_Pro.Services.Catalog.LotPick>?>(this);
+                var r = await LotEntryWindow.AskAsync(this, title, null, qtyMax, allowUnknownDate: true);
                 // Cancelling the lot picker yields an empty list, so callers never get null.
                 return r ?? new System.Collections.Generic.List<Mon_Gestionnaire_Pro.Services.Catalog.LotPick>();
             };
             vm.PromptGroupNameAsync = async () =>
             {
-                var dialog = new SoDialog("info", "Article groupé",
-                    "Choisissez le nom du package (le premier composant le nomme par défaut)",
-                    string.Empty, "Créer", textLabel: "Nom du package", text: "");
+                var dialog = new TextPromptWindow("Article groupé",
+                    "Choisissez le nom du package (le premier composant le nomme par défaut)", "Nom du package");
                 // Unlike PromptValueAsync, a cancel here returns null, which tells it apart from
                 // an empty name.
                 return await dialog.ShowDialog<string?>(this);
             };
             vm.CreateCategoryAsync = async () =>
             {
-                // Guid.Empty with no existing category opens the dialog in create mode; the
-                // returned id is null on cancel.
-                var dialog = new CategoryDialog(Guid.Empty, null);
+                // No existing category opens the editor in create mode; the returned id is null on
+                // cancel.
+                var dialog = new CategoryEditWindow(new CategoryEditViewModel(null));
                 return await dialog.ShowDialog<int?>(this);
             };
             vm.ShowStockCardAsync = async productId =>
             {
-                var history = new StockHistoryWindow();
-                // History is loaded before the dialog is shown, so it opens already filled.
-                await history.LoadAsync(productId);
+                var history = new StockCardWindow(new StockCardViewModel(productId));
                 await history.ShowDialog(this);
             };
         }

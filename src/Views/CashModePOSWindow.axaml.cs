@@ -17,11 +17,8 @@ using System.Text;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Microsoft.EntityFrameworkCore;
-using Mon_Gestionnaire_Pro.Functions;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
-using Mon_Gestionnaire_Pro.Services.Receipt;
-using Mon_Gestionnaire_Pro.Services.Sales.Payments;
 using Mon_Gestionnaire_Pro.Services.Stock;
 using Mon_Gestionnaire_Pro.Models;
 
@@ -124,7 +121,7 @@ public partial class CashModePOSWindow : Window
             _attachedVm.PropertyChanged += OnViewModelPropertyChanged;
         }
 
-        vm.ShowSelectSerialNumbersDialogAsync = async (product, reserveQty) =>
+        vm.ShowSelectSerialNumbersDialogAsync = async (product, variantId) =>
         {
             // MainViewModel is found through the DataContext of a Border in this window's visual
             // tree; if none is found, the French fallback text is used and no overlay is shown.
@@ -134,10 +131,6 @@ public partial class CashModePOSWindow : Window
                 .OfType<MainViewModel>()
                 .FirstOrDefault();
 
-            string prompt = mainVm != null
-                ? LocalizationHelper.GetString(mainVm, "CashMode_SelectEnough", reserveQty, product?.Name ?? string.Empty)
-                : $"Veuillez selectionner au moins {reserveQty} numero(s) de serie pour {product?.Name ?? string.Empty}.";
-
             if (mainVm != null)
             {
                 mainVm.IsGlobalOverlayVisible = true;
@@ -145,14 +138,12 @@ public partial class CashModePOSWindow : Window
 
             try
             {
-                // Without a reserve quantity, one serial number is asked for.
-                var dlg = new SelectSerialNumberWindow(product!.Id, reserveQty ?? 1, prompt)
+                var dlg = new SelectSerialNumbersWindow(new SelectSerialNumbersViewModel(product!, null, variantId))
                 {
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
                 };
-                await dlg.ShowDialog(this);
                 // Closing without a selection returns an empty list, never null.
-                return dlg.SelectedSerialNumbers ?? new List<SerialNumber>();
+                return await dlg.ShowDialog<List<SerialNumber>?>(this) ?? new List<SerialNumber>();
             }
             finally
             {
@@ -167,27 +158,20 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowVariantPickerAsync = async product =>
         {
-            var dlg = new ProductOptionPickerWindow(product!.Id) { WindowStartupLocation = WindowStartupLocation.CenterOwner };
             // IsAddingToCart stays true only while the picker is open; it is not reset if
             // ShowDialog throws.
             vm.IsAddingToCart = true;
-            await dlg.ShowDialog(this);
+            var picked = await VariantPickerWindow.PickAsync(this, product!);
             vm.IsAddingToCart = false;
-            return dlg.SelectedVariant;
+            return picked;
         };
 
         vm.ShowOptionsPickerAsync = async (product, preselectedVariant, chosenValueIds) =>
         {
-            var dlg = new ProductOptionPickerWindow(product!.Id)
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                PreselectedVariant = preselectedVariant,
-                PreselectedValueIds = chosenValueIds ?? System.Linq.Enumerable.Empty<int>()
-            };
             vm.IsAddingToCart = true;
-            await dlg.ShowDialog(this);
+            var picked = await OptionsPickerWindow.PickAsync(this, product!, preselectedVariant, chosenValueIds);
             vm.IsAddingToCart = false;
-            return dlg.SelectedInputs;
+            return picked;
         };
 
         vm.PromptReasonAsync = async (prompt) =>
@@ -210,7 +194,7 @@ public partial class CashModePOSWindow : Window
         // Popups demandées depuis le POS modal
         vm.ShowQuickCustomerPickerDialogAsync = async () =>
         {
-            var dlg = new QuickCustomerPickerWindow(customerPick: true);
+            var dlg = new QuickCustomerPickerWindow();
             await dlg.ShowDialog(this);
             return dlg.SelectedCustomer;
         };
@@ -219,7 +203,7 @@ public partial class CashModePOSWindow : Window
         {
             var dlg = new AdminAuthorizationWindow(denialMessage);
             await dlg.ShowDialog(this);
-            return dlg.AuthorizedUser;
+            return dlg.AuthorizedAdmin;
         };
 
         vm.ShowPosLockSwitchDialogAsync = async (quickSelection) =>
@@ -260,12 +244,7 @@ public partial class CashModePOSWindow : Window
 
         vm.ShowPriceCheckDialogAsync = async () =>
         {
-            var mainVm = this.GetVisualDescendants()
-                .OfType<Border>()
-                .Select(b => b.DataContext)
-                .OfType<MainViewModel>()
-                .FirstOrDefault();
-            await ShowPriceCheckDialog(mainVm);
+            await new PosPriceCheckWindow().ShowDialog(this);
         };
 
         vm.ShowVoucherPickerDialogAsync = async (selectedSupplierId) =>
@@ -348,43 +327,7 @@ public partial class CashModePOSWindow : Window
             }, DispatcherPriority.Background);
 
         vm.ShowReturnCreditNoteDialogAsync = async () =>
-        {
-            var mainVm = this.GetVisualDescendants()
-                .OfType<Mon_Gestionnaire_Pro.Views.MainWindow>()
-                .FirstOrDefault()?.DataContext as MainViewModel;
-
-            (int Id, string Ref, decimal Amount, System.DateTime Date, DateTime? ExpirationDate, string CustomerName, string SupplierName)? inputResult = null;
-            if (mainVm != null)
-            {
-                var inputVm = new CreditNoteInputViewModel(mainVm);
-                var inputWindow = new CreditNoteInputWindow();
-                inputWindow.DataContext = inputVm;
-                inputWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                inputResult = await inputWindow.ShowDialog<(int, string, decimal, DateTime, DateTime?, string, string)?>(this);
-            }
-            else
-            {
-                var isc = new InputStringWindow(LocalizationHelper.GetString(null, "CashMode_ReturnNumberPrompt"));
-                await isc.ShowDialog(this);
-                if (isc.Validated && !string.IsNullOrWhiteSpace(isc.Value))
-                    inputResult = (0, isc.Value.Trim(), 0m, System.DateTime.Now, (System.DateTime?)null, (string?)null, (string?)null);
-                else
-                    inputResult = null;
-            }
-
-            return inputResult != null
-                ? new Mon_Gestionnaire_Pro.Models.CreditNote
-                    {
-                        Id = inputResult.Value.Id,
-                        ReferenceNumber = inputResult.Value.Ref,
-                        OriginalAmount = inputResult.Value.Amount,
-                        Date = inputResult.Value.Date,
-                        ExpirationDate = inputResult.Value.ExpirationDate,
-                        CustomerName = inputResult.Value.CustomerName,
-                        SupplierName = inputResult.Value.SupplierName
-                    }
-                : null;
-        };
+            await new ReturnCreditNoteWindow(new ReturnCreditNoteViewModel()).ShowDialog<CreditNote?>(this);
 
         // P1.26 : Fermeture fenêtre
         vm.RequestCloseAction = () =>

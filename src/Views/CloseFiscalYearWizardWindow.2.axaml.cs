@@ -14,24 +14,6 @@ namespace Mon_Gestionnaire_Pro.Views;
 public partial class CloseFiscalYearWizardWindow : Window
 {
     /// <summary>
-    /// Loaded once by LoadInitialDataAsync; null means the year was not found or loading failed,
-    /// and closing then does nothing.
-    /// </summary>
-    private FiscalYear? _fiscalYear;
-    private ClosingInventoryResult? _inventory;
-    private ClosingEntriesPreview? _preview;
-    /// <summary>
-    /// Wizard step, 1 to 3; Next and Previous move it by one and swap the panels and button styling
-    /// to match.
-    /// </summary>
-    private int _currentStep = 1;
-
-    public CloseFiscalYearWizardWindow()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// async void because it is an event handler; LoadInitialDataAsync catches its own exceptions
     /// so none escape here.
     /// </summary>
@@ -73,12 +55,12 @@ public partial class CloseFiscalYearWizardWindow : Window
     {
         if (_currentStep == 1)
         {
-            LoadStep2Inventory();
+            await LoadStep2InventoryAsync();
             _currentStep = 2;
         }
         else if (_currentStep == 2)
         {
-            LoadStep3Summary();
+            await LoadStep3PreviewAsync();
             BtnNext.Content = "Générer le dossier & Clôturer ▶";
             BtnNext.Classes.Remove("primary-btn");
             BtnNext.Classes.Add("danger-btn");
@@ -148,10 +130,10 @@ public partial class CloseFiscalYearWizardWindow : Window
             try
             {
                 await using var db = new AppDbContext();
-                var incomeStatement = await AccountingService.GetIncomeStatementAsync(_fiscalYear.DateDebut, _fiscalYear.DateFin, db: db);
+                var incomeStatement = await AccountingService.GetIncomeStatementAsync(_fiscalYear.DateDebut, _fiscalYear.DateFin, existingDb: db);
                 // The arguments come in the opposite order from the income statement call: end
                 // date first, then start date.
-                var balanceSheet = await AccountingService.GetBalanceSheetAsync(_fiscalYear.DateFin, _fiscalYear.DateDebut, db: db);
+                var balanceSheet = await AccountingService.GetBalanceSheetAsync(_fiscalYear.DateFin, _fiscalYear.DateDebut, existingDb: db);
                 var trialBalance = await AccountingService.GetTrialBalanceAsync(_fiscalYear.Id, _fiscalYear.DateDebut, _fiscalYear.DateFin);
                 
                 var closingEntries = await db.JournalEntries

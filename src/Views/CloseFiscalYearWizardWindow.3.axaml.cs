@@ -80,7 +80,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 await LoadStep1PreChecksAsync();
                 if (errors.Count > 0)
                 {
-                    await new ConfirmDialog($"La TVA n'a pas pu être liquidée pour certains mois :\n{string.Join("\n", errors)}", isWarningOnly: true).ShowDialog<bool>(this);
+                    await new ConfirmDialog($"La TVA n'a pas pu être liquidée pour certains mois :\n{string.Join("\n", errors)}", infoOnly: true).ShowDialog<bool>(this);
                 }
             }
             finally
@@ -125,7 +125,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 }
                 else if (_currentStep == 4)
                 {
-                    await ExecuteFinalClosingAsync();
+                    await CloseFiscalYearAsync();
                 }
             }
             catch (Exception ex)

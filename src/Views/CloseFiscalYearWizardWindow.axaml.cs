@@ -57,33 +57,6 @@ namespace Mon_Gestionnaire_Pro.Views
             _ = LoadInitialDataAsync();
         }
 
-        private async System.Threading.Tasks.Task LoadInitialDataAsync()
-        {
-            try
-            {
-                var list = await AccountingService.GetFiscalYearsAsync();
-                // Every fiscal year is loaded and then filtered in memory. No match leaves
-                // _fiscalYear null, which the next check turns into a blocking error.
-                _fiscalYear = list.FirstOrDefault(fy => fy.Id == _fiscalYearId);
-
-                if (_fiscalYear == null)
-                {
-                    TxtWizardSubtitle.Text = "❌ Erreur : Exercice comptable introuvable.";
-                    BtnNext.IsEnabled = false;
-                    return;
-                }
-
-                TxtWizardSubtitle.Text = $"Exercice : {_fiscalYear.Annee} ({AppConfig.FormatDate(_fiscalYear.DateDebut)} au {AppConfig.FormatDate(_fiscalYear.DateFin)})";
-
-                // Charger l'Étape 1 en arrière-plan
-                await LoadStep1PreChecksAsync();
-            }
-            catch (Exception ex)
-            {
-                TxtWizardSubtitle.Text = "❌ Erreur lors de l'initialisation : " + ex.Message;
-            }
-        }
-
         // Le pinceau de l'assistant suit le thème actif (palette partagée via DynamicResource)
         // plutôt qu'une couleur en dur, pour rester lisible en clair comme en sombre.
         private Avalonia.Media.IBrush ResolveBrush(string key, string fallbackHex)
@@ -202,33 +175,6 @@ namespace Mon_Gestionnaire_Pro.Views
             BrdLastInventory.BorderBrush = alerte ? ResolveBrush("WarningBorder", "#FCD34D") : ResolveBrush("BorderSubtle", "#D8E1EC");
         }
 
-        // STEP 3 : APERÇU DES ÉCRITURES
-        private async System.Threading.Tasks.Task LoadStep3PreviewAsync()
-        {
-            try
-            {
-                // When the box is unchecked, a null physical value is passed on and the preview
-                // uses the theoretical stock. A reason is forwarded only when it is non-blank.
-                decimal? physicalValue = ChkCustomStock.IsChecked == true ? NumCustomStock.Value : (decimal?)null;
-                string? motif = ChkCustomStock.IsChecked == true && !string.IsNullOrWhiteSpace(TxtStockMotif.Text) ? TxtStockMotif.Text.Trim() : null;
-
-                _preview = await AccountingService.GeneratePreviewAsync(_fiscalYearId, physicalValue, motif);
-
-                TxtStockInitialAnnule.Text = AppConfig.FormatAmount(_preview.OpeningStockToCancel) + " FCFA";
-                TxtStockFinalConstate.Text = AppConfig.FormatAmount(_preview.ClosingStockToBook) + " FCFA";
-                // The absolute value is shown here because the sign is carried by the account
-                // text. For example, a NetResult of -150000 displays as 150000 FCFA under the 129
-                // (loss) label.
-                TxtResultatNetDeterminé.Text = AppConfig.FormatAmount(Math.Abs(_preview.NetResult)) + " FCFA";
-                TxtAffectationCompte.Text = "Cloture Debit 120 / Credit 130 (Bénéfice)"; // Hardcoded for display
-                if (_preview.NetResult < 0) TxtAffectationCompte.Text = "Cloture Debit 129 (Perte) / Credit 120";
-
-                DgClosingEntries.ItemsSource = _preview.ClosingLines;
-                DgOpeningEntries.ItemsSource = _preview.OpeningLines;
-            }
-            catch (Exception ex) { TxtExecutionError.Text = "Erreur aperçu : " + ex.Message; }
-        }
-
         // --- ÉVÉNEMENTS ---
         private async void OnCatchupVatClick(object sender, RoutedEventArgs e)
         {
@@ -248,70 +194,6 @@ namespace Mon_Gestionnaire_Pro.Views
                 // by the reload, not here.
                 BtnCatchupVat.IsEnabled = true;
                 BtnCatchupVat.Content = "⚡ Liquider les mois manquants";
-            }
-        }
-
-        private async void OnNextClick(object sender, RoutedEventArgs e)
-        {
-            if (_currentStep == 1)
-            {
-                _currentStep = 2;
-                SwitchStep();
-                // The step is switched before loading, so the inventory panel is already shown
-                // while the data arrives.
-                await LoadStep2InventoryAsync();
-            }
-            else if (_currentStep == 2)
-            {
-                // The adjustment is saved only when both the checkbox and a non-blank reason are
-                // present. With the box checked but no reason, nothing is saved, yet step 3 still
-                // previews with the typed value.
-                if (ChkCustomStock.IsChecked == true && !string.IsNullOrWhiteSpace(TxtStockMotif.Text))
-                {
-                    var result = await AccountingService.SaveStockAdjustmentAsync(
-                        _fiscalYearId,
-                        NumCustomStock.Value,
-                        TxtStockMotif.Text.Trim());
-
-                    // On failure the wizard stays on step 2 and the message is shown. _currentStep
-                    // has not moved yet at this point.
-                    if (!result.Success || result.Data == null)
-                    {
-                        TxtExecutionError.Text = result.Message;
-                        return;
-                    }
-
-                    // The saved adjustment returns a fresh inventory, which replaces the step 2
-                    // display before moving on.
-                    _inventory = result.Data;
-                    TxtStockTheorique.Text = AppConfig.FormatAmount(_inventory.TotalTheoreticalValue) + " FCFA";
-                    TxtStockValeurAu.Text = _inventory.ValeurAu.HasValue
-                        ? $"Quantités et coûts moyens au {_inventory.ValeurAu.Value:dd/MM/yyyy}, reconstitués à partir des mouvements de stock (articles archivés compris)."
-                        : string.Empty;
-                    TxtStockWarnings.Text = string.Join(" ", _inventory.Warnings);
-                    TxtStockWarnings.IsVisible = _inventory.Warnings.Count > 0;
-                    NumCustomStock.Value = _inventory.TotalTheoreticalValue;
-                    DgStockProducts.ItemsSource = _inventory.Products;
-                    // The old preview is discarded so that it is rebuilt against the adjusted
-                    // stock.
-                    _preview = null;
-                }
-
-                _currentStep = 3;
-                SwitchStep();
-                await LoadStep3PreviewAsync();
-            }
-            else if (_currentStep == 3)
-            {
-                _currentStep = 4;
-                SwitchStep();
-                BtnNext.Content = "🚀 Exécuter la Clôture";
-                // The KeyUp handler on TxtConfirmWord is what turns this button back on.
-                BtnNext.IsEnabled = false; // sera activé quand l'utilisateur tape "CLÔTURER"
-            }
-            else if (_currentStep == 4)
-            {
-                await ExecuteFinalClosingAsync();
             }
         }
 
@@ -346,44 +228,6 @@ namespace Mon_Gestionnaire_Pro.Views
             TxtStep2Tab.Foreground = _currentStep == 2 ? Avalonia.Media.Brush.Parse("#2563EB") : Avalonia.Media.Brush.Parse("#94A3B8");
             TxtStep3Tab.Foreground = _currentStep == 3 ? Avalonia.Media.Brush.Parse("#2563EB") : Avalonia.Media.Brush.Parse("#94A3B8");
             TxtStep4Tab.Foreground = _currentStep == 4 ? Avalonia.Media.Brush.Parse("#2563EB") : Avalonia.Media.Brush.Parse("#94A3B8");
-        }
-
-        // STEP 4 : EXÉCUTION FINALE
-        private async System.Threading.Tasks.Task ExecuteFinalClosingAsync()
-        {
-            TxtExecutionError.Text = "";
-            // Both buttons are locked while the closing runs, so it cannot be started twice or
-            // left midway. Every failure path below unlocks them again.
-            BtnNext.IsEnabled = false;
-            BtnPrevious.IsEnabled = false;
-            BtnNext.Content = "🚀 Génération en cours...";
-
-            try
-            {
-                var result = await AccountingService.ExecuteClosingAsync(_fiscalYearId);
-                if (result.Success)
-                {
-                    BtnNext.Content = "✓ Exercice clôturé !";
-                    // The true dialog result tells the opener that the year was closed.
-                    this.Close(true); // Signale le succès à la fenêtre parente pour rafraîchissement
-                }
-                else
-                {
-                    // When the service reports a failure, the user stays on step 4 and can retry
-                    // without retyping the word.
-                    TxtExecutionError.Text = result.Message;
-                    BtnNext.Content = "🚀 Exécuter la Clôture";
-                    BtnNext.IsEnabled = true;
-                    BtnPrevious.IsEnabled = true;
-                }
-            }
-            catch (Exception ex)
-            {
-                TxtExecutionError.Text = "Erreur inattendue : " + ex.Message;
-                BtnNext.Content = "🚀 Exécuter la Clôture";
-                BtnNext.IsEnabled = true;
-                BtnPrevious.IsEnabled = true;
-            }
         }
 
         private void OnCancelClick(object sender, RoutedEventArgs e)

@@ -187,6 +187,14 @@ public partial class FileRestoreWindow : Window
         if (_annulation.IsCancellationRequested) Terminer();
     }
 
+    /// <summary>Désactive les boutons d'action pendant une opération (le bouton Annuler reste actif).</summary>
+    private void SetBusy(bool busy)
+    {
+        ChoisirButton.IsEnabled = !busy;
+        VerifierButton.IsEnabled = !busy;
+        RestaurerButton.IsEnabled = !busy;
+    }
+
     private void OnAnnuler(object? sender, RoutedEventArgs e) => Annuler();
 
     private void Annuler()

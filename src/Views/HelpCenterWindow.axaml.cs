@@ -21,6 +21,24 @@ public partial class HelpCenterWindow : Window
     {
     }
 
+    /// <summary>Ouvre le centre d'aide sur une rubrique (ou la première si aucune n'est donnée).</summary>
+    public HelpCenterWindow(string? topicId)
+    {
+        InitializeComponent();
+        TopicsTab.IsCheckedChanged += OnTabChanged;
+        TrainingTab.IsCheckedChanged += OnTrainingTabChanged;
+        TopicList.SelectionChanged += OnTopicSelected;
+        ResultList.SelectionChanged += OnResultSelected;
+        SearchBox.TextChanged += OnSearchTextChanged;
+        GlossaryButton.Click += OnGlossaryClick;
+        ShortcutsButton.Click += OnShortcutsClick;
+        ManualButton.Click += OnManualClick;
+        TrainingButton.Click += OnTrainingGuideClick;
+        CloseButton.Click += OnCloseClick;
+        KeyDown += OnKeyDown;
+        Open(topicId);
+    }
+
     /// <summary>Rubrique courante.</summary>
     public HelpTopic? CurrentTopic { get; private set; }
 

@@ -278,7 +278,7 @@ namespace Mon_Gestionnaire_Pro.Views
                     ShowPricingPromotionsDialogAsync = async () =>
                         await new PosPricingPromotionsWindow().ShowDialog<bool>(this),
                     ShowChangePasswordDialogAsync = ShowChangePasswordDialogAsync,
-                    OpenHelpCenterAction = OpenHelpCenter,
+                    OpenHelpCenterAction = () => ShowHelpCenter(),
                     ShowTermsAsync = () => new TermsWindow().ShowDialog(this)
                 },
                 ShowMyPreferencesAsync = () =>

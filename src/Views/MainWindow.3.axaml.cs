@@ -105,7 +105,7 @@ public partial class MainWindow
             await new ConfirmDialog(message).ShowDialog<bool>(DialogOwner());
 
         misc.ShowMessageAsync = async message =>
-            await new ConfirmDialog(message, isInfo: true).ShowDialog<bool>(DialogOwner());
+            await new ConfirmDialog(message, true).ShowDialog<bool>(DialogOwner());
 
         misc.PromptAsync = async (title, hint) =>
         {
@@ -213,7 +213,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             LoggerService.LogException(ex, "MainWindow.SaveGeneratedPdfAsync");
-            await new ConfirmDialog("Le PDF n'a pas pu être créé : " + ex.Message, isInfo: true).ShowDialog<bool>(DialogOwner());
+            await new ConfirmDialog("Le PDF n'a pas pu être créé : " + ex.Message, true).ShowDialog<bool>(DialogOwner());
         }
     }
 
@@ -326,7 +326,7 @@ public partial class MainWindow
     {
         // Unlike the other stock dialogs, saving an adjustment does not trigger a stock or finance
         // refresh here; the caller gets only the result.
-        var creation = new StockAdjustmentViewModel(preselectProductId: productId);
+        var creation = new StockAdjustmentViewModel(productId: productId);
         var dialog = new StockAdjustmentWindow(creation);
 
         return await dialog.ShowDialog<bool>(this);
@@ -352,7 +352,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> ShowStockControlDialogAsync()
     {
-        var viewModel = new StockControlViewModel(ownerOverride: null);
+        var viewModel = new StockControlViewModel(currentUser: null);
         var dialog = new StockControlWindow(viewModel);
         await dialog.ShowDialog(this);
 

@@ -445,7 +445,7 @@ public partial class MainWindow : Window
         HelpPanelTitle.Text = page is null ? "Aide" : "Aide — " + page.Page;
         HelpPanelContent.Content = page is null
             ? new TextBlock { Text = "Ouvrez le Centre d'aide pour consulter toutes les rubriques.", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap }
-            : MarkdownPresenter.Build(Markdown.Parse(page.Markdown), interactive: true);
+            : MarkdownPresenter.Build(Markdown.Parse(page.Markdown), compact: true);
     }
 
     void OnMenuHelpCenterClick(object? sender, RoutedEventArgs e)

@@ -38,14 +38,14 @@ public partial class MainWindow : Avalonia.Controls.Window
                 return;
             }
 
-            var vm = new SalesDocumentDetailViewModel(doc);
-            var dialog = new SalesDocumentDetailWindow(vm);
+            var vm = new SalesDocumentDetailViewModel(documentId);
+            var dialog = new SalesDocumentDetailWindow { DataContext = vm };
             // The export, share, edit, convert, validate and close actions are assigned only when
             // the DataContext is a MainViewModel; otherwise the dialog opens with those actions
             // left unset.
             if (this.DataContext is MainViewModel mainVm)
             {
-                vm.ExportPdfCommand = async () =>
+                vm.ExportPdfAsync = async () =>
                 {
                     // Any document type not listed here gets the generic "document" prefix; the
                     // match is on the exact stored French label.
@@ -65,16 +65,16 @@ public partial class MainWindow : Avalonia.Controls.Window
                 };
 
                 // Envoi email / WhatsApp du document ouvert.
-                vm.ShareRequested = channel => ShowDocumentShareAsync(
+                vm.SendAsync = channel => ShowDocumentShareAsync(
                     () => DocumentShareService.PrepareSalesDocument(vm.DocumentEntity, vm.DocumentLanguage),
                     channel);
 
-                vm.EditRequestedAsync = d => mainVm.Sales.EditSalesDocumentCoreAsync(d);
-                vm.ConvertRequestedAsync = d => mainVm.Sales.ConvertDocumentCoreAsync(d, "Facture de vente");
-                vm.ValidateRequestedAsync = d => mainVm.Sales.ValidateDraftCoreAsync(d);
+                vm.EditDocumentCallbackAsync = d => mainVm.Sales.EditSalesDocumentCoreAsync(d);
+                vm.ConvertToInvoiceCallbackAsync = d => mainVm.Sales.ConvertDocumentCoreAsync(d, "Facture de vente");
+                vm.ValidateDraftCallbackAsync = d => mainVm.Sales.ValidateDraftCoreAsync(d);
                 // The dialog's result carries the changed flag so the caller of ShowDialog can
                 // tell whether the document was modified.
-                vm.CloseRequested = changed => dialog.Close(changed);
+                vm.RequestClose = changed => dialog.Close(changed);
             }
 
             await dialog.ShowDialog(this);
@@ -108,7 +108,7 @@ public partial class MainWindow : Avalonia.Controls.Window
                 return;
             }
 
-            var vm = new SaleDetailViewModel(sale);
+            var vm = new SaleDetailViewModel(saleId);
 
             async Task OpenInstallments()
             {
@@ -128,21 +128,20 @@ public partial class MainWindow : Avalonia.Controls.Window
 
             // Viewing and adding instalments open the same window; the window itself decides what
             // to show.
-            vm.ViewInstallmentsRequested = OpenInstallments;
-            vm.AddInstallmentRequested = OpenInstallments;
+            vm.OpenInstallmentsAsync = OpenInstallments;
 
-            vm.ExportPdfCommand = async () =>
+            vm.ExportPdfAsync = async () =>
             {
                 string defaultName = $"facture_{vm.SaleEntity.NumeroDisplay}_{DateTime.Now:yyyyMMdd}.pdf";
                 await FileService.SaveAndOpenPdfAsync(this, defaultName, path =>
                     PdfExportService.GenerateSaleInvoicePdf(vm.SaleEntity, path, vm.DocumentLanguage), ShowMessageAsync);
             };
 
-            vm.ShareRequested = channel => ShowDocumentShareAsync(
+            vm.SendAsync = channel => ShowDocumentShareAsync(
                 () => DocumentShareService.PrepareSale(vm.SaleEntity, vm.DocumentLanguage),
                 channel);
 
-            vm.PrintReceiptCommand = async () =>
+            vm.ExportReceiptPdfAsync = async () =>
             {
                 string defaultName = $"ticket_{vm.SaleEntity.NumeroDisplay}_{DateTime.Now:yyyyMMdd}.pdf";
                 await FileService.SaveAndOpenPdfAsync(this, defaultName, path =>
@@ -152,9 +151,9 @@ public partial class MainWindow : Avalonia.Controls.Window
             // Credit notes opened from a sale use the same dialog as elsewhere; unlike the two
             // open methods above it, ShowCreditNoteDetailDialogAsync has no try/catch, so
             // exceptions surface in this command.
-            vm.OpenCreditNoteCommand = async cnId => await ShowCreditNoteDetailDialogAsync(cnId);
+            vm.OpenCreditNoteDetailAction = cnId => _ = ShowCreditNoteDetailDialogAsync(cnId);
 
-            var dialog = new SaleDetailWindow(vm);
+            var dialog = new SaleDetailWindow { DataContext = vm };
 
             await dialog.ShowDialog(this);
         }
@@ -177,14 +176,14 @@ public partial class MainWindow : Avalonia.Controls.Window
             return;
         }
 
-        var vm = new CreditNoteDetailViewModel(cn);
-        vm.ExportPdfCommand = async () =>
+        var vm = new CreditNoteDetailViewModel(creditNoteId);
+        vm.ExportPdfAsync = async () =>
         {
             string defaultName = $"avoir_{vm.CreditNoteEntity.Numero}_{DateTime.Now:yyyyMMdd}.pdf";
             await FileService.SaveAndOpenPdfAsync(this, defaultName, path =>
                 PdfExportService.GenerateCreditNotePdfA4(vm.CreditNoteEntity, path), ShowMessageAsync);
         };
-        vm.PrintReceiptCommand = async () =>
+        vm.ExportReceiptPdfAsync = async () =>
         {
             string defaultName = $"ticket_avoir_{vm.CreditNoteEntity.Numero}_{DateTime.Now:yyyyMMdd}.pdf";
             await FileService.SaveAndOpenPdfAsync(this, defaultName, path =>
@@ -205,7 +204,7 @@ public partial class MainWindow : Avalonia.Controls.Window
     /// </summary>
     private void InitializePersistentView(MainViewModel viewModel)
     {
-        var support = viewModel.Support;
+        var support = viewModel.Settings.Support;
 
         viewModel.Settings.ConfirmCloseBeforeUpdateAsync = async () =>
         {
@@ -323,7 +322,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             }
         };
 
-        viewModel.Stock.StockChanged = () =>
+        viewModel.Stock.StockChanged += () =>
         {
             // These reloads are started without being awaited, so they run concurrently and their
             // exceptions are not observed here; the Stock change handler returns before any of

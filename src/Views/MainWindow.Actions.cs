@@ -438,17 +438,17 @@ namespace Mon_Gestionnaire_Pro.Views
         {
             var vm = new SalesDocumentDetailViewModel(documentId);
             var mainVm = (this as Avalonia.StyledElement)?.DataContext as MainViewModel;
-            vm.ExportPdfAsync = () => ExportSalesDocumentPdfAsync(vm.Document);
+            vm.ExportPdfAsync = () => ExportSalesDocumentPdfAsync(vm.DocumentEntity);
             // Without a main view model the delegate returns null instead of a task, so the caller
             // must not await it in that case.
-            vm.SendAsync = (channel) => mainVm != null ? mainVm.SendSalesDocumentAsync(vm.Document, channel) : null!;
+            vm.SendAsync = (channel) => mainVm != null ? ShowDocumentShareAsync(() => Services.Documents.DocumentShareService.PrepareSalesDocument(vm.DocumentEntity, vm.DocumentLanguage), channel) : null!;
             // Edit, convert and validate stay unset without a main view model, so those actions
             // have no handler in that case.
             if (mainVm != null)
             {
                 vm.EditDocumentCallbackAsync = doc => CreateSalesDocumentWindow.ShowEditDialogAsync(this, doc.Id, CurrentSession.CurrentUser);
-                vm.ConvertToInvoiceCallbackAsync = doc => mainVm.ConvertSalesDocumentToInvoiceAsync(doc, CurrentSession.CurrentUser);
-                vm.ValidateDraftCallbackAsync = doc => mainVm.ValidateSalesDocumentDraftAsync(doc, CurrentSession.CurrentUser);
+                vm.ConvertToInvoiceCallbackAsync = doc => mainVm.Sales.ConvertDocumentCoreAsync(doc, "Facture de vente");
+                vm.ValidateDraftCallbackAsync = doc => mainVm.Sales.ValidateDraftCoreAsync(doc);
             }
             var dialog = new SalesDocumentDetailWindow { DataContext = vm };
             // The close handler is set before the dialog is shown so the view model can close it

@@ -29,6 +29,15 @@ namespace Mon_Gestionnaire_Pro.Views;
 /// </summary>
 public partial class PosPriceCheckWindow : Window
 {
+    public PosPriceCheckWindow()
+    {
+        InitializeComponent();
+        TxtQuery.TextChanged += OnTextChanged;
+        TxtQuery.KeyDown += OnKeyDown;
+        KeyDown += OnCloseKeyDown;
+        Loaded += OnWindowLoaded;
+    }
+
     private Avalonia.Media.IBrush ResolveBrush(string key, string fallbackHex)
     {
         if (this.TryFindResource(key, this.ActualThemeVariant, out var resource) && resource is Avalonia.Media.IBrush brush)

@@ -17,6 +17,17 @@ public partial class QuickCustomerPickerWindow : Window
     // Client sélectionné — null si annulé, sinon accessible par le caller
     public Customer? SelectedCustomer { get; private set; }
 
+    public QuickCustomerPickerWindow()
+    {
+        InitializeComponent();
+        TxtSearch.TextChanged += OnSearchTextChanged;
+        TxtSearch.KeyDown += OnSearchKeyDown;
+        LstCustomers.KeyDown += OnListKeyDown;
+        KeyDown += OnWindowKeyDown;
+        Loaded += OnWindowLoaded;
+        LoadCustomers();
+    }
+
     private void LoadCustomers()
     {
         // Le snapshot des clients actifs est chargé en mémoire pour permettre un

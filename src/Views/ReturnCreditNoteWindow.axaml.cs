@@ -15,6 +15,11 @@ public partial class ReturnCreditNoteWindow : Window
     /// </summary>
     public CreditNote? ResultCreditNote { get; private set; }
 
+    public ReturnCreditNoteWindow()
+    {
+        InitializeComponent();
+    }
+
     public ReturnCreditNoteWindow(ReturnCreditNoteViewModel vm) : this()
     {
         DataContext = vm;

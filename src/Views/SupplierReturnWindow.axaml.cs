@@ -137,7 +137,7 @@ public partial class SupplierReturnWindow : Window
             // Only active stocked items can be returned, so the search never offers service or
             // archived items.
             var products = await db.Products.AsNoTracking()
-                .Where(p => !p.IsArchived && p.ItemType == ItemType.Stocke)
+                .Where(p => !p.IsArchived && p.ItemType == ProductItemType.Stocke)
                 .OrderBy(p => p.Name)
                 .ToListAsync();
             _products = products;

@@ -23,7 +23,7 @@ public partial class ValidationDossierWindow : Window
         // DataContext change; only unset ones are bound to this window's dialogs.
         _viewModel.ShowMessageAsync ??= async (string message) =>
         {
-            await new ConfirmDialog(message, isInfo: true).ShowDialog<bool>(this);
+            await new ConfirmDialog(message, infoOnly: true).ShowDialog<bool>(this);
         };
         _viewModel.ConfirmAsync ??= async (string message) =>
             await new ConfirmDialog(message).ShowDialog<bool>(this);

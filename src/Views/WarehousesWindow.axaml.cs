@@ -10,6 +10,13 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class WarehousesWindow : Window
     {
+        /// <summary>Ouvre la gestion des entrepôts et des transferts sur ce view model, chargé à l'ouverture.</summary>
+        public WarehousesWindow(WarehousesViewModel viewModel) : this()
+        {
+            DataContext = viewModel;
+            Opened += async (_, _) => await viewModel.LoadAsync();
+        }
+
         private static class ItemTemplates
         {
             /// <summary>

@@ -31,7 +31,7 @@ namespace Mon_Gestionnaire_Pro.Views
             var doc = Markdown.Parse(string.IsNullOrWhiteSpace(notes)
                 ? "Corrections et améliorations."
                 : notes);
-            NotesContent.Content = MarkdownPresenter.Build(doc, deferLocalImages: false);
+            NotesContent.Content = MarkdownPresenter.Build(doc);
 
             CloseButton.Click += (_, _) => Close();
         }

@@ -74,13 +74,13 @@ public static partial class ProductService
     }
 
     /// <summary>Archive ou restaure un article (réversible, sans perte d'historique).</summary>
-    public static async Task SetArchivedAsync(AppDbContext db, User user, int productId, bool archived)
+    public static async Task<int> SetArchivedAsync(AppDbContext db, User user, int productId, bool archived)
     {
         if (!CanEdit(user)) throw new UnauthorizedAccessException(ReadOnlyMessage);
         var product = await db.Products.FirstOrDefaultAsync(p => p.Id == productId)
             ?? throw new InvalidOperationException("Cet article n'existe plus.");
         // Repeating the current state does nothing: no save, no audit entry, no refresh request.
-        if (product.IsArchived == archived) return;
+        if (product.IsArchived == archived) return 0;
         product.IsArchived = archived;
         product.DateModification = DateTime.Now;
         await db.SaveChangesAsync();
@@ -89,6 +89,7 @@ public static partial class ProductService
         LogArchive(db, user, product);
         // Both the dashboard and stock views show archived state, so both are asked to refresh.
         CloudSync.RequestSnapshotRefresh(["dashboard", "stock"]);
+        return 1;
     }
 
     /// <summary>Supprime définitivement un article jamais utilisé. Un article

@@ -105,7 +105,7 @@ internal static partial class CloudModuleSyncPayload
         foreach (var w in warehouses.Where(w => !w.EstPrincipal))
             records.Add(Make("Warehouse", w.WarehouseUid, new WarehousePayload(
                 w.WarehouseUid, w.Code, w.Nom, w.Adresse, w.EstPrincipal, w.Actif,
-                ToUtc(w.DerniereModification)), deletedHandled: false));
+                ToUtc(w.DerniereModification)), isDeleted: false));
         // Maps local Id to WarehouseUid. An Id with no match is sent as "principal".
         var uid = warehouses.ToDictionary(w => w.Id, w => w.WarehouseUid);
         foreach (var t in await db.StockTransfers.AsNoTracking().ToListAsync(ct))
@@ -113,7 +113,7 @@ internal static partial class CloudModuleSyncPayload
                 t.TransferUid, t.Numero, ToUtc(t.Date),
                 uid.GetValueOrDefault(t.FromWarehouseId, "principal"),
                 uid.GetValueOrDefault(t.ToWarehouseId, "principal"), t.UserName, t.Notes,
-                t.NbArticles, t.QuantiteTotale, t.NumerosSerie), deletedHandled: false));
+                t.NbArticles, t.QuantiteTotale, t.NumerosSerie), isDeleted: false));
     }
 
     /// <summary>Applique les dépôts reçus (plus récent qui gagne, LWW sur ModifiedUtc),

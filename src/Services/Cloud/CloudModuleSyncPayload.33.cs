@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 
@@ -7,7 +8,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
-    public static async Task<int> ApplyPulledCreditNotesAsync(CloudStoreContext db, List<CloudPulledModuleRecordDto> records, CancellationToken ct)
+    public static async Task<int> ApplyPulledCreditNotesAsync(AppDbContext db, List<CloudPulledModuleRecordDto> records, CancellationToken ct)
     {
         // Sales are tracked, not AsNoTracking, so the returned quantities and EtatAvoir changed
         // below are saved. Duplicate numeros keep the first sale.

@@ -42,8 +42,8 @@ internal static partial class CloudModuleSyncPayload
         // carry a null reference instead of an empty one. Numbers are trimmed to match the keys
         // built elsewhere.
         string? AccountNumero(int? id) => id.HasValue && accountsById.TryGetValue(id.Value, out var a) && !string.IsNullOrWhiteSpace(a.Numero) ? a.Numero.Trim() : null;
-        string? UserCode(int? id) => id.HasValue && usersById.TryGetValue(id.Value, out var u) ? u.Name : null;
-        string? UserName(int? id) => id.HasValue && usersById.TryGetValue(id.Value, out var u) ? u.Username : null;
+        string? UserCode(int? id) => id.HasValue && usersById.TryGetValue(id.Value, out var u) ? u.Nom : null;
+        string? UserName(int? id) => id.HasValue && usersById.TryGetValue(id.Value, out var u) ? u.Email : null;
         string? SessionNumero(int? id) => id.HasValue && sessionsById.TryGetValue(id.Value, out var s) && !string.IsNullOrWhiteSpace(s.Numero) ? s.Numero.Trim() : null;
         string? EntryNumero(int? id) => id.HasValue && entriesById.TryGetValue(id.Value, out var n) && !string.IsNullOrWhiteSpace(n) ? n.Trim() : null;
 
@@ -121,7 +121,10 @@ internal static partial class CloudModuleSyncPayload
                 s.DetailComptage,
                 s.Notes,
                 s.Movements.OrderBy(m => m.Date).ThenBy(m => m.Id).Select(m => new CashMovementPayload(
-                    m.Type, m.Montant, ToUtc(m.Date), m.Motif, m.Libelle, m.ModePaiement)).ToList(),
+                    m.Type, m.Montant, m.Motif, m.CategorieDepense, m.Libelle, ToUtc(m.Date),
+                    UserCode(m.UserId), UserName(m.UserId), UserCode(m.AutoriseParUserId),
+                    m.CustomerId.HasValue && customersById.TryGetValue(m.CustomerId.Value, out var mc) ? mc.Nom : null,
+                    m.SourceType, m.MontantTVA)).ToList(),
                 s.DetailRapprochementNonEspeces);
             modules.Add(Make("CashSession", s.Numero.Trim(), payload, false));
         }
@@ -383,9 +386,9 @@ internal static partial class CloudModuleSyncPayload
                     r.Montant,
                     r.Reference,
                     ToUtc(r.Date),
-                    UserCode(r.UserId),
                     SessionNumero(r.CashSessionId),
-                    r.Notes)).ToList(),
+                    UserCode(r.UserId),
+                    r.TreasuryAccount?.Numero)).ToList(),
                 cn.MontantUtilise);
             modules.Add(Make("CreditNote", uid, payload, false));
         }
@@ -541,7 +544,7 @@ internal static partial class CloudModuleSyncPayload
         await AppendReminderRecordsAsync(db, modules, ct);
         await AppendSalesObjectiveRecordsAsync(db, modules, ct);
         await AppendInstallmentPlanRecordsAsync(db, modules, ct);
-        await AppendFiscalRecordsAsync(db, modules, ct);
+        await AddLocalRecordsAsync(db, modules, ct);
         await AppendWarehouseRecordsAsync(db, modules, ct);
         await AppendMediaRecordsAsync(db, modules, ct);
 

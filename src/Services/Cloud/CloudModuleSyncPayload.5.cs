@@ -38,13 +38,13 @@ internal static partial class CloudModuleSyncPayload
             .Where(r => r.ModuleType == "SupplierCreditNote" && !r.IsDeleted)
             .ToList();
         if (supplierCreditNotes.Count > 0)
-            purchases += await ApplySupplierCreditNotesAsync(db, supplierCreditNotes, ct);
+            purchases += await ImportSupplierCreditNotesAsync(db, supplierCreditNotes, ct);
 
         var supplierRefunds = allRecords
             .Where(r => r.ModuleType == "SupplierRefund" && !r.IsDeleted)
             .ToList();
         if (supplierRefunds.Count > 0)
-            purchases += await ApplySupplierRefundsAsync(db, supplierRefunds, ct);
+            purchases += await ApplyPulledSupplierRefundsAsync(db, supplierRefunds, ct);
 
         var scrapRecords = allRecords.Where(r => r.ModuleType == "ScrapRecord" && !r.IsDeleted).ToList();
         if (scrapRecords.Count > 0)
@@ -54,7 +54,7 @@ internal static partial class CloudModuleSyncPayload
         // so the handler receives tombstones as well as live records.
         var recurring = allRecords.Where(r => r.ModuleType == "RecurringOperation").ToList();
         if (recurring.Count > 0)
-            misc += await ApplyRecurringOperationsAsync(db, recurring, ct);
+            misc += await ApplyRecurringAsync(db, recurring, ct);
 
         var inventoryCounts = allRecords.Where(r => r.ModuleType == "InventoryCount" && !r.IsDeleted).ToList();
         if (inventoryCounts.Count > 0)
@@ -72,7 +72,7 @@ internal static partial class CloudModuleSyncPayload
 
         var accSettings = allRecords.Where(r => r.ModuleType == "AccountingSetting" && !r.IsDeleted).ToList();
         if (accSettings.Count > 0)
-            accounting += await ApplyAccountingSettingsAsync(db, accSettings, ct);
+            accounting += await ApplyAsync(accSettings, db, ct);
 
         var periodClosures = allRecords.Where(r => r.ModuleType == "PeriodClosure" && !r.IsDeleted).ToList();
         if (periodClosures.Count > 0)

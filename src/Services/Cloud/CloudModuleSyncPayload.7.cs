@@ -39,7 +39,7 @@ internal static partial class CloudModuleSyncPayload
             // The plan takes its timestamp and author from its most recently modified row.
             var newest = g.OrderByDescending(i => i.DerniereModification).First();
             records.Add(Make("SaleInstallmentPlan", g.Key, new SaleInstallmentPlanPayload(
-                g.Key, ToUtc(newest.DerniereModification), newest.ModifiePar, items), clearRequested: false));
+                g.Key, ToUtc(newest.DerniereModification), newest.ModifiePar, items), isDeleted: false));
             sent.Add(g.Key);
         }
 
@@ -52,7 +52,7 @@ internal static partial class CloudModuleSyncPayload
             foreach (var (saleUid, clearedAt) in ClearedInstallmentPlans.Where(c => !sent.Contains(c.Key)))
             {
                 records.Add(Make("SaleInstallmentPlan", saleUid, new SaleInstallmentPlanPayload(
-                    saleUid, ToUtc(clearedAt), null, []), clearRequested: false));
+                    saleUid, ToUtc(clearedAt), null, []), isDeleted: false));
             }
         }
     }
@@ -142,7 +142,7 @@ internal static partial class CloudModuleSyncPayload
                 Kind: m.Kind,
                 Sha256: m.Sha256,
                 Extension: m.Extension,
-                SizeBytes: m.Data.LongLength,
+                Size: m.Data.LongLength,
                 LastModifiedUtc: ToUtc(m.LastModified),
                 ProductReference: m.ProductReference,
                 ProductBarcode: m.ProductBarcode,
@@ -150,7 +150,7 @@ internal static partial class CloudModuleSyncPayload
                 VariantLabel: m.VariantLabel,
                 OperationNumero: m.OperationNumero,
                 FileName: m.FileName,
-                ContentType: m.ContentType), clearRequested: false));
+                ContentType: m.ContentType), isDeleted: false));
         }
     }
 }

@@ -271,7 +271,7 @@ public static partial class CloudPullService
 
             // Enregistrements des modules locaux.
             (miscPush, miscDraftKeys, recurringKeys, posPromoKeys) =
-                await CloudModuleSyncPayload.BuildLocalModuleRecordsAsync(ctx, produitChoc, isMaster, ct);
+                await CloudModuleSyncPayload.CollectAsync(ctx, produitChoc, isMaster, ct);
         }
 
         // Brouillons déjà synchronisés qui n'existent plus localement.

@@ -86,7 +86,7 @@ public static class FirstRunService
             "Securite",
             "TERMS_ACCEPTED",
             $"Conditions d'utilisation et CLUF acceptés au premier lancement (version {AppConfig.TermsAcceptedVersion}, {AppConfig.TermsAcceptedDate}).",
-            db: db);
+            context: db);
     }
 
     /// <summary>
@@ -348,11 +348,11 @@ public static class FirstRunService
 
         AuditService.Log("Securite", "USER_CREATED",
             "Premier lancement : création du compte administrateur " + admin.Email,
-            entityType: "User", entityId: admin.Id.ToString(), targetUser: admin, db: db);
+            entityType: "User", entityId: admin.Id.ToString(), context: db);
         // Jamais la clé elle-même dans les détails d'audit.
         AuditService.Log("Securite", "RECOVERY_KEY_GENERATED",
             "Génération de la clé de récupération initiale pour " + admin.Email,
-            entityType: "User", entityId: admin.Id.ToString(), targetUser: admin, db: db);
+            entityType: "User", entityId: admin.Id.ToString(), context: db);
 
         // This is the only moment the clear recovery key exists. Callers must show it now, because
         // only its hash is stored.

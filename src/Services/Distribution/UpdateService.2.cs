@@ -986,7 +986,7 @@ public static class UpdateService
                 AncienneVersion = AppInfo.Version, NouvelleVersion = manifest.Version,
                 Sha256 = manifest.Sha256, Sauvegarde = backup.CheminLocal
             },
-            user: user, db: existingDb);
+            user: user, context: existingDb);
         LoggerService.Log("MISE-A-JOUR", $"Installation de la version {manifest.Version} lancée par {user!.Nom} "
                                         + $"(#{user.Id}). Sauvegarde préalable : {backup.CheminLocal}");
 

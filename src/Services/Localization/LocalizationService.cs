@@ -160,6 +160,13 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
 
         public string Get(string key) => GetFor(key, CurrentLanguage);
 
+        /// <summary>Texte d'une clé, ou le texte français donné quand la clé n'a pas d'entrée.</summary>
+        public string Get(string key, string french)
+        {
+            if (!string.IsNullOrEmpty(key) && !_french.ContainsKey(key)) RegisterKey(key, french, null);
+            return GetFor(key, CurrentLanguage);
+        }
+
         public string Format(string key, params object[] args) => FormatTemplate(Get(key), args);
 
         private string GetFor(string key, string language)

@@ -57,7 +57,7 @@ public sealed class AgedPayablesReport : FinanceReportBase
             LEFT JOIN Suppliers sup ON sup.Id = x.SupplierId
             GROUP BY COALESCE(x.SupplierId, 0), CASE WHEN x.SupplierId IS NULL THEN x.Nom END
             HAVING ABS(SUM(x.Reste)) + ABS(SUM(x.Credit)) > 0
-            """).Set("@ageDate", ReportDefinition.AsOf(c).ToString("yyyy-MM-dd")).Order("Solde", desc: true);
+            """).Set("@ageDate", ReportDefinition.AsOf(c).ToString("yyyy-MM-dd")).Order("Solde", descending: true);
         // These set @asOf and @asOfNow from the as-of date and the current time. The SQL above
         // depends on both names.
         foreach (var (key, value) in ReportSql.AsOfParams(ReportDefinition.AsOf(c), c.Now))
@@ -79,5 +79,5 @@ public sealed class AgedPayablesReport : FinanceReportBase
     /// The net balance is checked against the supplier account in the ledger.
     /// </summary>
     public override Task<ReportCheck?> CheckAsync(ReportContext c, ReportTotals totals) =>
-        CheckAccountAsync(c, totals.Get("Solde"), supplier: true, s => s.CompteFournisseur, "Fournisseurs");
+        CheckAccountAsync(c, totals.Get("Solde"), creditBalance: true, s => s.CompteFournisseur, "Fournisseurs");
 }

@@ -249,7 +249,7 @@ public sealed class DormantStockReport : StockReportBase
         return ReportDefinition.Cards(
             ReportCard.Count("Produits en stock", totals.RowCount),
             ReportCard.Count(PdfExportService.Rep("Produits dormants ({0} jours)", Days(c)), ReportValue.ToDouble(row[0])),
-            ReportCard.Amount("Valeur dormante au coût", ReportValue.ToDouble(row[1]), tone: "#D97706"),
+            ReportCard.Amount("Valeur dormante au coût", ReportValue.ToDouble(row[1]), color: "#D97706"),
             ReportCard.Count("Ruptures probables", ReportValue.ToDouble(row[2]), "Couverture inférieure à 15 jours"));
     }
 
@@ -365,7 +365,7 @@ public sealed class SerialTraceReport : StockReportBase
         ReportColumn.Amount("Montant", "Montant", total: false)
     ];
 
-    public override ReportQuery Query(ReportContext c) => new("""
+    public override ReportQuery Query(ReportContext c) => new ReportQuery("""
         SELECT e.Date, e.Evenement, e.Piece, e.Tiers, e.Detail, e.Montant FROM (
             SELECT COALESCE(r.DateReception, sn.DateAjout) AS Date,
                    CASE WHEN r.Id IS NULL THEN 'Entrée en stock' ELSE 'Réception' END AS Evenement,
@@ -447,11 +447,11 @@ public sealed class SerialTraceReport : StockReportBase
         {
             ReportCard.Of("Numéro de série", found[1]?.ToString() ?? "—"),
             ReportCard.Of("Produit", found[3]?.ToString() ?? "—", found[4]?.ToString() ?? string.Empty),
-            ReportCard.Of("Statut actuel", found[2]?.ToString() ?? "—", tone: "#0066FF")
+            ReportCard.Of("Statut actuel", found[2]?.ToString() ?? "—", color: "#0066FF")
         };
         // The cost card is added only when the serial number has a recorded unit cost, so a
         // missing cost is not shown as zero.
-        if (found[5] != null) cards.Add(ReportCard.Amount("Coût d'achat HT", ReportValue.ToDouble(found[5]), tone: "#0F172A"));
+        if (found[5] != null) cards.Add(ReportCard.Amount("Coût d'achat HT", ReportValue.ToDouble(found[5]), color: "#0F172A"));
         return cards;
     }
 

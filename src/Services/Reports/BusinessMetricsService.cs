@@ -220,7 +220,7 @@ public static class BusinessMetricsService
     }
 
     /// <summary>Variation affichée sur les indicateurs (Étape 23) ; jamais de division par zéro.</summary>
-    public static (bool Visible, string Label, bool Positive) Variation(decimal current, decimal previous, bool previousHasData)
+    public static (bool Has, string Text, bool Up) Variation(decimal current, decimal previous, bool previousHasData)
     {
         // With no previous data or a previous value of zero, the variation is hidden rather than
         // divided by zero.

@@ -32,7 +32,7 @@ public sealed class CashFlowReport : FinanceReportBase
 
     public override IReadOnlyList<ReportFilterDefinition> Filters(User user) =>
     [
-        ReportFilters.Grouping(allowNone: false),
+        ReportFilters.Grouping(withWeek: false),
         ReportFilterDefinition.Fixed("account", "Compte de trésorerie", string.Empty,
             (string.Empty, "Tous les comptes"), ("Caisse", "Caisse"), ("Banque", "Banque"), ("MobileMoney", "Mobile Money")),
     ];
@@ -84,7 +84,7 @@ public sealed class CashFlowReport : FinanceReportBase
             .Set("@start", c.P.Start).Set("@end", c.P.End)
             .Set("@account", c.P.Get("account"))
             .Set("@opening", ReportValue.ToDouble(c.P.Get("opening")))
-            .Order("Periode", desc: false);
+            .Order("Periode", descending: false);
     }
 
     public override async Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)

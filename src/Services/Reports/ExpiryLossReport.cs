@@ -19,8 +19,8 @@ public sealed class ExpiryLossReport : StockReportBase
     {
         ReportColumn.Text("Article", "Article / variante", 2.2),
         ReportColumn.Text("Categorie", "Catégorie", 1.2),
-        ReportColumn.Int("Retraits", "Retraits", sum: true),
-        ReportColumn.Int("Quantite", "Quantité perdue", sum: true),
+        ReportColumn.Int("Retraits", "Retraits", total: true),
+        ReportColumn.Int("Quantite", "Quantité perdue", total: true),
         ReportColumn.Amount("Valeur", "Valeur perdue (PUMP)")
     };
 
@@ -45,7 +45,7 @@ public sealed class ExpiryLossReport : StockReportBase
     /// </summary>
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) =>
         Task.FromResult(Cards(
-            ReportCard.Amount("Valeur perdue (PUMP)", totals.Get("Valeur"), tone: "#B91C1C"),
+            ReportCard.Amount("Valeur perdue (PUMP)", totals.Get("Valeur"), color: "#B91C1C"),
             ReportCard.Count("Unités périmées retirées", totals.Get("Quantite")),
             ReportCard.Count("Articles concernés", totals.RowCount)));
 }

@@ -38,7 +38,7 @@ public sealed class GapsReport : ControlReportBase
     /// Sales are linked by session, and only paid or partly paid sales are counted. The cashier is
     /// whoever closed the session, falling back to whoever opened it.
     /// </summary>
-    public override ReportQuery Query(ReportContext c) => new(
+    public override ReportQuery Query(ReportContext c) => new ReportQuery(
         """
         SELECT cs.DateCloture AS Date, cs.Numero AS Numero, COALESCE(uc.Nom, uo.Nom, '—') AS Caissier,
                COALESCE((SELECT SUM(CAST(s.Total AS REAL)) FROM Sales s WHERE s.CashSessionId = cs.Id AND s.Statut IN ('Payée', 'Partiellement payée')), 0) AS Ventes,
@@ -47,7 +47,7 @@ public sealed class GapsReport : ControlReportBase
         LEFT JOIN Users uc ON uc.Id = cs.ClotureParUserId
         LEFT JOIN Users uo ON uo.Id = cs.OuverteParUserId
         WHERE cs.Statut = 'Cloturee' AND cs.DateCloture >= @start AND cs.DateCloture <= @end
-        """).Set("@start", c.P.Start).Set("@end", c.P.End).Order("Date", desc: true);
+        """).Set("@start", c.P.Start).Set("@end", c.P.End).Order("Date", descending: true);
 
     public override async Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)
     {

@@ -17,7 +17,7 @@ public sealed class IngredientConsumptionReport : StockReportBase
         ReportColumn.Text("Source", "Origine", 1.0),
         ReportColumn.Number("Quantite", "Quantité consommée"),
         ReportColumn.Text("Unite", "Unité", 0.7),
-        ReportColumn.Int("Unites", "Unités sorties du stock", sum: true),
+        ReportColumn.Int("Unites", "Unités sorties du stock", total: true),
         ReportColumn.Amount("Cout", "Coût consommé")
     };
 
@@ -43,7 +43,7 @@ public sealed class IngredientConsumptionReport : StockReportBase
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) =>
         Task.FromResult(Cards(
-            ReportCard.Amount("Coût des ingrédients consommés", totals.Get("Cout"), tone: "#B45309"),
+            ReportCard.Amount("Coût des ingrédients consommés", totals.Get("Cout"), color: "#B45309"),
             ReportCard.Count("Ingrédients", totals.RowCount),
             ReportCard.Count("Unités sorties du stock", totals.Get("Unites"))));
 }

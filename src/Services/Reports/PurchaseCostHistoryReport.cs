@@ -34,8 +34,8 @@ public sealed class PurchaseCostHistoryReport : PurchaseReportBase
         ReportColumn.Text("Fournisseur", "Fournisseur", 1.8),
         ReportColumn.Text("Commande", "N° commande", 1.2),
         ReportColumn.Text("Produit", "Produit", 2.0),
-        ReportColumn.Int("Quantite", "Quantité", sum: true),
-        ReportColumn.Amount("Cout", "Coût unitaire HT", sum: false)
+        ReportColumn.Int("Quantite", "Quantité", total: true),
+        ReportColumn.Amount("Cout", "Coût unitaire HT", total: false)
     };
 
     /// <summary>
@@ -79,16 +79,16 @@ public sealed class PurchaseCostHistoryReport : PurchaseReportBase
         var cards = new List<ReportCard>
         {
             ReportCard.Amount("Dernier coût", dernier, note, "#0D9488"),
-            ReportCard.Amount("Coût minimum", ReportValue.ToDouble(stats[0]), tone: "#0F172A"),
-            ReportCard.Amount("Coût maximum", ReportValue.ToDouble(stats[1]), tone: "#0F172A"),
-            ReportCard.Amount("Coût moyen pondéré", ReportValue.ToDouble(stats[2]), tone: "#0F172A")
+            ReportCard.Amount("Coût minimum", ReportValue.ToDouble(stats[0]), color: "#0F172A"),
+            ReportCard.Amount("Coût maximum", ReportValue.ToDouble(stats[1]), color: "#0F172A"),
+            ReportCard.Amount("Coût moyen pondéré", ReportValue.ToDouble(stats[2]), color: "#0F172A")
         };
         // Current weighted average purchase price is shown only when a single product is selected.
         if (c.P.GetInt("product") is int productId)
         {
             var pump = await ReportEngine.NumberAsync(c.Db,
                 "SELECT CAST(PrixAchat AS REAL) FROM Products WHERE Id = @id", ReportEngine.Params(("@id", productId)));
-            cards.Add(ReportCard.Amount("PUMP actuel", pump, tone: "#0066FF"));
+            cards.Add(ReportCard.Amount("PUMP actuel", pump, color: "#0066FF"));
         }
         return cards;
     }

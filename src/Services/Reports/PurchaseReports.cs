@@ -51,7 +51,7 @@ public sealed class ExpensesByCategoryReport : PurchaseReportBase
         ) x
         GROUP BY x.Categorie")
         .Set("@start", c.P.Start).Set("@end", c.P.End)
-        .Order("HT", desc: true);
+        .Order("HT", descending: true);
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)
         => Task.FromResult(Cards(
@@ -144,7 +144,7 @@ public sealed class ExpensesByNatureReport : PurchaseReportBase
         WHERE (x.D >= @start AND x.D <= @end) OR (x.D >= @pstart AND x.D <= @pend)
         GROUP BY x.Nature, x.Compte")
         .Set("@start", c.P.Start).Set("@end", c.P.End).Set("@pstart", c.P.PrevStart).Set("@pend", c.P.PrevEnd)
-        .Order("HT", desc: true);
+        .Order("HT", descending: true);
 
     /// <summary>
     /// A positive gap means spending went up, so it is shown red; zero or a drop is shown green.
@@ -211,7 +211,7 @@ public sealed class PurchasesDetailReport : PurchaseReportBase
         ReportColumn.Text("Fournisseur", "Fournisseur", 1.7),
         ReportColumn.Text("Produit", "Produit", 2.0),
         ReportColumn.Int("Quantite", "Quantité"),
-        ReportColumn.Amount("Cout", "Coût unitaire HT", sum: false),
+        ReportColumn.Amount("Cout", "Coût unitaire HT", total: false),
         ReportColumn.Amount("HT", "Total HT"),
         ReportColumn.Amount("TVA", "TVA"),
         ReportColumn.Amount("TTC", "TTC"),
@@ -242,7 +242,7 @@ public sealed class PurchasesDetailReport : PurchaseReportBase
             {ReceptionLines}
             LEFT JOIN V_SupplierDebts d ON d.SourceType = 'Reception' AND d.SourceId = r.Id
             WHERE r.DateReception >= @start AND r.DateReception <= @end{extra}")
-            .Set("@start", c.P.Start).Set("@end", c.P.End).Set("@supplier", c.P.GetInt("supplier")).Set("@product", c.P.GetInt("product")).Set("@statut", c.P.Get("statut")).Order("Date", desc: true);
+            .Set("@start", c.P.Start).Set("@end", c.P.End).Set("@supplier", c.P.GetInt("supplier")).Set("@product", c.P.GetInt("product")).Set("@statut", c.P.Get("statut")).Order("Date", descending: true);
     }
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)
@@ -284,7 +284,7 @@ public sealed class PurchaseMatchingReport : PurchaseReportBase
         ReportColumn.Text("Commande", "N° commande", 1.2),
         ReportColumn.Text("Facture", "Facture fournisseur", 1.3),
         ReportColumn.Text("Fournisseur", "Fournisseur", 1.6),
-        ReportColumn.Amount("Commande_TTC", "Commandé TTC", sum: false),
+        ReportColumn.Amount("Commande_TTC", "Commandé TTC", total: false),
         ReportColumn.Amount("Recu", "Reçu TTC"),
         ReportColumn.Amount("Facture_TTC", "Facturé TTC"),
         ReportColumn.Amount("Ecart", "Écart"),
@@ -318,7 +318,7 @@ public sealed class PurchaseMatchingReport : PurchaseReportBase
             JOIN PurchaseOrders o ON o.Id = r.PurchaseOrderId
             LEFT JOIN Suppliers sup ON sup.Id = o.SupplierId
             WHERE r.DateReception >= @start AND r.DateReception <= @end{extra}")
-            .Set("@start", c.P.Start).Set("@end", c.P.End).Set("@supplier", c.P.GetInt("supplier")).Set("@statut", c.P.Get("statut")).Order("Date", desc: true);
+            .Set("@start", c.P.Start).Set("@end", c.P.End).Set("@supplier", c.P.GetInt("supplier")).Set("@statut", c.P.Get("statut")).Order("Date", descending: true);
     }
 
     /// <summary>Résultat du rapprochement : facture absente, conforme à 1 près, ou facturée en plus ou en moins que le reçu.</summary>

@@ -18,14 +18,14 @@ public sealed class PurchasesBySupplierReport : PurchaseReportBase
     public override IReadOnlyList<ReportColumn> Columns(ReportContext c) => new[]
     {
         ReportColumn.Text("Fournisseur", "Fournisseur", 2.0),
-        ReportColumn.Int("NbCommandes", "Commandes", sum: true),
-        ReportColumn.Int("NbReceptions", "Réceptions", sum: true),
+        ReportColumn.Int("NbCommandes", "Commandes", total: true),
+        ReportColumn.Int("NbReceptions", "Réceptions", total: true),
         ReportColumn.Amount("AchatsHT", "Achats reçus HT"),
         ReportColumn.Amount("AvoirsHT", "Avoirs HT"),
         ReportColumn.Amount("NetHT", "Achats nets HT"),
         ReportColumn.Amount("TVA", "TVA récupérable"),
         ReportColumn.Number("Delai", "Délai moyen (jours)"),
-        ReportColumn.Int("EnRetard", "Commandes en retard", sum: true),
+        ReportColumn.Int("EnRetard", "Commandes en retard", total: true),
         ReportColumn.Amount("SoldeDu", "Solde dû")
     };
 
@@ -76,6 +76,6 @@ public sealed class PurchasesBySupplierReport : PurchaseReportBase
         Task.FromResult(Cards(
             ReportCard.Amount("Achats nets HT", totals.Get("NetHT"), PdfExportService.Rep("dont avoirs : {0}", ReportValue.FormatAmount(totals.Get("AvoirsHT"))), "#0D9488"),
             ReportCard.Count("Réceptions", totals.Get("NbReceptions"), PdfExportService.Rep("{0:N0} commande(s) passée(s)", totals.Get("NbCommandes"))),
-            ReportCard.Amount("TVA récupérable", totals.Get("TVA"), tone: "#0F172A"),
+            ReportCard.Amount("TVA récupérable", totals.Get("TVA"), color: "#0F172A"),
             ReportCard.Amount("Solde dû aux fournisseurs", totals.Get("SoldeDu"), PdfExportService.Rep("{0:N0} commande(s) en retard", totals.Get("EnRetard")), "#D97706")));
 }

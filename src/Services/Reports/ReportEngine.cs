@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Mon_Gestionnaire_Pro.Data;
 
 namespace Mon_Gestionnaire_Pro.Services.Reports;

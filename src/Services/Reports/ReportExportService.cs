@@ -265,7 +265,7 @@ public static class ReportExportService
             if (format == "Excel")
                 WriteExcel(document, path, ct);
             else
-                PdfExportService.GenerateReportPdf(document, path, MaxPdfRows);
+                PdfExportService.GenerateReportPdf(document, path, maxRows: MaxPdfRows);
             ct.ThrowIfCancellationRequested();
         }, ct);
     }

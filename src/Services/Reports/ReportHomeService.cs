@@ -33,7 +33,7 @@ public static class ReportHomeService
         if (user.Role == "Stock")
         {
             // Filtre Stock : KPI limites a la gestion des stocks
-            decimal value = (await BusinessMetricsService.GetStockValueAsync(db)).Value;
+            decimal value = (await BusinessMetricsService.GetStockValueAsync(db)).Cout;
             var (alertes, ruptures) = await BusinessMetricsService.GetStockAlertsAsync(db);
             data.Cards.Add(new ReportHomeCard { Key = "stock", Title = "Valeur du stock au coût", Value = ReportValue.FormatAmount((double)value), Amount = value, Sub = "Unités « En stock », au PUMP", ValueColor = "#0066FF", IconBg = "#0066FF", IconKey = "IconBox3D", ReportId = "S1" });
             data.Cards.Add(new ReportHomeCard { Key = "alertes", Title = "Produits en alerte et en rupture", Value = $"{alertes:N0} en alerte • {ruptures:N0} en rupture", Amount = alertes + ruptures, Sub = "Couverture et stock dormant", ValueColor = "#D97706", IconBg = "#F59E0B", IconKey = "IconAlertTriangle", ReportId = "S2" });
@@ -197,9 +197,9 @@ public static class ReportHomeService
         {
             data.Categories.Add(new ReportCategorySlice
             {
-                Label = sli[i].Label, Value = sli[i].Value,
+                Label = sli[i].Name, Value = sli[i].Value,
                 Percent = Math.Abs(total) > 0.005 ? sli[i].Value / total * 100 : 0,
-                Color = sli[i].Label switch { "Autres" => "#94A3B8", "Non classé" => "#CBD5E1", _ => ReportChart.Palette[i % ReportChart.Palette.Length] }
+                Color = sli[i].Name switch { "Autres" => "#94A3B8", "Non classé" => "#CBD5E1", _ => ReportChart.Palette[i % ReportChart.Palette.Length] }
             });
         }
     }

@@ -34,7 +34,7 @@ public sealed class SalesBelowCostReport : ControlReportBase
         ReportColumn.Text("AutorisePar", "Autorisé par", 1.4),
     ];
 
-    public override ReportQuery Query(ReportContext c) => new(
+    public override ReportQuery Query(ReportContext c) => new ReportQuery(
         $"""
         SELECT s.DateVente AS Date, s.Numero AS Facture, COALESCE(u.Nom, '—') AS Vendeur, COALESCE(p.Name, l.ProductName, 'Produit') AS Produit,
                l.Quantite AS Quantite, {ReportSql.LineHT("l")} AS PrixHT, l.Quantite * {UnitCost} AS Cout,
@@ -45,7 +45,7 @@ public sealed class SalesBelowCostReport : ControlReportBase
         LEFT JOIN Products p ON p.Id = l.ProductId
         LEFT JOIN Users u ON u.Id = s.VendeurId
         WHERE {ActiveSale} AND s.DateVente >= @start AND s.DateVente <= @end AND {LossLine}
-        """).Set("@start", c.P.Start).Set("@end", c.P.End).Order("Perte", desc: true);
+        """).Set("@start", c.P.Start).Set("@end", c.P.End).Order("Perte", descending: true);
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) => Task.FromResult(Cards(
         ReportCard.Count("Lignes vendues sous le coût", totals.RowCount),

@@ -78,7 +78,7 @@ public sealed class SalesByPeriodReport : SalesReportBase
     public override bool IsChronological => true;
 
     public override IReadOnlyList<ReportFilterDefinition> Filters(User user) =>
-        new[] { ReportFilters.Grouping(chronological: true) };
+        new[] { ReportFilters.Grouping() };
 
     public override IReadOnlyList<ReportColumn> Columns(ReportContext c)
     {
@@ -112,7 +112,7 @@ public sealed class SalesByPeriodReport : SalesReportBase
                    SUM(f.Remises) AS Remises, SUM(f.AvoirsHT) AS Avoirs, SUM(f.HT) / NULLIF(SUM(f.NbVentes), 0) AS Panier{marge}
             FROM ({ReportSql.SalesFacts(c.ShowCosts, c.VendorId != null)}) f
             GROUP BY {key}";
-        return Build(sql, c).Order("Periode", desc: false);
+        return Build(sql, c).Order("Periode", descending: false);
     }
 
     public override async Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)
@@ -129,9 +129,9 @@ public sealed class SalesByPeriodReport : SalesReportBase
             var ca = BusinessMetricsService.Variation(kpi.CaHT, prev.CaHT, prev.HasData);
             var count = BusinessMetricsService.Variation(kpi.NbVentes, prev.NbVentes, prev.HasData);
             var marge = BusinessMetricsService.Variation(kpi.Marge, prev.Marge, prev.HasData);
-            caSub = ca.Comparable ? PdfExportService.Rep("{0} par rapport à la période précédente", ca.Text) : "Période précédente sans donnée";
-            if (count.Comparable) countSub = PdfExportService.Rep("{0} par rapport à la période précédente", count.Text);
-            if (marge.Comparable) margeSub += " (" + marge.Text + ")";
+            caSub = ca.Has ? PdfExportService.Rep("{0} par rapport à la période précédente", ca.Text) : "Période précédente sans donnée";
+            if (count.Has) countSub = PdfExportService.Rep("{0} par rapport à la période précédente", count.Text);
+            if (marge.Has) margeSub += " (" + marge.Text + ")";
         }
         var cards = new List<ReportCard>
         {
@@ -251,7 +251,7 @@ public sealed class SalesByProductReport : SalesReportBase
             LEFT JOIN ProductVariants pv ON pv.Id = f.VariantId
             {catFilter}
             GROUP BY {group}";
-        return Build(sql, c).Set("@cat", c.P.Get("cat")).Order("CaHT", desc: true);
+        return Build(sql, c).Set("@cat", c.P.Get("cat")).Order("CaHT", descending: true);
     }
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals)
@@ -414,7 +414,7 @@ public sealed class SalesByCustomerReport : SalesReportBase
                    SUM(f.NbVentes) AS NbVentes, SUM(f.HT) AS CaHT, SUM(f.TTC) AS CaTTC, SUM(f.HT) / NULLIF(SUM(f.NbVentes), 0) AS Panier,
                    {marge}MAX(CASE WHEN f.NbVentes = 1 THEN f.Jour END) AS DerniereVente,
                    COALESCE(MAX(d.Solde), 0) AS SoldeDu
-            FROM ({ReportSql.SalesFacts(showCosts: c.ShowCosts, forceOwnVendor: c.VendorId != null, extraWhere: SaleFilters(c))}) f
+            FROM ({ReportSql.SalesFacts(withCost: c.ShowCosts, vendor: c.VendorId != null, extraWhere: SaleFilters(c))}) f
             LEFT JOIN Customers c ON c.Id = f.CustomerId
             LEFT JOIN (
                 SELECT {ClientKey} AS K, SUM(rc.Reste) AS Solde
@@ -423,7 +423,7 @@ public sealed class SalesByCustomerReport : SalesReportBase
                 GROUP BY {ClientKey}
             ) d ON d.K = {ClientKey}
             GROUP BY {ClientKey}";
-        var query = Build(sql, c).Order("CaHT", desc: true);
+        var query = Build(sql, c).Order("CaHT", descending: true);
         // The balance is always taken at the current time, whatever the report period. It is the
         // amount still owed today, not at the end of the period.
         foreach (var (k, v) in ReportSql.AsOfParams(c.Now, c.Now)) query.Set(k, v);

@@ -58,10 +58,10 @@ namespace Mon_Gestionnaire_Pro.Services.Reports
         public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) =>
             Task.FromResult<IReadOnlyList<ReportCard>>(Cards(
             [
-                ReportCard.Amount("CA HT net", totals.Get("CaHT"), tone: "#15803D"),
+                ReportCard.Amount("CA HT net", totals.Get("CaHT"), color: "#15803D"),
                 ReportCard.Count("Vendeurs", totals.RowCount),
                 ReportCard.Amount("Remises accordées", totals.Get("Remises"), PdfExportService.Rep("{0:0.0} % du CA TTC", totals.Get("RemisesPct")), "#D97706"),
-                ReportCard.Amount("Marge", totals.Get("Marge"), tone: "#7C3AED")
+                ReportCard.Amount("Marge", totals.Get("Marge"), color: "#7C3AED")
             ]));
 
         public override async Task<ReportChart?> ChartAsync(ReportContext c)
@@ -125,10 +125,10 @@ namespace Mon_Gestionnaire_Pro.Services.Reports
             var k = await BusinessMetricsService.GetSalesKpiAsync(c.Db, c.P.Start, c.P.End, c.VendorId);
             return Cards(
             [
-                ReportCard.Amount("Remises accordées", (double)k.Remises, tone: "#D97706"),
+                ReportCard.Amount("Remises accordées", (double)k.Remises, color: "#D97706"),
                 ReportCard.Count("Avoirs", totals.RowCount),
-                ReportCard.Amount("Avoirs (TTC)", totals.Get("TTC"), tone: "#DC2626"),
-                ReportCard.Amount("Remboursé", totals.Get("Rembourse"), tone: "#0F172A")
+                ReportCard.Amount("Avoirs (TTC)", totals.Get("TTC"), color: "#DC2626"),
+                ReportCard.Amount("Remboursé", totals.Get("Rembourse"), color: "#0F172A")
             ]);
         }
 
@@ -271,8 +271,8 @@ namespace Mon_Gestionnaire_Pro.Services.Reports
             [
                 ReportCard.Count("Lignes de vente", totals.RowCount),
                 ReportCard.Count("Quantité vendue", totals.Get("Quantite")),
-                ReportCard.Amount("Total HT", totals.Get("TotalHT"), tone: "#15803D"),
-                ReportCard.Amount("Total TTC", totals.Get("TTC"), tone: "#0F172A")
+                ReportCard.Amount("Total HT", totals.Get("TotalHT"), color: "#15803D"),
+                ReportCard.Amount("Total TTC", totals.Get("TTC"), color: "#0F172A")
             ]));
 
         public override async Task<IReadOnlyList<ReportBlock>?> BlocksAsync(ReportContext c)

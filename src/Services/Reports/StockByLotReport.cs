@@ -21,7 +21,7 @@ public sealed class StockByLotReport : StockReportBase
         ReportColumn.Text("Peremption", "Péremption", 0.9),
         ReportColumn.Int("Jours", "Jours restants"),
         ReportColumn.Text("Statut", "Statut"),
-        ReportColumn.Int("Quantite", "Quantité", sum: true),
+        ReportColumn.Int("Quantite", "Quantité", total: true),
         ReportColumn.Amount("Valeur", "Valeur (PUMP)")
     };
 
@@ -52,7 +52,7 @@ public sealed class StockByLotReport : StockReportBase
 
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) =>
         Task.FromResult(Cards(
-            ReportCard.Amount("Valeur des lots en stock", totals.Get("Valeur"), tone: "#0066FF"),
+            ReportCard.Amount("Valeur des lots en stock", totals.Get("Valeur"), color: "#0066FF"),
             ReportCard.Count("Unités en lots", totals.Get("Quantite")),
             ReportCard.Count("Lots", totals.RowCount)));
 }

@@ -45,7 +45,7 @@ public sealed class StockFlowReport : StockReportBase
         ReportColumn.Amount("Valeur", "Valeur au PUMP actuel", true, null),
     ];
 
-    public override ReportQuery Query(ReportContext c) => new(
+    public override ReportQuery Query(ReportContext c) => new ReportQuery(
         $@"
         SELECT p.Name AS Produit, p.Reference AS Reference, f.StockDebut, f.Entrees, f.Sorties, f.Ajustements, f.StockFin,
                f.StockFin * CAST(p.PrixAchat AS REAL) AS Valeur

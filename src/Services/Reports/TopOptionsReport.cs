@@ -17,7 +17,7 @@ public sealed class TopOptionsReport : SalesReportBase
     {
         ReportColumn.Text("Groupe", "Groupe", 1.3),
         ReportColumn.Text("Choix", "Choix", 1.6),
-        ReportColumn.Int("Nombre", "Nombre vendu", sum: true),
+        ReportColumn.Int("Nombre", "Nombre vendu", total: true),
         ReportColumn.Amount("SupplementTTC", "Suppléments TTC"),
         ReportColumn.Amount("SupplementHT", "Suppléments HT"),
         ReportColumn.Pct("Part", "Part des choix")
@@ -41,7 +41,7 @@ public sealed class TopOptionsReport : SalesReportBase
     public override Task<IReadOnlyList<ReportCard>> CardsAsync(ReportContext c, ReportTotals totals) =>
         Task.FromResult(Cards(
             ReportCard.Count("Options vendues", totals.Get("Nombre")),
-            ReportCard.Amount("CA des suppléments TTC", totals.Get("SupplementTTC"), tone: "#15803D"),
+            ReportCard.Amount("CA des suppléments TTC", totals.Get("SupplementTTC"), color: "#15803D"),
             ReportCard.Count("Choix différents", totals.RowCount)));
 
     /// <summary>
