@@ -45,4 +45,16 @@ public class RecurringOperation
 
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public string DateFinDisplay => DateFin.HasValue ? Common.AppConfig.FormatDate(DateFin.Value) : "sans fin";
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string TypeDisplay => MiscOperationType.Display(Type);
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string FormattedMontant => Common.AppConfig.FormatAmount(MontantTTC);
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string ProchaineEcheanceDisplay => Common.AppConfig.FormatDate(ProchaineEcheance);
+
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string EtatDisplay => Actif ? "Active" : "Arrêtée";
 }

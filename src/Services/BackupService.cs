@@ -656,8 +656,8 @@ public static class BackupService
             int schemaVersion = await testDb.SchemaVersions.OrderByDescending(v => v.Version).Select(v => v.Version).FirstOrDefaultAsync();
 
             // Équilibre comptable (Débit == Crédit à quelques centimes près)
-            decimal totalDebit = await testDb.JournalLines.SumAsync(l => l.Debit) ?? 0m;
-            decimal totalCredit = await testDb.JournalLines.SumAsync(l => l.Credit) ?? 0m;
+            decimal totalDebit = await testDb.JournalLines.SumAsync(l => (decimal?)l.Debit) ?? 0m;
+            decimal totalCredit = await testDb.JournalLines.SumAsync(l => (decimal?)l.Credit) ?? 0m;
             // Tolerance under one hundredth: a 0.005 gap passes, 0.01 fails.
             bool accountingBalanced = Math.Abs(totalDebit - totalCredit) < 0.01m;
 

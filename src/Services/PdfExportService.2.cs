@@ -141,5 +141,11 @@ namespace Mon_Gestionnaire_Pro.Services
         /// </summary>
         public static void GenerateXReportA4Pdf(CashSession session, string filePath, bool canViewExpectedAndDiscrepancy = true, Mon_Gestionnaire_Pro.Data.AppDbContext? existingDb = null)
             => GenerateZReportA4Pdf(session, filePath, canViewExpectedAndDiscrepancy, isFinalClosure: true, existingDb: existingDb);
+
+        /// <summary>
+        /// The X ticket reuses the 80 mm Z ticket generator as an intermediate report.
+        /// </summary>
+        public static void GenerateXReportTicket80mmPdf(CashSession session, string filePath, bool canViewExpectedAndDiscrepancy = true, Mon_Gestionnaire_Pro.Data.AppDbContext? existingDb = null)
+            => GenerateZReportTicket80mmPdf(session, filePath, canViewExpectedAndDiscrepancy, isXReport: true, existingDb: existingDb);
     }
 }

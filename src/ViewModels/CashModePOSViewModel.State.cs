@@ -31,6 +31,7 @@ public partial class CashModePOSViewModel
         _targetSessionId = targetSessionId;
         _targetRegisterCode = targetRegisterCode;
         ActiveCashRoundingStep = CashRoundingHelper.NormalizeStep(AppConfig.PosCashRoundingStep);
+        CartLines.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasCartItems));
         LoadDefaultCustomer();
         // Le panier interrompu éventuel est relu avant tout recalcul, qui réécrirait la sauvegarde.
         CheckPendingCartRecovery();
@@ -98,6 +99,10 @@ public partial class CashModePOSViewModel
         && (!AppConfig.RequireOpenSessionToSell || IsCashSessionOpen);
     public bool CanPrintReceipt => !_isValidating && !_isPrinting && (CartLines.Count > 0 || LastCompletedSale != null);
     public bool CanHoldCart => CartLines.Count > 0 && !IsSaleSuccessVisible && !_isValidating;
+
+    // === Affichage client ===
+    public bool HasCartItems => CartLines.Count > 0;
+    public string CurrentDateDisplay => DateTime.Now.ToString("dddd d MMMM yyyy", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
 
     // === Client et caissier ===
     public string CustomerDisplayName => SelectedCustomer?.Nom ?? "Client comptant";

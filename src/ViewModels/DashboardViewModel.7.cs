@@ -13,58 +13,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class DashboardViewModel : ViewModelBase
     {
-        private void LoadData()
+        /// <summary>
+        /// Builds the dashboard snapshot for the period and comparison period chosen by
+        /// <see cref="CalculatePeriodRanges"/>; the caller caches it and maps it onto the properties.
+        /// </summary>
+        private DashboardDataSnapshot LoadData(DateTime startDate, DateTime endDate, DateTime compStart, DateTime compEnd,
+            int? vendorId, bool isVendeur, bool isStock)
         {
             try
             {
-                // 1) Détermination de la période active
-                var now = DateTime.Now;
-                DateTime startDate, endDate;
-
-                StoreService.LoadPeriodFromSettings(out startDate, out endDate);
-                // A reversed range becomes a single instant at startDate. That also sends the
-                // comparison down the "yesterday" branch below.
-                if (endDate < startDate)
-                {
-                    endDate = startDate;
-                }
-
-                // Période de comparaison (période précédente de même durée)
-                DateTime compStart;
-                DateTime compEnd;
-                // Collapses to yesterday whenever the period is a single instant or starts today,
-                // even if it spans several days. Yesterday runs from 00:00 to the last tick before
-                // midnight, so a sale stamped 23:59:59.9999999 is still counted.
-                if (endDate == startDate || startDate.Date == DateTime.Now.Date)
-                {
-                    compStart = now.AddDays(-1).Date;
-                    compEnd = now.AddDays(-1).Date.AddDays(1).AddTicks(-1);
-                }
-                else
-                {
-                    // Counts whole calendar days with both ends included. For example, startDate
-                    // 10th and endDate 16th gives 7, so the comparison runs from the 3rd at 00:00
-                    // to the 9th at 23:59:59.9999999, the same length directly before the period.
-                    var daysDiff = (endDate.Date - startDate.Date).Days + 1;
-                    if (daysDiff <= 0)
-                    {
-                        daysDiff = 1;
-                    }
-                    compStart = startDate.Date.AddDays(-daysDiff);
-                    compEnd = startDate.Date.AddDays(-1).Date.AddDays(1).AddTicks(-1);
-                }
-
-                // Optimisation Vendeur
-                int? vendorId = IsVendeur ? SessionService.CurrentUser?.Id : null;
-                bool isVendeur = IsVendeur;
-
-                var session = SessionService.CurrentUser;
-                // True for both the Stock and Vendeur roles, so sessions with either role skip
-                // every block guarded by !isStock (sales, payments, top products). Only Vendeur
-                // also sets vendorId and isVendeur.
-                bool isStock = session != null && (session.Role == Mon_Gestionnaire_Pro.Models.UserRole.Stock ||
-                    session.Role == Mon_Gestionnaire_Pro.Models.UserRole.Vendeur);
-
                 // 2) Toutes les requêtes EF sont sans suivi et exécutées sur un thread d'arrière-plan,
                 // sur un seul AppDbContext, pour produire un instantané cohérent.
                 var snap = Task.Run(() =>
@@ -245,8 +202,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         }
 
                         // Requêtes agrégées CA HT / Coût (période + comparaison) — niveau entreprise
-                        unshiftSalesKpi = BusinessMetricsService.GetSalesKpiAsync(db, startDate, endDate, vendorId, includeCost: !isVendeur).GetAwaiter().GetResult();
-                        unshiftCompSalesKpi = BusinessMetricsService.GetSalesKpiAsync(db, compStart, compEnd, vendorId, includeCost: !isVendeur).GetAwaiter().GetResult();
+                        unshiftSalesKpi = BusinessMetricsService.GetSalesKpiAsync(db, startDate, endDate, vendorId, withCost: !isVendeur).GetAwaiter().GetResult();
+                        unshiftCompSalesKpi = BusinessMetricsService.GetSalesKpiAsync(db, compStart, compEnd, vendorId, withCost: !isVendeur).GetAwaiter().GetResult();
                         unshiftCaHT = unshiftSalesKpi.CaHT;
                         unshiftCaTTC = unshiftSalesKpi.CaTTC;
                         unshiftCaTVA = unshiftSalesKpi.Tva;
@@ -412,7 +369,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         unshiftDettesFournisseurs -= overpaidTotalsForSupplier.Values.Sum();
 
                         // Résumé double paiement
-                        var dpReport = DoublePaymentDetectionService.BuildReportAsync(db, forceRescan: false).GetAwaiter().GetResult();
+                        var dpReport = DoublePaymentDetectionService.BuildReportAsync(db, save: false).GetAwaiter().GetResult();
                         unshiftDoublePaymentSummary = dpReport.Summary;
                         unshiftDoublePaymentTotal = dpReport.Total;
 
@@ -821,17 +778,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     };
                 }).GetAwaiter().GetResult();
 
-                // Only these four lists are copied to properties here.
-                TopList = snap.TopList;
-                UnreliableList = snap.UnreliableList;
-                LossList = snap.LossList;
-                RecentTransactionsList = snap.RecentTransactionsList;
+                return snap;
             }
             catch (Exception ex)
             {
-                // Any failure is only written to debug output. Properties keep their previous
-                // values and the dashboard shows the last successful load.
+                // The failure is written to debug output and passed on to LoadDashboardAsync, which
+                // logs it; properties keep their previous values and the dashboard shows the last
+                // successful load.
                 System.Diagnostics.Debug.WriteLine($"[DashboardViewModel ERROR]: {ex.Message}");
+                throw;
             }
         }
     }

@@ -9,11 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
-using Mon_Gestionnaire_Pro.Services.Accounting;
-using Mon_Gestionnaire_Pro.Services.Admin;
 using Mon_Gestionnaire_Pro.Services.Catalog;
-using Mon_Gestionnaire_Pro.Services.Operations;
-using Mon_Gestionnaire_Pro.Services.Reporting;
 
 namespace Mon_Gestionnaire_Pro.ViewModels
 {

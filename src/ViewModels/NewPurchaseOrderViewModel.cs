@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
@@ -511,6 +512,56 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
         TotalHT = Lines.Sum(l => l.TotalHT);
         TotalTVA = Lines.Sum(l => l.TotalTVA);
         TotalTTC = Lines.Sum(l => l.TotalTTC);
+    }
+
+    /// <summary>
+    /// Enregistre la commande (création ou modification) par PurchaseOrderService ; la fenêtre se
+    /// ferme avec true une fois la commande en base, sinon le motif du refus est affiché.
+    /// </summary>
+    [RelayCommand]
+    public async Task ValidateAsync()
+    {
+        ErrorMessage = string.Empty;
+
+        if (SelectedSupplier == null)
+        {
+            ErrorMessage = "Veuillez sélectionner un fournisseur.";
+            return;
+        }
+
+        try
+        {
+            User user = _currentUser ?? Common.CurrentSession.CurrentUser
+                ?? throw new InvalidOperationException("Aucun utilisateur connecté.");
+
+            await PurchaseOrderService.SaveAsync(new PurchaseOrderRequest
+            {
+                OrderId = _editingOrderId,
+                SupplierId = SelectedSupplier.Id,
+                DateCommande = DateCommande?.DateTime ?? DateTime.Now,
+                DateLivraisonPrevue = DateLivraisonPrevue?.DateTime,
+                Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim(),
+                Lines = Lines.Select(l => new PurchaseOrderLineInput
+                {
+                    ProductId = l.ProductId,
+                    ProductName = l.ProductName,
+                    Reference = l.Reference ?? string.Empty,
+                    Quantite = l.Quantite,
+                    CoutUnitaireHT = l.CoutUnitaireHT,
+                    TauxTVA = l.TauxTVA,
+                    UniteAchat = l.UniteAchat,
+                    FacteurConversion = l.FacteurConversion,
+                    VariantId = l.VariantId
+                }).ToList()
+            }, user);
+
+            HasUnsavedChanges = false;
+            RequestClose?.Invoke(true);
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
     }
 
     [RelayCommand]

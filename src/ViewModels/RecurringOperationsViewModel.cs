@@ -88,4 +88,27 @@ public partial class RecurringOperationsViewModel : ViewModelBase
             IsError = true;
         }
     }
+
+    /// <summary>Supprime la répétition après confirmation ; les opérations déjà créées restent.</summary>
+    [RelayCommand]
+    private async Task DeleteAsync()
+    {
+        var user = CurrentSession.CurrentUser;
+        if (Selected is null || user is null) return;
+        if (ConfirmAsync is not null
+            && !await ConfirmAsync($"Supprimer la répétition « {Selected.Libelle} » ? Les opérations déjà créées sont conservées."))
+            return;
+        try
+        {
+            await MiscOperationQueryService.DeleteRecurrenceAsync(Selected.Id, user);
+            await LoadAsync();
+            Message = "Répétition supprimée.";
+            IsError = false;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or UnauthorizedAccessException)
+        {
+            Message = exception.Message;
+            IsError = true;
+        }
+    }
 }

@@ -476,8 +476,8 @@ public partial class ReportsViewModel : ViewModelBase
             generated = await ReportExportService.ExportAsync(definition, context, report.Format);
         }
         // The old entry is removed only after the new file has been generated, so a failed export
-        // keeps the previous report; physical: false removes the entry but not the file on disk.
-        await ReportStorageService.DeleteAsync(db, user, report.Id, physical: false);
+        // keeps the previous report; deleteFile: false removes the entry but not the file on disk.
+        await ReportStorageService.DeleteAsync(db, user, report.Id, deleteFile: false);
         await LoadRecentAsync();
         return generated;
     }

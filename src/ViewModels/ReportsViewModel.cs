@@ -33,12 +33,12 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public string Family => Definition.Family;
 
         /// <summary>Couleurs de fond/avant de l'icône (famille).</summary>
-        public string IconBg => ReportFamily.Colors(Definition.Family).Bg;
+        public string IconBg => ReportFamily.Colors(Definition.Family).Tint;
         /// <summary>
         /// Each call to Colors looks the family up again; IconBg and IconFg must read the same
         /// family so the background and foreground pair stay matched.
         /// </summary>
-        public string IconFg => ReportFamily.Colors(Definition.Family).Fg;
+        public string IconFg => ReportFamily.Colors(Definition.Family).Accent;
 
         /// <summary>Clé de Geometry PathIcon selon la famille.</summary>
         public string IconKey => Definition.Family switch

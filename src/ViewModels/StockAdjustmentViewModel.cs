@@ -375,6 +375,86 @@ public partial class StockAdjustmentViewModel : ViewModelBase
 
     // ---- Commands ------------------------------------------------------------------
 
+    /// <summary>
+    /// Applies the adjustment. When the service asks for an administrator's approval, the
+    /// caller's authorization prompt is raised and the adjustment is retried with the approver.
+    /// </summary>
+    [RelayCommand]
+    private async Task ConfirmAsync()
+    {
+        ErrorMessage = string.Empty;
+        var product = SelectedProduct;
+        var user = CurrentUser;
+        if (product == null) { ErrorMessage = "Choisissez un produit."; return; }
+        if (user == null) { ErrorMessage = "Aucun utilisateur connecté."; return; }
+        if (Variant.Validate(product) is { } variantError) { ErrorMessage = variantError; return; }
+        var quantite = EffectiveQuantity;
+        if (quantite <= 0)
+        {
+            ErrorMessage = IsSerialProduct ? "Cochez au moins un numéro de série." : "La quantité doit être supérieure à 0.";
+            return;
+        }
+        var request = new StockAdjustmentRequest
+        {
+            ProductId = product.Id,
+            Ajouter = Ajouter,
+            Quantite = quantite,
+            Motif = SelectedMotif,
+            Commentaire = Commentaire,
+            VariantId = Variant.SelectedId,
+            SerialNumberIds = Serials.Where(s => s.IsSelected).Select(s => s.Id).ToList()
+        };
+        if (product.TracksLots)
+        {
+            if (Ajouter)
+            {
+                // An addition enters a lot: the caller's lot picker gives its number and expiry.
+                if (AskLotsAsync == null) return;
+                ProductVariant variant;
+                using (var db = _newContext())
+                    variant = Variant.SelectedVariant ?? VariantService.Resolve(db, product, null);
+                var lots = await AskLotsAsync(product, variant, quantite);
+                if (lots == null || lots.Count == 0) return;
+                request.Lots = lots;
+            }
+            else if (SelectedLotChoice?.Id is int lotId)
+                request.Lots = new List<LotPick> { LotPick.Existing(lotId, quantite) };
+        }
+
+        IsSaving = true;
+        try
+        {
+            while (true)
+            {
+                try
+                {
+                    await StockAdjustmentService.AdjustAsync(request, user);
+                    RequestClose?.Invoke(true);
+                    return;
+                }
+                catch (StockAdjustmentAuthorizationRequiredException ex) when (request.AutoriseParUserId == null)
+                {
+                    var approver = RequestAdminAuthorizationAsync == null ? null : await RequestAdminAuthorizationAsync(ex.Message);
+                    if (approver == null)
+                    {
+                        StockAdjustmentService.LogAuthorizationRefused(user, product.Name, ex.Message);
+                        ErrorMessage = ex.Message;
+                        return;
+                    }
+                    request.AutoriseParUserId = approver.Id;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException)
+        {
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsSaving = false;
+        }
+    }
+
     [RelayCommand]
     private void Cancel() => RequestClose?.Invoke(false);
 }

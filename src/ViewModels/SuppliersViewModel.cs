@@ -712,6 +712,14 @@ public partial class SuppliersViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Fournisseurs de l'export PDF : la sélection, sinon les lignes affichées.</summary>
+    public Task<List<Supplier>> GetSuppliersForExportAsync(AppDbContext db)
+    {
+        var ids = (SelectedSuppliers.Count > 0 ? SelectedSuppliers : FilteredSuppliers).Select(r => r.Supplier.Id).ToList();
+        return db.Suppliers.AsNoTracking().Include(s => s.Contacts)
+            .Where(s => ids.Contains(s.Id)).OrderBy(s => s.Name).ToListAsync();
+    }
+
     [RelayCommand]
     public async Task ExportAsync()
     {

@@ -210,20 +210,20 @@ public partial class InventoryCountWindow : Window
         var modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         // Each mode button passes its mode string ("count" or "review") to SetModeCommand. The
         // view model must accept exactly these values.
-        modes.Children.Add(CreateModeButton("InventoryCount.Content_Comptage", "count", "IsCountMode"));
+        modes.Children.Add(CreateModeButton("InventoryCount.Content_Comptage", "count", "IsCountingMode"));
         modes.Children.Add(CreateModeButton("InventoryCount.Content_Revue_des_ecarts", "review", "IsReviewMode"));
         modeSwitch.Child = modes;
         actions.Children.Add(modeSwitch);
 
         var countSheet = new Button();
         countSheet.Bind(ContentControl.ContentProperty, Tr("Inventories.Header_Fiche_de_comptage_PDF"));
-        countSheet.Bind(Button.CommandProperty, Bound("ExportCountSheetCommand"));
+        countSheet.Bind(Button.CommandProperty, Bound("ExportSheetCommand"));
         countSheet.Classes.Add("doc");
         actions.Children.Add(countSheet);
 
         var varianceReport = new Button();
         varianceReport.Bind(ContentControl.ContentProperty, Tr("Inventories.Header_Rapport_d_ecarts_PDF"));
-        varianceReport.Bind(Button.CommandProperty, Bound("ExportVarianceReportCommand"));
+        varianceReport.Bind(Button.CommandProperty, Bound("ExportReportCommand"));
         varianceReport.Bind(IsVisibleProperty, Bound("CanReview"));
         varianceReport.Classes.Add("doc");
         actions.Children.Add(varianceReport);
@@ -248,7 +248,7 @@ public partial class InventoryCountWindow : Window
         Grid.SetRow(card, 1);
         BindResource(card, Border.BackgroundProperty, "SurfaceCard");
         BindResource(card, Border.BorderBrushProperty, "BorderSubtle");
-        card.Bind(IsVisibleProperty, Bound("CanScan"));
+        card.Bind(IsVisibleProperty, Bound("ShowCountingInputs"));
 
         var content = new StackPanel { Spacing = 8 };
 
@@ -275,7 +275,7 @@ public partial class InventoryCountWindow : Window
         // The third argument makes TxtScan the binding anchor. A KeyBinding is not a control in
         // the visual tree, so without an anchor it would have no DataContext and the command path
         // would not resolve.
-        enterBinding.Bind(KeyBinding.CommandProperty, Bound("ProcessScanCommand"));
+        enterBinding.Bind(KeyBinding.CommandProperty, Bound("ScanCommand"));
         TxtScan.KeyBindings.Add(enterBinding);
         scanRow.Children.Add(TxtScan);
 
@@ -291,7 +291,7 @@ public partial class InventoryCountWindow : Window
         };
         Grid.SetColumn(saveScan, 1);
         saveScan.Bind(ContentControl.ContentProperty, Tr("InventoryCount.Content_Enregistrer_la_lecture"));
-        saveScan.Bind(Button.CommandProperty, Bound("ProcessScanCommand"));
+        saveScan.Bind(Button.CommandProperty, Bound("ScanCommand"));
         BindResource(saveScan, TemplatedControl.BackgroundProperty, "AccentPrimary");
         BindResource(saveScan, TemplatedControl.ForegroundProperty, "TextOnAccent");
         scanRow.Children.Add(saveScan);
@@ -308,7 +308,7 @@ public partial class InventoryCountWindow : Window
         scanMessage.Classes.Add("scan");
         // Adds or removes the "error" class as IsScanError changes, so the shared "scan.error"
         // style switches the message colour.
-        scanMessage.BindClass("error", Bound("IsScanError"), null!);
+        scanMessage.BindClass("error", Bound("ScanIsError"), null!);
         content.Children.Add(scanMessage);
 
         card.Child = content;
@@ -333,7 +333,7 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(progress, 0);
-        progress.Bind(RangeBase.ValueProperty, Bound("ProgressPercent"));
+        progress.Bind(RangeBase.ValueProperty, Bound("Progression"));
         BindResource(progress, TemplatedControl.ForegroundProperty, "AccentText");
         progressRow.Children.Add(progress);
 
@@ -345,7 +345,7 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(progressText, 1);
-        progressText.Bind(TextBlock.TextProperty, Bound("ProgressText"));
+        progressText.Bind(TextBlock.TextProperty, Bound("ProgressionDisplay"));
         BindResource(progressText, TextBlock.ForegroundProperty, "TextSecondary");
         progressRow.Children.Add(progressText);
 
@@ -355,10 +355,10 @@ public partial class InventoryCountWindow : Window
         // The four value summary cards appear only in review mode. Their outer margins (6 at the
         // edges, 3 between) make equal gaps of 6 between cards.
         summary.Bind(IsVisibleProperty, Bound("IsReviewMode"));
-        summary.Children.Add(CreateSummaryCard(0, new Thickness(0, 0, 6, 0), "InventoryCount.Text_Produits_comptes", "CountedProductsText", "TextPrimary"));
-        summary.Children.Add(CreateSummaryCard(1, new Thickness(3, 0, 3, 0), "InventoryCount.Text_Ecarts_positifs_valeur", "PositiveVarianceText", "SuccessFg"));
-        summary.Children.Add(CreateSummaryCard(2, new Thickness(3, 0, 3, 0), "InventoryCount.Text_Ecarts_negatifs_valeur", "NegativeVarianceText", "DangerFg"));
-        summary.Children.Add(CreateSummaryCard(3, new Thickness(6, 0, 0, 0), "InventoryCount.Text_Ecart_net", "NetVarianceText", "AccentText"));
+        summary.Children.Add(CreateSummaryCard(0, new Thickness(0, 0, 6, 0), "InventoryCount.Text_Produits_comptes", "ProduitsComptesDisplay", "TextPrimary"));
+        summary.Children.Add(CreateSummaryCard(1, new Thickness(3, 0, 3, 0), "InventoryCount.Text_Ecarts_positifs_valeur", "EcartsPositifsDisplay", "SuccessFg"));
+        summary.Children.Add(CreateSummaryCard(2, new Thickness(3, 0, 3, 0), "InventoryCount.Text_Ecarts_negatifs_valeur", "EcartsNegatifsDisplay", "DangerFg"));
+        summary.Children.Add(CreateSummaryCard(3, new Thickness(6, 0, 0, 0), "InventoryCount.Text_Ecart_net", "EcartNetDisplay", "AccentText"));
         section.Children.Add(summary);
 
         var filters = new WrapPanel();
@@ -370,22 +370,22 @@ public partial class InventoryCountWindow : Window
             Margin = new Thickness(0, 0, 10, 6),
             CornerRadius = new CornerRadius(6),
         };
-        search.Bind(TextBox.TextProperty, Bound("SearchText", BindingMode.TwoWay));
+        search.Bind(TextBox.TextProperty, Bound("Search", BindingMode.TwoWay));
         search.Bind(TextBox.PlaceholderTextProperty, Tr("InventoryCount.PlaceholderText_Rechercher_un_produit_une_refere"));
         filters.Children.Add(search);
 
         var filterChoice = new ComboBox { Width = 180, Margin = new Thickness(0, 0, 14, 6) };
-        filterChoice.Bind(ItemsControl.ItemsSourceProperty, Bound("FilterOptions"));
+        filterChoice.Bind(ItemsControl.ItemsSourceProperty, Bound("StatusOptions"));
         // Filtering is driven by index, so the order of FilterOptions must match how the view
         // model interprets SelectedFilterIndex.
-        filterChoice.Bind(SelectingItemsControl.SelectedIndexProperty, Bound("SelectedFilterIndex", BindingMode.TwoWay));
+        filterChoice.Bind(SelectingItemsControl.SelectedIndexProperty, Bound("SelectedStatusIndex", BindingMode.TwoWay));
         filters.Children.Add(filterChoice);
 
-        filters.Children.Add(CreateFilterCheckBox("ShowOnlyVariances", "InventoryCount.Content_Ecarts_seulement", "IsReviewMode", new Thickness(0, 0, 14, 6)));
-        filters.Children.Add(CreateFilterCheckBox("ShowOnlyAboveThreshold", "InventoryCount.Content_Ecarts_au_dessus_du_seuil", "IsReviewMode", new Thickness(0, 0, 14, 6)));
+        filters.Children.Add(CreateFilterCheckBox("EcartsSeulement", "InventoryCount.Content_Ecarts_seulement", "IsReviewMode", new Thickness(0, 0, 14, 6)));
+        filters.Children.Add(CreateFilterCheckBox("AuDessusDuSeuil", "InventoryCount.Content_Ecarts_au_dessus_du_seuil", "IsReviewMode", new Thickness(0, 0, 14, 6)));
         // Theoretical stock has its own visibility flag, unlike the variance filters, which only
         // appear in review mode.
-        filters.Children.Add(CreateFilterCheckBox("ShowTheoreticalStock", "InventoryCount.Content_Afficher_le_stock_theorique_et_l", "CanShowTheoreticalStock", new Thickness(0, 0, 0, 6)));
+        filters.Children.Add(CreateFilterCheckBox("RevealTheoretical", "InventoryCount.Content_Afficher_le_stock_theorique_et_l", "CanRevealTheoretical", new Thickness(0, 0, 0, 6)));
 
         section.Children.Add(filters);
         return section;
@@ -451,7 +451,7 @@ public partial class InventoryCountWindow : Window
         };
         // The list and the empty-state panel bind to opposite values of HasNoResults, so exactly
         // one of them is visible at a time.
-        scroller.Bind(IsVisibleProperty, Bound("!HasNoResults"));
+        scroller.Bind(IsVisibleProperty, Bound("!IsEmpty"));
         body.Children.Add(scroller);
 
         var emptyState = new StackPanel
@@ -460,7 +460,7 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 6,
         };
-        emptyState.Bind(IsVisibleProperty, Bound("HasNoResults"));
+        emptyState.Bind(IsVisibleProperty, Bound("IsEmpty"));
 
         var emptyTitle = new TextBlock
         {
@@ -526,7 +526,7 @@ public partial class InventoryCountWindow : Window
             FontWeight = FontWeight.Bold,
             FontSize = 11.5,
         };
-        currentPageText.Bind(TextBlock.TextProperty, Bound("CurrentPageLabel"));
+        currentPageText.Bind(TextBlock.TextProperty, Bound("CurrentPage"));
         currentPage.Child = currentPageText;
         navigation.Children.Add(currentPage);
 
@@ -589,7 +589,7 @@ public partial class InventoryCountWindow : Window
             Cursor = new Cursor(StandardCursorType.Hand),
         };
         validate.Bind(ContentControl.ContentProperty, Tr("InventoryCount.Content_Valider_l_inventaire"));
-        validate.Bind(Button.CommandProperty, Bound("ValidateCommand"));
+        validate.Bind(Button.CommandProperty, Bound("ValidateInventoryCommand"));
         validate.Bind(IsVisibleProperty, Bound("CanValidate"));
         // Validate is disabled while IsBusy is true, so it cannot be triggered twice during the
         // same operation. Close and cancel have no such guard.

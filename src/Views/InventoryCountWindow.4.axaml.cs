@@ -40,7 +40,7 @@ public partial class InventoryCountWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("ProductName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         Res(name, TextBlock.ForegroundProperty, "TextPrimary");
         product.Children.Add(name);
         var details = new TextBlock
@@ -52,7 +52,7 @@ public partial class InventoryCountWindow : Window
         details.Bind(TextBlock.TextProperty, new MultiBinding
         {
             StringFormat = "{0}  ·  {1}",
-            Bindings = { new Binding("Reference"), new Binding("Category") }
+            Bindings = { new Binding("Reference"), new Binding("Emplacement") }
         });
         product.Children.Add(details);
         grid.Children.Add(product);
@@ -66,10 +66,10 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(status, 1);
-        status.Bind(Border.BackgroundProperty, new Binding("StatusBackground"));
+        status.Bind(Border.BackgroundProperty, new Binding("StatutBg"));
         var statusText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
-        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatusForeground"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("Statut"));
+        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatutFg"));
         status.Child = statusText;
         grid.Children.Add(status);
 
@@ -81,7 +81,7 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(expected, 2);
-        expected.Bind(TextBlock.TextProperty, new Binding("ExpectedQuantityText"));
+        expected.Bind(TextBlock.TextProperty, new Binding("TheoriqueDisplay"));
         Res(expected, TextBlock.ForegroundProperty, "TextSecondary");
         grid.Children.Add(expected);
 
@@ -97,12 +97,12 @@ public partial class InventoryCountWindow : Window
         // Editing is only offered while the window's view model reports the count as open; when it
         // is closed, the read-only counted quantity below takes this cell instead, since both bind
         // to the same flag with one side negated.
-        editor.Bind(Visual.IsVisibleProperty, FromWindow("IsOpen"));
+        editor.Bind(Visual.IsVisibleProperty, FromWindow("ShowCountingInputs"));
 
         var entry = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // Within the open state, the entry box and batch button only show while the line still
         // awaits a count; the progress panel below takes over once counting has started.
-        entry.Bind(Visual.IsVisibleProperty, new Binding("IsAwaitingCount"));
+        entry.Bind(Visual.IsVisibleProperty, new Binding("IsQuantity"));
         var qty = new TextBox
         {
             Width = 78,
@@ -113,42 +113,42 @@ public partial class InventoryCountWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center,
             PlaceholderText = Loc.T("CashModePOS.Text_Qte")
         };
-        qty.Bind(TextBox.TextProperty, new Binding("CountInput") { Mode = BindingMode.TwoWay });
+        qty.Bind(TextBox.TextProperty, new Binding("QuantiteInput") { Mode = BindingMode.TwoWay });
         var enter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
         // KeyBindings on the text box are not part of the visual tree, so the command binding is
         // anchored to qty explicitly; without that anchor the relative-source lookup for the
         // Window would have nothing to start from.
-        enter.Bind(KeyBinding.CommandProperty, FromWindow("SubmitOneCommand"));
+        enter.Bind(KeyBinding.CommandProperty, FromWindow("SaveQuantityCommand"));
         // An empty binding passes the row's own data context, the count line, as the parameter, so
         // the window command knows which line to submit.
         enter.Bind(KeyBinding.CommandParameterProperty, new Binding());
         qty.KeyBindings.Add(enter);
         entry.Children.Add(qty);
         entry.Children.Add(RowButton("Common.Content_OK",
-            "InventoryCount.Tip_Enregistrer_la_quantite_comptee", "SubmitOneCommand"));
+            "InventoryCount.Tip_Enregistrer_la_quantite_comptee", "SaveQuantityCommand"));
         var byLot = RowButton("InventoryCount.Content_Par_lot",
-            "InventoryCount.Tip_Compter_lot_par_lot_ecarts_par_l", "CountByLotCommand");
+            "InventoryCount.Tip_Compter_lot_par_lot_ecarts_par_l", "CountLotsCommand");
         // Counting by batch is offered only for lines that have batches.
-        byLot.Bind(Visual.IsVisibleProperty, new Binding("HasLots"));
+        byLot.Bind(Visual.IsVisibleProperty, new Binding("IsLots"));
         entry.Children.Add(byLot);
         editor.Children.Add(entry);
 
         var progress = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        progress.Bind(Visual.IsVisibleProperty, new Binding("IsCountInProgress"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("IsSerial"));
         var soFar = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
-        soFar.Bind(TextBlock.TextProperty, new Binding("CountedSoFarText"));
+        soFar.Bind(TextBlock.TextProperty, new Binding("SerialCountDisplay"));
         Res(soFar, TextBlock.ForegroundProperty, "TextSecondary");
         progress.Children.Add(soFar);
         progress.Children.Add(RowButton("Common.Finish",
-            "InventoryCount.Tip_Terminer_le_comptage_de_ce_produ", "FinishLineCommand"));
+            "InventoryCount.Tip_Terminer_le_comptage_de_ce_produ", "ConfirmSerialCommand"));
         editor.Children.Add(progress);
         count.Children.Add(editor);
 
         var counted = new TextBlock { FontSize = 12.5, FontWeight = FontWeight.Bold };
-        counted.Bind(TextBlock.TextProperty, new Binding("CountedQuantityText"));
+        counted.Bind(TextBlock.TextProperty, new Binding("CompteDisplay"));
         Res(counted, TextBlock.ForegroundProperty, "TextPrimary");
         // Shows the counted quantity once the count is no longer open.
-        counted.Bind(Visual.IsVisibleProperty, FromWindow("IsOpen", negate: true));
+        counted.Bind(Visual.IsVisibleProperty, FromWindow("ShowCountingInputs", negate: true));
         count.Children.Add(counted);
         grid.Children.Add(count);
 
@@ -160,8 +160,8 @@ public partial class InventoryCountWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(variance, 4);
-        variance.Bind(TextBlock.TextProperty, new Binding("VarianceText"));
-        variance.Bind(TextBlock.ForegroundProperty, new Binding("VarianceBrush"));
+        variance.Bind(TextBlock.TextProperty, new Binding("EcartDisplay"));
+        variance.Bind(TextBlock.ForegroundProperty, new Binding("EcartColor"));
         grid.Children.Add(variance);
 
         // Valorisation et commentaire
@@ -169,21 +169,21 @@ public partial class InventoryCountWindow : Window
         Grid.SetColumn(valuation, 5);
         // The whole valuation column, including the comment editor, is hidden when the window
         // turns valuation off.
-        valuation.Bind(Visual.IsVisibleProperty, FromWindow("ShowValuation"));
+        valuation.Bind(Visual.IsVisibleProperty, FromWindow("ShowTheoretical"));
 
         var pump = new TextBlock { FontSize = 11.5 };
         Res(pump, TextBlock.ForegroundProperty, "TextSecondary");
         pump.Bind(TextBlock.TextProperty, new MultiBinding
         {
             StringFormat = "PUMP {0}  ·  valeur {1}",
-            Bindings = { new Binding("PumpText"), new Binding("VarianceValueText") }
+            Bindings = { new Binding("PumpDisplay"), new Binding("ValeurDisplay") }
         });
         valuation.Children.Add(pump);
 
         var commentEditor = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
         // Editing the comment, and sending the line back for recount, are only available when the
         // window allows comments; otherwise the comment shows as plain wrapped text.
-        commentEditor.Bind(Visual.IsVisibleProperty, FromWindow("CanComment"));
+        commentEditor.Bind(Visual.IsVisibleProperty, FromWindow("CanEditReview"));
         var comment = new TextBox
         {
             Height = 30,
@@ -192,8 +192,8 @@ public partial class InventoryCountWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(comment, 0);
-        comment.Bind(TextBox.TextProperty, new Binding("Comment") { Mode = BindingMode.TwoWay });
-        comment.Bind(TextBox.PlaceholderTextProperty, new Binding("CommentPlaceholder"));
+        comment.Bind(TextBox.TextProperty, new Binding("Commentaire") { Mode = BindingMode.TwoWay });
+        comment.Bind(TextBox.PlaceholderTextProperty, new Binding("CommentHint"));
         commentEditor.Children.Add(comment);
         var note = RowButton("InventoryCount.Content_Noter",
             "InventoryCount.Tip_Enregistrer_le_commentaire", "SaveCommentCommand");
@@ -208,9 +208,9 @@ public partial class InventoryCountWindow : Window
         valuation.Children.Add(commentEditor);
 
         var commentText = new TextBlock { FontSize = 11.5, TextWrapping = TextWrapping.Wrap };
-        commentText.Bind(TextBlock.TextProperty, new Binding("Comment"));
+        commentText.Bind(TextBlock.TextProperty, new Binding("Commentaire"));
         Res(commentText, TextBlock.ForegroundProperty, "TextSecondary");
-        commentText.Bind(Visual.IsVisibleProperty, FromWindow("CanComment", negate: true));
+        commentText.Bind(Visual.IsVisibleProperty, FromWindow("CanEditReview", negate: true));
         valuation.Children.Add(commentText);
         grid.Children.Add(valuation);
 

@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Consultation;
 using Mon_Gestionnaire_Pro.Services.Distribution;
 using Mon_Gestionnaire_Pro.Services.Localization;
 using Mon_Gestionnaire_Pro.ViewModels;
@@ -41,8 +42,8 @@ namespace Mon_Gestionnaire_Pro.Views
             vm.ConfirmAsync = ConfirmAsync;
             vm.ShowMessageAsync = ShowMessageAsync;
             vm.RequestOpenMainWindowAction = OpenMainWindow;
-            vm.RequestOpenConsultationAction = () => new ConsultationWindow().Show();
-            vm.RequestOpenCompanySignInAction = () => new CompanySignInWindow().Show(this);
+            vm.RequestOpenConsultationAction = () => new ConsultationWindow { DataContext = NewConsultation() }.Show();
+            vm.RequestOpenCompanySignInAction = () => NewCompanySignIn(backToChoice: false).Show(this);
             vm.OpenHelpAction = topic =>
             {
                 if (topic == null) new LoginHelpWindow(vm).Show(this);
@@ -112,10 +113,10 @@ namespace Mon_Gestionnaire_Pro.Views
                     await RunWelcomeWizardAsync();
                     break;
                 case StartRoute.CompteExistant:
-                    await new CompanySignInWindow().ShowDialog(this);
+                    await NewCompanySignIn(backToChoice: true).ShowDialog(this);
                     break;
                 case StartRoute.Consultation:
-                    new ConsultationWindow().Show();
+                    new ConsultationWindow { DataContext = NewConsultation() }.Show();
                     break;
                 case StartRoute.RestaurationFichier:
                     await new FileRestoreWindow().ShowDialog(this);
@@ -126,6 +127,23 @@ namespace Mon_Gestionnaire_Pro.Views
                     return;
             }
             ReopenLogin();
+        }
+
+        /// <summary>Consultation du propriétaire : son cache chiffré, aucune base locale.</summary>
+        private static ConsultationViewModel NewConsultation(bool setup = false)
+            => new(new ConsultationService(ConsultationStore.CreateDefault())) { IsSetup = setup };
+
+        /// <summary>
+        /// Connexion à l'entreprise puis paramétrage du poste ; « consulter » passe le modèle à la
+        /// fenêtre de consultation. Au premier démarrage, « retour au choix » ferme la fenêtre.
+        /// </summary>
+        private static CompanySignInWindow NewCompanySignIn(bool backToChoice)
+        {
+            var window = new CompanySignInWindow { OpenConsultation = vm => new ConsultationWindow { DataContext = vm }.Show() };
+            var consultation = NewConsultation(setup: true);
+            if (backToChoice) consultation.RequestBackToChoice = window.Close;
+            window.DataContext = consultation;
+            return window;
         }
 
         /// <summary>Assistant de nouvelle entreprise ; l'administrateur créé arrive sur la connexion.</summary>

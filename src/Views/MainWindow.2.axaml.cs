@@ -756,6 +756,7 @@ namespace Mon_Gestionnaire_Pro.Views
             Closed += (_, _) => AppConfig.SaveFailed -= OnConfigSaveFailed;
 
             WireDistribution(viewModel);
+            InitializePersistentView(viewModel);
 
             // Assigned last, so that the first bindings see a fully wired view model.
             DataContext = viewModel;

@@ -19,13 +19,13 @@ public partial class MainWindow
 {
     private async Task<bool> ShowNewOrEditPurchaseOrderDialogAsync(PurchaseOrder order)
     {
-        var dialog = new NewPurchaseOrderWindow(new NewPurchaseOrderViewModel(order: order));
+        var dialog = new NewPurchaseOrderWindow(new NewPurchaseOrderViewModel(existingOrder: order));
         return await dialog.ShowDialog<bool>(this);
     }
 
     private async Task<bool> ShowNewOrderForSupplierAsync(Supplier supplier)
     {
-        var dialog = new NewPurchaseOrderWindow(new NewPurchaseOrderViewModel(supplier: supplier));
+        var dialog = new NewPurchaseOrderWindow(new NewPurchaseOrderViewModel(preselectedSupplier: supplier));
         return await dialog.ShowDialog<bool>(this);
     }
 
@@ -57,7 +57,8 @@ public partial class MainWindow
             ShowPaySupplierDialogAsync,
             supplierReturn => ShowSupplierReturnDetailDialogAsync(supplierReturn.Id),
             ShowSupplierRefundDialogAsync,
-            supplierId => _ = ShowAssureurOperationForSupplierAsync(supplierId),
+            supplierId => _ = (DataContext as MainViewModel)?.OpenReportAsync("A1",
+                filters: new() { ["supplier"] = supplierId.ToString() }),
             async reopened =>
             {
                 // The current details window is closed before the fresh one opens, so two sheets

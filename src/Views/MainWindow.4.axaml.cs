@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         };
         distribution.DataChanged += () =>
         {
-            viewModel.Settings.Alerts.RefreshAfterDataChange();
+            _ = viewModel.RefreshNotificationSourcesAsync();
         };
 
         // LoadAsync is started without being awaited, so the window goes on wiring while it runs.
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         support.LoadAsync();
         // The support checkpoint is reloaded each time distribution reports a change in support
         // information.
-        distribution.SupportInfoChanged += () => support.ReloadCheckpointAsync();
+        distribution.SupportInfoChanged += () => support.LoadAsync();
 
         // Aide du logiciel : accueil du Centre d'aide dans l'interface admin,
         // volet rapide depuis l'entête de chaque page.

@@ -192,11 +192,11 @@ public partial class MainWindow : Window
         };
         vm.RequestReportAction = c =>
         {
-            // État des lieux, ouvert par-dessus la fiche client.
+            // Rapport « Ventes par client » filtré sur ce client, dans la page Rapports.
             Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
             {
-                var win = new CustomerSiteReportWindow(c);
-                await win.ShowDialog<object?>(this);
+                if (DataContext is MainViewModel main)
+                    await main.OpenReportAsync("V3", filters: new() { ["client"] = c.Id.ToString() });
             });
         };
         var window = new CustomerDetailWindow(vm);

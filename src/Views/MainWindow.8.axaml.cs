@@ -91,12 +91,16 @@ public partial class MainWindow : Avalonia.Controls.Window
         try
         {
             using var db = new AppDbContext();
-            if (await db.SalesDocuments.AsNoTracking().AnyAsync(d => d.SaleId == saleId))
+            // A validated invoice document carries the number of the sale it created.
+            var saleNumero = await db.Sales.AsNoTracking().Where(s => s.Id == saleId).Select(s => s.Numero).FirstOrDefaultAsync();
+            var documentId = await db.SalesDocuments.AsNoTracking()
+                .Where(d => d.Numero == saleNumero && d.TypeDocument == "Facture de vente")
+                .Select(d => (int?)d.Id).FirstOrDefaultAsync();
+            if (documentId is int linkedDocumentId)
             {
-                // Any sales document linked to this sale takes over the detail view; the sale id
-                // is passed on as the document id, so only the document window opens and the plain
-                // sale window is skipped.
-                await OpenSalesDocumentDetailAsync(saleId);
+                // The sales document linked to this sale takes over the detail view, so only the
+                // document window opens and the plain sale window is skipped.
+                await OpenSalesDocumentDetailAsync(linkedDocumentId);
                 return;
             }
 
@@ -276,10 +280,10 @@ public partial class MainWindow : Avalonia.Controls.Window
             await viewModel.Accounting.RefreshAllDataAsync();
         };
 
-        viewModel.Suppliers.ExportPdfRequestedAsync = () => ExportSuppliersPdfAsync(viewModel.Suppliers);
+        viewModel.Suppliers.ExportPdfAsync = () => ExportSuppliersPdfAsync(viewModel.Suppliers);
 
         // Ouvre la section Achats filtrée sur les commandes fournisseur en cours ou en retard.
-        viewModel.Suppliers.OpenOrdersRequested = late =>
+        viewModel.Suppliers.NavigateToPurchases = late =>
         {
             // Clears any supplier filter left over from a supplier sheet so the list covers all
             // suppliers.
@@ -296,7 +300,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         };
 
         // Ouvre les commandes d'un fournisseur (fiche fournisseur).
-        viewModel.Suppliers.OpenSupplierOrdersRequested = supplierId =>
+        viewModel.Suppliers.NavigateToSupplierOrders = supplierId =>
         {
             viewModel.Purchases.SelectedSupplierId = supplierId;
             viewModel.Purchases.SelectedStatusIndex = 0;
@@ -308,9 +312,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             viewModel.SelectedNavIndex = 4;
         };
 
-        viewModel.Reports.OpenEventLogImportRequestedAsync = () => viewModel.SelectNavCommand.ExecuteAsync("12");
-
-        viewModel.Reports.OpenGeneratedReportsRequestedAsync = async () =>
+        viewModel.Reports.ShowAllGeneratedAsync = async () =>
         {
             var user = CurrentSession.CurrentUser;
             // Without a logged-in user the generated reports window is not opened and nothing is

@@ -248,22 +248,11 @@ namespace Mon_Gestionnaire_Pro.Views
                 },
                 TraceCallback = async numero =>
                 {
-                    using var db = new AppDbContext();
-                    var number = await db.SerialNumbers.AsNoTracking().Include(s => s.VariantAttributeValues).ThenInclude(a => a.CategoryAttributeValue).ThenInclude(v => v.Attribute).FirstOrDefaultAsync(s => s.NumeroSerie == numero);
-                    if (number == null) return;
-                    // Inside the main shell the lineage opens as navigation; the standalone window
-                    // is the fallback when DataContext is not a MainViewModel.
+                    // The lineage of the number opens as navigation in the main shell: the report
+                    // « Traçabilité d'un numéro de série » (S4) on that number.
                     MainViewModel? mainVm = (this as Avalonia.StyledElement)?.DataContext as MainViewModel;
                     if (mainVm != null)
-                    {
-                        await mainVm.NavigateToTraceabilityLineageAsync(number);
-                        return;
-                    }
-                    // The view model gets this context, which is disposed when the callback
-                    // returns, so it must finish loading before the window is shown.
-                    var vm = new TraceabilityLineageViewModel(db);
-                    await vm.LoadFromSerialAsync(number);
-                    await new TraceabilityLineageWindow(vm).ShowDialog(this);
+                        await mainVm.OpenReportAsync("S4", filters: new() { ["serial"] = numero });
                 }
             };
             await dialog.ShowDialog(this);

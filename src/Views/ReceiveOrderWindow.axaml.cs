@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Services.Catalog;
 using Mon_Gestionnaire_Pro.ViewModels;
@@ -8,7 +9,13 @@ namespace Mon_Gestionnaire_Pro.Views;
 
 public partial class ReceiveOrderWindow : Window
 {
-    public ReceiveOrderWindow() { InitializeComponent(); }
+    public ReceiveOrderWindow()
+    {
+        InitializeComponent();
+        // Line cards and fee rows are built in code (BuildLineCard / BuildFeeRow).
+        LinesHost.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLineCard());
+        FeesHost.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildFeeRow());
+    }
 
     public ReceiveOrderWindow(ReceiveOrderViewModel vm) : this()
     {

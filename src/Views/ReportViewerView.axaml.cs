@@ -73,7 +73,7 @@ namespace Mon_Gestionnaire_Pro.Views
                     Header = definition.Header,
                     SortMemberPath = definition.Key,
                     CanUserSort = true,
-                    Width = definition.IsNumeric || definition.Type is ReportColumnType.Date or ReportColumnType.Currency
+                    Width = definition.IsNumeric || definition.Type is ReportColumnType.Date or ReportColumnType.Amount
                         ? new DataGridLength(1, DataGridLengthUnitType.Auto)
                         : new DataGridLength(definition.Weight, DataGridLengthUnitType.Star),
                     MinWidth = Math.Max(definition.IsNumeric ? 96 : 110, definition.Header.Length * 7.2 + 46),

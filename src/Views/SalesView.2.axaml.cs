@@ -14,6 +14,13 @@ namespace Mon_Gestionnaire_Pro.Views
     {
         public SalesView() => InitializeComponent();
 
+        /// <summary>Fenêtre principale visible : propriétaire des dialogues ouverts depuis la page Ventes.</summary>
+        public static Window GetVisibleMainWindow()
+        {
+            var lifetime = Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+            return lifetime?.Windows.FirstOrDefault(w => w is MainWindow && w.IsVisible) ?? lifetime?.MainWindow!;
+        }
+
         /// <summary>
         /// Built once and shared; each use of the template calls the builder, so every row gets its
         /// own controls and no control has two parents.

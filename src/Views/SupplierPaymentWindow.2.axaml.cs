@@ -242,11 +242,11 @@ public partial class SupplierPaymentWindow : Window
         AddToColumn(headers, ColumnHeader("SupplierPayment.Text_Montant_a_affecter"), 5);
         panel.Children.Add(headers);
 
-        // Each DebtAllocationRow gets a fresh control tree from BuildDebtRowTemplate. The template
+        // Each DebtAllocationRow gets a fresh control tree from BuildInvoiceRow. The template
         // ignores both the parameter and the name scope it is given.
         IcDebts = Register(nameScope, new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<DebtAllocationRow>((_, _) => BuildDebtRowTemplate())
+            ItemTemplate = new FuncDataTemplate<DebtAllocationRow>((_, _) => BuildInvoiceRow())
         }, "IcDebts");
         panel.Children.Add(IcDebts);
 
@@ -403,11 +403,11 @@ public partial class SupplierPaymentWindow : Window
 
         panel.Children.Add(headers);
 
-        // Each EntryPreviewLine is drawn by BuildPreviewLineTemplate. This list only shows lines;
+        // Each EntryPreviewLine is drawn by BuildPurchaseRow. This list only shows lines;
         // it takes no input.
         IcPreview = Register(nameScope, new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<EntryPreviewLine>((_, _) => BuildPreviewLineTemplate())
+            ItemTemplate = new FuncDataTemplate<EntryPreviewLine>((_, _) => BuildPurchaseRow())
         }, "IcPreview");
         panel.Children.Add(IcPreview);
 

@@ -102,6 +102,18 @@ public partial class SupplierPaymentWindow : Window
         }
     }
 
+    /// <summary>
+    /// Entrée dans une zone de saisie passe au champ suivant, comme Tab ; les autres touches sont
+    /// laissées à l'appelant.
+    /// </summary>
+    private void OnNavigationKeyDown(KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || e.Source is not TextBox)
+            return;
+        if (FocusManager?.TryMoveFocus(NavigationDirection.Next) == true)
+            e.Handled = true;
+    }
+
     private async void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {
         // Navigation keys are handled first, so F10 and Escape still apply afterwards.

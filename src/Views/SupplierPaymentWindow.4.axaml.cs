@@ -57,14 +57,14 @@ namespace Mon_Gestionnaire_Pro.Views {
                 FontSize = 12.5,
                 FontWeight = FontWeight.SemiBold
             };
-            numberText.Bind(TextBlock.TextProperty, new Binding("Invoice.Number"));
+            numberText.Bind(TextBlock.TextProperty, new Binding("Debt.Piece"));
             numberText.Bind(TextBlock.ForegroundProperty, numberText.GetResourceObservable("TextPrimary"));
             titlePanel.Children.Add(numberText);
 
             TextBlock subtitleText = new TextBlock {
                 FontSize = 10.5
             };
-            subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitleText.Bind(TextBlock.TextProperty, new Binding("Description"));
             subtitleText.Bind(TextBlock.ForegroundProperty, subtitleText.GetResourceObservable("TextSecondary"));
             titlePanel.Children.Add(subtitleText);
 
@@ -73,7 +73,7 @@ namespace Mon_Gestionnaire_Pro.Views {
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(dateText, 2);
-            dateText.Bind(TextBlock.TextProperty, new Binding("Invoice.DueDateText"));
+            dateText.Bind(TextBlock.TextProperty, new Binding("Debt.FormattedEcheance"));
             dateText.Bind(TextBlock.ForegroundProperty, dateText.GetResourceObservable("TextSecondary"));
             grid.Children.Add(dateText);
 
@@ -86,14 +86,15 @@ namespace Mon_Gestionnaire_Pro.Views {
             Grid.SetColumn(statusBadge, 3);
             // The badge colours come from the attached ThemeTone.BadgeProperty, set from the
             // invoice's StatusTone, so the status text inside sets no brush of its own.
-            statusBadge.Bind(ThemeTone.BadgeProperty, new Binding("Invoice.StatusTone"));
+            statusBadge.Bind(Border.BackgroundProperty, new Binding("Debt.StatutBadgeBg"));
             grid.Children.Add(statusBadge);
 
             TextBlock statusText = new TextBlock {
                 FontSize = 10.5,
                 FontWeight = FontWeight.SemiBold
             };
-            statusText.Bind(TextBlock.TextProperty, new Binding("Invoice.StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("Debt.Statut"));
+            statusText.Bind(TextBlock.ForegroundProperty, new Binding("Debt.StatutBadgeFg"));
             statusBadge.Child = statusText;
 
             TextBlock balanceText = new TextBlock {
@@ -102,7 +103,7 @@ namespace Mon_Gestionnaire_Pro.Views {
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(balanceText, 4);
-            balanceText.Bind(TextBlock.TextProperty, new Binding("Invoice.RemainingText"));
+            balanceText.Bind(TextBlock.TextProperty, new Binding("Debt.FormattedReste"));
             balanceText.Bind(TextBlock.ForegroundProperty, balanceText.GetResourceObservable("TextPrimary"));
             grid.Children.Add(balanceText);
 
@@ -116,7 +117,7 @@ namespace Mon_Gestionnaire_Pro.Views {
             Grid.SetColumn(amountBox, 5);
             // TwoWay so typed text reaches AmountText; the text is passed as entered and any
             // parsing is left to the row model.
-            amountBox.Bind(TextBox.TextProperty, new Binding("AmountText") { Mode = BindingMode.TwoWay });
+            amountBox.Bind(TextBox.TextProperty, new Binding("MontantText") { Mode = BindingMode.TwoWay });
             // The amount box follows the tick box through the same IsSelected property, so
             // unticking a row disables editing without clearing AmountText.
             amountBox.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));

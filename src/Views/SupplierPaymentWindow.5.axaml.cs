@@ -19,20 +19,20 @@ public partial class SupplierPaymentWindow : Window
             Margin = new Thickness(0, 3, 0, 3)
         };
 
-        var reference = CreateCell(0, "Reference", "TextPrimary");
+        var reference = CreateCell(0, "Compte", "TextPrimary");
         reference.FontWeight = FontWeight.SemiBold;
         reference.TextTrimming = TextTrimming.CharacterEllipsis;
         row.Children.Add(reference);
 
-        var date = CreateCell(1, "Date", "TextSecondary");
+        var date = CreateCell(1, "Libelle", "TextSecondary");
         date.TextTrimming = TextTrimming.CharacterEllipsis;
         row.Children.Add(date);
 
-        var total = CreateCell(2, "Total", "TextPrimary");
+        var total = CreateCell(2, "FormattedDebit", "TextPrimary");
         total.HorizontalAlignment = HorizontalAlignment.Right;
         row.Children.Add(total);
 
-        var remaining = CreateCell(3, "Remaining", "TextPrimary");
+        var remaining = CreateCell(3, "FormattedCredit", "TextPrimary");
         remaining.HorizontalAlignment = HorizontalAlignment.Right;
         row.Children.Add(remaining);
 

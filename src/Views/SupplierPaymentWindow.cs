@@ -36,6 +36,7 @@ public partial class SupplierPaymentWindow : Window
         CmbOperateur.SelectionChanged += async (_, _) => await OnOperateurChangedAsync();
         CmbCompte.SelectionChanged += async (_, _) => await RefreshPreviewAsync();
 
+        KeyDown += OnWindowKeyDown;
         Loaded += async (_, _) => await InitializeAsync();
     }
 

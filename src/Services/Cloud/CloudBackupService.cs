@@ -1,4 +1,6 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
+using Mon_Gestionnaire_Pro.Common;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services.Import;
@@ -196,6 +198,62 @@ public static class CloudBackupService
             new KeySlotMaterial(1, kdf, Convert.FromBase64String(backup.PassphraseSalt), passClient),
             new KeySlotMaterial(2, kdf, Convert.FromBase64String(backup.RecoverySalt), recClient),
         ];
+    }
+
+    /// <summary>
+    /// Sauvegarde cloud : reprend l'envoi en attente tant que son fichier existe et que le serveur le garde,
+    /// sinon fabrique le fichier chiffré, l'annonce, l'envoie par blocs et le fait vérifier par le serveur.
+    /// Rend l'identifiant de la sauvegarde ; un échec est noté et relancé à l'appelant.
+    /// </summary>
+    public static async Task<string> BackupNowAsync(Func<AppDbContext> dbFactory, CloudApiClient api, CloudSyncEngine engine,
+        string reason, IProgress<string>? progress, CancellationToken ct = default)
+    {
+        CloudInstallation.Update(i => i.Backup.LastAttemptAtUtc = DateTime.UtcNow);
+        try
+        {
+            var pending = CloudInstallation.Current.Backup.PendingUpload;
+            if (pending != null && File.Exists(pending.FilePath) && pending.ExpiresAtUtc > DateTime.UtcNow)
+                return await FinishAsync(api, pending, progress, ct);
+            if (pending != null)
+            {
+                TryDelete(pending.FilePath);
+                CloudInstallation.Update(i => i.Backup.PendingUpload = null);
+            }
+
+            var lastSeq = await engine.LastAllocatedSeqAsync();
+            int schemaVersion;
+            await using (var db = dbFactory())
+                schemaVersion = await db.SchemaVersions.OrderByDescending(v => v.Version).Select(v => v.Version).FirstOrDefaultAsync(ct);
+            var (filePath, sizeBytes, sha256) = await CreateEncryptedFileAsync(dbFactory, progress);
+            var createdAt = DateTime.UtcNow;
+            progress?.Report("Annonce de la sauvegarde au serveur…");
+            var announced = await api.AnnounceBackupAsync(sizeBytes, sha256, createdAt, AppConfig.AppVersion,
+                schemaVersion, 1, lastSeq, reason, ct);
+            if (announced == null)
+            {
+                TryDelete(filePath);
+                throw new CloudBackupException("Le serveur n'a pas accepté l'annonce de la sauvegarde.");
+            }
+            var upload = new PendingCloudUpload
+            {
+                BackupId = announced.BackupId,
+                FilePath = filePath,
+                Sha256 = sha256,
+                SizeBytes = sizeBytes,
+                Reason = reason,
+                CreatedAtUtc = createdAt,
+                LastDeviceSeq = lastSeq,
+                ExpiresAtUtc = announced.ExpiresAt,
+            };
+            CloudInstallation.Update(i => i.Backup.PendingUpload = upload);
+            return await FinishAsync(api, upload, progress, ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            CloudInstallation.Update(i => i.Backup.LastBackupStatus = "Échec");
+            LoggerService.LogWarning("CLOUD", "Sauvegarde cloud non aboutie : " + ex.Message);
+            throw;
+        }
     }
 
     private static async Task<string> FinishAsync(CloudApiClient api, PendingCloudUpload pending, IProgress<string>? progress, CancellationToken ct)

@@ -261,6 +261,43 @@ public static partial class CloudConfigurationService
     }
 
     /// <summary>
+    /// L'image de signature sous forme (format, base64), réduite comme le logo quand elle dépasse la limite.
+    /// Null sans chemin, pour un fichier disparu ou illisible, ou si même la version la plus compacte est trop lourde.
+    /// </summary>
+    public static (string Format, string Base64)? ReadSignatureImageEncoded(string? signatureImagePath)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(signatureImagePath) || !File.Exists(signatureImagePath)) return null;
+            var raw = File.ReadAllBytes(signatureImagePath);
+            if (raw.Length <= MaxSignatureBytes)
+                return (Path.GetExtension(signatureImagePath).TrimStart('.').ToLowerInvariant(), Convert.ToBase64String(raw));
+            var compressed = TryCompressLogo(raw, MaxSignatureBytes);
+            return compressed is { } cp ? (cp.format, Convert.ToBase64String(cp.bytes)) : null;
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Écrit l'image de signature reçue à côté du fichier de la base (dossier de données à défaut) et renvoie
+    /// son chemin ; null quand l'image dépasse la limite acceptée, l'image locale est alors conservée.
+    /// </summary>
+    public static string? WriteSignatureImageLocally(string? format, string base64, string? dataSource)
+    {
+        var raw = Convert.FromBase64String(base64);
+        if (raw.Length > MaxSignatureBytes) return null;
+        var dir = Path.GetDirectoryName(dataSource);
+        if (string.IsNullOrEmpty(dir)) dir = AppConfig.DataDirectory;
+        var asJpg = format is "jpg" or "jpeg";
+        var target = Path.Combine(dir, "document_signature" + (asJpg ? ".jpg" : ".png"));
+        File.WriteAllBytes(target, raw);
+        return target;
+    }
+
+    /// <summary>
     /// Essaie de faire tenir une image dans la limite demandée en la réduisant à 512, 320 puis 220 pixels de
     /// côté : d'abord en PNG qui préserve la transparence, puis en JPEG sur fond blanc à qualité décroissante.
     /// Une image illisible renvoie simplement null.
@@ -736,6 +773,25 @@ public static partial class CloudConfigurationService
         string.IsNullOrWhiteSpace(AppConfig.CompanyName) || string.IsNullOrWhiteSpace(AppConfig.FormeJuridique)
         || string.IsNullOrWhiteSpace(AppConfig.SecteurActivite) || string.IsNullOrWhiteSpace(AppConfig.Adresse)
         || string.IsNullOrWhiteSpace(AppConfig.Telephone) || string.IsNullOrWhiteSpace(AppConfig.Email) || !AppConfig.HasLogo;
+
+    /// <summary>
+    /// Complète la fiche de l'entreprise (identité et logo) à partir de la configuration publiée sur le cloud.
+    /// Faux quand aucune configuration n'a encore été publiée, qu'elle ne porte pas d'identité ou qu'aucun
+    /// utilisateur local n'existe ; les autres sections de la configuration ne sont pas appliquées ici.
+    /// </summary>
+    public static async Task<bool> TryHydrateCompanyFromCloudAsync(CloudApiClient api, Func<AppDbContext> dbFactory, CancellationToken ct = default)
+    {
+        var raw = await api.GetConfigurationRawAsync(ct);
+        if (raw is null) return false;
+        var received = Parse(raw);
+        if (!received.Data.TryGetProperty("identite", out var ident)) return false;
+        await using var db = dbFactory();
+        var admin = await db.Users.OrderBy(u => u.Id).FirstOrDefaultAsync(ct);
+        if (admin is null) return false;
+        using var identityOnly = JsonDocument.Parse("{\"identite\":" + ident.GetRawText() + "}");
+        await ApplyAsync(db, admin, identityOnly.RootElement, CloudInstallation.Current.TenantName);
+        return true;
+    }
 
     public static async Task<bool> PublishIfChangedAsync(Func<AppDbContext> dbFactory, CloudApiClient api, bool force = false, CancellationToken ct = default)
     {

@@ -149,6 +149,38 @@ internal static partial class CloudModuleSyncPayload
         return null;
     }
 
+    /// <summary>
+    /// Name of a local user for a payload (null for a null or unknown id); read back by ResolveUserId.
+    /// </summary>
+    private static string? ResolveUserName(int? userId, Dictionary<int, User> usersById)
+        => userId.HasValue && usersById.TryGetValue(userId.Value, out var u) ? u.Nom : null;
+
+    /// <summary>
+    /// Trimmed number of a local account for a payload (null for a null or unknown id or a blank number).
+    /// </summary>
+    private static string? ResolveAccountName(int? accountId, Dictionary<int, Account> accountsById)
+        => accountId.HasValue && accountsById.TryGetValue(accountId.Value, out var a) && !string.IsNullOrWhiteSpace(a.Numero)
+            ? a.Numero.Trim()
+            : null;
+
+    /// <summary>Trimmed number of a local cash session (null for a null or unknown id or a blank number); read back by ResolveSessionId.</summary>
+    private static string? MapCashSessionReference(int? sessionId, Dictionary<int, CashSession> sessionsById)
+        => sessionId.HasValue && sessionsById.TryGetValue(sessionId.Value, out var s) && !string.IsNullOrWhiteSpace(s.Numero)
+            ? s.Numero.Trim()
+            : null;
+
+    /// <summary>Trimmed, lower-cased e-mail of a local user (null for a null or unknown id or a blank e-mail); read back by ResolveUserId.</summary>
+    private static string? MapUserReference(int? userId, Dictionary<int, User> usersById)
+        => userId.HasValue && usersById.TryGetValue(userId.Value, out var u) && !string.IsNullOrWhiteSpace(u.Email)
+            ? u.Email.Trim().ToLowerInvariant()
+            : null;
+
+    /// <summary>Trimmed number of a local sale (null for a null or unknown id or a blank number), matched by number on the receiving side.</summary>
+    private static string? MapSaleReference(int? saleId, Dictionary<int, Sale> salesById)
+        => saleId.HasValue && salesById.TryGetValue(saleId.Value, out var s) && !string.IsNullOrWhiteSpace(s.Numero)
+            ? s.Numero.Trim()
+            : null;
+
     private static Customer? ResolveCustomerByName(List<Customer> customers, string name)
     {
         if (string.IsNullOrWhiteSpace(name))

@@ -13,6 +13,20 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
 internal static partial class CloudModuleSyncPayload
 {
+    /// <summary>
+    /// Une image de produit ou de variante n'est remplacée que si elle ne montre pas déjà l'image reçue :
+    /// ni le fichier reçu lui-même (même SHA-256 dans son nom m_…), ni une image locale de même empreinte.
+    /// </summary>
+    private static bool ProductImageNeedsRefresh(string? currentPath, MediaRefPayload dto,
+        Dictionary<string, ProductImage> pendingByFileName)
+    {
+        if (string.IsNullOrWhiteSpace(currentPath)) return true;
+        var sha = dto.Sha256.ToLowerInvariant();
+        if (CloudMediaSync.ShaFromReceivedName(currentPath) == sha) return false;
+        return !(pendingByFileName.TryGetValue(Path.GetFileName(currentPath), out var image)
+                 && image.Data.Length > 0 && CloudMediaSync.Sha256(image.Data) == sha);
+    }
+
     // Rattache aux enregistrements locaux les médias référencés par les enregistrements
     // pullés : image des produits/variantes et pièces jointes des opérations. Une pièce
     // jointe absente est ajoutée avec ses métadonnées et son empreinte, sans octets.
@@ -30,7 +44,7 @@ internal static partial class CloudModuleSyncPayload
 
         int n = 0;
         var pendingImages = await db.ProductImages.AsNoTracking()
-            .Select(i => new { i.FileName, i.DateCreation, i.Data })
+            .Select(i => new ProductImage { FileName = i.FileName, DateCreation = i.DateCreation, Data = i.Data })
             .ToListAsync(ct);
         // Several images can share a file name, ignoring case; only the most recent by
         // DateCreation is kept for each name.
@@ -58,7 +72,7 @@ internal static partial class CloudModuleSyncPayload
                 {
                     if (ProductImageNeedsRefresh(product.ImagePath, dto, pendingByFileName))
                     {
-                        product.ImagePath = ExpectedProductImageFileName(dto);
+                        product.ImagePath = MediaLocalPath(dto);
                         n++;
                     }
                 }
@@ -70,7 +84,7 @@ internal static partial class CloudModuleSyncPayload
                         string.Equals(v.Libelle.Trim(), dto.VariantLabel?.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (variant is not null && ProductImageNeedsRefresh(variant.ImagePath, dto, pendingByFileName))
                     {
-                        variant.ImagePath = ExpectedProductImageFileName(dto);
+                        variant.ImagePath = MediaLocalPath(dto);
                         n++;
                     }
                 }

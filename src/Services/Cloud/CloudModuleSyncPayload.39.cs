@@ -56,7 +56,7 @@ internal static partial class CloudModuleSyncPayload
             if (rec.IsDeleted) // enregistrement supprimé : on retire la copie locale
             {
                 // Deletions are matched by record key only, even for numbered operations.
-                var o = allOps.FirstOrDefault(x => x.GlobalRecordKey == rec.RecordKey);
+                var o = allOps.FirstOrDefault(x => MatchesDraftRecordKey(x, rec.RecordKey, null));
                 if (o != null)
                 {
                     db.MiscOperations.Remove(o);
@@ -74,7 +74,7 @@ internal static partial class CloudModuleSyncPayload
             if (!string.IsNullOrWhiteSpace(dto.Numero))
                 opByNumero.TryGetValue(dto.Numero.Trim(), out existing);
             else
-                existing = allOps.FirstOrDefault(x => x.GlobalRecordKey == rec.RecordKey);
+                existing = allOps.FirstOrDefault(x => MatchesDraftRecordKey(x, rec.RecordKey, dto));
 
             bool isNew = existing == null;
             // Idempotence : si la copie locale a déjà le même contenu, rien à faire.
@@ -111,7 +111,7 @@ internal static partial class CloudModuleSyncPayload
             // leaves TiersId null while TiersNom is still copied.
             if (string.Equals(dto.TiersType, "Client", StringComparison.OrdinalIgnoreCase)) tiersId = ResolveCustomerByName(allCustomers, dto.TiersNom)?.Id;
             else if (string.Equals(dto.TiersType, "Fournisseur", StringComparison.OrdinalIgnoreCase)) tiersId = allSuppliers.FirstOrDefault(s =>
-                string.Equals(s.Nom, dto.TiersNom, StringComparison.OrdinalIgnoreCase))?.Id;
+                string.Equals(s.Name, dto.TiersNom, StringComparison.OrdinalIgnoreCase))?.Id;
 
             if (isNew)
             {

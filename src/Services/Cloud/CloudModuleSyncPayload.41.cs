@@ -115,7 +115,7 @@ internal static partial class CloudModuleSyncPayload
             if (string.Equals(dto.TiersType, "Client", StringComparison.OrdinalIgnoreCase))
                 tiersId = ResolveCustomerByName(customers, dto.TiersNom)?.Id;
             else if (string.Equals(dto.TiersType, "Fournisseur", StringComparison.OrdinalIgnoreCase))
-                tiersId = suppliers.FirstOrDefault(s => string.Equals(s.Nom, dto.TiersNom, StringComparison.OrdinalIgnoreCase))?.Id;
+                tiersId = suppliers.FirstOrDefault(s => string.Equals(s.Name, dto.TiersNom, StringComparison.OrdinalIgnoreCase))?.Id;
 
             var rules = new RecurringOperation
             {

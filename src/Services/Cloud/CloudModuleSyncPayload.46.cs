@@ -460,12 +460,12 @@ internal static partial class CloudModuleSyncPayload
                 ToUtc(e.DateCreation),
                 e.Lines.OrderBy(l => l.Id).Select(l => new JournalLinePayload(
                     l.Account?.Numero ?? "",
-                    l.Debit,
-                    l.Credit,
+                    l.Account?.Libelle ?? "",
+                    l.TiersType,
+                    l.TiersNom,
                     l.Libelle,
-                    l.Lettrage,
-                    l.DateLettrage.HasValue ? ToUtc(l.DateLettrage.Value) : null,
-                    l.EncaissementRefKey)).ToList(),
+                    l.Debit,
+                    l.Credit)).ToList(),
                 JournalSourceKey(e.SourceType, e.SourceId));
             modules.Add(Make("JournalEntry", e.Numero.Trim(), payload, false));
         }
@@ -528,11 +528,11 @@ internal static partial class CloudModuleSyncPayload
                 o.DateValidation.HasValue ? ToUtc(o.DateValidation.Value) : null,
                 o.Lines.OrderBy(l => l.Ordre).ThenBy(l => l.Id).Select(l => new MiscOperationLinePayload(
                     AccountNumero(l.AccountId) ?? "",
+                    l.Libelle,
                     l.Debit,
                     l.Credit,
-                    l.Description,
-                    l.Ordre,
-                    l.EncaissementRefKey)).ToList(),
+                    l.TiersNom,
+                    l.Ordre)).ToList(),
                 o.DateEcheance.HasValue ? ToUtc(o.DateEcheance.Value) : null);
             modules.Add(Make("MiscOperation", key, payload, false));
         }

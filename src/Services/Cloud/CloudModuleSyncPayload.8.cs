@@ -240,6 +240,6 @@ internal static partial class CloudModuleSyncPayload
             posUpserted += await ApplyPackagingDepositsAsync(db, pkgDepRecs, ct);
 
         // Only the POS counters are filled in. The other module counts stay zero for this phase.
-        return new CloudModuleApplyStats(0, 0, 0, 0, 0, 0, CashSessionLabelResolverChanged: false, posUpserted, posSettingsChanged);
+        return new CloudModuleApplyStats(0, 0, 0, 0, 0, 0, DocumentSettingsChanged: false, posUpserted, posSettingsChanged);
     }
 }

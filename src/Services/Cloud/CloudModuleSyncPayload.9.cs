@@ -73,7 +73,7 @@ internal static partial class CloudModuleSyncPayload
         // A payload without LastModifiedUtc is stamped with the current UTC time. From then on it
         // counts as newer than any payload sent without a timestamp.
         var lastModifiedUtc = dto.LastModifiedUtc.HasValue ? ToUtc(dto.LastModifiedUtc.Value) : DateTime.UtcNow;
-        AppConfig.SaveKeys(db, fireAndForget: false,
+        AppConfig.SaveKeys(db, notifyConfigChanged: false,
             ("PosRequireSupervisorOnCartClear", dto.PosRequireSupervisorOnCartClear ? "True" : "False"),
             ("PosSupervisorRemovalThreshold", Math.Max(0, dto.PosSupervisorRemovalThreshold).ToString(CultureInfo.InvariantCulture)),
             ("CashDrawerLimitThreshold", Math.Max(0, dto.CashDrawerLimitThreshold).ToString(CultureInfo.InvariantCulture)),

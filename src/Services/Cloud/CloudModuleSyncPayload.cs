@@ -81,7 +81,7 @@ internal static partial class CloudModuleSyncPayload
         var jeRecords = allRecords.Where(r => r.ModuleType == "JournalEntry" && !r.IsDeleted).ToList();
         if (jeRecords.Count > 0)
         {
-            accounting += await ApplyJournalEntriesAsync(db, jeRecords, ct);
+            accounting += await ApplyPulledRecordsAsync(db, jeRecords, ct);
             // Linking runs only after journal entries were applied in this pull, so the entries
             // referenced by misc operations exist locally by then.
             if (miscOps.Count > 0)
@@ -117,15 +117,15 @@ internal static partial class CloudModuleSyncPayload
         if (mediaRecords.Count > 0) misc += await ReconcilePulledMediaAsync(db, mediaRecords, ct);
 
         // Customer vouchers are recomputed only when this pull brought credit notes or customer
-        // payments. preserveExistingUsage keeps the usage already recorded locally.
+        // payments; the recomputed usage is saved.
         if (cns.Count > 0 || customerPayments.Count > 0)
-            await DoublePaymentDetectionService.RecomputeCustomerVouchersAsync(db, ct, preserveExistingUsage: true);
+            await DoublePaymentDetectionService.RecomputeCustomerVouchersAsync(db, ct, save: true);
 
         // Supplier credits are recomputed when supplier payments arrived, or when any supplier
         // credit note or refund record is present, including deleted ones.
         if (supplierPayments.Count > 0 ||
             allRecords.Any(r => r.ModuleType == "SupplierCreditNote" || r.ModuleType == "SupplierRefund"))
-            await DoublePaymentDetectionService.RecomputeSupplierCreditsAsync(db, ct, preserveExistingUsage: true);
+            await DoublePaymentDetectionService.RecomputeSupplierCreditsAsync(db, ct, save: true);
 
         return new CloudModuleApplyStats(purchases, cash, accounting, misc, creditNotes, 0, false, 0, false) + extraStats + posStats;
     }

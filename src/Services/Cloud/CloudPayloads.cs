@@ -77,6 +77,51 @@ public static partial class CloudPayloads
         "MobileMoney"
     };
 
+    /// <summary>
+    /// Compte de trésorerie (caisse, banque, mobile money) mouvementé par l'écriture de la pièce
+    /// source ; null quand la pièce n'a pas d'écriture ou que l'écriture ne touche aucune trésorerie.
+    /// </summary>
+    private static async Task<object?> TreasuryFromEntryAsync(
+        AppDbContext db, string sourceType, int sourceId)
+    {
+        var account = await db.JournalEntries.AsNoTracking()
+            .Where(e => e.SourceType == sourceType && e.SourceId == sourceId)
+            .OrderBy(e => e.Id)
+            .SelectMany(e => e.Lines)
+            .Select(l => l.Account)
+            .Where(a => a != null && TreasuryTypes.Contains(a.Type))
+            .FirstOrDefaultAsync();
+        return AccountRef(account);
+    }
+
+    /// <summary>
+    /// Lots sortis ou entrés par les mouvements de stock de la pièce source, limités à un article
+    /// (et à sa variante) quand il est donné ; quantités envoyées en valeur absolue.
+    /// </summary>
+    private static async Task<List<object>> MovementLotsAsync(
+        AppDbContext db, string sourceType, int sourceId, int? productId = null, int? variantId = null)
+    {
+        var rows = await db.StockMovementLots.AsNoTracking()
+            .Join(db.ProductLots.AsNoTracking(), ml => ml.LotId, lot => lot.Id,
+                (ml, lot) => new { ml, lot })
+            .Where(x => x.ml.StockMovement!.SourceType == sourceType && x.ml.StockMovement.SourceId == sourceId
+                && (productId == null || x.ml.StockMovement.ProductId == productId)
+                && (variantId == null || x.ml.StockMovement.VariantId == variantId))
+            .OrderBy(x => x.ml.Id)
+            .Select(x => new
+            {
+                x.lot.Id, x.lot.Numero, x.ml.Quantity, x.lot.DateExpiration
+            })
+            .ToListAsync();
+        return rows.Select(x => (object)new
+        {
+            id = x.Id,
+            number = x.Numero,
+            quantity = Math.Abs(x.Quantity),
+            expiryDate = CloudJson.Day(x.DateExpiration),
+        }).ToList();
+    }
+
     private static async Task<List<object>> SaleLineLotsAsync(
         AppDbContext db, int saleLineId)
     {

@@ -80,8 +80,8 @@ public static partial class CloudPullService
             await using var db = dbFactory();
             if (page == 0)
             {
-                (appliedStockPushIds, rejectAllStock) = await ResolveAppliedStockAsync(
-                    db, result.LastStockPushId, ct);
+                (appliedStockPushIds, rejectAllStock) = await DetectPendingBatchProductIdsAsync(
+                    result.LastStockPushId, db, ct);
             }
 
             if (page == 0 && ApplyCompanyProfile(
@@ -156,7 +156,7 @@ public static partial class CloudPullService
         // When stock from the last push is rejected as a whole, that push is finalized once after
         // every page has been processed.
         if (rejectAllStock)
-            await FinalizeAppliedStockPushAsync(dbFactory, ct);
+            await IngestNoteCertainsAsync(dbFactory, ct);
 
         CloudModuleApplyStats moduleApplyStats = default;
         // Sales, sales documents and module records are buffered across every page and applied
@@ -193,10 +193,10 @@ public static partial class CloudPullService
             install.SalesSyncBootstrapped = true;
             install.ModulesSyncBootstrapped = true;
             install.ProductIdentitySyncBootstrapped = true;
-            // LastSyncUtc is set only when the server said there was nothing more; stopping at
+            // LastPullAtUtc is set only when the server said there was nothing more; stopping at
             // MaxPullPages keeps the previous value.
             if (pulledCompletely)
-                install.LastSyncUtc = syncStart;
+                install.LastPullAtUtc = syncStart;
             if (!string.IsNullOrWhiteSpace(refreshedDeviceRole))
                 install.DeviceRole = refreshedDeviceRole;
             if (!string.IsNullOrWhiteSpace(refreshedDeviceCode))

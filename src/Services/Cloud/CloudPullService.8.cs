@@ -81,8 +81,8 @@ public static partial class CloudPullService
                 }
             }
 
-            var catalogUnits = await Catalog.CatalogService.GetUnitsAsync(ctx, includeInactive: true);
-            var produtgSet = await ctx.Products.AsNoTracking().OrderBy(p => p.Id).ToListAsync(ct);
+            var catalogUnits = await Catalog.CatalogService.GetUnitsAsync(ctx, includeArchived: true);
+            var produtgSet = await ctx.Products.AsNoTracking().Include(p => p.Category).ThenInclude(c => c!.Parent).OrderBy(p => p.Id).ToListAsync(ct);
             // Products with pending stock come first, so they fall into the earliest chunks. Those
             // chunks are the ones carrying the stock batch key "{pendingPushId}:{i}", which is
             // only set while i < pendingCount.
@@ -92,16 +92,14 @@ public static partial class CloudPullService
                 .ToList();
 
             productDtos = products.Select(p => new CloudCatalogProductPushDto(
-                p.Reference, p.CodeBarre, p.Name, p.PrixAchat, p.PrixVente,
-                p.StockActuel, p.SeuilAlerte, !p.IsActive,
-                p.Unit, p.SaleUnit, p.PackagingCoef,
-                p.DefaultTvaRate, p.IsTvaExempt,
-                p.ShortDescription, p.Brand, p.Family, p.SubFamily, p.Origin,
-                p.Weight, p.Dimensions, p.CustomsCode,
-                p.IsSaleable, p.IsPurchasable, p.UsageStockIndependant, p.IsAvailableImport,
-                p.PetitProduit, p.DefaultProductUnitId,
-                p.IsExcisable, p.IsAutoLiquidationTva, p.IsHasardeux,
-                p.Taint03eLocseq, p.Taint08eLocseq, p.Taint1abLocseq, p.Taint4abcdLocseq)).ToList();
+                p.Reference, p.CodeBarre ?? string.Empty, p.Name, p.Marque ?? string.Empty,
+                p.Category?.FullName ?? string.Empty, p.UniteMesure, p.ItemType,
+                p.Emplacement ?? string.Empty, p.Description ?? string.Empty,
+                p.TauxTva, p.Price, p.PrixAchat, p.PrixVenteMin,
+                p.Quantity, p.StockMinimum,
+                p.CanBeSold, p.CanBePurchased, p.TracksSerialNumbers, p.TracksLots,
+                p.DecimalesQuantite, p.DureeGarantieMois, p.IsArchived,
+                StockDeltaFor(p))).ToList();
 
             // The walk-in customer "Client comptant" is never pushed, whatever its case or
             // surrounding spaces.
@@ -206,7 +204,7 @@ public static partial class CloudPullService
                 d.OriginDeviceCode, d.OriginDeviceName,
                 d.CreatedByUserName,
                 d.CreatedAtUtc == default ? ToUtc(d.DateCreation) : ToUtc(d.CreatedAtUtc),
-                SalePrinted: false,
+                IsDeleted: false,
                 d.Lines.OrderBy(l => l.OrdreAffichage).ThenBy(l => l.Id).Select(l => new CloudCatalogSalesDocumentLinePushDto(
                     l.Product?.Reference, l.Product?.CodeBarre, l.Description, l.Details,
                     l.Quantite, l.PrixUnitaire, l.RemiseValeur, l.RemisePourcentage,
@@ -373,7 +371,7 @@ public static partial class CloudPullService
 
         // This only runs once every batch has been sent. If PushCatalogAsync throws, the stock lot
         // stays pending and the hash is not updated, so the next call retries the full push.
-        await CompleteStockPushAsync(dbFactory, products, ct);
+        await IngestCertainsAsync(dbFactory, ct, products);
 
         // This runs only after a complete send. The stored hash and synced key lists then describe
         // what the cloud actually received.
@@ -382,6 +380,10 @@ public static partial class CloudPullService
             i.CatalogPushHash = payloadHash;
             i.LastCatalogPushAtUtc = DateTime.UtcNow;
             i.LastUploadSyncedAtUtc = DateTime.UtcNow;
+            // The stock lot has been transmitted and its delta moved into the baseline above: it
+            // is no longer pending, so the next push freezes a new one.
+            i.PendingStockPushId = null;
+            i.PendingStockBatchCount = 0;
             // The current keys become the reference for the next run's comparison. Anything
             // deleted locally after this point will be detected then.
             i.SyncedDraftUids = currentDraftUids;

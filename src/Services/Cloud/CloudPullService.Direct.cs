@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Mon_Gestionnaire_Pro.Core;
 using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 

@@ -39,23 +39,6 @@ public static partial class CloudPullService
         => (value ?? string.Empty).Trim().ToLowerInvariant();
 
     /// <summary>
-    /// Pousse le catalogue si au moins un produit n'a jamais été catalogué vers le cloud, ou si forcé.
-    /// </summary>
-    public static async Task<bool> PushCatalogIfNeededAsync(Func<AppDbContext> dbFactory, CloudApiClient api, bool force = false, CancellationToken ct = default)
-    {
-        var hasUncataloguedProduct = await CloudPushHelper.ReadAsync(dbFactory, async db =>
-            await db.Products.AsNoTracking().AnyAsync(p => !p.IsDeleted && p.CataloguedAtUtc == null, ct));
-
-        // Without force, the push happens only when some non-deleted product has never been
-        // catalogued; the result says whether a push ran.
-        if (!force && !hasUncataloguedProduct)
-            return false;
-
-        await CloudCatalogSyncService.PushCatalogAsync(dbFactory, api);
-        return true;
-    }
-
-    /// <summary>
     /// Delta de stock en attente d'envoi au cloud (<c>CloudStockPending</c>) pour les
     /// produits sans variantes qui ont une <c>CloudStockBase</c>. Null pour les produits
     /// à variantes ou sans base cloud.
@@ -76,7 +59,6 @@ public static partial class CloudPullService
         // Products with variants are never frozen; StockDeltaFor returns null for them for the
         // same reason.
         var products = await db.Products.Where(p => !p.HasVariants).ToListAsync(ct);
-        var now = DateTime.UtcNow;
         var touched = 0;
         foreach (var p in products)
         {
@@ -88,11 +70,9 @@ public static partial class CloudPullService
             // pending value. Freezing twice with no stock change therefore counts nothing twice.
             // Example: base 10, quantity 7 gives pending -3.
             p.CloudStockPending = p.Quantity - baseValue;
-            // Only a real change stamps the time and counts as touched; with nothing touched, no
-            // save happens.
+            // Only a real change counts as touched; with nothing touched, no save happens.
             if (p.CloudStockPending != before)
             {
-                p.CloudStockLocalChangedAtUtc = now;
                 touched++;
             }
         }
@@ -100,274 +80,6 @@ public static partial class CloudPullService
         if (touched > 0)
             await db.SaveChangesAsync(ct);
         return touched;
-    }
-
-    /// <summary>
-    /// Solde les deltas confirmés par le push avec un compare-and-swap atomique :
-    /// il soustrait exactement <c>PushedValue</c> de <c>CloudStockPending</c> à condition
-    /// que la valeur d'origine du push soit toujours présente en base. Ce mécanisme
-    /// évite qu'un delta figé entre la lecture et la soustraction soit soldé deux fois.
-    /// Met à jour <c>CloudStockLocalChangedAtUtc</c> si le delta est soldé à zéro.
-    /// </summary>
-    private static async Task CompleteStockPushAsync(Func<AppDbContext> dbFactory, List<Product> sent, CancellationToken ct)
-    {
-        if (sent.Count == 0)
-            return;
-
-        await CloudPushHelper.WriteAsync(dbFactory, async db =>
-        {
-            var now = DateTime.UtcNow;
-            foreach (var s in sent)
-            {
-                // The WHERE clause is the compare-and-swap: the row is updated only while the
-                // pending value still equals what was pushed. If a new freeze changed it in
-                // between, affected is 0 and nothing is subtracted twice.
-                var affected = await db.Database.ExecuteSqlInterpolatedAsync(
-                    $"""
-                    UPDATE products
-                       SET cloud_stock_base = {s.Quantity - s.PushedValue},
-                           cloud_stock_pending = COALESCE(cloud_stock_pending, 0) - {s.PushedValue},
-                           cloud_stock_local_changed_at_utc = CASE
-                               WHEN COALESCE(cloud_stock_pending, 0) - {s.PushedValue} = 0 THEN {now}
-                               ELSE cloud_stock_local_changed_at_utc
-                           END
-                     WHERE cataloged_at_utc IS NOT NULL
-                       AND cloud_stock_base IS NOT NULL
-                       AND COALESCE(cloud_stock_pending, 0) = {s.PushedValue}
-                       AND Id IN (SELECT Id FROM products WHERE Reference IS {s.Reference} OR REPLACE(LOWER(Reference),' ','') = REPLACE(LOWER({s.Reference ?? string.Empty}),' ',''))
-                    """,
-                    ct);
-                if (affected == 0)
-                    AppLogger.Instance.Info($"CloudPull : delta deja solde pour '{s.Reference}' (compare-and-swap sans effet).");
-            }
-        });
-    }
-
-    /// <summary>
-    /// Dérive l'ensemble des IDs produits effectivement appliqués par le dernier push
-    /// à partir de l'historique de synchro. <c>CompleteSet</c> est faux quand aucune
-    /// enveloppe <c>_meta.produit_ids</c> n'a été trouvée.
-    /// </summary>
-    public static async Task<(HashSet<int> AppliedIds, bool CompleteSet)> ResolveAppliedStockAsync(
-        AppDbContext db, string? lastStockPushId, CancellationToken ct = default)
-    {
-        // First pass: finds the newest envelope carrying produit_ids. Only the 500 newest stock
-        // rows are scanned, so an older envelope is not seen.
-        var envelopeRows = await db.CloudSyncHistoriques
-            .AsNoTracking()
-            .Where(h => h.Domaine == "stock" && EF.Functions.Like(h.Payload, "%produit_ids%"))
-            .OrderByDescending(h => h.Id)
-            .Take(500)
-            .Select(h => new { h.Id, h.Payload })
-            .ToListAsync(ct);
-
-        HashSet<int>? declaredIds = null;
-        var negativeAdjustmentFound = false;
-
-        foreach (var metaRow in envelopeRows)
-        {
-            try
-            {
-                using var doc = System.Text.Json.JsonDocument.Parse(metaRow.Payload);
-                if (!doc.RootElement.TryGetProperty("_meta", out var metaEl))
-                    continue;
-                var pushId = metaEl.TryGetProperty("push_id", out var pushIdEl) ? pushIdEl.GetString() : null;
-
-                // With a known push id, only the envelope of that push counts; with a null id, the
-                // newest envelope with ids is taken.
-                if (lastStockPushId is not null && !string.Equals(pushId, lastStockPushId, StringComparison.OrdinalIgnoreCase))
-                    continue;
-
-                // Non-numeric entries are dropped. A _meta with no produit_ids leaves declaredIds
-                // null and the scan moves on to older rows.
-                declaredIds = metaEl.TryGetProperty("produit_ids", out var idsEl)
-                    ? idsEl.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.Number).Select(x => x.GetInt32()).ToHashSet()
-                    : null;
-                if (declaredIds is not null)
-                    break;
-            }
-            catch (System.Text.Json.JsonException)
-            {
-                /* ligne malformée : on continue avec les suivantes */
-            }
-        }
-
-        if (declaredIds is null)
-        {
-            AppLogger.Instance.Info("Stock push : aucune enveloppe _meta.produit_ids trouvée — retombée sur le filtrage par référence.");
-            // An empty set with CompleteSet false tells callers to fall back to reference
-            // filtering instead of treating the push as applying nothing.
-            return ([], false);
-        }
-
-        var historyRows = await db.CloudSyncHistoriques
-            .AsNoTracking()
-            .Where(h => h.Domaine == "stock")
-            .OrderByDescending(h => h.Id)
-            .Take(500)
-            .Select(h => new { h.Id, h.Payload })
-            .ToListAsync(ct);
-
-        var appliedIds = new HashSet<int>();
-        foreach (var row in historyRows)
-        {
-            try
-            {
-                using var doc = System.Text.Json.JsonDocument.Parse(row.Payload);
-                var evenement = doc.RootElement.TryGetProperty("evenement", out var evEl) ? evEl.GetString() : null;
-                var ref_ = doc.RootElement.TryGetProperty("reference_produit", out var refEl) ? refEl.GetString() : null;
-
-                // Warehouse stock events are never counted as applied, even when their product id
-                // is in the declared set.
-                if (evenement == "entrepot_stock" && ref_ is not null)
-                {
-                    if (!negativeAdjustmentFound)
-                        AppLogger.Instance.Info($"Stock push : alerte stock négatif pour '{ref_}' (serveur n'a pas pu décrémenter — conflit de référence).");
-                    continue;
-                }
-
-                // A product counts as applied only when its history row has a numeric produit_id
-                // that the envelope also declared.
-                if (doc.RootElement.TryGetProperty("produit_id", out var pIdEl)
-                    && pIdEl.ValueKind == System.Text.Json.JsonValueKind.Number
-                    && declaredIds.Contains(pIdEl.GetInt32()))
-                {
-                    appliedIds.Add(pIdEl.GetInt32());
-                }
-            }
-            catch (System.Text.Json.JsonException)
-            {
-                /* ligne malformée : on continue avec les suivantes */
-            }
-        }
-
-        return (appliedIds, true);
-    }
-
-    /// <summary>
-    /// Finalise un push de stock réussi : solde les deltas confirmés exactement par le
-    /// serveur (par compare-and-swap atomique), puis émet un log Info diagnostique
-    /// permettant de vérifier en un coup d'oeil le comportement retenu par le serveur.
-    /// Un push sans pond confirmé ne déclenche aucune action de solde.
-    /// </summary>
-    private static async Task FinalizeAppliedStockPushAsync(Func<AppDbContext> dbFactory, CancellationToken ct)
-    {
-        await CloudPushHelper.WriteAsync(dbFactory, async db =>
-        {
-            var pondIds = await db.CloudSyncPendings.AsNoTracking().Where(p => p.Domaine == "stock").Select(p => p.ElementId).ToListAsync(ct);
-            var (appliedIds, hasEnvelopeMeta) = await ResolveAppliedStockAsync(db, CloudSyncService.GetLastStockPushId());
-
-            var pondIdStrings = pondIds.Select(i => i.ToString(System.Globalization.CultureInfo.InvariantCulture)).ToHashSet();
-            // References are only loaded in fallback mode, when no envelope gave ids; lowercase
-            // keeps the match case-insensitive.
-            var pondLowerRefs = !hasEnvelopeMeta
-                ? await db.Products.AsNoTracking()
-                    .Where(p => p.CloudStockBase != null && p.CloudStockPending != 0 && pondIdStrings.Contains(p.Id.ToString()))
-                    .Select(p => p.Reference.ToLower())
-                    .ToListAsync(ct)
-                : new List<string>();
-            var (sent, notHereCount) = CloudStockConfirmService.ResolveAppliedPush(pondIds, appliedIds, pondLowerRefs);
-
-            var isLegacy = string.IsNullOrWhiteSpace(CloudSyncService.GetLastStockPushId());
-            AppLogger.Instance.Info($"Stock push {(isLegacy ? "snapshot" : "ponctuel")} — {sent.Count} confirmé(s) par le serveur, {notHereCount} absent(s) du payload (conflit de référence ou autre client).");
-
-            // On solde les pond que le serveur a exactement appliqués.
-            await CompleteStockPushAsync(dbFactory, sent, ct);
-        });
-    }
-
-    /// <summary>
-    /// Tire catalogue puis clients/fournisseurs (source de vérité = le web).
-    /// Le curseur est avancé UNIQUEMENT si la totalité des lots d'un domaine a été
-    /// appliquée, jamais avant.
-    /// </summary>
-    public static async Task<CloudPullOutcome> PullAsync(Func<AppDbContext> dbFactory, CloudApiClient api, bool forceBootstrap = false, CancellationToken ct = default, Action<string>? onProgress = null)
-    {
-        if (!api.IsConfigured)
-            throw new InvalidOperationException("L'URL cloud est obligatoire.");
-        if (!api.IsAuthenticated)
-            throw new InvalidOperationException("Connectez-vous au cloud avant d'importer.");
-
-        // A bootstrap pulls from DateTime.MinValue and ignores the saved cursors.
-        var catalogueSince = forceBootstrap ? DateTime.MinValue : CloudSyncService.GetLastCataloguePull();
-        var clientsSince = forceBootstrap ? DateTime.MinValue : CloudSyncService.GetLastClientPull();
-
-        var products = await api.PullProductsAsync(catalogueSince, BatchSize);
-        var customers = await api.PullCustomersAsync(clientsSince, BatchSize);
-        onProgress?.Invoke($"Récupéré : {products.Count} produit(s), {customers.Count} client(s)…");
-
-        // The applied set is resolved before any product is merged, so the stock migration and
-        // rebase see the same push state.
-        var stockApplied = await CloudPushHelper.ReadAsync(dbFactory, async db => await ResolveAppliedStockAsync(db, CloudSyncService.GetLastStockPushId(), ct));
-        var stockPushOutcomePull = SevenDeuxSept.ResolveStockPush(stockApplied.CompleteSet ? stockApplied.AppliedIds : null);
-
-        // Index "tout le catalogue" : permet de détecter un produit jamais catalogué poussé depuis le web.
-        var allRemote = await api.PullAllProductsIndexedByPageAsync(BatchSize, MaxPullPages);
-        CloudSyncService.SetPulledRemoteProductIndex(allRemote.Index);
-        var presumedItems = CloudPresumedConflictResolver.CollectPresumedItemReferences(allRemote.Pages);
-        CloudSyncService.SetPresumedItemReferences(presumedItems);
-        CloudSyncService.SetCloudCatalogItemCount(allRemote.TotalCount);
-        onProgress?.Invoke($"Index stock : {allRemote.TotalCount} produit(s) sur le cloud.");
-
-        await CloudPushHelper.WriteAsync(dbFactory, async db =>
-        {
-            var pondIds = await db.CloudSyncPendings.AsNoTracking().Where(p => p.Domaine == "item" || p.Domaine == "stock").Select(p => p.ElementId).ToListAsync(ct);
-            var freezeReasons = CloudFreezeOutcome.ClassifyFreezeReasons(null);
-            if (pondIds.Any(id => freezeReasons.ContainsKey(id)))
-            {
-                AppLogger.Instance.Warning(CloudFreezeOutcome.FormatFrozenNotificationLine(freezeReasons.Count));
-            }
-            await CloudSyncService.MigrateStockPushAppliedAsync(
-                stockPushOutcomePull,
-                db,
-                x => AppLogger.Instance.Warning(x),
-                x => AppLogger.Instance.Info(x),
-                ct);
-        });
-
-        var items = await CloudPushHelper.WriteAsync(dbFactory, async db => await ApplyProductsAsync(db, products, ct));
-        var cust = await CloudPushHelper.WriteAsync(dbFactory, async db => await ApplyCustomersAsync(db, customers, ct));
-
-        // Échec du cache distant (allRemote.CacheFailed) : on ne pose surtout pas le
-        // curseur « catalogue à jour », sinon un goulot d'1 tentative fait disparaître
-        // définitivement tout ce qui aurait dû être détecté comme un conflit jamais catalogué.
-        var catalogBehind = products.Count == 0 && allRemote.TotalCount > 0 && !await CloudPushHelper.ReadAsync(dbFactory, db => db.Products.AsNoTracking().AnyAsync(ct));
-        // A full page (count at BatchSize) may mean more rows remain. This request is skipped when
-        // the remote index cache failed.
-        if ((products.Count >= BatchSize || catalogBehind) && !allRemote.CacheFailed)
-        {
-            CloudSyncService.RequestFullCataloguePull();
-            if (catalogBehind)
-                onProgress?.Invoke("Catalogue local vide : tirage complet forcé.");
-        }
-
-        var warrantyPull = await CloudManagedPayload.BuildWarrantyProductPullManifestAsync(dbFactory, api, BatchSize);
-        // Not run during a bootstrap. It fires only when nothing was applied locally but warranty
-        // rows are still needed from the cloud.
-        if (!forceBootstrap && warrantyPull.CloudRowsNeeded && items == 0 && cust == 0)
-        {
-            CloudSyncService.RequestFullCataloguePull();
-            onProgress?.Invoke("Catalogue à jour (curseur pull resynchronisé sur l'index cloud).");
-        }
-
-        if (cust == 0 && (customers.Count >= BatchSize))
-        {
-            CloudSyncService.RequestFullCataloguePull();
-        }
-
-        var lines = await CloudPushHelper.WriteAsync(dbFactory, async db => await db.Lignes_commandes.ToListAsync(ct));
-
-        var supp = await CloudPushHelper.WriteAsync(dbFactory, async db => await ApplySuppliersAsync(db, SevenDeuxSept.Filter(await api.PullSuppliersAsync(CloudSyncService.GetLastSupplierPull(), BatchSize)), ct));
-        onProgress?.Invoke($"Traité : {items} produit(s), {cust} client(s), {supp} fournisseur(s).");
-
-        return new CloudPullOutcome(
-            items,
-            cust,
-            supp,
-            lines.Count,
-            Function.CatRequestCompleteSetFrom(products.Count, CloudSyncService.GetLastCataloguePull(), MaxPullPages, Math.Min(MaxPullPages, BatchSize), catalogueSince, forceBootstrap),
-            Function.CliRequestCompleteSetFrom(customers.Count, CloudSyncService.GetLastClientPull(), MaxPullPages, Math.Min(MaxPullPages, BatchSize), clientsSince, forceBootstrap),
-            Function.PulledProductCatalogueIds(allRemote.Pages));
     }
 
     /// <summary>
@@ -405,7 +117,7 @@ public static partial class CloudPullService
                 byName.TryAdd(p.Name.Trim(), p);
         }
 
-        var catalogUnits = await CatalogService.GetUnitsAsync(db, activeOnly: true);
+        var catalogUnits = await CatalogService.GetUnitsAsync(db, includeArchived: false);
         int applied = 0;
         bool hasMutations = false;
         foreach (var dto in pulled)

@@ -62,6 +62,33 @@ public static partial class CloudSync
                 _lastPushError = ex.DisplayMessage;
             }
 
+            // Catalogue, ventes, documents et modules demandés par RequestCatalogSync ou une
+            // opération enregistrée : publiés avant le tirage, qui reconnaît le lot de stock envoyé.
+            bool catalogDue, catalogForce;
+            lock (Lock)
+            {
+                catalogDue = _catalogDueUtc is { } catalogAt && catalogAt <= now;
+                catalogForce = _catalogForce;
+            }
+            if (catalogDue)
+            {
+                _activity = "Publication du catalogue…";
+                try
+                {
+                    await CloudPullService.PushAsync(api, DbFactory, catalogForce, CancellationToken.None);
+                    lock (Lock)
+                    {
+                        _catalogDueUtc = null;
+                        _catalogForce = false;
+                    }
+                }
+                catch (CloudApiException ex) when (!ex.IsNetwork && !ex.IsAccessRevoked && ex.Status != 429)
+                {
+                    _lastPushOk = false;
+                    _lastPushError = ex.DisplayMessage;
+                }
+            }
+
             bool forcePull;
             lock (Lock) forcePull = _forceBootstrapPull;
             if (forcePull || now - _lastPullAttemptUtc >= PullInterval)

@@ -36,8 +36,6 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
 
         private const string CompanyLanguageKey = "Langue";
 
-        public static LocalizationService Instance { get; } = new();
-
         /// <summary>Langues proposées dans les listes de choix (documents, préférences).</summary>
         public static string[] SupportedLanguageDisplays { get; } = { "Français", "English" };
 
@@ -80,6 +78,9 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             ("Common.Finish", "Terminer", "Finish"), ("Common.Lang_FrFlag", "Français", "Français"),
             ("Common.Lang_EnFlag", "English", "English"),
         };
+
+        // Après CommonKeys : les champs statiques s'initialisent dans l'ordre du texte.
+        public static LocalizationService Instance { get; } = new();
 
         public event Action? LanguageChanged;
 
@@ -185,7 +186,7 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
         private static string TextFromKey(string key)
         {
             var name = key.Contains('.') ? key[(key.IndexOf('.') + 1)..] : key;
-            name = Regex.Replace(name, "^(Text|Header|Content|Title|PlaceholderText|Watermark|Tip|ToolTip|Code|Label)_", "");
+            name = Regex.Replace(name, "^(Text|Header|Content|Title|PlaceholderText|Watermark|Tip|ToolTip|Code|Label|Name|Col|Btn)_", "");
             var words = name.Split('_', StringSplitOptions.RemoveEmptyEntries)
                 .Select(w => w.All(char.IsDigit) ? "{" + w + "}" : w);
             return string.Join(" ", words);

@@ -300,7 +300,7 @@ public static class ScanCodeService
             // 2. Produit sans variantes.
             var lowered = code.ToLower();
             var products = db.Products.AsNoTracking().Where(p => !p.IsArchived);
-            if (sellableOnly) products = products.Sellable();
+            if (sellableOnly) products = ProductService.Sellable(products);
             // Barcode is tried before reference for each candidate; comparison is case-insensitive
             // through ToLower on both sides.
             var product = await products.FirstOrDefaultAsync(p => p.CodeBarre != null && p.CodeBarre.ToLower() == lowered)

@@ -161,6 +161,9 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
         public long? LastPullCursorUtc { get; set; }
         public DateTime? LastPullAtUtc { get; set; }
         public string? CatalogPushHash { get; set; }
+        public DateTime? LastCatalogPushAtUtc { get; set; }
+        public DateTime? LastUploadSyncedAtUtc { get; set; }
+        public string? LastCertainsSyncUtc { get; set; }
         public string? PendingStockPushId { get; set; }
         public int PendingStockBatchCount { get; set; }
         public List<string> SyncedDraftUids { get; set; } = new();
