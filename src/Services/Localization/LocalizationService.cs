@@ -59,7 +59,7 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             }
         }
 
-        /// <summary>Clés communes nommées en anglais dans le code (Common.Cancel…).</summary>
+        /// <summary>Clés enregistrées : communes nommées en anglais (Common.Cancel…) et premier démarrage (FirstRun.…).</summary>
         private static readonly (string Key, string French, string English)[] CommonKeys =
         {
             ("Common.Cancel", "Annuler", "Cancel"), ("Common.Close", "Fermer", "Close"),
@@ -77,6 +77,30 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             ("Common.Warning", "Avertissement", "Warning"), ("Common.Attention", "Attention", "Attention"),
             ("Common.Finish", "Terminer", "Finish"), ("Common.Lang_FrFlag", "Français", "Français"),
             ("Common.Lang_EnFlag", "English", "English"),
+            // Premier démarrage (FirstRunService) : choix du point de départ et messages de l'assistant.
+            ("FirstRun.Choix_nouvelle", "Nouvelle entreprise", "New business"),
+            ("FirstRun.Description_nouvelle", "Je démarre mon activité dans le logiciel, sans historique à reprendre.", "I start my business in the software, with no history to carry over."),
+            ("FirstRun.Action_nouvelle_1", "Créez vos articles dans Articles, puis saisissez le stock de départ.", "Create your items in Items, then enter the opening stock."),
+            ("FirstRun.Action_nouvelle_2", "Créez les comptes des vendeurs, caissiers et comptables dans Paramètres.", "Create the sellers', cashiers' and accountants' accounts in Settings."),
+            ("FirstRun.Action_nouvelle_3", "Enregistrez votre première vente depuis Ventes ou Caisse.", "Record your first sale from Sales or Cash desk."),
+            ("FirstRun.Choix_existante", "Entreprise existante", "Existing business"),
+            ("FirstRun.Description_existante", "Mon entreprise tourne déjà : je reprends mon catalogue et mes soldes à la date de bascule.", "My business is already running: I carry over my catalogue and balances at the switch-over date."),
+            ("FirstRun.Action_existante_1", "Importez le catalogue : produits, clients et fournisseurs.", "Import the catalogue: products, customers and suppliers."),
+            ("FirstRun.Action_existante_2", "Saisissez le stock et la trésorerie à la date de bascule.", "Enter the stock and cash at the switch-over date."),
+            ("FirstRun.Action_existante_3", "Reprenez les créances clients et les dettes fournisseurs.", "Carry over customer receivables and supplier debts."),
+            ("FirstRun.Choix_formation", "Mode formation", "Training mode"),
+            ("FirstRun.Description_formation", "Je découvre le logiciel sur des données d'essai, sans effet sur une vraie comptabilité.", "I discover the software on sample data, with no effect on real accounts."),
+            ("FirstRun.Action_formation_1", "Parcourez les pages de la barre latérale.", "Browse the pages of the sidebar."),
+            ("FirstRun.Action_formation_2", "Enregistrez des ventes et des achats d'essai.", "Record sample sales and purchases."),
+            ("FirstRun.Action_formation_3", "Quittez le mode formation depuis Paramètres avant de travailler pour de vrai.", "Leave training mode from Settings before working for real."),
+            ("FirstRun.Nom_entreprise", "Saisissez le nom de l'entreprise.", "Enter the business name."),
+            ("FirstRun.Email_entreprise_invalide", "L'e-mail de l'entreprise n'est pas valide.", "The business e-mail is not valid."),
+            ("FirstRun.Logo_introuvable", "Le fichier du logo est introuvable.", "The logo file cannot be found."),
+            ("FirstRun.Nom_administrateur", "Saisissez le nom complet de l'administrateur.", "Enter the administrator's full name."),
+            ("FirstRun.Email_administrateur", "Saisissez un e-mail valide pour l'administrateur : il sert d'identifiant de connexion.", "Enter a valid e-mail for the administrator: it is the sign-in identifier."),
+            ("FirstRun.Mot_de_passe_regles", "Le mot de passe doit compter 8 caractères minimum avec au moins une lettre et un chiffre.", "The password must have at least 8 characters with at least one letter and one digit."),
+            ("FirstRun.Mots_de_passe_differents", "Les deux mots de passe ne sont pas identiques.", "The two passwords do not match."),
+            ("FirstRun.Dossier_copie_introuvable", "Le dossier de sauvegarde externe est introuvable.", "The external backup folder cannot be found."),
         };
 
         // Après CommonKeys : les champs statiques s'initialisent dans l'ordre du texte.

@@ -116,7 +116,7 @@ internal sealed class ConstrainedElement : Container
         float w = Math.Min(width, MaxWidth ?? width), h = Math.Min(height, MaxHeight ?? height);
         var plan = Child?.Measure(ctx, w, h) ?? SpacePlan.Full(0, 0);
         if (plan.Kind == SpaceKind.Wrap) return plan;
-        float pw = Math.Clamp(plan.Width, MinWidth ?? 0, w), ph = Math.Clamp(plan.Height, Math.Min(MinHeight ?? 0, h), h);
+        float pw = Math.Clamp(plan.Width, Math.Min(MinWidth ?? 0, w), w), ph = Math.Clamp(plan.Height, Math.Min(MinHeight ?? 0, h), h);
         return plan with { Width = MinWidth.HasValue && MinWidth == MaxWidth ? w : pw, Height = ph };
     }
 
