@@ -242,6 +242,13 @@ public partial class AppDbContext : DbContext
 
         // Filet : colonnes et tables du modèle qu'aucune étape n'a créées.
         EnsureModelSchema(context);
+
+        // « Client comptant » : le client système du comptoir, choisi par défaut à chaque vente.
+        if (!context.Customers.Any(c => c.Nom == "Client comptant"))
+        {
+            context.Customers.Add(new Customer { Nom = "Client comptant" });
+            context.SaveChanges();
+        }
         context.ChangeTracker.Clear();
     }
 }

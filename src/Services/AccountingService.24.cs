@@ -126,9 +126,10 @@ public static partial class AccountingService
                 .Where(l => l.Entry != null && l.Entry.Date >= minDate && l.Entry.Date <= fyEnd && l.Entry.Source != "Cloture" && l.Account != null && l.Account.Classe >= 1 && l.Account.Classe <= 5)
                 .ToListAsync();
 
-            // Advance and deposit accounts are left out here because they are listed per customer
-            // further down with their own sign.
-            foreach (var b in exLines.GroupBy(l => l.AccountId).Where(g => g.First().Account.Numero != advancesAccount && g.First().Account.Numero != depositsAccount).Select(g => new
+            // Customer (411), supplier (401), advance and deposit accounts are left out here because
+            // they are listed per third party further down with their own sign.
+            foreach (var b in exLines.GroupBy(l => l.AccountId).Where(g => g.First().Account.Numero != advancesAccount && g.First().Account.Numero != depositsAccount
+                && !g.First().Account.Numero.StartsWith("411") && !g.First().Account.Numero.StartsWith("401")).Select(g => new
             {
                 Account = g.First().Account,
                 Debit = g.Sum(l => l.Debit),

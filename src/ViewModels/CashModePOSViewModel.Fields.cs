@@ -36,9 +36,9 @@ public partial class CashModePOSViewModel : ViewModelBase
     [ObservableProperty] private int _pendingDraftsCount;
 
     /// <summary>
-    /// Starts on "Comptant" so a new sale defaults to the cash payment path.
+    /// Starts on "Espèces" (as NewSale resets it) so a new sale defaults to the cash payment path.
     /// </summary>
-    [ObservableProperty] private string _selectedPaymentMode = "Comptant";
+    [ObservableProperty] private string _selectedPaymentMode = "Espèces";
     [ObservableProperty] private string _selectedMobileMoneyProvider = "Manual";
     [ObservableProperty] private Account? _selectedTreasuryAccount;
     [ObservableProperty] private string _transactionReference = "";

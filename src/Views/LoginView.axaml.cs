@@ -25,10 +25,22 @@ namespace Mon_Gestionnaire_Pro.Views
         private readonly DispatcherTimer _lockTimer = new() { Interval = TimeSpan.FromSeconds(1) };
         private LoginViewModel? _viewModel;
         private bool _started;
+        /// <summary>Administrateur que l'assistant vient de créer : connecté par la fenêtre de connexion suivante.</summary>
+        private static (string Email, string Password)? _pendingSignIn;
 
         public LoginView()
         {
             InitializeComponent();
+            // La base est prête avant que App ne crée le LoginViewModel : celui-ci lit à sa
+            // construction l'identité de l'entreprise (nom, logo) dans la configuration chargée.
+            try
+            {
+                AppDbContext.InitializeDatabase();
+            }
+            catch (Exception ex)
+            {
+                LoggerService.LogException(ex, "LoginView - base de données");
+            }
             _lockTimer.Tick += (_, _) => _viewModel?.Tick();
             DataContextChanged += (_, _) => Wire(DataContext as LoginViewModel);
             Opened += async (_, _) => await StartAsync();
@@ -69,7 +81,6 @@ namespace Mon_Gestionnaire_Pro.Views
 
             try
             {
-                await Task.Run(AppDbContext.InitializeDatabase);
                 FirstRunService.ApplyPendingTermsAcceptance();
                 LocalizationService.Instance.ApplySavedLanguageFor(null);
             }
@@ -98,6 +109,15 @@ namespace Mon_Gestionnaire_Pro.Views
 
             if (_viewModel.FocusPasswordFirst) PasswordBox.Focus(); else EmailBox.Focus();
             await _viewModel.LoadStatusAsync();
+
+            if (_pendingSignIn is { } signIn)
+            {
+                // Connexion automatique qui suit l'assistant de nouvelle entreprise.
+                _pendingSignIn = null;
+                _viewModel.Email = signIn.Email;
+                _viewModel.Password = signIn.Password;
+                await _viewModel.LoginCommand.ExecuteAsync(null);
+            }
         }
 
         /// <summary>Écran de premier démarrage : langue, conditions, puis l'un des quatre parcours.</summary>
@@ -151,8 +171,10 @@ namespace Mon_Gestionnaire_Pro.Views
         {
             var wizardVm = new WelcomeWizardViewModel();
             var wizard = new WelcomeWizardWindow { DataContext = wizardVm };
+            var finished = false;
             wizardVm.RequestFinish = choice =>
             {
+                finished = true;
                 // « Entreprise existante » et « formation » reprennent la main une fois le
                 // tableau de bord affiché.
                 MainWindow.PendingStartChoice = choice == StartChoice.NouvelleEntreprise ? null : choice;
@@ -164,6 +186,8 @@ namespace Mon_Gestionnaire_Pro.Views
             wizardVm.PickLogoAsync = () => PickFileAsync(wizard, "Logo de l'entreprise", "*.png", "*.jpg", "*.jpeg");
             wizardVm.PickFolderAsync = () => PickFolderAsync(wizard);
             await wizard.ShowDialog(this);
+            if (finished && wizardVm.Admin is { } admin)
+                _pendingSignIn = (admin.Email, wizardVm.ConsumeAdminPassword());
         }
 
         /// <summary>« Créer une nouvelle entreprise » : la base est archivée puis l'installation recommence.</summary>

@@ -369,8 +369,8 @@ app.MapPut("/api/sync/snapshots/{kind}", async (HttpContext c, string kind) =>
             throw new ApiError(409, "VERSION_PERIMEE", "Une version plus récente est déjà enregistrée.");
         t.Snapshots[kind] = new Snap
         {
-            Kind = kind, Body = body, Version = version, SchemaVersion = (int)(Json.L(o, "schemaVersion") ?? 1),
-            GeneratedAt = Json.T(o, "generatedAt") ?? DateTime.UtcNow, StoredAt = DateTime.UtcNow,
+            Kind = kind, Body = body, Version = version, SchemaVersion = (int)(Json.L(o, "schemaVersion") ?? Json.L(o, "schema") ?? 1),
+            GeneratedAt = Json.T(o, "generatedAt") ?? Json.T(o, "generated_at") ?? DateTime.UtcNow, StoredAt = DateTime.UtcNow,
         };
         return new { kind, version, storedAt = Store.Iso(DateTime.UtcNow) };
     });
@@ -746,9 +746,22 @@ app.MapGet("/api/owner/tenants/{tenantId}/snapshots", (HttpContext c, string ten
         kind = x.Kind, version = x.Version, schemaVersion = x.SchemaVersion, generatedAt = Store.Iso(x.GeneratedAt), storedAt = Store.Iso(x.StoredAt),
     }).ToList()));
 
+// Le poste envoie {kind, version, generated_at, period, schema, currency, app_version, body} (CloudSnapshotService) ;
+// l'espace propriétaire lit {kind, version, generatedAt, schemaVersion, period, currency, sourceAppVersion, data} (ConsultationPages).
+static string OwnerView(string body)
+{
+    if (JsonNode.Parse(body) is not JsonObject o || !o.ContainsKey("body")) return body;
+    return new JsonObject
+    {
+        ["kind"] = o["kind"]?.DeepClone(), ["version"] = o["version"]?.DeepClone(), ["generatedAt"] = o["generated_at"]?.DeepClone(),
+        ["schemaVersion"] = o["schema"]?.DeepClone(), ["period"] = o["period"]?.DeepClone(), ["currency"] = o["currency"]?.DeepClone(),
+        ["sourceAppVersion"] = o["app_version"]?.DeepClone(), ["data"] = o["body"]?.DeepClone(),
+    }.ToJsonString();
+}
+
 app.MapGet("/api/owner/tenants/{tenantId}/snapshots/{kind}", (HttpContext c, string tenantId, string kind) => Locked(() =>
     OwnerTenant(Owner(c), tenantId).Snapshots.TryGetValue(kind, out var snap)
-        ? Results.Content(snap.Body, "application/json")
+        ? Results.Content(OwnerView(snap.Body), "application/json")
         : throw new ApiError(404, "INSTANTANE_INTROUVABLE", "Instantané jamais produit.")));
 
 // Reprise : un code à usage unique, valable 15 minutes, qui appaire le nouvel appareil comme principal.

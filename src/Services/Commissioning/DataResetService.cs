@@ -34,6 +34,7 @@ public static class DataResetService
         "StockMovementLots", "StockConsumptions", "SaleLineOptions", "SaleLines", "Sales",
         "PurchaseReceptionFees", "PurchaseReceptionLines", "PurchaseReceptions",
         "PurchaseLines", "PurchaseOrderLines", "PurchaseOrders",
+        "PosPromotions", "PosRiskEvents", "PackagingDeposits", "LoyaltyTransactions",
         "CashMovements", "CashSessions", "StockMovements", "ProductLots", "SerialNumbers",
         "SupplierContacts", "Suppliers",
         "ProductComponents", "ProductOptionGroupLinks", "OptionChoices", "OptionGroups",

@@ -361,7 +361,7 @@ public static partial class ImportService
             var match = byKey.Values.FirstOrDefault(c => c.NameKey == key && (parent == null ? c.ParentId == null : c.ParentId == parent.Id));
             if (match != null) return match;
 
-            var category = new ProductCategory { Name = name, ParentId = parent?.Id, DateCreation = w.Now };
+            var category = new ProductCategory { Name = name, NameKey = key, ParentId = parent?.Id, DateCreation = w.Now };
             db.ProductCategories.Add(category);
             await w.SaveAsync();
             w.Created("ProductCategory", category.Id);

@@ -17,7 +17,7 @@ public static partial class ImportService
     private static async Task ApplyProductsAsync(BatchWriter w, List<ImportRow> allRows)
     {
         var db = w.Db;
-        var creates = allRows.Where(r => r.Plan != null).ToList();
+        var creates = allRows.Where(r => r.Plan is ProductPlan).ToList();
 
         // Fournisseurs : recyclés par clé normalisée, créés sinon. Lus en projection pour ne
         // pas matérialiser les intitulés.
