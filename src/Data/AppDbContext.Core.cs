@@ -244,7 +244,7 @@ public partial class AppDbContext : DbContext
         EnsureModelSchema(context);
 
         // « Client comptant » : le client système du comptoir, choisi par défaut à chaque vente.
-        if (!context.Customers.Any(c => c.Nom == "Client comptant"))
+        if (!context.Customers.Any(c => c.Nom.ToLower() == "client comptant"))
         {
             context.Customers.Add(new Customer { Nom = "Client comptant" });
             context.SaveChanges();

@@ -1,0 +1,261 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using ClosedXML.Excel;
+using Microsoft.EntityFrameworkCore;
+using Mon_Gestionnaire_Pro.Common;
+using Mon_Gestionnaire_Pro.Models;
+using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Documents;
+using Mon_Gestionnaire_Pro.Services.Help;
+using Mon_Gestionnaire_Pro.Services.Reports;
+using Mon_Gestionnaire_Pro.ViewModels;
+using Xunit;
+
+namespace Mon_Gestionnaire_Pro.Tests;
+
+/// <summary>PDF text read back with poppler's pdftotext: whitespace collapsed, and the page count.</summary>
+internal static class PdfFile
+{
+    public static (string Text, int Pages) Read(string path)
+    {
+        var psi = new ProcessStartInfo("pdftotext") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add("-enc"); psi.ArgumentList.Add("UTF-8");
+        psi.ArgumentList.Add(path); psi.ArgumentList.Add("-");
+        using var process = Process.Start(psi)!;
+        var raw = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return (Norm(raw), raw.Count(c => c == '\f'));
+    }
+
+    /// <summary>Whitespace (narrow no-break spaces of French amounts included) as single spaces.</summary>
+    public static string Norm(string text) => Regex.Replace(text, @"\s+", " ");
+
+    public static string TempFile(string name) =>
+        Path.Combine(Directory.CreateTempSubdirectory("mgp-pdf-").FullName, name);
+}
+
+/// <summary>Manual, training guide and samples, sales documents, reports, report history and dashboard
+/// (issues 5 and 11). In the Global collection: the PDFs read the settings other tests change.</summary>
+[Collection("Global")]
+public class DocumentsAndReportsTests
+{
+    // --manuel / --formation: every help topic (title and opening paragraph) is in the PDF, pages numbered.
+    [Fact]
+    public void ManualAndTrainingGuide_HoldEveryTopicWithPageNumbers()
+    {
+        foreach (var (generate, topics, title) in new (Action<string>, IReadOnlyList<HelpTopic>, string)[]
+                 {
+                     (p => ManualPdfService.Generate(p), HelpService.Topics, "Manuel utilisateur"),
+                     (p => ManualPdfService.GenerateTrainingGuide(p), HelpService.TrainingModules, "Guide de formation")
+                 })
+        {
+            var path = PdfFile.TempFile("guide.pdf");
+            generate(path);
+            var (text, pages) = PdfFile.Read(path);
+            Assert.Contains(title, text);
+            Assert.NotEmpty(topics);
+            Assert.True(pages > topics.Count, $"{title}: {pages} pages for {topics.Count} chapters");
+            Assert.Contains($"Page 2 / {pages}", text);
+            foreach (var topic in topics)
+            {
+                Assert.Contains(topic.Title, text);
+                var paragraph = topic.Blocks.FirstOrDefault(b => b.Kind == MarkdownBlockKind.Paragraph)?.Text ?? "";
+                Assert.Contains(PdfFile.Norm(paragraph.Replace("*", "").Replace("`", "")), text);
+            }
+        }
+    }
+
+    // --generate-samples: one PDF per returned path, each showing the sample's lines.
+    [Fact]
+    public void GenerateSamples_WritesEveryPdfWithTheSampleData()
+    {
+        var dir = Path.GetDirectoryName(PdfFile.TempFile("x"))!;
+        var paths = DocumentSampleGenerator.GenerateAllVerificationSamples(dir);
+
+        Assert.True(paths.Count >= 15, $"{paths.Count} samples");
+        Assert.Equal(paths.Count, Directory.GetFiles(dir, "*.pdf").Length);
+        foreach (var path in paths)
+        {
+            var (text, _) = PdfFile.Read(path);
+            Assert.True(text.Contains("Ordinateur Portable Dell") || text.Contains("Fourniture et composant"), Path.GetFileName(path));
+        }
+        // The 45-line sample breaks over several pages and keeps every line.
+        var (longText, longPages) = PdfFile.Read(paths.Single(p => p.Contains("45Lignes")));
+        Assert.True(longPages > 1);
+        for (var i = 1; i <= 45; i++) Assert.Contains($"ART-{i:D3}", longText);
+    }
+
+    /// <summary>A final invoice (Facture de vente) on credit through the program's document service; HT 1 000 a unit, VAT 18 %.</summary>
+    private static async Task<Sale> InvoiceAsync(User admin, Customer customer, Product product, IEnumerable<(string Label, decimal Qty)> lines, int? sellerId = null)
+    {
+        using var db = TestEnvironment.Db();
+        var doc = await SalesDocumentService.CreateDocumentAsync(db,
+            new SalesDocument { TypeDocument = "Facture de vente", CustomerId = customer.Id, DateEmission = DateTime.Now, CommercialId = sellerId },
+            lines.Select(l => new SalesDocumentLine { ProductId = product.Id, Description = l.Label, Quantite = l.Qty, PrixUnitaire = 1000m, TauxTva = 18m }).ToList(),
+            admin, isDraft: false);
+        return db.Sales.AsNoTracking().Single(s => s.Numero == doc.Numero);
+    }
+
+    // J21: the A4 invoice of a real sale, opened as the sale detail window does, holds every line and
+    // the totals, over as many pages as it needs; the 80 mm receipt holds them too.
+    [Fact]
+    public async Task SaleInvoiceAndReceipt_HoldEveryLineAndTheTotals()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var tag = SalesData.Tag();
+        var lines = Enumerable.Range(1, 40).Select(i => ($"Ligne {tag} n{i:D2}", 1m)).ToList();
+        var sale = await InvoiceAsync(admin, SalesData.Customer(), SalesData.Product(100), lines);
+        var vm = new SaleDetailViewModel(sale.Id);
+
+        var invoice = PdfFile.TempFile("facture.pdf");
+        PdfExportService.GenerateSaleInvoicePdf(vm.SaleEntity, invoice, vm.DocumentLanguage);
+        var (text, pages) = PdfFile.Read(invoice);
+        Assert.True(pages > 1, $"{pages} page(s) for 40 lines");
+        Assert.Contains(sale.NumeroDisplay, text);
+        foreach (var (label, _) in lines) Assert.Contains(label, text);
+        Assert.Contains($"{40000m:N0}", text);   // total HT
+        Assert.Contains($"{7200m:N0}", text);    // VAT
+        Assert.Contains($"{47200m:N0}", text);   // total TTC
+
+        var receipt = PdfFile.TempFile("ticket.pdf");
+        PdfExportService.GenerateReceiptPdf(vm.SaleEntity, receipt, vm.DocumentLanguage);
+        var (receiptText, _) = PdfFile.Read(receipt);
+        foreach (var (label, _) in lines) Assert.Contains(label, receiptText);
+        Assert.Contains($"{47200m:N0}", receiptText);
+        using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(receipt, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.InRange(pdf.Pages[0].Width.Millimeter, 79, 81);
+    }
+
+    // J60r, J61r: a catalog report run from the reports page for a period shows the totals of the
+    // sales it covers, writes its PDF and .xlsx into the reports folder with GeneratedReport rows,
+    // and the history reopens a report and deletes one with its file.
+    [Fact]
+    public async Task SalesByCustomerReport_TotalsMatchTheSales_ExportsAndDeletes()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var customer = SalesData.Customer();
+        var product = SalesData.Product(100);
+        await InvoiceAsync(admin, customer, product, [("Article A", 1m)]);
+        await InvoiceAsync(admin, customer, product, [("Article B", 2m)]);
+
+        var reports = new ReportsViewModel(null, admin);
+        string? error = null;
+        reports.ShowMessageAsync = m => { error = m; return Task.CompletedTask; };
+        Assert.True(await reports.OpenReportForPeriodAsync("V3", DateTime.Today, DateTime.Today, ReportPeriod.Personnalisee,
+            new() { ["client"] = customer.Id.ToString() }));
+        var viewer = reports.Viewer!;
+        Assert.False(viewer.HasError, viewer.ErrorMessage);
+        Assert.Equal(1, viewer.TotalRows);
+        var caHt = viewer.Columns.ToList().FindIndex(c => c.Key == "CaHT");
+        var total = viewer.Rows.Single(r => r.IsTotal);
+        Assert.Equal(viewer.Columns[caHt].Format(3000d), total.Cells[caHt]);
+
+        await viewer.ExportPdfCommand.ExecuteAsync(null);
+        var pdfReport = reports.LastGenerated;
+        await viewer.ExportExcelCommand.ExecuteAsync(null);
+        var xlsxReport = reports.LastGenerated;
+        Assert.Null(error);
+        Assert.NotNull(pdfReport);
+        Assert.NotNull(xlsxReport);
+        Assert.NotEqual(pdfReport.Id, xlsxReport.Id);
+        foreach (var report in new[] { pdfReport, xlsxReport })
+        {
+            Assert.Equal(ReportStorageService.EnsureDirectory(), Path.GetDirectoryName(report.CheminFichier));
+            Assert.True(File.Exists(report.CheminFichier));
+        }
+        var (pdfText, _) = PdfFile.Read(pdfReport.CheminFichier);
+        Assert.Contains("Client : " + customer.Nom, pdfText);   // the filter is named, not its id
+        Assert.Contains(PdfFile.Norm(total.Cells[caHt]), pdfText);
+        Assert.Contains(PdfFile.Norm(viewer.Columns[caHt].Format(3540d)), pdfText);
+
+        using (var wb = new XLWorkbook(xlsxReport.CheminFichier))
+        {
+            var ws = wb.Worksheet(1);
+            var dataRow = ws.CellsUsed().Single(c => c.GetString() == customer.Nom).Address.RowNumber;
+            var col = ws.Row(dataRow - 1).CellsUsed().Single(c => c.GetString() == "CA HT net").Address.ColumnNumber;
+            Assert.Equal("Total", ws.Cell(dataRow + 1, 1).GetString());
+            Assert.Equal(2d, ws.Cell(dataRow + 1, col - 1).GetDouble());
+            Assert.Equal(3000d, ws.Cell(dataRow + 1, col).GetDouble());
+            Assert.Equal(3540d, ws.Cell(dataRow + 1, col + 1).GetDouble());
+        }
+
+        string? opened = null;
+        reports.OpenFileAsync = p => { opened = p; return Task.CompletedTask; };
+        var history = new GeneratedReportsViewModel(reports, admin, () => TestEnvironment.Db());
+        await history.InitializeAsync();
+        history.SelectedItem = history.Reports.Single(r => r.Id == xlsxReport.Id);
+        await history.OpenCommand.ExecuteAsync(null);
+        Assert.Equal(xlsxReport.CheminFichier, opened);
+        history.SelectedItem = history.Reports.Single(r => r.Id == pdfReport.Id);
+        await history.DeleteCommand.ExecuteAsync(null);
+        Assert.False(File.Exists(pdfReport.CheminFichier));
+        using var db = TestEnvironment.Db();
+        Assert.False(db.GeneratedReports.Any(g => g.Id == pdfReport.Id));
+        Assert.True(db.GeneratedReports.Any(g => g.Id == xlsxReport.Id));
+    }
+
+    // J60r: a period with no data gives an empty report and still writes both files, not a failure.
+    [Fact]
+    public async Task ReportOfAnEmptyPeriod_IsEmptyAndStillExports()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var reports = new ReportsViewModel(null, admin);
+        string? error = null;
+        reports.ShowMessageAsync = m => { error = m; return Task.CompletedTask; };
+        var day = new DateTime(1990, 1, 15);
+        Assert.True(await reports.OpenReportForPeriodAsync("V1", day, day, ReportPeriod.Personnalisee));
+        var viewer = reports.Viewer!;
+        Assert.False(viewer.HasError, viewer.ErrorMessage);
+        Assert.True(viewer.IsEmpty);
+
+        await viewer.ExportPdfCommand.ExecuteAsync(null);
+        var pdfReport = reports.LastGenerated;
+        await viewer.ExportExcelCommand.ExecuteAsync(null);
+        var xlsxReport = reports.LastGenerated;
+        Assert.Null(error);
+        Assert.Contains(viewer.EmptyMessage, PdfFile.Read(pdfReport!.CheminFichier).Text);
+        using var wb = new XLWorkbook(xlsxReport!.CheminFichier);
+        Assert.Contains(wb.Worksheet(1).CellsUsed(), c => c.GetString() == viewer.EmptyMessage);
+    }
+
+    // J16, J17: the dashboard's figures reflect a sale made (a seller's dashboard counts only their
+    // sales), and its financial report PDF carries them.
+    [Fact]
+    public async Task Dashboard_ShowsTheFiguresOfASaleMade()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var tag = SalesData.Tag();
+        var addUser = new AddUserViewModel { Nom = "Vendeur " + tag, Email = $"vendeur.{tag}@test.local", Role = "Vendeur", Password = "Vendeur#2024-Test" };
+        await addUser.SaveCommand.ExecuteAsync(null);
+        Assert.False(addUser.HasError, addUser.ErrorMessage);
+        User seller;
+        using (var db = TestEnvironment.Db()) seller = db.Users.Single(u => u.Email == addUser.Email);
+        await InvoiceAsync(admin, SalesData.Customer(), SalesData.Product(100), [("Article " + tag, 3m)], seller.Id);
+
+        CurrentSession.CurrentUser = seller;
+        try
+        {
+            var vm = new DashboardViewModel();
+            for (var i = 0; i < 200 && vm.IsLoading; i++) await Task.Delay(50);
+            Assert.False(vm.IsLoading);
+            Assert.Equal(1, vm.NombreVentes);
+            Assert.Equal(3000m, vm.ChiffreAffairesHT);
+            Assert.Equal(3540m, vm.ChiffreAffairesTTC);
+            Assert.Equal(540m, vm.ChiffreAffairesTVA);
+
+            var report = PdfFile.TempFile("bilan_financier.pdf");
+            vm.ExportFinancialReportCallbackAsync = data => Task.Run(() => PdfExportService.GenerateFinancialReportPdf(data, report));
+            await vm.ExportFinancialReportCommand.ExecuteAsync(null);
+            var (text, _) = PdfFile.Read(report);
+            Assert.Contains("Chiffre d'affaires HT", text);
+            Assert.Contains(PdfFile.Norm(AppConfig.FormatAmount(3000m)), text);
+            Assert.Contains(PdfFile.Norm(AppConfig.FormatAmount(3540m)), text);
+        }
+        finally { CurrentSession.CurrentUser = admin; }
+    }
+}
