@@ -316,6 +316,7 @@ public class CloudTests : IDisposable
         var page = ConsultationPages.Build("accueil", consultation.Snapshots, consultation.Tenant);
         Assert.Null(page.Blocking);
         Assert.NotNull(page.AsOfUtc);
+        Assert.NotEqual(ConsultationPages.NotYet, page.Cards[0].Value); // CA du jour TTC : un montant lu dans l'instantané
     }
 
     // J4 — sur un nouvel ordinateur, le propriétaire connecté à la consultation reprend la boutique : ce poste devient

@@ -755,8 +755,91 @@ static string OwnerView(string body)
     {
         ["kind"] = o["kind"]?.DeepClone(), ["version"] = o["version"]?.DeepClone(), ["generatedAt"] = o["generated_at"]?.DeepClone(),
         ["schemaVersion"] = o["schema"]?.DeepClone(), ["period"] = o["period"]?.DeepClone(), ["currency"] = o["currency"]?.DeepClone(),
-        ["sourceAppVersion"] = o["app_version"]?.DeepClone(), ["data"] = o["body"]?.DeepClone(),
+        ["sourceAppVersion"] = o["app_version"]?.DeepClone(), ["data"] = OwnerData(Json.S(o, "kind"), o["body"]),
     }.ToJsonString();
+}
+
+// Corps écrit par le poste (champs snake_case de CloudSnapshotService) → données lues par les pages (noms de
+// ConsultationPages), type par type ; les valeurs passent telles quelles, seuls les noms changent.
+static JsonNode? OwnerData(string? kind, JsonNode? body)
+{
+    if (body?.DeepClone() is not JsonObject d) return body?.DeepClone();
+    Ren(d, ("active", "comptabiliteActive")); // { active = false } : comptabilité non activée
+    switch (kind)
+    {
+        case "dashboard":
+            Ren(d, ("ca_aujourdhui", "today"), ("ca_mois", "monthToDate"), ("depenses_mois", "depensesMoisHT"),
+                ("tresorerie", "tresorerieTotal"), ("creances", "creancesTotal"), ("debiteurs", "nbClientsDebiteurs"),
+                ("dettes", "dettesTotal"), ("stock_ruptures", "ruptures"), ("stock_alertes", "alertesStock"),
+                ("stock_valeur", "stockValeur"), ("stock_valeur_vente", "stockValeurVente"));
+            break;
+        case "sales_daily":
+            Ren(d, ("rows", "days"));
+            foreach (var x in Items(d, "days"))
+                Ren(x, ("jour", "date"), ("nb", "nbVentes"), ("ca_ht", "caHT"), ("ca_ttc", "caTTC"), ("avoirs", "avoirsTTC"));
+            break;
+        case "cash_sessions_recent":
+            foreach (var x in Items(d, "sessions"))
+                Ren(x, ("caissier", "ouvertePar"), ("fond", "fondCaisse"), ("especes_attendues", "attendu"), ("especes_comptees", "compte"));
+            break;
+        case "stock":
+            Ren(d, ("valeur_cout", "valeurCout"), ("valeur_vente", "valeurVente"), ("nb_articles", "nbArticles"), ("tronque", "truncated"));
+            foreach (var x in Items(d, "items"))
+            {
+                Ren(x, ("cout", "coutUnitaire"), ("prix_vente", "prixVente"), ("code_barre", "codeBarre"));
+                Ren(x["product"] as JsonObject, ("nom", "name"));
+                Ren(x["product"]?["variant"] as JsonObject, ("libelle", "name"));
+            }
+            break;
+        case "receivables":
+            Ren(d, ("nb_clients", "nbClients"), ("limited", "truncated"));
+            // date_echeance porte ici MAX(DateVente) : la date du dernier achat du client.
+            foreach (var x in Items(d, "items"))
+                Ren(x, ("party", "customer"), ("reste", "soldeDu"), ("date_echeance", "dernierAchat"));
+            break;
+        case "payables":
+            Ren(d, ("limited", "truncated"));
+            foreach (var x in Items(d, "items"))
+                Ren(x, ("party", "supplier"), ("date_echeance", "prochaineEcheance"));
+            break;
+        case "treasury":
+            Ren(d, ("date", "asOf"), ("solde", "total"), ("comptes", "accounts"));
+            break;
+        case "income_statement_monthly":
+            // totaux.produit = somme des (produits - charges) des mois : le résultat.
+            Ren(d, ("fiscal_year", "exercice"));
+            Ren(d["totaux"] as JsonObject, ("produit", "resultat"), ("net", "resultatNet"));
+            break;
+        case "trial_balance_monthly":
+            Ren(d, ("fiscal_year", "exercice"));
+            foreach (var x in Items(d, "months")) Ren(x, ("rows", "accounts"));
+            break;
+        case "expenses_by_nature":
+            Ren(d, ("month", "mois"), ("year", "exercice"));
+            foreach (var x in Items(d, "mois").Concat(Items(d, "exercice")))
+                Ren(x, ("libelle", "nature"), ("group_code", "compte"), ("montant", "montantHT"));
+            break;
+        case "system_health":
+            Ren(d, ("checked_at", "checkedAt"), ("last_backup_at", "lastBackupAt"), ("last_restore_test_at", "lastRestoreTestAt"),
+                ("db_size_bytes", "dbSizeBytes"), ("outbox_pending", "outboxPending"), ("app_version", "appVersion"));
+            foreach (var x in Items(d, "checks")) Ren(x, ("details", "message"));
+            break;
+    }
+    return d;
+}
+
+static IEnumerable<JsonObject> Items(JsonObject o, string name)
+    => o[name] is JsonArray a ? a.OfType<JsonObject>().ToList() : [];
+
+static void Ren(JsonObject? o, params (string From, string To)[] names)
+{
+    if (o is null) return;
+    foreach (var (from, to) in names)
+        if (o.TryGetPropertyValue(from, out var value))
+        {
+            o.Remove(from);
+            o[to] = value;
+        }
 }
 
 app.MapGet("/api/owner/tenants/{tenantId}/snapshots/{kind}", (HttpContext c, string tenantId, string kind) => Locked(() =>
