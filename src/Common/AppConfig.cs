@@ -256,15 +256,14 @@ namespace Mon_Gestionnaire_Pro.Common
         };
 
         /// <summary>
-        /// An unrecognised format falls back to day/month/year. The "/" in these patterns is the
-        /// culture's date separator, not a literal slash, so the output can use a different
-        /// separator under another culture.
+        /// An unrecognised format falls back to day/month/year. The separators are the ones the
+        /// setting shows, whatever the culture of the computer.
         /// </summary>
         public static string FormatDate(DateTime dt) => DateFormat switch
         {
-            "MM/DD/YYYY" => dt.ToString("MM/dd/yyyy"),
-            "YYYY-MM-DD" => dt.ToString("yyyy-MM-dd"),
-            _ => dt.ToString("dd/MM/yyyy")
+            "MM/DD/YYYY" => dt.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture),
+            "YYYY-MM-DD" => dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            _ => dt.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)
         };
 
         public static string FormatDateTime(DateTime dt)

@@ -222,6 +222,135 @@ public class DocumentsAndReportsTests
         Assert.Contains(wb.Worksheet(1).CellsUsed(), c => c.GetString() == viewer.EmptyMessage);
     }
 
+    /// <summary>A supplier added through the supplier form, and an order of the parts' sum at cost HT (VAT 18 %)
+    /// received today in those parts, through the purchase services.</summary>
+    private static async Task<Supplier> ReceivedPurchaseAsync(User admin, Product product, decimal cost, params decimal[] parts)
+    {
+        var tag = SalesData.Tag();
+        var form = new AddSupplierViewModel { Name = "Fournisseur DR " + tag, Email = $"dr{tag}@fournisseur.test" };
+        form.Save();
+        Assert.Equal(string.Empty, form.ErrorMessage);
+        using var db = TestEnvironment.Db();
+        var supplier = db.Suppliers.AsNoTracking().Single(s => s.Name == form.Name);
+        var order = await PurchaseOrderService.SaveAsync(new PurchaseOrderRequest
+        {
+            SupplierId = supplier.Id,
+            Lines = { new() { ProductId = product.Id, ProductName = product.Name, Reference = product.Reference, Quantite = parts.Sum(), CoutUnitaireHT = cost } }
+        }, admin);
+        var lineId = db.PurchaseLines.Single(l => l.PurchaseOrderId == order.Id).Id;
+        foreach (var qty in parts)
+            await PurchaseReceptionService.ReceiveAsync(new ReceptionRequest { PurchaseOrderId = order.Id, Lines = { new() { PurchaseLineId = lineId, Quantite = qty } } }, admin);
+        return supplier;
+    }
+
+    // J60r: every report of the catalog the reports page lists runs for a period holding a sale and a
+    // purchase reception and is written as PDF and .xlsx into the reports folder with a GeneratedReport
+    // row, through the page's generation zone. Reports that need a choice open in the viewer, where it
+    // is made and the export run; K4 opens in the accounting page, so it is exported as the history
+    // regenerates it; K6 (VAT statement) exists in PDF only and says so.
+    [Fact]
+    public async Task EveryCatalogReport_ExportsPdfAndExcelForAPeriodWithData()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var product = SalesData.Product(100);
+        await InvoiceAsync(admin, SalesData.Customer(), product, [("Article", 1m)]);
+        await ReceivedPurchaseAsync(admin, product, 400m, 2m);
+
+        var reports = new ReportsViewModel(null, admin) { CustomStart = DateTime.Today, CustomEnd = DateTime.Today };
+        string? error = null;
+        int? accountingTab = null;
+        reports.ShowMessageAsync = m => { error = m; return Task.CompletedTask; };
+        reports.OpenAccountingAsync = (tab, _, _, _) => { accountingTab = tab; return Task.CompletedTask; };
+        await reports.LoadAsync();
+        reports.ExportPeriodIndex = ReportPeriod.Personnalisee;
+        Assert.Equal(ReportCatalog.All.Select(r => r.Id), reports.ExportTypes.Select(i => i.Id));
+
+        var failures = new List<string>();
+        foreach (var item in reports.ExportTypes.ToList())
+            foreach (var format in new[] { "PDF", "Excel" })
+            {
+                var where = $"{item.Id} {item.Definition.Name} ({format})";
+                (error, accountingTab) = (null, null);
+                reports.CloseViewer();
+                reports.SelectedExportType = item;
+                if (format == "PDF") reports.ExportPdf = true; else reports.ExportExcel = true;
+                var before = reports.LastGenerated;
+                await reports.GenerateSelectedAsync();
+                if (reports.Viewer is { } viewer)
+                {
+                    foreach (var filter in viewer.Filters)
+                        if (filter.Definition.Key == "product") filter.SetValue(product.Id.ToString());
+                        else if (filter.Definition.Key == "serial") filter.SetValue("SN-" + SalesData.Tag());
+                    await viewer.RefreshCommand.ExecuteAsync(null);
+                    if (viewer.HasError) { failures.Add($"{where}: {viewer.ErrorMessage}"); continue; }
+                    await (format == "PDF" ? viewer.ExportPdfCommand : viewer.ExportExcelCommand).ExecuteAsync(null);
+                }
+                else if (accountingTab != null)
+                {
+                    using var db = TestEnvironment.Db();
+                    var context = new ReportContext(db, admin, ReportPeriod.Resolve(ReportPeriod.Personnalisee, DateTime.Today, DateTime.Today));
+                    try { await reports.OnReportGeneratedAsync(await ReportExportService.ExportAsync(item.Definition, context, format), print: false); }
+                    catch (Exception ex) { error = ex.Message; }
+                }
+                if (item.Id == "K6" && format == "Excel")
+                {
+                    if (error?.Contains("qu'en PDF") != true) failures.Add($"{where}: {error ?? "no PDF-only message"}");
+                    continue;
+                }
+                var report = ReferenceEquals(reports.LastGenerated, before) ? null : reports.LastGenerated;
+                if (error != null || report == null) { failures.Add($"{where}: {error ?? "nothing generated"}"); continue; }
+                using (var db = TestEnvironment.Db())
+                    if (!db.GeneratedReports.Any(g => g.Id == report.Id && g.ReportId == item.Id && g.Format == format))
+                        failures.Add($"{where}: no GeneratedReport row");
+                if (!File.Exists(report.CheminFichier) || new FileInfo(report.CheminFichier).Length == 0
+                    || Path.GetDirectoryName(report.CheminFichier) != ReportStorageService.EnsureDirectory()
+                    || Path.GetExtension(report.CheminFichier) != (format == "PDF" ? ".pdf" : ".xlsx"))
+                    failures.Add($"{where}: bad file {report.CheminFichier}");
+            }
+        Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
+    }
+
+    // J60r: « Achats par fournisseur » filtered on a supplier totals that supplier's order received in
+    // two parts: receptions, purchases HT and VAT as the receptions hold them, and the debt left.
+    [Fact]
+    public async Task PurchasesBySupplierReport_TotalsMatchTheReceptions()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var supplier = await ReceivedPurchaseAsync(admin, SalesData.Product(0), 400m, 2m, 3m);
+        List<PurchaseReception> receptions;
+        decimal debt;
+        using (var db = TestEnvironment.Db())
+        {
+            receptions = db.PurchaseReceptions.AsNoTracking().Where(r => r.PurchaseOrder!.SupplierId == supplier.Id).ToList();
+            debt = (await SupplierDebtService.GetSupplierBalanceAsync(db, supplier.Id)).SoldeDu;
+        }
+        Assert.Equal((2, 2000m, 360m, 2360m), (receptions.Count, receptions.Sum(r => r.TotalHT), receptions.Sum(r => r.TotalTVA), debt));
+
+        var reports = new ReportsViewModel(null, admin);
+        Assert.True(await reports.OpenReportForPeriodAsync("A1", DateTime.Today, DateTime.Today, ReportPeriod.Personnalisee,
+            new() { ["supplier"] = supplier.Id.ToString() }));
+        var viewer = reports.Viewer!;
+        Assert.False(viewer.HasError, viewer.ErrorMessage);
+        Assert.Equal(1, viewer.TotalRows);
+        var row = viewer.Rows.Single(r => !r.IsTotal);
+        string Cell(ReportRow r, string key, double expected)
+        {
+            var i = viewer.Columns.ToList().FindIndex(c => c.Key == key);
+            Assert.Equal(viewer.Columns[i].Format(expected), r.Cells[i]);
+            return r.Cells[i];
+        }
+        Assert.Equal(supplier.Name, row.Cells[0]);
+        Cell(row, "NbCommandes", 1); Cell(row, "NbReceptions", 2);
+        Cell(row, "AchatsHT", 2000); Cell(row, "NetHT", 2000); Cell(row, "TVA", 360); Cell(row, "SoldeDu", 2360);
+        var total = viewer.Rows.Single(r => r.IsTotal);
+        Cell(total, "NetHT", (double)receptions.Sum(r => r.TotalHT));
+        Cell(total, "TVA", (double)receptions.Sum(r => r.TotalTVA));
+        Cell(total, "SoldeDu", (double)debt);
+        Assert.Contains(viewer.Cards, c => c.Label == "Achats nets HT" && c.Value == ReportValue.FormatAmount(2000));
+    }
+
     // J16, J17: the dashboard's figures reflect a sale made (a seller's dashboard counts only their
     // sales), and its financial report PDF carries them.
     [Fact]
