@@ -30,8 +30,8 @@ namespace Mon_Gestionnaire_Pro.Services
             var totalStockAchat = products.Sum(p => p.PrixAchat * p.Quantity);
             var totalItems = products.Sum(p => p.Quantity);
             var alertCount = products.Count(p => p.IsStockBas || p.IsRupture);
-            GenerateInventoryReport(products, alertCount, totalItems, totalStockAchat, totalStockVente,
-                totalStockVente - totalStockAchat, filePath, variantsByProduct).GetAwaiter().GetResult();
+            Task.Run(() => GenerateInventoryReport(products, alertCount, totalItems, totalStockAchat, totalStockVente,
+                totalStockVente - totalStockAchat, filePath, variantsByProduct)).GetAwaiter().GetResult();
         }
 
         /// <summary>Compose le document et l'écrit dans <paramref name="filePath"/>.</summary>

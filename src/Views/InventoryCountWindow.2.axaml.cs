@@ -272,10 +272,9 @@ public partial class InventoryCountWindow : Window
         // Enter in the scan box runs the same command as the save button. A scanner that ends each
         // read with Enter then records it without a click.
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        // The third argument makes TxtScan the binding anchor. A KeyBinding is not a control in
-        // the visual tree, so without an anchor it would have no DataContext and the command path
-        // would not resolve.
-        enterBinding.Bind(KeyBinding.CommandProperty, Bound("ScanCommand"));
+        // TxtScan is the binding source. A KeyBinding is not a control in the visual tree, so it
+        // has no DataContext of its own and the command path is read through TxtScan's.
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ScanCommand") { Source = TxtScan });
         TxtScan.KeyBindings.Add(enterBinding);
         scanRow.Children.Add(TxtScan);
 

@@ -114,18 +114,18 @@ public partial class InventoryCountWindow : Window
             PlaceholderText = Loc.T("CashModePOS.Text_Qte")
         };
         qty.Bind(TextBox.TextProperty, new Binding("QuantiteInput") { Mode = BindingMode.TwoWay });
+        var ok = RowButton("Common.Content_OK",
+            "InventoryCount.Tip_Enregistrer_la_quantite_comptee", "SaveQuantityCommand");
         var enter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        // KeyBindings on the text box are not part of the visual tree, so the command binding is
-        // anchored to qty explicitly; without that anchor the relative-source lookup for the
-        // Window would have nothing to start from.
-        enter.Bind(KeyBinding.CommandProperty, FromWindow("SaveQuantityCommand"));
-        // An empty binding passes the row's own data context, the count line, as the parameter, so
-        // the window command knows which line to submit.
-        enter.Bind(KeyBinding.CommandParameterProperty, new Binding());
+        // KeyBindings on the text box are not part of the visual tree and have no data context, so
+        // the command is read from the OK button next to it, which reaches the window's command.
+        enter.Bind(KeyBinding.CommandProperty, new Binding("Command") { Source = ok });
+        // The row's own data context, the count line, is the parameter, so the window command
+        // knows which line to submit.
+        enter.Bind(KeyBinding.CommandParameterProperty, new Binding("DataContext") { Source = qty });
         qty.KeyBindings.Add(enter);
         entry.Children.Add(qty);
-        entry.Children.Add(RowButton("Common.Content_OK",
-            "InventoryCount.Tip_Enregistrer_la_quantite_comptee", "SaveQuantityCommand"));
+        entry.Children.Add(ok);
         var byLot = RowButton("InventoryCount.Content_Par_lot",
             "InventoryCount.Tip_Compter_lot_par_lot_ecarts_par_l", "CountLotsCommand");
         // Counting by batch is offered only for lines that have batches.
