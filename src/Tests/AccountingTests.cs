@@ -139,6 +139,36 @@ public class AccountingTests
             AccountingService.CreateManualEntryAsync(new DateTime(year, 12, 1), "OD", "", "Exercice clos " + Tag(), Lines(db, "6054", 500m, "5211", 500m), admin.Id));
     }
 
+    // J59e: the set-up wizard (AccountingWizardWindow) with its defaults (calendar year, history import
+    // checked from January 1) creates the year and posts the documents recorded before it existed.
+    [Fact]
+    public async Task SetupWizard_DefaultDates_CreatesYearAndPostsEarlierDocuments()
+    {
+        const int year = 2087; // a year no other test opens; the wizard defaults to the current one
+        await AdminAsync();
+        var sale = new Sale { SaleUid = Guid.NewGuid().ToString(), Numero = "FAC-" + Tag(), DateVente = new DateTime(year, 3, 10, 9, 0, 0), TotalHT = 2000m, TotalTVA = 360m, Total = 2360m, MontantPaye = 2360m };
+        var payment = new Payment { Sale = sale, Mode = "Espèces", Montant = 2360m, Date = sale.DateVente };
+        using (var db = TestEnvironment.Db()) { db.Payments.Add(payment); db.SaveChanges(); }
+
+        string title = $"Exercice {year}";
+        DateTime newYearStart = new(year, 1, 1), yearEnd = new(year, 12, 31), catchupStart = new(year, 1, 1);
+        DateTime catchupEnd = newYearStart.AddDays(-1);
+        Assert.False(catchupStart > newYearStart); // the Finish check the default date must pass
+        using (var dataService = new DataService(AppDbContext.DatabasePath))
+        {
+            int fiscalYearId = await dataService.InitializeFiscalYearAsync(newYearStart, yearEnd, title);
+            Assert.True(await dataService.PerformCatchupTransferAsync(newYearStart, catchupStart, catchupEnd));
+
+            using var db = TestEnvironment.Db();
+            var fy = db.FiscalYears.AsNoTracking().Single(f => f.Libelle == title);
+            Assert.Equal((fiscalYearId, newYearStart, yearEnd, "Ouvert"), (fy.Id, fy.DateDebut, fy.DateFin, fy.Statut));
+            Assert.Equal("VT D411=2360 C4431=360 C7011=2000", Shape(db, "Sale", sale.Id));
+            Assert.Equal("CAI D571=2360 C411=2360", Shape(db, "Payment", payment.Id));
+            Assert.All(db.JournalEntries.AsNoTracking().Where(e => (e.SourceType == "Sale" && e.SourceId == sale.Id) || (e.SourceType == "Payment" && e.SourceId == payment.Id)),
+                e => Assert.Equal(fiscalYearId, e.FiscalYearId));
+        }
+    }
+
     // J70: the fiscal settings test the connection and save (Fiscal.TestUrl pointed at the server
     // stand-in, key kept in the secret store), then a validated sale is certified. The OS vault
     // refuses off Windows, so a store is plugged in through CloudSecretStore.Current.

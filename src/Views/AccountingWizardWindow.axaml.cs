@@ -104,8 +104,8 @@ public partial class AccountingWizardWindow : Window
             // 2024-12-31.
             DateTime catchupEnd = newYearStart.AddDays(-1);
 
-            // Equal dates pass this check, giving a one-day import window.
-            if (catchupStart > catchupEnd)
+            // The import may start on the new year's first day (the default), not after it.
+            if (catchupStart > newYearStart)
             {
                 TxtError.Text = "La date de début d'import doit être antérieure au début du nouvel exercice.";
                 return;
