@@ -105,7 +105,7 @@ public partial class AccountingWizardWindow : Window
             DateTime catchupEnd = newYearStart.AddDays(-1);
 
             // The import may start on the new year's first day (the default), not after it.
-            if (catchupStart > newYearStart)
+            if (catchupStart.Date > newYearStart.Date)
             {
                 TxtError.Text = "La date de début d'import doit être antérieure au début du nouvel exercice.";
                 return;
