@@ -373,6 +373,14 @@ namespace Mon_Gestionnaire_Pro.Common
             }
         }
 
+        /// <summary>Taille de police des fenêtres : « Petite », « Normale » ou « Grande » (taille de base des contrôles du thème).</summary>
+        public static void ApplyFontSize(string option)
+        {
+            if (Avalonia.Application.Current is not { } app) return;
+            double size = option switch { "Petite" => 12d, "Grande" => 16d, _ => 14d };
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => app.Resources["ControlContentThemeFontSize"] = size);
+        }
+
         // Sécurité commerciale et impression
         public static decimal MaxSellerDiscountPercentage { get; set; } = 10;
         public static int DefaultCustomerPaymentDays { get; set; } = 30;

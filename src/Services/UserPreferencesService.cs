@@ -56,7 +56,7 @@ public static class UserPreferencesService
         LocalizationService.Instance.SaveLanguagePreference(user, language);
     }
 
-    /// <summary>Applique à l'application les préférences de l'utilisateur ; à utiliser à la connexion.</summary>
+    /// <summary>Applique à l'application les préférences de l'utilisateur (thème, taille de police, langue) ; à utiliser à la connexion.</summary>
     public static void ApplyFor(User? user)
     {
         // Any failure is logged and swallowed so that login continues with the settings already in
@@ -66,6 +66,7 @@ public static class UserPreferencesService
             // With no user the company theme is applied; the workstation theme file is not
             // rewritten.
             AppConfig.ApplyThemeVariant(Theme(user));
+            AppConfig.ApplyFontSize(FontSize(user));
             LocalizationService.Instance.ApplySavedLanguageFor(user);
         }
         catch (Exception ex) { LoggerService.LogException(ex, nameof(UserPreferencesService) + ".ApplyFor"); }

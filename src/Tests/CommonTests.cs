@@ -55,11 +55,13 @@ public class CommonTests
             UserPreferencesService.ApplyFor(CurrentSession.CurrentUser);                        // as MainViewModel does at sign-in
             Assert.Equal(LocalizationService.English, loc.CurrentLanguage);
             Assert.Equal(("Cancel", "DD/MM/YYYY"), (loc.Get("Common.Cancel"), DateFormatLabelConverter.Label("DD/MM/YYYY")));
+            Assert.Equal("Font size", loc.Get("MyPreferences.Text_Taille_de_police"));             // the window's labels, from UiTexts.tsv
 
             var again = new MyPreferencesViewModel();
             Assert.Equal(("Sombre", "Grande", "English"), (again.SelectedTheme, again.SelectedFontSize, again.SelectedLanguage));
             again.SelectedLanguage = "Français";
             Assert.Equal(("Annuler", "JJ/MM/AAAA"), (loc.Get("Common.Cancel"), DateFormatLabelConverter.Label("DD/MM/YYYY")));
+            Assert.Equal("Thème", loc.Get("MyPreferences.Text_Theme"));
             again.CancelCommand.Execute(null);
             Assert.True(loc.IsEnglish);                                                         // the unsaved preview is undone
         }

@@ -165,10 +165,10 @@ public partial class FileRestoreWindow : Window
         {
             MessageText.Text = ex.Code switch
             {
-                "MotDePasse" => LocalizationService.Instance.Get("FileRestore.ErreurMotDePasse"),
+                "MotDePasseIncorrect" => LocalizationService.Instance.Get("FileRestore.ErreurMotDePasse"),
                 "CodesRecuperation" => LocalizationService.Instance.Get("FileRestore.ErreurCodesRecuperation"),
-                "EcrasementRequis" => LocalizationService.Instance.Get("FileRestore.ErreurEcrasement"),
-                "Format" or "Corrompue" => LocalizationService.Instance.Get("FileRestore.ErreurFormat"),
+                "ConfirmationRequise" => LocalizationService.Instance.Get("FileRestore.ErreurEcrasement"),
+                "NonSauvegarde" or "Endommagee" => LocalizationService.Instance.Get("FileRestore.ErreurFormat"),
                 _ => LocalizationService.Instance.Get("FileRestore.ErreurLecture"),
             };
         }

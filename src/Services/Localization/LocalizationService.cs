@@ -26,7 +26,7 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
     /// <summary>
     /// Service de langue de l'interface. Le français est la langue source : le texte français
     /// d'un libellé est la chaîne du code elle-même ; une clé sans texte enregistré s'affiche
-    /// d'après son nom. L'anglais vient des tables de DbValueTranslator et des clés enregistrées.
+    /// d'après son nom. Les textes des clés viennent de UiTexts.tsv, des tables de DbValueTranslator et des clés enregistrées.
     /// </summary>
     public sealed class LocalizationService : ILocalizationService
     {
@@ -51,12 +51,23 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
                 _english[key] = en;
                 _englishByFrench.TryAdd(fr, en);
             }
-            foreach (var (key, fr, en) in CommonKeys)
+            foreach (var (key, fr, en) in CommonKeys.Concat(ReadUiTexts()))
             {
                 _french.TryAdd(key, fr);
                 _english.TryAdd(key, en);
                 _englishByFrench.TryAdd(fr, en);
             }
+        }
+
+        /// <summary>Table des libellés de l'interface (UiTexts.tsv) : une ligne par clé, « clé⇥français⇥anglais ».</summary>
+        private static IEnumerable<(string Key, string French, string English)> ReadUiTexts()
+        {
+            using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream("Mon_Gestionnaire_Pro.Localization.UiTexts.tsv");
+            if (stream == null) yield break;
+            using var reader = new System.IO.StreamReader(stream);
+            while (reader.ReadLine() is { } line)
+                if (line.Split('\t') is [var key, var french, var english])
+                    yield return (key, french, english);
         }
 
         /// <summary>Clés enregistrées : communes nommées en anglais (Common.Cancel…) et premier démarrage (FirstRun.…).</summary>
