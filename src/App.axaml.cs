@@ -5,6 +5,7 @@ using Mon_Gestionnaire_Pro.Utils;
 using Mon_Gestionnaire_Pro.ViewModels;
 using Mon_Gestionnaire_Pro.Views;
 using Mon_Gestionnaire_Pro.Services;
+using Mon_Gestionnaire_Pro.Services.Localization;
 
 namespace Mon_Gestionnaire_Pro
 {
@@ -27,6 +28,7 @@ namespace Mon_Gestionnaire_Pro
             // Crash logging starts before any window is created, so failures while building the
             // login screen can be recorded.
             CrashLogger.Initialize();
+            UiTranslationEngine.Initialize();
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 // SÉCURITÉ : Forcer une session propre dès qu'on ouvre le fichier

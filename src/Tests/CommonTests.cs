@@ -55,7 +55,8 @@ public class CommonTests
             UserPreferencesService.ApplyFor(CurrentSession.CurrentUser);                        // as MainViewModel does at sign-in
             Assert.Equal(LocalizationService.English, loc.CurrentLanguage);
             Assert.Equal(("Cancel", "DD/MM/YYYY"), (loc.Get("Common.Cancel"), DateFormatLabelConverter.Label("DD/MM/YYYY")));
-            Assert.Equal("Font size", loc.Get("MyPreferences.Text_Taille_de_police"));             // the window's labels, from UiTexts.tsv
+            Assert.Equal(("Font size", "Dashboard"),                                             // the windows' labels, from UiTexts.tsv
+                (loc.Get("MyPreferences.Text_Taille_de_police"), loc.TranslateText("Tableau de bord")));
 
             var again = new MyPreferencesViewModel();
             Assert.Equal(("Sombre", "Grande", "English"), (again.SelectedTheme, again.SelectedFontSize, again.SelectedLanguage));

@@ -235,6 +235,8 @@ namespace Mon_Gestionnaire_Pro.Views
 
         private void OpenMainWindow()
         {
+            // The account's language comes first, so the main window's texts are translated as they load.
+            UserPreferencesService.ApplyFor(CurrentSession.CurrentUser);
             var main = new MainWindow();
             if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 lifetime.MainWindow = main;

@@ -53,13 +53,19 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             }
             foreach (var (key, fr, en) in CommonKeys.Concat(ReadUiTexts()))
             {
-                _french.TryAdd(key, fr);
-                _english.TryAdd(key, en);
+                if (key.Length > 0)
+                {
+                    _french.TryAdd(key, fr);
+                    _english.TryAdd(key, en);
+                }
                 _englishByFrench.TryAdd(fr, en);
             }
         }
 
-        /// <summary>Table des libellés de l'interface (UiTexts.tsv) : une ligne par clé, « clé⇥français⇥anglais ».</summary>
+        /// <summary>
+        /// Table des libellés de l'interface (UiTexts.tsv) : une ligne par clé, « clé⇥français⇥anglais » ;
+        /// sans clé, la ligne traduit un texte français écrit tel quel dans un écran (TranslateText).
+        /// </summary>
         private static IEnumerable<(string Key, string French, string English)> ReadUiTexts()
         {
             using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream("Mon_Gestionnaire_Pro.Localization.UiTexts.tsv");

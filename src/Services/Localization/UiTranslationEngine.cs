@@ -254,6 +254,11 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             // stored source unchanged.
             if (string.IsNullOrWhiteSpace(incomingText)) return;
             if (tb.FindAncestorOfType<TextBox>() != null) return;
+            // The text a button or other content control shows for its string content is translated on
+            // the control itself (TranslateContentControl); translating it here too would keep a
+            // translation as its source.
+            if (tb.GetVisualParent() is Avalonia.Controls.Presenters.ContentPresenter { TemplatedParent: ContentControl owner }
+                && owner is not (ComboBoxItem or ListBoxItem) && owner.Content is string) return;
 
             var loc = LocalizationService.Instance;
 
