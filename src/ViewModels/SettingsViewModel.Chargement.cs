@@ -326,6 +326,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             OnPropertyChanged(nameof(IsSaveBarVisible));
             try { SettingsStore.Set(LastTabKey, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
             catch (Exception ex) { LoggerService.LogException(ex, "SettingsViewModel.OnSelectedTabIndexChanged"); }
+            // The Cloud tab reads its state, linked computers and diagnostics each time it opens.
+            if (value == TabCloud && Cloud != null) _ = Cloud.LoadAsync();
         }
 
         /// <summary>Date de la dernière connexion réussie de chaque utilisateur (journal d'audit).</summary>

@@ -237,6 +237,9 @@ namespace Mon_Gestionnaire_Pro.Views
         {
             // The account's language comes first, so the main window's texts are translated as they load.
             UserPreferencesService.ApplyFor(CurrentSession.CurrentUser);
+            // A paired computer syncs from its sign-in on; the loop itself waits while sync is stopped or revoked.
+            if (Services.Cloud.CloudInstallation.Current.IsPaired)
+                Services.Cloud.CloudSync.Start();
             var main = new MainWindow();
             if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 lifetime.MainWindow = main;

@@ -553,7 +553,7 @@ public partial class ConsultationViewModel : ViewModelBase, IDisposable
         ShopName = tenant?.Name ?? "Aucune boutique";
         var updated = _service.DataAsOfUtc;
         UpdatedText = updated.HasValue
-            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Donnees_mises_a_jour_0", ConsultationPages.Local(updated.Value))
+            ? Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Format("SignIn.Donnees_mises_a_jour_0", AppConfig.FormatDateTime(ConsultationPages.Local(updated.Value)))
             : Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get("SignIn.Donnees_pas_disponibles");
         IsOffline = _service.Connection == ConsultationConnection.Offline;
         ConnectionText = Mon_Gestionnaire_Pro.Services.Localization.LocalizationService.Instance.Get(IsOffline ? "SignIn.Hors_connexion" : "SignIn.Connecte");

@@ -832,7 +832,7 @@ public static partial class CloudSync
         var (title, detail) = state switch
         {
             CloudSyncState.Connecte => (loc.Get("CloudSync.Code_Synchronise"),
-                LastSyncUtc is { } last ? loc.Format("CloudSync.Code_Derniere_synchronisation_0", last.ToLocalTime()) :
+                LastSyncUtc is { } last ? loc.Format("CloudSync.Code_Derniere_synchronisation_0", AppConfig.FormatDateTime(last.ToLocalTime())) :
                 loc.Get("CloudSync.Code_Connecte_au_cloud")),
             CloudSyncState.Synchronisation => (loc.Get("CloudSync.Code_Synchronisation_en_cours"), _activity ?? loc.Get("CloudSync.Code_Envoi_des_operations_au_cloud")),
             CloudSyncState.EnAttente => (loc.Get("CloudSync.Code_En_attente"), loc.Format("CloudSync.Code_Operations_a_envoyer_0_1", stats?.PendingCount ?? 0, failure ?? loc.Get("CloudSync.Code_Envoi_automatique_des_que_possible"))),

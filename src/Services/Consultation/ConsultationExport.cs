@@ -23,7 +23,7 @@ public static class ConsultationExport
     /// </summary>
     public static string Mention(ConsultationPage page) =>
         page.AsOfUtc is { } asOf
-            ? LocalizationService.Instance.Format("ConsultationExport.Situation_au_0", ConsultationPages.Local(asOf))
+            ? LocalizationService.Instance.Format("ConsultationExport.Situation_au_0", Mon_Gestionnaire_Pro.Common.AppConfig.FormatDateTime(ConsultationPages.Local(asOf)))
             : T("Situation_pas_encore_disponible");
 
     /// <summary>Nom de fichier : magasin + page + date locale de la situation.</summary>
