@@ -180,12 +180,15 @@ public class GeneralLedgerAccountSection
     public decimal TotalDebit { get; set; }
     public decimal TotalCredit { get; set; }
     public decimal SoldeFinal { get; set; }
+    /// <summary>The account's normal side ("Debit" or "Credit"), in which SoldeFinal is signed.</summary>
+    public string SensNormal { get; set; } = "Debit";
 
     /// <summary>
-    /// A balance of zero is labelled "Débiteur". The formatted final balance shows the absolute
-    /// value, and the direction appears only in the label in parentheses.
+    /// SoldeFinal is positive on the account's normal side, so a zero or positive balance takes
+    /// that side's label. The formatted final balance shows the absolute value, and the direction
+    /// appears only in the label in parentheses.
     /// </summary>
-    public string SensSoldeFinal => SoldeFinal >= 0 ? "Débiteur" : "Créditeur";
+    public string SensSoldeFinal => (SoldeFinal >= 0) == (SensNormal == "Debit") ? "Débiteur" : "Créditeur";
     public string FormattedTotalDebit => $"{TotalDebit:N0} {AppConfig.Currency}";
     public string FormattedTotalCredit => $"{TotalCredit:N0} {AppConfig.Currency}";
     /// <summary>

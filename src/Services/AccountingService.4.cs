@@ -191,7 +191,8 @@ namespace Mon_Gestionnaire_Pro.Services
                         {
                             AccountNumero = acc.Numero,
                             AccountLibelle = acc.Libelle,
-                            ReportInitial = reportInitial
+                            ReportInitial = reportInitial,
+                            SensNormal = acc.SensNormal
                         };
 
                         // Each row's SoldeProgressif builds on the one before, so the lines must

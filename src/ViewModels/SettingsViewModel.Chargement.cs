@@ -324,6 +324,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         {
             OnPropertyChanged(nameof(CurrentTabLabel));
             OnPropertyChanged(nameof(IsSaveBarVisible));
+            // The fiscal card reads its settings, key status and queue when its tab opens.
+            if (value == TabFiscal) Fiscal.LoadCommand.Execute(null);
             try { SettingsStore.Set(LastTabKey, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
             catch (Exception ex) { LoggerService.LogException(ex, "SettingsViewModel.OnSelectedTabIndexChanged"); }
         }

@@ -83,7 +83,7 @@ public partial class AccountingWizardWindow : Window
     private async void OnFinishClick(object? sender, RoutedEventArgs e)
     {
         // The catch-up dates and progress run only when the import box is checked. Otherwise the
-        // wizard just closes.
+        // wizard only creates the fiscal year and closes.
         if (ChkPerformCatchup.IsChecked == true)
         {
             if (DpCatchupStart.SelectedDate == null)
@@ -149,7 +149,16 @@ public partial class AccountingWizardWindow : Window
         }
         else
         {
-            Close();
+            try
+            {
+                using var dataService = new DataService(AppDbContext.DatabasePath);
+                await dataService.InitializeFiscalYearAsync(DpFiscalYearStart.SelectedDate!.Value.DateTime, DpFiscalYearEnd.SelectedDate!.Value.DateTime, TxtFiscalYearTitle.Text ?? string.Empty);
+                Close();
+            }
+            catch (Exception ex)
+            {
+                TxtError.Text = $"Erreur lors de l'opération comptable : {ex.Message}";
+            }
         }
     }
 }

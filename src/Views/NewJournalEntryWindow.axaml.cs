@@ -25,6 +25,9 @@ public partial class NewJournalEntryWindow : Window
         InitializeComponent();
         _lines = new ObservableCollection<ManualEntryLineItem>();
         _allAccounts = new List<AccountOption>();
+        IcLines.ItemsSource = _lines;
+        CmbJournal.ItemsSource = JournalCodes.ManualAllowed;
+        CmbJournal.SelectedItem = JournalCodes.OperationsDiverses;
 
         // Default date
         DpDate.SelectedDate = DateTime.Today;
