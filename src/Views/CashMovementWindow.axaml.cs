@@ -112,7 +112,9 @@ public partial class CashMovementWindow : Window
                 using var db = new AppDbContext();
                 CmbClientAcompte.ItemsSource = db.Customers
                     .OrderBy(c => c.Nom)
-                    .Where(c => c.Actif && !c.IsClientComptant)
+                    .Where(c => c.Actif)
+                    .AsEnumerable()
+                    .Where(c => !c.IsClientComptant)
                     .ToList();
             }
             catch (Exception ex)
