@@ -657,7 +657,10 @@ public partial class DocumentModel
                     Unite = line.Product?.UniteMesure ?? "U",
                     PrixUnitaireHT = line.PrixUnitaire,
                     PrixUnitaireTTC = Math.Round(line.PrixUnitaire * (1 + line.TauxTva / 100m), 2),
-                    Remise = line.RemiseValeur,
+                    // A percentage line keeps RemiseValeur at 0, so its amount is taken from the percentage.
+                    Remise = line.RemisePourcentage > 0
+                        ? Math.Round(Math.Round(line.Quantite * line.PrixUnitaire, MidpointRounding.AwayFromZero) * line.RemisePourcentage / 100m, MidpointRounding.AwayFromZero)
+                        : line.RemiseValeur,
                     TauxTva = line.TauxTva,
                     TotalHT = line.TotalLigneHt,
                     TotalTTC = line.TotalLigneTtc
