@@ -44,10 +44,7 @@ public partial class MainWindow
     /// </summary>
     private async Task ShowSupplierDetailsDialogAsync(Supplier supplier)
     {
-        // The variable is declared before construction so the reopen callback below can capture it
-        // and close this same window once it exists.
-        SupplierDetailsWindow? dialog = null;
-        dialog = new SupplierDetailsWindow(
+        var dialog = new SupplierDetailsWindow(
             supplier.Id,
             ShowAddSupplierDialogAsync,
             ShowNewOrderForSupplierAsync,
@@ -59,16 +56,17 @@ public partial class MainWindow
             ShowSupplierRefundDialogAsync,
             supplierId => _ = (DataContext as MainViewModel)?.OpenReportAsync("A1",
                 filters: new() { ["supplier"] = supplierId.ToString() }),
-            async reopened =>
-            {
-                // The current details window is closed before the fresh one opens, so two sheets
-                // for the same supplier never stay open together.
-                dialog?.Close();
-                // Reopening recurses: each reopen awaits a new details dialog, so the outer call
-                // only completes after the last reopened sheet is closed.
-                await ShowSupplierDetailsDialogAsync(reopened);
-            });
+            ExportSupplierStatementPdfAsync);
         await dialog.ShowDialog(this);
+    }
+
+    /// <summary>Export PDF du relevé fournisseur (historique complet).</summary>
+    private async Task ExportSupplierStatementPdfAsync(Supplier supplier)
+    {
+        await using var db = new AppDbContext();
+        var statement = await SupplierStatementService.BuildAsync(db, supplier.Id);
+        await FileService.SaveAndOpenPdfAsync(this, $"Releve_Fournisseur_{supplier.Name.Replace(" ", "_")}_{DateTime.Now:yyyyMMdd}.pdf", path =>
+            PdfExportService.GenerateSupplierStatementPdf(supplier, statement, path), ShowMessageAsync);
     }
 
     /// <summary>
