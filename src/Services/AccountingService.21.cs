@@ -24,9 +24,11 @@ public static partial class AccountingService
     {
         var fraisLines = await db.PurchaseReceptionFees.AsNoTracking()
             .Where(f => f.ReceptionId == reception.Id).ToListAsync();
-        var feesDeductibles = fraisLines.Where(f => f.IsTvaDeductible).ToList();
-        // Fees without VAT credit are booked separately against their own supplier; zero or
-        // negative amounts are dropped so they add no empty lines.
+        // A fee paid to the order's supplier is already in the reception total, so its HT is taken
+        // out of it onto the fees account like a deductible fee's.
+        var feesDeductibles = fraisLines.Where(f => f.IsTvaDeductible || f.SupplierId is null).ToList();
+        // Fees without VAT credit owed to another supplier are booked separately against it; zero
+        // or negative amounts are dropped so they add no empty lines.
         var feesSansCredit  = fraisLines.Except(feesDeductibles).Where(f => f.MontantTTC > 0).ToList();
 
         // A receipt with no received amount can still need an entry when it carries non-deductible

@@ -121,12 +121,19 @@ public class PurchasesAndCustomersTests
         var fee = vm.Fees.Single();
         fee.Payee = fee.Payees.Single(p => p.SupplierId == carrier.Id);
         fee.MontantHT = 2000m;
+        // A transport fee with no VAT paid to the order's own supplier (the default payee).
+        vm.AddFeeCommand.Execute(null);
+        vm.Fees.Last().MontantHT = 5000m;
         await vm.ValidateReception();
         Assert.Equal(string.Empty, vm.ErrorMessage);
 
         await using var db = TestEnvironment.Db();
-        Assert.Equal(1200m, (await db.Products.AsNoTracking().SingleAsync(p => p.Id == product.Id)).PrixAchat);
-        Assert.Equal(11800m, (await SupplierDebtService.GetSupplierBalanceAsync(db, supplier.Id)).SoldeDu);
+        Assert.Equal(1700m, (await db.Products.AsNoTracking().SingleAsync(p => p.Id == product.Id)).PrixAchat);
+        Assert.Equal(16800m, (await SupplierDebtService.GetSupplierBalanceAsync(db, supplier.Id)).SoldeDu);
+        // The reception's entry credits 401 once per debt: 16 800 to the supplier and 2 000 to the carrier.
+        var reception = await db.PurchaseReceptions.AsNoTracking().SingleAsync(r => r.PurchaseOrderId == order.Id);
+        var entry = await db.JournalEntries.Include(e => e.Lines).SingleAsync(e => e.SourceType == "PurchaseReception" && e.SourceId == reception.Id);
+        Assert.Equal(18800m, entry.Lines.Sum(l => l.Credit));
         Assert.Equal(2000m, (await SupplierDebtService.GetSupplierBalanceAsync(db, carrier.Id)).SoldeDu);
         await AssertLedgerMatchesDebtsAsync(db, supplier, carrier);
     }
