@@ -91,6 +91,7 @@ internal class Program
         // the pending-update step so that an instance exiting to launch an installer never holds
         // them.
         AcquireRunningMutexes();
+        DataProtectionService.StartStartupCheck(Data.AppDbContext.DatabasePath);
 
         AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
         {

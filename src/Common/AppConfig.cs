@@ -373,11 +373,11 @@ namespace Mon_Gestionnaire_Pro.Common
             }
         }
 
-        /// <summary>Taille de police des fenêtres : « Petite », « Normale » ou « Grande » (taille de base des contrôles du thème).</summary>
+        /// <summary>Taille de police des fenêtres : « Petit(e) », « Normal(e) », « Grand(e) » ou « Très grand » (taille de base des contrôles du thème).</summary>
         public static void ApplyFontSize(string option)
         {
             if (Avalonia.Application.Current is not { } app) return;
-            double size = option switch { "Petite" => 12d, "Grande" => 16d, _ => 14d };
+            double size = option switch { "Petit" or "Petite" => 12d, "Grand" or "Grande" => 16d, "Très grand" => 18d, _ => 14d };
             Avalonia.Threading.Dispatcher.UIThread.Post(() => app.Resources["ControlContentThemeFontSize"] = size);
         }
 

@@ -223,6 +223,8 @@ public sealed class FileRestoreService
             ct.ThrowIfCancellationRequested();
             foreach (FileStream verrou in verrous) verrou.Dispose();
             verrous.Clear();
+            // Pooled connections would keep reading the old file after the swap.
+            SqliteConnection.ClearAllPools();
             // Existing -wal and -shm files are moved away so SQLite cannot replay the old journal
             // onto the restored file, which was written with journal_mode=DELETE.
             foreach (string extension in new[] { "-wal", "-shm" })

@@ -1347,8 +1347,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 if (!_formation && ShouldRunCloudBootstrap())
                 {
                     // The bootstrap runs after the local change because the cloud account is only
-                    // usable with the new password.
-                    if (_pendingNeedsBootstrap || !string.IsNullOrWhiteSpace(_pendingCloudTenantId) || !IsPairedToTenant(_pendingCloudTenantId))
+                    // usable with the new password. As at sign-in, it runs only when a tenant is set
+                    // or the station is already paired.
+                    if (!string.IsNullOrWhiteSpace(_pendingCloudTenantId) || IsPairedToTenant(null))
                     {
                         var bootstrap = await RunCloudBootstrapAtLoginAsync(
                             updated, updated.Email, pass, _pendingCloudTenantId,

@@ -58,10 +58,10 @@ namespace Mon_Gestionnaire_Pro.Views
             vm.RequestOpenCompanySignInAction = () => NewCompanySignIn(backToChoice: false).Show(this);
             vm.OpenHelpAction = topic =>
             {
-                if (topic == null) new LoginHelpWindow(vm).Show(this);
+                if (topic == null) new LoginHelpWindow(vm) { OpenHelpCenter = () => new HelpCenterWindow().Show(this) }.Show(this);
                 else new HelpCenterWindow(topic).Show(this);
             };
-            vm.OpenSupportAction = () => new LoginHelpWindow(vm).Show(this);
+            vm.OpenSupportAction = () => new LoginHelpWindow(vm) { OpenHelpCenter = () => new HelpCenterWindow().Show(this) }.Show(this);
             vm.RequestNewInstallationAction = () => _ = StartNewInstallationAsync();
             vm.ResetDatabaseForCompanySwitch = ArchiveDatabase;
             vm.RestartApplication = RestartApplication;
