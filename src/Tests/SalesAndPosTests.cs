@@ -222,6 +222,61 @@ public class SalesAndPosTests
         Assert.Equal(3540m, (await SaleInstallmentService.GetPlanAsync(db, sale.Id)).Sum(l => l.Montant));
     }
 
+    // J19, J21: a 10 % line discount typed in the document window's discount box (RemiseSaisie in
+    // « % » mode) is saved on the line and printed as its amount in the document's PDF.
+    [Fact]
+    public async Task PercentLineDiscount_IsSaved_AndPrintedInTheDocumentPdf()
+    {
+        var admin = await SalesData.AdminAsync();
+        var customer = SalesData.Customer();
+        var product = SalesData.Product(5);
+        var vm = new CreateSalesDocumentViewModel("Devis", admin);
+        vm.SelectedCustomer = vm.Customers.Single(c => c.Id == customer.Id);
+        var line = vm.Lines[0];
+        line.ProductId = product.Id;
+        line.Description = product.Name;
+        line.PrixUnitaire = 50000m;
+        line.RemiseType = "%";
+        line.RemiseSaisie = 10m;
+        await vm.CreateDocumentCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, vm.ErrorMessage);
+        using var db = TestEnvironment.Db();
+        var doc = db.SalesDocuments.AsNoTracking().Include(d => d.Lines).Single(d => d.CustomerId == customer.Id);
+        Assert.Equal(10m, doc.Lines.Single().RemisePourcentage);
+        Assert.Equal(45000m, doc.TotalHt);
+        var pdf = PdfFile.TempFile("devis.pdf");
+        PdfExportService.GenerateSalesDocumentPdf(doc, pdf);
+        Assert.Contains(PdfFile.Norm("- " + AppConfig.FormatNumber(5000m)), PdfFile.Read(pdf).Text);
+    }
+
+    // J28, J20: a deposit taken at the till for a customer (« Acompte client ») is deducted on that
+    // customer's invoice: the invoice starts paid by the deposit and the advance is used up.
+    [Fact]
+    public async Task TillDeposit_IsDeductedOnTheCustomersInvoice()
+    {
+        var admin = await SalesData.AdminAsync();
+        var customer = SalesData.Customer();
+        var product = SalesData.Product(5);
+        var session = await CashRegisterService.OpenSessionAsync(admin.Id, 0m, null, registerCode: "TE-" + SalesData.Tag());
+        await CashRegisterService.AddMovementAsync(session.Id, admin.Id, "Entree", 500m, CashMovementMotif.AcompteClient, "Acompte commande", null, customerId: customer.Id);
+
+        var vm = new CreateSalesDocumentViewModel("Facture de vente", admin);
+        vm.SelectedCustomer = vm.Customers.Single(c => c.Id == customer.Id);
+        vm.Lines[0].ProductId = product.Id;
+        vm.Lines[0].Description = product.Name;
+        vm.Lines[0].PrixUnitaire = 1000m;
+        vm.AcompteVerse = 500m;
+        await vm.CreateDocumentCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, vm.ErrorMessage);
+        using var db = TestEnvironment.Db();
+        var sale = db.Sales.AsNoTracking().Single(s => s.CustomerId == customer.Id);
+        Assert.Equal(1180m, sale.Total);
+        Assert.Equal(500m, sale.MontantPaye);
+        Assert.Equal(0m, await AccountingService.GetCustomerAdvanceBalanceAsync(db, customer.Id));
+    }
+
     // J19/J32 rule: a credit sale that would take the customer's balance over the credit limit is
     // refused with CreditLimitExceededException, and nothing of it is written.
     [Fact]
