@@ -820,6 +820,7 @@ public partial class MainViewModel : ViewModelBase
             Sales.LoadSales();
             Sales.LoadCreditNotes();
         }
+        else if (value == 0) { Stock.ReloadAllAsync(); }
         else if (value == 4) { Purchases.SearchText = GlobalSearchText; Purchases.LoadPurchases(); }
         else if (value == 5) { Customers.SearchText = GlobalSearchText; }
         else if (value == 7) { Suppliers.SearchText = GlobalSearchText; }
