@@ -31,7 +31,7 @@ namespace Mon_Gestionnaire_Pro.Services
             var totalItems = products.Sum(p => p.Quantity);
             var alertCount = products.Count(p => p.IsStockBas || p.IsRupture);
             Task.Run(() => GenerateInventoryReport(products, alertCount, totalItems, totalStockAchat, totalStockVente,
-                totalStockVente - totalStockAchat, filePath, variantsByProduct)).GetAwaiter().GetResult();
+                products.Sum(p => p.Quantity * p.MargeUnitaire), filePath, variantsByProduct)).GetAwaiter().GetResult();
         }
 
         /// <summary>Compose le document et l'écrit dans <paramref name="filePath"/>.</summary>
