@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
 
@@ -30,8 +31,9 @@ public partial class CashModePOSViewModel : ViewModelBase
     partial void OnSearchTextChanged(string value)
     {
         RegisterUserActivity();
-        // Each keystroke starts a detached search; the same text may also be a scanned barcode.
-        _ = HandleSearchOrBarcodeAsync(value);
+        // Each keystroke starts a detached search; the same text may also be a scanned barcode. It
+        // runs once the box has finished writing its text, so that emptying it after a scan holds.
+        Dispatcher.UIThread.Post(() => _ = HandleSearchOrBarcodeAsync(value));
     }
 
     // ═══════════════════════════════════════════
