@@ -1,6 +1,7 @@
 // Stand-in for QuestPDF (not served by any registry here): images and lines.
 using PdfSharp.Drawing;
 using QuestPDF.Infrastructure;
+using SkiaSharp;
 
 namespace QuestPDF.Layout;
 
@@ -27,7 +28,15 @@ internal sealed class ImageElement : Element
                 var ms = new MemoryStream();
                 s.CopyTo(ms);
                 ms.Position = 0;
-                _image = XImage.FromStream(ms);
+                try { _image = XImage.FromStream(ms); }
+                catch (InvalidOperationException)
+                {
+                    // PDFsharp reads no 1-bit grey or 16-bit PNG: such a picture is redrawn as 8-bit RGBA first
+                    using var decoded = SKBitmap.Decode(ms.ToArray());
+                    using var rgba = decoded.Copy(SKColorType.Rgba8888);
+                    using var png = rgba.Encode(SKEncodedImageFormat.Png, 100);
+                    _image = XImage.FromStream(new MemoryStream(png.ToArray()));
+                }
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
