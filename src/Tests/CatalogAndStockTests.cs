@@ -125,6 +125,38 @@ public class CatalogAndStockTests
         }
     }
 
+    [Fact] // J36: a product added from Articles is on the Stock page as soon as that page is shown
+    public async Task ProductAddedFromArticles_ShowsOnTheStockPage()
+    {
+        var user = SignIn();
+        var name = Unique("Article");
+        var main = new MainViewModel { ShowAddProductDialogAsync = async () =>
+        {
+            await using var db = TestEnvironment.Db();
+            await ProductService.CreateAsync(db, user, new ProductInput { Name = name, Price = 200, PrixAchat = 100, InitialStock = 3 });
+            return true;
+        } };
+        main.Stock.SearchQuery = name;
+        await main.Stock.ReloadAllAsync();
+        Assert.Empty(main.Stock.PagedItems);
+
+        await main.AddProductCommand.ExecuteAsync(null);
+        await main.SelectNavCommand.ExecuteAsync("0");
+        for (var i = 0; i < 50 && main.Stock.PagedItems.Count == 0; i++) await Task.Delay(100);
+        Assert.Equal(name, Assert.Single(main.Stock.PagedItems).Name);
+    }
+
+    [Fact] // J42: the stock PDF's potential gross margin is taken before VAT (price 1000 with 18 % VAT)
+    public async Task StockPdf_MarginIsBeforeVat()
+    {
+        var user = SignIn();
+        var product = await ReloadAsync((await NewArticleAsync(user, 2, 500)).Id);
+        var pdf = PdfFile.TempFile("stock.pdf");
+        PdfExportService.GenerateStockPdf([product], pdf);
+        var margin = PdfFile.Norm(AppConfig.FormatAmount(2 * (847.46m - 500)));
+        Assert.Contains("Marge Brute Potentielle : " + margin, PdfFile.Read(pdf).Text);
+    }
+
     [Fact] // J43, J44
     public async Task StockEntry_RaisesStockAndAverageCost_AdjustmentLowersIt()
     {
