@@ -387,4 +387,26 @@ public class DocumentsAndReportsTests
         }
         finally { CurrentSession.CurrentUser = admin; }
     }
+
+    // J16: a sale below its purchase cost is in the dashboard's loss-sales alert, and its details
+    // window gets that line.
+    [Fact]
+    public async Task Dashboard_LossSalesAlert_ListsASaleBelowCost()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var product = SalesData.Product(10);
+        var line = new SaleLineInput { ProductId = product.Id, ProductName = product.Name, Reference = product.Reference, Quantite = 1m, PrixUnitaireTTC = 1180m, CoutAchatUnitaire = 1500m, TauxTva = 18m };
+        var t = SaleService.CalculateTotals([line], 0m, "%");
+        await SaleService.ExecuteSaleTransactionAsync([line], [new SalePaymentInput { Mode = "Espèces", Montant = t.TotalTTC }], null, DateTime.Now,
+            t.TotalTTC, t.SousTotalHT, t.TotalTVA, t.TotalRemise, t.TotalTTC, t.TotalTTC, 0m, admin.Id, null);
+
+        var vm = new DashboardViewModel();
+        for (var i = 0; i < 200 && vm.IsLoading; i++) await Task.Delay(50);
+        System.Collections.IEnumerable? shown = null;
+        vm.ShowAlertDetailsDialogAsync = (_, _, items, _) => { shown = items; return Task.CompletedTask; };
+        await vm.ShowLossSalesCommand.ExecuteAsync(null);
+        Assert.NotNull(shown);
+        Assert.Contains(shown.Cast<object>(), row => row.ToString()!.Contains(product.Name));
+    }
 }

@@ -588,14 +588,16 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                             .DistinctBy(product => product.Id)
                             .ToList();
 
+                        // Lignes vendues sous leur coût d'achat connu (marge de ligne négative)
                         unshiftLossList = db.SaleLines
                             .AsNoTracking()
                             .Include(l => l.Product)
                             .Include(l => l.Sale)
                             .Where(l => l.Sale != null && (l.Sale.Statut == "Payée" || l.Sale.Statut == "Partiellement payée") &&
                                         l.Sale.DateVente >= startDate && l.Sale.DateVente <= endDate &&
-                                        l.CoutUnitaire <= 0 && l.CoutAchatUnitaire <= 0 &&
-                                        (l.Product == null || l.Product.PrixAchat <= 0))
+                                        (l.CoutUnitaire > 0 || l.CoutAchatUnitaire > 0))
+                            .ToList()
+                            .Where(l => l.MargeLigne < 0)
                             .ToList();
                     }
 
