@@ -378,4 +378,40 @@ public class CloudTests : IDisposable
         Assert.Equal(CloudMembersService.StatusRevoked, (await CloudMembersService.ActAsync(memberId, "revoke", CloudSync.DbFactory, null)).Status);
         Assert.Equal(CloudMembersService.StatusRevoked, CloudInstallation.Current.MemberStatuses[email]);
     }
+
+    // J76 — Paramètres › Cloud : l'écran inscrit la boutique avec le code reçu par e-mail (conditions livrées avec le
+    // programme, mauvais code dit en clair), puis l'onglet ouvert lit les ordinateurs liés.
+    [CloudServerFact]
+    public async Task CloudSettingsScreenSignsUpWithEmailedCode()
+    {
+        _ = TestEnvironment.Db();
+        CloudSecretStore.Current = Secrets;
+        CloudSync.ClearStalePairingForTenantSwitch();
+        CloudInstallation.Update(i => { i.ServerUrl = StandIn.Url; i.InstallationId = Guid.NewGuid().ToString("D"); i.Backup = new(); });
+        AppConfig.CloudTenantId = string.Empty; // a new company: the screen offers the signup, not the join of a known one
+        var email = $"ecran-{SalesData.Tag().ToLowerInvariant()}@test.local";
+        var screen = new ViewModels.CloudSettingsViewModel { SignupEmail = email, SignupPassword = StandIn.Password, SignupPasswordConfirm = StandIn.Password };
+        try
+        {
+            await screen.StartSignupCommand.ExecuteAsync(null);
+            Assert.True(screen.SignupCodeSent, screen.Message);
+
+            screen.SignupCode = "FAUX";
+            screen.SignupPassword = screen.SignupPasswordConfirm = StandIn.Password;
+            await screen.ConfirmSignupCommand.ExecuteAsync(null);
+            Assert.True(screen.MessageIsError);
+            Assert.DoesNotContain("CloudError", screen.Message);
+
+            screen.SignupCode = StandIn.CodeFor(email);
+            screen.SignupPassword = screen.SignupPasswordConfirm = StandIn.Password;
+            await screen.ConfirmSignupCommand.ExecuteAsync(null);
+            Assert.Equal("principal", CloudInstallation.Current.DeviceRole);
+
+            var settings = new ViewModels.SettingsViewModel { SelectedTabIndex = ViewModels.SettingsViewModel.TabGeneral };
+            settings.SelectTabCommand.Execute("Cloud");
+            for (var i = 0; i < 100 && settings.Cloud.LinkedComputers.Count == 0; i++) await Task.Delay(100);
+            Assert.Contains(settings.Cloud.LinkedComputers, c => c.IsCurrent);
+        }
+        finally { CloudSync.Stop(); }
+    }
 }
