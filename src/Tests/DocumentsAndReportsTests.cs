@@ -86,6 +86,19 @@ public class DocumentsAndReportsTests
         for (var i = 1; i <= 45; i++) Assert.Contains($"ART-{i:D3}", longText);
     }
 
+    // J62b: the « Bandeau Latéral » invoice shows the customer's details, not the company's, under « Facturé à ».
+    [Fact]
+    public void BandeauLateralInvoice_ShowsTheCustomerUnderBilledTo()
+    {
+        var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.BandeauLateral, "A4");
+        var path = PdfFile.TempFile("bandeau-lateral.pdf");
+        DocumentPdfGenerator.GeneratePdf(model, path);
+        var (text, _) = PdfFile.Read(path);
+        Assert.Contains("Facturé à", text);
+        Assert.Contains(model.CustomerEmail, text);
+        Assert.Contains(model.CustomerAddress, text);
+    }
+
     /// <summary>A final invoice (Facture de vente) on credit through the program's document service; HT 1 000 a unit, VAT 18 %.</summary>
     private static async Task<Sale> InvoiceAsync(User admin, Customer customer, Product product, IEnumerable<(string Label, decimal Qty)> lines, int? sellerId = null)
     {

@@ -6,6 +6,8 @@ using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Cloud;
 using Mon_Gestionnaire_Pro.Services.Distribution;
 using Mon_Gestionnaire_Pro.Services.Help;
+using Mon_Gestionnaire_Pro.Services.Localization;
+using Mon_Gestionnaire_Pro.Services.ProjectSupport;
 using Mon_Gestionnaire_Pro.Services.Security;
 using Mon_Gestionnaire_Pro.ViewModels;
 using Xunit;
@@ -228,7 +230,10 @@ public class ShellTests
     public async Task Vendeur_FirstLoginChangesPassword_LandsOnVentes()
     {
         var (email, temporary) = await ShellData.AddUser("Vendeur");
+        var tenant = AppConfig.CloudTenantId;
+        AppConfig.CloudTenantId = string.Empty;                                        // a computer not paired to the cloud, which refuses the attach
         var login = ShellData.Login(null);
+        login.CloudBootstrapAsync = (_, _, _, _, _) => Task.FromResult(new CloudLoginBootstrapResult(false, false, false, null, "Le rattachement de ce poste au Cloud a échoué."));
         var opened = false;
         login.RequestOpenMainWindowAction = () => opened = true;
         (login.Email, login.Password) = (email, temporary);
@@ -241,6 +246,7 @@ public class ShellTests
         Assert.Equal((false, true), (opened, login.HasError));
         (login.ForcedNewPassword, login.ForcedConfirmPassword) = ("Vendeuse2024", "Vendeuse2024");
         await login.SaveForcedPasswordCommand.ExecuteAsync(null);
+        AppConfig.CloudTenantId = tenant;
         Assert.True(opened, login.ErrorAnnouncement);
         Assert.Equal(("Vendeur", false), (CurrentSession.CurrentUser?.Role, CurrentSession.CurrentUser?.MustChangePassword));
         Assert.Equal(1, new MainViewModel().SelectedNavIndex);                        // Ventes
@@ -305,6 +311,42 @@ public class ShellTests
             Assert.Equal(email, archived.Users.Single().Email);
         }
         finally { restore(); }
+    }
+
+    [Fact] // J3: a backup restored from the start choice over the new data folder's base is read at once, without a restart
+    public async Task StartChoiceRestore_ReadAtOnceWithoutRestart()
+    {
+        SecurityData.Admin();
+        var backup = await BackupService.CreateBackupAsync("Manuelle", "Sauvegarde à restaurer au démarrage", ShellData.Folder());
+        var open = ShellData.NewDataFolder();
+        string path;
+        using (var db = open())
+        {
+            Assert.True(FirstRunService.IsFirstRun(db));                                // the start choice has read the new base
+            path = db.Database.GetDbConnection().DataSource;
+        }
+        var restore = new FileRestoreService(path, ShellData.Folder(), ShellData.Folder());
+        using (var prepared = await restore.PreparerAsync(backup.CheminLocal))
+            await restore.InstallerAsync(prepared, confirmer: true, confirmerEcrasement: true);
+        using (var db = open()) Assert.False(FirstRunService.IsFirstRun(db));          // the login that follows reads the restored one
+    }
+
+    [Fact] // J15: the terms window reads the full terms in French and in English, their essential clauses highlighted
+    public void Terms_FullTextInFrenchAndEnglish()
+    {
+        var loc = LocalizationService.Instance;
+        var language = loc.CurrentLanguage;
+        try
+        {
+            foreach (var (code, title) in new[] { (LocalizationService.French, "CONDITIONS D'UTILISATION"), (LocalizationService.English, "TERMS OF USE") })
+            {
+                loc.SetLanguage(code, persist: false);
+                var segments = ProjectSupportService.ParseTermsSegments(ProjectSupportService.ReadTermsOfUseRich());
+                Assert.Equal(title, segments.First(s => s.Kind == TermsTextKind.DocumentTitle).Text.Trim());
+                Assert.True(segments.Count(s => s.Kind == TermsTextKind.SectionHeader) >= 4 && segments.Count(s => s.Kind == TermsTextKind.Important) >= 4, code);
+            }
+        }
+        finally { loc.SetLanguage(language, persist: false); }
     }
 
     [Fact] // J15: what's new is shown once, after an update only (not on the first run, not twice)
