@@ -316,8 +316,9 @@ public class ShellTests
     [Fact] // J3: a backup restored from the start choice over the new data folder's base is read at once, without a restart
     public async Task StartChoiceRestore_ReadAtOnceWithoutRestart()
     {
-        SecurityData.Admin();
-        var backup = await BackupService.CreateBackupAsync("Manuelle", "Sauvegarde à restaurer au démarrage", ShellData.Folder());
+        var (company, email, _) = ShellData.NewCompany("Restaure2024");
+        string backup;
+        using (var db = company()) backup = db.Database.GetDbConnection().DataSource;  // a company's base kept as a file (.db)
         var open = ShellData.NewDataFolder();
         string path;
         using (var db = open())
@@ -326,9 +327,9 @@ public class ShellTests
             path = db.Database.GetDbConnection().DataSource;
         }
         var restore = new FileRestoreService(path, ShellData.Folder(), ShellData.Folder());
-        using (var prepared = await restore.PreparerAsync(backup.CheminLocal))
+        using (var prepared = await restore.PreparerAsync(backup))
             await restore.InstallerAsync(prepared, confirmer: true, confirmerEcrasement: true);
-        using (var db = open()) Assert.False(FirstRunService.IsFirstRun(db));          // the login that follows reads the restored one
+        using (var db = open()) Assert.Equal(email, db.Users.Single().Email);          // the login that follows reads the restored one
     }
 
     [Fact] // J15: the terms window reads the full terms in French and in English, their essential clauses highlighted
