@@ -252,8 +252,8 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                                 cl.Item().Text(model.T("Facturé à")).FontSize(9).FontColor(Colors.Grey.Darken1);
                                 cl.Item().Text(model.CustomerName).Bold().FontSize(13);
                                 if (!string.IsNullOrWhiteSpace(model.ClientReference)) cl.Item().Text(model.T("Réf: {0}", model.ClientReference)).FontSize(9);
-                                if (!string.IsNullOrWhiteSpace(model.Email)) cl.Item().Text(model.Email).FontSize(9);
-                                if (!string.IsNullOrWhiteSpace(model.Adresse)) cl.Item().Text(model.Adresse).FontSize(9);
+                                if (!string.IsNullOrWhiteSpace(model.CustomerEmail)) cl.Item().Text(model.CustomerEmail).FontSize(9);
+                                if (!string.IsNullOrWhiteSpace(model.CustomerAddress)) cl.Item().Text(model.CustomerAddress).FontSize(9);
                             });
                             row.ConstantItem(160).Column(cr =>
                             {
