@@ -331,6 +331,14 @@ public class PurchasesAndCustomersTests
         Assert.Equal(11800m, entry.Lines.Single(l => l.AccountId == bank.Id).Credit);
         Assert.Equal(11800m, entry.Lines.Sum(l => l.Debit));
 
+        // Switched to a transfer, the form keeps a cash-desk source: the panel's hidden flow box,
+        // bound to the same source, lists it too and so does not clear it.
+        var transfer = new MiscOperationFormViewModel(user);
+        await transfer.LoadAsync("Depense", null, false);
+        transfer.SetTypeCommand.Execute("Virement");
+        transfer.SelectedTreasury = transfer.AllTreasuryOptions.First(t => t.Account.Type == "Caisse");
+        Assert.Contains(transfer.SelectedTreasury, transfer.TreasuryOptions);
+
         // Duplicate: the form reopens on a copy that validates as a new operation.
         var copy = new MiscOperationFormViewModel(user);
         await copy.LoadAsync(op.Type, await MiscOperationQueryService.GetOperationAsync(op.Id), true);

@@ -157,6 +157,7 @@ public partial class MiscOperationFormViewModel : ViewModelBase
             // chosen, or null when only one account exists.
             if (SelectedDestination == null || SelectedDestination.Id == SelectedTreasury?.Id)
                 SelectedDestination = AllTreasuryOptions.FirstOrDefault(t => t.Id != SelectedTreasury?.Id);
+            RefreshTreasuryOptions();
         }
         else if (IsFlow)
         {
@@ -444,7 +445,9 @@ public partial class MiscOperationFormViewModel : ViewModelBase
         var keep = SelectedTreasury?.Id;
         TreasuryOptions.Clear();
         var type = MiscPaymentMethod.TreasuryType(ModePaiement);
-        foreach (var t in _allTreasury.Where(t => t.Account.Type == type)) TreasuryOptions.Add(t);
+        // A transfer's source may be any account; the hidden flow box shares SelectedTreasury and
+        // would clear a source missing from its list.
+        foreach (var t in _allTreasury.Where(t => IsVirement || t.Account.Type == type)) TreasuryOptions.Add(t);
         // The previous account is kept if it still matches the new mode's account type; otherwise
         // the first matching one is selected.
         SelectedTreasury = TreasuryOptions.FirstOrDefault(t => t.Id == keep) ?? TreasuryOptions.FirstOrDefault();
