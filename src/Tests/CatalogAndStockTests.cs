@@ -146,6 +146,25 @@ public class CatalogAndStockTests
         Assert.Equal(name, Assert.Single(main.Stock.PagedItems).Name);
     }
 
+    [Fact] // J16 → J36: the dashboard's « Articles en alerte » lists, on the Stock page, only the products under their minimum
+    public async Task DashboardStockAlerts_ListOnlyTheProductsInAlert()
+    {
+        var user = SignIn();
+        var name = Unique("Article");
+        await using (var db = TestEnvironment.Db())
+        {
+            await ProductService.CreateAsync(db, user, new ProductInput { Name = name + " bas", Price = 200, PrixAchat = 100, InitialStock = 3, StockMinimum = 10 });
+            await ProductService.CreateAsync(db, user, new ProductInput { Name = name + " haut", Price = 200, PrixAchat = 100, InitialStock = 50, StockMinimum = 5 });
+        }
+        var main = new MainViewModel();
+        main.Stock.SearchQuery = name;
+
+        main.Dashboard.OpenStockAlertsCommand.Execute(null);
+        for (var i = 0; i < 50 && main.Stock.PagedItems.Count != 1; i++) await Task.Delay(100);
+        Assert.Contains(main.Stock.FilterStatut, main.Stock.StatusOptions); // else the page's status box clears the filter
+        Assert.Equal(name + " bas", Assert.Single(main.Stock.PagedItems).Name);
+    }
+
     [Fact] // J42: the stock PDF's potential gross margin is taken before VAT (price 1000 with 18 % VAT)
     public async Task StockPdf_MarginIsBeforeVat()
     {

@@ -35,7 +35,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty] private string _selectedSupplier = "Tous les fournisseurs";
         [ObservableProperty] private ObservableCollection<string> _statusOptions = new ObservableCollection<string>
         {
-            "Tous", "Bon", "Faible", "Presque épuisé", "Rupture", DefectiveFilter, NeverInventoriedFilter
+            "Tous", "Bon", "Faible", "Presque épuisé", "Rupture", "En alerte", DefectiveFilter, NeverInventoriedFilter
         };
 
         [ObservableProperty] private bool _isAdvancedFiltersVisible;
