@@ -421,6 +421,29 @@ public class SalesAndPosTests
         Assert.Equal(5000m + 3540m, CashRegisterService.ComputeExpectedCash(session.Id));
     }
 
+    // A held cart with a promotion resumes at the total it had: the promotion the till applies again
+    // is not given back a second time as a global discount.
+    [Fact]
+    public async Task HeldCart_WithPromotion_ResumesAtTheSameTotal()
+    {
+        var admin = await SalesData.AdminAsync();
+        var product = SalesData.Product(5);
+        await PricingAndPromotionService.SavePromotionAsync(new PosPromotion
+        {
+            Name = "Promo " + SalesData.Tag(), Type = "Pourcentage", DiscountPercent = 10m, ProductId = product.Id, Actif = true,
+            DateDebut = DateTime.Today.AddDays(-1), DateFin = DateTime.Today.AddDays(1)
+        });
+        var (vm, _, _) = await SalesData.PosAsync(admin);
+        await vm.ReloadActivePromotionsAsync();
+        await SalesData.AddToCartAsync(vm, product, 3);
+        Assert.Equal(3186m, vm.TotalTTC);
+
+        var draft = await vm.HoldCartInternalAsync();
+        await vm.ResumeDraftSaleAsync(draft!);
+
+        Assert.Equal(3186m, vm.TotalTTC);
+    }
+
     // J34: a cashier locks the till and another unlocks it with the PIN set for them; the till then
     // runs under the new cashier and the switch is audited. A wrong PIN unlocks nothing.
     [Fact]

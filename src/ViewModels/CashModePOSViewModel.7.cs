@@ -4,6 +4,7 @@ using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Catalog;
+using Mon_Gestionnaire_Pro.Services.Pos;
 using Mon_Gestionnaire_Pro.Views;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
@@ -40,7 +41,8 @@ public partial class CashModePOSViewModel : ViewModelBase
         var dropped = new List<string>();
         bool anyItemHadDiscount = false;
         // When the sale itself carries a positive Remise, per-line remises are never copied onto
-        // items; the sale amount is restored as the global discount instead.
+        // items; the sale amount, less the promotions applied again, is restored as the global
+        // discount instead.
         bool preResumedHasLineDiscounts = resumed.Remise > 0;
         try
         {
@@ -170,8 +172,11 @@ public partial class CashModePOSViewModel : ViewModelBase
             // anyItemHadDiscount can only be set when the sale had no overall remise.
             if (preResumedHasLineDiscounts && !anyItemHadDiscount)
             {
+                // The till applies its promotions to the lines again, so only the rest of the saved
+                // remise comes back as the global discount.
+                PricingAndPromotionService.ApplyPricingAndPromotionsToCart(CartLines, ActivePricingTier, _activePromotions, null);
                 GlobalDiscountType = DiscountTypes[1];
-                GlobalDiscountValue = resumed.Remise;
+                GlobalDiscountValue = Math.Max(0m, resumed.Remise - CartLines.Sum(l => l.LineRemiseTTC));
             }
             else
             {
