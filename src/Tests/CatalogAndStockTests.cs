@@ -157,10 +157,12 @@ public class CatalogAndStockTests
             await ProductService.CreateAsync(db, user, new ProductInput { Name = name + " haut", Price = 200, PrixAchat = 100, InitialStock = 50, StockMinimum = 5 });
         }
         var main = new MainViewModel();
+        for (var i = 0; i < 50 && main.Stock.IsLoading; i++) await Task.Delay(100); // a load under way skips a new one
         main.Stock.SearchQuery = name;
+        for (var i = 0; i < 50 && main.Stock.IsLoading; i++) await Task.Delay(100);
 
         main.Dashboard.OpenStockAlertsCommand.Execute(null);
-        for (var i = 0; i < 50 && main.Stock.PagedItems.Count != 1; i++) await Task.Delay(100);
+        for (var i = 0; i < 50 && (main.Stock.IsLoading || main.Stock.PagedItems.Count != 1); i++) await Task.Delay(100);
         Assert.Contains(main.Stock.FilterStatut, main.Stock.StatusOptions); // else the page's status box clears the filter
         Assert.Equal(name + " bas", Assert.Single(main.Stock.PagedItems).Name);
     }
