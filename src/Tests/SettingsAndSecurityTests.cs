@@ -109,6 +109,32 @@ public class SettingsAndUsersTests
         }
     }
 
+    [Fact] // J62: the text size stored by the first-run wizard shows in Paramètres; another one chosen there comes back after a restart
+    public void Settings_TextSizeShownAndKeptAfterRestart()
+    {
+        CurrentSession.CurrentUser = SecurityData.Admin();
+        var before = AppConfig.FontSizeOption;
+        try
+        {
+            AppConfig.FontSizeOption = "Normale"; // as the first-run wizard stores it
+            var vm = new SettingsViewModel { SelectedTabIndex = SettingsViewModel.TabGeneral };
+            Assert.Contains(vm.SelectedFontSize, vm.FontSizes);
+
+            vm.SelectedFontSize = vm.FontSizes[^1];
+            vm.SaveChangesCommand.Execute(null);
+            Assert.False(vm.SaveStatusIsError, vm.SaveStatusMessage);
+            AppConfig.FontSizeOption = "";
+            AppConfig.LoadFromDatabase();
+            var again = new SettingsViewModel();
+            Assert.Equal(vm.FontSizes[^1], again.SelectedFontSize);
+        }
+        finally
+        {
+            AppConfig.FontSizeOption = before;
+            AppConfig.SaveToDatabase();
+        }
+    }
+
     [Fact] // J71: a user is created, locked after five wrong passwords (even the right one is refused), unlocked from the users screen; a lock also ends by itself after fifteen minutes
     public async Task User_CreatedLockedAfterFiveFailuresAndUnlocked()
     {

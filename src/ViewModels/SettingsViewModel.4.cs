@@ -87,7 +87,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// <summary>
         /// The selected font size must be one of these entries for the picker to show it.
         /// </summary>
-        [ObservableProperty] private ObservableCollection<string> _fontSizes = ["Petit", "Normal", "Grand", "Très grand"];
+        [ObservableProperty] private ObservableCollection<string> _fontSizes = ["Petite", "Normale", "Grande", "Très grand"];
 
         // Devise
         [ObservableProperty] private ObservableCollection<string> _currencies = new();
