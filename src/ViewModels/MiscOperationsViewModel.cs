@@ -62,7 +62,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [ObservableProperty] private string _entreesDisplay = "0 FCFA";
         [ObservableProperty] private string _entreesSub = string.Empty;
         [ObservableProperty] private string _netDisplay = "0 FCFA";
-        [ObservableProperty] private string _netColor = "#0F172A";
+        [ObservableProperty] private string _netColor = "#64748B";
         [ObservableProperty] private string _netSub = string.Empty;
         [ObservableProperty] private string _aTraiterDisplay = "0";
         [ObservableProperty] private string _aTraiterSub = string.Empty;
@@ -555,7 +555,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 // The sign is written as text and the absolute value is formatted, so a negative
                 // net shows as "− " followed by the amount. A net of zero has no sign.
                 NetDisplay = (result.Net > 0 ? "+ " : result.Net < 0 ? "− " : string.Empty) + AppConfig.FormatAmount(Math.Abs(result.Net));
-                NetColor = result.Net < 0 ? "#DC2626" : result.Net > 0 ? "#16A34A" : "#0F172A";
+                NetColor = result.Net < 0 ? "#DC2626" : result.Net > 0 ? "#16A34A" : "#64748B";
                 NetSub = "Entrées − sorties, virements internes exclus";
                 ATraiterDisplay = result.ATraiter.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 ATraiterSub = $"{result.Brouillons} brouillon(s) · {result.SansPiece} sans pièce jointe";
