@@ -17,7 +17,8 @@ namespace Mon_Gestionnaire_Pro.Tests;
 [Collection("Global")]
 public class AccountingTests
 {
-    // J19, J59a: a validated cash sale posts VT (411 / 7011 + 4431) and CAI (571 / 411); the trial balance balances.
+    // J19, J59a: a validated cash sale posts VT (411 / 7011 + 4431) and CAI (571 / 411); the trial balance balances
+    // and the general ledger labels the sales account's balance on its credit side.
     [Fact]
     public async Task ValidatedSale_PostsSaleAndPaymentEntries_TrialBalanceStaysBalanced()
     {
@@ -31,6 +32,8 @@ public class AccountingTests
         var balance = await AccountingService.GetTrialBalanceAsync(DateTime.Today, DateTime.Today);
         Assert.True(balance.IsEquilibree);
         Assert.Contains(balance.Rows, r => r.Numero == "7011" && r.TotalCredit >= 2000);
+        var ledger = await AccountingService.GetGeneralLedgerAsync("7011", DateTime.Today, DateTime.Today);
+        Assert.Equal("Créditeur", ledger.Single(s => s.AccountNumero == "7011").SensSoldeFinal);
     }
 
     // Posting rules: goods and services go to 7011 and 706, Mobile Money to 5212 on the MM journal.
