@@ -230,7 +230,28 @@ namespace Mon_Gestionnaire_Pro.Common
         public static string Currency { get; set; } = "FCFA";
         /// <summary>Taux de TVA par défaut (%), celui des lignes sans taux propre.</summary>
         public static decimal TvaRateDefault { get; set; } = 18m;
-        public static string DateFormat { get; set; } = "DD/MM/YYYY";
+        /// <summary>
+        /// Setting the format also gives the culture of the calling thread, and the default one of the
+        /// other threads, the matching short date pattern and separator, which the date pickers
+        /// read; the rest of the culture is kept.
+        /// </summary>
+        public static string DateFormat
+        {
+            get;
+            set
+            {
+                field = value;
+                var culture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
+                culture.DateTimeFormat.DateSeparator = value == "YYYY-MM-DD" ? "-" : "/";
+                culture.DateTimeFormat.ShortDatePattern = value switch
+                {
+                    "MM/DD/YYYY" => "MM/dd/yyyy",
+                    "YYYY-MM-DD" => "yyyy-MM-dd",
+                    _ => "dd/MM/yyyy"
+                };
+                CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        } = "DD/MM/YYYY";
 
         /// <summary>Libellé court de la devise configurée (FCFA, €, $).</summary>
         public static string CurrencyLabel => Currency switch

@@ -110,6 +110,26 @@ public class CommonTests
         }
     }
 
+    [Fact] // J62 (date pickers): the pickers read the culture's short date pattern, which follows the date format setting on any computer
+    public void DatePickers_FollowTheDateFormatSetting()
+    {
+        var before = AppConfig.DateFormat;
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");                 // a computer in month/day order
+            AppConfig.DateFormat = "DD/MM/YYYY";
+            Assert.Equal("05/03/2025", new DateTime(2025, 3, 5).ToString("d"));
+            AppConfig.DateFormat = "YYYY-MM-DD";
+            Assert.Equal("2025-03-05", new DateTime(2025, 3, 5).ToString("d"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            AppConfig.DateFormat = before;
+        }
+    }
+
     [Theory] // J62 (documents): amounts in words on invoices and receipts follow the French rules
     [InlineData(71, "soixante et onze")]
     [InlineData(80, "quatre-vingts")]
