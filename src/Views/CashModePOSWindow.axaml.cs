@@ -572,17 +572,10 @@ public partial class CashModePOSWindow : Window
             return;
         }
 
-        // Under 1380 px wide, the search box moves to its own row across all four columns and the
-        // clock is hidden.
+        // The action buttons have their own row under the search box (Layout.axaml); under 1380 px
+        // wide, the clock is hidden.
         var stackedLayout = e.NewSize.Width < 1380;
         PosClockPanel.IsVisible = !stackedLayout;
-
-        Grid.SetRow(PosSearchBorder, stackedLayout ? 1 : 0);
-        Grid.SetColumn(PosSearchBorder, stackedLayout ? 0 : 1);
-        Grid.SetColumnSpan(PosSearchBorder, stackedLayout ? 4 : 1);
-        PosSearchBorder.Margin = stackedLayout ? new Thickness(0, 8, 0, 0) : new Thickness(12, 0);
-        PosSearchBorder.MaxWidth = stackedLayout ? double.PositiveInfinity : 560;
-        PosSearchBorder.HorizontalAlignment = HorizontalAlignment.Stretch;
 
         // Sur écran limité (hauteur < 860), on dégrade en scroll interne.
         var verticalRoom = e.NewSize.Height >= 860;
