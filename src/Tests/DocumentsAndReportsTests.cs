@@ -422,4 +422,24 @@ public class DocumentsAndReportsTests
         Assert.NotNull(shown);
         Assert.Contains(shown.Cast<object>(), row => row.ToString()!.Contains(product.Name));
     }
+
+    // J16, J17: « Tout voir » and the financial report's top 10 list the products by revenue, best first.
+    [Fact]
+    public async Task Dashboard_TopProducts_AreListedByRevenue()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        await SalesData.SellAsync(admin, SalesData.Product(10), 1m, null, "Espèces");
+        await SalesData.SellAsync(admin, SalesData.Product(10), 2m, null, "Espèces");
+
+        var vm = new DashboardViewModel();
+        for (var i = 0; i < 200 && vm.IsLoading; i++) await Task.Delay(50);
+        IReadOnlyList<TopProductItem> shown = [], printed = [];
+        vm.ShowAllTopProductsDialogAsync = (items, _) => { shown = items; return Task.CompletedTask; };
+        vm.ExportFinancialReportCallbackAsync = data => { printed = data.TopProducts; return Task.CompletedTask; };
+        await vm.ShowAllTopProductsCommand.ExecuteAsync(null);
+        await vm.ExportFinancialReportCommand.ExecuteAsync(null);
+        Assert.Equal(shown.Select(p => p.TotalRevenue).OrderDescending(), shown.Select(p => p.TotalRevenue));
+        Assert.Equal(shown.Take(10), printed);
+    }
 }

@@ -286,7 +286,7 @@ public partial class DashboardViewModel : ViewModelBase
         if (_allTopProducts.Count == 0) return;
 
         // Tri primaire selon le knob, secondaire sur l'autre axe pour départager
-        var ranked = (TopSortCriterionIndex switch
+        var ranked = _allTopProducts = (TopSortCriterionIndex switch
         {
             1 => _allTopProducts.OrderByDescending(x => x.QuantitySold).ThenByDescending(x => x.TotalRevenue),
             2 => _allTopProducts.OrderByDescending(x => x.TotalMargin).ThenByDescending(x => x.TotalRevenue),
