@@ -232,8 +232,9 @@ namespace Mon_Gestionnaire_Pro.Common
         public static decimal TvaRateDefault { get; set; } = 18m;
         /// <summary>
         /// Setting the format also gives the culture of the calling thread, and the default one of the
-        /// other threads, the matching short date pattern and separator, which the date pickers
-        /// read; the rest of the culture is kept.
+        /// other threads, the matching short date pattern, which the date pickers read; the rest of
+        /// the culture, its date separator included, is kept. A copy already made is changed in place,
+        /// so a setting made in a task or the first-run wizard's await also reaches the window's thread.
         /// </summary>
         public static string DateFormat
         {
@@ -241,8 +242,7 @@ namespace Mon_Gestionnaire_Pro.Common
             set
             {
                 field = value;
-                var culture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
-                culture.DateTimeFormat.DateSeparator = value == "YYYY-MM-DD" ? "-" : "/";
+                var culture = CultureInfo.CurrentCulture.IsReadOnly ? (CultureInfo)CultureInfo.CurrentCulture.Clone() : CultureInfo.CurrentCulture;
                 culture.DateTimeFormat.ShortDatePattern = value switch
                 {
                     "MM/DD/YYYY" => "MM/dd/yyyy",

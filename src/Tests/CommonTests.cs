@@ -110,8 +110,8 @@ public class CommonTests
         }
     }
 
-    [Fact] // J62 (date pickers): the pickers read the culture's short date pattern, which follows the date format setting on any computer
-    public void DatePickers_FollowTheDateFormatSetting()
+    [Fact] // J62 (date pickers): the pickers read the culture's short date pattern, which follows the date format setting on any computer, even set from a task; the culture's separator stays
+    public async Task DatePickers_FollowTheDateFormatSetting()
     {
         var before = AppConfig.DateFormat;
         var culture = CultureInfo.CurrentCulture;
@@ -120,8 +120,8 @@ public class CommonTests
             CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");                 // a computer in month/day order
             AppConfig.DateFormat = "DD/MM/YYYY";
             Assert.Equal("05/03/2025", new DateTime(2025, 3, 5).ToString("d"));
-            AppConfig.DateFormat = "YYYY-MM-DD";
-            Assert.Equal("2025-03-05", new DateTime(2025, 3, 5).ToString("d"));
+            await Task.Run(() => AppConfig.DateFormat = "YYYY-MM-DD");                         // set from a task, as at sign-in
+            Assert.Equal(("2025-03-05", "05/03/2025"), (new DateTime(2025, 3, 5).ToString("d"), new DateTime(2025, 3, 5).ToString("dd/MM/yyyy"))); // the lists keep their separator
         }
         finally
         {
