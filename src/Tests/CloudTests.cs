@@ -414,4 +414,19 @@ public class CloudTests : IDisposable
         }
         finally { CloudSync.Stop(); }
     }
+
+    // J4/J77 — la connexion suit la boucle : ouverte avant son premier cycle, elle passe à « Cloud : synchronisé ».
+    [CloudServerFact]
+    public async Task LoginFollowsTheCloudLoop()
+    {
+        var login = ShellData.Login(null);
+        try
+        {
+            await SignUpAsync();
+            await CloudSync.ActivateAsync();
+            for (var i = 0; i < 100 && login.CloudState != ViewModels.LoginCloudState.Synchronise; i++) await Task.Delay(100);
+            Assert.Equal("Cloud : synchronisé", login.CloudStatusText);
+        }
+        finally { CloudSync.Stop(); }
+    }
 }

@@ -140,6 +140,14 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             // previous session then opens straight onto the countdown instead of the form.
             RefreshLockState();
             RefreshCloudState();
+            // The badge follows the loop, whose first cycle ends after the login has opened.
+            Cloud.CloudSync.StatusChanged += _ =>
+            {
+                if (Avalonia.Application.Current is not null)
+                    Avalonia.Threading.Dispatcher.UIThread.Post(RefreshCloudState);
+                else
+                    RefreshCloudState();
+            };
         }
 
         // ---- Identité visuelle -----------------------------------------

@@ -36,6 +36,10 @@ namespace Mon_Gestionnaire_Pro.Views
             try
             {
                 AppDbContext.InitializeDatabase();
+                // A paired computer syncs from the program's start on, so the login shows the cloud's state;
+                // the loop itself waits while sync is stopped or revoked.
+                if (Services.Cloud.CloudInstallation.Current.IsPaired)
+                    Services.Cloud.CloudSync.Start();
             }
             catch (Exception ex)
             {
@@ -237,9 +241,6 @@ namespace Mon_Gestionnaire_Pro.Views
         {
             // The account's language comes first, so the main window's texts are translated as they load.
             UserPreferencesService.ApplyFor(CurrentSession.CurrentUser);
-            // A paired computer syncs from its sign-in on; the loop itself waits while sync is stopped or revoked.
-            if (Services.Cloud.CloudInstallation.Current.IsPaired)
-                Services.Cloud.CloudSync.Start();
             var main = new MainWindow();
             if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 lifetime.MainWindow = main;
