@@ -79,6 +79,9 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
 
     public event Action<bool>? RequestClose;
 
+    /// <summary>Opens the send window for a document created with <see cref="SendToCustomerAfterCreation"/> ticked; set by the main window.</summary>
+    public Func<SalesDocument, Task>? SendAfterCreationAsync { get; set; }
+
     /// <summary>Non-null when an existing document is being edited.</summary>
     public int? EditingDocumentId { get; private set; }
 
@@ -913,6 +916,7 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
             };
 
             var newLines = validLines.Select(ToDomainLine).ToList();
+            SalesDocument? createdDoc = null;
 
             if (IsEditMode)
             {
@@ -928,7 +932,7 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
             }
             else
             {
-                await SalesDocumentService.CreateDocumentAsync(
+                createdDoc = await SalesDocumentService.CreateDocumentAsync(
                     db,
                     newDoc,
                     newLines,
@@ -941,6 +945,8 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
             // The dialog closes with true only after the service call returns. On an exception it
             // stays open and shows the message.
             RequestClose?.Invoke(true);
+            if (createdDoc != null && !isDraft && SendToCustomerAfterCreation && SendAfterCreationAsync != null)
+                await SendAfterCreationAsync(createdDoc);
         }
         catch (Exception ex)
         {

@@ -47,9 +47,10 @@ public partial class CreateSalesDocumentWindow : Window
     /// <summary>
     /// Opens the window as a dialog for creating a new document.
     /// </summary>
-    public static async Task<bool> ShowDialogAsync(Window owner, string? docType = null, Models.User? currentUser = null)
+    public static async Task<bool> ShowDialogAsync(Window owner, string? docType = null, Models.User? currentUser = null,
+        System.Func<Models.SalesDocument, Task>? sendAfterCreation = null)
     {
-        var win = new CreateSalesDocumentWindow(new CreateSalesDocumentViewModel(docType, currentUser));
+        var win = new CreateSalesDocumentWindow(new CreateSalesDocumentViewModel(docType, currentUser) { SendAfterCreationAsync = sendAfterCreation });
         return await win.ShowDialog<bool>(owner);
     }
 

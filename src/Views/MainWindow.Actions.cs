@@ -347,7 +347,8 @@ namespace Mon_Gestionnaire_Pro.Views
         }
         private async Task<bool> ShowCreateSalesDocumentDialogAsync(string? docType = null)
         {
-            return await CreateSalesDocumentWindow.ShowDialogAsync(this, docType, CurrentSession.CurrentUser);
+            return await CreateSalesDocumentWindow.ShowDialogAsync(this, docType, CurrentSession.CurrentUser,
+                doc => ShowDocumentShareAsync(() => Services.Documents.DocumentShareService.PrepareSalesDocument(doc), "WhatsApp"));
         }
 
         private async Task<bool> ShowEditSalesDocumentDialogAsync(int documentId)
