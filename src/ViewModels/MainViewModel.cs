@@ -408,6 +408,8 @@ public partial class MainViewModel : ViewModelBase
     public Action? OpenDataDirectoryAction { get; set; }
     public Func<Task>? OpenAboutAsync { get; set; }
     public Action? RequestLogoutAction { get; set; }
+    /// <summary>Opens the quick-sale window on <see cref="POS"/>; set by the main window.</summary>
+    public Func<Task>? ShowPOSAsync { get; set; }
 
     public bool IsNavStock => SelectedNavIndex == 0;
     public bool IsNavSales => SelectedNavIndex == 1;
@@ -672,6 +674,7 @@ public partial class MainViewModel : ViewModelBase
             // refused.
             _ = SelectNav("1");
             POS.SelectCustomer(customer);
+            if (CanAccessSales) ShowPOSAsync?.Invoke();
         };
         Dashboard.OpenReportAsync = (reportId, start, end, periodIndex) =>
             OpenReportAsync(reportId, start, end, periodIndex);

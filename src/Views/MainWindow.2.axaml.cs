@@ -402,6 +402,7 @@ namespace Mon_Gestionnaire_Pro.Views
             };
             viewModel.POS.ConfirmAsync = ConfirmAsync;
             viewModel.POS.ShowMessageAsync = ShowMessageAsync;
+            viewModel.ShowPOSAsync = () => new NewSaleWindow(viewModel.POS).ShowDialog(this);
 
             // Caisse
             viewModel.Cash.ShowOpenSessionDialogAsync = ShowOpenSessionDialogAsync;
