@@ -100,13 +100,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
         using var context = new AppDbContext();
         
         // Fetch fresh customer data / balance
-        var dbCustomer = context.Customers.Find(Customer.Id);
+        var dbCustomer = context.Customers.Find(Customer.Id) ?? Customer;
         // If the customer row no longer exists, the instance passed in is kept and its Id is still
         // used for every query below.
-        if (dbCustomer != null)
-        {
-            Customer = dbCustomer;
-        }
 
         // 1. Ventes
         var sales = context.Sales
@@ -193,11 +189,13 @@ public partial class CustomerDetailViewModel : ViewModelBase
             });
         }
 
-        // The totals are written onto Customer after both loops so SoldeDu includes opening
-        // balances; CanEncaisser is then re-raised because it reads SoldeDu, which this view model
-        // does not observe.
-        Customer.TotalAchats = totalAchats;
-        Customer.SoldeDu = soldeDu;
+        // The totals are written onto the fresh customer after both loops so SoldeDu includes
+        // opening balances, and only then is it shown, so a reload shows the new figures;
+        // CanEncaisser is then re-raised because it reads SoldeDu, which this view model does not
+        // observe.
+        dbCustomer.TotalAchats = totalAchats;
+        dbCustomer.SoldeDu = soldeDu;
+        Customer = dbCustomer;
         CustomerCredit = customerCredit;
         OverdueAmount = overdueAmount;
         OverdueMaxDays = overdueMaxDays;

@@ -176,9 +176,13 @@ public partial class MainWindow : Window
             Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
             {
                 var receipt = await ShowCustomerPaymentDialogAsync(c);
-                // A null receipt means the payment was cancelled, so no success dialog is shown.
+                // A null receipt means the payment was cancelled, so no success dialog is shown and
+                // the open sheet keeps its figures; otherwise it reloads the new balance and payment.
                 if (receipt != null)
+                {
+                    vm.LoadCustomerData();
                     await ShowReceiptSuccessDialogAsync(receipt);
+                }
             });
         };
         vm.ExportStatementPdfAsync = (c, debut, fin) => ExportCustomerStatementPdfAsync(c, debut, fin);
