@@ -523,4 +523,37 @@ public class PurchasesAndCustomersTests
             totals.TotalTTC, totals.SousTotalHT, totals.TotalTVA, totals.TotalRemise, 0m, 0m, 0m, user.Id, null, true,
             dateEcheance: dueDate);
     }
+
+    // J57a: after « Encaisser » from an open customer sheet, the sheet reloads (as MainWindow does
+    // once the payment window returns its receipt) and shows the new balance and the payment.
+    [Fact]
+    public async Task Customer_sheet_shows_the_new_balance_and_the_payment_after_encaisser()
+    {
+        var user = SignIn();
+        var (_, product) = await NewSupplierAndProductAsync(stock: 10, cost: 5000m);
+        var customer = NewCustomer();
+        await CreditSaleAsync(customer, product, 1, user);    // 11 800
+        var sheet = new CustomerDetailViewModel(customer);
+        var pay = new CustomerPaymentViewModel(sheet.Customer) { SelectedMode = "Virement bancaire", Reference = "VIR-FICHE-" + customer.Id, Montant = 5000m };
+        await pay.SavePaymentCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, pay.ErrorMessage);
+
+        sheet.LoadCustomerData();
+
+        Assert.Equal(6800m, sheet.Customer.SoldeDu);
+        Assert.Equal(5000m, Assert.Single(sheet.Payments).Montant);
+    }
+
+    // J54: the supplier refund window's entry preview names the treasury account debited and the
+    // supplier account credited, with their labels and amounts.
+    [Fact]
+    public async Task Supplier_refund_preview_shows_its_accounts_and_labels()
+    {
+        await using var db = TestEnvironment.Db();
+        var bank = await BankAsync(db);
+        var lines = await SupplierReturnService.PreviewRefundEntryAsync(db, new SupplierRefundRequest { Mode = "Virement", TreasuryAccountId = bank.Id, Montant = 5000m });
+        Assert.Equal((bank.DisplayCodeAndName, "Virement", $"{5000m:N0}", "—"), (lines[0].Compte, lines[0].Libelle, lines[0].FormattedDebit, lines[0].FormattedCredit));
+        Assert.StartsWith((await AccountingService.GetSettingsAsync(db)).CompteFournisseur, lines[1].Compte);
+        Assert.Equal(("Remboursement du fournisseur", $"{5000m:N0}"), (lines[1].Libelle, lines[1].FormattedCredit));
+    }
 }

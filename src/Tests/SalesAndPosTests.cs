@@ -494,4 +494,39 @@ public class SalesAndPosTests
         Assert.Equal(2124m, vm.TotalTTC);
         Assert.StartsWith("Promo ", vm.CartLines.Single().AppliedPromoLabel);
     }
+
+    // J19: a quote created with « Envoyer au client après création » ticked is handed to the send
+    // window (MainWindow's ShowDocumentShareAsync), whose PDF is prepared from it.
+    [Fact]
+    public async Task Quote_CreatedWithSendTicked_OpensTheSendWindowWithItsPdf()
+    {
+        var admin = await SalesData.AdminAsync();
+        var customer = SalesData.Customer();
+        SalesDocument? sent = null;
+        var vm = new CreateSalesDocumentViewModel("Devis", admin) { SendAfterCreationAsync = d => { sent = d; return Task.CompletedTask; } };
+        vm.SelectedCustomer = vm.Customers.Single(c => c.Id == customer.Id);
+        (vm.Lines[0].Description, vm.Lines[0].PrixUnitaire, vm.SendToCustomerAfterCreation) = ("Prestation", 1000m, true);
+        await vm.CreateDocumentCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("DEV-", sent?.Numero);
+        var share = DocumentShareService.PrepareSalesDocument(sent!, folder: Path.Combine(TestEnvironment.DataDirectory, "envoi"));
+        Assert.Contains(sent!.Numero, PdfFile.Read(share.FilePath).Text);
+        Assert.Contains(customer.Nom, share.Message);
+    }
+
+    // J25/J56: Clients › « Nouvelle vente » opens the quick-sale window on MainViewModel.POS with
+    // that customer chosen.
+    [Fact]
+    public async Task NewSaleForCustomer_OpensTheSaleWindow_WithThatCustomer()
+    {
+        CurrentSession.CurrentUser = await SalesData.AdminAsync();
+        var customer = SalesData.Customer();
+        var main = new MainViewModel();
+        var shown = 0;
+        main.ShowPOSAsync = () => { shown++; return Task.CompletedTask; };
+
+        main.Customers.NewSaleForCustomerCommand.Execute(customer);
+
+        Assert.Equal((1, customer.Id), (shown, main.POS.SelectedCustomer.Id));
+    }
 }
