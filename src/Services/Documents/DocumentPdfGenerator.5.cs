@@ -236,11 +236,13 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
 
                         // The indent depends only on the global logo setting, not on whether the
                         // file was found.
-                        var nameStack = r.RelativeItem().PaddingLeft(AppConfig.HasLogo ? 12 : 0);
-                        nameStack.Text(model.CompanyName).FontSize(18).Bold().FontColor(Colors.White);
-                        nameStack.Text(model.DocumentType).FontSize(12).FontColor(Colors.White);
-                        if (!string.IsNullOrWhiteSpace(model.Rccm)) nameStack.Text(model.T("RCCM: {0}", model.Rccm)).FontSize(8).FontColor(Colors.White);
-                        if (!string.IsNullOrWhiteSpace(model.Ncc)) nameStack.Text(model.T("NCC: {0}", model.Ncc)).FontSize(8).FontColor(Colors.White);
+                        r.RelativeItem().PaddingLeft(AppConfig.HasLogo ? 12 : 0).Column(nameStack =>
+                        {
+                            nameStack.Item().Text(model.CompanyName).FontSize(18).Bold().FontColor(Colors.White);
+                            nameStack.Item().Text(model.DocumentType).FontSize(12).FontColor(Colors.White);
+                            if (!string.IsNullOrWhiteSpace(model.Rccm)) nameStack.Item().Text(model.T("RCCM: {0}", model.Rccm)).FontSize(8).FontColor(Colors.White);
+                            if (!string.IsNullOrWhiteSpace(model.Ncc)) nameStack.Item().Text(model.T("NCC: {0}", model.Ncc)).FontSize(8).FontColor(Colors.White);
+                        });
                     });
 
                     col.Item().Padding(24).Column(c =>
