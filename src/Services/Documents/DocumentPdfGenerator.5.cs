@@ -650,7 +650,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                     right.Item().Text(model.T("Code: {0}", model.CustomerRCCM)).FontSize(baseFontSize);
                     if (!string.IsNullOrWhiteSpace(model.ClientEmail)) right.Item().Text(model.T("Email: {0}", model.ClientEmail)).FontSize(baseFontSize);
                     if (!string.IsNullOrWhiteSpace(model.ClientPhone)) right.Item().Text(model.T("Téléphone : {0}", model.ClientPhone)).FontSize(baseFontSize);
-                    if (!string.IsNullOrWhiteSpace(model.Adresse)) right.Item().Text(model.T("Adresse: {0}", model.Adresse)).FontSize(baseFontSize);
+                    if (!string.IsNullOrWhiteSpace(model.ClientAddress)) right.Item().Text(model.T("Adresse: {0}", model.ClientAddress)).FontSize(baseFontSize);
                 });
             });
         }

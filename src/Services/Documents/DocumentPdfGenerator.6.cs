@@ -200,7 +200,7 @@ private static void RenderFactureFneTotals(IContainer container, DocumentModel m
                     .Border(0.5f).BorderColor(Colors.Black)
                     .Padding(5)
                     .AlignRight()
-                    .Text(model.TotalTVA.ToString(Qty.HtTtc))
+                    .Text(model.TotalTTC.ToString(Qty.HtTtc))
                     .Bold()
                     .FontSize(baseFontSize + 2f);
             });
