@@ -16,7 +16,7 @@ public partial class DocumentLineItem
     public string Désignation => FullDesignation;
     public string ArticleNom => Designation;
     public string Desc => OptionsDisplay;
-    public string Description => OptionsDisplay;
+    public string Description => FullDesignation;
     public string Details => OptionsDisplay;
     public decimal Qte => Quantite;
     public decimal Pu => PrixUnitaireHT;

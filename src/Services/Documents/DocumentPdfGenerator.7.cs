@@ -473,8 +473,8 @@ public static partial class DocumentPdfGenerator
                 {
                     // Cadre émetteur en 3 colonnes (Entreprise / Contribuable / Commercial).
                     var ig = model.Settings;
-                    // A `PrintBlockWidth` of zero or less falls back to 490 points.
-                    r.ConstantItem(ig.PrintBlockWidth > 0 ? (float)ig.PrintBlockWidth : 490).Column(co =>
+                    // The frame takes the width the title block leaves, and its columns share it.
+                    r.RelativeItem().Row(r =>
                     {
                         void RenderColSeparator(IContainer elem)
                         {
@@ -497,8 +497,8 @@ public static partial class DocumentPdfGenerator
                         if (ig.ShowBusinessTypeInPrint && !string.IsNullOrWhiteSpace(model.SellerPosition))
                             bThirdLine = T("Rôle : ") + model.SellerPosition!;
 
-                        // Column widths of zero or less fall back to the defaults of 160, 160 and
-                        // 170 points.
+                        // Column shares of zero or less fall back to the defaults of 160, 160 and
+                        // 170.
                         float compW = ig.PrintCompanyWidth > 0 ? (float)ig.PrintCompanyWidth : 160f;
                         float taxW  = ig.PrintTaxpayerWidth > 0 ? (float)ig.PrintTaxpayerWidth : 160f;
                         float commW = ig.PrintCommercialWidth > 0 ? (float)ig.PrintCommercialWidth : 170f;
@@ -517,8 +517,8 @@ public static partial class DocumentPdfGenerator
                         }
 
                         // — Colonne 1 : ENTREPRISE
-                        RenderColSeparator(r.ConstantItem(compW));
-                        r.ConstantItem(compW).Column(cb =>
+                        RenderColSeparator(r.ConstantItem(8));
+                        r.RelativeItem(compW).Column(cb =>
                         {
                             var compSubLines = new List<string>();
                             if (ig.EmitContribuableLabels)
@@ -556,8 +556,8 @@ public static partial class DocumentPdfGenerator
                                 // Each line is added when its Show flag or its WhenEmpty flag is
                                 // set, but the value must still be non-blank. So WhenEmpty alone
                                 // never prints an empty line here.
-                                if ((ig.ShowRccmInPrint || ig.PrintRccmWhenEmpty) && !string.IsNullOrWhiteSpace(regs) && regs.StartsWith("RC", StringComparison.OrdinalIgnoreCase))
-                                    compSubLines.Add(T("RCCM") + (regs.Contains(' ') ? Subloose("RC N°", "RC") : Subloose("RC", "RC")));
+                                if ((ig.ShowRccmInPrint || ig.PrintRccmWhenEmpty) && !string.IsNullOrWhiteSpace(regs))
+                                    compSubLines.Add(T("RCCM") + " " + (regs.Contains(' ') ? Subloose("RC N°", "RC") : Subloose("RC", "RC")));
                                 if ((ig.ShowCcInPrint || ig.PrintCcWhenEmpty) && !string.IsNullOrWhiteSpace(regs)
                                     && (regs.StartsWith("CC", StringComparison.OrdinalIgnoreCase)
                                         || regs.StartsWith("CMCC", StringComparison.OrdinalIgnoreCase)))
@@ -568,7 +568,7 @@ public static partial class DocumentPdfGenerator
                                 if (regs.StartsWith("CAMPUS", StringComparison.OrdinalIgnoreCase))
                                     compSubLines.Add(T("CAMPUS") + (regs.Contains(' ') ? Subloose("Ref EFEH", "CAMPUS") : Subloose("CAMPUS", "CAMPUS")));
                                 if ((ig.ShowAddressInPrint || ig.PrintAddressWhenEmpty) && !string.IsNullOrWhiteSpace(model.IssuerAddress))
-                                    compSubLines.Add(T("Adr.") + Subloose("Adr. Ent.", "") + model.IssuerAddress!);
+                                    compSubLines.Add(T("Adr.") + " " + model.IssuerAddress!);
                                 if ((ig.ShowSectorInPrint || ig.PrintSectorWhenEmpty) && !string.IsNullOrWhiteSpace(ig.Sector))
                                     compSubLines.Add(T("Secteur") + Subloose("Secteur", "") + ig.Sector!);
                                 if ((ig.ShowCompanySizeInPrint || ig.PrintCompanySizeWhenEmpty) && !string.IsNullOrWhiteSpace(ig.CompanySize))
@@ -602,8 +602,8 @@ public static partial class DocumentPdfGenerator
                         });
 
                         // — Colonne 2 : CONTRIBUABLE
-                        RenderColSeparator(r.ConstantItem(taxW));
-                        r.ConstantItem(taxW).Column(cb =>
+                        RenderColSeparator(r.ConstantItem(8));
+                        r.RelativeItem(taxW).Column(cb =>
                         {
                             cb.Item().PaddingBottom(2).Text(ig.ContribuableTitle).Bold().FontSize(7.3f).FontColor(Colors.Grey.Darken1);
                             var taxLbs = new List<string>();
@@ -622,8 +622,8 @@ public static partial class DocumentPdfGenerator
                         });
 
                         // — Colonne 3 : COMMERCIAL
-                        RenderColSeparator(r.ConstantItem(commW));
-                        r.ConstantItem(commW).Column(cb =>
+                        RenderColSeparator(r.ConstantItem(8));
+                        r.RelativeItem(commW).Column(cb =>
                         {
                             cb.Item().PaddingBottom(2)
                               .Text(model.SellerLegalName ?? "—").Bold().FontSize(7.3f).FontColor(Colors.Grey.Darken1);
@@ -738,6 +738,7 @@ public static partial class DocumentPdfGenerator
 
                 //  Tableau d'articles
                 col.Item().PaddingTop(10).Table(table => ComposeLinesTable(table, model, string.Empty));
+                col.Item().PaddingTop(10).Row(row => ComposeTotalsRow(row, model, baseFontSize, 200));
             });
         });
     }
