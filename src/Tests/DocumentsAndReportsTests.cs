@@ -422,4 +422,29 @@ public class DocumentsAndReportsTests
         Assert.NotNull(shown);
         Assert.Contains(shown.Cast<object>(), row => row.ToString()!.Contains(product.Name));
     }
+
+    // J62b: the « Bandeau Noir », « Facture FNE » and « SYSCOHADA Révisé » invoices show the company's name and
+    // legal number, the customer's name and address, every line's designation and the total.
+    [Fact]
+    public void DedicatedTemplateInvoices_ShowCompanyCustomerLinesAndTotal()
+    {
+        var before = (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc);
+        (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = ("Boutique Modèle", "CI-ABJ-2026-B-12345", "2612345X");
+        try
+        {
+            foreach (var template in new[] { DocumentTemplateIds.BandeauNoir, DocumentTemplateIds.FactureFne, DocumentTemplateIds.Syscohada })
+            {
+                var model = DocumentSampleData.CreateSampleDocument("Facture", template, "A4");
+                model.MontantRecu = 0; // on credit: the total is printed only as the total
+                var path = PdfFile.TempFile("facture.pdf");
+                DocumentPdfGenerator.GeneratePdf(model, path);
+                var (text, _) = PdfFile.Read(path);
+                var legal = template == DocumentTemplateIds.FactureFne ? AppConfig.Ncc : AppConfig.Rccm;
+                foreach (var s in new[] { AppConfig.CompanyName, legal, model.CustomerName, model.CustomerAddress, $"{model.TotalTTC:N0}" }
+                             .Concat(model.Lines.Select(l => l.Designation[..18])))
+                    Assert.True(text.Contains(PdfFile.Norm(s)), $"{template}: {s}");
+            }
+        }
+        finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }
+    }
 }
