@@ -236,11 +236,13 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
 
                         // The indent depends only on the global logo setting, not on whether the
                         // file was found.
-                        var nameStack = r.RelativeItem().PaddingLeft(AppConfig.HasLogo ? 12 : 0);
-                        nameStack.Text(model.CompanyName).FontSize(18).Bold().FontColor(Colors.White);
-                        nameStack.Text(model.DocumentType).FontSize(12).FontColor(Colors.White);
-                        if (!string.IsNullOrWhiteSpace(model.Rccm)) nameStack.Text(model.T("RCCM: {0}", model.Rccm)).FontSize(8).FontColor(Colors.White);
-                        if (!string.IsNullOrWhiteSpace(model.Ncc)) nameStack.Text(model.T("NCC: {0}", model.Ncc)).FontSize(8).FontColor(Colors.White);
+                        r.RelativeItem().PaddingLeft(AppConfig.HasLogo ? 12 : 0).Column(nameStack =>
+                        {
+                            nameStack.Item().Text(model.CompanyName).FontSize(18).Bold().FontColor(Colors.White);
+                            nameStack.Item().Text(model.DocumentType).FontSize(12).FontColor(Colors.White);
+                            if (!string.IsNullOrWhiteSpace(model.Rccm)) nameStack.Item().Text(model.T("RCCM: {0}", model.Rccm)).FontSize(8).FontColor(Colors.White);
+                            if (!string.IsNullOrWhiteSpace(model.Ncc)) nameStack.Item().Text(model.T("NCC: {0}", model.Ncc)).FontSize(8).FontColor(Colors.White);
+                        });
                     });
 
                     col.Item().Padding(24).Column(c =>
@@ -648,7 +650,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                     right.Item().Text(model.T("Code: {0}", model.CustomerRCCM)).FontSize(baseFontSize);
                     if (!string.IsNullOrWhiteSpace(model.ClientEmail)) right.Item().Text(model.T("Email: {0}", model.ClientEmail)).FontSize(baseFontSize);
                     if (!string.IsNullOrWhiteSpace(model.ClientPhone)) right.Item().Text(model.T("Téléphone : {0}", model.ClientPhone)).FontSize(baseFontSize);
-                    if (!string.IsNullOrWhiteSpace(model.Adresse)) right.Item().Text(model.T("Adresse: {0}", model.Adresse)).FontSize(baseFontSize);
+                    if (!string.IsNullOrWhiteSpace(model.ClientAddress)) right.Item().Text(model.T("Adresse: {0}", model.ClientAddress)).FontSize(baseFontSize);
                 });
             });
         }
