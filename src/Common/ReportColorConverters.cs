@@ -1,3 +1,4 @@
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 
@@ -10,7 +11,7 @@ public static class ReportColorConverters
     public static readonly IValueConverter Tint = new FuncValueConverter<string?, IBrush?>(hex =>
         Color.TryParse(hex, out var c) ? new SolidColorBrush(Color.FromArgb(0x1F, c.R, c.G, c.B)) : null);
 
-    /// <summary>Couleur pleine de la carte (icône, valeur).</summary>
-    public static readonly IValueConverter Foreground = new FuncValueConverter<string?, IBrush?>(hex =>
-        Color.TryParse(hex, out var c) ? new SolidColorBrush(c) : null);
+    /// <summary>Couleur pleine de la carte (icône, valeur) ; l'encre neutre par défaut (#0F172A) n'est pas posée : la valeur garde le texte du thème qu'elle hérite.</summary>
+    public static readonly IValueConverter Foreground = new FuncValueConverter<string?, object?>(hex =>
+        hex == "#0F172A" ? BindingOperations.DoNothing : Color.TryParse(hex, out var c) ? new SolidColorBrush(c) : null);
 }

@@ -422,4 +422,15 @@ public class DocumentsAndReportsTests
         Assert.NotNull(shown);
         Assert.Contains(shown.Cast<object>(), row => row.ToString()!.Contains(product.Name));
     }
+
+    [Fact] // J60r: a report card's neutral value sets no fixed #0F172A ink: it keeps the theme's text colour from its card, readable in the dark theme
+    public void ReportCard_NeutralValue_KeepsTheThemeTextColour()
+    {
+        var card = new Avalonia.Controls.StackPanel();
+        card.SetValue(Avalonia.Controls.Documents.TextElement.ForegroundProperty, Avalonia.Media.Brushes.White);
+        var value = new Avalonia.Controls.TextBlock { DataContext = ReportCard.Amount("Panier moyen HT", 98273) };
+        value.Bind(Avalonia.Controls.TextBlock.ForegroundProperty, new Avalonia.Data.Binding(nameof(ReportCard.Color)) { Converter = ReportColorConverters.Foreground });
+        card.Children.Add(value);
+        Assert.Same(Avalonia.Media.Brushes.White, value.Foreground);
+    }
 }

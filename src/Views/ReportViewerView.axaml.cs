@@ -13,10 +13,6 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class ReportViewerView : UserControl
     {
-        private static readonly IBrush TextBrush     = Brush.Parse("#334155");
-        private static readonly IBrush TotalBrush    = Brush.Parse("#0F172A");
-        private static readonly IBrush TotalBackground = Brush.Parse("#F1F5F9");
-
         private ReportViewerViewModel? _viewModel;
         private readonly List<(DataGridColumn Column, ReportColumn Definition)> _columns = new();
 
@@ -86,10 +82,10 @@ namespace Mon_Gestionnaire_Pro.Views
                             VerticalAlignment = VerticalAlignment.Center,
                             FontSize = 12,
                             FontWeight = row?.IsTotal == true ? FontWeight.Bold : FontWeight.Normal,
-                            Foreground = row?.IsTotal == true ? TotalBrush : TextBrush,
                             TextTrimming = TextTrimming.CharacterEllipsis,
                             Margin = new Thickness(10, 6)
                         };
+                        text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable(row?.IsTotal == true ? "TextPrimary" : "TextSecondary"));
                         return text;
                     })
                 };
@@ -130,11 +126,9 @@ namespace Mon_Gestionnaire_Pro.Views
 
         private void OnLoadingRow(object? sender, DataGridRowEventArgs e)
         {
-            // Rows are recycled, so the background is set on every load, including back to
-            // transparent, or a reused total row would keep its shading.
-            e.Row.Background = e.Row.DataContext is ReportRow { IsTotal: true }
-                ? TotalBackground
-                : Brushes.Transparent;
+            // Rows are recycled, so the class is set on every load, including off, or a reused
+            // total row would keep its shading.
+            e.Row.Classes.Set("total", e.Row.DataContext is ReportRow { IsTotal: true });
         }
 
         private void OnSearchKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
