@@ -263,4 +263,17 @@ public class ImportAndGoLiveTests
         Assert.False(await db.StockMovements.AnyAsync());
         Assert.True(await db.Users.AnyAsync(u => u.Id == admin.Id));
     }
+
+    [Fact] // J64: the go-live wizard's surfaces and the other light-only brushes the screens use have their own dark values
+    public void GoLiveWizardBrushes_HaveDarkThemeValues()
+    {
+        if (!UriParser.IsKnownScheme("avares")) UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "avares", -1);
+        var theme = new Mon_Gestionnaire_Pro.Themes.AppTheme();
+        foreach (var key in new[] { "AppBackground", "AppSurface", "AppSurface2", "AppBorder", "CardBorder", "SurfaceDefault", "AccentBg", "AccentSolid" })
+        {
+            Assert.True(theme.TryGetResource(key, Avalonia.Styling.ThemeVariant.Light, out var light), key);
+            Assert.True(theme.TryGetResource(key, Avalonia.Styling.ThemeVariant.Dark, out var dark), key);
+            Assert.NotEqual(((Avalonia.Media.ISolidColorBrush)light!).Color, ((Avalonia.Media.ISolidColorBrush)dark!).Color);
+        }
+    }
 }

@@ -1,4 +1,6 @@
+using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Mon_Gestionnaire_Pro.Common;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
 
@@ -39,7 +41,7 @@ public partial class ImportStepItem : ObservableObject
     public string Background => IsCurrent ? "#0066FF" : IsDone ? "#DCFCE7" : "#E2E8F0";
     public string Foreground => IsCurrent ? "#FFFFFF" : IsDone ? "#15803D" : "#64748B";
     /// <summary>
-    /// Only the current step gets the dark title; done and pending steps share the same grey.
+    /// Only the current step gets the theme's text colour; done and pending steps share its muted grey.
     /// </summary>
-    public string TitleColor => IsCurrent ? "#0F172A" : "#64748B";
+    public IBrush TitleColor => IsCurrent ? ThemeBrushResolver.Resolve("TextPrimary", "#0F172A") : ThemeBrushResolver.Resolve("TextMuted", "#64748B");
 }
