@@ -673,6 +673,7 @@ public partial class MainViewModel : ViewModelBase
             // SelectNav runs the permission checks. The customer is set even if access to Sales is
             // refused.
             _ = SelectNav("1");
+            POS.ReloadProducts();
             POS.SelectCustomer(customer);
             if (CanAccessSales) ShowPOSAsync?.Invoke();
         };
