@@ -524,9 +524,11 @@ public class SalesAndPosTests
         var main = new MainViewModel();
         var shown = 0;
         main.ShowPOSAsync = () => { shown++; return Task.CompletedTask; };
+        var product = SalesData.Product(5m); // created after the program started, as in Articles
 
         main.Customers.NewSaleForCustomerCommand.Execute(customer);
 
         Assert.Equal((1, customer.Id), (shown, main.POS.SelectedCustomer.Id));
+        Assert.Contains(main.POS.CatalogProducts, p => p.Id == product.Id);
     }
 }
