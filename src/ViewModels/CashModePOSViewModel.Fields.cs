@@ -113,7 +113,7 @@ public partial class CashModePOSViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(ActivePricingTierLabel))]
     [NotifyPropertyChangedFor(nameof(ActivePricingTierColor))]
     [NotifyPropertyChangedFor(nameof(ActivePricingTierBackgroundColor))]
-    private string _activePricingTier = "PosSalePrice";
+    private string _activePricingTier = "Détail";
 
     /// <summary>
     /// A consignment selection feeds into the totals, so changing it triggers a recalculation as

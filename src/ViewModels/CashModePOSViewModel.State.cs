@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -169,17 +170,17 @@ public partial class CashModePOSViewModel
 
     // === Grille tarifaire active ===
     public string ActivePricingTierLabel => "Tarif " + PricingTiers.Normalize(ActivePricingTier).ToLowerInvariant();
-    public string ActivePricingTierColor => PricingTiers.Normalize(ActivePricingTier) switch
+    public IBrush ActivePricingTierColor => PricingTiers.Normalize(ActivePricingTier) switch
     {
-        "Gros" => "#7C3AED",
-        "Demi-gros" => "#D97706",
-        _ => "#64748B"
+        "Gros" => Brush.Parse("#7C3AED"),
+        "Demi-gros" => Brush.Parse("#D97706"),
+        _ => ThemeBrushResolver.Resolve("PosTierPillFg", "#64748B")
     };
-    public string ActivePricingTierBackgroundColor => PricingTiers.Normalize(ActivePricingTier) switch
+    public IBrush ActivePricingTierBackgroundColor => PricingTiers.Normalize(ActivePricingTier) switch
     {
-        "Gros" => "#EDE9FE",
-        "Demi-gros" => "#FEF3C7",
-        _ => "#F1F5F9"
+        "Gros" => Brush.Parse("#EDE9FE"),
+        "Demi-gros" => Brush.Parse("#FEF3C7"),
+        _ => ThemeBrushResolver.Resolve("PosTierPillBg", "#F1F5F9")
     };
 
     /// <summary>Toute modification d'une ligne (quantité, prix, remise) relance le calcul du panier.</summary>
