@@ -455,7 +455,7 @@ public class DocumentsAndReportsTests
             foreach (var template in new[] { DocumentTemplateIds.BandeauNoir, DocumentTemplateIds.FactureFne, DocumentTemplateIds.Syscohada })
             {
                 var model = DocumentSampleData.CreateSampleDocument("Facture", template, "A4");
-                model.MontantRecu = 0; // on credit: the total is printed only as the total
+                model.MontantRecu = 12345; // received apart from the total: the total is printed only as the total
                 var path = PdfFile.TempFile("facture.pdf");
                 DocumentPdfGenerator.GeneratePdf(model, path);
                 var (text, _) = PdfFile.Read(path);
@@ -463,6 +463,8 @@ public class DocumentsAndReportsTests
                 foreach (var s in new[] { AppConfig.CompanyName, legal, model.CustomerName, model.CustomerAddress, $"{model.TotalTTC:N0}" }
                              .Concat(model.Lines.Select(l => l.Designation[..18])))
                     Assert.True(text.Contains(PdfFile.Norm(s)), $"{template}: {s}");
+                Assert.Equal(template == DocumentTemplateIds.Syscohada ? 0 : 1, Regex.Count(text, "à la somme de")); // the amount in words reads once
+                Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
             }
         }
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }

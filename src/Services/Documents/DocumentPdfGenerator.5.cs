@@ -335,7 +335,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                         if (model.Settings.ShowAmountInWords && !string.IsNullOrWhiteSpace(model.AmountInWordsText))
                         {
                             c.Item().PaddingTop(16).BorderTop(0.5f).BorderColor(Colors.Black).PaddingTop(6).Text(t => {
-                                t.Span(model.T("Arrêté la présente facture à la somme de : ")).FontSize(9);
                                 t.Span(model.AmountInWordsText).FontSize(9).Bold();
                             });
                         }
@@ -484,7 +483,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                             if (model.Settings.ShowAmountInWords && !string.IsNullOrWhiteSpace(model.AmountInWordsText))
                             {
                                 x.Item().PaddingTop(16).BorderTop(0.5f).BorderColor(Colors.Black).PaddingTop(6).Text(t => {
-                                    t.Span(model.T("Arrêté la présente facture à la somme de : ")).FontSize(9);
                                     t.Span(model.AmountInWordsText).FontSize(9).Bold();
                                 });
                             }
@@ -550,7 +548,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                         {
                             r.RelativeItem().Text(t =>
                             {
-                                t.Span(model.T("Arrêté la présente facture à la somme de : ")).FontSize(7.5f);
                                 t.Span(model.AmountInWordsText).FontSize(7.5f).Bold();
                             });
                         });

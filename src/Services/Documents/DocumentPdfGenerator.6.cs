@@ -223,7 +223,7 @@ private static void RenderFactureFneResume(IContainer container, DocumentModel m
             summaryRow.ConstantItem(185).Column(left =>
             {
                 // Libellé mode de paiement + montant
-                left.Item().Text($"{model.T(model.ModePaiement)} : {model.Payments.Sum(p => p.Montant).ToString(Qty.HtTtc)} {AppConfig.Currency}")
+                left.Item().Text($"{model.T(model.ModePaiement)} : {model.MontantRecu.ToString(Qty.HtTtc)} {AppConfig.Currency}")
                     .Bold().FontSize(baseFontSize);
 
                 // Montant reçu
