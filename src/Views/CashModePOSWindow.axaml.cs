@@ -573,7 +573,7 @@ public partial class CashModePOSWindow : Window
         }
 
         // The action buttons have their own row under the search box (Layout.axaml); under 1380 px
-        // wide, the clock is hidden.
+        // wide, the cashier's name is hidden (the rounding and price-tier controls stay).
         var stackedLayout = e.NewSize.Width < 1380;
         PosClockPanel.IsVisible = !stackedLayout;
 
