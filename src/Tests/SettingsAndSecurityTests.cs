@@ -135,6 +135,24 @@ public class SettingsAndUsersTests
         }
     }
 
+    [Fact] // issue 38: the settings search lists cards by title or setting label, ignoring case and accents; choosing one opens its tab
+    public void SettingsSearch_ListsCardsAndOpensTheChosenOne()
+    {
+        CurrentSession.CurrentUser = SecurityData.Admin();
+        var vm = new SettingsViewModel { SelectedTabIndex = SettingsViewModel.TabGeneral };
+        string? highlighted = null;
+        vm.RequestHighlightCard = card => highlighted = card;
+        vm.SettingsSearchText = "l";
+        Assert.False(vm.HasSearchResults);
+        vm.SettingsSearchText = "echeances";
+        Assert.Equal("CardNotifications", Assert.Single(vm.SearchResults).Card);
+        vm.SettingsSearchText = "LOGO";
+        var logo = Assert.Single(vm.SearchResults, r => r.Display == "Logo  ·  Entreprise");
+        vm.OpenSearchResultCommand.Execute(logo);
+        Assert.Equal((SettingsViewModel.TabEntreprise, "CardLogo", "", false),
+            (vm.SelectedTabIndex, highlighted, vm.SettingsSearchText, vm.HasSearchResults));
+    }
+
     [Fact] // J71: a user is created, locked after five wrong passwords (even the right one is refused), unlocked from the users screen; a lock also ends by itself after fifteen minutes
     public async Task User_CreatedLockedAfterFiveFailuresAndUnlocked()
     {
