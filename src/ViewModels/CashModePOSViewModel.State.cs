@@ -152,6 +152,7 @@ public partial class CashModePOSViewModel
         : $"Bon {PendingExchangeVoucher.NumeroDisplay} en attente : {AppConfig.FormatAmount(PendingExchangeVoucher.SoldeDisponible)} déduits du panier";
 
     // === Pavé numérique tactile ===
+    public bool IsPosTouchModeEnabled => AppConfig.PosTouchModeEnabled;
     public bool IsTouchTargetCash => TouchNumpadTarget == "Cash";
     public bool IsTouchTargetQty => TouchNumpadTarget == "Qty";
     public bool IsTouchTargetDiscount => TouchNumpadTarget == "Discount";
