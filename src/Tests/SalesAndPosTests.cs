@@ -444,6 +444,29 @@ public class SalesAndPosTests
         Assert.Equal(3186m, vm.TotalTTC);
     }
 
+    // Issue 37: the till's touch keypad types the amount received (digits, « Exact ») and the
+    // selected line's quantity (a first digit replaces it, « +1 » adds one); the totals follow.
+    [Fact]
+    public async Task TouchKeypad_TypesCashReceived_AndLineQuantity()
+    {
+        var admin = await SalesData.AdminAsync();
+        var (vm, _, _) = await SalesData.PosAsync(admin);
+        await SalesData.AddToCartAsync(vm, SalesData.Product(10), 1);
+
+        foreach (var key in new[] { "5", "0", "0", "0" }) vm.TouchNumpadInput(key);
+        Assert.Equal(5000m, vm.MontantRecu);
+        Assert.Equal(3820m, vm.MonnaieRendue);
+        vm.TouchNumpadInput("EXACT");
+        Assert.Equal(1180m, vm.MontantRecu);
+
+        vm.TouchNumpadTarget = "Qty";
+        vm.TouchNumpadInput("3");
+        Assert.Equal(3m, vm.CartLines.Single().Quantite);
+        vm.TouchNumpadInput("+1");
+        Assert.Equal(4m, vm.CartLines.Single().Quantite);
+        Assert.Equal(4720m, vm.TotalTTC);
+    }
+
     // J34: a cashier locks the till and another unlocks it with the PIN set for them; the till then
     // runs under the new cashier and the switch is audited. A wrong PIN unlocks nothing.
     [Fact]

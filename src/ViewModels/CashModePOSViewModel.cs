@@ -549,6 +549,10 @@ public partial class CashModePOSViewModel : ViewModelBase
         UpdatePaymentState();
     }
 
+    // The line whose quantity the keypad is typing: on another line, or after « C », the first
+    // digit replaces the quantity (3 on a line of 1 gives 3, not 13).
+    private SaleCartLineItem? _touchQtyTypedLine;
+
     [RelayCommand]
     public void TouchNumpadInput(string key)
     {
@@ -609,6 +613,7 @@ public partial class CashModePOSViewModel : ViewModelBase
             if (key == "C")
             {
                 line.Quantite = 1;
+                _touchQtyTypedLine = null;
             }
             else if (key == "BS")
             {
@@ -624,7 +629,7 @@ public partial class CashModePOSViewModel : ViewModelBase
             else if (key.Length == 1 && char.IsDigit(key[0]))
             {
                 var digit = key[0] - '0';
-                var candidateQty = line.Quantite * 10m + digit;
+                var candidateQty = (line == _touchQtyTypedLine ? line.Quantite * 10m : 0m) + digit;
                 // For stocked products a typed quantity above available stock is clamped to that
                 // stock, or to 1 when none is available.
                 if (line.Product != null
@@ -639,6 +644,7 @@ public partial class CashModePOSViewModel : ViewModelBase
                 if (candidateQty >= 1 && candidateQty <= 99999)
                 {
                     line.Quantite = candidateQty;
+                    _touchQtyTypedLine = line;
                 }
             }
 
