@@ -470,6 +470,18 @@ public class DocumentsAndReportsTests
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }
     }
 
+    // Issue 36: the live preview of Paramètres › Documents renders the sample invoice to page images.
+    [Fact]
+    public async Task DocumentSettingsPreview_RendersTheSampleInvoiceToPages()
+    {
+        Avalonia.Skia.SkiaPlatform.Initialize(); // the page images are Avalonia bitmaps, drawn by Skia
+        var vm = new DocumentSettingsViewModel(() => { });
+        await vm.RefreshPreviewAsync();
+        Assert.NotEmpty(vm.PreviewPages);
+        Assert.NotNull(vm.CurrentPreviewImage);
+        Assert.Equal($"Page 1 / {vm.PreviewPages.Count}", vm.CurrentPageDisplay);
+    }
+
     [Fact] // J60r: a report card's neutral value sets no fixed #0F172A ink: it keeps the theme's text colour from its card, readable in the dark theme
     public void ReportCard_NeutralValue_KeepsTheThemeTextColour()
     {

@@ -12,6 +12,7 @@ using Mon_Gestionnaire_Pro.Data;
 using Mon_Gestionnaire_Pro.Services;
 using Mon_Gestionnaire_Pro.Services.Documents;
 using Mon_Gestionnaire_Pro.Services.Localization;
+using Microsoft.EntityFrameworkCore;
 
 namespace Mon_Gestionnaire_Pro.ViewModels;
 
@@ -639,7 +640,9 @@ public partial class DocumentSettingsViewModel : ViewModelBase
                 }
                 else
                 {
-                    var sale = db.Sales.OrderByDescending(s => s.Id).FirstOrDefault();
+                    // The lines (with their article's unit) and the customer are loaded with the sale.
+                    var sale = db.Sales.Include(s => s.Lines).ThenInclude(l => l.Product).Include(s => s.Customer)
+                        .OrderByDescending(s => s.Id).FirstOrDefault();
                     if (sale != null)
                         return DocumentModel.FromSale(sale, SelectedDocType, language: PreviewLanguage);
                 }

@@ -330,6 +330,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             catch (Exception ex) { LoggerService.LogException(ex, "SettingsViewModel.OnSelectedTabIndexChanged"); }
             // The Cloud tab reads its state, linked computers and diagnostics each time it opens.
             if (value == TabCloud && Cloud != null) _ = Cloud.LoadAsync();
+            // The Documents tab lists the printers and makes the first preview when it first opens.
+            if (value == TabDocuments) Documents.EnsurePreviewLoaded();
         }
 
         /// <summary>Date de la dernière connexion réussie de chaque utilisateur (journal d'audit).</summary>

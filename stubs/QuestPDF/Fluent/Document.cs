@@ -38,9 +38,16 @@ public static class GenerateExtensions
         pdf.Save(stream, false);
     }
 
-    /// <summary>Page images need a rasteriser, which PDFsharp (this stand-in's engine) does not have.</summary>
+    /// <summary>PDFtoImage (PDFium) renders the stand-in's own PDF; each page comes back as PNG bytes.</summary>
     public static IEnumerable<byte[]> GenerateImages(this IDocument document)
-        => throw new NotSupportedException("The QuestPDF stand-in writes PDF only; it cannot render pages to images.");
+    {
+        foreach (var page in PDFtoImage.Conversion.ToImages(document.GeneratePdf(), options: new PDFtoImage.RenderOptions(Dpi: 144)))
+        {
+            using (page)
+            using (var png = page.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+                yield return png.ToArray();
+        }
+    }
 }
 
 public static class PageExtensions
