@@ -30,6 +30,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             Entry(TabModules, "CardStockRapports", "Contrôles de stock et rapports", "Ajustement maximal sans autorisation, Écart d'inventaire à justifier, Écart de prix d'entrée maximal (%), Dossier des rapports, Conservation des rapports (jours, 0 = illimitée)"),
             Entry(TabDocuments, "CardModeles", "Modèle et couleurs", "Type de document, Modèle, Format, Couleur principale, Couleur secondaire, Secondaire calculée automatiquement, Suivre les couleurs du logo"),
             Entry(TabDocuments, "CardMiseEnPage", "Mise en page", "Police, Taille, Position du logo, Taille du logo, Marges, Style des tableaux, Référence, Unité, Prix unitaire, Remise, Taux de TVA, Nom du vendeur, NCC du client, Conditions de paiement, Montant en lettres"),
+            Entry(TabDocuments, "CardApercu", "Aperçu", "Données d'exemple, Dernier document réel, Précédente, Suivante, Ajuster"),
             Entry(TabDocuments, "CardMentions", "Mentions et signature", "Coordonnées bancaires, Paiement mobile, Mentions légales, Mention des devis, Message de remerciement (ticket), Texte des duplicatas, Langue des documents, Signature"),
             Entry(TabDocuments, "CardImpression", "Impression et archivage", "Imprimante A4, Imprimante ticket, Largeur du ticket, Page de test A4, Page de test ticket, Dossier d'archivage, Aperçu"),
             Entry(TabSecurite, "CardSession", "Session et mots de passe", "Déconnexion automatique, Validité d'un mot de passe (jours, 0 = illimitée), Changer mon mot de passe"),
