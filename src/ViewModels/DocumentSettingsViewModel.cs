@@ -626,21 +626,22 @@ public partial class DocumentSettingsViewModel : ViewModelBase
                 
                 // Credit notes and purchase orders come from their own tables; every other
                 // document type is built from the latest sale, using Id as the recency order.
+                // Each is loaded with its lines and its customer or supplier.
                 if (SelectedDocType == "Facture d'avoir")
                 {
-                    var cn = db.CreditNotes.OrderByDescending(c => c.Id).FirstOrDefault();
+                    var cn = db.CreditNotes.Include(c => c.Lines).Include(c => c.Customer).OrderByDescending(c => c.Id).FirstOrDefault();
                     if (cn != null)
                         return DocumentModel.FromCreditNote(cn, language: PreviewLanguage);
                 }
                 else if (SelectedDocType == "Bon de commande fournisseur")
                 {
-                    var po = db.PurchaseOrders.OrderByDescending(p => p.Id).FirstOrDefault();
+                    var po = db.PurchaseOrders.Include(p => p.Lines).ThenInclude(l => l.Product).Include(p => p.Supplier)
+                        .OrderByDescending(p => p.Id).FirstOrDefault();
                     if (po != null)
                         return DocumentModel.FromPurchaseOrder(po, language: PreviewLanguage);
                 }
                 else
                 {
-                    // The lines (with their article's unit) and the customer are loaded with the sale.
                     var sale = db.Sales.Include(s => s.Lines).ThenInclude(l => l.Product).Include(s => s.Customer)
                         .OrderByDescending(s => s.Id).FirstOrDefault();
                     if (sale != null)
