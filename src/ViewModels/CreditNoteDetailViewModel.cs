@@ -46,7 +46,6 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 .Include(c => c.Lines).ThenInclude(l => l.Variant)
                 .Include(c => c.Lines).ThenInclude(l => l.SerialNumber)
                 .Include(c => c.Refunds)
-                .Include(c => c.AutorisePar)
                 .First(c => c.Id == creditNoteId);
 
             CreditNoteEntity = credit;

@@ -626,10 +626,14 @@ public partial class DocumentSettingsViewModel : ViewModelBase
                 
                 // Credit notes and purchase orders come from their own tables; every other
                 // document type is built from the latest sale, using Id as the recency order.
-                // Each is loaded with its lines and its customer or supplier.
+                // Each is loaded with its lines (and their articles), its customer or supplier, and a
+                // credit note with the sale it refunds.
                 if (SelectedDocType == "Facture d'avoir")
                 {
-                    var cn = db.CreditNotes.Include(c => c.Lines).Include(c => c.Customer).OrderByDescending(c => c.Id).FirstOrDefault();
+                    var cn = db.CreditNotes.Include(c => c.Customer).Include(c => c.Sale)
+                        .Include(c => c.Lines).ThenInclude(l => l.Product).Include(c => c.Lines).ThenInclude(l => l.Variant)
+                        .Include(c => c.Lines).ThenInclude(l => l.SaleLine)
+                        .OrderByDescending(c => c.Id).FirstOrDefault();
                     if (cn != null)
                         return DocumentModel.FromCreditNote(cn, language: PreviewLanguage);
                 }
