@@ -187,6 +187,8 @@ public class SalesAndPosTests
         Assert.Equal(1m, db.StockMovements.Where(m => m.SourceType == "CreditNote" && m.SourceId == note.Id).Sum(m => m.Variation));
         SalesData.AssertBalanced(Assert.Single(SalesData.Entries(db, "CreditNote", note.Id)), 1180m);
         SalesData.AssertBalanced(Assert.Single(SalesData.Entries(db, "Refund", refund.Id)), 1180m);
+        // Ventes › Avoirs › « Détail » opens the note.
+        Assert.Equal(1180m, new CreditNoteDetailViewModel(note.Id).TotalTTC);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => CreditNoteService.CreateCreditNoteAsync(Request(2), admin));
         Assert.Equal(4m, SalesData.Stock(db, product));
