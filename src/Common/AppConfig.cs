@@ -483,8 +483,8 @@ namespace Mon_Gestionnaire_Pro.Common
         /// recompute it.
         /// </summary>
         public static string AutoBackupDirectory { get; set; } = Path.Combine(DataDirectory, "backups");
-        public static string LastBackupDateString { get; set; } = "10/10/2026 à 08:45";
-        public static string LastBackupStatus { get; set; } = "Réussie";
+        public static string LastBackupDateString { get; set; } = string.Empty;
+        public static string LastBackupStatus { get; set; } = string.Empty;
 
         // Sauvegarde renforcée : règle de rotation et cibles multiples.
         public static int BackupKeepDaily { get; set; } = 14;
