@@ -3,7 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Mon_Gestionnaire_Pro.Services.Localization;
+using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Mon_Gestionnaire_Pro.Common;
 
@@ -27,6 +29,8 @@ public sealed class FrenchDatePicker
     public static void SetEnabled(DatePicker picker, bool value) =>
         picker.SetValue((StyledProperty<bool>)EnabledProperty, value);
 
+    private static readonly ConditionalWeakTable<DatePicker, object> Wired = new();
+
     static FrenchDatePicker()
     {
         EnabledProperty.Changed.AddClassHandler<DatePicker>((picker, eventArgs) =>
@@ -34,6 +38,12 @@ public sealed class FrenchDatePicker
             // Handlers are only added when the flag turns true; setting it back to false does not
             // remove them.
             if (eventArgs.NewValue is not true) return;
+            if (Wired.TryGetValue(picker, out _))
+            {
+                Apply(picker);
+                return;
+            }
+            Wired.Add(picker, new object());
 
             // A new template rebuilds the three text blocks, so the labels are written again once
             // layout has run.
@@ -44,10 +54,19 @@ public sealed class FrenchDatePicker
                 if (change.Property == DatePicker.SelectedDateProperty)
                     Dispatcher.UIThread.Post(() => Apply(picker), DispatcherPriority.Loaded);
             };
-            // This handler is static and holds the picker, so the picker stays referenced for as
-            // long as the service lives.
-            LocalizationService.Instance.LanguageChanged += () =>
+            // The service only holds this handler while the picker is in a visual tree; on
+            // reattaching, the labels are written again in case the language changed meanwhile.
+            Action onLanguageChanged = () =>
                 Dispatcher.UIThread.Post(() => Apply(picker), DispatcherPriority.Loaded);
+            picker.AttachedToVisualTree += (_, _) =>
+            {
+                LocalizationService.Instance.LanguageChanged += onLanguageChanged;
+                onLanguageChanged();
+            };
+            picker.DetachedFromVisualTree += (_, _) =>
+                LocalizationService.Instance.LanguageChanged -= onLanguageChanged;
+            if (TopLevel.GetTopLevel(picker) != null)
+                LocalizationService.Instance.LanguageChanged += onLanguageChanged;
             Apply(picker);
         });
     }
