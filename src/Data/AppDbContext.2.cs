@@ -130,19 +130,25 @@ public partial class AppDbContext : DbContext
                         int entryId = e.State == EntityState.Deleted
                             ? e.OriginalValues.GetValue<int>(nameof(JournalLine.EntryId))
                             : jl.EntryId;
-                        // The parent entry is looked up in the local cache first so that an
-                        // unsaved or already tracked entry is checked by its in-memory date; the
-                        // database is queried only when it is not tracked. If neither finds it,
-                        // the line is allowed.
-                        var loaded = JournalEntries.Local.FirstOrDefault(j => j.Id == entryId);
-                        DateTime? entryDate = loaded?.Date
-                            ?? JournalEntries.AsNoTracking()
-                                .Where(j => j.Id == entryId).Select(j => (DateTime?)j.Date).FirstOrDefault();
-                        if (entryDate.HasValue && entryDate.Value.Date <= lockTill.Value)
+                        // The original parent is checked as well, so moving a line off a locked
+                        // entry is refused too.
+                        int originalEntryId = e.OriginalValues.GetValue<int>(nameof(JournalLine.EntryId));
+                        foreach (var checkedId in new[] { entryId, originalEntryId }.Distinct())
                         {
-                            throw new InvalidOperationException(
-                                $"Période verrouillée jusqu'au {lockTill.Value:dd/MM/yyyy} : " +
-                                "impossible de modifier ou supprimer une ligne d'écriture clôturée.");
+                            // The parent entry is looked up in the local cache first so that an
+                            // unsaved or already tracked entry is checked by its in-memory date; the
+                            // database is queried only when it is not tracked. If neither finds it,
+                            // the line is allowed.
+                            var loaded = JournalEntries.Local.FirstOrDefault(j => j.Id == checkedId);
+                            DateTime? entryDate = loaded?.Date
+                                ?? JournalEntries.AsNoTracking()
+                                    .Where(j => j.Id == checkedId).Select(j => (DateTime?)j.Date).FirstOrDefault();
+                            if (entryDate.HasValue && entryDate.Value.Date <= lockTill.Value)
+                            {
+                                throw new InvalidOperationException(
+                                    $"Période verrouillée jusqu'au {lockTill.Value:dd/MM/yyyy} : " +
+                                    "impossible de modifier ou supprimer une ligne d'écriture clôturée.");
+                            }
                         }
                     }
                 }
