@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Mon_Gestionnaire_Pro.Models;
 using Mon_Gestionnaire_Pro.Services;
 
@@ -238,6 +239,7 @@ namespace Mon_Gestionnaire_Pro.Data
                 {
                     using var command = connection.CreateCommand();
                     command.CommandText = sql;
+                    command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
                     foreach (var (name, value) in parameters)
                     {
                         var p = command.CreateParameter();
