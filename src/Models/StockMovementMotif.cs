@@ -32,6 +32,7 @@ public static class StockMovementMotif
         Ajustement        => "Ajustement",
         StockInitial      => "Stock initial",
         Consommation      => "Consommation",
+        Transfert         => "Transfert",
         _                 => Autre
     };
 
