@@ -124,11 +124,11 @@ namespace Mon_Gestionnaire_Pro.Services
                 var resultatExploit = ebe - impots - autresCharges + autresProduits;
 
                 // 7. Résultat Net
-                var totalProduits = ventesNettes + autresProduits;
-                // Net result uses only the line totals computed here. Class 8 lines are loaded but
-                // fall under none of the prefixes, so they do not affect it.
-                var totalCharges = mpAchats + variationStocks + autresAchats + transports +
-                                   servicesExt + impots + autresCharges + chargesPersonnel;
+                var totalProduits = lines.Where(l => l.Account!.Numero.StartsWith("7")).Sum(l => l.Credit - l.Debit);
+                // Net result takes every class 6 and 7 line, with 603 replaced by the variation
+                // computed above. Class 8 lines are loaded but do not affect it.
+                var totalCharges = lines.Where(l => l.Account!.Numero.StartsWith("6") && !l.Account.Numero.StartsWith("603"))
+                                        .Sum(l => l.Debit - l.Credit) + variationStocks;
                 // The closing entries whose piece ends in "-RES" were excluded above, so the
                 // result computed here is not cancelled out by its own posting.
                 var resultatNet = totalProduits - totalCharges;
@@ -195,8 +195,8 @@ namespace Mon_Gestionnaire_Pro.Services
                     var pVa = pMargeComm - (pSvcExt + pAutresAchats);
                     var pVaNette = pVa;
                     var pEbe = pVa - pChargesPers;
-                    var pTotalProduits = pVentesNettes + pAutresProduits;
-                    var pTotalCharges = pMpAchats + pVarStocks + pAutresAchats + pTransports + pSvcExt + pImpots + pAutresCharges + pChargesPers;
+                    var pTotalProduits = prevLines.Where(l => l.Account!.Numero.StartsWith("7")).Sum(l => l.Credit - l.Debit);
+                    var pTotalCharges = prevLines.Where(l => l.Account!.Numero.StartsWith("6")).Sum(l => l.Debit - l.Credit);
                     var pResNet = pTotalProduits - pTotalCharges;
 
                     // Items whose code is absent from the switch get null, meaning no comparison
