@@ -111,7 +111,7 @@ namespace Mon_Gestionnaire_Pro.Services
                 var netAssetValue = await AccountingCalculationService.GetNetAssetValueAsync(db, endDt);
 
                 // Variation of NAV
-                var prevAnchorStart = endDt.AddDays(-365).Date;
+                var prevAnchorStart = start.AddDays(-1).Date;
                 var prevAnchorEnd = prevAnchorStart.AddDays(1).AddTicks(-1);
                 var estimatedStartValue = await AccountingCalculationService.GetNetAssetValueAsync(db, prevAnchorEnd);
 
