@@ -73,12 +73,11 @@ namespace Mon_Gestionnaire_Pro.Services
                 var cumulative4452Balance = Math.Max(0m, creditReporte);
 
                 // The 4441 balance starts from the latest opening date rather than the period, and
-                // has no end bound, so it includes every movement up to now, including those after
-                // the period.
+                // ends at the period end, so movements after the period are not included.
                 var solde4441OnPeriodEnd = await db.JournalLines
                     .Include(l => l.Entry)
                     .Include(l => l.Account)
-                    .Where(l => l.Entry != null && l.Entry.Date >= latestMinDate && l.Account != null && l.Account.Numero == "4441")
+                    .Where(l => l.Entry != null && l.Entry.Date >= latestMinDate && l.Entry.Date <= d2 && l.Account != null && l.Account.Numero == "4441")
                     .SumAsync(l => l.Credit - l.Debit);
 
                 var saleLinesQry = db.SaleLines
