@@ -154,11 +154,11 @@ public static partial class AccountingService
                 Debit     = feeHt,
                 Credit    = 0
             });
-            if (feeTva > 0 && compteTva != null)
+            if (feeTva > 0)
                 entry.Lines.Add(new JournalLine
                 {
-                    AccountId = compteTva.Id,
-                    Libelle   = $"TVA déductible {fee.Description} {order.Numero}",
+                    AccountId = compteFrais!.Id,
+                    Libelle   = $"TVA non déductible {fee.Description} {order.Numero}",
                     Debit     = feeTva,
                     Credit    = 0
                 });
@@ -170,7 +170,7 @@ public static partial class AccountingService
                 TiersNom      = fourn,
                 Libelle       = $"{fee.Description} {order.Numero} — {fourn}",
                 Debit         = 0,
-                Credit        = feeHt + (compteTva != null ? feeTva : 0)
+                Credit        = feeHt + (feeTva > 0 ? feeTva : 0)
             });
         }
 
