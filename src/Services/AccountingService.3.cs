@@ -56,8 +56,8 @@ namespace Mon_Gestionnaire_Pro.Services
             try
             {
                 var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId);
-                // An inactive user, or one without the manual-posting right, is refused.
-                if (user is not null && (!user.Actif || !user.CanPostManualEntries))
+                // An unknown or inactive user, or one without the manual-posting right, is refused.
+                if (user is null || !user.Actif || !user.CanPostManualEntries)
                     throw new UnauthorizedAccessException("Seuls un administrateur ou un comptable peuvent saisir une écriture comptable manuelle.");
 
                 // The date lock is checked before the fiscal year is looked up or opened, and
