@@ -261,7 +261,7 @@ namespace Mon_Gestionnaire_Pro.Services
                 // 131 and 139 are left out here because the year's result is added separately
                 // below.
                 var capitauxAccounts = accountGroups
-                    .Where(b => b.Account.Classe == 1 && b.Account.Numero != "131" && b.Account.Numero != "139")
+                    .Where(b => b.Account.Classe == 1 && b.Account.Numero != "131" && b.Account.Numero != "139" && (!isClosed || b.Account.Numero != "130"))
                     .ToList();
 
                 decimal totalCapitaux = 0;

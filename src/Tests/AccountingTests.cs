@@ -123,6 +123,8 @@ public class AccountingTests
         var fy = await YearAsync(year);
         var customer = NewCustomer();
         await SellAsync(admin, new DateTime(year, 6, 15, 10, 0, 0), customer, null, (NewProduct("Stocke"), 1));
+        using (var odDb = TestEnvironment.Db())
+            await AccountingService.CreateManualEntryAsync(new DateTime(year, 2, 1), "OD", "", "Résultat en instance " + Tag(), Lines(odDb, "5211", 300m, "130", 300m), admin.Id);
 
         var checks = await AccountingService.GetClosingPreChecksAsync(fy.Id, null);
         Assert.True(checks.CanClose, string.Join(" | ", checks.Items.Select(i => i.Details)));
@@ -138,6 +140,9 @@ public class AccountingTests
         var opening = db.JournalEntries.Include(e => e.Lines).Single(e => e.JournalCode == "AN" && e.Date == new DateTime(year + 1, 1, 1));
         Assert.Contains(opening.Lines, l => l.TiersId == customer.Id && l.Debit == 1180m);
         Assert.Equal(opening.Lines.Sum(l => l.Debit), opening.Lines.Sum(l => l.Credit));
+        // The closed year's balance sheet lists account 130 once.
+        var sheet = await AccountingService.GetBalanceSheetAsync(fy.DateFin);
+        Assert.Single(sheet.PassifLines, l => l.Code == "130");
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             AccountingService.CreateManualEntryAsync(new DateTime(year, 12, 1), "OD", "", "Exercice clos " + Tag(), Lines(db, "6054", 500m, "5211", 500m), admin.Id));
     }
