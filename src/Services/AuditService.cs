@@ -166,8 +166,8 @@ namespace Mon_Gestionnaire_Pro.Services
                     catch (Exception)
                     {
                         // A failed read is taken to mean the table is missing. The table is
-                        // created and the read is retried. If it still fails, the chain is
-                        // restarted from the genesis value.
+                        // created and the read is retried. If it still fails, the error is
+                        // passed on and no row is written.
                         EnsureTableExists(db);
                         try
                         {
@@ -175,7 +175,7 @@ namespace Mon_Gestionnaire_Pro.Services
                         }
                         catch
                         {
-                            lastHash = GenesisHash;
+                            throw;
                         }
                     }
 
