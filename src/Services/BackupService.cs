@@ -629,7 +629,7 @@ public static class BackupService
 
             // 3. Vérifier PRAGMA integrity_check de SQLite
             bool sqliteOk = false;
-            using (var testConn = new SqliteConnection($"Data Source={tempTestDb}"))
+            using (var testConn = new SqliteConnection($"Data Source={tempTestDb};Pooling=False"))
             {
                 await testConn.OpenAsync();
                 using var cmd = testConn.CreateCommand();
@@ -640,7 +640,7 @@ public static class BackupService
 
             // 4. Ouvrir le contexte EF Core dessus et vérifier les compteurs + équilibre
             var options = new DbContextOptionsBuilder<AppDbContext>()
-                .UseSqlite($"Data Source={tempTestDb}")
+                .UseSqlite($"Data Source={tempTestDb};Pooling=False")
                 .Options;
 
             using var testDb = new AppDbContext(options);
