@@ -759,6 +759,9 @@ public static class CatalogService
                     }
                     else
                     {
+                        // Nothing can be created under an archived category or a subcategory, so the
+                        // rest of this path is skipped and the existing items are left as they are.
+                        if (parent is { IsArchived: true } or { ParentId: not null }) break;
                         parent = await CreateCategoryAsync(db, user, new CategoryInput { Name = parts[level], ParentId = parent?.Id });
                         result.CategoriesCreated++;
                     }
