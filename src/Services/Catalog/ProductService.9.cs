@@ -171,9 +171,9 @@ namespace Mon_Gestionnaire_Pro.Services.Catalog
             // Unit of sale locked once movements record quantities in it.
             if (existing != null && locks.HasMovements && !sameUnit)
             {
-                // A change between two whole-number units is the one allowed change.
-                bool widening = !previousUnitDecimal && baseUnit is { AllowsDecimals: false };
-                // Moving between two whole-number units is accepted even with movements. If the
+                // A change from a whole-number unit to a decimal unit is the one allowed change.
+                bool widening = !previousUnitDecimal && baseUnit is { AllowsDecimals: true };
+                // Moving from a whole-number unit to a decimal unit is accepted even with movements. If the
                 // stored name matches no unit, previousUnitDecimal is false and only the new unit
                 // is checked.
                 if (!widening)
