@@ -1240,6 +1240,13 @@ public sealed class CloudApiClient : IDisposable
                         try { File.Delete(destinationPath); } catch { }
                         throw;
                     }
+                    catch (Exception ex) when ((ex is HttpRequestException or IOException or OperationCanceledException) && !ct.IsCancellationRequested)
+                    {
+                        if (transientRetry >= maxRetries) throw Network(ex);
+                        transientRetry++;
+                        await Task.Delay(TransferBackoff(transientRetry), ct);
+                        continue;
+                    }
                 }
                 // A 206 response is appended at the offset of the existing length. FileShare.Read
                 // lets other readers watch the file while it is being written.
@@ -1266,9 +1273,9 @@ public sealed class CloudApiClient : IDisposable
                     await target.FlushAsync(ct);
                     return;
                 }
-                catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or OperationCanceledException) && !ct.IsCancellationRequested)
+                catch (Exception ex) when ((ex is HttpRequestException or IOException or OperationCanceledException) && !ct.IsCancellationRequested)
                 {
-                    if (ex is OperationCanceledException) throw;
+                    if (ex is OperationCanceledException && ct.IsCancellationRequested) throw;
                     if (transientRetry >= maxRetries) throw Network(ex);
                     transientRetry++;
                     await Task.Delay(TransferBackoff(transientRetry), ct);
