@@ -531,6 +531,7 @@ public static class CloudBackupService
                 if (Directory.Exists(work)) Directory.Delete(work, recursive: true);
             }
             catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             Gate.Release();
         }
 
@@ -601,6 +602,7 @@ public static class CloudBackupService
                 if (Directory.Exists(work)) Directory.Delete(work, recursive: true);
             }
             catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             Gate.Release();
         }
 
