@@ -287,19 +287,25 @@ internal static partial class CloudModuleSyncPayload
             // The key uses the matched local customer's name and phone rather than the payload's,
             // so it lines up with keys built from existing rows.
             var customerKey = BuildCustomerSyncKey(customer.Nom, customer.Telephone);
-            var naturalKey = BuildLoyaltyTxKey(dto.CreatedAtUtc, customerKey, dto.Type, dto.PointsDelta, dto.SaleNumero);
+            int? linkedSaleId = !string.IsNullOrWhiteSpace(dto.SaleNumero)
+                                && salesByNum.TryGetValue(dto.SaleNumero.Trim(), out var saleId)
+                ? saleId
+                : null;
+            var naturalKey = BuildLoyaltyTxKey(
+                dto.CreatedAtUtc,
+                customerKey,
+                dto.Type,
+                dto.PointsDelta,
+                linkedSaleId is null ? null : dto.SaleNumero);
             if (knownTxKeys.Contains(naturalKey))
                 continue;
 
             // A sale number with no local match still imports the transaction, just without a
-            // SaleId; its key keeps the number, so a re-pull is still recognised as a duplicate.
+            // SaleId; its key leaves the number out, matching the key rebuilt from the stored row.
             db.LoyaltyTransactions.Add(new LoyaltyTransaction
             {
                 CustomerId = customer.Id,
-                SaleId = !string.IsNullOrWhiteSpace(dto.SaleNumero)
-                         && salesByNum.TryGetValue(dto.SaleNumero.Trim(), out var saleId)
-                    ? saleId
-                    : null,
+                SaleId = linkedSaleId,
                 Type = dto.Type,
                 PointsDelta = dto.PointsDelta,
                 FcfaValue = dto.FcfaValue,
