@@ -59,9 +59,9 @@ internal static partial class CloudModuleSyncPayload
             if (payload == null || string.IsNullOrWhiteSpace(payload.ItemLabel)) continue;
 
             var cust = ResolveCustomerByNameAndPhone(customers, payload.CustomerName, payload.CustomerPhone);
-            string custKey = cust != null
+            string custKey = cust is { IsClientComptant: false }
                 ? BuildCustomerSyncKey(cust.Nom, cust.Telephone)
-                : (payload.CustomerName ?? "comptant").Trim().ToLowerInvariant();
+                : (cust?.Nom ?? payload.CustomerName ?? "Client comptant").Trim().ToLowerInvariant();
             string key = BuildPackagingDepositKey(payload.CreatedAtUtc, payload.Type, custKey,
                 payload.ItemLabel, payload.Quantity, payload.UnitDeposit, payload.SaleNumero);
             // Duplicates are matched on second-level time, type, customer, label, quantity, unit
