@@ -323,8 +323,7 @@ internal static partial class CloudModuleSyncPayload
                         var matched = order.Lines.FirstOrDefault(l =>
                             !string.IsNullOrWhiteSpace(rl.ProductReference) &&
                             string.Equals(l.Reference, rl.ProductReference, StringComparison.OrdinalIgnoreCase) ||
-                            string.Equals(l.ProductName, rl.ProductName, StringComparison.OrdinalIgnoreCase))
-                                   ?? order.Lines.FirstOrDefault();
+                            string.Equals(l.ProductName, rl.ProductName, StringComparison.OrdinalIgnoreCase));
                         if (matched is null) continue;
                         reception.Lines.Add(new PurchaseReceptionLine
                         {
