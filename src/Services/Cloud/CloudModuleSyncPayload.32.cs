@@ -84,11 +84,19 @@ internal static partial class CloudModuleSyncPayload
         DateTime? incoming = current is { } old && lockDate is { } next
             ? old >= next ? old : next
             : current ?? lockDate;
-        // Only these accounts and the lock date decide whether to save. A change in any other
-        // account alone is not applied.
+        // Every account and the lock date decide whether to save. A change in any of them is
+        // applied.
         var same = !created && s.CompteClient == p.CompteClient && s.CompteFournisseur == p.CompteFournisseur
             && s.CompteVentes == p.CompteVentes && s.CompteAchats == p.CompteAchats && s.CompteCaisse == p.CompteCaisse
             && s.CompteBanque == p.CompteBanque && s.CompteMobileMoney == p.CompteMobileMoney
+            && s.CompteVentesServices == p.CompteVentesServices && s.CompteAchatsServices == p.CompteAchatsServices
+            && s.CompteVentesNonStockes == p.CompteVentesNonStockes && s.CompteAchatsNonStockes == p.CompteAchatsNonStockes
+            && s.CompteTvaCollectee == p.CompteTvaCollectee && s.CompteTvaDeductible == p.CompteTvaDeductible
+            && s.CompteRetraitProprietaire == p.CompteRetraitProprietaire && s.CompteApportExploitant == p.CompteApportExploitant
+            && s.CompteAttenteDebiteur == p.CompteAttenteDebiteur && s.CompteAttenteCrediteur == p.CompteAttenteCrediteur
+            && s.ComptePortsFactures == p.ComptePortsFactures && s.CompteEmballagesConsignes == p.CompteEmballagesConsignes
+            && s.CompteEscomptesAccordes == p.CompteEscomptesAccordes && s.CompteAvancesClients == p.CompteAvancesClients
+            && s.CompteAutresTaxes == p.CompteAutresTaxes && s.CompteDebours == p.CompteDebours
             && (s.DateVerrouillage?.Date ?? null) == incoming;
         // Returning 0 skips the save and leaves DerniereMiseAJour untouched when nothing relevant
         // changed.
