@@ -58,7 +58,8 @@ internal static partial class CloudModuleSyncPayload
 
             // The duplicate key uses the stored invoice number, not the payload's spelling, so it
             // matches keys built from existing rows whatever the case or spacing.
-            var key = BuildCustomerPaymentKey(sale.Numero, payload.DateUtc, payload.Mode, payload.Montant, payload.Reference);
+            var key = BuildCustomerPaymentKey(sale.Numero.Trim(), payload.DateUtc,
+                string.IsNullOrWhiteSpace(payload.Mode) ? "Espèces" : payload.Mode.Trim(), payload.Montant, payload.Reference);
             if (existing.Contains(key)) continue;
 
             int? accountId = !string.IsNullOrWhiteSpace(payload.TreasuryAccountNumero)
