@@ -61,6 +61,8 @@ internal static partial class CloudModuleSyncPayload
                 {
                     db.MiscOperations.Remove(o);
                     allOps.Remove(o);
+                    if (!string.IsNullOrWhiteSpace(o.Numero) && opByNumero.TryGetValue(o.Numero.Trim(), out var indexed) && indexed == o)
+                        opByNumero.Remove(o.Numero.Trim());
                     // A deleted draft no longer counts as covered by the server.
                     if (syncedDraftKeys.Remove(rec.RecordKey)) draftCoverageChanged = true;
                     applied++;
@@ -77,6 +79,19 @@ internal static partial class CloudModuleSyncPayload
                 existing = allOps.FirstOrDefault(x => MatchesDraftRecordKey(x, rec.RecordKey, dto));
 
             bool isNew = existing == null;
+            bool sameLines = !isNew && existing!.Lines.Count == (dto.Lines?.Count ?? 0);
+            if (sameLines && dto.Lines != null)
+            {
+                var oldLines = existing!.Lines.OrderBy(x => x.Ordre).ToList();
+                var newLines = dto.Lines.OrderBy(x => x.Ordre).ToList();
+                for (int i = 0; i < newLines.Count && sameLines; i++)
+                {
+                    var lineAcc = await ResolveOrCreateAccountAsync(db, allAccounts, newLines[i].AccountNumero, newLines[i].Libelle ?? $"Compte {newLines[i].AccountNumero}", ct);
+                    sameLines = oldLines[i].AccountId == lineAcc.Id && oldLines[i].Debit == newLines[i].Debit
+                        && oldLines[i].Credit == newLines[i].Credit && oldLines[i].Ordre == newLines[i].Ordre
+                        && oldLines[i].Libelle == newLines[i].Libelle && oldLines[i].TiersNom == newLines[i].TiersNom;
+                }
+            }
             // Idempotence : si la copie locale a déjà le même contenu, rien à faire.
             if (!isNew
                 && existing!.Statut == dto.Statut
@@ -86,7 +101,18 @@ internal static partial class CloudModuleSyncPayload
                 && existing.Description == dto.Description
                 && existing.MotifAnnulation == dto.MotifAnnulation
                 && existing.DateEcheance == dto.DateEcheanceUtc?.ToLocalTime()
-                && existing.Lines.Count == (dto.Lines?.Count ?? 0))
+                && existing.Type == dto.Type
+                && existing.Date == dto.DateUtc.ToLocalTime()
+                && existing.MontantHT == dto.MontantHT
+                && existing.MontantTVA == dto.MontantTVA
+                && existing.TauxTVA == dto.TauxTVA
+                && existing.AccountId == (string.IsNullOrWhiteSpace(dto.AccountNumero) ? (int?)null
+                    : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.AccountNumero, dto.Libelle, ct)).Id)
+                && existing.TreasuryAccountId == (string.IsNullOrWhiteSpace(dto.TreasuryAccountNumero) ? (int?)null
+                    : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.TreasuryAccountNumero, "Trésorerie", ct)).Id)
+                && existing.DestinationAccountId == (string.IsNullOrWhiteSpace(dto.DestinationAccountNumero) ? (int?)null
+                    : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.DestinationAccountNumero, "Trésorerie", ct)).Id)
+                && sameLines)
             {
                 continue;
             }
