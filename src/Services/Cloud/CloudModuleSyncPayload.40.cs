@@ -23,15 +23,14 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
             // Recurring operations are loaded without IgnoreQueryFilters. ToDictionary throws if
             // two loaded rows share the same key.
             var recurring = (await db.RecurringOperations.ToListAsync(ct)).ToDictionary(x => x.Key, x => x);
-            // Rows are first grouped by the legacy cheque key, and only the first row of each
-            // group is kept. They are then indexed by the stable operation key. Two local rows
-            // that share cheque number, issuer, amount and cashing date therefore count as one
-            // entry, and later updates land on that first row. ToDictionary throws if two kept
-            // rows produce the same stable key.
+            // Rows are grouped by the stable operation key, and only the first row of each group
+            // is kept. Local rows that produce the same stable key therefore count as one entry,
+            // and later updates land on that first row.
             var misc = (await db.MiscOperations.IgnoreQueryFilters().ToListAsync(ct))
-                .GroupBy(x => CloudStableEntityKey.MiscLegacyKey(x.ChequeNumero, x.Emetteur, x.Montant, x.DateEncaissement))
+                .GroupBy(x => CloudStableEntityKey.MiscOperationKey(x))
                 .Select(g => g.First())
                 .ToDictionary(x => CloudStableEntityKey.MiscOperationKey(x), x => x);
+            await db.MiscOperationAllocations.IgnoreQueryFilters().LoadAsync(ct);
 
             int applied = 0;
             foreach (var record in records)
@@ -78,7 +77,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                         if (CloudSyncJson.TryRead(record, a => a.OperationNature, out var nature) && nature != null)
                         {
                             nature.Code = record.EntityKey;
-                            upsert(natures, x => x.Code == record.EntityKey, nature, x => db.OperationNatures.Add(x));
+                            upsert(natures, x => x.Code == record.EntityKey, merge(db, natures, x => x.Code == record.EntityKey, nature), x => db.OperationNatures.Add(x));
                             applied++;
                         }
                         break;
@@ -87,7 +86,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                         if (CloudSyncJson.TryRead(record, a => a.User, out var user) && user != null)
                         {
                             user.Code = record.EntityKey;
-                            upsert(users, x => x.Code == record.EntityKey, user, x => db.Users.Add(x));
+                            upsert(users, x => x.Code == record.EntityKey, merge(db, users, x => x.Code == record.EntityKey, user), x => db.Users.Add(x));
                             applied++;
                         }
                         break;
@@ -96,7 +95,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                         if (CloudSyncJson.TryRead(record, a => a.Customer, out var customer) && customer != null)
                         {
                             customer.Code = record.EntityKey;
-                            upsert(customers, x => x.Code == record.EntityKey, customer, x => db.Customers.Add(x));
+                            upsert(customers, x => x.Code == record.EntityKey, merge(db, customers, x => x.Code == record.EntityKey, customer), x => db.Customers.Add(x));
                             applied++;
                         }
                         break;
@@ -105,7 +104,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                         if (CloudSyncJson.TryRead(record, a => a.Supplier, out var supplier) && supplier != null)
                         {
                             supplier.Code = record.EntityKey;
-                            upsert(suppliers, x => x.Code == record.EntityKey, supplier, x => db.Suppliers.Add(x));
+                            upsert(suppliers, x => x.Code == record.EntityKey, merge(db, suppliers, x => x.Code == record.EntityKey, supplier), x => db.Suppliers.Add(x));
                             applied++;
                         }
                         break;
@@ -143,7 +142,7 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                             // under the legacy key are queued for deletion so that the operation
                             // is not kept twice under both keys.
                             if (record.EntityKey != legacyKey)
-                                db.MiscOperations.RemoveRange(db.MiscOperations.IgnoreQueryFilters().Where(m => CloudStableEntityKey.MiscOperationKey(m) == legacyKey));
+                                db.MiscOperations.RemoveRange(db.MiscOperations.IgnoreQueryFilters().AsEnumerable().Where(m => CloudStableEntityKey.MiscOperationKey(m) == legacyKey));
                             var existingOperation = misc.TryGetValue(record.EntityKey, out var oldOperation) ? oldOperation : null;
                             if (existingOperation == null)
                             {
@@ -188,8 +187,8 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                             }
 
                             var childKey = CloudStableEntityKey.MiscAllocationKey(allocation);
-                            // Only entities already tracked in this context are searched, so
-                            // allocations that exist only in the database are not matched here.
+                            // Stored allocations were loaded into the context at the start, so
+                            // searching the tracked entities also matches those from the database.
                             // Both the allocation key and the parent key must match. A child with
                             // no parent navigation is compared as if it belonged to the current
                             // parent.
@@ -204,7 +203,9 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
                             // The account is resolved by code against the list loaded at the
                             // start, which also includes accounts added earlier in this batch. A
                             // blank or unknown code leaves the allocation with no account id.
-                            child.AccountId = account(accounts, allocation.Account?.Code)?.Id;
+                            var allocationAccount = account(accounts, allocation.Account?.Code);
+                            child.Account = allocationAccount;
+                            if (allocationAccount == null || allocationAccount.Id != 0) child.AccountId = allocationAccount?.Id;
                             child.AccountCode = allocation.AccountCode;
                             child.NatureCode = allocation.NatureCode;
                             child.Categorie = allocation.Categorie;
@@ -354,6 +355,26 @@ namespace Mon_Gestionnaire_Pro.Services.Cloud
 
             var index = values.IndexOf(existing);
             values[index] = incoming;
+        }
+
+        /// <summary>
+        /// Copies the incoming values onto the matching tracked entity, keeping its key, and
+        /// returns it. Returns the incoming object when nothing matches.
+        /// </summary>
+        private static T merge<T>(AppDbContext db, List<T> values, Func<T, bool> match, T incoming) where T : class
+        {
+            var existing = values.FirstOrDefault(match);
+            if (existing == null)
+                return incoming;
+
+            var entry = db.Entry(existing);
+            foreach (var property in entry.Properties)
+            {
+                if (property.Metadata.IsPrimaryKey() || property.Metadata.PropertyInfo == null)
+                    continue;
+                property.CurrentValue = property.Metadata.PropertyInfo.GetValue(incoming);
+            }
+            return existing;
         }
 
         /// <summary>
