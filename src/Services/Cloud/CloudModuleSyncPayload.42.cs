@@ -79,9 +79,14 @@ internal static partial class CloudModuleSyncPayload
         var applied = 0;
         foreach (var record in records)
         {
-            // A null payload string becomes empty. Deserializing an empty string throws a
+            // Blank payloads are skipped first. Deserializing an empty string throws a
             // JsonException rather than returning null, so the null check below only catches a
             // literal JSON null.
+            if (string.IsNullOrWhiteSpace(record.PayloadJson))
+            {
+                continue;
+            }
+
             var payload = JsonSerializer.Deserialize<SupplierCreditNotePayload>(
                 record.PayloadJson! ?? string.Empty,
                 SupplierCreditNoteSerializerOptions);
@@ -360,7 +365,7 @@ internal static partial class CloudModuleSyncPayload
             {
                 entity.StockLocationId = stockLocationId;
             }
-            else if (db.StockLocations.Local.FirstOrDefault(l =>
+            else if (!string.IsNullOrWhiteSpace(stockLocationUuid) && db.StockLocations.Local.FirstOrDefault(l =>
                 string.Equals((l.ClientUuid ?? "").Trim(), stockLocationUuid, StringComparison.OrdinalIgnoreCase)) is StockLocation trackedLocation)
             {
                 entity.StockLocationId = trackedLocation.Id;
