@@ -132,10 +132,12 @@ internal static partial class CloudModuleSyncPayload
                 // A line matches a return line by product reference, but only when the payload
                 // carries one, or else by product name; if neither matches it falls back to the
                 // first return line, so amounts are never dropped while the return has any line.
-                var returnLine = returnPayload.Lines.FirstOrDefault(rl =>
-                    (!string.IsNullOrWhiteSpace(line.ProductReference) &&
-                     string.Equals(rl.Product?.Reference, line.ProductReference, StringComparison.OrdinalIgnoreCase))
-                    || string.Equals(rl.Product?.Name, line.ProductName, StringComparison.OrdinalIgnoreCase))
+                var returnLine = (!string.IsNullOrWhiteSpace(line.ProductReference)
+                        ? returnPayload.Lines.FirstOrDefault(rl =>
+                            string.Equals(rl.Product?.Reference, line.ProductReference, StringComparison.OrdinalIgnoreCase))
+                        : null)
+                    ?? returnPayload.Lines.FirstOrDefault(rl =>
+                        string.Equals(rl.Product?.Name, line.ProductName, StringComparison.OrdinalIgnoreCase))
                     ?? returnPayload.Lines.FirstOrDefault();
 
                 // Reached only when the return has no lines at all; the amount of that payload
