@@ -236,7 +236,8 @@ internal static partial class CloudModuleSyncPayload
                 continue;
             }
 
-            var key = BuildPosRiskEventKey(dto.CreatedAtUtc, dto.EventType, dto.UserName, dto.CashSessionNumero, dto.Amount);
+            var userName = string.IsNullOrWhiteSpace(dto.UserName) ? "Système" : dto.UserName.Trim();
+            var key = BuildPosRiskEventKey(dto.CreatedAtUtc, dto.EventType, userName, dto.CashSessionNumero, dto.Amount);
             if (existingKeys.Contains(key))
             {
                 continue;
@@ -246,7 +247,7 @@ internal static partial class CloudModuleSyncPayload
             {
                 CashSessionId = ResolveSessionId(sessions, dto.CashSessionNumero),
                 UserId = ResolveUserId(users, dto.UserEmail, dto.UserName),
-                UserName = string.IsNullOrWhiteSpace(dto.UserName) ? "Système" : dto.UserName.Trim(),
+                UserName = userName,
                 EventType = dto.EventType.Trim(),
                 Amount = Math.Max(0m, dto.Amount),
                 Details = dto.Details,
