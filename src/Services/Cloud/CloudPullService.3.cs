@@ -294,6 +294,11 @@ public static partial class CloudPullService
                   && existing.TotalTtc == dto.TotalTtc
                   && existing.TotalHt == dto.TotalHt
                   && existing.Lines.Count == dto.Lines.Count
+                  && string.Equals(existing.TypeDocument ?? string.Empty, dto.TypeDocument.Trim(), StringComparison.Ordinal)
+                  && existing.DateEcheance == dto.DateEcheanceUtc?.ToLocalTime()
+                  && string.Equals(existing.ConditionsPaiement ?? string.Empty, dto.ConditionsPaiement ?? string.Empty, StringComparison.Ordinal)
+                  && existing.Lines.Select(l => l.Description ?? string.Empty).OrderBy(d => d, StringComparer.Ordinal)
+                        .SequenceEqual(dto.Lines.Select(l => l.Description ?? string.Empty).OrderBy(d => d, StringComparer.Ordinal), StringComparer.Ordinal)
                   && string.Equals(existing.NomClient ?? string.Empty, customer?.Nom ?? dto.CustomerName ?? "Client comptant", StringComparison.Ordinal)
                   && string.Equals(existing.NotesClient ?? string.Empty, dto.NotesClient ?? string.Empty, StringComparison.Ordinal)
                   && string.Equals(existing.ReferenceExterne ?? string.Empty, dto.ReferenceExterne ?? string.Empty, StringComparison.Ordinal))
