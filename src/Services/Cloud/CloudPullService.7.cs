@@ -185,14 +185,15 @@ public static partial class CloudPullService
         _ = await CloudMediaSync.DownloadMissingAsync(api, dbFactory, ct);
         CloudInstallation.Update(install =>
         {
-            // The cursor only moves forward: it takes the larger of the stored value and the
-            // highest server timestamp seen on any page.
-            install.LastPullCursorUtc = Math.Max(install.LastPullCursorUtc ?? 0, maxServerTimestamp);
-            // All bootstrap flags are set after any pull, so the next run may use the cursor
+            // The cursor only moves forward, and only after a complete pull: it takes the larger
+            // of the stored value and the highest server timestamp seen on any page.
+            if (pulledCompletely)
+                install.LastPullCursorUtc = Math.Max(install.LastPullCursorUtc ?? 0, maxServerTimestamp);
+            // All bootstrap flags are set after a complete pull, so the next run may use the cursor
             // instead of a full download.
-            install.SalesSyncBootstrapped = true;
-            install.ModulesSyncBootstrapped = true;
-            install.ProductIdentitySyncBootstrapped = true;
+            install.SalesSyncBootstrapped |= pulledCompletely;
+            install.ModulesSyncBootstrapped |= pulledCompletely;
+            install.ProductIdentitySyncBootstrapped |= pulledCompletely;
             // LastPullAtUtc is set only when the server said there was nothing more; stopping at
             // MaxPullPages keeps the previous value.
             if (pulledCompletely)
