@@ -290,6 +290,31 @@ public class CloudTests : IDisposable
         finally { CloudSecretStore.Current = Secrets; }
     }
 
+    // Restauration cloud d'une sauvegarde de ce même poste, sans capture : la numérotation du poste reprend
+    // après celle du fichier restauré, sans réutiliser ses numéros.
+    [Fact]
+    public async Task CloudRestoreOfThisComputersBackupKeepsItsSequence()
+    {
+        var copy = CopyOfDatabase();
+        var device = Guid.NewGuid().ToString("D");
+        string path;
+        using (var db = copy())
+        {
+            path = db.Database.GetDbConnection().DataSource;
+            var state = db.CloudStates.FirstOrDefault(s => s.Id == 1) ?? db.CloudStates.Add(new CloudStateRow { Id = 1 }).Entity;
+            state.DeviceId = device;
+            state.NextDeviceSeq = 40;
+            db.SaveChanges();
+        }
+        SqliteConnection.ClearAllPools();
+        CloudInstallation.Update(i => i.DeviceId = device);
+        await CloudRestoreBridge.ApplyAsync(path, null, new CloudRestoreRequest(CloudRestoreRequest.SourceCloud, DateTime.Now, "b", null));
+        using (var db = copy())
+            Assert.True(db.OutboxEvents.Where(e => e.DeviceId == device).Min(e => e.DeviceSeq) >= 40);
+        SqliteConnection.ClearAllPools();
+        File.Delete(path);
+    }
+
     private static async Task<ConsultationService> OwnerSignInAsync(Shop shop)
     {
         var folder = Path.Combine(Path.GetTempPath(), "mgp-consultation-" + Guid.NewGuid().ToString("N"));

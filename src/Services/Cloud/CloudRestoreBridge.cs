@@ -102,7 +102,7 @@ public static class CloudRestoreBridge
                     .ExecuteUpdateAsync(s => s.SetProperty(e => e.Status, CloudOutbox.StatusObsolete));
                 state.DeviceId = device;
                 // La sauvegarde d'un même poste connaît le prochain numéro déjà réservé.
-                state.NextDeviceSeq = Math.Max(1,
+                state.NextDeviceSeq = Math.Max(Math.Max(1, restoredDevice == device ? restoredNext : 1),
                     capture?.DeviceId == device ? capture.NextDeviceSeq : 1);
                 state.Enabled = true;
                 state.BaselinePending = false;
