@@ -265,7 +265,7 @@ public static class CloudSnapshotService
         // Rows are grouped by customer id, or by client name when there is none, and sorted by
         // outstanding balance in descending order. Opening-balance items count only once a go-live
         // dated on or before @asOf has been validated.
-        string sql = @"SELECT c.CustomerId, MAX(c.NomClient), SUM(c.Reste), MAX(c.DateVente) FROM (
+        string sql = @"SELECT c.CustomerId, MAX(c.NomClient), SUM(c.Reste), MIN(c.DateEcheance) FROM (
         SELECT s.Id AS SaleId, s.CustomerId AS CustomerId, s.NomClient AS NomClient, s.DateVente AS DateVente, s.Numero AS Numero,
                COALESCE(s.DateEcheance, datetime(s.DateVente, '+30 days')) AS DateEcheance,
                MAX(0,
@@ -358,7 +358,7 @@ public static class CloudSnapshotService
         var body = new
         {
             fiscal_year = fy.Libelle,
-            months = months.Select(m => new { mois = $"{fy.DateDebut.Year:D4}-{m.Mois:D2}", produits = m.Produits, charges = m.Charges, resultat = m.Produits - m.Charges }).ToList(),
+            months = months.Select(m => new { mois = $"{(m.Mois < fy.DateDebut.Month ? fy.DateDebut.Year + 1 : fy.DateDebut.Year):D4}-{m.Mois:D2}", produits = m.Produits, charges = m.Charges, resultat = m.Produits - m.Charges }).ToList(),
             totaux = new { produits = months.Sum(m => m.Produits), charges = months.Sum(m => m.Charges), produit = months.Sum(m => m.Produits - m.Charges), net = full.ResultatNet }
         };
         return (body, Period(fy.DateDebut, end, fy.Libelle));
