@@ -123,9 +123,9 @@ public sealed class CloudSyncEngine
             // must first be marked failed.
             if (outcome.SequenceConflict)
                 await RenumberConflictsAsync(outcome.ConflictIds, ack.HighestSeq);
-            // When every row of the batch is rejected, another pass would pick the same rows up,
+            // When no row of the batch is acknowledged, another pass would pick the same rows up,
             // so the loop stops.
-            if (outcome.Acknowledged == 0 && outcome.Rejected == batch.Count)
+            if (outcome.Acknowledged == 0)
                 break; // le serveur n'avance pas : inutile de boucler
         }
         return report;
