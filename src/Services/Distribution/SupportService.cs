@@ -106,6 +106,11 @@ public static class SupportService
                     var rMsg = line[(colon + 1)..].Trim();
                     builder.AppendLine($"{line[..(colon + 1)]} (message masqué) — code {UserError.CodeFor(UserError.Translate(rMsg), "E")}");
                 }
+                else if (line.StartsWith("Contexte", StringComparison.Ordinal))
+                {
+                    // Context lines may carry business data, so they are scrubbed as in the diagnostic.
+                    builder.AppendLine(Scrub(line));
+                }
                 else if (line.StartsWith("[ERREUR]", StringComparison.Ordinal)
                     || line.StartsWith("Contexte", StringComparison.Ordinal)
                     || line.StartsWith("Type", StringComparison.Ordinal)
