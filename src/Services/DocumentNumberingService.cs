@@ -413,17 +413,17 @@ public static class DocumentNumberingService
             return true;
         }
 
-        // A device code containing its own hyphen produces five parts and is rejected, although
-        // NormalizeDeviceCode accepts such codes.
-        if (parts.Length == 4 && int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out year)
+        // A device code containing its own hyphen produces five parts; its two pieces are joined
+        // back into one device code.
+        if ((parts.Length == 4 || parts.Length == 5) && int.TryParse(parts[^2], NumberStyles.None, CultureInfo.InvariantCulture, out year)
             && year is >= 2000 and <= 2100
-            && long.TryParse(parts[3], NumberStyles.None, CultureInfo.InvariantCulture, out sequence)
+            && long.TryParse(parts[^1], NumberStyles.None, CultureInfo.InvariantCulture, out sequence)
             && sequence > 0)
         {
             docType = parts[0].ToUpperInvariant();
             // An invalid device part still parses; the series key then drops the device and falls
             // back to the TYPE-YYYY form.
-            deviceCode = NormalizeDeviceCode(parts[1]);
+            deviceCode = NormalizeDeviceCode(string.Join("-", parts, 1, parts.Length - 3));
             seriesKey = string.IsNullOrEmpty(deviceCode) ? $"{docType}-{year}" : $"{docType}-{deviceCode}-{year}";
             return true;
         }
