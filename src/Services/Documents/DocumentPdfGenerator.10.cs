@@ -33,8 +33,8 @@ public static partial class DocumentPdfGenerator
                     // translated first and then upper-cased, so the translation table needs no
                     // upper-case entries.
                     var typeLabel = model.IsProforma ? model.T("FACTURE PROFORMA") : model.T(model.DocumentType).ToUpperInvariant();
-                    col.Item().Text(typeLabel).Bold().FontSize(22).FontColor(Colors.White);
-                    col.Item().PaddingTop(2).Text(model.T("N° {0}", model.Numero)).FontSize(9.5f).FontColor(Colors.Grey.Lighten3);
+                    col.Item().Text(typeLabel).Bold().FontSize(22).FontColor(Colors.Black);
+                    col.Item().PaddingTop(2).Text(model.T("N° {0}", model.Numero)).FontSize(9.5f).FontColor(Colors.Grey.Darken2);
 
                     // Badge de statut sous le numéro
                     string badgeText; string badgeBg;
