@@ -54,9 +54,9 @@ public static partial class DocumentPdfGenerator
                 page.DefaultTextStyle(x => x.FontSize(8f).FontColor(Colors.Grey.Darken3));
 
                 // These four template names, compared case-sensitively and untrimmed, tint the
-                // whole page with PrimaryColor. Unlike the body code, nothing here falls back to a
-                // default when the colour is empty.
-                if (model.Template == "Facture Lite" || model.Template == "Proforma Lite" || model.Template == "Devis Lite" || model.Template == "Devis Pro")
+                // whole page with PrimaryColor. When the colour is empty, the page keeps its
+                // default background.
+                if ((model.Template == "Facture Lite" || model.Template == "Proforma Lite" || model.Template == "Devis Lite" || model.Template == "Devis Pro") && !string.IsNullOrWhiteSpace(model.PrimaryColor))
                     page.PageColor(QuestPDF.Infrastructure.Color.FromHex(model.PrimaryColor));
 
                 // ─── FILIGRANE (Soldé / Payé) ─────────────────────────────────
@@ -387,12 +387,12 @@ public static partial class DocumentPdfGenerator
                                      .Text(model.T(l.Unite)).FontSize(7f).Italic().FontColor(Colors.Grey.Darken1);
 
                             // In box mode the unit price is multiplied by units per box, so 12 per
-                            // box at 500 prints as 6000. Unlike the quantity, this is not clamped,
-                            // so a pack size of 0 prints 0.
+                            // box at 500 prints as 6000. Like the quantity, the pack size is
+                            // clamped to at least 1.
                             if (model.Settings.ShowColPU)
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(rowColor)
                                      .Padding(4).PaddingHorizontal(4).AlignRight()
-                                     .Text($"{(model.ConversionActive ? l.PrixUnitaireHT * l.UpCsPerBox : l.PrixUnitaireHT):N0}").FontSize(7.5f).FontColor(textColor);
+                                     .Text($"{(model.ConversionActive ? l.PrixUnitaireHT * Math.Max(l.UpCsPerBox, 1m) : l.PrixUnitaireHT):N0}").FontSize(7.5f).FontColor(textColor);
 
                             if (model.Settings.ShowColRemise)
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(rowColor)
@@ -404,13 +404,12 @@ public static partial class DocumentPdfGenerator
                                      .Padding(4).PaddingHorizontal(4).AlignRight()
                                      .Text($"{l.TVATaux}%").FontSize(7f).FontColor(Colors.Grey.Darken1);
 
-                            // In box mode the line total is multiplied by the pack size again,
-                            // even though the quantity is still in units; with 48 units at 500 and
-                            // 12 per box this prints 288000, not 24000.
+                            // In box mode the line total stays quantity times unit price; with 48
+                            // units at 500 and 12 per box this prints 24000.
                             if (model.Settings.ShowColTotal)
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(rowColor)
                                      .Padding(4).PaddingHorizontal(4).AlignRight()
-                                     .Text(model.ConversionActive ? $"{(netHT * l.UpCsPerBox):N0}" : $"{netHT:N0}").FontSize(8f).Bold().FontColor(textColor);
+                                     .Text($"{netHT:N0}").FontSize(8f).Bold().FontColor(textColor);
 
                             if (model.Settings.ShowColPoidsTotalLot)
                                 table.Cell().Background(bg).BorderBottom(0.5f).BorderColor(rowColor)
@@ -461,7 +460,7 @@ public static partial class DocumentPdfGenerator
                             if (!string.IsNullOrWhiteSpace(model.Notes))
                             {
                                 left.Item().Background(Colors.Grey.Lighten4)
-                                    .BorderBottom(2).BorderColor(QuestPDF.Infrastructure.Color.FromHex(model.PrimaryColor))
+                                    .BorderBottom(2).BorderColor(QuestPDF.Infrastructure.Color.FromHex(primaryHex))
                                     .CornerRadiusTopRight(4).CornerRadiusBottomRight(4)
                                     .Padding(6).Text(model.Notes ?? "")
                                     .FontSize(7).Italic().FontColor(Colors.Grey.Darken3);
