@@ -103,7 +103,9 @@ public static class DocumentPdfGenerator
                 });
 
                 // 2. CONTENU DU DOCUMENT
-                page.Content().PaddingVertical(12).Column(col =>
+                page.Content().Column(contentCol =>
+                {
+                contentCol.Item().PaddingVertical(12).Column(col =>
                 {
                     // SECTION : IDENTIFICATION CLIENT & LIVREZ À (TEMPLATE 03)
                     col.Item().Row(row =>
@@ -399,7 +401,7 @@ public static class DocumentPdfGenerator
                 });
 
                 // 3.5 SECTION DÉTAILS COMPLÉMENTAIRES & HISTORIQUE DES ACOMPTES
-                page.Content().Column(col =>
+                contentCol.Item().Column(col =>
                 {
                     // Section Infos Véhicule & Immatriculation
                     bool hasVehicle = !string.IsNullOrWhiteSpace(model.CustomerVehicle);
@@ -500,6 +502,7 @@ public static class DocumentPdfGenerator
                             r.RelativeItem().AlignRight().Text($"{model.SourceDocumentNumber}").FontSize(7.5f).ExtraBlack().FontColor(Colors.Black);
                         });
                     }
+                });
                 });
 
                 // 4. PIED DE PAGE LEGAL (TEMPLATE 03)
