@@ -259,6 +259,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             // The timestamp down to the second keeps repeated exports of the same document from
             // overwriting each other.
             string fileName = $"{model.DocumentType}_{model.Number}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
+            fileName = string.Join("_", fileName.Split(System.IO.Path.GetInvalidFileNameChars()));
             var path = System.IO.Path.Combine(targetDir, fileName);
             
             System.IO.File.WriteAllBytes(path, bytes);
