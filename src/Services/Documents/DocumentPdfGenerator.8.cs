@@ -27,12 +27,12 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                     }
                     else if (model.Template is Receipt80PdfTemplate)
                     {
-                        page.Size(new PageSize(80, 5000));
+                        page.Size(new PageSize(80 * 72f / 25.4f, 5000));
                         page.Margin(5);
                     }
                     else if (model.Template is Receipt58PdfTemplate)
                     {
-                        page.Size(new PageSize(58, 5000));
+                        page.Size(new PageSize(58 * 72f / 25.4f, 5000));
                         page.Margin(3);
                     }
                     else if (model.Template is PurchaseOrderPdfTemplate)
@@ -80,10 +80,12 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                             }
                         });
 
+                        page.Content().Column(content =>
+                        {
                         // Banderole CONFIDENTIEL si affaire suivie
                         if (model.Affaire != null)
                         {
-                            page.Content().Row(r => {
+                            content.Item().Row(r => {
                                 r.RelativeItem().AlignCenter().Background(model.Settings.EconomicPrinting ? QuestPDF.Helpers.Colors.Grey.Lighten4 : QuestPDF.Helpers.Colors.Orange.Lighten5).PaddingVertical(4, Unit.Millimetre).Text(model.T("CONFIDENTIEL — DOCUMENT INTERNE · AFFAIRE SUIVIE")).FontSize(8).Bold().FontColor(model.Settings.EconomicPrinting ? QuestPDF.Helpers.Colors.Grey.Darken4 : QuestPDF.Helpers.Colors.Orange.Darken3);
                             });
                         }
@@ -92,8 +94,9 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                         // other count leaves the content area without the table and totals.
                         if (model.GeneratedPageCount == 1 || model.GeneratedPageCount == null)
                         {
-                            page.Content().PaddingTop(10).Element(c => CreateItemsTable(c, model));
+                            content.Item().PaddingTop(10).Element(c => CreateItemsTable(c, model));
                         }
+                        });
 
                         page.Footer().Element(c => model.Template.RenderFooter(c, model));
                     }
