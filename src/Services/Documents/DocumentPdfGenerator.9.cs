@@ -281,9 +281,9 @@ public static partial class DocumentPdfGenerator
 
                     void WriteNetSansTaxesLine(RowDescriptor r)
                     {
-                        // The 12 or 16 point width is narrow for this label, so the translated
-                        // text may wrap onto several lines.
-                        r.AutoItem().Width(format == "58 mm" ? 12f : 16f).Text(model.T("Net sans taxes")).FontSize(baseFontSize);
+                        // The label takes its natural width, so the translated text stays on one
+                        // line.
+                        r.AutoItem().Text(model.T("Net sans taxes")).FontSize(baseFontSize);
                         r.RelativeItem().AlignRight().Text($"{model.TotalHT:N0}").FontSize(baseFontSize);
                     }
 
@@ -809,11 +809,10 @@ public static partial class DocumentPdfGenerator
                                     }
                                 }
 
-                                // The separator is drawn in the outer col, while the TTC line is
-                                // drawn inside the totals column, so the two are not placed next
-                                // to each other.
+                                // The separator and the TTC line are both drawn in the outer col,
+                                // so the total follows the separator directly.
                                 col.Item().PaddingVertical(1).LineHorizontal(1.2f);
-                                tot.Item().Row(WriteTtcLine);
+                                col.Item().Row(WriteTtcLine);
                             }
                             else
                             {
