@@ -101,14 +101,14 @@ public static class DoublePaymentDetectionService
             .Where(p => p.CreditNoteId != null)
             .Select(p => new { CreditNoteId = p.CreditNoteId, p.Montant })
             .ToListAsync(ct);
-        // Sums all payments aimed at each credit note. A note with no payments is never loaded or
-        // reset here.
+        // Sums all payments aimed at each credit note. A note with no payments but a stored used
+        // amount is loaded too and reset to zero.
         var latest = stats.GroupBy(p => p.CreditNoteId!.Value)
                           .ToDictionary(g => g.Key, g => g.Sum(p => p.Montant));
 
         var result = new List<CreditOverconsumption>();
-        // No voucher payments means nothing to recompute and an empty report.
-        if (latest.Count == 0) return result;
+        // No voucher payments and no stored used amount means nothing to recompute and an empty report.
+        if (latest.Count == 0 && !await db.CreditNotes.AnyAsync(c => c.MontantUtilise != 0m, ct)) return result;
 
         // Uniquement les NC concernées : on ne matérialise pas une table
         // entière de bons d'achat pour n'en récupérer que quelques-uns.
@@ -116,14 +116,14 @@ public static class DoublePaymentDetectionService
         var ncQuery = db.CreditNotes
             .Include(c => c.Customer)
             .Include(c => c.Sale)
-            .Where(c => ids.Contains(c.Id));
+            .Where(c => ids.Contains(c.Id) || c.MontantUtilise != 0m);
         // Entities are tracked only when saving. Without save, the changes made below stay in
         // memory and SaveChanges is never called.
         var ncs = await (save ? ncQuery : ncQuery.AsNoTracking()).ToListAsync(ct);
         var touch = false;
         foreach (var nc in ncs)
         {
-            var utilise = latest[nc.Id];
+            var utilise = latest.GetValueOrDefault(nc.Id);
             // touch is set only on a real change, so an unchanged database costs no SaveChanges.
             if (nc.MontantUtilise != utilise) { nc.MontantUtilise = utilise; touch = true; }
             // The amount actually available is the total minus the remaining imputed part minus

@@ -192,6 +192,11 @@ public class SalesAndPosTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => CreditNoteService.CreateCreditNoteAsync(Request(2), admin));
         Assert.Equal(4m, SalesData.Stock(db, product));
+
+        // A used amount with no voucher payment left behind it is reset by the voucher recompute.
+        db.CreditNotes.Where(c => c.Id == note.Id).ExecuteUpdate(s => s.SetProperty(c => c.MontantUtilise, 500m));
+        await DoublePaymentDetectionService.RecomputeCustomerVouchersAsync(db);
+        Assert.Equal(0m, db.CreditNotes.AsNoTracking().Single(c => c.Id == note.Id).MontantUtilise);
     }
 
     // J23: the installment window splits the amount due into equal due dates whose sum is the amount
