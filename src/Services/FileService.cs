@@ -128,18 +128,18 @@ public static class FileService
         {
             // On macOS, if open fails, the -R flag reveals the file in Finder instead; a failure
             // of that second call is not caught.
-            try { Process.Start("open", filePath); return true; }
+            try { Process.Start("open", $"\"{filePath}\""); return true; }
             catch { Process.Start("open", $"-R \"{filePath}\""); openedInFolder = true; return true; }
         }
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
-            try { Process.Start("xdg-open", filePath); return true; }
+            try { Process.Start("xdg-open", $"\"{filePath}\""); return true; }
             catch
             {
                 var folder = Path.GetDirectoryName(filePath);
                 // If xdg-open fails on the file, the parent folder is opened; with no folder the
                 // method falls through and returns false.
-                if (!string.IsNullOrWhiteSpace(folder)) { Process.Start("xdg-open", folder); openedInFolder = true; return true; }
+                if (!string.IsNullOrWhiteSpace(folder)) { Process.Start("xdg-open", $"\"{folder}\""); openedInFolder = true; return true; }
             }
         }
         return false;
