@@ -157,7 +157,7 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
             // Rafraîchir le titre de la fenêtre si c'est une fenêtre
             if (root is Window w)
             {
-                TranslateWindowTitle(w, w.Title);
+                TranslateWindowTitle(w, w.GetValue(SourceTitleProperty) ?? w.Title);
             }
 
             // Rafraîchir le root lui-même
@@ -201,6 +201,27 @@ namespace Mon_Gestionnaire_Pro.Services.Localization
                 {
                     string? source = cc.GetValue(SourceContentProperty) ?? content;
                     TranslateContentControl(cc, source);
+                }
+            }
+
+            // 4b. HeaderedContentControl (Onglets, Expanders)
+            if (visual is HeaderedContentControl hcc && hcc.Header is string header && !string.IsNullOrWhiteSpace(header))
+            {
+                var loc = LocalizationService.Instance;
+                string source = hcc.GetValue(SourceTitleProperty) ?? header;
+                hcc.SetValue(SourceTitleProperty, source);
+                string desired = loc.IsFrench ? source : loc.TranslateText(source);
+                if (!string.Equals(header, desired, StringComparison.Ordinal))
+                {
+                    _isUpdating = true;
+                    try
+                    {
+                        hcc.SetCurrentValue(HeaderedContentControl.HeaderProperty, desired);
+                    }
+                    finally
+                    {
+                        _isUpdating = false;
+                    }
                 }
             }
 
