@@ -20,16 +20,8 @@ namespace Mon_Gestionnaire_Pro.Services
         public static void GenerateCreditNoteReceiptPdf(
             CreditNote creditNote, string filePath)
         {
-            if (creditNote != null)
-            {
-                // When a credit note is supplied, the shared document model renders it with the
-                // ticket document type and the method returns here, so the thermal layout below is
-                // not used.
-                var doc = DocumentModel.FromCreditNote(creditNote, false, null);
-                doc.DocumentType = "Ticket de caisse";
-                DocumentPdfGenerator.GeneratePdf(doc, filePath);
-                return;
-            }
+            if (creditNote == null)
+                throw new System.ArgumentNullException(nameof(creditNote));
             using var db = new AppDbContext();
             // Loads every navigation the layout reads in one query. If no row matches the Id, the
             // passed object is used as it stands.
@@ -140,7 +132,7 @@ namespace Mon_Gestionnaire_Pro.Services
         /// and optional existing context.
         /// </summary>
         public static void GenerateXReportA4Pdf(CashSession session, string filePath, bool canViewExpectedAndDiscrepancy = true, Mon_Gestionnaire_Pro.Data.AppDbContext? existingDb = null)
-            => GenerateZReportA4Pdf(session, filePath, canViewExpectedAndDiscrepancy, isFinalClosure: true, existingDb: existingDb);
+            => GenerateZReportA4Pdf(session, filePath, canViewExpectedAndDiscrepancy, isFinalClosure: false, existingDb: existingDb);
 
         /// <summary>
         /// The X ticket reuses the 80 mm Z ticket generator as an intermediate report.
