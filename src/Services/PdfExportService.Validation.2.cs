@@ -74,7 +74,7 @@ public static partial class PdfExportService
                 {
                     var debit = group.Sum(l => l.Debit);
                     var credit = group.Sum(l => l.Credit);
-                    col.Item().PaddingTop(6).ShowEntire().Column(block =>
+                    col.Item().PaddingTop(6).EnsureSpace().Column(block =>
                     {
                         block.Item().Row(r =>
                         {
