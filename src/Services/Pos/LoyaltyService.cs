@@ -84,8 +84,8 @@ public static class LoyaltyService
                 var stored = NormalizePhoneDigits(c.Telephone);
                 // Either the digit strings match exactly, or a stored number of at least 8 digits
                 // ends with the last 8 digits typed. For example, typing 0712345678 matches a
-                // stored +225 07 12 34 56 78. Shorter stored numbers match only exactly.
-                return stored == digits || (stored.Length >= 8 && stored.EndsWith(suffix, StringComparison.Ordinal));
+                // stored +225 07 12 34 56 78. Shorter stored or typed numbers match only exactly.
+                return stored == digits || (digits.Length >= 8 && stored.Length >= 8 && stored.EndsWith(suffix, StringComparison.Ordinal));
             });
         }
         finally
