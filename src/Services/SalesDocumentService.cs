@@ -543,9 +543,9 @@ public static class SalesDocumentService
         {
             source = await db.SalesDocuments.Include(d => d.Lines)
                 .FirstOrDefaultAsync(d => d.Id == document.SourceDocumentId.Value);
-            // A source is accepted only once. It is refused if it is cancelled, marked converted,
-            // or already has a non-draft child.
-            if (source == null || source.EstBrouillon || source.Statut == "Annulée" || source.Statut == "Converti" || source.Statut == "Convertie"
+            // A source is accepted only once. It is refused if it is cancelled or refused, marked
+            // converted, or already has a non-draft child.
+            if (source == null || source.EstBrouillon || source.Statut == "Annulée" || source.Statut == "Refusé" || source.Statut == "Converti" || source.Statut == "Convertie"
                 || await db.SalesDocuments.AnyAsync(d => d.SourceDocumentId == source.Id && !d.EstBrouillon))
                 throw new InvalidOperationException("Ce document source ne peut plus être converti.");
             // Allowed conversions only move forward: quote to proforma, delivery note or invoice;

@@ -159,6 +159,14 @@ public class SalesAndPosTests
         // A quote already converted can't be converted a second time.
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             SalesDocumentService.ConvertDocumentAsync(db, quote.Id, "Facture de vente", admin));
+
+        // Nor can a refused quote.
+        var refused = await SalesDocumentService.CreateDocumentAsync(db,
+            new SalesDocument { TypeDocument = "Devis", CustomerId = customer.Id, DateEmission = DateTime.Now },
+            SalesData.Lines(product, 1), admin, isDraft: false);
+        await SalesDocumentService.CancelCommercialDocumentAsync(db, refused.Id, admin);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            SalesDocumentService.ConvertDocumentAsync(db, refused.Id, "Facture de vente", admin));
     }
 
     // J22: a return makes a credit note in its own series, a refund, a stock re-entry and their entries;
