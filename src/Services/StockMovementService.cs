@@ -298,8 +298,8 @@ public static class StockMovementService
                 VariantId = variant?.Id,
                 Motif = "Reprise de données",
                 Commentaire = comment,
-                CoutUnitaire = product.PrixAchat,
-                ValeurDelta = Math.Round(variation * product.PrixAchat, 0),
+                CoutUnitaire = variant != null ? variant.PrixAchat : product.PrixAchat,
+                ValeurDelta = Math.Round(variation * (variant != null ? variant.PrixAchat : product.PrixAchat), 0),
                 UserId = currentUser.Id,
                 AutorisePar = currentUser.Id,
             };
