@@ -580,6 +580,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         }
                         if (IncomeStatementResult != null)
                         {
+                            periodTitle = AppConfig.FormatDate(IncomeStatementResult.StartDate) + " au " + AppConfig.FormatDate(IncomeStatementResult.EndDate);
                             PdfExportService.GenerateIncomeStatementPdf(IncomeStatementResult, periodTitle, filePath);
                         }
                         break;
@@ -590,6 +591,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         }
                         if (BalanceSheetResult != null)
                         {
+                            if (IncomeStatementResult != null)
+                            {
+                                periodTitle = AppConfig.FormatDate(IncomeStatementResult.StartDate) + " au " + AppConfig.FormatDate(IncomeStatementResult.EndDate);
+                            }
                             PdfExportService.GenerateBalanceSheetPdf(BalanceSheetResult, periodTitle, filePath);
                         }
                         break;
