@@ -85,12 +85,12 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         private User? CurrentUser => _currentUserProvider != null ? _currentUserProvider() : CurrentSession.CurrentUser;
 
         /// <summary>
-        /// With no current user these default to true, so an unauthenticated context gets full
-        /// rights; only the accountant check defaults to false.
+        /// With no current user these default to false, so an unauthenticated context gets no
+        /// rights, like the accountant check.
         /// </summary>
-        public bool IsAdmin => CurrentUser?.IsAdmin ?? true;
-        public bool CanView => CurrentUser?.CanViewAuditLog ?? true;
-        public bool CanExport => CurrentUser?.CanExportAuditLog ?? true;
+        public bool IsAdmin => CurrentUser?.IsAdmin ?? false;
+        public bool CanView => CurrentUser?.CanViewAuditLog ?? false;
+        public bool CanExport => CurrentUser?.CanExportAuditLog ?? false;
         public bool IsComptable => CurrentUser?.Role == "Comptable";
 
         /// <summary>
@@ -297,9 +297,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 // that are not exported.
                 var list = (await AuditService.GetPagedLogsAsync(debut, fin, cat, SelectedUser?.Id, string.IsNullOrWhiteSpace(SearchText) ? null : SearchText, 1, 1000, user)).Items;
 
-                // A period is printed only when both bounds are set; a single bound is described
-                // as all dates.
-                var periodDesc = (DateDebut == null || DateFin == null) ? "Toutes les dates" : $"Période du {DateDebut.Value:dd/MM/yyyy} au {DateFin.Value:dd/MM/yyyy}";
+                // A full period is printed when both bounds are set; a single bound is described
+                // on its own, and no bound as all dates.
+                var periodDesc = DescribePeriod();
 
                 AuditService.ExportPdf(list, periodDesc, targetPath);
                 // The export is itself recorded in the audit trail, and only after the file is
@@ -322,6 +322,17 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     await ShowMessageAsync("Erreur lors de l'export PDF : " + ex.Message);
                 }
             }
+        }
+
+        private string DescribePeriod()
+        {
+            if (DateDebut != null && DateFin != null)
+                return $"Période du {DateDebut.Value:dd/MM/yyyy} au {DateFin.Value:dd/MM/yyyy}";
+            if (DateDebut != null)
+                return $"À partir du {DateDebut.Value:dd/MM/yyyy}";
+            if (DateFin != null)
+                return $"Jusqu'au {DateFin.Value:dd/MM/yyyy}";
+            return "Toutes les dates";
         }
 
         [RelayCommand]
@@ -355,7 +366,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 // Excel export takes up to 5000 matching entries, more than the PDF export.
                 var list = (await AuditService.GetPagedLogsAsync(debut, fin, cat, SelectedUser?.Id, string.IsNullOrWhiteSpace(SearchText) ? null : SearchText, 1, 5000, user)).Items;
 
-                var periodDesc = (DateDebut == null || DateFin == null) ? "Toutes les dates" : $"Période du {DateDebut.Value:dd/MM/yyyy} au {DateFin.Value:dd/MM/yyyy}";
+                var periodDesc = DescribePeriod();
 
                 AuditService.ExportExcel(list, periodDesc, targetPath);
                 // Logged under the same category as the PDF export, with its own action code.
