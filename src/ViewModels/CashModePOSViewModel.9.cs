@@ -18,6 +18,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 {
     public partial class CashModePOSViewModel : ViewModelBase
     {
+        private readonly ConditionalWeakTable<object, StrongBox<decimal>> _weighedLineBaseUnitPrices = new ConditionalWeakTable<object, StrongBox<decimal>>();
+
         private async Task ProcessBarcodeAsync()
         {
             RegisterUserActivity();
@@ -81,7 +83,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         // Fallback for non-weighted items or unconfigured scale products.
                         var baseUnitPrice = activeLine.Product?.Price > 0m
                             ? activeLine.Product.Price
-                            : activeLine.PrixUnitaire;
+                            : _weighedLineBaseUnitPrices.GetValue(activeLine, _ => new StrongBox<decimal>(activeLine.PrixUnitaire)).Value;
                         // The name is rebuilt from the product name when there is one, so a second
                         // weighing replaces the weight suffix instead of adding another.
                         activeLine.ProductName = $"{(activeLine.Product?.Name ?? activeLine.ProductName)} ({weight.ToString("0.###", CultureInfo.GetCultureInfo("fr-FR"))} kg)";
