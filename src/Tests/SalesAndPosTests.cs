@@ -386,6 +386,18 @@ public class SalesAndPosTests
             Assert.DoesNotContain(messages, m => m.Contains("Impression non aboutie"));
     }
 
+    // A voucher applied when the split lines already cover the total takes nothing more.
+    [Fact]
+    public async Task PosVoucher_OnSplitPaymentAlreadyCoveringTheTotal_AddsNothing()
+    {
+        var admin = await SalesData.AdminAsync();
+        var (vm, _, _) = await SalesData.PosAsync(admin);
+        await SalesData.AddToCartAsync(vm, SalesData.Product(5), 2);
+        vm.EnableSplitPayment();
+        vm.ApplyVoucherToCart(new CreditNote { Id = -1, Numero = "AV-" + SalesData.Tag(), TotalTTC = 1000m });
+        Assert.Equal(2360m, vm.SplitPaymentLines.Sum(l => l.Montant));
+    }
+
     // J21, J32 printing: PrintService makes the PDF and hands it to the OS queue named (`lp -d`); no
     // printer chosen, or a queue the OS doesn't know, is a failure to show, not an exception.
     [Fact]

@@ -116,6 +116,12 @@ public partial class CashModePOSViewModel : ViewModelBase
 
             // A newly looked-up customer starts with no redemption, so points from a previous
             // customer are never carried over.
+            if (UseLoyaltyRedeem)
+            {
+                GlobalDiscountValue = 0;
+                GlobalDiscountType = "%";
+            }
+
             UseLoyaltyRedeem = false;
             LoyaltyPointsToRedeem = 0;
             OnPropertyChanged(nameof(CustomerDisplayName));
@@ -502,7 +508,7 @@ public partial class CashModePOSViewModel : ViewModelBase
         var otherDue = Math.Max(0, TotalTTC - otherPayments);
 
         // Le montant restant dû hors autres règlements est imputé sur l'avoir, plafonné à son solde.
-        var voucherAmount = Math.Min(voucher.SoldeDisponible, otherDue > 0 ? otherDue : TotalTTC);
+        var voucherAmount = Math.Min(voucher.SoldeDisponible, otherDue);
 
         if (existing != null)
         {
