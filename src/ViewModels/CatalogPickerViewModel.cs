@@ -77,6 +77,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
         private List<Product> _allProducts = new();
 
+        private readonly Dictionary<Product, CatalogPickerItemViewModel> _itemCache = new();
+
         [ObservableProperty]
         private string _searchText = string.Empty;
 
@@ -125,9 +127,17 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     (p.Categorie?.ToLowerInvariant().Contains(search) == true));
             }
 
-            var result = query.Select(p => new CatalogPickerItemViewModel(p)).ToList();
-            // Items is replaced as a whole, so every filter pass builds fresh item view models and
-            // any IsSelected ticks on earlier items are lost.
+            var result = query.Select(p =>
+            {
+                if (!_itemCache.TryGetValue(p, out var vm))
+                {
+                    vm = new CatalogPickerItemViewModel(p);
+                    _itemCache[p] = vm;
+                }
+                return vm;
+            }).ToList();
+            // Items is replaced as a whole, but item view models are reused per product so
+            // IsSelected ticks survive filter passes.
             Items = new ObservableCollection<CatalogPickerItemViewModel>(result);
         }
 
@@ -139,9 +149,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [RelayCommand]
         private void ConfirmSelection()
         {
-            // Only products still visible under the current search are returned; ticked items
-            // hidden by the filter are left out.
-            var selected = Items.Where(i => i.IsSelected).Select(i => i.Product).ToList();
+            // Ticked products are returned even when the current search hides them.
+            var selected = _allProducts.Where(p => _itemCache.TryGetValue(p, out var i) && i.IsSelected).ToList();
             ProductsConfirmed?.Invoke(selected);
         }
 
