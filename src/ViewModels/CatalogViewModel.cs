@@ -756,9 +756,14 @@ public partial class CatalogViewModel : ViewModelBase
         _pendingLinkedVariantId = value?.LinkedVariantId;
         // When the linked product is archived, serial-tracked or not stocked, it is not in
         // IngredientProducts, so the link shows as empty.
-        ChoiceLinkedProduct = value?.LinkedProductId is { } productId
+        var linkedProduct = value?.LinkedProductId is { } productId
             ? IngredientProducts.FirstOrDefault(p => p.Id == productId)
             : null;
+        // The same ingredient raises no change, so the variant is resolved directly in that case.
+        if (EqualityComparer<IngredientOption?>.Default.Equals(ChoiceLinkedProduct, linkedProduct))
+            OnChoiceLinkedProductChanged(linkedProduct);
+        else
+            ChoiceLinkedProduct = linkedProduct;
         ChoiceLinkedQuantity = value?.LinkedQuantity ?? 0;
     }
 
