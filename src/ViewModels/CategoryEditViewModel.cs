@@ -81,9 +81,12 @@ public partial class CategoryEditViewModel : ViewModelBase
         var all = await CatalogService.GetCategoriesAsync(db, includeArchived: true);
         Parents.Clear();
         Parents.Add(new ChoiceOption(string.Empty, NoParent));
-        // Only active top-level categories are offered, and the edited category is excluded so it
-        // can never be chosen as its own parent.
-        foreach (var category in all.Where(c => c.ParentId == null && !c.IsArchived && c.Id != _editingId))
+        // Only active top-level categories are offered, plus the edited category's current parent
+        // even if archived, and the edited category is excluded so it can never be chosen as its
+        // own parent.
+        var editedParentId = all.FirstOrDefault(c => c.Id == _editingId)?.ParentId;
+        foreach (var category in all.Where(c => c.ParentId == null && (!c.IsArchived || c.Id == editedParentId)
+                                                && c.Id != _editingId))
         {
             Parents.Add(new ChoiceOption(category.Id.ToString(), category.Name));
         }
@@ -105,8 +108,9 @@ public partial class CategoryEditViewModel : ViewModelBase
 
         // Parent : celui de la catégorie éditée, sinon celui d'où l'on crée.
         int? parentId = current?.ParentId ?? _initialParentId;
-        // Parent ids are matched as strings against the option values; an unknown or archived
-        // parent falls back to the "no parent" entry at index 0.
+        // Parent ids are matched as strings against the option values; an unknown parent, or an
+        // archived one other than the edited category's own, falls back to the "no parent" entry
+        // at index 0.
         SelectedParent = Parents.FirstOrDefault(p =>
             p.Value == (parentId?.ToString() ?? string.Empty)) ?? Parents[0];
 

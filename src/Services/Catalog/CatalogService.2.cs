@@ -245,7 +245,9 @@ public static class CatalogService
             if (category.IsSystem && (key != category.NameKey || input.ParentId is not null))
                 throw new CatalogException("La catégorie « Général » ne peut être ni renommée ni déplacée (elle sert de catégorie par défaut).", "Name");
             await CheckUniqueAsync(db, key, id);
-            var parent = await CheckParentAsync(db, input.ParentId, id);
+            // An unchanged parent is kept even when it has been archived since.
+            var parent = input.ParentId == category.ParentId && category.Parent is { IsArchived: true }
+                ? category.Parent : await CheckParentAsync(db, input.ParentId, id);
             // A category that already has children cannot become a child itself, which keeps the
             // tree at two levels.
             if (parent is not null && await db.ProductCategories.AnyAsync(c => c.ParentId == id))
