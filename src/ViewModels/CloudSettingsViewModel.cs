@@ -625,8 +625,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
             // UTF8Encoding(true) writes a byte order mark so spreadsheet tools read the accented
             // characters correctly.
-            await File.WriteAllTextAsync(path, CloudBackupService.ToCsv(_lastRestore), new UTF8Encoding(true));
-            Say("Liste exportée : " + Path.GetFileName(path));
+            try
+            {
+                await File.WriteAllTextAsync(path, CloudBackupService.ToCsv(_lastRestore), new UTF8Encoding(true));
+                Say("Liste exportée : " + Path.GetFileName(path));
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                Say(ex.Message, true);
+            }
         }
 
         // ---------------- Serveur ----------------
