@@ -259,6 +259,8 @@ public partial class CreateSalesDocumentViewModel : ViewModelBase
         if (!string.IsNullOrEmpty(initialType) && SalesDocumentType.All.Contains(initialType))
         {
             _selectedDocumentType = initialType;
+            if (initialType == "Bon de livraison")
+                _dateEcheance = null;
         }
 
         // Order matters here. Customers must be loaded before numbering and line setup run. The
