@@ -67,6 +67,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
         public event Action? CustomerChanged;
 
+        private bool _reloadPending;
+
         public ObservableCollection<Customer> FilteredCustomers { get; } = new();
 
         public CustomersViewModel()
@@ -188,9 +190,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         public async Task LoadCustomersPageAsync()
         {
             // Only one load runs at a time. A change to the search text, filter, sort or page that
-            // arrives during a load is dropped, not queued, so the grid can show results for older
-            // criteria.
-            if (IsLoading) return;
+            // arrives during a load is queued, and one more load runs once the current one ends.
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
@@ -277,8 +278,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 // Calcul des pages
                 TotalPages = Math.Max(1, (int)Math.Ceiling((double)TotalFilteredCount / PageSize));
                 // Setting CurrentPage here fires OnCurrentPageChanged, which starts another load.
-                // That load returns at once because IsLoading is still true, so the clamped page
-                // is loaded by this run only.
+                // That load is queued because IsLoading is still true, and runs after this one.
                 if (CurrentPage > TotalPages) CurrentPage = TotalPages;
                 if (CurrentPage < 1) CurrentPage = 1;
 
@@ -292,15 +292,17 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     case 4: // Date création décroissante
                         sortedQuery = query.OrderByDescending(c => c.DateCreation);
                         break;
-                    // Indexes 2 and 3 fall through to name ordering here, so Skip/Take stays
-                    // deterministic and the later in-memory sort only reorders one page.
-                    default: // Nom A-Z (solde dû et CA réalisé sont ensuite triés en C# sur la page chargée)
+                    // Indexes 2 and 3 fall through to name ordering here, so ties keep a
+                    // deterministic order; the later in-memory sort covers every filtered row.
+                    default: // Nom A-Z (solde dû et CA réalisé sont ensuite triés en C# sur l'ensemble filtré)
                         sortedQuery = query.OrderBy(c => c.Nom);
                         break;
                 }
 
                 // Exécution paginée
-                var pageList = await sortedQuery.Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToListAsync();
+                var pageList = (SelectedSortIndex == 2 || SelectedSortIndex == 3)
+                    ? await sortedQuery.ToListAsync()
+                    : await sortedQuery.Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToListAsync();
 
                 // Enrichir les éléments de la page actuelle avec les statistiques agrégées
                 foreach (var c in pageList)
@@ -319,11 +321,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     }
                 }
 
-                // Tri spécifique en C# sur la page pour les solde dû et CA réalisé
+                // Tri spécifique en C# sur l'ensemble filtré puis pagination pour les solde dû et CA réalisé
                 if (SelectedSortIndex == 2) // Solde dû
-                    pageList = pageList.OrderByDescending(c => c.SoldeDu).ToList();
+                    pageList = pageList.OrderByDescending(c => c.SoldeDu).Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToList();
                 else if (SelectedSortIndex == 3) // CA réalisé
-                    pageList = pageList.OrderByDescending(c => c.TotalAchats).ToList();
+                    pageList = pageList.OrderByDescending(c => c.TotalAchats).Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToList();
 
                 FilteredCustomers.Clear();
                 foreach (var c in pageList)
@@ -351,6 +353,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             finally
             {
                 IsLoading = false;
+                if (_reloadPending)
+                {
+                    _reloadPending = false;
+                    _ = LoadCustomersPageAsync();
+                }
             }
         }
 
@@ -387,8 +394,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         [RelayCommand]
         private void ClearFilters()
         {
-            // Each assignment below triggers its own load. Only the first starts; the others are
-            // dropped by the IsLoading guard, so the grid may not reflect all three reset values.
+            // Each assignment below triggers its own load. Only the first starts at once; the
+            // others are queued behind it, so the grid ends up reflecting all three reset values.
             SearchText = string.Empty;
             SelectedFilterIndex = 0;
             SelectedSortIndex = 0;
