@@ -482,6 +482,21 @@ public class DocumentsAndReportsTests
         Assert.Equal($"Page 1 / {vm.PreviewPages.Count}", vm.CurrentPageDisplay);
     }
 
+    // Opening Paramètres › Documents keeps the ticket printer options stored on the workstation.
+    [Fact]
+    public void DocumentSettings_Opening_KeepsTheStoredTicketPrinterOptions()
+    {
+        var before = PrinterConfigManager.Load();
+        try
+        {
+            PrinterConfigManager.Save(new LocalPrinterConfig { DefaultA4Printer = "Bureau A4", DefaultTicketPrinter = "Caisse", TicketPaperWidth = "58mm", AutoCutPaper = false });
+            _ = new DocumentSettingsViewModel(() => { });
+            var saved = PrinterConfigManager.Load();
+            Assert.Equal(("Bureau A4", "Caisse", "58mm", false), (saved.DefaultA4Printer, saved.DefaultTicketPrinter, saved.TicketPaperWidth, saved.AutoCutPaper));
+        }
+        finally { PrinterConfigManager.Save(before); }
+    }
+
     [Fact] // J60r: a report card's neutral value sets no fixed #0F172A ink: it keeps the theme's text colour from its card, readable in the dark theme
     public void ReportCard_NeutralValue_KeepsTheThemeTextColour()
     {

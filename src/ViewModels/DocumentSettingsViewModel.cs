@@ -678,23 +678,25 @@ public partial class DocumentSettingsViewModel : ViewModelBase
 
     private void UpdateAvailableTemplatesAndFormats()
     {
-        AvailableFormats.Clear();
-        if (SelectedDocType == "Ticket de caisse" || SelectedDocType == "Bon de préparation")
+        // Emptying the list makes the bound picker set SelectedFormat to null, so the format is kept
+        // aside and the list is only rebuilt when the type changes between ticket and page.
+        var format = SelectedFormat;
+        bool thermal = SelectedDocType == "Ticket de caisse" || SelectedDocType == "Bon de préparation";
+        if (AvailableFormats.Contains("80 mm") != thermal) AvailableFormats.Clear();
+        if (thermal)
         {
-            AvailableFormats.Add("80 mm");
-            AvailableFormats.Add("58 mm");
+            if (AvailableFormats.Count == 0) { AvailableFormats.Add("80 mm"); AvailableFormats.Add("58 mm"); }
             // When a thermal format is not valid for a ticket type, it falls back to "80 mm"; page
             // documents fall back to "A4" in the same way.
-            if (!DocumentFormats.ThermalFormats.Contains(SelectedFormat)) SelectedFormat = "80 mm";
+            SelectedFormat = DocumentFormats.ThermalFormats.Contains(format) ? format : "80 mm";
 
             AvailableTemplates.Clear();
             foreach (var t in DocumentTemplateIds.TicketTemplates) AvailableTemplates.Add(t);
         }
         else
         {
-            AvailableFormats.Add("A4");
-            AvailableFormats.Add("A5");
-            if (!DocumentFormats.PageFormats.Contains(SelectedFormat)) SelectedFormat = "A4";
+            if (AvailableFormats.Count == 0) { AvailableFormats.Add("A4"); AvailableFormats.Add("A5"); }
+            SelectedFormat = DocumentFormats.PageFormats.Contains(format) ? format : "A4";
 
             AvailableTemplates.Clear();
             foreach (var t in DocumentTemplateIds.A4Templates) AvailableTemplates.Add(t);
@@ -813,7 +815,7 @@ public partial class DocumentSettingsViewModel : ViewModelBase
     // SAUVEGARDE & CHARGEMENT
     // ---------------------------------------------------------------
 
-    /// <summary>Persiste la configuration des imprimantes (appelé à chaque modification d'une option d'impression).</summary>
+    /// <summary>Persiste la configuration des imprimantes (appelé par l'enregistrement global).</summary>
     public void SavePrinterConfig()
     {
         _printerConfig.DefaultA4Printer = SelectedA4Printer;
@@ -831,6 +833,7 @@ public partial class DocumentSettingsViewModel : ViewModelBase
 
     partial void OnSelectedDocTypeChanged(string value)
     {
+        SelectedFormat = _settings.GetFormatForType(value);
         UpdateAvailableTemplatesAndFormats();
         TriggerPreviewUpdate();
     }
@@ -1213,49 +1216,49 @@ public partial class DocumentSettingsViewModel : ViewModelBase
     partial void OnSelectedA4PrinterChanged(string value)
     {
         _printerConfig.DefaultA4Printer = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnSelectedTicketPrinterChanged(string value)
     {
         _printerConfig.DefaultTicketPrinter = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnTicketPaperWidthChanged(string value)
     {
         _printerConfig.TicketPaperWidth = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnAutoCutPaperChanged(bool value)
     {
         _printerConfig.AutoCutPaper = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnOpenCashDrawerChanged(bool value)
     {
         _printerConfig.OpenCashDrawer = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnFeedLinesCountChanged(int value)
     {
         _printerConfig.FeedLinesCount = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnPrintTicketLogoChanged(bool value)
     {
         _printerConfig.PrintTicketLogo = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
     partial void OnPrintTicketQrCodeChanged(bool value)
     {
         _printerConfig.PrintTicketQrCode = value;
-        SavePrinterConfig();
+        PrinterConfigManager.Save(_printerConfig);
     }
 
 
