@@ -413,9 +413,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             FiscalConfig.WalkInEmail = WalkInEmail.Trim();
             // Seule une clé saisie est enregistrée ; un champ vide garde la clé existante.
             if (!string.IsNullOrWhiteSpace(TestApiKey))
-                FiscalConfig.SaveApiKey("Test", TestApiKey);
+                FiscalConfig.SaveApiKey("Test", TestApiKey.Trim());
             if (!string.IsNullOrWhiteSpace(ProductionApiKey))
-                FiscalConfig.SaveApiKey("Production", ProductionApiKey);
+                FiscalConfig.SaveApiKey("Production", ProductionApiKey.Trim());
 
             // Saved only after every field and key has been assigned, so a single Save writes the
             // whole configuration.
