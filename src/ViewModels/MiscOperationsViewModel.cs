@@ -33,6 +33,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         /// end instead of one per property.
         /// </summary>
         private bool _suspendReload;
+        /// <summary>
+        /// Incremented by each LoadAsync call; only the latest call applies its results.
+        /// </summary>
+        private int _loadVersion;
 
         [ObservableProperty] private bool _isLoading;
         [ObservableProperty] private string? _loadError;
@@ -530,10 +534,14 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 return;
             }
 
+            int version = ++_loadVersion;
             IsLoading = true;
             LoadError = null;
             try {
                 MiscOperationListResult result = await MiscOperationQueryService.GetListAsync(BuildFilter());
+                if (version != _loadVersion) {
+                    return;
+                }
 
                 // Handlers are detached from the previous rows before replacing the list, so stale
                 // rows no longer raise selection changes and can be released.
@@ -573,16 +581,21 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
             catch (Exception ex) {
                 LoggerService.LogException(ex, "MiscOperationsViewModel.LoadAsync");
+                if (version != _loadVersion) {
+                    return;
+                }
                 // On failure, the page shown is cleared, but _filtered keeps the previous rows.
                 // Selection and export still work on those rows.
                 LoadError = "Impossible de charger les opérations : " + ex.Message;
                 Rows.Clear();
             }
             finally {
-                IsLoading = false;
-                // IsEmpty depends on IsLoading and LoadError, so it is raised again after both
-                // have reached their final values.
-                OnPropertyChanged(nameof(IsEmpty));
+                if (version == _loadVersion) {
+                    IsLoading = false;
+                    // IsEmpty depends on IsLoading and LoadError, so it is raised again after both
+                    // have reached their final values.
+                    OnPropertyChanged(nameof(IsEmpty));
+                }
             }
         }
 
