@@ -138,7 +138,7 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
 
                 // Subscribing to Changed lets edits made directly on a line (quantity, cost, rate)
                 // refresh the order totals.
-                line.Changed += RecalculateTotals;
+                line.Changed += OnLineChanged;
                 Lines.Add(line);
             }
 
@@ -250,7 +250,7 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
         {
             // A new scanned line starts at one purchase unit. Its cost is given per purchase unit
             // (variant cost × factor), and AddVariantLine divides it back per sales unit.
-            AddVariantLine(match.Product, match.Variant.Id, match.Variant.Libelle, match.Variant.Reference, 1m, match.Variant.PrixAchat * factor);
+            AddVariantLine(match.Product, match.Variant.Id, match.Variant.Libelle, match.Variant.Reference, 1m, (match.Variant.PrixAchat > 0 ? match.Variant.PrixAchat : match.Product.PrixAchat) * factor);
         }
 
         ErrorMessage = string.Empty;
@@ -471,7 +471,7 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
             TauxTVA = TvaRateToAdd
         };
 
-        newLine.Changed += RecalculateTotals;
+        newLine.Changed += OnLineChanged;
 
         Lines.Add(newLine);
         HasUnsavedChanges = true;
@@ -512,6 +512,12 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
         TotalHT = Lines.Sum(l => l.TotalHT);
         TotalTVA = Lines.Sum(l => l.TotalTVA);
         TotalTTC = Lines.Sum(l => l.TotalTTC);
+    }
+
+    private void OnLineChanged()
+    {
+        HasUnsavedChanges = true;
+        RecalculateTotals();
     }
 
     /// <summary>
@@ -608,7 +614,7 @@ public partial class NewPurchaseOrderViewModel : ViewModelBase
             TauxTVA = product.TauxTva > 0 ? product.TauxTva : 18m
         };
 
-        line.Changed += RecalculateTotals;
+        line.Changed += OnLineChanged;
         Lines.Add(line);
     }
 }
