@@ -31,6 +31,8 @@ public partial class OperationNaturesViewModel : ViewModelBase
 
     public string[] Kinds { get; } = { "Dépense", "Recette" };
 
+    private int _accountsLoad;
+
     public bool HasSelection => SelectedNature != null;
     public string EditorTitle => IsCreating
         ? "Nouvelle nature"
@@ -63,10 +65,13 @@ public partial class OperationNaturesViewModel : ViewModelBase
     /// et choisit le compte de la nature en cours (modification).</summary>
     private async Task LoadAccountsAsync(int? select = null)
     {
+        int load = ++_accountsLoad;
         await using var db = new AppDbContext();
         int? keep = select ?? SelectedAccount?.Id;
+        var accounts = await MiscOperationNatureService.GetSelectableAccountsAsync(db, Kind);
+        if (load != _accountsLoad) return;
         Accounts.Clear();
-        foreach (var a in await MiscOperationNatureService.GetSelectableAccountsAsync(db, Kind))
+        foreach (var a in accounts)
             Accounts.Add(a);
         // If the kept account is not in the new list, for example after a type change, the
         // selection becomes null and Save refuses until an account is picked.
@@ -155,7 +160,7 @@ public partial class OperationNaturesViewModel : ViewModelBase
         IsCreating = false;
         Libelle = value.Libelle;
         // Any stored kind other than "Recette" shows as index 0. Changing KindIndex also triggers
-        // an account reload that keeps the current account, before the reload below selects
+        // an account reload, which the later reload below supersedes so that it selects
         // value.AccountId.
         KindIndex = value.Kind == "Recette" ? 1 : 0;
         TvaParDefaut = value.TvaParDefaut;
