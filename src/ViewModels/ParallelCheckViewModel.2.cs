@@ -381,6 +381,9 @@ public partial class ParallelFigureItem : ObservableObject
     [ObservableProperty]
     private string _valeurExterne = "0.00";
 
+    private decimal _resultLogiciel;
+    private bool _resultLogicielRequested;
+
     /// <summary>
     /// EcartText and EcartColor are computed, so they must be re-announced whenever the typed value
     /// changes.
@@ -412,35 +415,19 @@ public partial class ParallelFigureItem : ObservableObject
     {
         get
         {
-            // Stays 0 when the lookup fails or nothing matches, so the gap then equals the
-            // external value.
-            decimal resultLogiciel = 0;
-            try
+            // Stays 0 until loaded, or when the lookup fails or nothing matches, so the gap then
+            // equals the external value. Compares against today's figures, whatever Date is selected.
+            decimal resultLogiciel = _resultLogiciel;
+            if (!_resultLogicielRequested)
             {
-                // Compares against today's figures, whatever Date is selected.
-                var results = Services.PosReportingService.GetFigureResultsAsync(DateTime.Today).GetAwaiter().GetResult();
-                if (results != null)
-                {
-                    string backendKey = Services.TranslationService.GetBackendKey(Indicateur);
-                    string normKey = Services.ModeReglementHelper.Normaliser(backendKey);
-                    // A match is accepted on the raw backend key or on the normalised form from
-                    // either side.
-                    var fig = results.FirstOrDefault(f =>
-                        f.ModeReglement == normKey ||
-                        f.ModeReglement == backendKey ||
-                        Services.ModeReglementHelper.Normaliser(f.ModeReglement) == normKey);
-                    if (fig != null) resultLogiciel = fig.ValeurLogiciel;
-                }
-            }
-            catch 
-            {
-                // Fallback silencieux
+                _resultLogicielRequested = true;
+                _ = RefreshEcartAsync();
             }
 
             var culture = Services.TranslationService.CurrentCulture;
-            // With NumberStyles.Any and the invariant culture, a comma is a group separator:
-            // "12,50" reads as 1250 here. The field is "0.00" after a reset, which parses as 0.
-            return decimal.TryParse(ValeurExterne, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal val) 
+            // A comma becomes a dot, as on save, so "12,50" reads as 12.50 here. The field is
+            // "0.00" after a reset, which parses as 0.
+            return decimal.TryParse(ValeurExterne.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal val) 
                 ? $"{(val - resultLogiciel).ToString("F2", culture)} €" 
                 : "0,00 €";
         }
@@ -490,6 +477,8 @@ public partial class ParallelFigureItem : ObservableObject
         {
             // Silencieux: continue avec 0
         }
+
+        _resultLogiciel = resultLogiciel;
 
         // Forcer la notification du changement d'écart
         OnValeurExterneChanged(ValeurExterne);
