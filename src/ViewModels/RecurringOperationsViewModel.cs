@@ -58,9 +58,9 @@ public partial class RecurringOperationsViewModel : ViewModelBase
         // A null selection leaves the edit fields holding the values of the previous recurrence.
         if (value is null) return;
         Actif = value.Actif;
-        // The amount is rounded to a whole number and shown with French grouping, e.g. 12345.6
-        // becomes "12 346".
-        MontantText = Math.Round(value.MontantTTC).ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
+        // The amount is shown with its cents, if any, and French grouping, e.g. 12345.6
+        // becomes "12 345,6" and 12346 stays "12 346".
+        MontantText = value.MontantTTC.ToString("#,##0.##", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
         DateFin = value.DateFin;
     }
 
