@@ -40,6 +40,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         private System.Threading.CancellationTokenSource? _exportCancel;
         private bool _loadingFilters;
         private int _loadVersion;
+        private int _pageVersion;
 
         public ReportDefinition Definition { get; }
         public string Title => Definition.Name;
@@ -327,14 +328,15 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         private async Task LoadPageAsync(ReportContext context, int version)
         {
             List<ReportRow> rows = [];
+            int pageVersion = ++_pageVersion;
             // With a missing parameter or no rows, no query runs and the table is emptied.
             if (Definition.MissingParameter(context) == null && TotalRows > 0)
             {
                 ReportPage page = await ReportEngine.PageAsync(Definition, context, _currentSearch,
                     SortKey, SortDescending, CurrentPage, PageSize);
                 // Re-checked after the page query so an outdated page is not shown over a newer
-                // load.
-                if (version != _loadVersion)
+                // load or a newer page request.
+                if (version != _loadVersion || pageVersion != _pageVersion)
                 {
                     return;
                 }
