@@ -21,6 +21,8 @@ public partial class SuppliersViewModel : ViewModelBase
     private const string AllCountries = "Tous les pays";
 
     private bool _syncingCountries;
+    private int _loadVersion;
+    private int _detailsVersion;
 
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private int _filterIndex;
@@ -235,6 +237,7 @@ public partial class SuppliersViewModel : ViewModelBase
             var sort = SortColumn;
             var descending = SortDescending;
 
+            var version = ++_loadVersion;
             var pageData = await Task.Run(() =>
             {
                 using var db = new AppDbContext();
@@ -393,6 +396,11 @@ public partial class SuppliersViewModel : ViewModelBase
                     counts.monthCount, counts.openOrders, counts.openSuppliers, counts.lateOrders, countries);
             });
 
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             // Rows are rebuilt on each load. Checkbox state is restored from the id set, so a
             // selection survives paging and reloads.
             FilteredSuppliers.Clear();
@@ -546,6 +554,7 @@ public partial class SuppliersViewModel : ViewModelBase
     {
         // Details are reset before loading so a new selection never shows figures from the
         // previous supplier, even briefly.
+        var version = ++_detailsVersion;
         HasSelection = row != null;
         RecentOrders.Clear();
         SupplierOrderCount = SupplierOpenOrderCount = SupplierReceivedOrderCount = 0;
@@ -591,6 +600,11 @@ public partial class SuppliersViewModel : ViewModelBase
                 LastOrdered = orders.FirstOrDefault()?.DateCommande.ToString(AppConfig.DateFormat == "DD/MM/YYYY" ? "dd/MM/yyyy" : "yyyy-MM-dd") ?? "—"
             };
         });
+
+        if (version != _detailsVersion)
+        {
+            return;
+        }
 
         foreach (var order in details.Orders)
         {
