@@ -279,20 +279,20 @@ public partial class SystemHealthViewModel : ViewModelBase
                 // lastBak is the newest record whatever its status, and drives the three display
                 // strings; lastIntegrity is the newest record with IntegriteOk and one of the
                 // three accepted status spellings, and drives the stale alert. When no record
-                // qualifies it falls back to lastBak, so a newest backup that failed verification
-                // still clears HasNoBackup and sets the age.
+                // qualifies it stays null, so a backup that failed verification never clears
+                // HasNoBackup.
                 var lastBak = await db.BackupRecords.OrderByDescending(b => b.Date).FirstOrDefaultAsync();
                 var lastIntegrity = await db.BackupRecords
                     .Where(b => b.IntegriteOk && (b.Statut == "Ok" || b.Statut == "OK" || b.Statut == "Réussie"))
                     .OrderByDescending(b => b.Date)
-                    .FirstOrDefaultAsync() ?? lastBak;
+                    .FirstOrDefaultAsync();
 
                 if (lastBak != null)
                 {
-                    // Only the exact "Ok" spelling avoids the failure suffix, while the integrity
-                    // query above also accepts "OK" and "Réussie".
+                    // The same three spellings accepted by the integrity query above avoid the
+                    // failure suffix.
                     LastBackupInfo = lastBak.ShortDate + " · " + lastBak.TypeBadgeLabel +
-                                     (lastBak.Statut == "Ok" ? "" : " · échec");
+                                     (lastBak.Statut == "Ok" || lastBak.Statut == "OK" || lastBak.Statut == "Réussie" ? "" : " · échec");
                     LastIntegrityCheck = lastBak.IntegriteOk
                         ? "✓ " + lastBak.FormattedDate + " (Intègre)"
                         : "✗ " + lastBak.FormattedDate + " (Échec)";
