@@ -60,7 +60,17 @@ public partial class TransferLineDraft : ObservableObject
     public string Reference { get; init; } = string.Empty;
     public decimal Disponible { get; init; }
     public bool TracksLots { get; init; }
-    public bool TracksSerials { get; init; }
+    private readonly bool _tracksSerials;
+    public bool TracksSerials
+    {
+        get => _tracksSerials;
+        init
+        {
+            _tracksSerials = value;
+            // A serial-tracked line starts at the number of serials scanned so far.
+            if (value) Quantite = Serials.Count;
+        }
+    }
 
     public ObservableCollection<TransferLotDraft> Lots { get; } = new();
     public ObservableCollection<string> Serials { get; } = new();
