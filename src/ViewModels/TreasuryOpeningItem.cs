@@ -5,8 +5,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
 public partial class TreasuryOpeningItem : ObservableObject
 {
     /// <summary>
-    /// Kept as text so the field can be blank; a zero balance shows empty, and ToString("0") rounds
-    /// to whole units, so 1250.60 shows as "1251".
+    /// Kept as text so the field can be blank; a zero balance shows empty, and any other balance
+    /// keeps its cents, so 1250.60 shows as "1250,6" (in French) and 1250 as "1250".
     /// </summary>
     [ObservableProperty] private string _montant = string.Empty;
 
@@ -20,7 +20,7 @@ public partial class TreasuryOpeningItem : ObservableObject
         TypeLabel = row.Type switch { "Caisse" => "Caisse", "MobileMoney" => "Mobile Money", _ => "Banque" };
         // Montant prérempli avec le solde courant : on affiche le solde, on
         // ne fait pas remplir un blanc.
-        Montant = row.Solde == 0m ? string.Empty : row.Solde.ToString("0");
+        Montant = row.Solde == 0m ? string.Empty : row.Solde.ToString("0.##");
     }
 
     public int AccountId { get; }
