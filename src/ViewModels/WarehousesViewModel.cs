@@ -111,13 +111,21 @@ public partial class WarehousesViewModel : ObservableObject
         _ = LoadStockAsync();
     }
 
+    private Warehouse? _lastFromWarehouse;
+
     partial void OnFromWarehouseChanged(Warehouse? value)
     {
         // Lines and their available quantities, lots and serials were read from the previous
         // source warehouse, so changing the source discards them rather than leaving stale
         // availability.
-        TransferLines.Clear();
-        Suggestions.Clear();
+        // A reload briefly clears the source (null) and sets the same warehouse again as a new
+        // instance; neither counts as a change of source.
+        if (value != null && _lastFromWarehouse?.Id != value.Id)
+        {
+            TransferLines.Clear();
+            Suggestions.Clear();
+        }
+        _lastFromWarehouse = value ?? _lastFromWarehouse;
         RefreshRoute();
     }
 
