@@ -394,6 +394,11 @@ public partial class AccountingSettingsWindow : Window
             await LoadLockStatusAsync();
         }
         catch (FormatException ex) { ShowLockError(ex.Message); }
+        catch (Exception ex)
+        {
+            LoggerService.LogException(ex, "AccountingSettingsWindow.OnSaveLockClick");
+            ShowLockError(ex.Message);
+        }
     }
 
     private void ShowLockError(string msg)
