@@ -111,6 +111,7 @@ public partial class AccountingWizardWindow : Window
                 return;
             }
 
+            BtnFinish.IsEnabled = false;
             var progressWindow = new ImportProgressWindow();
             progressWindow.Show(this);
 
@@ -127,7 +128,8 @@ public partial class AccountingWizardWindow : Window
 
                 progressWindow.UpdateProgress("Calcul des journaux de rattrapage...", 0.4);
                 bool transferResult = await dataService.PerformCatchupTransferAsync(DpFiscalYearStart.SelectedDate.Value.DateTime, catchupStart, catchupEnd);
-                _ = transferResult;
+                if (!transferResult)
+                    throw new InvalidOperationException("Le transfert de rattrapage a échoué.");
 
                 progressWindow.UpdateProgress("Finalisation de l'installation...", 0.85);
                 // The short pauses keep the final progress messages visible long enough to read
@@ -144,11 +146,13 @@ public partial class AccountingWizardWindow : Window
                 // Only the progress window closes on failure, so the wizard stays open with the
                 // message and Finish can be pressed again.
                 progressWindow.Close();
+                BtnFinish.IsEnabled = true;
                 TxtError.Text = $"Erreur lors de l'opération comptable : {ex.Message}";
             }
         }
         else
         {
+            BtnFinish.IsEnabled = false;
             try
             {
                 using var dataService = new DataService(AppDbContext.DatabasePath);
@@ -157,6 +161,7 @@ public partial class AccountingWizardWindow : Window
             }
             catch (Exception ex)
             {
+                BtnFinish.IsEnabled = true;
                 TxtError.Text = $"Erreur lors de l'opération comptable : {ex.Message}";
             }
         }
