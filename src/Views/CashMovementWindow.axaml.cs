@@ -15,6 +15,7 @@ public partial class CashMovementWindow : Window
     private readonly CashSession _session;
     private decimal _expectedCash;
     private bool _canViewExpected;
+    private bool _isSubmitting;
 
     /// <summary>Mouvement de caisse créé à la validation (null si l'utilisateur a annulé).</summary>
     public CashMovement? CreatedMovement { get; private set; }
@@ -246,6 +247,10 @@ public partial class CashMovementWindow : Window
 
     private async void OnSubmitClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
+        if (_isSubmitting)
+        {
+            return;
+        }
         TxtError.IsVisible = false;
 
         // Dépense : pas de saisie libre, toujours passer par le formulaire Dépenses
@@ -271,9 +276,9 @@ public partial class CashMovementWindow : Window
         }
 
         // Both normal and non-breaking spaces are removed so that grouped input such as "12 500"
-        // parses as 12500. Parsing uses the invariant culture, so the decimal separator is "." and
-        // a "," is not read as a decimal point.
-        var montantStr = (TxtMontant.Text ?? string.Empty).Replace(" ", "").Replace("\u00A0", "").Trim();
+        // parses as 12500. A "," is read as the decimal point, like ".", and parsing then uses the
+        // invariant culture.
+        var montantStr = (TxtMontant.Text ?? string.Empty).Replace(" ", "").Replace("\u00A0", "").Replace(",", ".").Trim();
         // Zero, negative and unparsable amounts are all rejected with the same message.
         if (!decimal.TryParse(montantStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var montant) || montant <= 0)
         {
@@ -308,6 +313,7 @@ public partial class CashMovementWindow : Window
             customerId = acompteClient.Id;
         }
 
+        _isSubmitting = true;
         try
         {
             int? authId = null; // Autorisation administrateur pour les sorties de caisse
@@ -360,6 +366,10 @@ public partial class CashMovementWindow : Window
             Services.LoggerService.LogException(ex, "CashMovementWindow.OnSubmitClick");
             TxtError.Text = ex.Message;
             TxtError.IsVisible = true;
+        }
+        finally
+        {
+            _isSubmitting = false;
         }
     }
 
