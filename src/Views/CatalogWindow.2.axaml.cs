@@ -30,20 +30,20 @@ public partial class CatalogWindow : Window
     // Auth tier : modification catalogue réservée admin tenant. Operator/viewer = lecture seule.
     public CatalogWindow(AppDbContext db, CompanyContext ctx, supabase sbService)
     {
-        // For non-admin roles, show a warning and close the window before any component or view
-        // model is set up.
+        InitializeComponent();
+        _db = db; _ctx = ctx; _sbService = sbService;
+        _vm = new CatalogViewModel(db, sbService);
+        DataContext = _vm;
+        // For non-admin roles, show a warning and close the window as soon as it opens, without
+        // loading the catalogue.
         if (!AuthService.CanAdmin(AppLogger.CurrentRole))
         {
             ModernDialog.ShowWarning(
                 TranslationService.Translate("Common.Error_no_perm_title"),
                 TranslationService.Translate("Common.Error_no_perm_catalog"));
-            Close();
+            Opened += (_, _) => Close();
             return;
         }
-        InitializeComponent();
-        _db = db; _ctx = ctx; _sbService = sbService;
-        _vm = new CatalogViewModel(db, sbService);
-        DataContext = _vm;
 
         Opened += async (_, _) => { try { await _vm.LoadAsync(); } catch { } };
     }
