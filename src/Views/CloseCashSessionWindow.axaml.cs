@@ -295,7 +295,7 @@ public partial class CloseCashSessionWindow : Window
             var observedBox = new TextBox
             {
                 Text = _canViewExpected
-                    ? expectedRow.ExpectedAmount.ToString("0", CultureInfo.InvariantCulture)
+                    ? expectedRow.ExpectedAmount.ToString(CultureInfo.InvariantCulture)
                     : string.Empty,
                 Height = 32,
                 FontSize = 12.5,
