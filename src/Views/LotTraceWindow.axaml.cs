@@ -9,6 +9,7 @@ public partial class LotTraceWindow : Window
 {
     private readonly Func<string, Task<string?>>? _pickExcelPath;
     private List<LotTraceRow> _rows = new();
+    private string _rowsNumero = "lot";
 
     public LotTraceWindow()
     {
@@ -42,6 +43,7 @@ public partial class LotTraceWindow : Window
             // The result is kept in _rows because export reuses the last search rather than
             // querying again.
             _rows = await LotQueryService.TraceAsync(db, numero);
+            _rowsNumero = numero;
             Grid.ItemsSource = _rows;
             TitleText.Text = "Traçabilité du lot " + numero;
             // Outgoing movements carry negative quantities, so the sum is negated to show a
@@ -68,7 +70,7 @@ public partial class LotTraceWindow : Window
         // Export does nothing before a successful search with rows, or when the window was built
         // without a path picker.
         if (_rows.Count == 0 || _pickExcelPath is null) return;
-        string numero = LotBox.Text?.Trim() ?? "lot";
+        string numero = _rowsNumero;
         string? path = await _pickExcelPath($"tracabilite_lot_{numero}_{DateTime.Now:yyyyMMdd}.xlsx");
         if (path is null) return;
         try
