@@ -391,7 +391,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (DataContext is MainViewModel vm && vm.SelectedNavIndex == 9) // Comptabilité
+        if (DataContext is MainViewModel vm && vm.SelectedNavIndex == 9 // Comptabilité
+            && e.Source is not TextBox)
         {
             // Commands are checked with CanExecute first, so a disabled action is never run and
             // the key stays unhandled.
