@@ -52,8 +52,8 @@ namespace Mon_Gestionnaire_Pro.Views
         /// Ordinary and non-breaking spaces are stripped before parsing, so "1 250.50" gives
         /// 1250.50. Text that does not parse gives 0, and negatives are clamped to 0.
         /// </summary>
-        public decimal Debit => decimal.TryParse(DebitText.Replace(" ", "").Replace("\u00A0", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal v) ? Math.Max(0, v) : 0;
-        public decimal Credit => decimal.TryParse(CreditText.Replace(" ", "").Replace("\u00A0", "").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal v) ? Math.Max(0, v) : 0;
+        public decimal Debit => decimal.TryParse(DebitText.Replace(" ", "").Replace("\u00A0", "").Replace(",", ".").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal v) ? Math.Max(0, v) : 0;
+        public decimal Credit => decimal.TryParse(CreditText.Replace(" ", "").Replace("\u00A0", "").Replace(",", ".").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal v) ? Math.Max(0, v) : 0;
 
         public Action? OnAmountChanged { get; set; }
         public Action? OnAccountChanged { get; set; }
