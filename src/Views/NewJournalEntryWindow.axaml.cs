@@ -17,6 +17,7 @@ public partial class NewJournalEntryWindow : Window
 {
     private readonly List<AccountOption> _allAccounts;
     private readonly ObservableCollection<ManualEntryLineItem> _lines;
+    private bool _isSaving;
 
     public JournalEntry? CreatedEntry { get; private set; }
 
@@ -122,6 +123,7 @@ public partial class NewJournalEntryWindow : Window
 
     private async void OnSaveClick(object? sender, RoutedEventArgs e)
     {
+        if (_isSaving) return;
         TxtError.IsVisible = false;
 
         string? libelle = TxtLibelle.Text?.Trim();
@@ -219,6 +221,7 @@ public partial class NewJournalEntryWindow : Window
             return;
         }
 
+        _isSaving = true;
         try
         {
             var entry = await AccountingService.CreateManualEntryAsync(
@@ -241,6 +244,10 @@ public partial class NewJournalEntryWindow : Window
             // correct and retry.
             TxtError.Text = ex.Message;
             TxtError.IsVisible = true;
+        }
+        finally
+        {
+            _isSaving = false;
         }
     }
 
