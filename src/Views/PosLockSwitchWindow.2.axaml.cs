@@ -155,19 +155,13 @@ public partial class PosLockSwitchWindow : Window
             var user = await ctx.Users.AsNoTracking()
                 .FirstOrDefaultAsync(u => u.Email.ToLower() == email.ToLower() && u.Actif);
 
-            // An unknown e-mail and a wrong password give the same message, so the reply doesn't
-            // reveal which accounts exist.
-            if (user == null || !PasswordHelper.VerifyPassword(password, user.MotDePasseHash))
+            // An unknown e-mail, a locked account and a wrong password give the same message, so the
+            // reply doesn't reveal which accounts exist or whether a password is right.
+            if (user == null || user.IsLocked || !PasswordHelper.VerifyPassword(password, user.MotDePasseHash))
             {
                 TxtPassword.Text = string.Empty;
                 HandleAuthResult(new PosQuickAuthResult(false, null, "Identifiants incorrects.", "Mot de passe"));
                 TxtPassword.Focus();
-                return;
-            }
-            // The lock check runs only after the password has been verified.
-            if (user.IsLocked)
-            {
-                HandleAuthResult(new PosQuickAuthResult(false, null, $"Le compte de {user.DisplayName} est temporairement bloqué.", "Mot de passe"));
                 return;
             }
             if (_requireAdmin && !user.IsAdmin)
