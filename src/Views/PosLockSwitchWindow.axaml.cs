@@ -300,6 +300,11 @@ public partial class PosLockSwitchWindow : Window
         {
             var result = await PosQuickAuthService.AuthenticateByBadgeAsync(raw, _requireAdmin);
             HandleAuthResult(result);
+            if (!result.Success)
+            {
+                TxtBadgeScan.Text = string.Empty;
+                TxtBadgeScan.Focus();
+            }
         }
         finally
         {
@@ -362,8 +367,8 @@ public partial class PosLockSwitchWindow : Window
             HandleAuthResult(result);
             if (!result.Success)
             {
-                // Only a failed PIN is wiped. The badge and password fields keep their text after
-                // a failure.
+                // A failed PIN is wiped, like a failed badge scan. The password field keeps its
+                // text after a failure.
                 TxtPin.Text = string.Empty;
                 TxtPin.Focus();
             }
