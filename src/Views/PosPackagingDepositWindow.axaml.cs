@@ -14,6 +14,7 @@ namespace Mon_Gestionnaire_Pro.Views
     {
         private readonly CashSession? _activeSession;
         private readonly Customer? _customer;
+        private bool _refundInProgress;
 
         /// <summary>Consigne ajoutée au panier (null si annulé)</summary>
         public PosConsignmentSelection? SelectedConsignment { get; private set; }
@@ -147,6 +148,7 @@ namespace Mon_Gestionnaire_Pro.Views
 
         private async void OnRefundReturnClick(object? sender, RoutedEventArgs e)
         {
+            if (_refundInProgress) return;
             BrdError.IsVisible = false;
             if (_activeSession == null) { ShowError("Aucune session de caisse ouverte pour rembourser une déconsignation."); return; }
             var currentUser = CurrentSession.CurrentUser;
@@ -176,6 +178,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 if (authorizingUser == null) return;
             }
 
+            _refundInProgress = true;
             try
             {
                 await PackagingDepositService.RecordReturnAndRefundAsync(
@@ -189,6 +192,7 @@ namespace Mon_Gestionnaire_Pro.Views
             {
                 // The window stays open on failure, so the cashier can correct the input and try
                 // again.
+                _refundInProgress = false;
                 ShowError(ex.Message);
             }
         }
