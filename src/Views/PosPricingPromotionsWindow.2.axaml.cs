@@ -150,6 +150,7 @@ namespace Mon_Gestionnaire_Pro.Views
 
             GridPromotions = Named(scope, "GridPromotions", MakeDataGrid());
             Grid.SetRow(GridPromotions, 1);
+            GridPromotions.SelectionChanged += (_, _) => _selectedPromo = GridPromotions.SelectedItem as PosPromotion;
             GridPromotions.Columns.Add(MakeColumn("PosPricingPromotions.Header_Offre", "Name", null, new DataGridLength(1, DataGridLengthUnitType.Star), true));
             GridPromotions.Columns.Add(MakeColumn("PosPricingPromotions.Header_Regle", "RuleSummary", null, new DataGridLength(140), false));
             GridPromotions.Columns.Add(MakeColumn("Doc.Periode", "PeriodSummary", null, new DataGridLength(125), false));
@@ -177,6 +178,8 @@ namespace Mon_Gestionnaire_Pro.Views
             form.Children.Add(MakeField("PosPricingPromotions.Text_Libelle_de_l_offre", TxtPromoName));
 
             CmbPromoType = Named(scope, "CmbPromoType", new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, Height = 34 });
+            CmbPromoType.ItemsSource = new[] { "Remise en %", "Remise fixe", "X achetés = Y offerts", "Prix par quantité" };
+            CmbPromoType.SelectedIndex = 0;
             CmbPromoType.SelectionChanged += OnPromoTypeChanged;
             form.Children.Add(MakeField("PosPricingPromotions.Text_Type_de_promotion", CmbPromoType));
 
