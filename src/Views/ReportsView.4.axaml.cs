@@ -19,6 +19,8 @@ namespace Mon_Gestionnaire_Pro.Views
     public partial class ReportsView : UserControl
     {
         private int _loadSequence;
+        private ReportsViewModel? _subscribedViewModel;
+        private System.ComponentModel.PropertyChangedEventHandler? _viewModelPropertyChangedHandler;
 
         public static readonly StyledProperty<int> CardColumnCountProperty =
             AvaloniaProperty.Register<ReportsView, int>(nameof(CardColumnCount));
@@ -54,9 +56,22 @@ namespace Mon_Gestionnaire_Pro.Views
 
         private void OnDataContextChanged(object? sender, EventArgs e)
         {
+            if (ReferenceEquals(DataContext, _subscribedViewModel))
+            {
+                return;
+            }
+
+            if (_subscribedViewModel is not null && _viewModelPropertyChangedHandler is not null)
+            {
+                _subscribedViewModel.PropertyChanged -= _viewModelPropertyChangedHandler;
+            }
+
+            _subscribedViewModel = null;
+            _viewModelPropertyChangedHandler = null;
+
             if (DataContext is ReportsViewModel vm)
             {
-                vm.PropertyChanged += (_, args) =>
+                _viewModelPropertyChangedHandler = (_, args) =>
                 {
                     // This runs only when IsReportLoading changes to true, not when loading ends.
                     if (args.PropertyName == nameof(ReportsViewModel.IsReportLoading) && vm.IsReportLoading)
@@ -64,6 +79,8 @@ namespace Mon_Gestionnaire_Pro.Views
                         DetectDevelopmentInfoAsync(vm);
                     }
                 };
+                vm.PropertyChanged += _viewModelPropertyChangedHandler;
+                _subscribedViewModel = vm;
             }
         }
 
