@@ -210,12 +210,12 @@ public partial class ReportsView : UserControl
         try
         {
             // UseShellExecute lets the shell open the URL in the default browser. A null process
-            // is turned into an error, which hides the button.
+            // means an already running browser took the URL.
             var p = Process.Start(new ProcessStartInfo
                 {
                     FileName = vm.PreferredAccountantUrl,
                     UseShellExecute = true
-                }) ?? throw new InvalidOperationException("Nouvelle fenetre introuvable.");
+                });
             btn.IsVisible = true;
             btn.IsEnabled = true;
         }
