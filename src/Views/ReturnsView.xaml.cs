@@ -61,9 +61,11 @@ public class ReturnLineRow
     public List<ReturnSerialOption> Serials { get; init; } = new();
 
     // ============== Affichages ==============
-    public string ProductLabel => (Variant != null
-        ? $"{Variant.FullName(Product!)} ({Variant.Reference})"
-        : $"{Product!.Name} ({Product.Reference})") + (LotLabel is not null ? $" — lot {LotLabel}" : string.Empty);
+    public string ProductLabel => (Product is null
+        ? SupplierReturnSource.Display(Source)
+        : Variant != null
+        ? $"{Variant.FullName(Product)} ({Variant.Reference})"
+        : $"{Product.Name} ({Product.Reference})") + (LotLabel is not null ? $" — lot {LotLabel}" : string.Empty);
     public string SourceDisplay => SupplierReturnSource.Display(Source);
 
     /// <summary>
