@@ -96,6 +96,8 @@ public partial class ScrapWindow : Window
                     .ToListAsync();
 
                 PnlVariant.IsVisible = true;
+                NumQuantite.FormatString = Qty.InputFormat(_product.QuantityDecimals);
+                NumQuantite.Minimum = Qty.Step(_product.QuantityDecimals);
                 CmbVariant.ItemsSource = _variants
                     .Select(v => v.Libelle + " — " + Qty.Format(v.StockDefectueux) + " défectueuse(s)")
                     .ToList();
