@@ -205,10 +205,18 @@ namespace Mon_Gestionnaire_Pro.Views
                     // after a recorded payment.
                     try { DataManager.SavePaiementFournisseurStackActives(); } catch { }
                     // The window closes only when recording did not throw. If it throws, the error
-                    // is swallowed and the sheet stays open with its input.
+                    // is shown and the sheet stays open with its input.
                     if (_close != null) _close();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    new Window
+                    {
+                        Title = "Erreur",
+                        SizeToContent = SizeToContent.WidthAndHeight,
+                        Content = new TextBlock { Text = $"Le règlement n'a pas pu être enregistré : {ex.Message}", Margin = new Avalonia.Thickness(16) }
+                    }.Show();
+                }
             }
         }
     }
