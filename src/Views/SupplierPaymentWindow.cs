@@ -15,6 +15,7 @@ public partial class SupplierPaymentWindow : Window
     private readonly string? _initialDebtKey;
     private bool _isSaving;
     private bool _isLoadingDebts;
+    private bool _reloadDebtsPending;
     private decimal _creditAvailable; // crédit fournisseur non imputé du fournisseur sélectionné
 
     public SupplierPaymentWindow() : this(null, null) { }
@@ -110,9 +111,12 @@ public partial class SupplierPaymentWindow : Window
     private async Task LoadDebtsAsync()
     {
         // Guards against re-entry while a load is already running. A supplier change arriving
-        // during the awaits below is ignored, not queued.
+        // during the awaits below is queued and reloaded once the running load ends.
         if (_isLoadingDebts)
+        {
+            _reloadDebtsPending = true;
             return;
+        }
         _isLoadingDebts = true;
         try
         {
@@ -155,6 +159,12 @@ public partial class SupplierPaymentWindow : Window
         finally
         {
             _isLoadingDebts = false;
+        }
+        if (_reloadDebtsPending)
+        {
+            _reloadDebtsPending = false;
+            await LoadDebtsAsync();
+            return;
         }
         // The preview refresh runs outside the guard, even after a load failure, so the total and
         // preview match the rows now shown.
