@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Mon_Gestionnaire_Pro.Views
 {
-    public class SuppliersView : UserControl
+    public partial class SuppliersView : UserControl
     {
         public SuppliersView()
         {
