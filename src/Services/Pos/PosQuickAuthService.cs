@@ -451,11 +451,9 @@ public static class PosQuickAuthService
         var user = await db.Users.AsNoTracking()
             .FirstOrDefaultAsync(u => u.Email.ToLower() == mail.ToLower() && u.Actif);
 
-        // An unknown e-mail and a wrong password give the same message.
-        if (user == null || !PasswordHelper.VerifyPassword(password, user.MotDePasseHash))
+        // An unknown e-mail, a locked account and a wrong password give the same message.
+        if (user == null || user.IsLocked || !PasswordHelper.VerifyPassword(password, user.MotDePasseHash))
             return new PosQuickAuthResult(false, null, "Identifiants incorrects.", "Mot de passe");
-        if (user.IsLocked)
-            return new PosQuickAuthResult(false, null, $"Le compte de {user.DisplayName} est temporairement bloqué.", "Mot de passe");
         if (requireAdmin && !user.IsAdmin)
             return new PosQuickAuthResult(false, null, $"{user.DisplayName} n'a pas les droits Administrateur requis.", "Mot de passe");
         if (!requireAdmin && !user.IsAdmin && user.Role != "Vendeur")
