@@ -600,6 +600,11 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     // Auto-appliquer le tarif de la fiche client + reset fidélité.
                     if (!string.IsNullOrWhiteSpace(picked.TarifGrille))
                         ActivePricingTier = PricingTiers.Normalize(picked.TarifGrille);
+                    if (UseLoyaltyRedeem)
+                    {
+                        GlobalDiscountValue = 0;
+                        GlobalDiscountType = "%";
+                    }
                     UseLoyaltyRedeem = false;
                     LoyaltyPointsToRedeem = 0m;
 
