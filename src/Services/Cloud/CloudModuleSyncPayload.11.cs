@@ -200,9 +200,9 @@ internal static partial class CloudModuleSyncPayload
                 var byPhone = customers.FirstOrDefault(c =>
                 {
                     string cd = Services.Pos.LoyaltyService.NormalizePhoneDigits(c.Telephone);
-                    // A stored phone must have at least eight digits for the suffix match, to
-                    // avoid short numbers matching by chance.
-                    return cd == digits || (cd.Length >= 8 && cd.EndsWith(suffix, StringComparison.Ordinal));
+                    // A stored and a given phone must have at least eight digits for the suffix
+                    // match, to avoid short numbers matching by chance.
+                    return cd == digits || (digits.Length >= 8 && cd.Length >= 8 && cd.EndsWith(suffix, StringComparison.Ordinal));
                 });
                 if (byPhone != null) return byPhone;
             }
