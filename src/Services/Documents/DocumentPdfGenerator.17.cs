@@ -283,7 +283,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                 try
                 {
                     // Fallback command for Linux / macOS systems
-                    System.Diagnostics.Process.Start("xdg-open", path);
+                    System.Diagnostics.Process.Start("xdg-open", $"\"{path}\"");
                 }
                 catch { }
             }
