@@ -125,6 +125,27 @@ public class CatalogAndStockTests
         }
     }
 
+    [Fact] // J38: renaming a subcategory whose parent is archived keeps it under that parent
+    public async Task SubcategoryOfArchivedParent_KeepsItsParentWhenEdited()
+    {
+        var user = SignIn();
+        ProductCategory parent, child;
+        await using (var db = TestEnvironment.Db())
+        {
+            parent = await CatalogService.CreateCategoryAsync(db, user, new CategoryInput { Name = Unique("Rayon") });
+            child = await CatalogService.CreateCategoryAsync(db, user, new CategoryInput { Name = Unique("Sous-rayon"), ParentId = parent.Id });
+            await CatalogService.SetCategoryArchivedAsync(db, user, parent.Id, true);
+        }
+
+        var editor = new CategoryEditViewModel(child.Id, currentUser: user);
+        await editor.LoadAsync();
+        editor.Name = Unique("Sous-rayon");
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, editor.ErrorMessage);
+        await using (var db = TestEnvironment.Db())
+            Assert.Equal(parent.Id, (await db.ProductCategories.AsNoTracking().FirstAsync(c => c.Id == child.Id)).ParentId);
+    }
+
     [Fact] // J36: a product added from Articles is on the Stock page as soon as that page is shown
     public async Task ProductAddedFromArticles_ShowsOnTheStockPage()
     {
@@ -221,6 +242,39 @@ public class CatalogAndStockTests
         request.AutoriseParUserId = admin.Id;
         await StockAdjustmentService.AdjustAsync(request, storekeeper);
         Assert.Equal(8, (await ReloadAsync(product.Id)).Quantity);
+    }
+
+    [Fact] // J44: a variant's discrepancy fixed by the stock control is valued at that variant's cost
+    public async Task Discrepancy_OnVariant_IsValuedAtTheVariantCost()
+    {
+        var user = SignIn();
+        var size = Unique("Taille");
+        await using (var db = TestEnvironment.Db())
+            await AttributeService.CreateAttributeAsync(db, user, size, ["S", "M"]);
+        var form = new AddProductViewModel(currentUser: user);
+        await form.LoadAsync();
+        form.Name = Unique("Veste");
+        form.Price = 9000;
+        form.PrixAchat = 3000;
+        form.HasVariants = true;
+        var attribute = form.AvailableAttributes.Single(a => a.Name == size);
+        form.ToggleAttributeCommand.Execute(attribute);
+        foreach (var value in attribute.Values) value.IsChecked = true;
+        await form.GenerateVariantsCommand.ExecuteAsync(null);
+        form.VariantRows[0].PrixAchat = 1000;
+        form.VariantRows[1].PrixAchat = 5000;
+        foreach (var row in form.VariantRows) row.InitialStock = 4;
+        var created = await form.SaveCoreAsync(false);
+        Assert.True(created != null, form.ErrorMessage);
+
+        await using (var db = TestEnvironment.Db())
+        {
+            var variant = (await VariantService.GetVariantsAsync(db, created!.Id, false)).Single(v => v.PrixAchat == 1000);
+            // Two units counted on the shelf with no movement recorded.
+            await db.ProductVariants.Where(v => v.Id == variant.Id).ExecuteUpdateAsync(s => s.SetProperty(v => v.Quantity, v => v.Quantity + 2));
+            var adjustment = await StockMovementService.FixDiscrepancyAsync(created.Id, user, db, variant.Id);
+            Assert.Equal((2m, 1000m, 2000m), (adjustment!.QuantiteDelta, adjustment.CoutUnitaire, adjustment.ValeurDelta));
+        }
     }
 
     [Fact] // J44: scrap (ScrapWindow)
