@@ -62,17 +62,16 @@ internal static partial class CloudModuleSyncPayload
             string custKey = cust is { IsClientComptant: false }
                 ? BuildCustomerSyncKey(cust.Nom, cust.Telephone)
                 : (cust?.Nom ?? payload.CustomerName ?? "Client comptant").Trim().ToLowerInvariant();
+            int? saleId = null;
+            // A sale numero that does not exist locally leaves the deposit unlinked rather than
+            // failing, and is left out of its key, as in the key rebuilt from the stored row.
+            if (!string.IsNullOrWhiteSpace(payload.SaleNumero) && salesByNum.TryGetValue(payload.SaleNumero.Trim(), out var sid))
+                saleId = sid;
             string key = BuildPackagingDepositKey(payload.CreatedAtUtc, payload.Type, custKey,
-                payload.ItemLabel, payload.Quantity, payload.UnitDeposit, payload.SaleNumero);
+                payload.ItemLabel, payload.Quantity, payload.UnitDeposit, saleId is null ? null : payload.SaleNumero);
             // Duplicates are matched on second-level time, type, customer, label, quantity, unit
             // deposit and sale numero; any difference in these gives a new row.
             if (existingKeys.Contains(key)) continue;
-
-            int? saleId = null;
-            // A sale numero that does not exist locally leaves the deposit unlinked rather than
-            // failing.
-            if (!string.IsNullOrWhiteSpace(payload.SaleNumero) && salesByNum.TryGetValue(payload.SaleNumero.Trim(), out var sid))
-                saleId = sid;
 
             db.PackagingDeposits.Add(new PackagingDeposit
             {
