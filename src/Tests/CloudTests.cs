@@ -207,6 +207,34 @@ public class CloudTests : IDisposable
         finally { await engine.DisableAsync(); }
     }
 
+    // J77 — des enregistrements de module tirés deux fois (points d'une vente inconnue ici, règlement sans mode, consigne) ne sont gardés qu'une fois.
+    [CloudServerFact]
+    public async Task ModuleRecordsPulledTwiceAreKeptOnce()
+    {
+        var shop = await SignUpAsync();
+        var customer = SalesData.Customer();
+        var sale = await SalesData.SellAsync(await SalesData.AdminAsync(), SalesData.Product(10), 1, customer, null);
+        var secondDb = CopyOfDatabase();
+        var at = DateTime.UtcNow.AddMinutes(-5);
+        var elsewhere = "V-AILLEURS-" + SalesData.Tag();
+        CloudCatalogModuleRecordPushDto Record(string type, object payload) => new(type, type + "-" + SalesData.Tag(), System.Text.Json.JsonSerializer.Serialize(payload));
+        using (var api = CloudSync.CreateClient())
+            await api.PushCatalogAsync(new CloudCatalogPushRequest(ModuleRecords:
+            [
+                Record("LoyaltyTransaction", new { customerName = customer.Nom, saleNumero = elsewhere, type = "Gain", pointsDelta = 10m, createdAtUtc = at }),
+                Record("CustomerPayment", new { saleNumero = sale.Numero, mode = "", montant = 500m, dateUtc = at }),
+                Record("PackagingDeposit", new { customerName = customer.Nom, saleNumero = elsewhere, itemLabel = "Casier", quantity = 1, unitDeposit = 1000m, totalAmount = 1000m, type = "Consigne", createdAtUtc = at }),
+            ]));
+        var (api2, _) = await SecondComputerAsync(shop);
+        using (api2)
+            for (var pull = 0; pull < 2; pull++)
+                await CloudPullService.PullFromCloudAsync(api2, secondDb, null, CancellationToken.None, forceBootstrap: true);
+        using var db2 = secondDb();
+        Assert.Equal(1, db2.LoyaltyTransactions.Count(t => t.CustomerId == customer.Id));
+        Assert.Equal(500m, db2.Sales.Single(s => s.Id == sale.Id).MontantPaye);
+        Assert.Equal(1, db2.PackagingDeposits.Count(d => d.CustomerId == customer.Id));
+    }
+
     // J77 / J76 — un ordinateur révoqué depuis un autre poste : la boucle de synchronisation le constate et s'arrête.
     [CloudServerFact]
     public async Task RevokedComputerStopsSyncing()
