@@ -73,6 +73,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         if (IncomeStatementResult == null) await LoadIncomeStatementDataAsync();
                         if (IncomeStatementResult != null)
                         {
+                            periodTitle = AppConfig.FormatDate(IncomeStatementResult.StartDate) + " au " + AppConfig.FormatDate(IncomeStatementResult.EndDate);
                             ExcelExportService.ExportIncomeStatementExcel(IncomeStatementResult, periodTitle, filePath);
                         }
                         break;
@@ -80,6 +81,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         if (BalanceSheetResult == null) await LoadBalanceSheetDataAsync();
                         if (BalanceSheetResult != null)
                         {
+                            if (IncomeStatementResult != null)
+                            {
+                                periodTitle = AppConfig.FormatDate(IncomeStatementResult.StartDate) + " au " + AppConfig.FormatDate(IncomeStatementResult.EndDate);
+                            }
                             ExcelExportService.ExportBalanceSheetExcel(BalanceSheetResult, periodTitle, filePath);
                         }
                         break;
