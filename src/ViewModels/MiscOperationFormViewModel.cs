@@ -851,9 +851,9 @@ public partial class MiscOperationFormViewModel : ViewModelBase
                     IsEditingAccount = OverrideAccount != null;
                 }
 
-                // The amount is rounded to whole units and formatted with French grouping;
+                // The amount keeps its cents, if any, and is formatted with French grouping;
                 // ParseAmount strips the grouping spaces back out, so 12 500 reads back as 12500.
-                MontantText = existing.Type == "Ecriture" ? "" : Math.Round(existing.MontantTTC).ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
+                MontantText = existing.Type == "Ecriture" ? "" : existing.MontantTTC.ToString("#,##0.##", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
                 // Index 2 means exempt, 0 means 18 %, and 1 means 0 %, the reverse of TauxTva and
                 // Exonere.
                 TvaRateIndex = existing.Exonere ? 2 : existing.TauxTVA > 0 ? 0 : 1;
@@ -877,8 +877,8 @@ public partial class MiscOperationFormViewModel : ViewModelBase
                     {
                         Account = ManualAccounts.FirstOrDefault(a => a.Id == line.AccountId),
                         Libelle = line.Libelle ?? "",
-                        DebitText = line.Debit > 0 ? line.Debit.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "",
-                        CreditText = line.Credit > 0 ? line.Credit.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "",
+                        DebitText = line.Debit > 0 ? line.Debit.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "",
+                        CreditText = line.Credit > 0 ? line.Credit.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "",
                         TiersNom = line.TiersNom ?? "",
                     });
                 }
