@@ -614,8 +614,8 @@ public partial class GoLiveWizardViewModel : ViewModelBase
         ItemReference = item.Reference;
         ItemDate = new DateTimeOffset(item.DatePiece);
         ItemDueDate = item.DateEcheance is DateTime d ? new DateTimeOffset(d) : null;
-        // Formatted with no decimals, so a fractional amount is shown rounded in the edit field.
-        ItemAmount = item.MontantTTC.ToString("0");
+        // Formatted with its cents, if any, so a fractional amount is not rounded in the edit field.
+        ItemAmount = item.MontantTTC.ToString("0.##");
     }
 
     [RelayCommand]
@@ -693,7 +693,7 @@ public partial class GoLiveWizardViewModel : ViewModelBase
             return (c, l, a);
         });
         // A zero capital shows as an empty field, which ReadAmount reads back as zero.
-        CapitalText = capital == 0 ? string.Empty : capital.ToString("0");
+        CapitalText = capital == 0 ? string.Empty : capital.ToString("0.##");
         OtherLines = new ObservableCollection<OpeningDraftLine>(lines);
         HasOtherLines = lines.Count > 0;
         OtherAccounts = new ObservableCollection<Account>(accounts);
