@@ -89,6 +89,23 @@ public class AccountingTests
 
         var entry = await AccountingService.CreateManualEntryAsync(DateTime.Today, "BQ", "", libelle, Lines(db, "6054", 1000m, "5211", 1000m), admin.Id);
         Assert.Equal("BQ D6054=1000 C5211=1000", Shape(db, entry));
+        // The entry window reads a French decimal comma as the decimal point.
+        Assert.Equal(1250.50m, new Mon_Gestionnaire_Pro.Views.ManualEntryLineItem { DebitText = "1 250,50" }.Debit);
+    }
+
+    // The income statement's net result takes every class 6 line, 673 (discounts granted) included.
+    [Fact]
+    public async Task IncomeStatement_NetResultCountsEveryClass6Account()
+    {
+        const int year = 2089; // a year no other test opens
+        var admin = await AdminAsync();
+        await YearAsync(year);
+        using var db = TestEnvironment.Db();
+        await AccountingService.CreateManualEntryAsync(new DateTime(year, 3, 1), "OD", "", "Fournitures " + Tag(), Lines(db, "6054", 1000m, "5211", 1000m), admin.Id);
+        await AccountingService.CreateManualEntryAsync(new DateTime(year, 3, 2), "OD", "", "Escompte " + Tag(), Lines(db, "673", 400m, "5211", 400m), admin.Id);
+
+        var income = await AccountingService.GetIncomeStatementAsync(new DateTime(year, 1, 1), new DateTime(year, 12, 31), false);
+        Assert.Equal(-1400m, income!.ResultatNet);
     }
 
     // J59e: a definitive period closure refuses entries dated up to it and its lock can't be lifted.
