@@ -146,7 +146,7 @@ namespace Mon_Gestionnaire_Pro.Data
         public DbSet<ProductLot> ProductLots => Set<ProductLot>();
         public DbSet<StockMovementLot> StockMovementLots => Set<StockMovementLot>();
         public DbSet<InventoryCountLot> InventoryCountLots => Set<InventoryCountLot>();
-        // Méthode utilitaire pour mettre à jour la quantité en temps réel (Idée #6)
+        // Méthode utilitaire pour mettre à jour la quantité en temps réel
         public void RecalculateQuantity(int productId)
         {
             var product = Products.Find(productId);

@@ -217,7 +217,7 @@ public partial class AppDbContext : DbContext
 
     private static void MigrateStep41(AppDbContext context)
     {
-        // Lot 4 P0 : stock synchronisé entre postes par mouvements (colonnes CloudStockBase
+        // Stock synchronisé entre postes par mouvements (colonnes CloudStockBase
         // et CloudStockPending).
         AddColumnIfMissing(context, "Products", "CloudStockBase", "NUMERIC NULL");
         // CloudStockPending is NOT NULL with DEFAULT 0 so that existing products start with no
@@ -231,7 +231,7 @@ public partial class AppDbContext : DbContext
 
     private static void MigrateStep40(AppDbContext context)
     {
-        // Lot 2 P0 : identifiant stable pour synchroniser clients et fournisseurs
+        // Identifiant stable pour synchroniser clients et fournisseurs
         // entre plusieurs postes.
         AddColumnIfMissing(context, "Customers", "CustomerUid", "TEXT NULL");
         AddColumnIfMissing(context, "Suppliers", "SupplierUid", "TEXT NULL");

@@ -71,7 +71,7 @@ public class CashSession
     [NotMapped] public string ClotureParNom => CloturePar?.Nom ?? "—";
     [NotMapped] public string FormattedEcartNonEspeces => AppConfig.FormatAmount(EcartNonEspeces);
 
-    // ===== Phase 2: Safeguard - Reminder for stale/unclosed sessions =====
+    // ===== Safeguard - Reminder for stale/unclosed sessions =====
     /// <summary>Vérifie si la session est ouverte depuis plus d'un jour (alerte reminder).</summary>
     [NotMapped]
     public bool IsOpenedBeforeToday => IsOpen && DateOuverture.Date < DateTime.Today;

@@ -639,7 +639,7 @@ public class ClosingPreCheckResult
 }
 
 // =====================================================================
-// PHASE 2 — Saisie serveur de l'inventaire de clôture
+// Saisie serveur de l'inventaire de clôture
 // =====================================================================
 // DTO remplaçant le jaune en dur de la grille d'inventaire. A exactement les
 // trois colonnes CsvService.WriteInventory + 1bis (P-8) :

@@ -56,7 +56,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     return;
                 }
                 decimal cashPlanned = SplitPaymentLines.Where(l => l.IsCash).Sum(l => l.Montant);
-                // P0 : le contrôle des espèces reçues ne s'applique qu'au « Client comptant ».
+                // Le contrôle des espèces reçues ne s'applique qu'au « Client comptant ».
                 if (cashPlanned > 0 && isCompteComptant && MontantRecu < cashPlanned)
                 {
                     if (ShowMessageAsync != null) await ShowMessageAsync("Le montant reçu en espèces est inférieur au montant prévu en espèces.");
@@ -65,7 +65,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             }
             else if (IsCashMode)
             {
-                // AUDIT-fixes P0 : pour un « Client comptant », le montant reçu espèces doit couvrir le
+                // Pour un « Client comptant », le montant reçu espèces doit couvrir le
                 // net RÉELLEMENT à payer (remise incluse) — jamais d'acceptation silencieusement négative.
                 decimal netÀPayer = EffectivePayableTTC;
                 // The net after discount is compared here, not TotalTTC.
@@ -188,7 +188,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
                 var duplicateCheckSeen = new HashSet<string>(StringComparer.Ordinal);
 
-                // AUDIT-fixes P3 : contrôle de doublon de référence avant enregistrement (avertissement,
+                // Contrôle de doublon de référence avant enregistrement (avertissement,
                 // dérogation admin tracée pour un vendeur, simple confirmation pour un admin).
                 foreach (var p in splitPays)
                 {
@@ -321,7 +321,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     }
                     catch (CreditLimitExceededException creditEx)
                     {
-                        // P0 : plafond de crédit client dépassé.
+                        // Plafond de crédit client dépassé.
                         //  - vendeur  → vente refusée ;
                         //  - admin    → avertissement + confirmation de la vente à crédit.
                         if (currentUser?.IsAdmin == true && ConfirmAsync != null)

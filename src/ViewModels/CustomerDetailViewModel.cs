@@ -169,7 +169,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
             });
         }
 
-        // Sprint 12.6b : lignes « à-nouveau » (OpeningBalanceService) — dues au solde client.
+        // Lignes « à-nouveau » (OpeningBalanceService) — dues au solde client.
         var openingReceivables = Mon_Gestionnaire_Pro.Services.Commissioning.OpeningBalanceService
             .GetReceivables(context, Customer.Id, false);
         // Opening balance lines add to the amount owed but not to purchases or overdue, and carry

@@ -12,7 +12,7 @@ using Mon_Gestionnaire_Pro.Services.Commissioning;
 namespace Mon_Gestionnaire_Pro.ViewModels;
 
 /// <summary>
-/// Comparaison parallèle (Phase 5) : l'administrateur/comptable cale ses chiffres
+/// Comparaison parallèle : l'administrateur/comptable cale ses chiffres
 /// sur ceux relevés dans un logiciel externe pour la même journée et consigne
 /// l'écart. Sert lui aussi à la décision Go Live : les points « parallèle » de
 /// la checklist (Lot 1) se cochent à partir d'une comparaison réussie.

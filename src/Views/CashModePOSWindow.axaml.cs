@@ -303,7 +303,7 @@ public partial class CashModePOSWindow : Window
             return await dlg.ShowDialog<Sale?>(this);
         };
 
-        // P1.17 : Choix en fermeture avec panier plein
+        // Choix en fermeture avec panier plein
         vm.ShowQuitChoicesDialogAsync = async ()
             => await new QuitCashModeDialog().ShowDialog<string?>(this) ?? "cancel";
 
@@ -329,7 +329,7 @@ public partial class CashModePOSWindow : Window
         vm.ShowReturnCreditNoteDialogAsync = async () =>
             await new ReturnCreditNoteWindow(new ReturnCreditNoteViewModel()).ShowDialog<CreditNote?>(this);
 
-        // P1.26 : Fermeture fenêtre
+        // Fermeture fenêtre
         vm.RequestCloseAction = () =>
         {
             // Flags the next close as deliberate so OnWindowClosing does not ask about the cart;
@@ -338,7 +338,7 @@ public partial class CashModePOSWindow : Window
             Dispatcher.UIThread.Post(Close);
         };
 
-        // P1.21 : Auto-focus sur l'affichage de la fenêtre
+        // Auto-focus sur l'affichage de la fenêtre
         void OnOpened(object? s, EventArgs e)
         {
             Dispatcher.UIThread.Post(() =>

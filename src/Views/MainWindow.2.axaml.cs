@@ -641,12 +641,12 @@ namespace Mon_Gestionnaire_Pro.Views
             };
             viewModel.Settings.PickFolderCallback = PickFolderAsync;
 
-            // Phase 2 : Archivage des documents (dossier + signature)
+            // Archivage des documents (dossier + signature)
             viewModel.Settings.Documents.PickArchiveFolderCallback =
                 () => PickFolderAsync("Choisir le dossier d'archivage des documents");
             viewModel.Settings.Documents.PickSignatureCallback = PickLogoFileAsync;
 
-            // Phase 2 : Imports Excel en masse avec contrôle d'erreurs
+            // Imports Excel en masse avec contrôle d'erreurs
             var imports = viewModel.Settings.Imports;
             imports.OpenWizardAsync = ShowImportWizardAsync;
             imports.ShowDetailAsync = async detail =>
@@ -667,7 +667,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 viewModel.Dashboard.LoadDashboard();
             };
 
-            // Phase 3 : Mise en service guidée (assistant Go-Live)
+            // Mise en service guidée (assistant Go-Live)
             {
                 var commissioning = viewModel.Settings.Commissioning;
                 commissioning.OpenWizardAsync = ShowGoLiveWizardAsync;

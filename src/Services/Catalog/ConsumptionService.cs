@@ -13,7 +13,7 @@ public sealed record ConsumptionNeed(int ProductId, int? VariantId, string Sourc
 
 public static class ConsumptionService
 {
-    // étape 15 : la « sévérité » du déduit-ingrédient se calcule au moment de la vente. Composition et
+    // La « sévérité » du déduit-ingrédient se calcule au moment de la vente. Composition et
     // options figées : on lit les besoins UNE fois pour toute la transaction (la vente ou l'avoir) et on les
     // garde, plutôt que de les refetcher par ligne.
 
@@ -93,7 +93,7 @@ public static class ConsumptionService
 
     /// <summary>
     /// Consomme des besoins pour une quantité de la ligne. Reliquat et stock lus en direct ; le stock est
-    /// déduit en UNITÉS ENTIÈRES du stock gérable (étape 18, paramétrable en décimal par ingrédient) via un
+    /// déduit en UNITÉS ENTIÈRES du stock gérable (paramétrable en décimal par ingrédient) via un
     /// mouvement tracé ("Consommation"), le reliquat est mis à jour ; une consommation est enregistrée pour
     /// pouvoir être restaurée. Retourne le coût des ingrédients PAR UNITÉ DE LA LIGNE (figé sur la ligne).
     ///

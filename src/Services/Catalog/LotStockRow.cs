@@ -5,7 +5,7 @@ using Mon_Gestionnaire_Pro.Models;
 namespace Mon_Gestionnaire_Pro.Services.Catalog;
 
 /// <summary>
-/// Une ligne du Stock par lots (étape 16) : le reliquat d'un lot non éteint, enrichi pour l'écran. Les
+/// Une ligne du Stock par lots : le reliquat d'un lot non éteint, enrichi pour l'écran. Les
 /// quantités sont des unités du stock (entiers ou deux décimales), le coût unitaire est celui du lot.
 /// La couleur d'état (périmé rouge, bientôt jaune, frais) se déduit de <see cref="Status"/> côté présentation.
 /// </summary>
@@ -54,7 +54,7 @@ public sealed class LotStockRow
 }
 
 /// <summary>
-/// Une ligne de l'historique d'un lot (étape 16) : un mouvement de stock rattaché au lot via la table
+/// Une ligne de l'historique d'un lot : un mouvement de stock rattaché au lot via la table
 /// d'affectations (Entrée, Sortie, Vente, Avoir, Dégradation, Emballage, Retour fournisseur, Inventaire,
 /// Péremption). Les chaînes viennent de l'instantané du mouvement.
 /// </summary>

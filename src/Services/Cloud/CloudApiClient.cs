@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace Mon_Gestionnaire_Pro.Services.Cloud;
 
-// Client HTTP uniquement sortant vers l'API Cloud. (Étape 1 — appairage)
+// Client HTTP uniquement sortant vers l'API Cloud.
 public sealed class CloudApiClient : IDisposable
 {
     private readonly HttpClient _http;
@@ -336,7 +336,7 @@ public sealed class CloudApiClient : IDisposable
         Text(root, "deviceCode"),
         ReadSeriesHighWaterMarks(root));
 
-    // Étape 2 : envoi d'un lot d'évènements. Même lot rejoué = mêmes réponses.
+    // Envoi d'un lot d'évènements. Même lot rejoué = mêmes réponses.
     public async Task<EventsAckDto> PostEventsAsync(IReadOnlyList<EventEnvelopeDto> events, CancellationToken ct = default)
     {
         using var doc = await SendJsonAsync(() => new HttpRequestMessage(HttpMethod.Post, "api/sync/events")
@@ -356,7 +356,7 @@ public sealed class CloudApiClient : IDisposable
     }
 
     // Sérialisation d'un lot exactement comme sur le fil (champs camelCase) — utilisée pour
-    // mesurer la taille réelle d'un lot avant envoi (plafond de 1 Mio du serveur, étape 14).
+    // mesurer la taille réelle d'un lot avant envoi (plafond de 1 Mio du serveur).
     public static string SerializeBatch(IReadOnlyList<EventEnvelopeDto> events) =>
         JsonSerializer.Serialize(new { events }, CloudJson.Options);
 
@@ -908,7 +908,7 @@ public sealed class CloudApiClient : IDisposable
               : fallback
             : fallback;
 
-    // Étape 2 → C-3 : instantané écrasé par génération ET jeton. Un conflit de version est
+    // Instantané écrasé par génération ET jeton. Un conflit de version est
     // une perte réseau sans gravité (l'instantané sera recalculé au prochain envoi).
     public async Task<bool> PutSnapshotAsync(string kind, string body, CancellationToken ct = default)
     {
@@ -947,7 +947,7 @@ public sealed class CloudApiClient : IDisposable
             Email: Text(r, "email"));
     }
 
-    // Configuration source Cloud (P5) — JSON brut d'InstallationConfig ({ config }),
+    // Configuration source Cloud — JSON brut d'InstallationConfig ({ config }),
     // ou null si aucun instantané n'existe encore pour ce tenant (404). Autre erreur → exception.
     public async Task<string?> GetConfigurationRawAsync(CancellationToken ct = default)
     {
@@ -1000,7 +1000,7 @@ public sealed class CloudApiClient : IDisposable
             true, ct);
     }
 
-    // — Sauvegardes & restauration Cloud (P3) ——————————————————————————
+    // — Sauvegardes & restauration Cloud ——————————————————————————
     // Annoncer une nouvelle sauvegarde → backupId + plan de découpage (chunks ≤ 512 Kio)
     public async Task<BackupAnnounceDto?> AnnounceBackupAsync(long sizeBytes, string sha256, DateTime createdAtUtc,
         string? appVersion, int dbSchemaVersion, int formatVersion, long lastDeviceSeq, string? reason, CancellationToken ct = default)
@@ -1093,7 +1093,7 @@ public sealed class CloudApiClient : IDisposable
         }
     }
 
-    // Étape 3 : statut d'une sauvegarde (chunks manquants si REÇUS).
+    // Statut d'une sauvegarde (chunks manquants si REÇUS).
     public async Task<BackupStatusDto?> GetBackupStatusAsync(string backupId, CancellationToken ct = default)
     {
         using var doc = await SendJsonAsync(() => new HttpRequestMessage(HttpMethod.Get,
@@ -1105,7 +1105,7 @@ public sealed class CloudApiClient : IDisposable
             r.GetProperty("expiresAt").GetDateTime().ToUniversalTime(), r.GetProperty("createdAt").GetDateTime().ToUniversalTime());
     }
 
-    // Étape 3 : finaliser l'import d'une sauvegarde envoyée.
+    // Finaliser l'import d'une sauvegarde envoyée.
     public async Task<string> CompleteBackupAsync(string backupId, CancellationToken ct = default)
     {
         using var doc = await SendJsonAsync(() => new HttpRequestMessage(HttpMethod.Post,
@@ -1113,7 +1113,7 @@ public sealed class CloudApiClient : IDisposable
         return Text(doc.RootElement, "sha256") ?? string.Empty;
     }
 
-    // P3.1 : Liste des sauvegardes Cloud
+    // Liste des sauvegardes Cloud
     public async Task<List<CloudBackupInfo>> ListBackupsAsync(CancellationToken ct = default)
     {
         using var doc = await SendJsonAsync(() => new HttpRequestMessage(HttpMethod.Get, "api/backups"), true, ct);
@@ -1133,7 +1133,7 @@ public sealed class CloudApiClient : IDisposable
         )).ToList();
     }
 
-    // P3.  Téléchargement d'une sauvegarde Cloud longue : flux
+    // Téléchargement d'une sauvegarde Cloud longue : flux
     // + reprise HTTP Range après coupure réseau.
     public async Task DownloadBackupAsync(
         string backupId,

@@ -7,7 +7,7 @@ namespace Mon_Gestionnaire_Pro.Services.Reports;
 
 /// <summary>
 /// Chiffres d'activité partagés par le tableau de bord et les états de synthèse, afin que les deux
-/// vues parlent du même monde et ne divergent jamais (Étape 28).
+/// vues parlent du même monde et ne divergent jamais.
 ///
 /// Un indicateur de stock est un <b>état à une date</b> : il se prend ici sans fenêtre.
 /// </summary>
@@ -44,7 +44,7 @@ public static class BusinessMetricsService
     /// </summary>
     public static async Task<decimal> GetExpensesHTAsync(AppDbContext db, DateTime start, DateTime end)
     {
-        // Étape 29 : la table des dépenses ET les dépenses de caisses validées.
+        // La table des dépenses ET les dépenses de caisses validées.
         var n = await ReportEngine.NumberAsync(db,
             "SELECT (SELECT COALESCE(SUM(CAST(e.MontantHT AS REAL)), 0) FROM Expenses e WHERE e.Date >= @start AND e.Date <= @end AND e.Statut <> 'Annulee')" +
             " + (SELECT COALESCE(SUM(CAST(o.MontantHT AS REAL)), 0) FROM MiscOperations o WHERE o.Type = 'Depense' AND o.Statut = 'Validee' AND o.Date >= @start AND o.Date <= @end)",
@@ -86,7 +86,7 @@ public static class BusinessMetricsService
         return (ReportValue.ToDecimal(r[0]), ReportValue.ToDecimal(r[1]));
     }
 
-    /// <summary>Articles gérés en stock <b>sous leur minimum</b>, et parmi eux ceux en rupture (Étape 24B).</summary>
+    /// <summary>Articles gérés en stock <b>sous leur minimum</b>, et parmi eux ceux en rupture.</summary>
     public static async Task<(int Alertes, int Ruptures)> GetStockAlertsAsync(AppDbContext db)
     {
         // An item with stock of 0 or less counts only as a stock-out, and a positive stock at or
@@ -104,7 +104,7 @@ public static class BusinessMetricsService
         return ((int)ReportValue.ToDouble(r[0]), (int)ReportValue.ToDouble(r[1]));
     }
 
-    /// <summary>Encours clients à une date et nombre de clients concernés (Étape 30 — solde au jour).</summary>
+    /// <summary>Encours clients à une date et nombre de clients concernés (solde au jour).</summary>
     public static async Task<(decimal Encours, int Clients)> GetReceivablesAsync(AppDbContext db, DateTime asOf, DateTime? now = null)
     {
         // The customer is identified by its id and otherwise by the name entered on the sale, so
@@ -219,7 +219,7 @@ public static class BusinessMetricsService
         return n > 0;
     }
 
-    /// <summary>Variation affichée sur les indicateurs (Étape 23) ; jamais de division par zéro.</summary>
+    /// <summary>Variation affichée sur les indicateurs ; jamais de division par zéro.</summary>
     public static (bool Has, string Text, bool Up) Variation(decimal current, decimal previous, bool previousHasData)
     {
         // With no previous data or a previous value of zero, the variation is hidden rather than

@@ -2,7 +2,7 @@ using Mon_Gestionnaire_Pro.Models;
 
 namespace Mon_Gestionnaire_Pro.Services.Reports;
 
-/// <summary>Socle des états de comptabilité (Étape 28).</summary>
+/// <summary>Socle des états de comptabilité.</summary>
 public abstract class FinanceReportBase : ReportDefinition
 {
     public override string Family => "Finance";
@@ -32,7 +32,7 @@ public abstract class FinanceReportBase : ReportDefinition
 }
 
 /// <summary>
-/// Balance âgée des créances clients (Étape 29) : restes dus par ancienneté à une date.
+/// Balance âgée des créances clients : restes dus par ancienneté à une date.
 /// Une vente sans date d'échéance est réputée échoir 30 jours après la vente.
 /// </summary>
 public sealed class AgedReceivablesReport : FinanceReportBase
