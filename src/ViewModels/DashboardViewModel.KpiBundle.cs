@@ -18,7 +18,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels;
 
 public partial class DashboardViewModel : ViewModelBase
 {
-    // Snapshot builder as first written inside LoadDashboardAsync (DashboardViewModel.2.cs), moved
+    // Snapshot builder as first written inside LoadDashboardAsync (DashboardViewModel.Loading.cs), moved
     // here unchanged as a method.
     private DashboardDataSnapshot BuildSnapshotFromKpiBundle(DateTime startDate, DateTime endDate, DateTime compStart, DateTime compEnd,
         User? currentUser, bool isVendeur, bool isStock, int? vendorId)
