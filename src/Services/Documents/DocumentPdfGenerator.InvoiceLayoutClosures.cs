@@ -2,22 +2,22 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
 {
     public static partial class DocumentPdfGenerator
     {
-        private sealed partial class clr
+        private sealed partial class InvoiceLayoutState
         {
             // Captured state of the invoice layout these row and cell builders belong to.
             internal DocumentModel model;
             internal float baseFontSize;
             internal QuestPDF.Infrastructure.Color headerBg;
             internal QuestPDF.Infrastructure.Color accent;
-            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjr;
-            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjs;
-            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> acjt;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> noticesColumnBuilder;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> qrColumnBuilder;
+            internal System.Action<QuestPDF.Fluent.ColumnDescriptor> signatureColumnBuilder;
 
             /// <summary>
             /// Writes the three header cells of the VAT breakdown table; cells are filled in call
             /// order, so this order must match the column definitions of the table it is used in.
             /// </summary>
-            internal void ackn
+            internal void WriteVatHeaderCells
             (
                 QuestPDF.Fluent.TableCellDescriptor h
             )
@@ -125,7 +125,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// packaging, then taxable base, VAT, other taxes, TTC, deductions, and finally the
             /// highlighted net-to-pay banner. The order of calls is the print order.
             /// </summary>
-            internal void acko
+            internal void ComposeTotalsCascade
             (
                 QuestPDF.Fluent.ColumnDescriptor tot
             )
@@ -381,7 +381,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// the QR block sized to its content, and the signature with weight 1.7, separated by
             /// fixed 8 and 10 point gaps.
             /// </summary>
-            internal void ackp
+            internal void ComposeClosingBand
             (
                 QuestPDF.Fluent.RowDescriptor row
             )
@@ -390,17 +390,17 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                 System.Action<QuestPDF.Fluent.ColumnDescriptor> info;
                 // Each column-builder delegate is created once and cached in a field, so later
                 // renders reuse the same instance instead of allocating a new one.
-                if ((info = acjr) is null)
+                if ((info = noticesColumnBuilder) is null)
                 {
-                    info = (acjr = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(ackq));
+                    info = (noticesColumnBuilder = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(ComposeLegalNotices));
                 }
                 QuestPDF.Fluent.ColumnExtensions.Column(infoContainer, info);
                 row.ConstantItem(8f, QuestPDF.Infrastructure.Unit.Point);
                 QuestPDF.Infrastructure.IContainer qrContainer = row.AutoItem();
                 System.Action<QuestPDF.Fluent.ColumnDescriptor> qr;
-                if ((qr = acjs) is null)
+                if ((qr = qrColumnBuilder) is null)
                 {
-                    qr = (acjs = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(ackr));
+                    qr = (qrColumnBuilder = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(ComposeVerificationQr));
                 }
                 QuestPDF.Fluent.ColumnExtensions.Column(qrContainer, qr);
                 row.ConstantItem(10f, QuestPDF.Infrastructure.Unit.Point);
@@ -410,9 +410,9 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                         row.RelativeItem(1.7f)
                     );
                 System.Action<QuestPDF.Fluent.ColumnDescriptor> sign;
-                if ((sign = acjt) is null)
+                if ((sign = signatureColumnBuilder) is null)
                 {
-                    sign = (acjt = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(acks));
+                    sign = (signatureColumnBuilder = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(ComposeSignatureBlock));
                 }
                 QuestPDF.Fluent.ColumnExtensions.Column(signContainer, sign);
             }
@@ -422,7 +422,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// text is null or whitespace, and the VAT exemption line depends only on
             /// HasVatExemption, not on whether its text is empty.
             /// </summary>
-            internal void ackq
+            internal void ComposeLegalNotices
             (
                 QuestPDF.Fluent.ColumnDescriptor mc
             )
@@ -517,7 +517,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// Builds the verification QR code together with its caption. When no image bytes come
             /// back the image is left out, but the caption is still printed.
             /// </summary>
-            internal void ackr
+            internal void ComposeVerificationQr
             (
                 QuestPDF.Fluent.ColumnDescriptor qc
             )
@@ -617,7 +617,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// Issuer stamp and signature block: a heading, the signature image or a blank area, a
             /// signing line and the company name, all right-aligned.
             /// </summary>
-            internal void acks
+            internal void ComposeSignatureBlock
             (
                 QuestPDF.Fluent.ColumnDescriptor sc
             )
@@ -712,7 +712,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                 );
             }
 
-            internal void ackt
+            internal void ComposeFooter
             (
                 QuestPDF.Infrastructure.IContainer footer
             )
@@ -729,16 +729,16 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         /// Per-line state for a line-item row: its background, the line itself, and the owner that
         /// supplies the font size and the translator.
         /// </summary>
-        private sealed class clt
+        private sealed class LineItemRowState
         {
             public QuestPDF.Infrastructure.Color rBg;
             public DocumentLineItem l;
-            public DocumentPdfGenerator.clr acku;
-            public clt()
+            public DocumentPdfGenerator.InvoiceLayoutState owner;
+            public LineItemRowState()
             {
             }
 
-            internal QuestPDF.Infrastructure.IContainer ackv(QuestPDF.Infrastructure.IContainer c)
+            internal QuestPDF.Infrastructure.IContainer StyleLineCell(QuestPDF.Infrastructure.IContainer c)
             {
                 // ShowEntire keeps a cell from being split across pages, so a line item whose
                 // details do not fit moves whole to the next page.
@@ -750,27 +750,27 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             /// each detail line (options, serial, lot, warranty) appears only when its value is
             /// present.
             /// </summary>
-            internal void ackw(QuestPDF.Fluent.ColumnDescriptor dc)
+            internal void ComposeDescriptionCell(QuestPDF.Fluent.ColumnDescriptor dc)
             {
-                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.l.FullDesignation)), this.acku.baseFontSize - 0.5f), QuestPDF.Helpers.Colors.Black);
+                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.l.FullDesignation)), this.owner.baseFontSize - 0.5f), QuestPDF.Helpers.Colors.Black);
                 if (!string.IsNullOrWhiteSpace(this.l.OptionsDisplay))
                 {
                     QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.l.OptionsDisplay), 6.8f), QuestPDF.Helpers.Colors.Orange.Darken3);
                 }
                 if (!string.IsNullOrWhiteSpace(this.l.SerialNumber))
                 {
-                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.acku.model.T("N° Série : {0}", new object[] { this.l.SerialNumber })), 6.8f), QuestPDF.Helpers.Colors.Grey.Darken2);
+                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.owner.model.T("N° Série : {0}", new object[] { this.l.SerialNumber })), 6.8f), QuestPDF.Helpers.Colors.Grey.Darken2);
                 }
                 if (!string.IsNullOrWhiteSpace(this.l.LotNumero))
                 {
                     // The expiry suffix is added only when a lot number exists; an expiry date
                     // without a lot is not printed.
-                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.acku.model.T("Lot : {0}", new object[] { this.l.LotNumero }) + (this.l.DateExpiration.HasValue ? this.acku.model.T(" · Exp. {0:dd/MM/yyyy}", new object[] { this.l.DateExpiration.Value }) : "")), 6.8f), QuestPDF.Helpers.Colors.Blue.Darken2);
+                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.owner.model.T("Lot : {0}", new object[] { this.l.LotNumero }) + (this.l.DateExpiration.HasValue ? this.owner.model.T(" · Exp. {0:dd/MM/yyyy}", new object[] { this.l.DateExpiration.Value }) : "")), 6.8f), QuestPDF.Helpers.Colors.Blue.Darken2);
                 }
                 // A warranty of zero or fewer months prints nothing.
                 if (this.l.DureeGarantieMois > 0)
                 {
-                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.acku.model.T("Garantie : {0} mois", new object[] { this.l.DureeGarantieMois })), 6.8f), QuestPDF.Helpers.Colors.Green.Darken3);
+                    QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dc.Item(), this.owner.model.T("Garantie : {0} mois", new object[] { this.l.DureeGarantieMois })), 6.8f), QuestPDF.Helpers.Colors.Green.Darken3);
                 }
             }
         }
@@ -784,7 +784,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             public QuestPDF.Fluent.ColumnDescriptor tot;
             public QuestPDF.Infrastructure.Color netFg;
             public decimal netToPay;
-            public DocumentPdfGenerator.clr owner;
+            public DocumentPdfGenerator.InvoiceLayoutState owner;
             public TotalsRows()
             {
             }
@@ -829,7 +829,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct cjn
+        private struct RowBackgroundCapture
         {
             public global::QuestPDF.Infrastructure.Color bg;
         }
@@ -838,7 +838,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct ckp
+        private struct TotalsColumnCapture
         {
             public global::QuestPDF.Fluent.ColumnDescriptor tot;
         }
@@ -847,7 +847,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct ckv
+        private struct TableHeadBackgroundCapture
         {
             public global::QuestPDF.Infrastructure.Color headBg;
         }
@@ -856,7 +856,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct ckx
+        private struct TotalsCascadeCapture
         {
             public global::QuestPDF.Fluent.ColumnDescriptor tot;
         }
@@ -865,7 +865,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct cld
+        private struct InfoColumnCapture
         {
             public global::QuestPDF.Fluent.ColumnDescriptor info;
         }
@@ -874,7 +874,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct clh
+        private struct HeaderCellsCapture
         {
             public global::QuestPDF.Fluent.TableCellDescriptor h;
         }
@@ -883,7 +883,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct clk
+        private struct TotalsTableCapture
         {
             public global::QuestPDF.Fluent.TableDescriptor totTable;
         }
@@ -892,7 +892,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct clm
+        private struct TableCapture
         {
             public global::QuestPDF.Fluent.TableDescriptor table;
         }
@@ -901,7 +901,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         (
             global::System.Runtime.InteropServices.LayoutKind.Auto
         )]
-        private struct cls
+        private struct HeaderBackgroundCapture
         {
             public global::QuestPDF.Infrastructure.Color hBg;
         }
