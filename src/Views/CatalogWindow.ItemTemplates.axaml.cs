@@ -10,13 +10,13 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class CatalogWindow : Window
     {
-        private partial class XamlClosure_11
+        private partial class ItemTemplateBuilders
         {
             /// <summary>
             /// Each Build method returns a fresh control tree whose bindings resolve against the
             /// data context of the item being shown.
             /// </summary>
-            public static object Build_6(IServiceProvider services)
+            public static object BuildNameWithArchivedBadge(IServiceProvider services)
             {
                 var root = new StackPanel { Spacing = 1 };
 
@@ -47,7 +47,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 return root;
             }
 
-            public static object Build_7(IServiceProvider services)
+            public static object BuildNameWithDefaultStockAndBadge(IServiceProvider services)
             {
                 // The "*" column takes all width left over after the Auto column, so the badge
                 // value stays pinned to the right edge and the name and description lines get
@@ -93,7 +93,7 @@ namespace Mon_Gestionnaire_Pro.Views
                 return root;
             }
 
-            public static object Build_8(IServiceProvider services)
+            public static object BuildTrimmedName(IServiceProvider services)
             {
                 // Trimming with an ellipsis keeps a long name on one line in this compact layout
                 // instead of wrapping.
