@@ -13,9 +13,9 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class CustomersView : UserControl
     {
-        private partial class XamlClosure_18
+        private partial class RowActionsTemplateBuilders
         {
-            public static object Build_4(IServiceProvider serviceProvider)
+            public static object BuildRowActionsMenuButton(IServiceProvider serviceProvider)
             {
                 // The fully transparent background still lets the whole padded area take clicks.
                 var button = new Button
