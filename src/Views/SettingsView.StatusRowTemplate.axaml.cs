@@ -16,14 +16,14 @@ namespace Mon_Gestionnaire_Pro.Views
 {
     public partial class SettingsView : UserControl
     {
-        private partial class XamlClosure_62
+        private partial class StatusRowTemplateBuilders
         {
             /// <summary>
             /// Builds one settings row. Every binding path resolves against the inherited
             /// DataContext, so the item must expose Code, Title, Description, Warning, Status and
             /// Tone.
             /// </summary>
-            public static object Build_11(global::System.IServiceProvider serviceProvider)
+            public static object BuildStatusRow(global::System.IServiceProvider serviceProvider)
             {
                 // Only a bottom margin of 6 is set, so stacked rows are spaced apart while the
                 // first row sits flush at the top.
