@@ -11,9 +11,9 @@ namespace Mon_Gestionnaire_Pro.Views {
         /// <summary>
         /// Build
         /// </summary>
-        private partial class XamlClosure_72 {
+        private partial class CreditNoteLineTemplateBuilders {
 
-            public static object Build_1(IServiceProvider serviceProvider) {
+            public static object BuildCreditNoteLineRow(IServiceProvider serviceProvider) {
                 var row = new Border {
                     BorderThickness = new Thickness(0, 1, 0, 0),
                     Padding = new Thickness(0, 6, 0, 6)
