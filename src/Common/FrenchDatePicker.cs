@@ -19,15 +19,11 @@ public sealed class FrenchDatePicker
     public static readonly AttachedProperty<bool> EnabledProperty =
         AvaloniaProperty.RegisterAttached<FrenchDatePicker, DatePicker, bool>("Enabled");
 
-    /// <summary>
-    /// The attached property is declared as generic, so it is cast to its styled form to read and
-    /// write it.
-    /// </summary>
     public static bool GetEnabled(DatePicker picker) =>
-        picker.GetValue((StyledProperty<bool>)EnabledProperty);
+        picker.GetValue(EnabledProperty);
 
     public static void SetEnabled(DatePicker picker, bool value) =>
-        picker.SetValue((StyledProperty<bool>)EnabledProperty, value);
+        picker.SetValue(EnabledProperty, value);
 
     private static readonly ConditionalWeakTable<DatePicker, object> Wired = new();
 

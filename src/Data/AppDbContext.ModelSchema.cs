@@ -275,7 +275,7 @@ public partial class AppDbContext : DbContext
             checkCommand.Parameters.Add(param);
             checkCommand.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
             // A null scalar counts as 0, meaning the table is absent.
-            var result = System.Convert.ToInt64(checkCommand.ExecuteScalar() ?? (object)0);
+            var result = System.Convert.ToInt64(checkCommand.ExecuteScalar() ?? 0);
             return result > 0;
         }
         finally

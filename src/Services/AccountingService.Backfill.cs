@@ -57,7 +57,7 @@ public static partial class AccountingService
                 .Where(sale => sale.DateVente >= startDateOnly
                                && sale.Statut != "Annulée"
                                && sale.Statut != "Brouillon"
-                               && !postedSaleIds.Contains((int?)sale.Id))
+                               && !postedSaleIds.Contains(sale.Id))
                 .OrderBy(sale => sale.DateVente)
                 .ToListAsync();
 
@@ -104,7 +104,7 @@ public static partial class AccountingService
                 .ThenInclude(sale => sale!.Customer)
                 .Where(payment => payment.Date >= startDateOnly
                                    && payment.Montant > 0
-                                   && !postedPaymentIds.Contains((int?)payment.Id))
+                                   && !postedPaymentIds.Contains(payment.Id))
                 .OrderBy(payment => payment.Date)
                 .ToListAsync();
 
@@ -157,7 +157,7 @@ public static partial class AccountingService
                 .Include(purchaseReception => purchaseReception.Lines)
                 .ThenInclude(l => l.PurchaseLine)
                 .Where(purchaseReception => purchaseReception.DateReception >= startDateOnly
-                                             && !postedReceptionIds.Contains((int?)purchaseReception.Id))
+                                             && !postedReceptionIds.Contains(purchaseReception.Id))
                 .OrderBy(purchaseReception => purchaseReception.DateReception)
                 .ToListAsync();
 
@@ -210,7 +210,7 @@ public static partial class AccountingService
                 .Include(cashMovement => cashMovement.Session)
                 .Where(cashMovement => cashMovement.Date >= startDateOnly
                                        && cashMovement.SourceType == null
-                                       && !postedCashMovementIds.Contains((int?)cashMovement.Id))
+                                       && !postedCashMovementIds.Contains(cashMovement.Id))
                 .OrderBy(cashMovement => cashMovement.Date)
                 .ToListAsync();
 
@@ -255,7 +255,7 @@ public static partial class AccountingService
                 .Include(c => c.Sale)
                 .Include(c => c.Customer)
                 .Where(c => c.Date >= startDateOnly
-                            && !postedCreditNoteIds.Contains((int?)c.Id))
+                            && !postedCreditNoteIds.Contains(c.Id))
                 .OrderBy(c => c.Date)
                 .ToListAsync();
 
@@ -301,7 +301,7 @@ public static partial class AccountingService
                 .ThenInclude(c => c!.Customer)
                 .Where(r => r.Date >= startDateOnly
                              && r.Montant > 0
-                             && !postedRefundIds.Contains((int?)r.Id))
+                             && !postedRefundIds.Contains(r.Id))
                 .OrderBy(r => r.Date)
                 .ToListAsync();
 
@@ -348,7 +348,7 @@ public static partial class AccountingService
             var expenses = await db.Expenses
                 .Where(expense => expense.Date >= startDateOnly
                                   && expense.Statut != "Annulee"
-                                  && !postedExpenseIds.Contains((int?)expense.Id))
+                                  && !postedExpenseIds.Contains(expense.Id))
                 .OrderBy(expense => expense.Date)
                 .ToListAsync();
 
@@ -393,7 +393,7 @@ public static partial class AccountingService
                 .Include(supplierPayment => supplierPayment.Supplier)
                 .Where(supplierPayment => supplierPayment.Date >= startDateOnly
                                           && supplierPayment.Mode != "CreditFournisseur"
-                                          && !postedSupplierPaymentIds.Contains((int?)supplierPayment.Id))
+                                          && !postedSupplierPaymentIds.Contains(supplierPayment.Id))
                 .OrderBy(supplierPayment => supplierPayment.Date)
                 .ToListAsync();
 
@@ -443,7 +443,7 @@ public static partial class AccountingService
             var supplierCreditNotes = await db.SupplierCreditNotes
                 .Include(c => c.Supplier)
                 .Where(c => c.Date >= startDateOnly
-                            && !postedSupplierCreditNoteIds.Contains((int?)c.Id))
+                            && !postedSupplierCreditNoteIds.Contains(c.Id))
                 .OrderBy(c => c.Date)
                 .ToListAsync();
 
@@ -490,7 +490,7 @@ public static partial class AccountingService
             var supplierRefundsReceived = await db.SupplierRefundsReceived
                 .Include(supplierRefundReceived => supplierRefundReceived.Supplier)
                 .Where(supplierRefundReceived => supplierRefundReceived.Date >= startDateOnly
-                                                 && !postedSupplierRefundIds.Contains((int?)supplierRefundReceived.Id))
+                                                 && !postedSupplierRefundIds.Contains(supplierRefundReceived.Id))
                 .OrderBy(supplierRefundReceived => supplierRefundReceived.Date)
                 .ToListAsync();
 

@@ -219,7 +219,7 @@ namespace Mon_Gestionnaire_Pro.Services
                             "64" => -pImpots,
                             "65" => -pAutresCharges,
                             "SIG-NET" => pResNet,
-                            _ => (decimal?)null
+                            _ => null
                         };
                     }
                 }

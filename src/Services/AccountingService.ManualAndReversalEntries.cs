@@ -299,8 +299,8 @@ namespace Mon_Gestionnaire_Pro.Services
             bool noTiers = string.IsNullOrWhiteSpace(tiersType) && !tiersId.HasValue;
             // A null tiers type or id is passed as DBNull, so "{n} IS NULL" is true in SQL and
             // that criterion matches every line.
-            object tiersTypeParam = !string.IsNullOrWhiteSpace(tiersType) ? (object)tiersType! : DBNull.Value;
-            object tiersIdParam = tiersId.HasValue ? (object)tiersId.Value : DBNull.Value;
+            object tiersTypeParam = !string.IsNullOrWhiteSpace(tiersType) ? tiersType! : DBNull.Value;
+            object tiersIdParam = tiersId.HasValue ? tiersId.Value : DBNull.Value;
 
             string sql;
             object[] parameters;
@@ -347,7 +347,7 @@ namespace Mon_Gestionnaire_Pro.Services
 
             var rows = await db.Database.SqlQueryRaw<LedgerSumRow>(sql, parameters).ToListAsync();
             // Each row's cents are turned back into decimal amounts, keyed by account id.
-            return rows.ToDictionary(r => r.AccountId, r => ((decimal)r.D / 100m, (decimal)r.C / 100m));
+            return rows.ToDictionary(r => r.AccountId, r => (r.D / 100m, r.C / 100m));
         }
 
         // ============================================================
@@ -376,7 +376,7 @@ namespace Mon_Gestionnaire_Pro.Services
                 var sums = (await db.Database.SqlQueryRaw<MonthlyClassSumRow>(
                         "SELECT CAST(strftime('%m', e.Date) AS INTEGER) AS Mois, a.Classe AS Classe, SUM(CAST(ROUND(CAST(l.Debit AS REAL) * 100) AS INTEGER)) AS D, SUM(CAST(ROUND(CAST(l.Credit AS REAL) * 100) AS INTEGER)) AS C FROM JournalEntries e JOIN JournalLines l ON l.EntryId = e.Id JOIN Accounts a ON a.Id = l.AccountId WHERE e.FiscalYearId = {0} AND a.Classe IN (6, 7) AND NOT (COALESCE(e.Source, '') = 'Cloture' AND COALESCE(e.Piece, '') LIKE '%-RES') GROUP BY 1, 2",
                         fiscalYearId).ToListAsync())
-                    .Select(r => new { r.Mois, r.Classe, Debit = (decimal)r.D / 100m, Credit = (decimal)r.C / 100m })
+                    .Select(r => new { r.Mois, r.Classe, Debit = r.D / 100m, Credit = r.C / 100m })
                     .ToList();
 
                 string[] moisNoms = { "Jan", "Fév", "Mar", "Avr", "Mai", "Juin", "Juil", "Août", "Sep", "Oct", "Nov", "Déc" };

@@ -134,8 +134,8 @@ namespace Mon_Gestionnaire_Pro.Services
                     .ToListAsync())
                     .GroupBy(rl => rl.PurchaseLine!.TauxTVA)
                     .ToDictionary(grouping => grouping.Key, source => (
-                        HT: source.Sum(l => (decimal)(l.Quantite * l.PurchaseLine!.CoutUnitaireHT)),
-                        TVA: source.Sum(l => System.Math.Round((decimal)(l.Quantite * l.PurchaseLine!.CoutUnitaireHT) * (l.PurchaseLine!.TauxTVA / 100m)))
+                        HT: source.Sum(l => l.Quantite * l.PurchaseLine!.CoutUnitaireHT),
+                        TVA: source.Sum(l => System.Math.Round(l.Quantite * l.PurchaseLine!.CoutUnitaireHT * (l.PurchaseLine!.TauxTVA / 100m)))
                     ));
 
                 var ventilationDepenses = (await db.Expenses.AsNoTracking()

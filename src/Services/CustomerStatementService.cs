@@ -74,7 +74,7 @@ public static class CustomerStatementService
         }
 
         // Solde d'ouverture (Mise en service) : créance client antérieure + ses encaissements
-        var goLiveDate = db.GoLives.AsNoTracking().Where(g => g.Statut == "Validee").Select(g => (DateTime?)g.DateBascule).FirstOrDefault();
+        var goLiveDate = db.GoLives.AsNoTracking().Where(g => g.Statut == "Validee").Select(g => g.DateBascule).FirstOrDefault();
         var openings = db.OpeningBalanceItems.AsNoTracking().Where(i => i.Type == "Client" && i.Statut == "Valide" && i.TiersId == customerId).ToList();
         var openingIds = openings.Select(i => i.Id).ToList();
         var openingPayments = openingIds.Count == 0 ? new List<Payment>() : db.Payments.AsNoTracking().Where(p => p.OpeningBalanceItemId != null && openingIds.Contains(p.OpeningBalanceItemId.Value)).ToList();

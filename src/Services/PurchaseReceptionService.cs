@@ -82,7 +82,7 @@ public static class PurchaseReceptionService
         // any other by its Id.
         using var _warehouseCtx = request.Warehouse is null
             ? null
-            : WarehouseContext.Use(request.Warehouse.EstPrincipal ? (int?)null : request.Warehouse.Id);
+            : WarehouseContext.Use(request.Warehouse.EstPrincipal ? null : request.Warehouse.Id);
 
         ArgumentNullException.ThrowIfNull(currentUser);
         if (!currentUser.CanReceivePurchases)

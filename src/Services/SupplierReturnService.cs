@@ -132,7 +132,7 @@ public static class SupplierReturnService
         // supplier.Id, and the method throws.
         if (request.ReceptionId is not null &&
             await db.PurchaseReceptions.Where(r => r.Id == request.ReceptionId.Value)
-                .Select(r => (int?)r.PurchaseOrder.SupplierId).FirstOrDefaultAsync() != supplier.Id)
+                .Select(r => r.PurchaseOrder.SupplierId).FirstOrDefaultAsync() != supplier.Id)
             throw new InvalidOperationException("La réception d'origine n'appartient pas à ce fournisseur.");
 
         var now = DateTime.Now;
@@ -467,7 +467,7 @@ public static class SupplierReturnService
         {
             if (remaining <= 0) break;
             // Reste is converted to decimal; debts with nothing left are skipped.
-            decimal take = Math.Min(remaining, (decimal)debt.Reste);
+            decimal take = Math.Min(remaining, debt.Reste);
             if (take <= 0) continue;
             creditNote.Allocations.Add(new SupplierCreditAllocation { SourceType = debt.SourceType, SourceId = debt.SourceId, Montant = take });
             remaining -= take;

@@ -153,7 +153,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             UniteMesure = displayedUnit;
             var purchaseUnit = string.IsNullOrWhiteSpace(product.UniteAchat) ? null : product.UniteAchat.Trim();
             var displayedPurchase = purchaseUnit == null
-                ? (string?)null
+                ? null
                 : CatalogService.ResolveUnit(_loadedUnits, purchaseUnit)?.Name ?? purchaseUnit;
             // A null or blank purchase unit maps to the "no purchase unit" entry, which is already
             // in the list and is never added twice.

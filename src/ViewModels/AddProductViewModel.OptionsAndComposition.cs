@@ -34,7 +34,7 @@ public partial class AddProductViewModel : ViewModelBase
         input.TracksLots = IsStocked && TracksLots;
         // Blank or non-numeric text clears the alert delay to null rather than failing;
         // surrounding spaces are trimmed first.
-        input.ExpiryAlertDays = int.TryParse(ExpiryAlertDaysText?.Trim(), out var j) ? j : (int?)null;
+        input.ExpiryAlertDays = int.TryParse(ExpiryAlertDaysText?.Trim(), out var j) ? j : null;
         input.OpeningLots = _openingLots;
         // An opening lot is created only when a lot number is typed; with an unknown date the
         // expiry is sent as null and the flag carries the reason.

@@ -594,7 +594,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 db.Sales.Add(draft);
                 // The draft is saved first so that the database assigns draft.Id, which every
                 // SaleLine below needs as its SaleId.
-                await ((DbContext)db).SaveChangesAsync();
+                await db.SaveChangesAsync();
 
                 foreach (var item in CartLines)
                 {
@@ -686,7 +686,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     }
                 }
 
-                await ((DbContext)db).SaveChangesAsync();
+                await db.SaveChangesAsync();
                 await transaction.CommitAsync();
                 // The autosave snapshot is cleared only after the commit, so if the hold fails the
                 // cart is still recoverable.

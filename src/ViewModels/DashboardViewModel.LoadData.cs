@@ -353,11 +353,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         unshiftClientsDebiteursCount = unshiftOpenCount;
 
                         var openDebts = SupplierDebtService.OpenDebts(db);
-                        // Casting each balance to long drops its fractional part before summing.
-                        // For example, 12.75 adds 12.
-                        unshiftDettesFournisseurs = openDebts.Sum(d => (long)d.Reste);
+                        unshiftDettesFournisseurs = openDebts.Sum(d => d.Reste);
                         var overdue = openDebts.Where(d => d.Statut == "Échue");
-                        unshiftDettesEchues = overdue.Sum(d => (long)d.Reste);
+                        unshiftDettesEchues = overdue.Sum(d => d.Reste);
                         unshiftDettesEchuesCount = overdue.Count();
 
                         // Unallocated supplier credit is subtracted over all dates, not only the
@@ -396,7 +394,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         // when no count has been validated.
                         unshiftLastInventoryDate = db.InventoryCounts.AsNoTracking()
                             .Where(counted => counted.Statut == "Valide")
-                            .Max(counted => (DateTime?)counted.DateValidation);
+                            .Max(counted => counted.DateValidation);
                         unshiftMissingSerials = db.SerialNumbers.AsNoTracking()
                             .Count(serial => serial.Statut == "Manquant");
                     }

@@ -105,7 +105,7 @@ public partial class ExpensesViewModel : PagedListViewModel
         // from the Statut column. It is therefore independent of every filter on the screen.
         var aPayer = await SupplierDebtService.OpenDebts(db).Where(d => d.SourceType == "Expense")
             .SumAsync(d => d.Reste);
-        APayerDisplay = AppConfig.FormatAmount((decimal)aPayer);
+        APayerDisplay = AppConfig.FormatAmount(aPayer);
 
         var query = BuildQuery(db);
         // Paging is set from the filtered count before the page is read. This way CurrentPage and

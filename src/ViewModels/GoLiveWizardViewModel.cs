@@ -214,7 +214,7 @@ public partial class GoLiveWizardViewModel : ViewModelBase
             // stored confirmation does not write it straight back to the database.
             _loading = true;
             PlannedDate = state?.DateBasculePrevue is DateTime planned
-                ? new DateTimeOffset(planned) : (DateTimeOffset?)null;
+                ? new DateTimeOffset(planned) : null;
             NoCostConfirmed = state?.StockSansCoutConfirme == true;
             _loading = false;
 

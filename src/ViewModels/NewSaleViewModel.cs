@@ -937,7 +937,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         Mode = paymentMode,
                         Montant = MontantPaye,
                         Reference = string.IsNullOrWhiteSpace(TransactionReference) ? null : TransactionReference,
-                        TreasuryAccountId = IsCashSelected ? (int?)null : SelectedTreasuryAccount?.Id
+                        TreasuryAccountId = IsCashSelected ? null : SelectedTreasuryAccount?.Id
                     }
                 };
 
@@ -1532,7 +1532,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
         {
             // Article simple : clé neutre. Article à variantes : la ligne est propre à la
             // variante (et à sa sélection d'options) — deux choix du même produit ne fusionnent pas.
-            int? variantId = product.HasVariants ? variant?.Id : (int?)null;
+            int? variantId = product.HasVariants ? variant?.Id : null;
             string optionsKey = SaleCartLineItem.KeyOf(options ?? new List<SaleOptionInput>());
 
             var existingLine = CartLines.FirstOrDefault(l => l.IsFor(product.Id, variantId, optionsKey) && !l.TracksSerialNumbers);
@@ -1564,7 +1564,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             List<SaleOptionInput> options = null, bool hasGroups = false)
         {
             // Numéros déjà retenus pour CETTE variante dans le panier (exclus du choix).
-            int? variantId = product.HasVariants ? variant?.Id : (int?)null;
+            int? variantId = product.HasVariants ? variant?.Id : null;
             string optionsKey = SaleCartLineItem.KeyOf(options ?? new List<SaleOptionInput>());
             var existingLine = CartLines.FirstOrDefault(l => l.IsFor(product.Id, variantId, optionsKey) && l.TracksSerialNumbers);
             var excluded = existingLine?.SerialNumbers.Select(s => s.Id).ToList() ?? new List<int>();

@@ -120,7 +120,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
             // An empty or whitespace search shows every loaded number.
             var q = SearchText?.Trim();
             var result = string.IsNullOrWhiteSpace(q)
-                ? (IEnumerable<SelectableSerialItem>)_allSerials
+                ? _allSerials
                 : _allSerials.Where(s => s.Numero.Contains(q, StringComparison.OrdinalIgnoreCase));
 
             foreach (var s in result)

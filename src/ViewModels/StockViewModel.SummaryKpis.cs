@@ -39,7 +39,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     return;
                 }
 
-                TotalProductsInStock = await allStockedProducts.SumAsync(p => (decimal)p.Quantity);
+                TotalProductsInStock = await allStockedProducts.SumAsync(p => p.Quantity);
                 // Summed in SQL per row; e.g. 3 units at 1500 plus 2 at 250 gives 5000, formatted
                 // with the current culture's group separator.
                 var stockValue = await allStockedProducts.SumAsync(p => p.Quantity * p.PrixAchat);

@@ -376,7 +376,7 @@ public partial class SuppliersViewModel : ViewModelBase
                     openOrders: db.PurchaseOrders.Count(o => o.Statut == "En cours" || o.Statut == "Partielle"),
                     openSuppliers: db.PurchaseOrders
                         .Where(o => o.Statut == "En cours" || o.Statut == "Partielle")
-                        .Select(o => (int?)o.SupplierId)
+                        .Select(o => o.SupplierId)
                         .Distinct()
                         .Count(id => id != null),
                     lateOrders: db.PurchaseOrders

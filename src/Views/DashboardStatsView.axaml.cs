@@ -81,13 +81,13 @@ namespace Mon_Gestionnaire_Pro.Views
                         // Slice labels appear only for slices of at least 7 % of the total, e.g. 3
                         // of 50 (6 %) gets no label while 4 of 50 shows "8%"; an all-zero total
                         // yields empty labels.
-                        return total > 0 && (double)p.Model! / total >= 0.07 ? $"{(double)p.Model! / total * 100:0}%" : "";
+                        return total > 0 && p.Model! / total >= 0.07 ? $"{p.Model! / total * 100:0}%" : "";
                     },
                     DataLabelsPaint  = new SolidColorPaint(DashChartHelpers.Hex("#0F2027")),
                     ToolTipLabelFormatter = p =>
                     {
                         double total = vm.Resolutions.Sum(x => x.Count);
-                        return $"{p.Coordinate.PrimaryValue} — {p.Coordinate.PrimaryValue} ({(double)p.Model! / total * 100:0}%)";
+                        return $"{p.Coordinate.PrimaryValue} — {p.Coordinate.PrimaryValue} ({p.Model! / total * 100:0}%)";
                     }
                 })
                 .ToArray();

@@ -14,10 +14,9 @@ namespace Mon_Gestionnaire_Pro.Views;
 public partial class HelpCenterWindow : Window
 {
     /// <summary>
-    /// Chains to the constructor taking a nullable string; the cast picks that overload when
-    /// passing null.
+    /// Chains to the constructor taking a nullable string.
     /// </summary>
-    public HelpCenterWindow() : this((string?)null)
+    public HelpCenterWindow() : this(null)
     {
     }
 

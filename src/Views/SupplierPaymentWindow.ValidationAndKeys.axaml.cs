@@ -52,7 +52,7 @@ public partial class SupplierPaymentWindow : Window
 
         // An amount above a debt's remaining balance is rejected before the request is built, so
         // the service never receives an allocation that would overpay one debt.
-        var overpaid = _rows.FirstOrDefault(r => r.IsSelected && r.Montant > (decimal)r.Debt.Reste);
+        var overpaid = _rows.FirstOrDefault(r => r.IsSelected && r.Montant > r.Debt.Reste);
         if (overpaid is not null)
         {
             ShowError($"Le montant affecté à {overpaid.Debt.Piece} dépasse son reste dû ({overpaid.Debt.FormattedReste}).");

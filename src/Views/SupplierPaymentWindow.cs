@@ -324,7 +324,7 @@ public partial class SupplierPaymentWindow : Window
             // Without an amount to distribute, every debt gets its full remainder. Otherwise the
             // amount is consumed oldest due date first, for example 150 over remainders 100 and 80
             // gives 100 then 50. Rows after the amount runs out get 0 and are unselected.
-            var alloc = toAll ? (decimal)row.Debt.Reste : Math.Min(amount, (decimal)row.Debt.Reste);
+            var alloc = toAll ? row.Debt.Reste : Math.Min(amount, row.Debt.Reste);
             if (alloc > 0)
             {
                 row.IsSelected = true;

@@ -190,7 +190,7 @@ public partial class SupplierReturnWindow : Window
         ReturnLineRow row;
         if (p.TracksSerialNumbers)
         {
-            var picked = (LstSerials.SelectedItems as System.Collections.IList)?.OfType<ReturnSerialOption>().ToList()
+            var picked = LstSerials.SelectedItems?.OfType<ReturnSerialOption>().ToList()
                          ?? new List<ReturnSerialOption>();
             // For serialised products the selected serials are the quantity, so a line with none
             // is refused.

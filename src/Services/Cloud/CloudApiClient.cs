@@ -549,7 +549,7 @@ public sealed class CloudApiClient : IDisposable
                     Rccm: Text(customer, "rccm"),
                     RegimeImposition: Text(customer, "regimeImposition"),
                     ExternalUid: Text(customer, "externalUid"),
-                    PaymentDays: customer.TryGetProperty("paymentDays", out var pd) && pd.ValueKind == JsonValueKind.Number ? pd.GetInt32() : (int?)null));
+                    PaymentDays: customer.TryGetProperty("paymentDays", out var pd) && pd.ValueKind == JsonValueKind.Number ? pd.GetInt32() : null));
             }
         }
 
@@ -575,7 +575,7 @@ public sealed class CloudApiClient : IDisposable
                     ExternalUid: Text(supplier, "externalUid"),
                     Rccm: Text(supplier, "rccm"),
                     PaymentTerms: Text(supplier, "paymentTerms"),
-                    DeliveryDays: supplier.TryGetProperty("deliveryDays", out var dd) && dd.ValueKind == JsonValueKind.Number ? dd.GetInt32() : (int?)null,
+                    DeliveryDays: supplier.TryGetProperty("deliveryDays", out var dd) && dd.ValueKind == JsonValueKind.Number ? dd.GetInt32() : null,
                     City: Text(supplier, "city"),
                     Country: Text(supplier, "country"),
                     BusinessDomain: Text(supplier, "businessDomain"),

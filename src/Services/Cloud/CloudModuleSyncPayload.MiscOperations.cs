@@ -106,11 +106,11 @@ internal static partial class CloudModuleSyncPayload
                 && existing.MontantHT == dto.MontantHT
                 && existing.MontantTVA == dto.MontantTVA
                 && existing.TauxTVA == dto.TauxTVA
-                && existing.AccountId == (string.IsNullOrWhiteSpace(dto.AccountNumero) ? (int?)null
+                && existing.AccountId == (string.IsNullOrWhiteSpace(dto.AccountNumero) ? null
                     : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.AccountNumero, dto.Libelle, ct)).Id)
-                && existing.TreasuryAccountId == (string.IsNullOrWhiteSpace(dto.TreasuryAccountNumero) ? (int?)null
+                && existing.TreasuryAccountId == (string.IsNullOrWhiteSpace(dto.TreasuryAccountNumero) ? null
                     : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.TreasuryAccountNumero, "Trésorerie", ct)).Id)
-                && existing.DestinationAccountId == (string.IsNullOrWhiteSpace(dto.DestinationAccountNumero) ? (int?)null
+                && existing.DestinationAccountId == (string.IsNullOrWhiteSpace(dto.DestinationAccountNumero) ? null
                     : (await ResolveOrCreateAccountAsync(db, allAccounts, dto.DestinationAccountNumero, "Trésorerie", ct)).Id)
                 && sameLines)
             {

@@ -56,7 +56,7 @@ internal static partial class CloudModuleSyncPayload
 
             Supplier supplier = await ResolveOrCreateSupplierAsync(db, suppliers, payload.SupplierName, null, ct);
             int? accountId = string.IsNullOrWhiteSpace(payload.TreasuryAccountNumero)
-                ? (int?)null
+                ? null
                 : (await ResolveOrCreateAccountAsync(db, accounts, payload.TreasuryAccountNumero, "Trésorerie", ct)).Id;
 
             var p = new SupplierPayment

@@ -490,7 +490,7 @@ public static partial class CloudPayloads
     {
         // Variant id and label are dropped for products without variants; the label is also
         // dropped for the default variant, while its reference still replaces the product's.
-        var vid = product.HasVariants ? variant?.Id : (int?)null;
+        var vid = product.HasVariants ? variant?.Id : null;
         var vlib = product.HasVariants && variant is { IsDefault: false } ? variant.Libelle : null;
         var refer = product.HasVariants && variant != null ? variant.Reference : product.Reference;
         return new

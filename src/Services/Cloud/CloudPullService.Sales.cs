@@ -59,7 +59,7 @@ public static partial class CloudPullService
             var customer = ResolveCustomer(customers, dto.CustomerName, dto.CustomerPhone);
             var user = ResolveUser(users, dto.CashierName, dto.CreatedByUserName);
             var cashSessionId = string.IsNullOrWhiteSpace(dto.CashSessionNumber)
-                ? (int?)null
+                ? null
                 : cashSessions.FirstOrDefault(cs => string.Equals(cs.Numero.Trim(), dto.CashSessionNumber.Trim(), StringComparison.OrdinalIgnoreCase))?.Id;
 
             if (existing is not null)

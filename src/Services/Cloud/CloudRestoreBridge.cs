@@ -159,8 +159,8 @@ public static class CloudRestoreBridge
                     // skipped.
                     if (Convert.ToInt64(await exists.ExecuteScalarAsync()) > 0) continue;
                     // Numéro de séquence déjà occupé : réinséré avec un numéro local libre.
-                    ((SqliteParameter)insert.Parameters["$seq"]).Value = state.NextDeviceSeq++;
-                    ((SqliteParameter)insert.Parameters["$device"]).Value = (object?)state.DeviceId ?? DBNull.Value;
+                    insert.Parameters["$seq"].Value = state.NextDeviceSeq++;
+                    insert.Parameters["$device"].Value = (object?)state.DeviceId ?? DBNull.Value;
                     await insert.ExecuteNonQueryAsync();
                 }
 

@@ -158,7 +158,7 @@ public static class FiscalConfig
         WalkInPhone = Get("WalkInPhone", string.Empty);
         WalkInEmail = Get("WalkInEmail", string.Empty);
         // An empty or non-numeric stored balance leaves it unknown (null) rather than zero.
-        StickerBalance = int.TryParse(Get("StickerBalance", string.Empty), out var b) ? b : (int?)null;
+        StickerBalance = int.TryParse(Get("StickerBalance", string.Empty), out var b) ? b : null;
         // Only the exact string "True" enables the warning, matching what Save writes.
         StickerWarning = Get("StickerWarning", "False") == "True";
     }

@@ -34,7 +34,7 @@ public static partial class ImportService
                 Numero = h.SerialNumber.Numero,
                 Produit = h.SerialNumber.Product.Name,
                 h.DateVente,
-                Client = h.Customer != null ? h.Customer.Nom : null as string,
+                Client = h.Customer != null ? h.Customer.Nom : null,
                 FactureOrigine = h.FactureOrigine,
             })
             .FirstOrDefaultAsync();

@@ -240,7 +240,7 @@ public static class MiscOperationQueryService
                 });
             }
             entryIds = await db.JournalEntries.AsNoTracking()
-                .Where(j => j.SourceType == "Expense" && j.SourceId == (int?)e.Id)
+                .Where(j => j.SourceType == "Expense" && j.SourceId == e.Id)
                 .Select(j => j.Id).ToListAsync();
             entityType = "Expense";
             // The audit key is the id as invariant text, to match how audit entries are written.

@@ -58,7 +58,7 @@ public static class PackagingDepositService
             ItemLabel = itemLabel.Trim(),
             Quantity = quantity,
             UnitDeposit = unitDeposit,
-            TotalAmount = Math.Round((decimal)quantity * unitDeposit),
+            TotalAmount = Math.Round(quantity * unitDeposit),
             Type = "Consignation",
             CreatedAt = DateTime.Now
         };
@@ -87,7 +87,7 @@ public static class PackagingDepositService
         if (quantity <= 0 || unitDeposit <= 0)
             throw new ArgumentException("La quantité et le tarif de consigne doivent être supérieurs à zéro.");
 
-        var totalRefund = Math.Round((decimal)quantity * unitDeposit);
+        var totalRefund = Math.Round(quantity * unitDeposit);
         var customerId = customer?.IsClientComptant == false ? customer.Id : (int?)null;
         var label = $"Déconsignation {quantity} × {itemLabel.Trim()}"
                     + (customer is not null && !customer.IsClientComptant ? $" ({customer.Nom})" : string.Empty);

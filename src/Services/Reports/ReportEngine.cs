@@ -40,7 +40,7 @@ public static class ReportEngine
                 // parameter.
                 parameter.ParameterName = key.StartsWith('@') ? key : "@" + key;
                 // Les decimal ne passent pas par le fournisseur -> REAL.
-                parameter.Value = (object?)value is decimal d ? (double)d : value ?? DBNull.Value;
+                parameter.Value = value is decimal d ? (double)d : value ?? DBNull.Value;
                 command.Parameters.Add(parameter);
             }
         }

@@ -309,7 +309,7 @@ public static class WarehouseService
         var principal = await PrincipalAsync(db);
         // key is null for the principal. Serial numbers stored with null or with the principal's
         // Id both count as principal stock.
-        int? key = warehouseId == principal.Id ? null : (int?)warehouseId;
+        int? key = warehouseId == principal.Id ? null : warehouseId;
         return await db.SerialNumbers.AsNoTracking()
             .Where(s => s.ProductId == productId
                      && (variantId == null || s.VariantId == variantId)
