@@ -96,6 +96,15 @@ public class ImportAndGoLiveTests
         Assert.Equal((1500m, 1000m, 5m, category), (product.Price, product.PrixAchat, product.Quantity, product.Category!.Name));
         Assert.Equal(50000m, (await db.Customers.AsNoTracking().SingleAsync(c => c.Nom == customer)).PlafondCredit);
         Assert.True(await db.Suppliers.AnyAsync(s => s.Name == supplier));
+
+        // A variant row left without a reference is not given the one a later row of the file takes.
+        string model = Unique("VAR");
+        var (_, variants) = await ImportTemplateAsync(TestEnvironment.Db, admin, "Produits", new(),
+            [("reference", model), ("designation", "Article à variantes"), ("prix", "1500"), ("attribut1", "Taille"), ("valeur1", "M")],
+            [("reference", model), ("attribut1", "Taille"), ("valeur1", "L"), ("refvariante", model + "-M")]);
+        Assert.NotNull(variants);
+        var references = await db.ProductVariants.AsNoTracking().Where(v => v.Product.Reference == model).Select(v => v.Reference).ToListAsync();
+        Assert.Equal(2, references.Distinct().Count());
     }
 
     [Fact] // J63: a bad row is reported with its line; the rest imports once errors are skipped

@@ -200,7 +200,7 @@ public static partial class ImportAnalyzer
             while (byReference.ContainsKey(candidate)
                    || variantByReference.ContainsKey(candidate)
                    || fileReferences.Contains(candidate)
-                   || variantReferences.Duplicates(candidate.ToUpperInvariant()) != null
+                   || variantReferences.Contains(candidate.ToUpperInvariant())
                    || analysis.GeneratedVariantReferences.Contains(candidate))
             {
                 candidate = $"{proposed}-{suffix}";

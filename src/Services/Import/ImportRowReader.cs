@@ -255,6 +255,9 @@ internal sealed class DuplicateTracker
         return key.Length > 0 && _rows.TryGetValue(key, out var rows) && rows.Count > 1 ? rows : null;
     }
 
+    /// <summary>True when the key was added at least once, even without a duplicate.</summary>
+    public bool Contains(string key) => _rows.ContainsKey(key);
+
     /// <summary>
     /// Rows are indexes into the table and are mapped to file lines; past twelve, the list is cut
     /// and the total appended, e.g. 15 rows give twelve numbers then "(15 lignes)".
