@@ -304,6 +304,24 @@ public class PurchasesAndCustomersTests
         Assert.Equal("Appel", vm.Targets.Single(t => t.CustomerId == customer.Id).DernierCanal);
     }
 
+    // The Clients page's « Exporter PDF » prints every filtered customer, not only the page shown.
+    [Fact]
+    public async Task Customer_list_pdf_export_takes_every_filtered_customer_not_one_page()
+    {
+        SignIn();
+        for (var i = 0; i <= 10; i++) NewCustomer();   // more than the page size of 10
+        var vm = new CustomersViewModel();
+        IReadOnlyList<Customer>? exported = null;
+        vm.ExportCustomersListPdfAsync = (list, _) => { exported = list; return Task.CompletedTask; };
+        for (var i = 0; i < 200 && (vm.IsLoading || vm.FilteredCustomers.Count == 0); i++) await Task.Delay(50);
+        Assert.Equal(vm.PageSize, vm.FilteredCustomers.Count);
+
+        await vm.ExportListPdfCommand.ExecuteAsync(null);
+
+        Assert.True(vm.TotalFilteredCount > vm.PageSize);
+        Assert.Equal(vm.TotalFilteredCount, exported!.Count);
+    }
+
     // ── J49: an expense posts its entry (side panel operation and older expense window) ──────
 
     [Fact]

@@ -69,6 +69,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
 
         private bool _reloadPending;
 
+        // Every filtered customer of the last load, in list order and with its statistics: the
+        // page is cut from it, and the PDF export takes it whole.
+        private List<Customer> _allFilteredCustomers = new();
+
         public ObservableCollection<Customer> FilteredCustomers { get; } = new();
 
         public CustomersViewModel()
@@ -204,6 +208,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 if (HasNoCustomersOverall)
                 {
                     FilteredCustomers.Clear();
+                    _allFilteredCustomers = new();
                     TotalFilteredCount = 0;
                     TotalPages = 1;
                     UpdatePaginationState();
@@ -299,12 +304,10 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         break;
                 }
 
-                // Exécution paginée
-                var pageList = (SelectedSortIndex == 2 || SelectedSortIndex == 3)
-                    ? await sortedQuery.ToListAsync()
-                    : await sortedQuery.Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToListAsync();
+                // Exécution sur l'ensemble filtré (la page en est extraite ci-dessous)
+                var pageList = await sortedQuery.ToListAsync();
 
-                // Enrichir les éléments de la page actuelle avec les statistiques agrégées
+                // Enrichir les clients filtrés avec les statistiques agrégées
                 foreach (var c in pageList)
                 {
                     if (statsDict.TryGetValue(c.Id, out var stats))
@@ -321,11 +324,13 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     }
                 }
 
-                // Tri spécifique en C# sur l'ensemble filtré puis pagination pour les solde dû et CA réalisé
+                // Tri spécifique en C# sur l'ensemble filtré pour les solde dû et CA réalisé, puis pagination
                 if (SelectedSortIndex == 2) // Solde dû
-                    pageList = pageList.OrderByDescending(c => c.SoldeDu).Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToList();
+                    pageList = pageList.OrderByDescending(c => c.SoldeDu).ToList();
                 else if (SelectedSortIndex == 3) // CA réalisé
-                    pageList = pageList.OrderByDescending(c => c.TotalAchats).Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToList();
+                    pageList = pageList.OrderByDescending(c => c.TotalAchats).ToList();
+                _allFilteredCustomers = pageList;
+                pageList = pageList.Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToList();
 
                 FilteredCustomers.Clear();
                 foreach (var c in pageList)
@@ -578,8 +583,8 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     2 => "Archivés",
                     _ => "Tous les clients actifs"
                 };
-                // Only the current page is exported, not every filtered customer.
-                await ExportCustomersListPdfAsync(FilteredCustomers.ToList(), filterLabel);
+                // Every filtered customer is exported, not only the current page.
+                await ExportCustomersListPdfAsync(_allFilteredCustomers, filterLabel);
             }
         }
     }

@@ -250,7 +250,7 @@ public partial class MainWindow : Window
             ShowMessageAsync);
     }
 
-    /// <summary>Export PDF de la liste clients affichée.</summary>
+    /// <summary>Export PDF de la liste clients filtrée (toutes ses pages).</summary>
     private async Task ExportCustomersListPdfAsync(IReadOnlyList<Customer> list, string filterName)
     {
         var fileName = $"liste_clients_{DateTime.Now:yyyyMMdd_HHmm}.pdf";
