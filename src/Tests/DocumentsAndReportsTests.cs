@@ -141,6 +141,25 @@ public class DocumentsAndReportsTests
         Assert.InRange(pdf.Pages[0].Width.Millimeter, 79, 81);
     }
 
+    // J21: a sale paid in part at the till and settled later the same day (« Encaisser ») is
+    // printed on its invoice with cash payment terms.
+    [Fact]
+    public async Task SaleInvoice_SettledLaterTheSameDay_IsPrintedAsCash()
+    {
+        var admin = await SalesData.AdminAsync();
+        CurrentSession.CurrentUser = admin;
+        var product = SalesData.Product(5);
+        var line = new SaleLineInput { ProductId = product.Id, ProductName = product.Name, Reference = product.Reference, Quantite = 1, PrixUnitaireTTC = 1180m, CoutAchatUnitaire = 500m, TauxTva = 18m };
+        var t = SaleService.CalculateTotals([line], 0m, "%");
+        var sale = await SaleService.ExecuteSaleTransactionAsync([line], [new SalePaymentInput { Montant = 500m }], SalesData.Customer(), DateTime.Now,
+            t.TotalTTC, t.SousTotalHT, t.TotalTVA, t.TotalRemise, 500m, 500m, 0m, admin.Id, null);
+        using (var db = TestEnvironment.Db())
+            await SaleService.RegisterCustomerPaymentAsync(db, sale.Id, 680m, "Espèces", null, DateTime.Now, admin.Id);
+
+        var vm = new SaleDetailViewModel(sale.Id);
+        Assert.Equal("Comptant", DocumentModel.FromSale(vm.SaleEntity, "Facture", false, vm.DocumentLanguage).ConditionsPaiement);
+    }
+
     // J60r, J61r: a catalog report run from the reports page for a period shows the totals of the
     // sales it covers, writes its PDF and .xlsx into the reports folder with GeneratedReport rows,
     // and the history reopens a report and deletes one with its file.

@@ -211,10 +211,10 @@ public partial class DocumentModel
     public static DocumentModel FromSale(Sale sale, string docType = "Facture", bool isDuplicate = false, string? language = null)
     {
         var settings = DocumentSettingsManager.Current;
-        // Only payments dated exactly at the sale date count as paid at the counter; with no
+        // Only payments dated the same day as the sale count as paid at the counter; with no
         // payment records the stored paid amount is used.
         var paymentsDuJour = sale.Payments?.Count > 0
-            ? sale.Payments.Where(p => p.Date == sale.DateVente).Sum(p => p.Montant)
+            ? sale.Payments.Where(p => p.Date.Date == sale.DateVente.Date).Sum(p => p.Montant)
             : sale.MontantPaye;
         // A positive total with nothing paid that day is shown as credit whatever the recorded
         // payment mode.
