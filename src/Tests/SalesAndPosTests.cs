@@ -205,6 +205,21 @@ public class SalesAndPosTests
         db.CreditNotes.Where(c => c.Id == note.Id).ExecuteUpdate(s => s.SetProperty(c => c.MontantUtilise, 500m));
         await DoublePaymentDetectionService.RecomputeCustomerVouchersAsync(db);
         Assert.Equal(0m, db.CreditNotes.AsNoTracking().Single(c => c.Id == note.Id).MontantUtilise);
+
+        // A return of one 1 000 TTC unit at 18 % is stored in whole units (847 HT, 153 VAT): the
+        // note's PDF, built from « Détail », prints the sale line's 18 % rate, not 18.06 %.
+        var line1000 = new SaleLineInput { ProductId = product.Id, ProductName = product.Name, Reference = product.Reference, Quantite = 2, PrixUnitaireTTC = 1000m, CoutAchatUnitaire = 500m, TauxTva = 18m };
+        var t = SaleService.CalculateTotals([line1000], 0m, "%");
+        var sale2 = await SaleService.ExecuteSaleTransactionAsync([line1000], [new SalePaymentInput { Mode = "Chèque", Montant = t.TotalTTC, Reference = "CHQ-" + SalesData.Tag() }],
+            SalesData.Customer(), DateTime.Now, t.TotalTTC, t.SousTotalHT, t.TotalTVA, t.TotalRemise, t.TotalTTC, t.TotalTTC, 0m, admin.Id, null);
+        var note2 = await CreditNoteService.CreateCreditNoteAsync(new()
+        {
+            SaleId = sale2.Id, ModeRemboursement = "Chèque", ReferenceRemboursement = "CHQ-" + SalesData.Tag(),
+            Lines = [new CreditNoteLineRequest { SaleLineId = db.SaleLines.AsNoTracking().Single(l => l.SaleId == sale2.Id).Id, Quantite = 1 }]
+        }, admin);
+        var noteDoc = DocumentModel.FromCreditNote(new CreditNoteDetailViewModel(note2.Id).CreditNoteEntity);
+        Assert.Equal(18m, Assert.Single(noteDoc.Lines).TauxTva);
+        Assert.Equal(18m, Assert.Single(noteDoc.VatBreakdown).Taux);
     }
 
     // J23: the installment window splits the amount due into equal due dates whose sum is the amount

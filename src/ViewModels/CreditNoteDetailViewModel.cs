@@ -45,6 +45,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                 .Include(c => c.Lines).ThenInclude(l => l.Product)
                 .Include(c => c.Lines).ThenInclude(l => l.Variant)
                 .Include(c => c.Lines).ThenInclude(l => l.SerialNumber)
+                .Include(c => c.Lines).ThenInclude(l => l.SaleLine)
                 .Include(c => c.Refunds)
                 .First(c => c.Id == creditNoteId);
 

@@ -149,6 +149,7 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                     .Include(c => c.Customer)
                     .Include(c => c.Lines).ThenInclude(l => l.Product)
                     .Include(c => c.Lines).ThenInclude(l => l.SerialNumber)
+                    .Include(c => c.Lines).ThenInclude(l => l.SaleLine)
                     .Include(c => c.Refunds)
                     .AsNoTracking()
                     .AsSplitQuery()

@@ -93,7 +93,9 @@ namespace Mon_Gestionnaire_Pro.ViewModels
                         .Include(c => c.Lines)
                         .ThenInclude(l => l.Product)
                         .Include(c => c.Lines)
-                        .ThenInclude(l => l.SerialNumber);
+                        .ThenInclude(l => l.SerialNumber)
+                        .Include(c => c.Lines)
+                        .ThenInclude(l => l.SaleLine);
 
                     if (start.HasValue && end.HasValue)
                     {

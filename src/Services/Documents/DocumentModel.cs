@@ -410,11 +410,11 @@ public partial class DocumentModel
         {
             foreach (var line in cn.Lines)
             {
-                // Le taux se déduit des totaux de la ligne d'avoir ; à défaut, il se lit
-                // sur la ligne de vente liée.
-                var taux = line.TotalHT > 0 && line.TotalTVA > 0
+                // Le taux se lit sur la ligne de vente liée ; à défaut, il se déduit des
+                // totaux de la ligne d'avoir (arrondis à l'unité, donc approchés).
+                var taux = line.SaleLine?.TauxTva ?? (line.TotalHT > 0 && line.TotalTVA > 0
                     ? Math.Round(line.TotalTVA / line.TotalHT * 100m, 2)
-                    : line.SaleLine?.TauxTva ?? 0m;
+                    : 0m);
                 model.Lines.Add(new DocumentLineItem
                 {
                     Reference = line.ProductReference,
