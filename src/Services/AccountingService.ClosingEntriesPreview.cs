@@ -136,7 +136,9 @@ public static partial class AccountingService
                 Credit = g.Sum(l => l.Credit)
             }).ToList().OrderBy(b => b.Account.Numero))
             {
-                decimal solde = b.Debit - b.Credit;
+                // The opening stock on 311 is cancelled by the closing entry above, so it is taken
+                // off here and 311 reopens at the closing stock alone.
+                decimal solde = b.Debit - b.Credit - (b.Account.Numero == "311" ? initialStock : 0);
                 if (solde > 0) preview.LinesANouveaux.Add(new ClosingPreviewEntryRow { AccountNumero = b.Account.Numero, AccountLibelle = b.Account.Libelle, Debit = solde, Credit = 0 });
                 else if (solde < 0) preview.LinesANouveaux.Add(new ClosingPreviewEntryRow { AccountNumero = b.Account.Numero, AccountLibelle = b.Account.Libelle, Debit = 0, Credit = -solde });
             }

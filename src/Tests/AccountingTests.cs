@@ -141,7 +141,12 @@ public class AccountingTests
         var customer = NewCustomer();
         await SellAsync(admin, new DateTime(year, 6, 15, 10, 0, 0), customer, null, (NewProduct("Stocke"), 1));
         using (var odDb = TestEnvironment.Db())
+        {
             await AccountingService.CreateManualEntryAsync(new DateTime(year, 2, 1), "OD", "", "Résultat en instance " + Tag(), Lines(odDb, "5211", 300m, "130", 300m), admin.Id);
+            // An opening stock on 311, posted as a product's initial stock is.
+            await AccountingService.PostInitialStockEntryAsync(NewProduct("Stocke"), 2, 500m, new DateTime(year, 1, 2), odDb, admin.Id);
+            await odDb.SaveChangesAsync();
+        }
 
         var checks = await AccountingService.GetClosingPreChecksAsync(fy.Id, null);
         Assert.True(checks.CanClose, string.Join(" | ", checks.Items.Select(i => i.Details)));
@@ -157,6 +162,9 @@ public class AccountingTests
         var opening = db.JournalEntries.Include(e => e.Lines).Single(e => e.JournalCode == "AN" && e.Date == new DateTime(year + 1, 1, 1));
         Assert.Contains(opening.Lines, l => l.TiersId == customer.Id && l.Debit == 1180m);
         Assert.Equal(opening.Lines.Sum(l => l.Debit), opening.Lines.Sum(l => l.Credit));
+        // The opening stock is cancelled by the close: 311 reopens at the closing stock alone.
+        Assert.Equal(1000m, preview.StockInitialAnnule);
+        Assert.Equal(inventory.TotalTheoreticalValue, opening.Lines.Where(l => l.AccountId == Acc(db, "311").Id).Sum(l => l.Debit - l.Credit));
         // The closed year's balance sheet lists account 130 once.
         var sheet = await AccountingService.GetBalanceSheetAsync(fy.DateFin);
         Assert.Single(sheet.PassifLines, l => l.Code == "130");
