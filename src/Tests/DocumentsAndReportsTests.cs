@@ -9,6 +9,7 @@ using Mon_Gestionnaire_Pro.Services.Documents;
 using Mon_Gestionnaire_Pro.Services.Help;
 using Mon_Gestionnaire_Pro.Services.Reports;
 using Mon_Gestionnaire_Pro.ViewModels;
+using QuestPDF.Fluent;
 using Xunit;
 
 namespace Mon_Gestionnaire_Pro.Tests;
@@ -463,7 +464,8 @@ public class DocumentsAndReportsTests
     }
 
     // J62b: the « Bandeau Noir », « Facture FNE » and « SYSCOHADA Révisé » invoices show the company's name and
-    // legal number, the customer's name and address, every line's designation and the total.
+    // legal number, the customer's name and address, every line's designation and the total. Issue 43: so do the
+    // page layouts of BuildDocument (classic, side band) as far as they print them.
     [Fact]
     public void DedicatedTemplateInvoices_ShowCompanyCustomerLinesAndTotal()
     {
@@ -484,6 +486,16 @@ public class DocumentsAndReportsTests
                     Assert.True(text.Contains(PdfFile.Norm(s)), $"{template}: {s}");
                 Assert.Equal(template == DocumentTemplateIds.Syscohada ? 0 : 1, Regex.Count(text, "à la somme de")); // the amount in words reads once
                 Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
+            }
+            // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle): the header shows the number.
+            foreach (var layout in new[] { DocumentLayoutStyles.Standard })
+            {
+                var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.Classique, "A4");
+                model.Settings.LayoutStyle = layout;
+                var path = PdfFile.TempFile("facture.pdf");
+                Document.Create(c => DocumentPdfGenerator.BuildDocument(c, model)).GeneratePdf(path);
+                var (text, _) = PdfFile.Read(path);
+                Assert.True(text.Contains(model.Numero), $"{layout}: {model.Numero}");
             }
         }
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }

@@ -145,7 +145,10 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
 
         private static void BuildHeader(IContainer container, DocumentModel model, DocumentSettings settings)
         {
-            container.PaddingBottom(12f).Row(row =>
+            // The header takes a single child, so the rule under it is its bottom border. In economy
+            // printing, a grey rule replaces the accent colour. Otherwise AccentColor must be a hex
+            // string that Color.FromHex accepts.
+            container.BorderBottom(1f).BorderColor(settings.EconomicPrinting ? Colors.Grey.Darken1 : Color.FromHex(settings.AccentColor)).PaddingBottom(12f).Row(row =>
             {
                 row.RelativeItem().Column(col =>
                 {
@@ -196,10 +199,6 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                     }
                 });
             });
-
-            // In economy printing, a grey rule replaces the accent colour. Otherwise AccentColor
-            // must be a hex string that Color.FromHex accepts.
-            container.LineHorizontal(1f).LineColor(settings.EconomicPrinting ? Colors.Grey.Darken1 : Color.FromHex(settings.AccentColor));
         }
 
         private static void BuildPartiesSection(IContainer container, DocumentModel model, DocumentSettings settings)
