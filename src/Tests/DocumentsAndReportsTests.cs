@@ -487,15 +487,17 @@ public class DocumentsAndReportsTests
                 Assert.Equal(template == DocumentTemplateIds.Syscohada ? 0 : 1, Regex.Count(text, "à la somme de")); // the amount in words reads once
                 Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
             }
-            // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle): the header shows the number.
-            foreach (var layout in new[] { DocumentLayoutStyles.Standard })
+            // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle) on A4 and A5: the header
+            // shows the number, the page the whole customer's name.
+            foreach (var (layout, paper) in new[] { (DocumentLayoutStyles.Standard, "A4"), (DocumentLayoutStyles.Standard, "A5") })
             {
                 var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.Classique, "A4");
-                model.Settings.LayoutStyle = layout;
+                (model.Settings.LayoutStyle, model.Settings.FactureFormat) = (layout, paper);
                 var path = PdfFile.TempFile("facture.pdf");
                 Document.Create(c => DocumentPdfGenerator.BuildDocument(c, model)).GeneratePdf(path);
                 var (text, _) = PdfFile.Read(path);
-                Assert.True(text.Contains(model.Numero), $"{layout}: {model.Numero}");
+                foreach (var s in new[] { model.Numero, model.CustomerName })
+                    Assert.True(text.Contains(PdfFile.Norm(s)), $"{layout} {paper}: {s}");
             }
         }
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }

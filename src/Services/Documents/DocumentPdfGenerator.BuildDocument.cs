@@ -208,10 +208,10 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             {
                 table.ColumnsDefinition(columns =>
                 {
-                    // The two fixed columns add up to 530 points, which is wider than an A5
-                    // portrait page (about 420 points). On small or narrow pages, the table is
-                    // therefore wider than the content area.
-                    columns.ConstantColumn(300f); // Espace vide à gauche
+                    // The left column takes whatever the 230-point client box leaves, so the table
+                    // never gets wider than the content area (an A5 portrait page is about 420
+                    // points wide, and QuestPDF cannot lay out a table wider than its space).
+                    columns.RelativeColumn(); // Espace vide à gauche
                     columns.ConstantColumn(230f); // Client encadré à droite
                 });
 
