@@ -487,9 +487,9 @@ public class DocumentsAndReportsTests
                 Assert.Equal(template == DocumentTemplateIds.Syscohada ? 0 : 1, Regex.Count(text, "à la somme de")); // the amount in words reads once
                 Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
             }
-            // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle) on A4 and A5: the header
-            // shows the number, the page the whole customer's name.
-            foreach (var (layout, paper) in new[] { (DocumentLayoutStyles.Standard, "A4"), (DocumentLayoutStyles.Standard, "A5") })
+            // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle) on A4, A5 and no paper size
+            // (read as A4): the header shows the number, the page the whole customer's name.
+            foreach (var (layout, paper) in new[] { (DocumentLayoutStyles.Standard, "A4"), (DocumentLayoutStyles.Standard, "A5"), (DocumentLayoutStyles.Sidebar, null) })
             {
                 var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.Classique, "A4");
                 (model.Settings.LayoutStyle, model.Settings.FactureFormat) = (layout, paper);

@@ -463,9 +463,9 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
         private static void BuildBandeauLateralDocument(IDocumentContainer container, DocumentModel model, PageSize pageSize, float leftMargin, float rightMargin, float topMargin, float bottomMargin, float baseFontSize)
         {
             // The side band is 52 points wide on A3 and 45 points otherwise. Unlike GetPageSize,
-            // this check does not trim the paper name and does not handle null, so PaperSize must
-            // be non-null here.
-            var sidebarWidth = model.Settings.PaperSize.Equals("A3", StringComparison.OrdinalIgnoreCase) ? 52f : 45f;
+            // this check does not trim the paper name; a null PaperSize (A4 in GetPageSize) gets
+            // 45 points.
+            var sidebarWidth = string.Equals(model.Settings.PaperSize, "A3", StringComparison.OrdinalIgnoreCase) ? 52f : 45f;
 
             container.Page(page =>
             {
