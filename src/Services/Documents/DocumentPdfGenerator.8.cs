@@ -376,10 +376,10 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                             .Text($"{totalArticles:N0} {AppConfig.Currency}"));
                     }
                 });
-
-                    // Totals block
-                    col.Item().PaddingTop(10).Element(c => CreateTotalsBlock(c, model));
                 }
+
+                // Totals block: printed whether or not the item table is shown.
+                col.Item().PaddingTop(10).Element(c => CreateTotalsBlock(c, model));
             });
         }
 
