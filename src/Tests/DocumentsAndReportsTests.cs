@@ -488,7 +488,7 @@ public class DocumentsAndReportsTests
                 Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
             }
             // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle) on A4, A5 and no paper size
-            // (read as A4): the header shows the number, the page the whole customer's name.
+            // (read as A4): the header shows the number, the page the whole customer's name and every line apart.
             foreach (var (layout, paper) in new[] { (DocumentLayoutStyles.Standard, "A4"), (DocumentLayoutStyles.Standard, "A5"), (DocumentLayoutStyles.Sidebar, null) })
             {
                 var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.Classique, "A4");
@@ -496,7 +496,7 @@ public class DocumentsAndReportsTests
                 var path = PdfFile.TempFile("facture.pdf");
                 Document.Create(c => DocumentPdfGenerator.BuildDocument(c, model)).GeneratePdf(path);
                 var (text, _) = PdfFile.Read(path);
-                foreach (var s in new[] { model.Numero, model.CustomerName })
+                foreach (var s in new[] { model.Numero, model.CustomerName }.Concat(model.Lines.Select(l => l.Designation[..18])))
                     Assert.True(text.Contains(PdfFile.Norm(s)), $"{layout} {paper}: {s}");
             }
         }

@@ -270,12 +270,14 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                     });
                 }
 
-                // Each line goes into the row given by DisplayOrder. QuestPDF row numbers start at
-                // 1, so DisplayOrder must be 1 or greater and unique per line, or cells will
-                // collide.
+                // Each line goes into the next row, in list order; QuestPDF row numbers start at 1.
+                // DisplayOrder is not read: no document builder sets it, and lines sharing a row
+                // print over each other.
+                uint row = 0;
                 foreach (var line in model.Items)
                 {
-                    table.Cell().Row(line.DisplayOrder).Column(1).Element(cell => BodyCell(cell)).Column(col => 
+                    row++;
+                    table.Cell().Row(row).Column(1).Element(cell => BodyCell(cell)).Column(col => 
                     {
                         col.Item().Text(line.FullDesignation).SemiBold().FontSize(8.5f).FontColor(Colors.Black);
                         if (line.Remise > 0)
@@ -300,12 +302,12 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
 
                     // G29 prints the quantity without trailing zeros: 2.500 prints as "2.5" and
                     // 3.000 as "3".
-                    table.Cell().Row(line.DisplayOrder).Column(2).Element(cell => BodyCell(cell, Align.Center, model.WatermarkFontSize)).ShowEntire().Text(line.Quantity.ToString("G29", model.Culture));
+                    table.Cell().Row(row).Column(2).Element(cell => BodyCell(cell, Align.Center, model.WatermarkFontSize)).ShowEntire().Text(line.Quantity.ToString("G29", model.Culture));
                     // These amounts use N2 without passing model.Culture, so they follow the
                     // current thread culture rather than the document culture.
-                    table.Cell().Row(line.DisplayOrder).Column(3).Element(cell => BodyCell(cell, Align.Right, model.WatermarkFontSize)).ShowEntire().Text($"{line.UnitPriceHT:N2} {AppConfig.Currency}");
-                    table.Cell().Row(line.DisplayOrder).Column(4).Element(cell => BodyCell(cell, Align.Center, model.WatermarkFontSize)).ShowEntire().Text($"{line.TauxTVA:N0}%");
-                    table.Cell().Row(line.DisplayOrder).Column(5).Element(cell => BodyCell(cell, Align.Right, model.WatermarkFontSize)).ShowEntire().Text($"{line.TotalTTC:N2} {AppConfig.Currency}").SemiBold();
+                    table.Cell().Row(row).Column(3).Element(cell => BodyCell(cell, Align.Right, model.WatermarkFontSize)).ShowEntire().Text($"{line.UnitPriceHT:N2} {AppConfig.Currency}");
+                    table.Cell().Row(row).Column(4).Element(cell => BodyCell(cell, Align.Center, model.WatermarkFontSize)).ShowEntire().Text($"{line.TauxTVA:N0}%");
+                    table.Cell().Row(row).Column(5).Element(cell => BodyCell(cell, Align.Right, model.WatermarkFontSize)).ShowEntire().Text($"{line.TotalTTC:N2} {AppConfig.Currency}").SemiBold();
                 }
             });
         }
