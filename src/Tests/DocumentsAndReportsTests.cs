@@ -488,7 +488,8 @@ public class DocumentsAndReportsTests
                 Assert.True(template != DocumentTemplateIds.FactureFne || text.Contains(PdfFile.Norm($"{model.ModePaiement} : {model.MontantRecu:N2}")), "FNE: paid");
             }
             // The page layouts built by BuildDocument (DocumentSettings.LayoutStyle) on A4, A5 and no paper size
-            // (read as A4): the header shows the number, the page the whole customer's name and every line apart.
+            // (read as A4): the header shows the number, the page the whole customer's name, every line apart and
+            // the amount in words once.
             foreach (var (layout, paper) in new[] { (DocumentLayoutStyles.Standard, "A4"), (DocumentLayoutStyles.Standard, "A5"), (DocumentLayoutStyles.Sidebar, null) })
             {
                 var model = DocumentSampleData.CreateSampleDocument("Facture", DocumentTemplateIds.Classique, "A4");
@@ -498,6 +499,7 @@ public class DocumentsAndReportsTests
                 var (text, _) = PdfFile.Read(path);
                 foreach (var s in new[] { model.Numero, model.CustomerName }.Concat(model.Lines.Select(l => l.Designation[..18])))
                     Assert.True(text.Contains(PdfFile.Norm(s)), $"{layout} {paper}: {s}");
+                Assert.Equal(1, Regex.Count(text, "à la somme de"));
             }
         }
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }

@@ -333,7 +333,9 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                         col.Item().PaddingTop(4f).Text(text =>
                         {
                             text.DefaultTextStyle(x => x.FontSize(settings.BaseFontSize - 1f));
-                            AddParagraph(text, $"{model.T("Arrêté le présent {0} à la somme de :", model.DocumentType)} {model.MontantEnLettres}.");
+                            // MontantEnLettres is already the whole « Arrêté(e) le présent document … à la
+                            // somme de : … » sentence.
+                            AddParagraph(text, $"{model.MontantEnLettres}.");
 
                             if (!string.IsNullOrWhiteSpace(model.ModePaiement))
                             {
