@@ -500,6 +500,13 @@ public class DocumentsAndReportsTests
                 foreach (var s in new[] { model.Numero, model.CustomerName }.Concat(model.Lines.Select(l => l.Designation[..18])))
                     Assert.True(text.Contains(PdfFile.Norm(s)), $"{layout} {paper}: {s}");
                 Assert.Equal(1, Regex.Count(text, "à la somme de"));
+                if (layout != DocumentLayoutStyles.Sidebar) continue;
+                // The side band (45 points) runs down the page's left edge: the content starts to its right.
+                using (var bbox = Process.Start("pdftotext", new[] { "-bbox", "-enc", "UTF-8", path, path + ".html" })) bbox.WaitForExit();
+                var lefts = Regex.Matches(File.ReadAllText(path + ".html"), @"xMin=""([\d.]+)""[^>]*>(?:Désignation|Informations|Ordinateur)<")
+                    .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+                Assert.Equal(3, lefts.Count);
+                Assert.All(lefts, x => Assert.True(x >= 45, $"word at x = {x}"));
             }
         }
         finally { (AppConfig.CompanyName, AppConfig.Rccm, AppConfig.Ncc) = before; }

@@ -474,7 +474,7 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
             container.Page(page =>
             {
                 page.Size(pageSize);
-                page.MarginLeft(leftMargin);
+                page.MarginLeft(sidebarWidth + leftMargin);
                 page.MarginRight(rightMargin);
                 page.MarginTop(topMargin);
                 page.MarginBottom(bottomMargin);
@@ -486,9 +486,9 @@ namespace Mon_Gestionnaire_Pro.Services.Documents
                 {
                     var sidebarColor = model.Settings.EconomicPrinting ? Colors.Grey.Darken3 : Color.FromHex(model.Settings.PrimaryColor);
 
-                    // The band is a fixed-width item placed against the left of the page content
-                    // area. The content itself uses the same margins and is not shifted, so text
-                    // can overlap the band.
+                    // The band is a fixed-width item against the left edge of the page (the page
+                    // background ignores the margins). The left margin starts after the band, so
+                    // the header, content and footer never lie on it.
                     bgRow.ConstantItem(sidebarWidth).Background(sidebarColor)
                          .AlignBottom()
                          .PaddingBottom(24f)
